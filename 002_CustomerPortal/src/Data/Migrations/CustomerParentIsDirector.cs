@@ -1,0 +1,14 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using CustomerPortal.Data;
+#nullable disable
+
+namespace CustomerPortal.Data.Migrations
+{
+    [DbContext(typeof(AppDbContext))]
+    [Migration("20261013202611_CustomerParentIsDirector")]
+    public partial class CustomerParentIsDirector : Migration
+    {
+    }
+}

@@ -1,0 +1,16 @@
+using CustomerPortal.Data;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+
+#nullable disable
+
+namespace CustomerPortal.Data.Migrations
+{
+    [DbContext(typeof(AppDbContext))]
+    [Migration("20261015133818_PaddleAutoapplyIdAutoApply")]
+    public partial class PaddleAutoapplyIdAutoApply : Migration
+    {
+    }
+}

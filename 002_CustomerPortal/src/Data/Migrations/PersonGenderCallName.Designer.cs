@@ -1,0 +1,15 @@
+using CustomerPortal.Data;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+
+#nullable disable
+
+namespace CustomerPortal.Data.Migrations;
+[DbContext(typeof(AppDbContext))]
+[Migration("20261012100258_PersonGenderCallName")]
+public partial class PersonGenderCallName: Migration
+{
+        
+}

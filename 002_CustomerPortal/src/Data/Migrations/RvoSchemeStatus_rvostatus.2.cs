@@ -1,0 +1,16 @@
+#nullable disable
+
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using NodaTime;
+using CustomerPortal.Contracts.Modules;
+
+#nullable disable
+
+namespace CustomerPortal.Data.Migrations
+{
+    public partial class RvoSchemeStatus_rvostatus : Migration
+    {
+    }
+}

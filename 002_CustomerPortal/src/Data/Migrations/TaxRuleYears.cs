@@ -1,0 +1,11 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace CustomerPortal.Data.Migrations
+{
+    /// <inheritdoc />
+    public partial class TaxRuleYears : Migration
+    {
+    }
+}

@@ -1,0 +1,158 @@
+using CustomerPortal.Data;
+using CustomerPortal.Services.Documents;
+using CustomerPortal.Services.Recognition;
+using Microsoft.AspNetCore.Mvc.RazorPages;
+using Microsoft.EntityFrameworkCore;
+
+namespace CustomerPortal.Pages.Admin.Customers;
+
+/// <summary>
+/// Read-only detail view of one customer: users, contracts and uploads.
+/// </summary>
+public partial class DetailsModel : PageModel
+{
+    /// <summary>Fills the upload tab: counts, filtered page and uploader names.</summary>
+    /// <returns>A task that completes when the upload tab is filled.</returns>
+    private async Task LoadUploadsAsync()
+    {
+        IQueryable<Upload> uploads = this.db.Uploads
+            .AsNoTracking()
+            .Where(upload => upload.CustomerId == this.Id);
+
+        this.UploadTotal = await uploads.CountAsync();
+
+        // the filters run on a copy so the counts above stay the customer's totals
+        IQueryable<Upload> matched = uploads;
+
+        if (!string.IsNullOrWhiteSpace(this.UploadQuery))
+        {
+            // Both sides are lowercased so the match ignores case.
+            string term = this.UploadQuery.Trim().ToLower();
+
+            // names and notes both hit
+            matched = matched.Where(
+                upload => upload.FileName.ToLower().Contains(term)
+                    || this.db.UploadNotes.Any(
+                        note => note.Id == upload.UploadNoteId
+                            && note.Text.ToLower().Contains(term)));
+        }
+
+        // Grouped on uploads rather than matched, so the category totals ignore the search and
+        // filters.
+        var groups = await uploads
+            .GroupBy(upload => upload.Category)
+            .Select(group => new
+            {
+                Key = group.Key,
+                Count = group.Count(),
+            })
+            .ToListAsync();
+
+        // Null and unrecognised codes all fold into Unsorted, so their counts are summed; for
+        // example, 2 uploads with an unknown code and 3 with none give Unsorted 5.
+        this.CategoryCounts = groups
+            .GroupBy(count => DocumentCategories.IsKnown(count.Key)
+                ? count.Key
+                : Unsorted)
+            .ToDictionary(
+                group => group.Key,
+                group => group.Sum(count => count.Count));
+
+        if (this.UploadCategory == ToConfirm)
+        {
+            // Kept as a query, so the waiting ids run as a subquery instead of being loaded first.
+            IQueryable<Guid> waiting = RecognitionToConfirm.Query(
+                this.db,
+                this.Id).Select(recognition => recognition.UploadId);
+
+            matched = matched.Where(upload => waiting.Contains(upload.Id));
+        }
+        else if (this.UploadCategory == Unsorted)
+        {
+            List<string> known = DocumentCategories.All
+                .Select(category => category.Code)
+                .ToList();
+
+            // Null is tested on its own because a missing category never appears in the known
+            // list.
+            matched = matched.Where(
+                upload => upload.Category == null
+                    || !known.Contains(upload.Category!));
+        }
+        else if (DocumentCategories.IsKnown(this.UploadCategory))
+        {
+            matched = matched.Where(
+                upload => upload.Category == this.UploadCategory);
+        }
+        else
+        {
+            // anything unknown is read as no filter
+            this.UploadCategory = null;
+        }
+
+        if (!string.IsNullOrEmpty(this.UploadType))
+        {
+            // the allowance filter takes its letters too
+            List<string> types = this.UploadType == "allowance"
+                ? [this.UploadType,
+                    ..DocumentTypes.AllowanceLetters]
+                : [this.UploadType];
+
+            matched = matched.Where(
+                upload => this.db.DocumentRecognitions.Any(
+                    recognition => recognition.UploadId == upload.Id
+                        && recognition.DocumentType != null
+                        && types.Contains(recognition.DocumentType)));
+
+            List<string> kinds = [.. DocumentCategories.CategoriesOf(this.UploadType)];
+
+            if (kinds.Count > 0)
+            {
+                // Only manually set categories must fit the recognised type; automatic or empty
+                // categories always pass.
+                matched = matched.Where(
+                    upload =>
+                        !upload.CategoryManual
+                        || upload.Category == null
+                        || kinds.Contains(upload.Category));
+            }
+        }
+
+        // When no filter was applied, matched is still the same query object as uploads, so the
+        // total is reused and a second count query is skipped.
+        this.UploadMatches = matched == uploads
+            ? this.UploadTotal
+            : await matched.CountAsync();
+
+        // Keeps the requested page between 1 and UploadPages, so the Skip below is never negative.
+        this.UploadPage = Math.Clamp(this.UploadPage, 1, this.UploadPages);
+
+        // ThenBy on Id keeps the order fixed when CompletedAt ties, so pages neither repeat nor
+        // skip rows.
+        matched = this.UploadsOldestFirst
+            ? matched.OrderBy(upload => upload.CompletedAt).ThenBy(upload => upload.Id)
+            : matched.OrderByDescending(upload => upload.CompletedAt).ThenBy(upload => upload.Id);
+
+        this.Uploads = await matched
+            .Skip((this.UploadPage - 1) * UploadPageSize)
+            .Take(UploadPageSize)
+            .ToListAsync();
+
+        // the user ids sit on one page of uploads at a time, so only those get read
+        List<Guid> userIds = this.Uploads
+            .Select(upload => upload.UserId)
+            .Distinct()
+            .ToList();
+
+        // Falls back from display name to email, then to an empty string, so every uploader on the
+        // page has an entry.
+        this.Uploaders = await this.db.Users
+            .AsNoTracking()
+            .Where(user => userIds.Contains(user.Id))
+            .ToDictionaryAsync(
+                user => user.Id,
+                user => !string.IsNullOrWhiteSpace(user.DisplayName)
+                    ? user.DisplayName!
+                    : user.Email ?? "");
+    }
+}

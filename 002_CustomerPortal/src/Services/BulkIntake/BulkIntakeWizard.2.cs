@@ -1,0 +1,418 @@
+using CustomerPortal.Data;
+using CustomerPortal.Services.DocumentRequests;
+using CustomerPortal.Services.Recognition;
+using CustomerPortal.Services.Team;
+using CustomerPortal.Services.Uploads;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Localization;
+
+namespace CustomerPortal.Services.BulkIntake;
+
+// People chosen, owners confirmed and the split into piles.
+public partial class BulkIntakeWizard
+{
+    // Staff add one file at a time; it is stored, hashed and queued for the reading.
+    public async Task AddFileAsync(DocumentRequestViewer viewer, Guid userId, Guid intakeId,
+        string fileName, Stream content, long length, CancellationToken ct = default)
+    {
+        var intake = await ReviewableAsync(viewer, userId, intakeId, ct);
+        var name = FileChecks.CleanName(fileName);
+        if (name is null || length <= 0)
+            throw new BulkIntakeException(adpz["Choose a file."]);
+        // The limit is 31457280 bytes (30 × 1024 × 1024); the declared length is checked, not the
+        // bytes copied.
+        if (length > 31457280)
+            throw new BulkIntakeException(adpz["The file is larger than the limit of {0}.", UploadService.FormatSize(31457280)]);
+        if (OfficeReading.IsOldFormat(name))
+            throw new BulkIntakeException(adpz["Old Word/Excel format (.doc/.xls): open it in Word or Excel and save it as .docx/.xlsx"]);
+        if (!TextExtractor.CanRead(name))
+            throw new BulkIntakeException(adpz["The portal can't read this kind of file. Choose a PDF, a photo or a scan."]);
+        var id = Guid.NewGuid();
+        Directory.CreateDirectory(adpo.FilesFolder(intakeId));
+        await using (var target = File.Create(adpo.ItemPath(intakeId, id)))
+            await content.CopyToAsync(target, ct);
+        // The hash is taken from the stored copy, after the stream is written, so the bytes hashed
+        // are the bytes kept on disk.
+        var bytes = await File.ReadAllBytesAsync(adpo.ItemPath(intakeId, id), ct);
+        var hash = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(bytes));
+        // Sequence continues from the highest in this intake; an empty intake starts at 0 because
+        // the null max becomes -1.
+        var next = (await adpl.BulkIntakeItems.Where(i => i.BulkIntakeId == intakeId)
+            .MaxAsync(i => (int?)i.Sequence, ct) ?? -1) + 1;
+        var item = new BulkIntakeItem
+        {
+            Id = id, BulkIntakeId = intakeId, Path = "+/" + name,
+            FileName = name, SizeBytes = length, Sha256 = hash, Sequence = next,
+            Status = BulkItemStatus.Pending, Bucket = BulkBucket.Doubt,
+        };
+        // The same file offered twice: the second copy is deleted again and refused.
+        var twin = await adpl.BulkIntakeItems.AsNoTracking()
+            .FirstOrDefaultAsync(i => i.BulkIntakeId == intakeId && i.Sha256 == hash, ct);
+        if (twin is not null)
+        {
+            // The stored copy is removed before the refusal, so a refused duplicate leaves no file
+            // behind on disk.
+            adpo.DeleteItem(intakeId, id);
+            throw new BulkIntakeException(adpz["This file is in the ZIP already ({0}).", twin.FileName]);
+        }
+        adpl.BulkIntakeItems.Add(item);
+        var row = await adpl.BulkIntakes.SingleAsync(b => b.Id == intake.Id, ct);
+        row.TotalItems = row.TotalItems + 1;
+        row.Status = BulkIntakeStatus.Reading;
+        row.UpdatedAt = adpw.GetUtcNow();
+        adpv.Add("bulk_intake.file_added", intake.CustomerId, "BulkIntake", intakeId.ToString(),
+            new { name, length });
+        // The item, the counter, the status change and the audit entry are saved together in one
+        // call.
+        await adpl.SaveChangesAsync(ct);
+        // The background reader is woken only after the save, so it finds the new item.
+        adpp.Wake();
+    }
+
+    // The people list of the intake.
+    public Task<List<BulkPersonChip>> PersonsAsync(BulkIntake intake, CancellationToken ct = default) =>
+        LoadPersonsAsync(intake, false, ct);
+
+    // The staff ticks who belongs to the company; one extra name may be written down under the list.
+    public async Task<string> ChoosePersonsAsync(DocumentRequestViewer viewer, Guid userId, Guid intakeId,
+        IReadOnlyCollection<Guid> chosen, string? extraName, bool remember = false,
+        string? actor = null, CancellationToken ct = default)
+    {
+        await ReviewableAsync(viewer, userId, intakeId, ct);
+        var rows = await adpl.BulkIntakePersons.Where(p => p.BulkIntakeId == intakeId).ToListAsync(ct);
+        // What leaves the company's list: the files that sat with it move to Not needed.
+        var dropped = new List<BulkIntakePerson>();
+        // Merged and Reader rows are outside the staff's choice and keep their decision.
+        foreach (var row in rows.Where(r => r.Decision is not (BulkPersonDecision.Merged or BulkPersonDecision.Reader)))
+        {
+            var selected = chosen.Contains(row.Id);
+            // Only a row that was on the company's list and is now unticked counts as dropped; a
+            // row already Not needed is not counted again.
+            if (!selected && row.Decision != BulkPersonDecision.NotNeeded)
+                dropped.Add(row);
+            row.Decision = selected ? BulkPersonDecision.Chosen : BulkPersonDecision.Unchosen;
+        }
+        var typed = extraName?.Trim();
+        if (!string.IsNullOrEmpty(typed))
+        {
+            var key = BulkIntakeRules.NameKey(typed);
+            // A name key shorter than three characters is refused as too thin to be a first name
+            // and surname.
+            if (key.Length < 3)
+                throw new BulkIntakeException(adpz["Fill in a first name (or initial) and a surname."]);
+            // A name already in the list is ticked instead of added twice.
+            var exists = rows.FirstOrDefault(r => r.Key == key);
+            if (exists is null)
+                adpl.BulkIntakePersons.Add(new BulkIntakePerson
+                {
+                    Id = Guid.NewGuid(), BulkIntakeId = intakeId, Key = key,
+                    Name = typed.Length <= 200 ? typed : typed[..200], Sources = adpz["Added by you"],
+                    Decision = BulkPersonDecision.Chosen,
+                });
+            else if (exists.Decision is not (BulkPersonDecision.Merged or BulkPersonDecision.Reader))
+            {
+                exists.Decision = BulkPersonDecision.Chosen;
+                // A typed name that ticks an existing row again takes that row off the dropped
+                // list, so no Not-needed rule is saved for it.
+                dropped.Remove(exists);
+            }
+        }
+        // Decisions are saved before SetAsideAsync, which reads the persons again from the
+        // database.
+        await adpl.SaveChangesAsync(ct);
+        if (remember)
+            foreach (var row in dropped)
+                await adpn.SaveAsync(BulkRuleKind.Person, row.Name, BulkBucket.NotNeeded,
+                    actor: actor, ct: ct);
+        // Files of people now unticked or ticked again are placed anew here.
+        var moved = await SetAsideAsync(intakeId, ct);
+        var company = await adpl.BulkIntakePersons
+            .CountAsync(p => p.BulkIntakeId == intakeId && p.Decision != BulkPersonDecision.NotNeeded, ct);
+        return moved > 0
+            ? adpz["{0} person(s) belong to the company. {1} file(s) of people not selected are skipped (Not needed); tick them again to bring the files back.", company, moved]
+            : adpz["{0} person(s) belong to the company.", company];
+    }
+
+    // The people a file concerns: `null` for the company's own papers or when a name on it is
+    // not in the list.
+    public static IReadOnlyList<Guid>? PeopleOf(BulkIntakeItem item, IReadOnlyDictionary<string, Guid> rowsByKey,
+        IReadOnlyDictionary<string, List<Guid>> rowsByFile, string companyName, string? companyKvk)
+    {
+        if (ConcernsCompany(item, companyName, companyKvk))
+            return null;
+        var found = new HashSet<Guid>();
+        foreach (var name in NamesOf(item.Subject, item.PartnerHint))
+        {
+            // One name on the file that is not in the list makes the whole file wait (null) rather
+            // than be placed with only part of its people.
+            if (!rowsByKey.TryGetValue(BulkIntakeRules.NameKey(name), out var id))
+                return null;
+            found.Add(id);
+        }
+        // The persons whose sources name this file are its people too.
+        if (rowsByFile.TryGetValue(item.FileName, out var byFile))
+            found.UnionWith(byFile);
+        // The ids are sorted so the same set of people always gives the same group key in
+        // PeopleFilesAsync.
+        return found.Count > 0 ? [.. found.Order()] : null;
+    }
+
+    public static bool ConcernsCompany(BulkIntakeItem item, string companyName, string? companyKvk)
+    {
+        if (item.DocumentType is "kvk-extract" or "ubo-extract" or "annual-accounts" or "vat-return"
+            or "corporate-tax" or "shareholder-register" or "articles")
+            return true;
+        if (companyKvk is not null && item.KvkNumber == companyKvk)
+            return true;
+        // The company's name among the names read from the file or in its subject.
+        var companyKey = CompanyKey(companyName);
+        // A company key shorter than four characters is ignored, so a very short name does not
+        // match almost every name read from a file.
+        return companyKey.Length >= 4 && (
+            BulkEvidence.Parse(item.Evidence).Names.Any(n => CompanyKey(n).Contains(companyKey, StringComparison.Ordinal))
+            || CompanyKey(item.Subject).Contains(companyKey, StringComparison.Ordinal));
+    }
+
+    static string CompanyKey(string name) =>
+        System.Text.RegularExpressions.Regex.Replace(BulkIntakeRules.Key(name), "( (b v|bv|n v|nv|v o f|vof|c v|cv))+$", "",
+            System.Text.RegularExpressions.RegexOptions.None, TimeSpan.FromSeconds(1));
+
+    // The files per group of people, and how many files wait because a person was not chosen.
+    public async Task<BulkPeopleFiles> PeopleFilesAsync(BulkIntake intake, CancellationToken ct = default)
+    {
+        var (items, rows, name, kvk) =
+            await PeopleContextAsync(intake, ct);
+        var (byKey, byFile) = PersonIndex(rows, items);
+        return new BulkPeopleFiles(
+            items.Where(i => !i.BucketByStaff && (i.Bucket != BulkBucket.NotNeeded || i.Reason == NotChosenReason))
+                .Select(i => PeopleOf(i, byKey, byFile, name, kvk))
+                .OfType<IReadOnlyList<Guid>>()
+                .GroupBy(g => string.Join(',', g))
+                .Select(g => (Group: g.First(), Count: g.Count())).ToList(),
+            items.Count(i => i.Reason == NotChosenReason));
+    }
+
+    // The files that waited for their people are placed again once all their people are known.
+    public async Task<int> SetAsideAsync(Guid intakeId, CancellationToken ct = default)
+    {
+        var intake = await adpl.BulkIntakes.SingleAsync(b => b.Id == intakeId, ct);
+        // Tracking is needed here because the items found are changed and saved.
+        var (items, rows, name, kvk) = await PeopleContextAsync(intake, ct, track: true);
+        var (byKey, byFile) = PersonIndex(rows, items);
+        var moved = 0;
+        foreach (var item in items)
+        {
+            if (item.BucketByStaff || item.Reason is not (BulkIntakeRules.PersonsReason or NotChosenReason))
+                continue;
+            var owners = PeopleOf(item, byKey, byFile, name, kvk);
+            if (owners is null)
+                continue;
+            item.Placement = BulkPlacement.PeopleFiles;
+            item.Owners = BulkIntakeItemOwners.Join(owners);
+            // A Ready item becomes Approved when it is placed, and the earlier decider is cleared.
+            if (item.Status == BulkItemStatus.Ready)
+            {
+                item.Status = BulkItemStatus.Approved;
+                item.DecisionBy = null;
+            }
+            // Files already skipped as not chosen are placed but not counted as moved.
+            if (!(item.Bucket == BulkBucket.NotNeeded && item.Reason == NotChosenReason))
+                moved++;
+        }
+        // The save and the wake happen only when something changed, so a call with nothing to do
+        // leaves UpdatedAt as it is.
+        if (await adpl.ChangeTracker.HasChangesAsync(ct))
+        {
+            intake.UpdatedAt = adpw.GetUtcNow();
+            await adpl.SaveChangesAsync(ct);
+            adpp.Wake();
+        }
+        return moved;
+    }
+
+    // The intake's files and people, with the company's name and KvK number.
+    async Task<(List<BulkIntakeItem> Items, List<BulkIntakePerson> Rows, string Name, string? Kvk)> PeopleContextAsync(
+        BulkIntake intake, CancellationToken ct, bool track = false)
+    {
+        var items = await adpl.BulkIntakeItems.Where(i => i.BulkIntakeId == intake.Id)
+            .TagWith("BulkIntakeWizard.PeopleContext")
+            .ToListAsync(ct);
+        var rows = await adpl.BulkIntakePersons.Where(p => p.BulkIntakeId == intake.Id).ToListAsync(ct);
+        return (items, rows, intake.CompanyApproxName, intake.KvkNumber);
+    }
+
+    static (Dictionary<string, Guid> ByKey, Dictionary<string, List<Guid>> ByFile) PersonIndex(
+        List<BulkIntakePerson> rows, List<BulkIntakeItem> items)
+    {
+        // Two rows with the same name key map to the first one's id, so a duplicate key never
+        // throws here.
+        var byKey = rows.GroupBy(r => r.Key).ToDictionary(g => g.Key, g => g.First().Id);
+        // Only file names that occur once in the intake are indexed; a name shared by two files
+        // could not tell which file a person's source line means, so such files get no people from
+        // sources.
+        var unique = items.GroupBy(i => i.FileName).Where(g => g.Count() == 1).Select(g => g.Key).ToHashSet();
+        var byFile = new Dictionary<string, List<Guid>>();
+        foreach (var row in rows)
+            foreach (var (source, _) in SourcesOf(row.Sources).Where(s => unique.Contains(s.Source)))
+                (byFile.TryGetValue(source, out var ids) ? ids : byFile[source] = []).Add(row.Id);
+        return (byKey, byFile);
+    }
+
+    // The sources, one per line: the source first, the name in brackets at the end.
+    public static IEnumerable<(string Source, string Name)> SourcesOf(string? sources)
+    {
+        foreach (var source in (sources ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        {
+            var cut = source.LastIndexOf(" (", StringComparison.Ordinal);
+            // A line without a " (" after its first character, or without a closing bracket, is
+            // skipped.
+            if (cut > 0 && source.EndsWith(')'))
+                yield return (source[..cut], source[(cut + 2)..^1]);
+        }
+    }
+
+    // One card per person, with the files that can answer for that person.
+    public async Task<List<BulkOwnerCard>> OwnerCardsAsync(BulkIntake intake, CancellationToken ct = default)
+    {
+        var (items, rows, _, _) = await PeopleContextAsync(intake, ct);
+        return [.. rows.OrderBy(r => r.Decision != BulkPersonDecision.Chosen).ThenBy(r => r.Name)
+            .Select(r =>
+            {
+                var owned = SourcesOf(r.Sources).Select(s => s.Source).ToHashSet();
+                var card = items.Where(i => i.CanAnswer(r.Id) && i.FileName is not null && owned.Contains(i.FileName)).ToList();
+                var pinned = items.FirstOrDefault(i => i.DeclaringPersonId == r.Id);
+                return new BulkOwnerCard(r.Name, r.IsHouseholderHint, r.Decision == BulkPersonDecision.Chosen, r.LastReadingRemark, r.Id,
+                    [.. card], [.. items.Where(i => !i.CanAnswer(r.Id)).OrderByDescending(i => i.Ready).ThenBy(i => i.FileName)],
+                    pinned is null ? null : pinned.Id == r.Id ? r.Id : pinned.OtherPartnerId);
+            })];
+    }
+
+    // Where a person's details come from: the file of the most telling kind among the person's sources.
+    public static string? BirthSource(string? sources, IReadOnlyCollection<BulkFileKind> files, IStringLocalizer L)
+    {
+        var best = SourcesOf(sources).Where(s => s.Name != "Rekeninghouder of fiscale partner")
+            .SelectMany(s => files.Where(f => f.FileName == s.Source))
+            .OrderBy(f => Array.IndexOf(BirthKinds, f.Type) is var at && at < 0 ? BirthKinds.Length : at)
+            .FirstOrDefault();
+        return best is null ? L["from the files"]
+            : L["from {0} ({1})", RecognitionView.TypeName(best.Type, L) + (best.Year is { } y ? " " + y : ""), best.FileName];
+    }
+
+    // A chosen person's own bank account: a holder named on a file or the file's own account moves
+    // the row over to that holder; without either the row is confirmed as having no account.
+    public async Task<string> ConfirmOwnerAsync(DocumentRequestViewer viewer, Guid userId, Guid intakeId, Guid rowId,
+        BulkOwnerInput input, CancellationToken ct = default)
+    {
+        var intake = await ReviewableAsync(viewer, userId, intakeId, ct);
+        var row = await adpl.BulkIntakePersons
+            .SingleOrDefaultAsync(p => p.Id == rowId && p.BulkIntakeId == intakeId && p.Decision == BulkPersonDecision.Chosen, ct)
+            ?? throw new BulkIntakeException(adpz["Person not found."]);
+        // A holder from the caption and the file's own account exclude each other.
+        if (input.HolderOnCaption is not null && input.HasIban)
+            throw new BulkIntakeException(adpz["Pick one, not both: a holder on the file or the file's own account."]);
+        var file = input.ResumedId is { } resumedId
+            ? await adpl.BulkIntakeItems.SingleOrDefaultAsync(i => i.Id == resumedId && i.BulkIntakeId == intakeId, ct)
+                ?? throw new BulkIntakeException(adpz["File not found."])
+            : null;
+        if (file is not null && !file.CanAnswer(rowId))
+            throw new BulkIntakeException(adpz["This file cannot be someone's sign-off: the reader's choice stands."]);
+        // Income papers of these kinds cannot serve as a person's own bank-account file.
+        if (file is not null && file.DocumentType is "lonstrook-jaaropgave" or "pensioenstrook" or "inkomensbijlagen" or "pensioenopgave")
+            throw new BulkIntakeException(adpz["Name the eigenrekeningen file as the companion, and hang up what else you notice."]);
+        var (holder, iban) = input.HolderOnCaption is { } kept
+            ? (kept.ResolvedLabel, BulkIntakeRules.Tokens(kept.Page).SingleOrDefault(t => BankReader.ValidIban(t.Grid)))
+            : input.ResolvedFile is { } picked ? (picked.HolderLabel, picked.IBAN)
+            : (null, null);
+        // Without an account from the input, the file's own evidence gives the account and the
+        // holder.
+        if (iban is null && file is not null)
+        {
+            iban = BulkEvidence.Parse(file.Evidence).Ibans.FirstOrDefault();
+            holder = BulkEvidence.Parse(file.Evidence).AccountHolder;
+        }
+        // The row is marked completed whichever branch follows.
+        row.IbanCompletedAt = adpw.GetUtcNow();
+        // The customer's open task names what is still to confirm.
+        if (row.Task is { SubmittedAt: null })
+        {
+            var elder = row.Id == intake.PersonsPanelPersonId;
+            row.Task.Request = elder
+                ? adpz["Confirm your own bank account and what your KvK extract says."]
+                : adpz["Confirm your own bank account and your income."];
+        }
+        // The file moves to the bank pile whatever happens to its row.
+        if (file is not null)
+        {
+            file.Placement = BulkPlacement.BankPile;
+            if (file.Status == BulkItemStatus.Ready)
+            {
+                file.Status = BulkItemStatus.Approved;
+                file.DecisionBy = null;
+            }
+        }
+        if (holder is not null || iban is not null)
+        {
+            var target = await adpl.BulkIntakePersons
+                .SingleOrDefaultAsync(p => p.Id != rowId && p.BulkIntakeId == intakeId && p.Decision == BulkPersonDecision.Chosen
+                    && ((iban != null && p.BankAccount == iban) || (holder != null && BulkIntakeWizard.NameFits(p.Name, holder))), ct);
+            // A new person is made only from a holder name; an account alone with no match moves
+            // nothing.
+            if (target is null && holder is not null)
+            {
+                target = new BulkIntakePerson
+                {
+                    Id = Guid.NewGuid(), BulkIntakeId = intakeId, Key = BulkIntakeRules.NameKey(holder),
+                    Name = holder, Sources = file is null ? null : $"{holder} ({file.FileName})",
+                    Decision = BulkPersonDecision.Chosen,
+                };
+                adpl.BulkIntakePersons.Add(target);
+            }
+            if (target is not null)
+            {
+                // An account already on the target is kept; the new one fills only an empty field.
+                target.BankAccount ??= iban;
+                target.AddedAt ??= adpw.GetUtcNow();
+                // The row hands its account over to the target and leaves the chosen list.
+                row.Decision = BulkPersonDecision.Unchosen;
+                row.AddedIbanCompanion = target.Id;
+                if (file is not null && file.CanAnswer(target.Id))
+                {
+                    file.Placement = BulkPlacement.PeopleFiles;
+                    file.Owners = BulkIntakeItemOwners.Join([target.Id, row.Id]);
+                    // A Stopped file comes back as Approved once it has a person who can answer
+                    // for it.
+                    if (file.Status == BulkItemStatus.Stopped)
+                    {
+                        file.Status = BulkItemStatus.Approved;
+                        file.DecisionBy = null;
+                    }
+                }
+            }
+        }
+        else
+            row.NoIbanConfirmed = true;
+        await adpl.SaveChangesAsync(ct);
+        return (holder, iban) switch
+        {
+            (null, not null) => adpz["The account {0} is added as {1}'s.", iban, row.Name],
+            (not null, _) => adpz["{0} is added to the list; the file's account {1} is his.", holder, iban],
+            _ => adpz["{0}'s account is confirmed. Upload a signed sign-off with the account on it at any time.", row.Name],
+        };
+    }
+
+    // Drops a chosen person from the list; the files are set aside again.
+    public async Task<string> DropOwnerAsync(DocumentRequestViewer viewer, Guid userId, Guid intakeId, Guid rowId,
+        CancellationToken ct = default)
+    {
+        await ReviewableAsync(viewer, userId, intakeId, ct);
+        var row = await adpl.BulkIntakePersons.SingleOrDefaultAsync(
+                p => p.Id == rowId && p.BulkIntakeId == intakeId && p.Decision == BulkPersonDecision.Chosen, ct)
+            ?? throw new BulkIntakeException(adpz["Person not found."]);
+        row.Decision = BulkPersonDecision.NotNeeded;
+        // The decision is saved before SetAsideAsync reads the persons again.
+        await adpl.SaveChangesAsync(ct);
+        // The count is the files moved on by this drop, taken from SetAsideAsync.
+        var moved = await SetAsideAsync(intakeId, ct);
+        return adpz["{0} is not needed. {1} file(s) of people not selected are skipped (Not needed).", row.Name, moved];
+    }
+}

@@ -1,0 +1,11 @@
+namespace CustomerPortal.Services.M365;
+
+public enum EmailDirection
+{
+    /// <summary>
+    /// FromManager is the default value.
+    /// </summary>
+    FromManager,
+    FromCustomer,
+    Other,
+}

@@ -1,0 +1,10 @@
+namespace CustomerPortal.Services.M365;
+
+public enum EmailFrom
+{
+    /// <summary>
+    /// PortalMailbox is the default sender.
+    /// </summary>
+    PortalMailbox,
+    AdvisorMailbox,
+}

@@ -1,0 +1,20 @@
+namespace CustomerPortal.Services.Persons;
+
+/// <summary>
+/// Where a person stands with the firm itself.
+/// </summary>
+public enum ClientStatus
+{
+    /// <summary>
+    /// None is the default value.
+    /// </summary>
+    None,
+    Private,
+    /// <summary>A private client through the partner.</summary>
+    PrivateViaPartner,
+    /// <summary>
+    /// PrivateAndBusiness is its own member, not a flag combination.
+    /// </summary>
+    Business,
+    PrivateAndBusiness,
+}

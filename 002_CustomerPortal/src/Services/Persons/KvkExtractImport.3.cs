@@ -1,0 +1,30 @@
+using CustomerPortal.Authorization;
+using CustomerPortal.Data;
+using CustomerPortal.Services.Companies;
+using CustomerPortal.Services.Identity;
+using CustomerPortal.Services.M365;
+using CustomerPortal.Services.Recognition;
+using Microsoft.EntityFrameworkCore;
+
+namespace CustomerPortal.Services.Persons;
+
+public partial class KvkExtractImport
+{
+    /// A person already in the portal.
+    private sealed record Known(
+        Guid Id,
+        string FirstName,
+        string Initials,
+        string? NamePrefix,
+        string LastName,
+        string DisplayName,
+        DateOnly? DateOfBirth,
+        string? PlaceOfBirth,
+        string? CallName);
+
+    /// <summary>
+    /// Outcome of applying the confirmed choices. Error must always be given as a non-null string;
+    /// Message may be omitted and then stays null.
+    /// </summary>
+    public sealed record ApplyResult(string Error, string? Message = null);
+}

@@ -1,0 +1,16 @@
+using CustomerPortal.Data;
+
+namespace CustomerPortal.Services.Persons;
+
+/// <summary>
+/// Input model for creating or updating a person-customer role link.
+/// </summary>
+public sealed record RoleInput(
+	Guid PersonId,
+	Guid CustomerId,
+	CompanyRole Role,
+	decimal? SharePercent,
+	bool IsUbo,
+	string? Title,
+	DateOnly? StartDate,
+	DateOnly? EndDate);

@@ -1,0 +1,10 @@
+namespace CustomerPortal.Services.Signing;
+
+/// <summary>The kind of qualified certificate we are holding.</summary>
+public enum QualifiedType { Unknown, Seal, Signature, Website }
+
+/// <summary>What went wrong getting a key from the token, so the screen can say what to do.</summary>
+public enum TokenFailure { NotFound, WrongPin, PinBlocked, PinNeeded, Other }
+
+/// <summary>One of the warnings the advisor sees.</summary>
+public enum SigningCertificateWarning { Expiring, Expired, TokenMissing }

@@ -1,0 +1,59 @@
+namespace CustomerPortal.Services.Tax;
+
+/// <summary>
+/// The ZVW estimate of a return. It shows, it does not change the return.
+/// </summary>
+public sealed record ZvwEstimate(decimal WageWithEmployerLevy, decimal OwnBase,
+    decimal Counted, decimal Rate, decimal Max, decimal Due,
+    // Rows without a recognizable ZVW component: their whole wage is counted.
+    int WorkRowsWithoutZvw);
+
+/// <summary>
+/// One missing or uncertain input, by code and arguments.
+/// </summary>
+public sealed record TaxEstimateInput(string Code, params object[] Args);
+
+/// <summary>
+/// The estimate of income tax and ZVW of a tax year. It shows, it does not change the
+/// return. The result is box 1 + box 3 tax less credits.
+/// </summary>
+/// <remarks>
+/// Missing data is code, not zero: a row that lacks it may not count as nothing.
+/// What is not known is in <see cref="Inputs"/>, each with a cause and an action.
+/// The credits cannot turn the amount due negative.
+/// </remarks>
+public sealed class TaxEstimate
+{
+    /// <summary>The client's part of the return.</summary>
+    public required TaxEstimatePart Client { get; init; }
+
+    /// <summary>The partner's own part, when there is one.</summary>
+    public TaxEstimatePart Partner { get; init; }
+
+    /// <summary>
+    /// The ZVW contribution, kept apart from the income tax parts.
+    /// </summary>
+    public required ZvwEstimate Zvw { get; init; }
+
+    /// <summary>
+    /// Income tax of both parts; zero is added for the partner when there is none.
+    /// </summary>
+    public decimal TogetherIncomeTax => Client.IncomeTax + (Partner?.IncomeTax ?? 0m);
+    /// <summary>
+    /// Balance of both parts. It leaves out the ZVW contribution, unlike Balance.
+    /// </summary>
+    public decimal TogetherBalance => Client.Balance + (Partner?.Balance ?? 0m);
+
+    /// <summary>The income tax and the contribution are collected together.</summary>
+    public decimal Balance => Client.Balance + Zvw.Due;
+    /// <summary>
+    /// Missing or uncertain inputs, each by code and arguments.
+    /// </summary>
+    public IReadOnlyList<TaxEstimateInput> Inputs { get; init; } = [];
+    /// <summary>
+    /// Keys of conditions that make the estimate less reliable, such as the AOW age.
+    /// </summary>
+    public IReadOnlyList<string> Unreliable { get; init; } = [];
+    /// <summary>Rules applied whose parameters are not verified.</summary>
+    public IReadOnlyList<string> UnverifiedRules { get; init; } = [];
+}

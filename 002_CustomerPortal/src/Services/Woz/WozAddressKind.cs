@@ -1,0 +1,3 @@
+namespace CustomerPortal.Services.Woz;
+
+public enum WozAddressKind { Home, Location, Company, Decision }
