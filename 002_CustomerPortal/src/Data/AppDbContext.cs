@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Identity.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using System.Linq;
 using System.Linq.Expressions;
@@ -34,7 +35,7 @@ public partial class AppDbContext : IdentityDbContext<AppUser, AppRole, Guid>
         // Only users of type Contact are returned. An account with a current membership but
         // another UserType is left out.
         return Users
-            .Where(u => u.UserType == (int)AppUserType.Contact
+            .Where(u => u.UserType == UserType.Customer
                 && members.Any(m => m.UserId == u.Id));
     }
 
@@ -107,51 +108,11 @@ public partial class AppDbContext : IdentityDbContext<AppUser, AppRole, Guid>
         // AppUser relation below adds to that mapping.
         base.OnModelCreating(b);
 
-        // Restrict means a customer that still has user accounts cannot be deleted. Those accounts
-        // must be moved or removed first.
-        b.Entity<AppUser>(e => e.HasOne<Customer>().WithMany()
-            .HasForeignKey(u => u.CustomerId).OnDelete(DeleteBehavior.Restrict));
-
-        // Account managers go with their customer, unlike accounts, which block the delete.
-        b.Entity<AccountManager>(e => e.HasOne<Customer>().WithMany()
-            .HasForeignKey(a => a.CustomerId).OnDelete(DeleteBehavior.Cascade));
-
-        b.Entity<Customer>(e =>
-        {
-            // Deleting a person clears the legal representative on the customer instead of
-            // blocking the delete.
-            e.HasOne<Person>().WithMany()
-             .HasForeignKey(c => c.LegalRepPersonId)
-             .OnDelete(DeleteBehavior.SetNull);
-            e.Property(c => c.Name).HasMaxLength(200).IsRequired();
-            e.Property(c => c.Kvk).HasMaxLength(20).IsRequired();
-            e.HasIndex(c => c.Name);
-            // The Kvk number identifies a customer, so a second customer with the same number
-            // fails on save. Names may repeat, and that index only speeds up lookup.
-            e.HasIndex(c => c.Kvk).IsUnique();
-        });
-
-        b.Entity<CompanyCertificateHolding>(e =>
-        {
-            // Restrict keeps a person from being deleted while any holding still refers to them.
-            e.HasOne<Person>().WithMany()
-             .HasForeignKey(h => h.PersonId).OnDelete(DeleteBehavior.Restrict);
-            // Sharing a position hides the other owners' names — those persons
-            // must not be deleted.
-            e.HasOne<CompanyCertificateHolding>().WithMany()
-             .HasForeignKey(h => h.SharedWithHoldingId).OnDelete(DeleteBehavior.SetNull);
-            // A person holds at most one position per customer. A second holding for the same pair
-            // fails on save.
-            e.HasIndex(h => new { h.CustomerId, h.PersonId }).IsUnique();
-        });
-
-        b.Entity<CompanyRelation>(e =>
-        {
-            // An officer who is still named in a company relation cannot be deleted.
-            e.HasOne<Person>().WithMany()
-             .HasForeignKey(r => r.OfficerPersonId).OnDelete(DeleteBehavior.Restrict);
-            e.HasIndex(r => r.CustomerId);
-        });
+        b.Entity<AppUser>(ConfigureAppUser);
+        b.Entity<AccountManager>(ConfigureAccountManager);
+        b.Entity<Customer>(ConfigureCustomer);
+        b.Entity<CompanyCertificateHolding>(ConfigureCompanyCertificateHolding);
+        b.Entity<CompanyRelation>(ConfigureCompanyRelation);
 
         // This is one-to-one. Each customer has at most one profile, and it is removed together
         // with the customer.
@@ -166,7 +127,6 @@ public partial class AppDbContext : IdentityDbContext<AppUser, AppRole, Guid>
         b.Entity<Invitation>(e =>
         {
             e.Property(i => i.Email).HasMaxLength(320).IsRequired();
-            e.Property(i => i.Name).HasMaxLength(200).IsRequired();
             // The token hash is fixed at 64 characters. The unique index makes a lookup by hash
             // return at most one invitation.
             e.Property(i => i.TokenHash).IsFixedLength().HasMaxLength(64);
@@ -183,8 +143,6 @@ public partial class AppDbContext : IdentityDbContext<AppUser, AppRole, Guid>
         {
             e.HasOne<Customer>().WithMany()
              .HasForeignKey(s => s.CustomerId).OnDelete(DeleteBehavior.Restrict);
-            // A session is found by its token hash. The unique index guarantees one match at most.
-            e.HasIndex(s => s.TokenHash).IsUnique();
             e.HasIndex(s => s.CustomerId);
             // This serves range scans for sessions past their expiry time.
             e.HasIndex(s => s.ExpiresAt);
@@ -199,12 +157,7 @@ public partial class AppDbContext : IdentityDbContext<AppUser, AppRole, Guid>
             // the files were signed off, so they stay.
             e.HasOne<UploadSession>().WithMany()
              .HasForeignKey(u => u.UploadSessionId).OnDelete(DeleteBehavior.SetNull);
-            // An upload policy that is still used by any upload cannot be deleted.
-            e.HasOne<UploadPolicy>().WithMany()
-             .HasForeignKey(u => u.UploadPolicyId).OnDelete(DeleteBehavior.Restrict);
-            e.HasIndex(u => new { u.CustomerId, u.CreatedAt });
             e.HasIndex(u => u.UploadSessionId);
-            e.HasIndex(u => u.IntakeId);
         });
 
         b.Entity<UploadNote>(e => e.HasOne<Customer>().WithMany()
@@ -214,22 +167,15 @@ public partial class AppDbContext : IdentityDbContext<AppUser, AppRole, Guid>
         {
             e.HasIndex(a => a.CustomerId);
             e.HasIndex(a => a.At);
-            e.Property(a => a.Action).HasMaxLength(120);
         });
 
         b.Entity<EmailOutboxMessage>(e =>
         {
             e.HasIndex(m => m.Status);
-            // This serves finding outbox messages of one kind about a given upload.
-            e.HasIndex(m => new { m.Kind, m.SubjectUploadId });
         });
 
         b.Entity<GraphCredential>(e =>
         {
-            e.Property(g => g.Label).HasMaxLength(120).IsRequired();
-            e.Property(g => g.Cipher);
-            // The IV is stored as exactly 12 bytes, next to the cipher text it belongs to.
-            e.Property(g => g.Iv).IsFixedLength().HasMaxLength(12);
         });
 
         b.Entity<Setting>(e =>
@@ -246,10 +192,7 @@ public partial class AppDbContext : IdentityDbContext<AppUser, AppRole, Guid>
              .HasForeignKey(r => r.CustomerId).OnDelete(DeleteBehavior.Restrict);
             e.HasOne<AppUser>().WithMany()
              .HasForeignKey(r => r.CreatedByUserId).OnDelete(DeleteBehavior.Restrict);
-            e.HasIndex(r => r.TokenHash).IsUnique();
             e.HasIndex(r => new { r.CustomerId, r.CreatedAt });
-            // This serves scans for requests in a given status past their expiry time.
-            e.HasIndex(r => new { r.Status, r.ExpiresAt });
         });
 
         b.Entity<SigningDocument>(e =>
@@ -258,54 +201,22 @@ public partial class AppDbContext : IdentityDbContext<AppUser, AppRole, Guid>
             // Uploads because of the SetNull below.
             e.HasOne<SigningRequest>().WithMany()
              .HasForeignKey(d => d.RequestId).OnDelete(DeleteBehavior.Cascade);
-            // A signed document is paper in the signing library too. Removing
-            // the request releases the sign-off; it must not remove the paper.
-            e.HasOne<Upload>().WithMany()
-             .HasForeignKey(d => d.UploadId).OnDelete(DeleteBehavior.SetNull);
-            e.HasIndex(d => d.UploadId);
-            e.HasIndex(d => new { d.RequestId, d.SortOrder });
-            // A document that a newer one points to as its replacement cannot be deleted while
-            // that link exists.
-            e.HasOne(d => d.SupersededBy).WithMany()
-             .HasForeignKey(d => d.SupersededById)
-             .OnDelete(DeleteBehavior.Restrict);
         });
 
         b.Entity<SigningSigner>(e =>
         {
             e.HasOne<SigningRequest>().WithMany()
              .HasForeignKey(s => s.RequestId).OnDelete(DeleteBehavior.Cascade);
-            // A person who is a signer on any request cannot be deleted.
-            e.HasOne<Person>().WithMany()
-             .HasForeignKey(s => s.PersonId).OnDelete(DeleteBehavior.Restrict);
-            // Each signer has its own token. The unique index makes a token resolve to one signer
-            // at most.
-            e.HasIndex(s => s.TokenHash).IsUnique();
-            e.HasIndex(s => new { s.RequestId, s.SortOrder });
         });
 
         b.Entity<SigningCertificate>(e =>
         {
-            e.HasOne<SigningSigner>().WithMany()
-             .HasForeignKey(c => c.SigningSignerId).OnDelete(DeleteBehavior.Cascade);
-            // Per signer and owner, each certificate index is used once. Storing the same
-            // certificate position twice fails on save.
-            e.HasIndex(c => new { c.SigningSignerId, c.OwnerId, c.CertIndex }).IsUnique();
             e.HasIndex(c => c.Thumbprint);
         });
 
-        b.Entity<EmailOutboxAttachment>(e => e.HasOne<EmailOutboxMessage>()
-            .WithMany().HasForeignKey(a => a.OutboxMessageId)
-            .OnDelete(DeleteBehavior.Cascade));
 
         b.Entity<Mailing>(e =>
         {
-            e.HasOne<Customer>().WithMany()
-             .HasForeignKey(m => m.CustomerId).OnDelete(DeleteBehavior.Restrict);
-            // Deleting a mailing clears the back-reference from any mailing that superseded it.
-            e.HasOne<Mailing>().WithMany()
-             .HasForeignKey(m => m.SupersedesId).OnDelete(DeleteBehavior.SetNull);
-            e.HasIndex(m => m.CustomerId);
             e.HasIndex(m => m.Status);
         });
 
@@ -319,27 +230,15 @@ public partial class AppDbContext : IdentityDbContext<AppUser, AppRole, Guid>
             // There is at most one birthday-mail opt-out row per customer. Its Scope holds what
             // the opt-out covers, up to 16 characters.
             e.HasIndex(o => o.CustomerId).IsUnique();
-            e.Property(o => o.Scope).HasMaxLength(16).IsRequired();
         });
 
         b.Entity<BirthdayMailSent>(e =>
         {
-            // Sent-birthday records are removed with their customer or their recipient. Deleting
-            // the mailing only clears the link.
-            e.HasOne<Customer>().WithMany()
-             .HasForeignKey(s => s.CustomerId).OnDelete(DeleteBehavior.Cascade);
-            e.HasOne<AppUser>().WithMany()
-             .HasForeignKey(s => s.RecipientUserId).OnDelete(DeleteBehavior.Cascade);
-            e.HasOne<Mailing>().WithMany()
-             .HasForeignKey(s => s.MailingId).OnDelete(DeleteBehavior.SetNull);
-            e.Property(s => s.OccasionLabel).HasMaxLength(80);
         });
 
         b.Entity<MailingVariant>(e => e.HasOne<Mailing>().WithMany()
             .HasForeignKey(v => v.MailingId).OnDelete(DeleteBehavior.Cascade));
 
-        b.Entity<MailingTextTemplate>(e => e.HasOne<Mailing>().WithMany()
-            .HasForeignKey(t => t.MailingId).OnDelete(DeleteBehavior.Cascade));
 
         b.Entity<MailingRun>(e =>
         {
@@ -361,18 +260,11 @@ public partial class AppDbContext : IdentityDbContext<AppUser, AppRole, Guid>
             e.HasOne<EmailOutboxMessage>().WithMany()
              .HasForeignKey(r => r.OutboxMessageId).OnDelete(DeleteBehavior.SetNull);
             e.HasIndex(r => r.RunId);
-            e.HasIndex(r => r.HumanId);
             e.HasIndex(r => r.OutboxMessageId);
         });
 
         b.Entity<MailingOptOut>(e =>
         {
-            e.HasOne<Customer>().WithMany()
-             .HasForeignKey(o => o.CustomerId).OnDelete(DeleteBehavior.Cascade);
-            e.HasOne<AppUser>().WithMany()
-             .HasForeignKey(o => o.UserId).OnDelete(DeleteBehavior.Cascade);
-            // A user opts out of a customer's mailings once. A duplicate insert fails on save.
-            e.HasIndex(o => new { o.CustomerId, o.UserId }).IsUnique();
         });
 
         // ── Document requests ─────────────────────────────────────────────
@@ -381,29 +273,14 @@ public partial class AppDbContext : IdentityDbContext<AppUser, AppRole, Guid>
             e.HasOne<Customer>().WithMany()
              .HasForeignKey(r => r.CustomerId)
              .OnDelete(DeleteBehavior.Restrict);
-            // A user who requested documents cannot be deleted while those requests exist.
-            e.HasOne<AppUser>().WithMany()
-             .HasForeignKey(r => r.RequestedByUserId)
-             .OnDelete(DeleteBehavior.Restrict);
-            // Deleting an upload session leaves the request in place with no session.
-            e.HasOne<UploadSession>().WithMany()
-             .HasForeignKey(r => r.UploadSessionId)
-             .OnDelete(DeleteBehavior.SetNull);
         });
 
         b.Entity<DocumentRequestUpload>(e =>
         {
-            e.HasOne<DocumentRequest>().WithMany()
-             .HasForeignKey(l => l.DocumentRequestId)
-             .OnDelete(DeleteBehavior.Cascade);
             // Removing a request must not remove the paper (ADR-001).
             e.HasOne<Upload>().WithMany()
              .HasForeignKey(l => l.UploadId)
              .OnDelete(DeleteBehavior.Restrict);
-            // Removing the user who handled a link keeps the link and clears the handler.
-            e.HasOne<AppUser>().WithMany()
-             .HasForeignKey(l => l.HandledByUserId)
-             .OnDelete(DeleteBehavior.SetNull);
         });
 
         ConfigurePersons(b);
@@ -440,5 +317,78 @@ public partial class AppDbContext : IdentityDbContext<AppUser, AppRole, Guid>
             e.HasIndex(x => new { x.Kind, x.Subject, x.At });
             e.HasIndex(x => x.At);
         });
+    }
+
+    /// <summary>
+    /// The memberships through which a user is a contact of the customer on the given date: the
+    /// user's person holds a role there that gives company access, started and not yet ended.
+    /// </summary>
+    public IQueryable<CustomerMembership> ContactMemberships(DateOnly today)
+    {
+        var roles = CustomerPortal.Services.Persons.CompanyAccessRoles.All;
+        return CustomerMemberships.Where(m => m.User.PersonId != null
+            && PersonCompanyRoles.Any(r => r.PersonId == m.User.PersonId && r.CustomerId == m.CustomerId
+                && roles.Contains(r.Role)
+                && (r.StartDate == null || r.StartDate <= today)
+                && (r.EndDate == null || r.EndDate >= today)));
+    }
+
+    private static void ConfigureCustomerMembership(EntityTypeBuilder<CustomerMembership> e)
+    {
+        e.HasKey(m => new { m.UserId, m.CustomerId });
+        e.HasOne(m => m.User).WithMany().HasForeignKey(m => m.UserId).OnDelete(DeleteBehavior.Cascade);
+        e.HasOne(m => m.Customer).WithMany(c => c.Memberships).HasForeignKey(m => m.CustomerId).OnDelete(DeleteBehavior.Cascade);
+        e.HasIndex(m => m.CustomerId);
+        e.Property(m => m.CreatedByName).HasMaxLength(320);
+    }
+
+    private static void ConfigurePersonCompanyRole(EntityTypeBuilder<PersonCompanyRole> e)
+    {
+        e.HasOne(r => r.Person).WithMany(p => p.CompanyRoles).HasForeignKey(r => r.PersonId).OnDelete(DeleteBehavior.Cascade);
+        e.HasOne(r => r.Customer).WithMany().HasForeignKey(r => r.CustomerId).OnDelete(DeleteBehavior.Cascade);
+        e.HasIndex(r => new { r.CustomerId, r.Role });
+        e.Property(r => r.SharePercent).HasPrecision(5, 2);
+    }
+
+    private static void Configure(EntityTypeBuilder<DocumentRecognition> e)
+    {
+        e.HasIndex(r => r.CustomerId);
+    }
+
+    private static void ConfigureLocations(ModelBuilder b)
+    {
+        b.Entity<CompanyLocation>(e => e.HasIndex(l => l.CustomerId));
+    }
+
+    private static void ConfigureTax(ModelBuilder b)
+    {
+        b.Entity<TaxRuleYear>(e => e.HasIndex(y => y.Year).IsUnique());
+        b.Entity<TaxOverviewEntry>(e => e.HasIndex(x => x.CustomerId));
+    }
+
+    private static void ConfigureLawWatch(ModelBuilder b)
+    {
+        b.Entity<LawWatchItem>();
+    }
+
+    private static void ConfigureRvo(ModelBuilder b)
+    {
+        b.Entity<RvoMatch>(e => e.HasIndex(m => m.CustomerId));
+    }
+
+    private static void ConfigureSelfService(ModelBuilder b)
+    {
+        b.Entity<PersonProposal>(e => e.HasIndex(p => p.PersonId));
+    }
+
+    private static void ConfigureBulkIntake(ModelBuilder b)
+    {
+        b.Entity<BulkIntakeItem>(e => e.HasIndex(i => i.BulkIntakeId));
+        b.Entity<BulkIntakePerson>(e => e.HasIndex(p => p.BulkIntakeId));
+    }
+
+    private static void ConfigureOnboarding(ModelBuilder b)
+    {
+        b.Entity<ClientOnboarding>(e => e.HasIndex(o => o.CustomerId));
     }
 }

@@ -55,5 +55,5 @@ public class ClientOnboarding
     /// Any status other than completed or cancelled counts as active, including statuses added to
     /// the enum later.
     /// </summary>
-    public bool IsActive => Status is not (OnboardingStatus.OnboardingCompleted or OnboardingStatus.Cancelled);
+    public bool IsActive => Status is not (OnboardingStatus.Completed or OnboardingStatus.Cancelled);
 }

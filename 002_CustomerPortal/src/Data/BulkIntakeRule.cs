@@ -1,0 +1,6 @@
+namespace CustomerPortal.Data;
+
+public class BulkIntakeRule
+{
+    public Guid Id { get; set; }
+}

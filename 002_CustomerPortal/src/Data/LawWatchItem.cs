@@ -1,0 +1,6 @@
+namespace CustomerPortal.Data;
+
+public class LawWatchItem
+{
+    public Guid Id { get; set; }
+}

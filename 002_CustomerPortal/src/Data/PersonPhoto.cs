@@ -1,0 +1,9 @@
+namespace CustomerPortal.Data;
+
+public class PersonPhoto
+{
+    public byte[] Content { get; set; } = Array.Empty<byte>();
+    public string? ContentType { get; set; }
+    public Guid PersonId { get; set; }
+    public int Version { get; set; }
+}

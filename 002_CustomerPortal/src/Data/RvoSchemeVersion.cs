@@ -1,0 +1,6 @@
+namespace CustomerPortal.Data;
+
+public class RvoSchemeVersion
+{
+    public Guid Id { get; set; }
+}

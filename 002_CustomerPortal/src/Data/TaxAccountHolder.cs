@@ -1,0 +1,6 @@
+namespace CustomerPortal.Data;
+
+public class TaxAccountHolder
+{
+    public Guid Id { get; set; }
+}

@@ -1,0 +1,7 @@
+namespace CustomerPortal.Data;
+
+public class TaxOverviewEntry
+{
+    public Guid Id { get; set; }
+    public Guid CustomerId { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace CustomerPortal.Data;
+
+public class TaxRuleValue
+{
+    public Guid Id { get; set; }
+}

@@ -1,0 +1,7 @@
+namespace CustomerPortal.Data;
+
+public class TaxRuleYear
+{
+    public Guid Id { get; set; }
+    public int Year { get; set; }
+}

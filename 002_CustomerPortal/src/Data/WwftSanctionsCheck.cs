@@ -1,0 +1,6 @@
+namespace CustomerPortal.Data;
+
+public class WwftSanctionsCheck
+{
+    public Guid Id { get; set; }
+}
