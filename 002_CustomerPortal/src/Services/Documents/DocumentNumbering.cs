@@ -85,7 +85,7 @@ public class DocumentNumbering
         // C# and not in the database.
         Dictionary<string, int> byType = (await db.DocumentRecognitions.AsNoTracking()
                 .Where(r => r.CustomerId == customerId
-                    && r.Status == DocumentRecognitionStatus.Processed
+                    && r.Status == RecognitionStatus.Done
                     && r.DocumentType != null)
                 .GroupJoin(db.Uploads.AsNoTracking(), r => r.UploadId, u => u.Id, (r, uploads) => new { r, uploads })
                 .SelectMany(x => x.uploads.DefaultIfEmpty(),
@@ -105,7 +105,7 @@ public class DocumentNumbering
 
         return numbers.Active
             .Select(n => n.DocumentType != null
-                ? new NumberCount(n, byType.GetValueOrDefault(n.DocumentType), DocumentType: n.DocumentType)
+                ? new NumberCount(n, byType.GetValueOrDefault(n.DocumentType), Type: n.DocumentType)
                 : new NumberCount(n, byCategory.GetValueOrDefault(n.Category ?? ""), Category: n.Category))
             .ToList();
     }

@@ -3,12 +3,8 @@ using System.Linq;
 using System.Numerics;
 using System.Text;
 using System.Text.RegularExpressions;
-using CustomerPortal.Services.Banking;
 using CustomerPortal.Services.Companies;
-using CustomerPortal.Services.Contacts;
 using CustomerPortal.Services.Persons;
-using CustomerPortal.Services.Relations;
-using CustomerPortal.Services.Settings;
 using CustomerPortal.Services.Signing;
 using CustomerPortal.Services.Wwft;
 
