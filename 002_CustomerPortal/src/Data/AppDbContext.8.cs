@@ -1,5 +1,3 @@
-using CustomerPortal.Data.Encryption;
-using CustomerPortal.Data.MasterData;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Identity.EntityFrameworkCore;

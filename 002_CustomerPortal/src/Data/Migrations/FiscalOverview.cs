@@ -1,5 +1,4 @@
 using CustomerPortal.Data;
-using CustomerPortal.Models;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;

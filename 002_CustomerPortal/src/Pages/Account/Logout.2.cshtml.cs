@@ -1,7 +1,5 @@
 using System.Security.Claims;
 using CustomerPortal.Services;
-using CustomerPortal.Services.Auditing;
-using CustomerPortal.Services.Saas;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Authorization;

@@ -1,7 +1,6 @@
 using CustomerPortal.Data;
 using CustomerPortal.Services.DocumentRequests;
 using CustomerPortal.Services.Recognition;
-using CustomerPortal.Services.Team;
 using CustomerPortal.Services.Uploads;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;

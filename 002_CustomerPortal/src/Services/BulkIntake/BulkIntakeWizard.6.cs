@@ -2,12 +2,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using CustomerPortal.Data;
-using CustomerPortal.Locale;
-using CustomerPortal.Musculature;
-using CustomerPortal.Musculature.BulkExtraction;
-using CustomerPortal.Security.Vault;
 using CustomerPortal.Services.DocumentRequests;
-using CustomerPortal.Documents;
 
 namespace CustomerPortal.Services.BulkIntake;
 

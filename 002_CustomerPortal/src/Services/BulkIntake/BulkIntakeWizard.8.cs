@@ -1,9 +1,6 @@
 using System.Linq.Expressions;
 using System.Security.Cryptography;
 using CustomerPortal.Data;
-using CustomerPortal.Data.Rbac;
-using CustomerPortal.Security;
-using CustomerPortal.Security.Rbac;
 using CustomerPortal.Services;
 using Microsoft.EntityFrameworkCore;
 using System.Text.Json;

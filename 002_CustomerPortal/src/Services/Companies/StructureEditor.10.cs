@@ -1,7 +1,6 @@
 namespace CustomerPortal.Services.Companies;
 
 using Vellelio.Shared;
-using CustomerPortal.Authorization;
 using CustomerPortal.Data;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;

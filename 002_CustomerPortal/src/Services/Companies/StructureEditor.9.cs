@@ -1,5 +1,4 @@
 using CustomerPortal.Data;
-using CustomerPortal.Services.Companies.Groups;
 using CustomerPortal.Services.Lists;
 using Microsoft.EntityFrameworkCore;
 

@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
 using CustomerPortal.Data;
-using CustomerPortal.Services.News;
 using CustomerPortal.Services.Tax;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;

@@ -1,5 +1,4 @@
 using CustomerPortal.Services.Backup;
-using CustomerPortal.Services.Bookings;
 
 namespace CustomerPortal.Services.Mailings;
 

@@ -1,6 +1,5 @@
 using System.ComponentModel.DataAnnotations;
 using CustomerPortal.Data;
-using CustomerPortal.Identity;
 
 namespace CustomerPortal.Services.Onboarding;
 

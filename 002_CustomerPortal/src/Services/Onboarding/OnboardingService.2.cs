@@ -1,10 +1,8 @@
 using CustomerPortal.Data;
-using CustomerPortal.Services.Auditing;
 using CustomerPortal.Services.Companies;
 using CustomerPortal.Services.DocumentRequests;
 using CustomerPortal.Services.Persons;
 using CustomerPortal.Services.SelfService;
-using CustomerPortal.Services.Users;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;
 

@@ -1,16 +1,13 @@
 using System.Security.Claims;
 
-using CustomerPortal.Components;
 using CustomerPortal.Data;
 using CustomerPortal.Services.Branding;
 using CustomerPortal.Services.Companies;
 using CustomerPortal.Services.DocumentRequests;
-using CustomerPortal.Services.Emailing;
 using CustomerPortal.Services.Licensing;
 using CustomerPortal.Services.Persons;
 using CustomerPortal.Services.SelfService;
 using CustomerPortal.Services.Localization;
-using CustomerPortal.Services.Notifications;
 using CustomerPortal.Services.Security;
 
 using Microsoft.EntityFrameworkCore;

@@ -1,9 +1,6 @@
 using CustomerPortal.Data;
-using CustomerPortal.Services.Audit;
 using CustomerPortal.Services.Companies;
-using CustomerPortal.Services.Customers;
 using CustomerPortal.Services.M365;
-using CustomerPortal.Services.Numbering;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;
 

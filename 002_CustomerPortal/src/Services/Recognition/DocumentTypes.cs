@@ -945,7 +945,7 @@ public static partial class DocumentTypes
         }
 
         var body = " " + DocumentClassifier.Normalize(text) + " ";
-        var banks = CustomerPortal.Services.Banking.BankBalances.KindsNamed(text);
+        var banks = BankBalances.KindsNamed(text);
         // With needsBankAccount the check fails early when no payment or savings account kind is
         // named.
         if (needsBankAccount && !banks.Contains("payment") && !banks.Contains("savings"))

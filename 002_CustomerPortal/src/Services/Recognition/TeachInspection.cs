@@ -1,5 +1,4 @@
 using System.Text.Json;
-using CustomerPortal.Models;
 
 namespace CustomerPortal.Services.Recognition;
 

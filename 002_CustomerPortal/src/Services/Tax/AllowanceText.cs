@@ -1,5 +1,4 @@
 using System.Globalization;
-using CustomerPortal.Tax;
 using Microsoft.Extensions.Localization;
 
 namespace CustomerPortal.Services.Tax;

@@ -1,4 +1,3 @@
-using CustomerPortal.Tax;
 
 namespace CustomerPortal.Services.Tax;
 

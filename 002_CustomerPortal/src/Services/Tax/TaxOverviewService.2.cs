@@ -2,7 +2,6 @@ using System.Text.Json;
 
 
 using CustomerPortal.Data;
-using CustomerPortal.Services.OrgRequests;
 
 using CustomerPortal.Services.Persons;
 

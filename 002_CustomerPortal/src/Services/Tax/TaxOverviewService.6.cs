@@ -4,7 +4,6 @@ namespace CustomerPortal.Services.Tax;
 
 using System.Data;
 using System.Text.Json;
-using CustomerPortal.Services.Rag;
 using Microsoft.EntityFrameworkCore;
 
 /// <summary>

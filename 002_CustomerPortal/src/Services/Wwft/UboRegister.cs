@@ -1,6 +1,5 @@
 using System.Text.Json;
 using CustomerPortal.Data;
-using CustomerPortal.Models;
 using Microsoft.EntityFrameworkCore;
 
 namespace CustomerPortal.Services.Wwft;

@@ -1,6 +1,4 @@
 using CustomerPortal.Data;
-using CustomerPortal.Security;
-using CustomerPortal.Services.Microsoft;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Localization;

@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
-using CustomerPortal.Auth;
 using CustomerPortal.Services.Backup;
 
 namespace CustomerPortal.Pages.Admin.Backup;

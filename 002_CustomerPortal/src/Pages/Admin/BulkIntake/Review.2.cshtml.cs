@@ -1,10 +1,8 @@
 using CustomerPortal.Data;
 using CustomerPortal.Services.BulkIntake;
-using CustomerPortal.Services.Core;
 using CustomerPortal.Services.Lists;
 using CustomerPortal.Services.Persons;
 using CustomerPortal.Services.Uploads;
-using CustomerPortal.Services.Workflows;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Rendering;

@@ -3,10 +3,7 @@ using Microsoft.AspNetCore.Mvc.Rendering;
 using Microsoft.EntityFrameworkCore;
 using System.Security.Claims;
 using CustomerPortal.Data;
-using CustomerPortal.Models;
-using CustomerPortal.Business.Keys;
 using CustomerPortal.Services.Documents;
-using CustomerPortal.Services.Providers;
 
 namespace CustomerPortal.Pages.Admin.BulkIntake
 {

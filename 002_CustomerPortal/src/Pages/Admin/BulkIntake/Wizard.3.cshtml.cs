@@ -1,5 +1,3 @@
-using CustomerPortal.Contracts.Domain;
-using CustomerPortal.Web.Services;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;

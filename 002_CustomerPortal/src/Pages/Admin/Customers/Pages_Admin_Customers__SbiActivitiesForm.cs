@@ -25,7 +25,6 @@ using Microsoft.Extensions.Localization;
 #nullable disable
 #nullable restore
 #line (3,1)-(3,32) "/home/bririlia/customer-portal/CustomerPortal/Pages/Admin/Customers/_SbiActivitiesForm.cshtml"
-using CustomerPortal.Models;
 
 #line default
 #line hidden

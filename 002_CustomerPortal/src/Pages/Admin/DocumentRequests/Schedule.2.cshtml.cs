@@ -1,15 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using CustomerPortal.Authorization;
 using CustomerPortal.Data;
 using CustomerPortal.Services;
-using CustomerPortal.Services.Audit;
 using CustomerPortal.Services.DocumentRequests;
 using CustomerPortal.Services.Documents;
 using CustomerPortal.Services.Licensing;
 using CustomerPortal.Services.Lists;
-using CustomerPortal.Services.Users;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;

@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Microsoft.AspNetCore.Mvc.RazorPages;
 using CustomerPortal.Services.Kvk.Dataservice;
-using CustomerPortal.Services.Kvk.Gateway;
 
 namespace CustomerPortal.Pages.Admin.KvkDataservice;
 

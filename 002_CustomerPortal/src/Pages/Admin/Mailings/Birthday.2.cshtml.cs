@@ -1,9 +1,7 @@
-using CustomerPortal.Models;
 using CustomerPortal.Services.Documents;
 using CustomerPortal.Services.Licensing;
 using CustomerPortal.Services.Localization;
 using CustomerPortal.Services.Mailings;
-using CustomerPortal.Services.Microsoft365;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;

@@ -1,11 +1,7 @@
 using CustomerPortal.Data;
-using CustomerPortal.Services.Audit;
-using CustomerPortal.Services.DataLifecycle;
 using CustomerPortal.Services.Documents;
 using CustomerPortal.Services.Localization;
 using CustomerPortal.Services.Licensing;
-using CustomerPortal.Services.Mail;
-using CustomerPortal.Services.Notifications;
 using CustomerPortal.Services.SecureMessages;
 using CustomerPortal.Services.Uploads;
 using Microsoft.AspNetCore.Authorization;

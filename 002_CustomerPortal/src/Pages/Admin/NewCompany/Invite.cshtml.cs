@@ -1,6 +1,5 @@
 using System.Security.Claims;
 using CustomerPortal.Data;
-using CustomerPortal.Localization;
 using CustomerPortal.Services;
 using CustomerPortal.Services.DocumentRequests;
 using CustomerPortal.Services.Onboarding;

@@ -1,5 +1,4 @@
 using CustomerPortal.Data;
-using CustomerPortal.Models;
 using CustomerPortal.Services.Documents;
 using CustomerPortal.Services.Recognition;
 using CustomerPortal.Services.Tax;

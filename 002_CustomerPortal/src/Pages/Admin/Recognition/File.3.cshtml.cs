@@ -1,8 +1,6 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
-using CustomerPortal.Domain.Entities;
-using CustomerPortal.Infrastructure.Data;
 using CustomerPortal.Services;
 using CustomerPortal.Services.Recognition;
 

@@ -1,10 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using CustomerPortal.Services.Customers;
-using CustomerPortal.Services.Microsoft365;
-using CustomerPortal.Web.Data;
-using CustomerPortal.Web.Middleware;
-using CustomerPortal.Web.Security;
-using CustomerPortal.Web.Services;
 using DataProtection.Postgres;
 using DocumentNumbering.Helpers;
 using Microsoft.AspNetCore.Authorization;

@@ -1,4 +1,3 @@
-using CustomerPortal.Models;
 using CustomerPortal.Services.Updates;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using CustomerPortal.Services.Recognition.KnowledgePortability;
 
 namespace CustomerPortal.Services.Recognition.KnowledgePacks;
 

@@ -2,7 +2,6 @@ using System.Reflection;
 using System.Text.Json.Nodes;
 using CustomerPortal.Data;
 using CustomerPortal.Services.BulkIntake;
-using CustomerPortal.Services.Notifications;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata;
 

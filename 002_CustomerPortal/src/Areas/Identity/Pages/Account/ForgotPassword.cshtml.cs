@@ -1,7 +1,4 @@
 using System.Net;
-using CustomerPortal.Contracts.Extensions;
-using CustomerPortal.Contracts.Interface;
-using CustomerPortal.Models;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Identity.UI.Services;
@@ -10,7 +7,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Localization;
 using Microsoft.AspNetCore.RateLimiting;
 using Microsoft.Extensions.Options;
-using CustomerPortal.Infrastructure.Communication;
 
 namespace CustomerPortal.Areas.Identity.Pages.Account;
 

@@ -1,7 +1,4 @@
 using System.Text;
-using CustomerPortal.Contracts.Extensions;
-using CustomerPortal.Contracts.Interface;
-using CustomerPortal.Models;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Identity.UI.Services;
@@ -12,7 +9,6 @@ using Microsoft.AspNetCore.RateLimiting;
 using Microsoft.AspNetCore.WebUtilities;
 using Microsoft.Extensions.Options;
 using Microsoft.Extensions.Localization;
-using CustomerPortal.Infrastructure.Communication;
 using System.Net;
 
 namespace CustomerPortal.Areas.Identity.Pages.Account

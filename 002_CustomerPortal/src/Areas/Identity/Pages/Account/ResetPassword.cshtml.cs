@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using CustomerPortal.Models;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Identity.UI.Services;
