@@ -143,8 +143,8 @@ public class M365AutoSetup(
             AppCertificateKind kind = credential.EndsAt <= now
                 ? AppCertificateKind.Expired
                 : known is not null
-                    ? known.Status != GraphCredentialStatus.Retired ? AppCertificateKind.Active : AppCertificateKind.Replaced
-                    : IsPortalName(credential.DisplayName) ? AppCertificateKind.Orphaned : AppCertificateKind.Foreign;
+                    ? known.Status != GraphCredentialStatus.Retired ? AppCertificateKind.ThisPortal : AppCertificateKind.Retired
+                    : IsPortalName(credential.DisplayName) ? AppCertificateKind.Unknown : AppCertificateKind.Foreign;
             plan.Certificates.Add(new AppCertificate(
                 credential.Thumbprint, credential.DisplayName, credential.EndsAt, kind));
         }

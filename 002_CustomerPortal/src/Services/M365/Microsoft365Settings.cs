@@ -194,4 +194,10 @@ public class Microsoft365Defaults
     public string? TenantId { get; set; }
     public string? SiteUrl { get; set; }
     public string? SenderMailbox { get; set; }
+
+    /// <summary>The Microsoft Graph v1.0 address the named "graph" client calls.</summary>
+    public string GraphBaseAddress { get; set; } = "https://graph.microsoft.com/v1.0/";
+
+    /// <summary>The Microsoft Entra sign-in authority (token, device-code and tenant lookups).</summary>
+    public string Authority { get; set; } = "https://login.microsoftonline.com";
 }

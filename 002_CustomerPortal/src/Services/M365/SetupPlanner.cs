@@ -16,11 +16,11 @@ public sealed record AppCertificate(
     AppCertificateKind Kind)
 {
     /// <summary>
-    /// Removal is suggested for expired, Other and Unknown certificates, so a credential whose kind
+    /// Removal is suggested for expired, retired and Unknown certificates, so a credential whose kind
     /// could not be classified is still offered for removal; any kind not in this list is kept.
     /// </summary>
     public bool SuggestRemove => Kind is AppCertificateKind.Expired
-                               or AppCertificateKind.Other
+                               or AppCertificateKind.Retired
                                or AppCertificateKind.Unknown;
 }
 
@@ -57,9 +57,9 @@ public sealed class SetupPlan
     public string? SiteName { get; set; }
     public string? SiteError { get; set; }
     /// <summary>
-    /// Candidate sites as URL and name pairs.
+    /// Candidate sites as name and address pairs.
     /// </summary>
-    public List<(string Url, string Name)> SiteChoices { get; } = new();
+    public List<(string Name, string Address)> SiteChoices { get; } = new();
 
     // the mailbox
     public bool MailboxExists { get; set; }

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Text.Json;
 using CustomerPortal.Data;
+using Microsoft.EntityFrameworkCore;
 
 namespace CustomerPortal.Services.M365;
 
@@ -22,6 +23,25 @@ public partial class SharePointFiles(AppDbContext db, SharePointFolders folders,
         foreach (var name in path.Skip(1))
             folder = (folder.Item1, await ChildFolderAsync(connection, folder.Item1, folder.Item2, name, ct));
         return folder;
+    }
+
+    /// <summary>
+    /// The folder of that name in the customer's own folder, made when missing; the customer's
+    /// folder is made first when the customer has none on the connection's drive.
+    /// </summary>
+    public async Task<(string DriveId, string FolderId)> SubfolderAsync(GraphConnection connection, Guid customerId, string name, CancellationToken ct)
+    {
+        for (var attempt = 0; ; attempt++)
+        {
+            var stored = await db.Customers.AsNoTracking().Where(c => c.Id == customerId)
+                .Select(c => new { c.SharePointDriveId, c.SharePointFolderItemId }).SingleOrDefaultAsync(ct)
+                ?? throw new InvalidOperationException("The company no longer exists.");
+            if (stored.SharePointFolderItemId is { } folderId && stored.SharePointDriveId == connection.DriveId)
+                return (connection.DriveId, await ChildFolderAsync(connection, connection.DriveId, folderId, name, ct));
+            var made = await folders.EnsureAsync(customerId, null, ct);
+            if (!made.Ok || attempt > 0)
+                throw new InvalidOperationException(made.Message);
+        }
     }
 
     // Creates the child folder; if one of that name already exists, returns its id instead.

@@ -235,7 +235,7 @@ public partial class ConnectModel(
         // Only thumbprints the plan lists and that aren't the active certificate are kept, so the
         // form can never remove the certificate in use.
         var removeSecrets = (removeCertificates ?? [])
-            .Where(t => plan.Certificates.Any(c => c.Thumbprint == t && c.Kind != CertificateKind.Active))
+            .Where(t => plan.Certificates.Any(c => c.Thumbprint == t && c.Kind != AppCertificateKind.ThisPortal))
             .ToList();
         // Only permissions the plan lists as broad can be removed; any other posted value is
         // dropped.
