@@ -1,10 +1,5 @@
 namespace CustomerPortal.Services.M365;
 
-/// <summary>
-/// How bad a thing is, for the poller and for the admin page.
-/// </summary>
-public enum HealthLevel { Ok, Warning, Critical }
-
 /// <summary>One thing the portal knows about its own health.</summary>
 /// <param name="Key">
 /// Identifies the condition for the suppression list. One per condition,
@@ -20,7 +15,7 @@ public sealed record HealthItem(
 	string				Key,
 	HealthLevel			Level,
 	string				Text,
-	string[]			Args,
+	string[]?			Args=null,
 	DateTimeOffset?		ExpiresAt=null);
 
 /// <summary>

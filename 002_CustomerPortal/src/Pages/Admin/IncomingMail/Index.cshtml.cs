@@ -12,7 +12,7 @@ namespace CustomerPortal.Pages.Admin.IncomingMail;
 /// <summary>
 /// Mail that needs human attention. Unknown senders are sorted one by one.
 /// </summary>
-[Authorize(Policy = StaffPolicies.Admin)]
+[Authorize(Policy = Services.Policies.Admin)]
 public class IndexModel : PageModel
 {
     /// <summary>
