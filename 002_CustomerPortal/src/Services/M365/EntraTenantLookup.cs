@@ -10,6 +10,21 @@ namespace CustomerPortal.Services.M365;
 /// </summary>
 public class EntraTenantLookup(IHttpClientFactory httpFactory, IOptions<Microsoft365Defaults> options) : ITenantLookup
 {
+    /// <summary>
+    /// The domains that may name the organization, most telling first: the sender mailbox's
+    /// domain, then the tenant's own domain behind a SharePoint address (contoso.sharepoint.com is
+    /// contoso.onmicrosoft.com).
+    /// </summary>
+    public static IEnumerable<string> CandidateDomains(MicrosoftSettings settings)
+    {
+        var domains = new List<string>();
+        var at = settings.SenderMailbox?.LastIndexOf('@') ?? -1;
+        if (at > 0) domains.Add(settings.SenderMailbox![(at + 1)..].Trim().ToLowerInvariant());
+        if (settings.TryGetSiteAddress(out var host, out _) && host.EndsWith(".sharepoint.com", StringComparison.OrdinalIgnoreCase))
+            domains.Add(host[..host.IndexOf('.')].ToLowerInvariant() + ".onmicrosoft.com");
+        return domains.Distinct();
+    }
+
     public async Task<string?> FindTenantIdAsync(string domain, CancellationToken ct)
     {
         var address = $"{options.Value.Authority.TrimEnd('/')}/{Uri.EscapeDataString(domain)}/v2.0/.well-known/openid-configuration";

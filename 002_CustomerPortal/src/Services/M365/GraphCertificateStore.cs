@@ -88,7 +88,7 @@ public class GraphCertificateStore
     }
 
     /// <summary>Gives back the public half, as the downloadable .cer the app registration is uploaded from.</summary>
-    public async Task<(byte[] Cer, string Thumbprint)?> ExportPublicAsync(Guid id, CancellationToken ct = default)
+    public async Task<(byte[] Data, string Thumbprint)?> ExportPublicAsync(Guid id, CancellationToken ct = default)
     {
         var credential = await _db.GraphCredentials.AsNoTracking().SingleOrDefaultAsync(c => c.Id == id, ct);
         // A retired row keeps only a placeholder in place of its PFX, so it cannot be loaded.
