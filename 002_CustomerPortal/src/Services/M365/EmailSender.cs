@@ -43,6 +43,93 @@ public partial class EmailSender(AppDbContext db, GraphConnector connector,
     }
 
     /// <summary>
+    /// Sends the due messages, oldest due first: from the advisor's mailbox where the kind asks for
+    /// it (the portal's when the advisor's is refused), else from the portal's. A failure waits
+    /// <see cref="Backoff"/> before the next attempt and fails for good after
+    /// <see cref="MaxAttempts"/>; without a connection every due message waits and the run says why.
+    /// </summary>
+    private async Task<SendRun> SendDueLockedAsync(int batchSize, CancellationToken ct)
+    {
+        var now = clock.GetUtcNow();
+        var due = await db.EmailOutbox
+            .Where(m => m.Status == EmailStatus.Pending && m.NextAttemptAt <= now)
+            .OrderBy(m => m.NextAttemptAt).Take(batchSize).ToListAsync(ct);
+        if (due.Count == 0) return new SendRun(0, 0, null);
+
+        GraphConnection connection;
+        try { connection = await connector.ConnectAsync(ct); }
+        catch (GraphNotReadyException ex)
+        {
+            Postpone(due, Truncate(ex.Message), TimeSpan.FromMinutes(5));
+            await db.SaveChangesAsync(ct);
+            return new SendRun(0, 0, ex.Message);
+        }
+
+        var brand = await branding.GetAsync(ct);
+        int sent = 0, failed = 0;
+        foreach (var message in due)
+        {
+            try
+            {
+                var text = message.BodyProtected ? _protector.Unprotect(message.BodyText) : message.BodyText;
+                var html = message.BodyHtml is null ? null
+                    : message.BodyProtected ? _protector.Unprotect(message.BodyHtml) : message.BodyHtml;
+                var files = await db.EmailOutboxAttachments.AsNoTracking()
+                    .Where(a => a.MessageId == message.Id).ToListAsync(ct);
+
+                Func<string, string?, Task> send;
+                if (html is null)
+                    send = (from, replyTo) =>
+                    {
+                        var graphMessage = BrandedEmail.Message(brand, message.To, message.Subject, text, replyTo);
+                        if (files.Count > 0)
+                            graphMessage["attachments"] = WithFiles(graphMessage.GetValueOrDefault("attachments"), files);
+                        return PostAsync(connection, from, graphMessage, ct);
+                    };
+                else
+                {
+                    var all = (await MailingFilesAsync(message.MailingFileIds, ct))
+                        .Concat(files.Select(f => new FormattedMail.File(f.Id, MailingFileKind.Attachment, f.FileName, f.ContentType, f.Content)))
+                        .ToList();
+                    var formatted = new FormattedMail(brand, message.To, message.Subject, html, text, all);
+                    send = (from, replyTo) => formatted.SendAsync(connection.Graph, httpFactory, from, replyTo ?? "", ct);
+                }
+
+                var route = await AdvisorRouteAsync(message, connection.Settings.SenderMailbox, ct);
+                if (route?.From is { } advisor)
+                    await SendFromAdvisorAsync(connection, message, send, advisor);
+                else
+                {
+                    await send(connection.Settings.SenderMailbox, route?.ReplyTo);
+                    message.SentFrom = connection.Settings.SenderMailbox;
+                }
+                message.Attempts++;
+                message.Status = EmailStatus.Sent;
+                message.SentAt = clock.GetUtcNow();
+                message.LastError = null;
+                sent++;
+            }
+            catch (Exception ex) when (ex is GraphException or HttpRequestException or CryptographicException
+                                           || ex is TaskCanceledException && !ct.IsCancellationRequested)
+            {
+                message.Attempts++;
+                message.LastError = Truncate(ex.Message);
+                if (message.Attempts >= MaxAttempts)
+                {
+                    message.Status = EmailStatus.Failed;
+                    failed++;
+                    logger.LogWarning("Email {EmailId} failed for good after {Attempts} attempts.", message.Id, message.Attempts);
+                }
+                else
+                    message.NextAttemptAt = clock.GetUtcNow().Add(Backoff(message.Attempts));
+            }
+            // Each message is saved on its own, so one that was sent is never sent again.
+            await db.SaveChangesAsync(ct);
+        }
+        return new SendRun(sent, failed, null);
+    }
+
+    /// <summary>
     /// The advisor a message should come from and be answered by, or <c>null</c> for the
     /// portal mailbox.
     /// </summary>
