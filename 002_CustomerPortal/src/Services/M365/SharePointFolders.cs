@@ -107,7 +107,7 @@ public class SharePointFolders(AppDbContext db, GraphConnector connector, AuditL
     public static string FolderName(string displayName, string customerKey)
     {
         var clean = new string((displayName ?? "").Where(c => !char.IsControl(c) && !"\"*:<>?/\\|#%~&{}".Contains(c)).ToArray())
-            .Trim().Trim('.').Trim();
+            .Trim();
         if (clean.Length > 100) clean = clean[..100].Trim();
         return clean.Length == 0 ? customerKey : $"{clean} ({customerKey})";
     }
