@@ -556,7 +556,8 @@ public static partial class GraphRoutes
             var box = Mailbox(c);
             if (c.Body is { } body)
             {
-                if (body["message"]?["toRecipients"] is not JsonArray { Count: > 0 })
+                if (body["message"]?["toRecipients"] is not JsonArray { Count: > 0 } to
+                    || to.Any(r => !Regex.IsMatch(M365Store.Str(r?["emailAddress"], "address") ?? "", @"^[^@\s]+@[^@\s]+\.[^@\s]+$")))
                     throw new GraphError(400, "ErrorInvalidRecipients", "At least one recipient is not valid.");
                 Send(c, box, body["message"]!);
                 if (body["saveToSentItems"]?.GetValue<bool>() != false)

@@ -314,11 +314,11 @@ public class IncomingMailReader(
         // office domain or a single confirmed match. An office domain holds it before the
         // unconfirmed case is looked at.
         mail.HoldReason = mail.SenderCheck == IncomingMailSenderCheck.Failed
-            ? IncomingMailHoldReason.SenderCheckFailed
+            ? IncomingMailHoldReason.SenderNotVerified
             : match.OfficeDomain
-                ? IncomingMailHoldReason.TrustedDomain
+                ? IncomingMailHoldReason.OfficeDomain
                 : customers.Count == 0 && match.Candidates.Count > 0 && match.UnconfirmedOnly
-                    ? IncomingMailHoldReason.SenderNotConfirmed
+                    ? IncomingMailHoldReason.AddressNotConfirmed
                     : IncomingMailHoldReason.None;
 
         // Automatic linking needs exactly one confirmed, non-archived client and no hold reason.
@@ -410,7 +410,7 @@ public class IncomingMailReader(
             IFormFile file = new FormFile(stream, 0, content.Length, "file", attachment.Name);
 
             var added = await uploads.AddFileAsync(customer, uploaderId, senderName, file,
-                category: null, documentRequestId: null, note, noteId, ct, notify: false, source: "mail");
+                category: null, year: null, note, noteId, ct, source: "mail");
 
             // The first upload that creates a note passes its id to the next ones, so all
             // attachments of one mail share that note.

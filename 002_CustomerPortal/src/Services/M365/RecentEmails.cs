@@ -204,9 +204,9 @@ public partial class RecentEmails(
                 // Whose side of the thread: from the account manager — You; from
                 // one of the customer's addresses — Customer; from anywhere else — Other.
                 var direction = string.Equals(from.Email, manager, StringComparison.OrdinalIgnoreCase)
-                    ? EmailDirection.You
+                    ? EmailDirection.FromManager
                     : on.Contains(from.Email)
-                        ? EmailDirection.Customer
+                        ? EmailDirection.FromCustomer
                         : EmailDirection.Other;
                 // Subjects are cut at 300 characters and names at 120, so a long value from a
                 // mailbox can't grow what the panel holds.
@@ -214,16 +214,16 @@ public partial class RecentEmails(
                     Subject: Shorten(m.TryGetProperty("subject", out var s) && s.ValueKind == JsonValueKind.String ? s.GetString()! : "", 300),
                     // Sent for the manager's own mail, received for the rest;
                     // the other one when that is missing.
-                    Date: Date(m, direction == EmailDirection.You ? "sentDateTime" : "receivedDateTime")
+                    Date: Date(m, direction == EmailDirection.FromManager ? "sentDateTime" : "receivedDateTime")
                         ?? Date(m, "sentDateTime") ?? Date(m, "receivedDateTime"),
                     Direction: direction,
-                    With: Label(from),
-                    People: [.. others.Take(10).Select(Label)]));
+                    From: Label(from),
+                    To: [.. others.Take(10).Select(Label)]));
             }
         // Graph is asked for Count * 2 messages, so that up to Count are still left after drafts
         // are dropped; a page with more than Count drafts can show fewer than five. Emails with no
         // parsable date sort last.
-        return new RecentEmailsResult(mail.Count == 0 ? RecentEmailsState.Empty : RecentEmailsState.Ok,
+        return new RecentEmailsResult(mail.Count == 0 ? RecentEmailsState.NoneFound : RecentEmailsState.Found,
             mail.OrderByDescending(e => e.Date ?? DateTimeOffset.MinValue).Take(Count).ToList());
     }
 
