@@ -319,6 +319,30 @@ public class IndexModel(
         return RedirectToPage(null, null, "recent-emails");
     }
 
+    /// <summary>Advisor mail on or off, and the name of the mailbox group (the advisor mail card's form).</summary>
+    public async Task<IActionResult> OnPostAdvisorMailAsync(bool enabled, string? groupName)
+    {
+        await advisorMail.SetEnabledAsync(enabled, CurrentUserId());
+        if (groupName is not null && !await advisorMail.SetGroupNameAsync(groupName, CurrentUserId()))
+        {
+            TempData["Error"] = L["The group name may hold letters, digits, spaces, dots, underscores and hyphens, at most 64."].Value;
+            return RedirectToPage(null, null, "advisor-mail");
+        }
+
+        TempData["Message"] = enabled
+            ? L["Emails to customers leave from their advisor's mailbox."].Value
+            : L["Emails to customers leave from the portal's mailbox."].Value;
+        return RedirectToPage(null, null, "advisor-mail");
+    }
+
+    /// <summary>Sends a test message from one advisor's own mailbox (the advisor mail card's Test button).</summary>
+    public async Task<IActionResult> OnPostAdvisorMailTestAsync(Guid accountManagerId)
+    {
+        var result = await advisorMail.SendTestAsync(accountManagerId, CurrentUserId());
+        TempData[result.Sent ? "Message" : "Error"] = result.Message;
+        return RedirectToPage(null, null, "advisor-mail");
+    }
+
     public bool RecentEmailsOn { get; private set; }
 
     public string AdvisorGroupName { get; private set; } = "Portal advisors";
