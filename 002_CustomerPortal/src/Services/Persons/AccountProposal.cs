@@ -1,5 +1,4 @@
 using CustomerPortal.Data;
-using CustomerPortal.Services.Teams;
 
 namespace CustomerPortal.Services.Persons;
 

@@ -1,5 +1,4 @@
 using System.Security.Claims;
-using CustomerPortal.Web;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.AspNetCore.Mvc.ViewFeatures;
 

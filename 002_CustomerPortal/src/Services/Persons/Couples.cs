@@ -12,22 +12,22 @@ public record Couple(Person First, Person Second, PersonRelation Relation, Coupl
 public static class Couples
 {
     /// <summary>
-    /// De stijl van een samenleving: `PartnerOf` en `DomesticPartnerOf` zijn zonder einddatum gehuwd
-    /// en met einddatum gescheiden; `RegisteredPartnerOf` en `FormerRegisteredPartnerOf` gelden altijd
+    /// De stijl van een samenleving: `Spouse` en `RegisteredPartner` zijn zonder einddatum gehuwd
+    /// en met einddatum gescheiden; `FormerSpouse` en `FormerPartner` gelden altijd
     /// als gescheiden; elke andere soort telt als samen.
     /// </summary>
     public static CoupleStyle StyleOf(RelationKind kind, DateOnly? until) => kind switch
     {
-        RelationKind.PartnerOf => until is null ? CoupleStyle.Married : CoupleStyle.Divorced,
-        RelationKind.DomesticPartnerOf => until is null ? CoupleStyle.Married : CoupleStyle.Divorced,
-        RelationKind.RegisteredPartnerOf or RelationKind.FormerRegisteredPartnerOf => CoupleStyle.Divorced,
-        _ => CoupleStyle.Together,    // CohabitantOf: op een feitelijk paar staat geen officiële termijn
+        RelationKind.Spouse => until is null ? CoupleStyle.Married : CoupleStyle.Divorced,
+        RelationKind.RegisteredPartner => until is null ? CoupleStyle.Married : CoupleStyle.Divorced,
+        RelationKind.FormerSpouse or RelationKind.FormerPartner => CoupleStyle.Divorced,
+        _ => CoupleStyle.Together,    // Partner: op een feitelijk paar staat geen officiële termijn
     };
 
     /// <summary>Of de relatiesoort een partnerrelatie is en geen ouder/kind-relatie.</summary>
     static bool IsPartnerKind(RelationKind kind) =>
-        kind is RelationKind.PartnerOf or RelationKind.DomesticPartnerOf or RelationKind.CohabitantOf
-            or RelationKind.RegisteredPartnerOf or RelationKind.FormerRegisteredPartnerOf;
+        kind is RelationKind.Spouse or RelationKind.RegisteredPartner or RelationKind.Partner
+            or RelationKind.FormerSpouse or RelationKind.FormerPartner;
     /// <summary>Alle stellen in deze relaties. Zoekt op partnersoorten, negeert wie met zichzelf gekoppeld is en neemt ieder persoon in hoogstens één stel op.</summary>
     public static List<Couple> Find(IReadOnlyCollection<PersonRelation> relations)
     {

@@ -86,9 +86,9 @@ public class FiscalPartnerService(AppDbContext db, AuditLog audit, TimeProvider 
         foreach (var r in await db.PersonRelations
             .Where(r => r.Kind == RelationKind.Partner && r.FiscalPartner).ToListAsync(ct))
         {
-            // True when no condition other than ManualOverride is set, including when none is set
+            // True when no condition other than SameAddress (checked by staff) is set, including when none is set
             // at all.
-            if ((r.Conditions & ~CohabitationConditions.ManualOverride) == 0)
+            if ((r.Conditions & ~CohabitationConditions.SameAddress) == 0)
             {
                 r.FiscalCheckNeeded = true;
                 audit.Add(

@@ -19,7 +19,7 @@ public static class FiscalPartnership
     /// <param name="kind">Soort relatie.</param>
     /// <returns>True bij een huwelijk of geregistreerd partnerschap.</returns>
     public static bool IsMarriage(RelationKind kind) =>
-        kind is RelationKind.Huwelijk or RelationKind.GeregistreerdPartnerschap;
+        kind is RelationKind.Spouse or RelationKind.RegisteredPartner;
 
     // ---------------------------------------------------------- één relatie
     // De kern van de regel, zonder database.
@@ -85,7 +85,7 @@ public static class FiscalPartnership
             // A marriage counts as separated only when the state is not Cohabiting, the separation
             // date has been reached or is unknown, and a shared address is not confirmed. An
             // unknown address therefore does not keep the marriage alive.
-            var gone = r.Separation != SeparationState.Cohabiting
+            var gone = r.Separation != FiscalSeparation.None
                 && (r.SeparatedSince is not { } parted || parted <= day)
                 && SameAddress(a, b) is not true;
             return !gone
@@ -96,21 +96,21 @@ public static class FiscalPartnership
         // Samenwonende zonder uitgesplitste voorwaarden: de belastingdienst
         // besluit zelf, en hoe, dat weten wij niet. Dat is geen nee.
         if (r.FiscalCheckNeeded && (r.Conditions & ~CohabitationConditions.SameAddress) == CohabitationConditions.None)
-            return new(false, FiscalReason.NotKnown, null);
+            return new(false, FiscalReason.CheckNeeded, null);
 
         // Jonger dan achttien geen fiscaal partnerschap.
         if (!Adult(a, day) || !Adult(b, day))
-            return new(false, FiscalReason.BelowAdultAge, null);
+            return new(false, FiscalReason.Minor, null);
 
         // Is het adres onbekend, dan telt de opgegeven voorwaarde.
         if (!(SameAddress(a, b) ?? r.Conditions.HasFlag(CohabitationConditions.SameAddress)))
-            return new(false, FiscalReason.NotSharingAHome, null);
+            return new(false, FiscalReason.NotSameAddress, null);
 
         // FirstOrDefault yields None when no flag in Order is set, so the None check is what leads
-        // to NoConditionMet.
+        // to NoCondition.
         return Order.FirstOrDefault(c => r.Conditions.HasFlag(c)) is { } condition and not CohabitationConditions.None
             ? new(true, FiscalReason.Cohabiting, r.Since, condition)
-            : new(false, FiscalReason.NoConditionMet, null);
+            : new(false, FiscalReason.NoCondition, null);
     }
 
     /// <summary>De voorwaarden in de volgorde van de belastingdienst.</summary>

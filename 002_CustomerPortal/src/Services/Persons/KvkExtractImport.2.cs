@@ -1,6 +1,5 @@
 using CustomerPortal.Data;
 using CustomerPortal.Services.Companies;
-using CustomerPortal.Services.Locales;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;
 

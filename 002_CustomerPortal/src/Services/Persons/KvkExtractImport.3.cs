@@ -1,7 +1,5 @@
-using CustomerPortal.Authorization;
 using CustomerPortal.Data;
 using CustomerPortal.Services.Companies;
-using CustomerPortal.Services.Identity;
 using CustomerPortal.Services.M365;
 using CustomerPortal.Services.Recognition;
 using Microsoft.EntityFrameworkCore;

@@ -1,5 +1,4 @@
 using CustomerPortal.Data;
-using CustomerPortal.Data.Website;
 using CustomerPortal.Services.Companies;
 using CustomerPortal.Services.M365;
 using Microsoft.EntityFrameworkCore;

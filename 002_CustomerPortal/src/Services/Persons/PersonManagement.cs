@@ -1,5 +1,4 @@
 using CustomerPortal.Data;
-using CustomerPortal.Services.Audit;
 
 namespace CustomerPortal.Services.Persons;
 

@@ -6,15 +6,6 @@ namespace CustomerPortal.Services.Persons;
 /// </summary>
 public enum StakeholderState { NotInvited, Invited, SignedIn, IdReceived, Approved, }
 
-public enum PortalState
-{
-    NoAccount,
-    Invited,
-    HasAccount,
-    AccountElsewhere,
-    EmailInUse,
-}
-
 public enum GrantOutcome { Invited, AccessAdded, AlreadyHasAccess, AlreadyInvited, Failed }
 
 /// <summary>

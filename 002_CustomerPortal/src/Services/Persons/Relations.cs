@@ -97,13 +97,16 @@ public static class Relations
 
     /// <summary>Only a couple can be fiscal partners: marriage, civil union or a life
     /// partnership.</summary>
-    public static bool CanBeFiscalPartner(RelationKind kind) =>
-        kind is RelationKind.Spouse or RelationKind.CivilUnion or RelationKind.LifePartnership;
+    public static bool CanBeFiscalPartner(RelationKind kind) => FiscalPartnerKinds.Contains(kind);
+
+    /// <summary>The kinds <see cref="CanBeFiscalPartner"/> admits, for database queries.</summary>
+    public static readonly RelationKind[] FiscalPartnerKinds =
+        [RelationKind.Spouse, RelationKind.RegisteredPartner, RelationKind.Partner];
 
     /// <summary>A couple for the generation layout, kept on one level.</summary>
     private static bool IsCouple(RelationKind kind) => kind is RelationKind.Spouse
-        or RelationKind.FormerSpouse or RelationKind.CivilUnion or RelationKind.DissolvedCivilUnion
-        or RelationKind.LifePartnership or RelationKind.DissolvedLifePartnership;
+        or RelationKind.FormerSpouse or RelationKind.RegisteredPartner
+        or RelationKind.Partner or RelationKind.FormerPartner;
 
     /// <summary>How many generations a kind carries: a child is one generation below, a
     /// grandparent two. The ranks the tree is laid out in.</summary>

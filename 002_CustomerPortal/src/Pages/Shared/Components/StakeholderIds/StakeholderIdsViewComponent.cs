@@ -16,11 +16,11 @@ namespace CustomerPortal.Pages.Shared.Components.StakeholderIds;
 /// </summary>
 public class StakeholderIdsViewComponent : ViewComponent
 {
-    private readonly StakeholderIds _stakeholders;
+    private readonly Services.Persons.StakeholderIds _stakeholders;
     private readonly AppDbContext _db;
 
     /// <summary>The component's resolved dependencies.</summary>
-    public StakeholderIdsViewComponent(StakeholderIds stakeholders, AppDbContext db)
+    public StakeholderIdsViewComponent(Services.Persons.StakeholderIds stakeholders, AppDbContext db)
     {
         _stakeholders = stakeholders;
         _db = db;
