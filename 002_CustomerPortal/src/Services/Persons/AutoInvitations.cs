@@ -61,6 +61,35 @@ public class AutoInvitations(AppDbContext db, PortalAccess access, InvitationSer
             kind, result.Error);
     }
 
+    /// <summary>Turns the access changes a save marked (<see cref="AccessChanges"/>) into
+    /// invitations: each marked person who is a contact still to invite at a company with automatic
+    /// invites gets one. A mark without a company (a changed email) stands for every company where
+    /// the person has a role.</summary>
+    public async Task<List<AutoInviteNote>> AfterSaveAsync(IReadOnlyList<(Guid CustomerId, Guid PersonId)> marked,
+        Guid byUserId, string? byName, string baseUrl, CancellationToken ct = default)
+    {
+        var pairs = new List<(Guid CustomerId, Guid PersonId)>();
+        foreach (var (customerId, personId) in marked)
+        {
+            if (customerId != Guid.Empty) { pairs.Add((customerId, personId)); continue; }
+            var companies = await db.PersonCompanyRoles.AsNoTracking().Where(r => r.PersonId == personId)
+                .Select(r => r.CustomerId).Distinct().ToListAsync(ct);
+            pairs.AddRange(companies.Select(c => (c, personId)));
+        }
+
+        var notes = new List<AutoInviteNote>();
+        foreach (var group in pairs.Distinct().GroupBy(p => p.CustomerId))
+        {
+            var open = await NotInvitedAsync(group.Key, ct);
+            foreach (var (customerId, personId) in group.Where(p => open.Any(c => c.Person.Id == p.PersonId)))
+            {
+                if (await InviteAsync(customerId, personId, byUserId, byName ?? "", baseUrl, ct) is { } note)
+                    notes.Add(note);
+            }
+        }
+        return notes;
+    }
+
     /// <summary>The candidates still to invite (contacts that can be invited)
     /// while automatic invites apply; empty otherwise.</summary>
     public async Task<List<AccessCandidate>> NotInvitedAsync(Guid customerId, CancellationToken ct = default) =>

@@ -17,4 +17,8 @@ public enum ClientStatus
     /// </summary>
     Business,
     PrivateAndBusiness,
+    /// <summary>Only for tax returns; counted as private (<see cref="Entrepreneurs.IsPrivate"/>).</summary>
+    Tax,
+    /// <summary>Business through the partner; counted as business (<see cref="Entrepreneurs.IsBusiness"/>).</summary>
+    ViaPartner,
 }

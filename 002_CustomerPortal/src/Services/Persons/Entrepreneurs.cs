@@ -68,6 +68,12 @@ public static partial class Entrepreneurs
     public static bool IsEntrepreneur(IEnumerable<PersonCompanyRole> roles, DateOnly today) =>
         roles.Any(r => IsEntrepreneurRole(r.Role) && Ownership.IsCurrent(r.EndDate, today));
 
+    /// <summary>The ids of everyone with a current entrepreneur role, as a query to compose.</summary>
+    public static IQueryable<Guid> AllQuery(AppDbContext db, DateOnly today) =>
+        db.PersonCompanyRoles
+            .Where(r => OwnerRoles.Contains(r.Role) && (r.EndDate == null || r.EndDate >= today))
+            .Select(r => r.PersonId).Distinct();
+
     /// <summary>
     /// Every person served through a partner's business: each partner of a
     /// current entrepreneur who is not an entrepreneur themselves. These are
@@ -142,7 +148,7 @@ public static partial class Entrepreneurs
         // be counted from either side.
         var pairs = await db.PersonRelations.AsNoTracking()
             .Where(r => (PartnerKinds.Contains(r.Kind)
-                         || r.Cohabitation == CohabitationConditions.RecognisedPartner)
+                         || r.FiscalPartner)
                         && (r.Until == null || r.Until >= today)
                         && (ids.Contains(r.PersonId) || ids.Contains(r.RelatedPersonId)))
             .Select(r => new { r.PersonId, r.RelatedPersonId })
@@ -180,7 +186,7 @@ public static partial class Entrepreneurs
 
         var relations = await db.PersonRelations.AsNoTracking()
             .Where(r => (PartnerKinds.Contains(r.Kind)
-                         || r.Cohabitation == CohabitationConditions.RecognisedPartner)
+                         || r.FiscalPartner)
                         && (r.Until == null || r.Until >= today)
                         && (ids.Contains(r.PersonId) || ids.Contains(r.RelatedPersonId)))
             .Select(r => new { r.PersonId, r.RelatedPersonId })
@@ -216,12 +222,12 @@ public static partial class Entrepreneurs
             .Where(r => partnerIds.Contains(r.PersonId)
                         && OwnerRoles.Contains(r.Role)
                         && (r.EndDate == null || r.EndDate >= today)
-                        && r.Company.AccountManager != null)
+                        && r.Customer.AccountManager != null)
             .Select(r => new
             {
                 r.PersonId,
-                AccountManagerId = r.Company.AccountManager!.Id,
-                r.Company.AccountManager.DisplayName,
+                AccountManagerId = r.Customer.AccountManager!.Id,
+                r.Customer.AccountManager.DisplayName,
             })
             .ToListAsync(ct);
 

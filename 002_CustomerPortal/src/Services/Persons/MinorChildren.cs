@@ -71,6 +71,24 @@ public partial class MinorChildren(AppDbContext db, AuditLog audit, TimeProvider
         [RelationKind.ParentOf, RelationKind.StepParentOf, RelationKind.FosterParentOf];
 
     /// <summary>
+    /// Of these people, the minor children without an administration of their own: someone's
+    /// child, a minor on 1 January (<see cref="IsMinorForTax"/>), and without a company role, a
+    /// private client or an account.
+    /// </summary>
+    public async Task<HashSet<Guid>> WithoutOwnAdministrationAsync(IReadOnlyCollection<Guid> personIds, CancellationToken ct = default)
+    {
+        var ids = personIds.Distinct().ToList();
+        var children = await db.Persons.AsNoTracking()
+            .Where(p => ids.Contains(p.Id) && p.ClientCustomerId == null
+                && db.PersonRelations.Any(r => r.RelatedPersonId == p.Id && ParentKinds.Contains(r.Kind))
+                && !db.PersonCompanyRoles.Any(r => r.PersonId == p.Id)
+                && !db.Users.Any(u => u.PersonId == p.Id))
+            .Select(p => new { p.Id, p.DateOfBirth, p.DateOfDeath }).ToListAsync(ct);
+        var today = Today();
+        return children.Where(p => IsMinorForTax(p.DateOfBirth, today, p.DateOfDeath)).Select(p => p.Id).ToHashSet();
+    }
+
+    /// <summary>
     /// Puts hidden persons back on the lists who no longer belong among the hidden: they have
     /// their own administration by now, have become an adult, or have died. Returns how many
     /// were shown.

@@ -4,6 +4,7 @@ using CustomerPortal.Services.Lists;
 using CustomerPortal.Services.Persons;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
+using Microsoft.EntityFrameworkCore;
 
 namespace CustomerPortal.Pages.Admin.Persons;
 
@@ -87,6 +88,80 @@ public class IndexModel(
         line.Children.Any(k => matchedIds.Contains(k.Id)) &&
         !matchedIds.Contains(line.Person.Person.Id) &&
         (line.Partner is null || !matchedIds.Contains(line.Partner.Person.Id));
+
+    public async Task OnGetAsync(CancellationToken ct)
+    {
+        Today = DateOnly.FromDateTime(clock.GetUtcNow().UtcDateTime);
+        var visible = scopes.Persons(await scopes.ForAsync(User, ct));
+        CompanyNamed = await CompanyNamedPersons.FindAsync(db, ct);
+        // Counted before the search and status filters, so the notice stays the same while
+        // searching.
+        PersonCount = await visible.CountAsync(ct);
+        HiddenCount = await visible.CountAsync(p => p.HiddenFromLists, ct);
+
+        var all = await visible.AsNoTracking().ToListAsync(ct);
+        var ids = all.Select(p => p.Id).ToList();
+        var heads = (await (await FilterByStatusAsync(visible)).Where(p => p.HiddenFromLists == ShowHidden)
+            .Select(p => p.Id).ToListAsync(ct)).ToHashSet();
+        var companies = (await db.PersonCompanyRoles.AsNoTracking()
+                .Where(r => ids.Contains(r.PersonId) && r.Role != CompanyRole.Self)
+                .Select(r => new { r.PersonId, r.Customer.DisplayName }).ToListAsync(ct))
+            .ToLookup(r => r.PersonId, r => r.DisplayName);
+        var accounts = (await db.Users.AsNoTracking().Where(u => u.PersonId != null && ids.Contains(u.PersonId.Value))
+            .Select(u => u.PersonId!.Value).ToListAsync(ct)).ToHashSet();
+        var entrepreneurs = await Entrepreneurs.WhoAsync(db, ids, Today, ct);
+        var viaPartner = await Entrepreneurs.ViaPartnersAsync(db, ids, Today, ct);
+        var relations = await db.PersonRelations.AsNoTracking().Include(r => r.Person).Include(r => r.RelatedPerson)
+            .Where(r => ids.Contains(r.PersonId) && ids.Contains(r.RelatedPersonId)).ToListAsync(ct);
+        NoOwnAdministration = await minors.WithoutOwnAdministrationAsync(ids, ct);
+
+        Row RowOf(Person p) => new(p, [.. companies[p.Id].Distinct().Order()], p.ClientCustomerId != null,
+            accounts.Contains(p.Id), entrepreneurs.Contains(p.Id), viaPartner.GetValueOrDefault(p.Id));
+        // The young children of one or two parents, wherever they stand in the lists.
+        List<Person> ChildrenOf(params Guid[] parents) => [.. relations
+            .Where(r => ParentKinds.Contains(r.Kind) && parents.Contains(r.PersonId) && IsYoung(r.RelatedPerson, Today))
+            .Select(r => r.RelatedPerson).DistinctBy(k => k.Id).OrderBy(k => k.DateOfBirth)];
+
+        var byId = all.ToDictionary(p => p.Id);
+        var lines = new List<Line>();
+        var placed = new HashSet<Guid>();
+        // Current couples where both are listed share one line.
+        foreach (var couple in Couples.Find(relations.Where(r => r.Until == null).ToList())
+                     .Where(c => c.Style != CoupleStyle.Divorced && heads.Contains(c.First.Id) && heads.Contains(c.Second.Id)))
+        {
+            placed.UnionWith([couple.First.Id, couple.Second.Id]);
+            lines.Add(new Line(RowOf(byId[couple.First.Id]), RowOf(byId[couple.Second.Id]), ChildrenOf(couple.First.Id, couple.Second.Id)));
+        }
+        foreach (var id in heads.Where(id => !placed.Contains(id)))
+            lines.Add(new Line(RowOf(byId[id]), null, ChildrenOf(id)));
+        // A young child under a listed parent's line has no line of its own.
+        var underParents = lines.SelectMany(l => l.Children).Select(k => k.Id).ToHashSet();
+        lines.RemoveAll(l => l.Partner is null && underParents.Contains(l.Person.Person.Id) && l.Children.Count == 0);
+
+        if (!string.IsNullOrWhiteSpace(Search))
+        {
+            var needle = ListSearch.Fold(Search.Trim());
+            bool Matches(Person p) =>
+                ListSearch.Fold(p.DisplayName).Contains(needle) || ListSearch.Fold(p.Email).Contains(needle)
+                || ListSearch.Fold(p.City).Contains(needle)
+                || p.DateOfBirth?.Year.ToString() == needle
+                || PersonNames.Age(p.DateOfBirth, Today, p.DateOfDeath)?.ToString() == needle
+                || companies[p.Id].Any(c => ListSearch.Fold(c).Contains(needle));
+            var matched = all.Where(Matches).Select(p => p.Id).ToHashSet();
+            lines = [.. lines.Where(l => matched.Contains(l.Person.Person.Id) || (l.Partner != null && matched.Contains(l.Partner.Person.Id))
+                    || l.Children.Any(k => matched.Contains(k.Id)))
+                .Select(l => OnlyChildMatched(l, matched) ? l with { Unfolded = true } : l)];
+        }
+
+        // A card's saved "1" or "0" in its cookie decides whether its children show.
+        lines = [.. lines.Select(l => l.Children.Count > 0 && Request.Cookies[$"pc-{l.Key}"] is "1" ? l with { Unfolded = true } : l)
+            .OrderBy(l => l.Person.Person.LastName).ThenBy(l => l.Person.Person.FirstName)];
+        var limit = ListSearch.Limit(Limit);
+        Lines = [.. lines.Take(limit)];
+        Window = new ListWindow(Lines.Count, lines.Count, limit);
+        Photos = await photos.VersionsAsync(Lines.SelectMany(l => new[] { l.Person.Person, l.Partner?.Person }
+            .OfType<Person>().Concat(l.Children)).Select(p => p.Id), ct);
+    }
 
     private async Task<IQueryable<Person>> FilterByStatusAsync(IQueryable<Person> query)
     {
