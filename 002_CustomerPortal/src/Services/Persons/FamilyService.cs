@@ -50,6 +50,86 @@ public class FamilyService(
         return family;
     }
 
+    /// <summary>Whether another family than <paramref name="except"/> already has this name, case aside.</summary>
+    public Task<bool> NameInUseAsync(string name, Guid? except = null, CancellationToken ct = default)
+    {
+        var key = name.Trim().ToLower();
+        return db.Families.AnyAsync(f => f.Name.ToLower() == key && f.Id != except, ct);
+    }
+
+    /// <summary>A new family with this name.</summary>
+    public Task<Family> CreateAsync(string name, CancellationToken ct = default)
+        => SaveAsync(null, name, null, null, ct);
+
+    /// <summary>Renames a family; null when it does not exist or the name is taken by another.</summary>
+    public async Task<Family?> RenameAsync(Guid id, string name, CancellationToken ct = default)
+    {
+        var family = await db.Families.AsNoTracking().SingleOrDefaultAsync(f => f.Id == id, ct);
+        if (family is null || await NameInUseAsync(name, id, ct)) return null;
+        return await SaveAsync(id, name, family.AccountManagerId, family.Notes, ct);
+    }
+
+    /// <summary>Saves the changes made to a family loaded through this service.</summary>
+    public async Task UpdateAsync(Family family, CancellationToken ct = default)
+    {
+        family.UpdatedAt = clock.GetUtcNow();
+        audit.Add("family.updated", null, "Family", family.Id.ToString(),
+            new { family.Name, family.AccountManagerId });
+        await db.SaveChangesAsync(ct);
+    }
+
+    /// <summary>
+    /// Records a relation between two people, once per pair and kind. A date left open takes the
+    /// default of <see cref="Relations.DefaultSince"/>; an ancestry link that would close a circle
+    /// is refused. Returns null on success, otherwise an error message.
+    /// </summary>
+    public async Task<string?> AddRelationAsync(RelationInput input, CancellationToken ct = default)
+    {
+        var person = await db.Persons.AsNoTracking().SingleOrDefaultAsync(p => p.Id == input.PersonId, ct);
+        var related = await db.Persons.AsNoTracking().SingleOrDefaultAsync(p => p.Id == input.RelatedPersonId, ct);
+        if (person is null || related is null || person.Id == related.Id)
+            return L["Choose two members of this family."];
+        if (!Enum.IsDefined(input.Kind))
+            return L["Choose a relation."];
+        if (input.Since is { } since && input.Until is { } until && until < since)
+            return L["The end date is before the start date."];
+        if (await db.PersonRelations.AnyAsync(r => r.Kind == input.Kind
+                && ((r.PersonId == person.Id && r.RelatedPersonId == related.Id)
+                    || (!Relations.IsDirected(input.Kind) && r.PersonId == related.Id && r.RelatedPersonId == person.Id)), ct))
+            return L["{0} already has this relation with {1}.", person.DisplayName, related.DisplayName];
+        if (Relations.IsAncestry(input.Kind))
+        {
+            var ancestry = await db.PersonRelations.AsNoTracking()
+                .Where(r => r.Kind == RelationKind.ParentOf || r.Kind == RelationKind.StepParentOf
+                    || r.Kind == RelationKind.FosterParentOf || r.Kind == RelationKind.GrandparentOf)
+                .Select(r => new { r.PersonId, r.RelatedPersonId }).ToListAsync(ct);
+            if (Relations.WouldLoop(person.Id, related.Id, ancestry.Select(a => (a.PersonId, a.RelatedPersonId))))
+                return L["{0} cannot be an ancestor of {1}: that would close a circle in the family tree.", person.DisplayName, related.DisplayName];
+        }
+
+        var relation = new PersonRelation
+        {
+            Id = Guid.NewGuid(), PersonId = person.Id, RelatedPersonId = related.Id, Kind = input.Kind,
+            Since = input.Since ?? Relations.DefaultSince(input.Kind, person.DateOfBirth, related.DateOfBirth),
+            Until = input.Until,
+            Description = string.IsNullOrWhiteSpace(input.Description) ? null : input.Description.Trim(),
+            Conditions = Relations.CanBeFiscalPartner(input.Kind) && !FiscalPartnership.IsMarriage(input.Kind)
+                ? input.Conditions & AllConditions : CohabitationConditions.None,
+            CreatedAt = clock.GetUtcNow(), CreatedByName = http.HttpContext?.User.Identity?.Name,
+        };
+        db.PersonRelations.Add(relation);
+        audit.Add("family.relation_added", null, "PersonRelation", relation.Id.ToString(),
+            new { Person = person.DisplayName, Kind = relation.Kind.ToString(), Related = related.DisplayName, relation.Since, relation.Until });
+        await db.SaveChangesAsync(ct);
+
+        await fiscalPartners.RecomputeAsync([person.Id, related.Id], "relation added", ct);
+        await InLaws.SyncAsync(db, audit, clock, ct);
+        // A child with both legal parents known may take their nationality.
+        if (relation.Kind == RelationKind.ParentOf)
+            await childNationality.ApplyAsync([related.Id], "parent added", ct);
+        return null;
+    }
+
     /// <summary>
     /// Removing a family removes only the grouping. The PEOPLE stay — they are still clients.
     /// </summary>

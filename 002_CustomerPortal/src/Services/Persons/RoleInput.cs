@@ -11,6 +11,6 @@ public sealed record RoleInput(
 	CompanyRole Role,
 	decimal? SharePercent,
 	bool IsUbo,
-	string? Title,
-	DateOnly? StartDate,
-	DateOnly? EndDate);
+	string? Title = null,
+	DateOnly? StartDate = null,
+	DateOnly? EndDate = null);

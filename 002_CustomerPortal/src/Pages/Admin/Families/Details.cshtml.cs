@@ -230,7 +230,7 @@ public class DetailsModel(AppDbContext db, FamilyService families, PersonService
         Generations = [.. Family.Members
                              .Select(m => new Member(m.Person,
                                  [.. companies.Where(c => c.PersonId == m.PersonId).Select(c => c.DisplayName)],
-                                 entrepreneurs.Contains(m.PersonId) ? ClientStatus.Entrepreneur : ClientStatus.None,
+                                 entrepreneurs.Contains(m.PersonId) ? ClientStatus.Business : ClientStatus.None,
                                  viaPartners.GetValueOrDefault(m.PersonId)))
                              .OrderBy(m => m.Person.DateOfBirth ?? DateOnly.MaxValue).ThenBy(m => m.Person.DisplayName)
                              .GroupBy(m => generation.GetValueOrDefault(m.Person.Id))

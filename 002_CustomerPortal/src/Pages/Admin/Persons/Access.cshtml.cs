@@ -67,7 +67,7 @@ public class AccessModel : PageModel
         if (note == null)
             TempData["Message"] = L["Nothing to do: this person already has access or an open invitation, or cannot be invited."].Value;
         else
-            AutoInvitations.Keep(TempData, new { note });
+            AutoInvitations.Keep(TempData, new[] { note });
 
         return Back(returnUrl, customerId);
     }
