@@ -482,4 +482,155 @@ public partial class PersonProposals
     }
 
     public static string ReviewPath(Guid customerId) => "/Admin/Proposals?customerId=" + customerId;
+
+    /// <summary>
+    /// The people a member of the company sees on their details: their own record, its current
+    /// partner, the children of either, and, named with their roles only, the company's people.
+    /// Without an own record only the company's people are listed.
+    /// </summary>
+    public async Task<List<ConnectedPerson>> ConnectedAsync(Guid customerId, Guid? personId, CancellationToken ct = default)
+    {
+        var today = Today();
+        var list = new List<ConnectedPerson>();
+        var roles = (await _db.PersonCompanyRoles.AsNoTracking().Include(r => r.Person)
+                .Where(r => r.CustomerId == customerId && (r.EndDate == null || r.EndDate >= today)).ToListAsync(ct))
+            .GroupBy(r => r.PersonId).ToDictionary(g => g.Key, g => g.ToList());
+        List<CompanyRole> RolesOf(Guid id) => roles.TryGetValue(id, out var rs) ? [.. rs.Select(r => r.Role).Distinct().Order()] : [];
+
+        if (personId is { } own && await _db.Persons.AsNoTracking().SingleOrDefaultAsync(p => p.Id == own, ct) is { } self)
+        {
+            list.Add(new ConnectedPerson(self, ConnectedKind.Self, null, null, RolesOf(self.Id)));
+            var partners = await _db.PersonRelations.AsNoTracking().Include(r => r.Person).Include(r => r.RelatedPerson)
+                .Where(r => PartnerKinds.Contains(r.Kind) && !r.Suppressed && (r.Until == null || r.Until >= today)
+                    && (r.PersonId == own || r.RelatedPersonId == own)).ToListAsync(ct);
+            foreach (var r in partners.DistinctBy(r => r.PersonId == own ? r.RelatedPersonId : r.PersonId))
+            {
+                var partner = r.PersonId == own ? r.RelatedPerson : r.Person;
+                list.Add(new ConnectedPerson(partner, ConnectedKind.Partner, own, r, RolesOf(partner.Id)));
+            }
+            var parents = list.Select(c => c.Person.Id).ToList();
+            var children = await _db.PersonRelations.AsNoTracking().Include(r => r.RelatedPerson)
+                .Where(r => ParentKinds.Contains(r.Kind) && !r.Suppressed && parents.Contains(r.PersonId))
+                .OrderBy(r => r.RelatedPerson.DateOfBirth).ToListAsync(ct);
+            var childIds = children.Select(r => r.RelatedPersonId).ToList();
+            var withLogin = (await _db.Users.AsNoTracking().Where(u => u.PersonId != null && childIds.Contains(u.PersonId.Value))
+                .Select(u => u.PersonId!.Value).ToListAsync(ct)).ToHashSet();
+            foreach (var r in children.Where(r => !parents.Contains(r.RelatedPersonId)).DistinctBy(r => r.RelatedPersonId))
+            {
+                var child = new ConnectedPerson(r.RelatedPerson, ConnectedKind.Child, r.PersonId, r, RolesOf(r.RelatedPersonId));
+                list.Add(child with { Editable = MayEdit(child, withLogin.Contains(r.RelatedPersonId)) });
+            }
+        }
+
+        var shown = list.Select(c => c.Person.Id).ToHashSet();
+        list.AddRange(roles.Values.Where(rs => !shown.Contains(rs[0].PersonId)).Select(rs => rs[0].Person)
+            .OrderBy(p => p.LastName).ThenBy(p => p.FirstName)
+            .Select(p => new ConnectedPerson(p, ConnectedKind.Company, null, null, RolesOf(p.Id), false)));
+        return list;
+    }
+
+    /// <summary>
+    /// How complete the details of the editable people are: each field that counts is filled in,
+    /// waiting as a proposal (of this company, or sent by this user elsewhere), or missing, with a
+    /// hint per missing field.
+    /// </summary>
+    public async Task<Completeness> CompletenessAsync(Guid customerId, Guid? personId, CancellationToken ct = default, Guid? userId = null)
+    {
+        var people = (await ConnectedAsync(customerId, personId, ct)).Where(c => c.Editable).ToList();
+        var ids = people.Select(c => c.Person.Id).ToList();
+        var waiting = (await _db.PersonProposals.AsNoTracking()
+                .Where(p => p.Status == ProposalStatus.Pending && p.PersonId != null && ids.Contains(p.PersonId.Value)
+                    && (p.CustomerId == customerId || (userId != null && p.ProposedByUserId == userId)))
+                .Select(p => new { PersonId = p.PersonId!.Value, p.Field }).ToListAsync(ct))
+            .Select(p => (p.PersonId, p.Field)).ToHashSet();
+        int total = 0, done = 0, pending = 0;
+        var missing = new Dictionary<string, List<ConnectedPerson>>();
+        foreach (var c in people)
+        {
+            foreach (var field in FieldsFor(c).Where(f => f.CountsForCompleteness))
+            {
+                total++;
+                if (Current(c.Person, field.Name) != null) done++;
+                else if (waiting.Contains((c.Person.Id, field.Name))) pending++;
+                else (missing.TryGetValue(field.Name, out var who) ? who : missing[field.Name] = []).Add(c);
+            }
+        }
+        var hints = missing.Select(m => Hint(m.Key, m.Value)).ToList();
+        return new Completeness(total == 0 ? 100 : done * 100 / total, missing.Values.Sum(v => v.Count), pending, hints, Math.Max(total, 1));
+    }
+
+    /// <summary>
+    /// Takes the proposed fields over onto an existing person; a proposed start of the relation goes
+    /// onto the partner relation. Returns a problem message or null.
+    /// </summary>
+    private async Task<string?> ApplyExistingAsync(Guid personId, List<PersonProposal> fields, CancellationToken ct)
+    {
+        var person = await _db.Persons.AsNoTracking().SingleOrDefaultAsync(p => p.Id == personId, ct);
+        if (person == null) return _L["This person no longer exists."];
+        var input = ToInput(person);
+        foreach (var f in fields.Where(f => f.NewValue != null && f.Field != RelationSince))
+            input = With(input, f.Field, f.NewValue!);
+        if (fields.FirstOrDefault(f => f.Field == RelationSince && f.NewValue != null) is { } since)
+        {
+            var other = since.RelatedToPersonId;
+            var relation = await _db.PersonRelations.FirstOrDefaultAsync(r => PartnerKinds.Contains(r.Kind)
+                && ((r.PersonId == personId && r.RelatedPersonId == other) || (r.PersonId == other && r.RelatedPersonId == personId)), ct);
+            if (relation == null) return _L["This relation no longer exists."];
+            relation.Since = DateOnly.ParseExact(since.NewValue!, "yyyy-MM-dd", CultureInfo.InvariantCulture);
+        }
+        if (!await _persons.UpdateAsync(personId, input, ct)) return _L["This person no longer exists."];
+        return null;
+    }
+
+    /// <summary>
+    /// Adds a proposed partner or child: the person (or the existing record it was linked to, with
+    /// only its empty fields filled in), the relation to the proposer's own record, the other parent
+    /// named for a child, and the families of the proposer. Returns a problem message or null.
+    /// </summary>
+    private async Task<string?> ApplyNewAsync(List<PersonProposal> fields, CancellationToken ct)
+    {
+        await _db.SaveChangesAsync(ct);
+        var values = fields.Where(f => f.NewValue != null).ToDictionary(f => f.Field, f => f.NewValue!);
+        if (fields.Select(f => f.RelatedToPersonId).FirstOrDefault(a => a != null) is not { } anchorId
+            || await _db.Persons.AsNoTracking().SingleOrDefaultAsync(p => p.Id == anchorId, ct) is not { } anchor)
+            return _L["This person no longer exists."];
+        if (!Enum.TryParse<RelationKind>(values.GetValueOrDefault(RelationKindField), out var kind) || !NewPersonKinds.Contains(kind))
+            return _L["Choose a relation."];
+
+        var personal = values.Where(v => Fields.Any(f => f.Name == v.Key)).ToList();
+        var link = fields.Select(f => f.LinkPersonId).FirstOrDefault(l => l != null);
+        var existing = link == null ? null : await _db.Persons.AsNoTracking().SingleOrDefaultAsync(p => p.Id == link, ct);
+        Guid personId;
+        if (existing != null)
+        {
+            var input = ToInput(existing);
+            foreach (var (field, v) in personal.Where(v => Current(existing, v.Key) == null)) input = With(input, field, v);
+            await _persons.UpdateAsync(existing.Id, input, ct);
+            personId = existing.Id;
+        }
+        else
+        {
+            var input = new PersonInput(null, "", null, "", null, null, null, null, null, null, null, null, null, null,
+                anchor.AccountManagerId, null, null, null, Gender.Unknown);
+            foreach (var (field, v) in personal) input = With(input, field, v);
+            personId = (await _persons.CreateAsync(input, ct)).Id;
+        }
+        foreach (var f in fields) f.LinkPersonId = personId;
+
+        DateOnly? since = values.TryGetValue(RelationSince, out var s) ? DateOnly.ParseExact(s, "yyyy-MM-dd", CultureInfo.InvariantCulture) : null;
+        var parents = new List<Guid> { anchor.Id };
+        if (kind == RelationKind.ParentOf && values.GetValueOrDefault(OtherParentField) is { } otherName)
+            parents.AddRange((await ConnectedAsync(fields[0].CustomerId, anchor.Id, ct))
+                .Where(c => c.Kind == ConnectedKind.Partner && c.Person.DisplayName == otherName).Select(c => c.Person.Id).Take(1));
+        foreach (var parent in parents)
+        {
+            if (await _db.PersonRelations.AnyAsync(r => r.PersonId == parent && r.RelatedPersonId == personId && r.Kind == kind, ct)) continue;
+            if (await _families.AddRelationAsync(new RelationInput(parent, kind, personId, since, null, null), ct) is { } problem)
+                return problem;
+        }
+        foreach (var familyId in await _db.FamilyMembers.AsNoTracking().Where(m => m.PersonId == anchor.Id).Select(m => m.FamilyId).ToListAsync(ct))
+            if (!await _db.FamilyMembers.AnyAsync(m => m.FamilyId == familyId && m.PersonId == personId, ct))
+                await _families.AddMemberAsync(familyId, personId, ct);
+        return null;
+    }
 }

@@ -47,7 +47,7 @@ namespace CustomerPortal.Pages.Admin.Proposals
             // Only pending proposals from the viewer's visible set are listed, optionally narrowed
             // to one customer.
             var queued = await proposals.Visible(viewer).AsNoTracking().Include(p => p.Customer)
-                .Where(p => p.Status == (int)ProposalStatus.Pending
+                .Where(p => p.Status == ProposalStatus.Pending
                             && (CustomerId == null || p.CustomerId == CustomerId))
                 .ToListAsync();
 
