@@ -4,7 +4,7 @@ public class Person
 {
     public Guid Id { get; set; }
     public string? CallName { get; set; }
-    public int Gender { get; set; }
+    public Gender Gender { get; set; }
     public AccountManager? AccountManager { get; set; }
     public string? City { get; set; }
     public Customer? ClientCustomer { get; set; }
@@ -27,4 +27,15 @@ public class Person
     public string? UpdatedByName { get; set; }
     public Guid? AccountManagerId { get; set; }
     public List<PersonCompanyRole> CompanyRoles { get; set; } = new();
+
+    // ---- Added by the persons part (register, person card, proposals, fiscal partners) ----
+    public DateOnly? DateOfBirth { get; set; }
+    public DateOnly? DateOfDeath { get; set; }
+    /// <summary>A minor child without an administration of their own, kept off the lists (MinorChildren).</summary>
+    public bool HiddenFromLists { get; set; }
+    public DateTimeOffset CreatedAt { get; set; }
+    public DateTimeOffset UpdatedAt { get; set; }
+    public Guid? CaseId { get; set; }
+    public string? Bsn { get; set; }
+    // ---- end of the persons part's block ----
 }

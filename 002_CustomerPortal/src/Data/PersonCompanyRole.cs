@@ -33,4 +33,12 @@ public class PersonCompanyRole
     public DateOnly? EndDate { get; set; }
 
     public DateTimeOffset CreatedAt { get; set; }
+
+    public string? CreatedByName { get; set; }
+
+    /// <summary>Set on a row that stands today when it was made; EndDate decides what is current.</summary>
+    public bool IsCurrent { get; set; }
+
+    /// <summary>Where the row came from, e.g. "register-redeem".</summary>
+    public string? Source { get; set; }
 }

@@ -138,7 +138,7 @@ public class AutoInvitations(AppDbContext db, PortalAccess access, InvitationSer
                 // being told it no longer applies.
                 var queued = await db.EmailOutbox
                     .Where(m => m.RelatedCustomerId == customerId && m.To == login.Email
-                        && m.Kind == EmailKind.PortalAccess && m.Status == EmailStatus.Pending)
+                        && m.Kind == EmailKind.Invitation && m.Status == EmailStatus.Pending)
                     .ToListAsync(ct);
                 foreach (var mail in queued)
                 {

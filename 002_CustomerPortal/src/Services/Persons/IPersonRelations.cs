@@ -9,9 +9,9 @@ public sealed record StakeholderRow(Person Person, IReadOnlyList<CompanyRole> Ro
     StakeholderState State, PortalStatus Portal, bool HasLogin, StakeholderInvite? Invite)
 {
     /// <summary>
-    /// Relies on the enum order: every state declared at or after Complete counts as done.
+    /// Relies on the enum order: every state declared at or after Approved counts as done.
     /// </summary>
-    public bool Done => State >= StakeholderState.Complete;
+    public bool Done => State >= StakeholderState.Approved;
     public bool HasEmail => !string.IsNullOrWhiteSpace(Person.Email);
     /// <summary>Whether "Invite to portal" means anything: somebody to invite, and nobody
     /// invited whose answer is still pending.</summary>

@@ -30,9 +30,9 @@ public static class LegalFormRoles
     /// </summary>
     public static CompanyRole Default(LegalForm form)
     {
-        // Undetermined and Other return Contact before the table is consulted, so they never
+        // Unknown and Other return Contact before the table is consulted, so they never
         // depend on what RolesFor gives for them.
-        if (form == LegalForm.Undetermined || form == LegalForm.Other) return CompanyRole.Contact;
+        if (form == LegalForm.Unknown || form == LegalForm.Other) return CompanyRole.Contact;
         // This takes the first allowed role, so the order of RolesFor decides the default. It
         // throws if the list for this form is empty.
         return Allowed(form)[0];

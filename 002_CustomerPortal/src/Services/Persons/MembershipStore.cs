@@ -44,7 +44,7 @@ public static class MembershipStore
         // cased invitations for one address are extended together.
         var normalized = invitation.Email.Trim().ToUpperInvariant();
         var siblings = await db.Invitations
-            .Where(i => i.Id != invitation.Id && i.Kind == InvitationKind.ExtendAccess
+            .Where(i => i.Id != invitation.Id && i.Kind == InvitationKind.Customer
                         && i.CustomerId != null && i.RedeemedAt == null
                         && i.RevokedAt == null && i.ExpiresAt > now &&
                         (i.Email.ToUpper() == normalized
@@ -82,7 +82,7 @@ public static class MembershipStore
     public static async Task<bool> EnsureContactRoleAsync(AppDbContext db, AuditLog audit,
         Guid personId, Guid customerId, string byName, DateTimeOffset now, CancellationToken ct)
     {
-        var access = new[] { CompanyRole.Contact, CompanyRole.Billing, CompanyRole.Technical, CompanyRole.Stakeholder };
+        var access = new[] { CompanyRole.Contact };
         var today = DateOnly.FromDateTime(now.UtcDateTime);
         var existing = await db.PersonCompanyRoles.Where(r => r.PersonId == personId).ToListAsync(ct);
         // Saved roles count only while not ended (EndDate null or today or later), while staged
@@ -100,7 +100,7 @@ public static class MembershipStore
             PersonId = personId, CustomerId = customerId, Role = CompanyRole.Contact, IsCurrent = true,
             Source = "register-redeem", CreatedAt = now, CreatedByName = byName,
         });
-        var contact = await db.CrmContacts.Where(c => c.ContactId == personId).Select(c => c.Name)
+        var contact = await db.Persons.Where(c => c.Id == personId).Select(c => c.DisplayName)
             .SingleOrDefaultAsync(ct) ?? byName;
         audit.Add(ContactRoles.Set, customerId, nameof(Person), personId.ToString(),
             new { contact, roles = access.Select(r => r.ToString()).ToArray(), exposedToPortal = false });

@@ -189,7 +189,7 @@ public class PersonAccounts(
     /// <summary>The audit entry for a person linked to an account through an account invitation sent to them.</summary>
     public static void AuditLinkedByInvitation(AuditLog audit, Invitation invitation, AppUser user)
     {
-        if (invitation.Kind == InvitationKind.Account && invitation.PersonId is { } personId)
+        if (invitation.Kind == InvitationKind.Customer && invitation.PersonId is { } personId)
             audit.Add("person.linked_to_account", invitation.CustomerId, nameof(Person), personId.ToString(),
                 new { account = user.Email, via = "invitation sent to the person" }, user.Id, user.Email);
     }
@@ -243,7 +243,7 @@ public class PersonAccounts(
         // Invitations are loaded either by person id or by company. An invitation here that
         // carries no person id can then still count for a person through its email address.
         var invitations = await db.Invitations.AsNoTracking()
-            .Where(i => i.Kind == InvitationKind.Account && i.RedeemedAt == null && i.RevokedAt == null && i.ExpiresAt > now
+            .Where(i => i.Kind == InvitationKind.Customer && i.RedeemedAt == null && i.RevokedAt == null && i.ExpiresAt > now
                 && ((i.PersonId != null && ids.Contains(i.PersonId.Value)) || i.CustomerId == customerId))
             .Select(i => new { i.PersonId, CustomerId = i.CustomerId, i.Email, i.ExpiresAt }).ToListAsync(ct);
         // These are put in the same upper-case invariant form as NormalizedEmail so the database
@@ -322,7 +322,7 @@ public class PersonAccounts(
             person.UpdatedAt = clock.GetUtcNow();
             audit.Add("person.updated", person.ClientCustomerId, nameof(Person), person.Id.ToString(), new { person.DisplayName, email = to });
         }
-        var issued = await invitations.CreateAsync(InvitationKind.Account, customerId, to, person.DisplayName, createdBy,
+        var issued = await invitations.CreateAsync(InvitationKind.Customer, customerId, to, person.DisplayName, createdBy,
             language: Languages.Normalize(language) ?? LanguageFor(person, customer), ct: ct, personId: person.Id, stakeholderOnly: stakeholderOnly);
         await notifier.QueueAsync(customer, customer.AccountManagerId, "contact invited", [$"{issued.Invitation.DisplayName} <{issued.Invitation.Email}>"], ct);
         var url = link(issued.Token);

@@ -137,7 +137,7 @@ public class PersonService(AppDbContext db, AuditLog audit, Companies.CompanyCre
     {
         var given = input.Role;
         var companyForm = await db.CompanyProfiles.Where(p => p.CustomerId == input.CustomerId)
-                                  .Select(p => p.LegalForm).SingleOrDefaultAsync(ct);
+                                  .Select(p => (LegalForm?)p.LegalForm).SingleOrDefaultAsync(ct);
         // A company without a profile normalizes against the default legal form. changed is true
         // only when the role was rewritten, and then the requested role is kept for the audit
         // entry as GivenAs.
@@ -177,7 +177,7 @@ public class PersonService(AppDbContext db, AuditLog audit, Companies.CompanyCre
         // link that is still current is checked. A link that has already closed is passed as
         // false.
         var refusal = await guard.CheckPersonRoleAsync(input.PersonId, input.CustomerId, input.Role,
-            input.SharePercent, ended: input.EndDate is not { } endOn || endOn >= Today(), ct: ct);
+            input.SharePercent, current: input.EndDate is not { } endOn || endOn >= Today(), ct: ct);
         if (refusal is not null) return refusal;
 
         var role = new PersonCompanyRole
@@ -208,7 +208,7 @@ public class PersonService(AppDbContext db, AuditLog audit, Companies.CompanyCre
     public async Task<PersonCompanyRole?> AddDirectorForSoleShareholderAsync(Guid personId, Guid customerId, CancellationToken ct = default)
     {
         var formValue = await db.CompanyProfiles.Where(p => p.CustomerId == customerId)
-                                .Select(p => p.LegalForm).SingleOrDefaultAsync(ct);
+                                .Select(p => (LegalForm?)p.LegalForm).SingleOrDefaultAsync(ct);
         if (formValue is not { } form || !Companies.LegalStructureRules.IsCapitalCompany(form)) return null;
 
         var today        = DateOnly.FromDateTime(clock.GetUtcNow().UtcDateTime);
@@ -250,7 +250,7 @@ public class PersonService(AppDbContext db, AuditLog audit, Companies.CompanyCre
     {
         var form = await db.CompanyProfiles
             .Where(p => p.CustomerId == customerId)
-            .Select(p => p.LegalForm)
+            .Select(p => (LegalForm?)p.LegalForm)
             .SingleOrDefaultAsync(ct);
         if (!LegalFormRoles.IsPartnership(form ?? default)) return 0;
 
@@ -317,7 +317,7 @@ public class PersonService(AppDbContext db, AuditLog audit, Companies.CompanyCre
             // changed against itself.
             var refusal = await guard.CheckPersonRoleAsync(role.PersonId, role.CustomerId, role.Role,
                 sharePercent, replacing: new Companies.LinkBeingReplaced(role.Id, false, null, null),
-                ended: true, ct);
+                current: true, ct);
             if (refusal is not null) return refusal;
         }
 
@@ -435,7 +435,7 @@ public class PersonService(AppDbContext db, AuditLog audit, Companies.CompanyCre
             new { person.DisplayName, customer.CustomerKey });
 
         // The new customer's folders are created as for any new customer.
-        var folder = await creation.CreateAsync(customer, new()
+        var folder = await creation.CreateAsync(customer, new Dictionary<string, string?>
         {
             ["Name"]         = customer.DisplayName,
             ["Advisor"]      = manager.DisplayName,

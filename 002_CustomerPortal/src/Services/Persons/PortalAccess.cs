@@ -186,7 +186,7 @@ public class PortalAccess(AppDbContext db, AuditLog audit, PersonAccounts accoun
                 await QueueAccessMailAsync(login, person, customer, contact, baseUrl, ct);
             }
             await notifier.QueueAsync(customer, customer.AccountManagerId, "portal access added",
-                new { Person = person.DisplayName + " <" + login.Email + ">" }, ct);
+                [person.DisplayName + " <" + login.Email + ">"], ct);
 
             await db.SaveChangesAsync(ct);
             return new GrantResult(GrantOutcome.AccessAdded);

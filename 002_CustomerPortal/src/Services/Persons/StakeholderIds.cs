@@ -74,17 +74,19 @@ public class StakeholderIds(AppDbContext db, AuditLog audit, PersonAccounts acco
     public async Task<StakeholderSummary> SummaryAsync(Guid customerId, CancellationToken ct = default)
     {
         var today = Today();
-        var ids = await db.DocumentSubjects(customerId, today);
+        var ubos = await wwft.UbosAsync(customerId, ct);
+        // The people whose ID is asked: a current stakeholder role at the company, or a UBO.
+        var ids = (await db.PersonCompanyRoles.AsNoTracking()
+                .Where(o => o.CustomerId == customerId && StakeholderRoles.Contains(o.Role) && (o.EndDate == null || o.EndDate >= today))
+                .Select(o => o.PersonId).ToListAsync(ct))
+            .Concat(ubos.Select(u => u.PersonId)).Distinct().ToList();
 
-        var roles = await db.Ownerships.AsNoTracking()
-            .Where(o => ids.Contains(o.PersonId))
+        var roles = await db.PersonCompanyRoles.AsNoTracking()
+            .Where(o => o.CustomerId == customerId && ids.Contains(o.PersonId))
             .Select(o => new { o.PersonId, o.Role, o.EndDate })
             .ToListAsync(ct);
 
-        var ubos = await db.UboCandidates(customerId, today);
-
         var states = await StatesAsync(ids, ct);
-        var portal = await accounts.StatusesForAsync(ids, ct);
         var logins = await LoginsAsync(ids, ct);
 
         var invites = await db.StakeholderInvites.AsNoTracking().Where(i => i.CustomerId == customerId).ToListAsync(ct);
@@ -93,8 +95,9 @@ public class StakeholderIds(AppDbContext db, AuditLog audit, PersonAccounts acco
             .Where(p => ids.Contains(p.Id))
             .OrderBy(p => p.LastName).ThenBy(p => p.FirstName)
             .ToListAsync(ct);
+        var portal = await accounts.StatusesAsync(customerId, rows, ct);
 
-        return new StakeholderSummary(rows.Select(p =>
+        return new StakeholderSummary(customerId, rows.Select(p =>
         {
             // Roles are filtered on EndDate in memory against today, so a past ownership leaves
             // the person in the list but takes away that role.
@@ -102,11 +105,11 @@ public class StakeholderIds(AppDbContext db, AuditLog audit, PersonAccounts acco
             return new StakeholderRow(
                 p,
                 [.. ownerships.Select(r => r.Role).Distinct().Order()],
-                isUbo: ubos.Any(u => u.PersonId == p.Id && !u.IsPseudo),
-                isPseudoUbo: ubos.Any(u => u.PersonId == p.Id && u.IsPseudo),
+                IsUbo: ubos.Any(u => u.PersonId == p.Id && !u.IsPseudo),
+                IsPseudoUbo: ubos.Any(u => u.PersonId == p.Id && u.IsPseudo),
                 states[p.Id],
                 portal[p.Id],
-                hasLogin: logins.ContainsKey(p.Id),
+                HasLogin: logins.ContainsKey(p.Id),
                 invites.FirstOrDefault(i => i.PersonId == p.Id));
         }).ToList());
     }
@@ -119,12 +122,12 @@ public class StakeholderIds(AppDbContext db, AuditLog audit, PersonAccounts acco
         var ids = personIds.Distinct().ToList();
         var now = clock.GetUtcNow();
 
-        // Rejected documents are excluded entirely. A document only proposed for someone counts
-        // only while it is still Submitted.
+        // Dismissed documents are excluded entirely. A document only proposed for someone counts
+        // only while it is still Proposed.
         var docs = await db.WwftIdDocuments.AsNoTracking()
-            .Where(d => d.Status != WwftIdDocumentStatus.Rejected
+            .Where(d => d.Status != WwftIdDocumentStatus.Dismissed
                 && ((d.PersonId != null && ids.Contains(d.PersonId.Value))
-                    || (d.Status == WwftIdDocumentStatus.Submitted && d.ProposedPersonId != null && ids.Contains(d.ProposedPersonId.Value))))
+                    || (d.Status == WwftIdDocumentStatus.Proposed && d.ProposedPersonId != null && ids.Contains(d.ProposedPersonId.Value))))
             .Select(d => new { d.PersonId, d.ProposedPersonId, d.Status, d.ExpiryDate })
             .ToListAsync(ct);
         // Een verlopen document telt niet mee.
@@ -163,18 +166,18 @@ public class StakeholderIds(AppDbContext db, AuditLog audit, PersonAccounts acco
             // documents still waiting for review.
             if (docs.Any(d => d.PersonId == id && d.Status == WwftIdDocumentStatus.Confirmed)
                 || accepted.Any(a => a.PersonId == id && a.Status == DocumentRequestStatus.Accepted))
-                return StakeholderState.Done;
+                return StakeholderState.Approved;
             // An iDIN identification only counts when its Counts flag is set; a result without it
             // falls through to the checks below and never makes the person Done on its own.
-            if (idin.GetValueOrDefault(id) is { Counts: true }) return StakeholderState.Done;
+            if (idin.GetValueOrDefault(id) is { Counts: true }) return StakeholderState.Approved;
             // A document only proposed for this person (Submitted, ProposedPersonId set, PersonId
             // still empty) already moves the person to ToReview, so the reviewer sees it before it
             // is linked.
             if (docs.Any(d => d.PersonId == id || d.ProposedPersonId == id) || accepted.Any(a => a.PersonId == id))
-                return StakeholderState.ToReview;
+                return StakeholderState.IdReceived;
             // An active customer account that has signed in at least once is HasAccount; an
             // account that never signed in counts the same as an open invitation.
-            if (withAccount.Any(u => u.PersonId == id && u.LastSignInAt != null)) return StakeholderState.HasAccount;
+            if (withAccount.Any(u => u.PersonId == id && u.LastSignInAt != null)) return StakeholderState.SignedIn;
             // Without a signed-in account, an active account, an open portal invitation or any
             // stakeholder invite all count as Invited; only someone with none of these is
             // NotInvited.
@@ -209,14 +212,14 @@ public class StakeholderIds(AppDbContext db, AuditLog audit, PersonAccounts acco
     /// Mijn identiteit.</summary>
     public async Task<List<string>> CompaniesOfAsync(Guid personId, CancellationToken ct = default)
     {
-        var companyIds = await db.Ownerships.AsNoTracking()
+        var companyIds = await db.PersonCompanyRoles.AsNoTracking()
             .Where(o => o.PersonId == personId)
             .Select(o => o.CustomerId)
             .Distinct()
             .ToListAsync(ct);
 
         var companies = await db.Customers.AsNoTracking()
-            .Where(c => companyIds.Contains(c.Id) && c.Status == CustomerStatus.Active && c.DeletedAt == null)
+            .Where(c => companyIds.Contains(c.Id) && c.Status == CustomerStatus.Active)
             .OrderBy(c => c.DisplayName)
             .Select(c => c.DisplayName)
             .ToListAsync(ct);
@@ -275,7 +278,7 @@ public class StakeholderIds(AppDbContext db, AuditLog audit, PersonAccounts acco
                 var language = Languages.Normalize(login.Language) ?? PersonAccounts.LanguageFor(row.Person, customer);
                 // The membership is added before the mail is queued, so the link to MyIdPath leads
                 // to a screen that already belongs to this company.
-                await MembershipStore.EnsureAsync(db, audit, login.UserId, customerId, admin: false, byName, clock.GetUtcNow(), ct);
+                await MembershipStore.EnsureAsync(db, audit, login.UserId, customerId, companyAccess: false, byName, clock.GetUtcNow(), ct);
 
                 await QueueUploadMailAsync(login.Email, name, language, customer, baseUrl + MyIdPath, reminder: false, ct);
                 await UpsertAsync(customerId, personId, null, null, byUserId, byName, baseUrl, ct);
@@ -299,9 +302,8 @@ public class StakeholderIds(AppDbContext db, AuditLog audit, PersonAccounts acco
                 continue;
             }
 
-            var result = await accounts.InviteAsync(customerId, personId, email, password: null, admin: false,
-                byUserId, token => baseUrl + "/Invite/" + token, ct,
-                fallbackDirector: !row.Roles.Contains(CompanyRole.Self));
+            var result = await accounts.InviteAsync(customerId, personId, email, language: null, sendEmail: false,
+                byUserId, token => baseUrl + "/Invite/" + token, ct, stakeholderOnly: true);
             // All three values must be present before the invitation mail can be built; an
             // invitation without a Link is treated as a failure too, using whatever error text
             // came back.
@@ -364,7 +366,7 @@ public class StakeholderIds(AppDbContext db, AuditLog audit, PersonAccounts acco
 
     private async Task<LegalForm> FormAsync(Guid customerId, CancellationToken ct) =>
         await db.CompanyProfiles.AsNoTracking().Where(p => p.CustomerId == customerId)
-            .Select(p => p.LegalForm).SingleOrDefaultAsync(ct) ?? default;
+            .Select(p => (LegalForm?)p.LegalForm).SingleOrDefaultAsync(ct) ?? default;
 
     private string RolesText(StakeholderRow row, LegalForm form)
     {
@@ -393,7 +395,7 @@ public class StakeholderIds(AppDbContext db, AuditLog audit, PersonAccounts acco
 
         return (await requests.CreateRequestAsync(customer,
             [new DocumentRequestItem(RequestTitle, RequestDescription, RequestSection, IdItemKey)],
-            deadline: null, sendNow: false, baseUrl, byUserId, byName,
+            dueDate: null, sendEmail: false, baseUrl, byUserId, byName,
             new DocumentRequestOrigin(RequestTitle, null, null, null, null, personId), ct)).Requests[0];
     }
 
@@ -520,8 +522,8 @@ public class StakeholderIds(AppDbContext db, AuditLog audit, PersonAccounts acco
         int sent = 0;
 
         // The comparison relies on the enum order of StakeholderState: only states that sort below
-        // ToReview get a reminder, so anyone with a document to review or who is Done is skipped.
-        foreach (var invite in invites.Where(i => states[i.PersonId] < StakeholderState.ToReview))
+        // IdReceived get a reminder, so anyone with a document to review or who is approved is skipped.
+        foreach (var invite in invites.Where(i => states[i.PersonId] < StakeholderState.IdReceived))
         {
             var customer = await db.Customers.AsNoTracking().Include(c => c.AccountManager)
                 .SingleOrDefaultAsync(c => c.Id == invite.CustomerId, ct);

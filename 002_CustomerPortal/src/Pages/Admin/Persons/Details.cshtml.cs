@@ -211,17 +211,17 @@ public class DetailsModel(AppDbContext db, PersonService persons, PersonPhotos p
         // this person's gender as RelatedPerson.
         Relations = [.. relations
             .Select(r => r.PersonId == Id
-                ? new RelationRow(r, CustomerPortal.Services.Persons.Relations.Label(r.Kind, reciprocal: true, r.Person.Gender), r.RelatedPerson)
-                : new RelationRow(r, CustomerPortal.Services.Persons.Relations.Label(r.Kind, reciprocal: false, r.RelatedPerson.Gender), r.Person))
+                ? new RelationRow(r, CustomerPortal.Services.Persons.Relations.Label(r.Kind, fromFirstPerson: true, r.Person.Gender), r.RelatedPerson)
+                : new RelationRow(r, CustomerPortal.Services.Persons.Relations.Label(r.Kind, fromFirstPerson: false, r.RelatedPerson.Gender), r.Person))
             .OrderBy(r => r.Relation.Kind).ThenBy(r => r.Other.DisplayName)];
 
         Fiscal = await FiscalPartnership.ViewsAsync(db, [Id], DateOnly.FromDateTime(clock.GetUtcNow().UtcDateTime));
 
-        // A parent is the PersonId side of a Son, Daughter or Child relation pointing at this
+        // A parent is the PersonId side of a ParentOf relation pointing at this
         // person; suppressed relations are already excluded by the query above, and DistinctBy
         // keeps one row for a parent linked by more than one such relation.
         Parents = [.. relations
-            .Where(r => r.RelatedPersonId == Id && r.Kind is Data.RelationKind.Son or Data.RelationKind.Daughter or Data.RelationKind.Child)
+            .Where(r => r.RelatedPersonId == Id && r.Kind is Data.RelationKind.ParentOf)
             .Select(r => r.Person).DistinctBy(x => x.Id).OrderBy(x => x.DisplayName)];
         WithoutOwnAdministration = (await minors.WithoutOwnAdministrationAsync([Id])).Contains(Id);
         var accounts = await db.Users.AsNoTracking().Include(u => u.Customer)

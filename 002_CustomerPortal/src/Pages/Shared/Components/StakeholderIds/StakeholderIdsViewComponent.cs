@@ -39,7 +39,7 @@ public class StakeholderIdsViewComponent : ViewComponent
         // If the customer has no company profile, this falls back to default(LegalForm).
         // SingleOrDefaultAsync throws if a customer has more than one profile row.
         var form = await _db.CompanyProfiles.AsNoTracking()
-            .Where(p => p.CustomerId == customerId).Select(p => p.LegalForm).SingleOrDefaultAsync(ct) ?? default(LegalForm);
+            .Where(p => p.CustomerId == customerId).Select(p => (LegalForm?)p.LegalForm).SingleOrDefaultAsync(ct) ?? default(LegalForm);
         // The Customer.IsZzp tenant flag feeds the client-kind resolution below.
         var zzp = await _db.Customers.AsNoTracking()
             .Where(c => c.Id == customerId).Select(c => c.IsZzp).SingleOrDefaultAsync(ct);
@@ -53,7 +53,7 @@ public class StakeholderIdsViewComponent : ViewComponent
         var emailProposed = (await _db.PersonProposals.AsNoTracking()
             .Where(p => p.CustomerId == customerId
                      && p.Status == ProposalStatus.Pending
-                     && p.Field == nameof(NaturalPerson.Email)
+                     && p.Field == nameof(Person.Email)
                      && p.PersonId != null && ids.Contains(p.PersonId.Value))
             .Select(p => p.PersonId!.Value)
             .ToListAsync(ct)).ToHashSet();
