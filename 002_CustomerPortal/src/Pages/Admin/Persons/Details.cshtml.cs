@@ -181,7 +181,7 @@ public class DetailsModel(AppDbContext db, PersonService persons, PersonPhotos p
         // A viewer who neither sees all requests nor has an account manager id gets no rows, and
         // the query is not run at all.
         var requestRows = requestViewer.SeesAll || requestViewer.AccountManagerId is not null
-            ? await DocumentRequestRows.LoadAsync(db, documentRequests.Visible(requestViewer).Where(r => r.PersonId == (Guid?) Id))
+            ? await DocumentRequestRows.LoadAsync(db, documentRequests.Visible(requestViewer).Where(r => r.PersonId == (Guid?) Id), 300)
             : new List<DocumentRequestRow>();
         // Null rather than an empty list when there are no rows, matching the DocumentRequests
         // summary.
