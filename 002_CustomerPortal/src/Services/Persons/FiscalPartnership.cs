@@ -295,7 +295,7 @@ public static class FiscalPartnership
     /// <param name="ct">Afbreken.</param>
     /// <returns>De relaties en hun personen.</returns>
     public static async Task<(List<PersonRelation> Relations, Dictionary<Guid, Person> Persons)> LoadAsync(
-        AppDbContext db, IEnumerable<Guid> personIds, bool tracking, CancellationToken ct)
+        AppDbContext db, IEnumerable<Guid> personIds, bool tracking = false, CancellationToken ct = default)
     {
         // Duplicate ids are removed. An empty list finds no relations and only the persons of
         // those relations.

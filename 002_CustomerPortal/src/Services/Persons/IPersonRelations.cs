@@ -23,6 +23,9 @@ public sealed record StakeholderRow(Person Person, IReadOnlyList<CompanyRole> Ro
 /// </summary>
 public sealed record StakeholderSummary(Guid CustomerId, IReadOnlyList<StakeholderRow> Rows)
 {
+    /// <summary>An empty panel, before anything is loaded.</summary>
+    public StakeholderSummary() : this(Guid.Empty, []) { }
+
     public int Total => Rows.Count;
     public int Received => Rows.Count(r => r.Done);
     /// <summary>

@@ -9,8 +9,8 @@ public sealed record RoleInput(
 	Guid PersonId,
 	Guid CustomerId,
 	CompanyRole Role,
-	decimal? SharePercent,
-	bool IsUbo,
+	decimal? SharePercent = null,
+	bool IsUbo = false,
 	string? Title = null,
 	DateOnly? StartDate = null,
 	DateOnly? EndDate = null);
