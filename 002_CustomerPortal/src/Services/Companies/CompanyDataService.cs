@@ -10,6 +10,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
 using Microsoft.EntityFrameworkCore;
+using CompanyFieldKeys = CustomerPortal.Services.Companies.CompanyFields;
 
 namespace CustomerPortal.Services.Companies;
 

@@ -1,5 +1,4 @@
 using CustomerPortal.Data;
-using CustomerPortal.Models;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;
 
@@ -16,37 +15,37 @@ public partial class StructureEditor
     /// </summary>
     public async Task<Outcome> UnlinkPersonAsync(Guid personId, Guid companyId, Guid anchorId, CancellationToken ct = default)
     {
-        var person = await db.Persons.AsNoTracking().Where(p => p.Id == personId).Select(p => p.DisplayName)
+        var person = await Db.Persons.AsNoTracking().Where(p => p.Id == personId).Select(p => p.DisplayName)
             .SingleOrDefaultAsync(ct);
-        var company = await db.Customers.AsNoTracking().Where(c => c.Id == companyId).Select(c => c.DisplayName)
+        var company = await Db.Customers.AsNoTracking().Where(c => c.Id == companyId).Select(c => c.DisplayName)
             .SingleOrDefaultAsync(ct);
         var graph = await LoadAsync(anchorId, ct);
         // A missing person, company, or company absent from the anchor's structure all give the
         // same "no longer linked" error.
         if (person == null || company == null || graph?.Find(StructureKeys.Company(companyId)) == null)
-            return Outcome.Error(loc["This person is no longer linked to this company."]);
+            return Outcome.Error(L["This person is no longer linked to this company."]);
 
-        var roles = await db.PersonCompanyRoles.AsNoTracking()
+        var roles = await Db.PersonCompanyRoles.AsNoTracking()
             .Where(r => r.PersonId == personId && r.CustomerId == companyId)
             .Select(r => new { r.Id, r.Role, r.SharePercent })
             .ToListAsync(ct);
         // No remaining roles means an earlier unlink already ran, so the same error is returned.
         if (roles.Count == 0)
-            return Outcome.Error(loc["This person is no longer linked to this company."]);
+            return Outcome.Error(L["This person is no longer linked to this company."]);
         foreach (var r in roles)
-            await people.RemoveRoleAsync(r.Id, ct);
+            await Persons.RemoveRoleAsync(r.Id, ct);
         // The role names and shares are captured before SaveChangesAsync, so the audit entry keeps
         // what was removed.
-        audit.Add("group.person_unlinked", companyId, "Customer", companyId.ToString(),
+        Log.Add("group.person_unlinked", companyId, "Customer", companyId.ToString(),
             new { CompanyName = company, PersonName = person, PersonId = personId,
                 Roles = roles.Select(r => new { Role = r.Role.ToString(), Share = Plain(r.SharePercent) }).ToList() });
-        await db.SaveChangesAsync(ct);
-        return new Outcome(true, loc["{0} is no longer linked to {1}. The person and their other links stay.", person, company]);
+        await Db.SaveChangesAsync(ct);
+        return new Outcome(true, L["{0} is no longer linked to {1}. The person and their other links stay.", person, company]);
     }
 
     /// <summary>True when giving <paramref name="holderId"/> its stake in <paramref name="companyId"/>
     /// would close a cycle.</summary>
-    private static async Task<bool> WouldLoopAsync(Guid holderId, Guid companyId, AppDbContext db, CancellationToken ct)
+    public static async Task<bool> WouldLoopAsync(Guid holderId, Guid companyId, AppDbContext db, CancellationToken ct)
     {
         // A company holding a stake in itself is a loop of length one, answered before any query
         // runs.

@@ -31,11 +31,11 @@ public partial class StructureEditor
                                         && !l.To.StartsWith("d:", StringComparison.Ordinal)).ToList();
         draft.Links = draft.Links.Except(ready).ToList();
 		anchor.StructureDraft = draft.Write();
-		adbb.Add("group.box_filled", anchor.Id, "Customer", anchor.Id.ToString(),
+		Log.Add("group.box_filled", anchor.Id, "Customer", anchor.Id.ToString(),
 			new { structurename = anchor.DisplayName, Label = box.Label, Key = realKey });
 		// The trimmed draft is saved before the links are created. If a link later fails, it has
 		// already left the draft and shows up only in the returned problem text.
-		await adba.SaveChangesAsync(ct);
+		await Db.SaveChangesAsync(ct);
 
 		var problems = new List<string>();
 		foreach (var line in ready)
@@ -56,16 +56,16 @@ public partial class StructureEditor
 		// Auto. A kind that was set explicitly is left alone.
 		if (box.Kind == StructureKind.Stak && StructureKeys.Parse(realKey) is ('c', var id, _))
 		{
-			var stak = await adba.Customers.SingleOrDefaultAsync(
+			var stak = await Db.Customers.SingleOrDefaultAsync(
 				c => c.Id == id && c.StructureKind == StructureKind.Auto, ct);
 			if (stak != null)
-				await adbc.SetKindAsync(stak.Id, StructureKind.Stak, ct);
+				await Groups.SetKindAsync(stak.Id, StructureKind.Stak, ct);
 		}
 		// Link failures do not undo the fill. The outcome then reports failure together with every
 		// collected message.
 		return problems.Count == 0
-			? new Outcome(true, adbh["Box filled."])
-			: new Outcome(false, adbh["Box filled, but not every line could be saved: {0}", string.Join(" ", problems)]);
+			? new Outcome(true, L["Box filled."])
+			: new Outcome(false, L["Box filled, but not every line could be saved: {0}", string.Join(" ", problems)]);
 	}
 
 	public async Task<Outcome> SetPercentAsync(
@@ -73,64 +73,64 @@ public partial class StructureEditor
 	{
 		var edge = await EdgeAsync(anchorId, edgeRef, ct);
 		if (edge == null)
-			return Outcome.Error(adbh["This line no longer exists."]);
+			return Outcome.Error(L["This line no longer exists."]);
 		if (!StructureRoles.HasPercent(edge.Role))
-			return Outcome.Error(adbh["This role has no percentage."]);
+			return Outcome.Error(L["This role has no percentage."]);
 
 		switch (edge.Source)
 		{
 			case EdgeSource.Parent:
 				// For a parent link the record id is moved under the same parent with the new
 				// percentage. The parent id comes from the From key.
-				var move = await adbc.MoveAsync(edge.RecordId,
+				var move = await Groups.MoveAsync(edge.RecordId,
 					StructureKeys.Parse(edge.From)!.Value.id, percent, ct);
 				return move.Ok ? new Outcome(true, move.Message) : Outcome.Error(move.Message);
 
 			case EdgeSource.Certificate:
-				var error = await adbc.SetCertificateHolderAsync(
+				var error = await Groups.SetCertificateHolderAsync(
 					StructureKeys.Parse(edge.To)!.Value.id, StructureKeys.Parse(edge.From)!.Value.id, percent, ct);
-				return error != null ? Outcome.Error(adbh[error]) : new Outcome(true, adbh["Saved."]);
+				return error != null ? Outcome.Error(L[error]) : new Outcome(true, L["Saved."]);
 
 			case EdgeSource.PersonRole:
-				var row = await adba.PersonCompanyRoles.AsNoTracking().SingleAsync(r => r.Id == edge.RecordId, ct);
-				var rerror = await adbd.UpdateRoleAsync(row.Id, percent, row.IsUbo, row.Title,
+				var row = await Db.PersonCompanyRoles.AsNoTracking().SingleAsync(r => r.Id == edge.RecordId, ct);
+				var rerror = await Persons.UpdateRoleAsync(row.Id, percent, row.IsUbo, row.Title,
 					row.StartDate, row.EndDate, ct);
-				return rerror != null ? Outcome.Error(rerror) : new Outcome(true, adbh["Saved."]);
+				return rerror != null ? Outcome.Error(rerror) : new Outcome(true, L["Saved."]);
 
 			case EdgeSource.Relation:
-				var relation = await adba.CompanyRelations.Include(r => r.Customer).Include(r => r.Holder)
+				var relation = await Db.CompanyRelations.Include(r => r.Customer).Include(r => r.Holder)
 					.SingleAsync(r => r.Id == edge.RecordId, ct);
 				// The existing relation is passed as the one being replaced, so the check does not
 				// count its old percentage against the new one.
-				var check = await adbi.CheckCompanyLinkAsync(relation.HolderCustomerId,
+				var check = await Guard.CheckCompanyLinkAsync(relation.HolderCustomerId,
 					relation.CustomerId, relation.Role, percent,
 					new LinkBeingReplaced(null, false, relation.Id), ct);
 				if (check != null) return Outcome.Error(check);
 				var was = relation.SharePercent;
 				relation.SharePercent = percent;
 				AuditRelation(relation.Customer, relation.Holder, relation.Role, was, percent, "set");
-				await adba.SaveChangesAsync(ct);
-				return new Outcome(true, adbh["Saved."]);
+				await Db.SaveChangesAsync(ct);
+				return new Outcome(true, L["Saved."]);
 
 			// Draft edges are addressed by their position in the draft's link list. The new
 			// percentage is written straight into the stored draft.
 			case EdgeSource.Draft:
-				var anchor = await adba.Customers.SingleAsync(c => c.Id == anchorId, ct);
+				var anchor = await Db.Customers.SingleAsync(c => c.Id == anchorId, ct);
 				var draft = StructureDraft.Read(anchor.StructureDraft);
 				draft.Links[edge.Index] = draft.Links[edge.Index] with { Percent = percent };
 				anchor.StructureDraft = draft.Write();
-				await adba.SaveChangesAsync(ct);
-				return new Outcome(true, adbh["Saved."]);
+				await Db.SaveChangesAsync(ct);
+				return new Outcome(true, L["Saved."]);
 		}
-		return Outcome.Error(adbh["This role has no percentage."]);
+		return Outcome.Error(L["This role has no percentage."]);
 	}
 
 	public async Task<Outcome> RemoveBoxAsync(Guid anchorId, string boxKey, CancellationToken ct = default)
 	{
-		var anchor = await adba.Customers.SingleOrDefaultAsync(c => c.Id == anchorId, ct);
+		var anchor = await Db.Customers.SingleOrDefaultAsync(c => c.Id == anchorId, ct);
 		// Only placeholder keys can be removed, because real nodes are not boxes.
 		if (anchor == null || StructureKeys.Parse(boxKey) is not ('d', _, var key))
-			return Outcome.Error(adbh["This box no longer exists."]);
+			return Outcome.Error(L["This box no longer exists."]);
 
 		var draft = StructureDraft.Read(anchor.StructureDraft);
 		// Links and the saved layout position are removed together with the box, so no dangling
@@ -142,8 +142,8 @@ public partial class StructureEditor
 		var layout = StructureLayout.Read(anchor.StructureLayout);
 		layout.Positions.Remove(boxKey);
 		anchor.StructureLayout = layout.Write();
-		await adba.SaveChangesAsync(ct);
-		return new Outcome(true, adbh["Box removed."]);
+		await Db.SaveChangesAsync(ct);
+		return new Outcome(true, L["Box removed."]);
 	}
 
 	public async Task<Outcome> NewPersonAsync(
@@ -153,16 +153,16 @@ public partial class StructureEditor
 		// A name must yield a first or last name and be no longer than 200 characters after
 		// trimming.
 		if (first.Length + last.Length == 0 || (name ?? "").Trim().Length > 200)
-			return Outcome.Error(adbh["Fill in the person's name."]);
+			return Outcome.Error(L["Fill in the person's name."]);
 
-		var person = await adbd.CreateAsync(new PersonInput(
+		var person = await Persons.CreateAsync(new PersonInput(
 			null, first, tussen, last,
 			null, null, null, null, null, null, null, null, null, null,
 			null, null, null, null,
 			Gender.Unknown), ct);
 
 		var key = StructureKeys.Person(person.Id);
-		var message = adbh["{0} added.", person.DisplayName].Value;
+		var message = L["{0} added.", person.DisplayName].Value;
 		if (fill != null)
 		{
 			// When fill is given, the new person is linked to it as a shareholder straight away.
@@ -178,9 +178,9 @@ public partial class StructureEditor
 	{
 		var edge = await EdgeAsync(anchorId, edgeRef, ct);
 		if (edge == null || edge.Source == EdgeSource.Draft)
-			return Outcome.Error(adbh["This line no longer exists."]);
+			return Outcome.Error(L["This line no longer exists."]);
 		if (edge.Role == role)
-			return new Outcome(true, adbh["Saved."]);
+			return new Outcome(true, L["Saved."]);
 
 		// Roles are changed by adding the new link before removing the old one. If adding fails,
 		// the old link is still there.
@@ -193,23 +193,23 @@ public partial class StructureEditor
 		var removed = await UnlinkAsync(anchorId, edgeRef, ct);
 		if (StructureKeys.Parse(edge.To) is ('c', var companyId, _))
 		{
-			adbb.Add("group.role_changed", companyId, "Customer", companyId.ToString(),
+			Log.Add("group.role_changed", companyId, "Customer", companyId.ToString(),
 				new { From = edge.From, Before = edge.Role.ToString(), After = role.ToString(), Percent = Plain(edge.Percent) });
-			await adba.SaveChangesAsync(ct);
+			await Db.SaveChangesAsync(ct);
 		}
-		return removed.Ok ? new Outcome(true, adbh["Role changed."]) : removed;
+		return removed.Ok ? new Outcome(true, L["Role changed."]) : removed;
 	}
 
 	public async Task<Outcome> MakeContactAsync(
 		Guid customerId, Guid personId, string email, CancellationToken ct = default)
 	{
-		var person = await adba.Persons.SingleOrDefaultAsync(p => p.Id == personId, ct);
-		var company = await adba.Customers.AsNoTracking()
+		var person = await Db.Persons.SingleOrDefaultAsync(p => p.Id == personId, ct);
+		var company = await Db.Customers.AsNoTracking()
 			.Where(c => c.Id == customerId)
 			.Select(c => c.DisplayName)
 			.SingleOrDefaultAsync(ct);
 		if (person == null || company == null)
-			return Outcome.Error(adbh["This person no longer exists."]);
+			return Outcome.Error(L["This person no longer exists."]);
 
 		var address = (email ?? "").Trim();
 		var added = false;
@@ -218,34 +218,34 @@ public partial class StructureEditor
 		if (string.IsNullOrWhiteSpace(person.Email))
 		{
 			if (address.Length == 0 || address.Length > 320 || !new EmailAddressAttribute().IsValid(address))
-				return Outcome.Error(adbh["Fill in a valid email address."]);
+				return Outcome.Error(L["Fill in a valid email address."]);
 			person.Email = address.ToLowerInvariant();
-			person.UpdatedAt = adbg.GetUtcNow();
-			person.UpdatedByName = adbf.HttpContext?.User.Identity?.Name;
+			person.UpdatedAt = Clock.GetUtcNow();
+			person.UpdatedByName = Http.HttpContext?.User.Identity?.Name;
 			added = true;
-			AccessChanges.NoteEmail(adbf.HttpContext, person.Id);
+			AccessChanges.NoteEmail(Http.HttpContext, person.Id);
 		}
 
 		var today = Today();
 		// A contact role is added only if no role is active today. A role with no end date counts
 		// as active.
-		if (!await adba.PersonCompanyRoles.AnyAsync(
+		if (!await Db.PersonCompanyRoles.AnyAsync(
 			    r => r.PersonId == personId && r.CustomerId == customerId
 			         && r.Role == CompanyRole.Contact
 			         && (r.EndDate == null || r.EndDate >= today), ct))
 		{
 			// The pending email change is saved first, before the role service runs its own work.
-			await adba.SaveChangesAsync(ct);
-			var error = (await adbd.AddRoleWithNoticeAsync(new RoleInput(
+			await Db.SaveChangesAsync(ct);
+			var error = (await Persons.AddRoleWithNoticeAsync(new RoleInput(
 				personId, customerId, CompanyRole.Contact, null, false, null, null, null), ct)).Item1;
 			if (error != null)
 				return Outcome.Error(error);
 		}
 
-		adbb.Add("group.contact_made", customerId, "Customer", customerId.ToString(),
+		Log.Add("group.contact_made", customerId, "Customer", customerId.ToString(),
 			new { Company = company, Person = person.DisplayName, PersonId = person.Id, Email = added ? person.Email : null });
-		await adba.SaveChangesAsync(ct);
-		return new Outcome(true, adbh["{0} is now the contact person of {1}.", person.DisplayName, company]);
+		await Db.SaveChangesAsync(ct);
+		return new Outcome(true, L["{0} is now the contact person of {1}.", person.DisplayName, company]);
 	}
 
 	public static string HoldingName(string prefix, string lastName, string companyName)

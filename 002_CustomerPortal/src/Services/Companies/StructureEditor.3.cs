@@ -15,14 +15,14 @@ public partial class StructureEditor
     /// <param name="asClient">claim the holding at once</param>
     /// <param name="ct">cooperative cancellation</param>
     /// <returns>what was done</returns>
-    public async Task<Outcome> PutAboveCompanyAsync(
+    public async Task<Outcome> CreateHoldingAboveAsync(
         Guid companyId,
+        string? name,
         IReadOnlyCollection<Guid> personIds,
-        string name,
         bool? asClient,
         CancellationToken ct)
     {
-        var company = await _db.Customers
+        var company = await Db.Customers
             .AsNoTracking()
             .Where(c => c.Id == companyId)
             .Select(c => new
@@ -35,24 +35,24 @@ public partial class StructureEditor
             .SingleOrDefaultAsync(ct);
         if (company == null)
         {
-            return Outcome.Error(_loc["This company no longer exists."]);
+            return Outcome.Error(L["This company no longer exists."]);
         }
 
         if (!LegalStructureRules.IsCapitalCompany(company.Form))
         {
-            return Outcome.Error(_loc["Only a BV or NV can have a holding above it."]);
+            return Outcome.Error(L["Only a BV or NV can have a holding above it."]);
         }
 
         if (company.ParentCustomerId != null)
         {
-            return Outcome.Error(_loc["{0} already has a parent company.", company.DisplayName]);
+            return Outcome.Error(L["{0} already has a parent company.", company.DisplayName]);
         }
 
         // Checked after the form and parent checks but before anything is created, so an empty
         // selection leaves no holding behind.
         if (personIds.Count == 0)
         {
-            return Outcome.Error(_loc["Choose who owns the holding."]);
+            return Outcome.Error(L["Choose who owns the holding."]);
         }
 
         var made = await NewCompanyAsync(
@@ -62,12 +62,12 @@ public partial class StructureEditor
         // reported success.
         if (!made.Ok || parsed == null || parsed.Value.Kind != 'c')
         {
-            return made.Ok ? Outcome.Error(_loc["The holding could not be made."]) : made;
+            return made.Ok ? Outcome.Error(L["The holding could not be made."]) : made;
         }
 
         var holdingId = parsed.Value.Id;
         var today = Today();
-        var roles = await _db.PersonCompanyRoles
+        var roles = await Db.PersonCompanyRoles
             .AsNoTracking()
             .Where(r => r.CustomerId == companyId
                 && personIds.Contains(r.PersonId)
@@ -76,7 +76,7 @@ public partial class StructureEditor
             .ToListAsync(ct);
 
         // Other shareholders, or a company above, keep part of the company
-        var shared = await _db.PersonCompanyRoles
+        var shared = await Db.PersonCompanyRoles
             .AsNoTracking()
             .AnyAsync(
                 r => r.CustomerId == companyId
@@ -84,7 +84,7 @@ public partial class StructureEditor
                     && r.Role == CompanyRole.Shareholder
                     && (r.EndDate == null || r.EndDate >= today),
                 ct)
-            || await _db.CompanyRelations
+            || await Db.CompanyRelations
                 .AsNoTracking()
                 .AnyAsync(
                     r => r.CustomerId == companyId && r.Role == CompanyRole.ParentCompany,
@@ -105,7 +105,7 @@ public partial class StructureEditor
         {
             // The old shareholder roles are removed before the holding roles are added and before
             // the move, so the persons' direct shares end here.
-            await _persons.RemoveRoleAsync(roleId, ct);
+            await Persons.RemoveRoleAsync(roleId, ct);
         }
 
         var problems = new List<string>();
@@ -126,7 +126,7 @@ public partial class StructureEditor
                     : null;
             foreach (var role in new[] { CompanyRole.Shareholder, CompanyRole.Director })
             {
-                var done = await _persons.AddRoleWithNoticeAsync(
+                var done = await Persons.AddRoleWithNoticeAsync(
                     new RoleInput(
                         personId,
                         holdingId,
@@ -142,7 +142,7 @@ public partial class StructureEditor
 
         // Later steps report their problems instead of returning early. The holding and the
         // removed roles stay in place, and the call then returns false with all messages joined.
-        var moved = await _groups.MoveAsync(companyId, holdingId, share, ct);
+        var moved = await Groups.MoveAsync(companyId, holdingId, share, ct);
         if (!moved.Ok)
         {
             problems.Add(moved.Message!);
@@ -160,7 +160,7 @@ public partial class StructureEditor
         }
 
         // The company's contacts become contacts of the holding as well
-        var contacts = await _db.PersonCompanyRoles
+        var contacts = await Db.PersonCompanyRoles
             .AsNoTracking()
             .Where(r => r.CustomerId == companyId
                 && r.Role == CompanyRole.Contact
@@ -171,16 +171,16 @@ public partial class StructureEditor
         foreach (var personId in contacts)
         {
             // Results are not checked here, so a failed contact copy never reaches the outcome.
-            await _persons.AddRoleWithNoticeAsync(
+            await Persons.AddRoleWithNoticeAsync(
                 new RoleInput(personId, holdingId, CompanyRole.Contact),
                 ct);
         }
 
-        var holdingName = await _db.Customers.AsNoTracking()
+        var holdingName = await Db.Customers.AsNoTracking()
             .Where(c => c.Id == holdingId)
             .Select(c => c.DisplayName)
             .SingleAsync(ct);
-        _audit.Add(
+        Log.Add(
             "group.holding_above",
             companyId,
             "Customer",
@@ -198,8 +198,8 @@ public partial class StructureEditor
             null);
         // The audit entry is saved with this final save, so it is stored only if the run gets this
         // far.
-        await _db.SaveChangesAsync(ct);
-        var message = _loc["{0} made above {1}: it owns the shares and is director.",
+        await Db.SaveChangesAsync(ct);
+        var message = L["{0} made above {1}: it owns the shares and is director.",
             holdingName,
             company.DisplayName].Value;
         return problems.Count == 0

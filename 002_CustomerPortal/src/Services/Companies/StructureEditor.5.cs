@@ -12,13 +12,13 @@ namespace CustomerPortal.Services.Companies;
 /// </summary>
 public partial class StructureEditor
 {
-  public async Task<StructureGraph> Around(Guid anchorId, CancellationToken ct)
+  public async Task<StructureGraph?> LoadAsync(Guid anchorId, CancellationToken ct = default)
   {
     // Everything at once, and by id rather than by walking a relation table.
     //
     // The cap is still what decides what is drawn: the walk stops at
     // MaxCompanies and says so.
-    var all = await DB.Customers.AsNoTracking()
+    var all = await Db.Customers.AsNoTracking()
       .Select(c => new
       {
         c.Id,
@@ -33,15 +33,14 @@ public partial class StructureEditor
       })
       .ToDictionaryAsync(c => c.Id, ct);
 
-    // An anchor id that is not in the customer set gives a null result, even though the return
-    // type is not marked nullable.
-    if (!all.TryGetValue(anchorId, out var anchor)) return null!;
+    // An anchor id that is not in the customer set gives a null result.
+    if (!all.TryGetValue(anchorId, out var anchor)) return null;
 
-    var relations = await DB.CompanyRelations.AsNoTracking().ToListAsync(ct);
-    var stakes = await DB.CompanyCertificateHoldings.AsNoTracking().ToListAsync(ct);
+    var relations = await Db.CompanyRelations.AsNoTracking().ToListAsync(ct);
+    var stakes = await Db.CompanyCertificateHoldings.AsNoTracking().ToListAsync(ct);
 
     // A shielded customer is drawn with its name and KvK number taken out.
-    var hidden = (await DB.Customers.AsNoTracking().IgnoreQueryFilters()
+    var hidden = (await Db.Customers.AsNoTracking().IgnoreQueryFilters()
         .Where(c => c.IsShielded).Select(c => c.Id).ToListAsync(ct))
       .Where(id => all.ContainsKey(id))
       .ToHashSet();
@@ -102,7 +101,7 @@ public partial class StructureEditor
     var ownedCompanies = all.Values
       .Where(c => c.ParentCustomerId != null)
       .Select(c => c.ParentCustomerId!.Value)
-      .Concat(relations.Where(l => l.Role == CompanyRole.Shareholder).Select(l => l.CustomerId))
+      .Concat(relations.Where(l => l.Role == CompanyRole.Shareholder).Select(l => l.HolderCustomerId))
       .ToHashSet();
 
     var nodes = new List<StructureNode>();
@@ -140,7 +139,7 @@ public partial class StructureEditor
       // This checks only relations left after the shielded filter. Certificate holdings do not
       // count here.
       var owner = parent.HasValue
-                  || relations.Any(l => l.HolderCustomerId == id);
+                  || relations.Any(l => l.CustomerId == id);
 
       nodes.Add(new StructureNode(
         StructureKeys.Company(id), false, false,
@@ -165,13 +164,13 @@ public partial class StructureEditor
     // The posted links that the cap did not cut short.
     edges.AddRange(relations
       .Where(l => inGraph.Contains(l.CustomerId) && inGraph.Contains(l.HolderCustomerId))
-      .Select(l => new StructureEdge(Node(l.CustomerId), Node(l.HolderCustomerId),
-        l.Role, l.SharePercent, EdgeSource.Posted, l.Id, -1)));
+      .Select(l => new StructureEdge(Node(l.HolderCustomerId), Node(l.CustomerId),
+        l.Role, l.SharePercent, EdgeSource.Relation, l.Id, -1)));
 
     edges.AddRange(stakes
       .Where(l => inGraph.Contains(l.StakCustomerId) && inGraph.Contains(l.HolderCustomerId))
-      .Select(l => new StructureEdge(Node(l.StakCustomerId), Node(l.HolderCustomerId),
-        l.Role, l.SharePercent, EdgeSource.Posted, l.Id, -1)));
+      .Select(l => new StructureEdge(Node(l.HolderCustomerId), Node(l.StakCustomerId),
+        l.Role, l.SharePercent, EdgeSource.Certificate, l.Id, -1)));
 
     // The persons holding a current structural role in a drawn company.
     var today = Today();
@@ -179,7 +178,7 @@ public partial class StructureEditor
     var ids = inGraph.Where(id => !hidden.Contains(id)).ToList();
     var structural = StructureRoles.All.ToList();
 
-    var roles = await DB.PersonCompanyRoles.AsNoTracking()
+    var roles = await Db.PersonCompanyRoles.AsNoTracking()
       .Where(r => ids.Contains(r.CustomerId) && structural.Contains(r.Role)
                   && (r.EndDate == null || r.EndDate >= today))
       .Select(r => new { r.Id, r.PersonId, r.Person.DisplayName, r.CustomerId, r.Role, r.SharePercent })
@@ -192,7 +191,7 @@ public partial class StructureEditor
         g.First().DisplayName, LegalForm.Unknown, StructureKind.Auto, g.Key, null, false));
 
     edges.AddRange(roles.Select(r => new StructureEdge(StructureKeys.Person(r.PersonId),
-      StructureKeys.Company(r.CustomerId), r.Role, r.SharePercent, EdgeSource.Role, r.Id, -1)));
+      StructureKeys.Company(r.CustomerId), r.Role, r.SharePercent, EdgeSource.PersonRole, r.Id, -1)));
 
     // The drafted boxes.
     foreach (var box in draft.Boxes)
@@ -207,7 +206,7 @@ public partial class StructureEditor
       .Distinct()
       .ToList();
 
-    foreach (var person in await DB.Persons.AsNoTracking()
+    foreach (var person in await Db.Persons.AsNoTracking()
                  .Where(p => personKeys.Contains(p.Id))
                  .Select(p => new { p.Id, p.DisplayName })
                  .ToListAsync(ct))

@@ -10,48 +10,48 @@ public partial class StructureEditor
     public async Task<Outcome> NewCompanyAsync(
         Guid anchorId, string? kvk, string? name, bool? asClient, string? fill, LegalForm form, CancellationToken ct)
     {
-        var anchor = await _db.Customers.AsNoTracking()
+        var anchor = await Db.Customers.AsNoTracking()
             .SingleOrDefaultAsync(c => c.Id == anchorId, ct);
-        if (anchor is null) return Outcome.Error(_localizer["This company no longer exists."]);
+        if (anchor is null) return Outcome.Error(L["This company no longer exists."]);
 
         string? number = null;
         if (!string.IsNullOrWhiteSpace(kvk))
         {
             // A non-blank KvK that does not normalise is rejected rather than treated as absent.
             number = DutchNumbers.NormalizeKvk(kvk);
-            if (number is null) return Outcome.Error(_localizer["A KvK number has 8 digits."]);
+            if (number is null) return Outcome.Error(L["A KvK number has 8 digits."]);
         }
 
         string filled;
         string note;
         // A company already holding this KvK number is reused instead of duplicated, so name and
         // client choice are ignored and no license check runs.
-        var existing = number is null ? null : await _db.Customers.AsNoTracking()
+        var existing = number is null ? null : await Db.Customers.AsNoTracking()
             .Where(c => c.Profile != null && c.Profile.KvkNumber == number)
             .Select(c => new { c.Id, c.DisplayName })
             .FirstOrDefaultAsync(ct);
         if (existing is not null)
         {
             filled = StructureKeys.Company(existing.Id);
-            note = _localizer["{0} is in the portal already (KvK {1}): that company is used.",
+            note = L["{0} is in the portal already (KvK {1}): that company is used.",
                 existing.DisplayName, number!];
         }
         else
         {
             var companyName = (name ?? "").Trim();
             if (companyName.Length == 0 || companyName.Length > 200)
-                return Outcome.Error(_localizer["Fill in the company's name."]);
+                return Outcome.Error(L["Fill in the company's name."]);
             if (asClient is null)
-                return Outcome.Error(_localizer["Add this company as a client too? Choose Yes or No."]);
+                return Outcome.Error(L["Add this company as a client too? Choose Yes or No."]);
 
             // The license check applies only to clients, since structure-only companies are
             // created without going through the customer service.
             if (asClient == true)
             {
-                var blocked = await _customerService.CheckLicenseAsync(ct);
+                var blocked = await Creation.CheckLicenseAsync(ct);
                 if (blocked is not null) return Outcome.Error(blocked);
             }
-            var now = _timeProvider.GetUtcNow();
+            var now = Clock.GetUtcNow();
 
             DraftBox? from = null;
             var key = StructureKeys.Parse(fill);
@@ -67,14 +67,14 @@ public partial class StructureEditor
             var fresh = new Customer
             {
                 Id = Guid.NewGuid(),
-                CustomerKey = await _customerService.NewCustomerKeyAsync(ct),
+                CustomerKey = await Creation.NewCustomerKeyAsync(ct),
                 DisplayName = companyName,
                 AccountManagerId = anchor.AccountManagerId,
                 CreatedAt = now,
                 UpdatedAt = now,
                 Status = asClient == true ? CustomerStatus.Active : CustomerStatus.ProspectNotInvited,
                 Profile = new CompanyProfile { LegalForm = legalForm, KvkNumber = number, UpdatedAt = now,
-                    UpdatedByName = _httpContextAccessor.HttpContext?.User.Identity?.Name },
+                    UpdatedByName = Http.HttpContext?.User.Identity?.Name },
             };
 
             var values = new Dictionary<string, string?>
@@ -85,17 +85,17 @@ public partial class StructureEditor
             };
             if (asClient == true)
             {
-                await _customerService.CreateAsync(fresh, values, ct);
-                note = _localizer["Company {0} created.", companyName];
+                await Creation.CreateAsync(fresh, values, ct);
+                note = L["Company {0} created.", companyName];
             }
             else
             {
                 // Structure-only companies bypass CreateAsync, so the audit entry is added here
                 // and saved in the same SaveChanges.
-                _db.Customers.Add(fresh);
-                _auditLog.Add("customer.created", fresh.Id, "Customer", fresh.Id.ToString(), values);
-                await _db.SaveChangesAsync(ct);
-                note = _localizer["{0} added to the structure only (not a client).", companyName];
+                Db.Customers.Add(fresh);
+                Log.Add("customer.created", fresh.Id, "Customer", fresh.Id.ToString(), values);
+                await Db.SaveChangesAsync(ct);
+                note = L["{0} added to the structure only (not a client).", companyName];
             }
             filled = StructureKeys.Company(fresh.Id);
         }
@@ -116,7 +116,7 @@ public partial class StructureEditor
         var structural = StructureRoles.All.ToList();
         // Only roles with no end date or ending today or later count; with no person nodes the
         // query is skipped and every count is zero.
-        var holders = ids.Count == 0 ? [] : await _db.PersonCompanyRoles.AsNoTracking()
+        var holders = ids.Count == 0 ? [] : await Db.PersonCompanyRoles.AsNoTracking()
             .Where(r => ids.Contains(r.PersonId) && structural.Contains(r.Role)
                         && (r.EndDate == null || r.EndDate >= today))
             .Select(r => new { r.PersonId, r.CustomerId }).Distinct().ToListAsync(ct);

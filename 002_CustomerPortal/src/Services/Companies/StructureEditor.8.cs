@@ -13,7 +13,7 @@ public partial class StructureEditor
     /// or a company box of the draft by its key. Null for a person box, an unknown
     /// key or a key of any other kind.
     /// </summary>
-    private async Task<RuleTarget?> TargetAsync(string key, StructureDraft draft, CancellationToken ct)
+    private async Task<RuleTarget?> RuleTargetAsync(string key, StructureDraft draft, CancellationToken ct)
     {
         var parsed = StructureKeys.Parse(key);
         if (parsed == null)
@@ -25,7 +25,7 @@ public partial class StructureEditor
         {
             case 'c':
                 // No customer with this id gives null, like an unknown key.
-                return await db.Customers
+                return await Db.Customers
                     .AsNoTracking()
                     .Where(c => c.Id == customerId)
                     .Select(c => new RuleTarget(
@@ -38,7 +38,7 @@ public partial class StructureEditor
                 if (box != null && !box.IsPerson)
                 {
                     // The draft label is a localizer key, so the name is in the current culture.
-                    return new RuleTarget(box.Form, localizer[box.Label].Value, box.Kind);
+                    return new RuleTarget(box.Form, L[box.Label].Value, box.Kind);
                 }
                 return null;
             default:
@@ -59,7 +59,7 @@ public partial class StructureEditor
         // An empty batch is answered like a missing group.
         if (graph == null || lines.Count == 0)
         {
-            return Outcome.Error(localizer["This line no longer exists."]);
+            return Outcome.Error(L["This line no longer exists."]);
         }
 
         var changed = new List<(StructureEdge Edge, decimal? Percent)>();
@@ -69,7 +69,7 @@ public partial class StructureEditor
             var edge = graph.Edges.FirstOrDefault(e => e.Ref == edgeRef);
             if (edge == null)
             {
-                return Outcome.Error(localizer["This line no longer exists."]);
+                return Outcome.Error(L["This line no longer exists."]);
             }
             // Skipping unchanged lines keeps them out of both the writes and the audit entry.
             if (edge.Percent != percent)
@@ -80,10 +80,10 @@ public partial class StructureEditor
         // Nothing differs, so no transaction is opened and no audit entry is written.
         if (changed.Count == 0)
         {
-            return new Outcome(true, localizer["Saved."], null);
+            return new Outcome(true, L["Saved."], null);
         }
 
-        await using var transaction = await db.Database.BeginTransactionAsync(ct);
+        await using var transaction = await Db.Database.BeginTransactionAsync(ct);
         // Ordered by the change, lowest first, so lowered shares are applied before raised ones
         // and a raise does not meet the old higher values of the others; e.g. 40 to 30 (-10) runs
         // before 20 to 30 (+10).
@@ -97,17 +97,17 @@ public partial class StructureEditor
                 // Rolling back the database leaves the entities changed by earlier lines still
                 // tracked; clearing them keeps a later save on this context from writing them
                 // after all.
-                db.ChangeTracker.Clear();
-                return Outcome.Error(localizer["Nothing was saved: {0}", result.Message]);
+                Db.ChangeTracker.Clear();
+                return Outcome.Error(L["Nothing was saved: {0}", result.Message]);
             }
         }
 
-        var anchor = await db.Customers
+        var anchor = await Db.Customers
             .AsNoTracking()
             .Where(c => c.Id == anchorId)
             .Select(c => new { c.Id, c.DisplayName })
             .SingleAsync(ct);
-        audit.Add("group.percentages_set", anchor.Id, "Customer", anchor.Id.ToString(),
+        Log.Add("group.percentages_set", anchor.Id, "Customer", anchor.Id.ToString(),
             new
             {
                 anchor.DisplayName,
@@ -123,8 +123,8 @@ public partial class StructureEditor
             null, null);
         // The audit entry is saved inside the same transaction, so it is committed only together
         // with the new shares.
-        await db.SaveChangesAsync(ct);
+        await Db.SaveChangesAsync(ct);
         await transaction.CommitAsync(ct);
-        return new Outcome(true, localizer["Saved."], null);
+        return new Outcome(true, L["Saved."], null);
     }
 }

@@ -1,5 +1,4 @@
 using CustomerPortal.Data;
-using CustomerPortal.Services.Companies.Groups;
 using CustomerPortal.Services.Lists;
 using Microsoft.EntityFrameworkCore;
 
@@ -8,15 +7,15 @@ namespace CustomerPortal.Services.Companies;
 public partial class StructureEditor
 {
     /// <summary>Side-panel quick-pick: companies plus persons, A–Z together, archived companies removed already.</summary>
-    public async Task<List<StructureSideItem>> SearchSideAsync(StructureGraph graph, string? search, CancellationToken ct = default)
+    public async Task<List<StructureSideItem>> SideListAsync(string? search, StructureGraph graph, CancellationToken ct = default)
     {
         // Companies without a profile are kept; only a known private-individual legal form is
         // excluded.
-        var companies = db.Customers
+        var companies = Db.Customers
             .AsNoTracking()
             .Where(c => c.Status != CustomerStatus.Archived
                 && (c.Profile == null || c.Profile.LegalForm != LegalForm.PrivateIndividual));
-        var persons = db.Persons
+        var persons = Db.Persons
             .AsNoTracking()
             .Where(p => p.DateOfDeath == null && !p.HiddenFromLists);
         if (!string.IsNullOrWhiteSpace(search))
@@ -59,12 +58,11 @@ public partial class StructureEditor
         // The merged list is sorted again by current culture, so its order can differ from the
         // database's folded order.
         return companyRows.Take(companyCount)
-            .Select(c => new StructureSideItem(EntityKind.Company, c.Id, c.DisplayName, CustomerTypeLabels.ToDutch(c.Form), c.Kvk,
-                Locked: inDrawing.Contains(Key(EntityKind.Company, c.Id))))
+            .Select(c => new StructureSideItem(StructureKeys.Company(c.Id), false, c.DisplayName, c.Kvk ?? "",
+                inDrawing.Contains(StructureKeys.Company(c.Id)), c.Form))
             .Concat(personRows.Take(personCount)
-                .Select(p => new StructureSideItem(EntityKind.Person, p.Id, p.DisplayName,
-                    CustomerTypeLabels.ToDutch(LegalForm.Unknown), p.City,
-                    Locked: inDrawing.Contains(Key(EntityKind.Person, p.Id)))))
+                .Select(p => new StructureSideItem(StructureKeys.Person(p.Id), true, p.DisplayName, p.City ?? "",
+                    inDrawing.Contains(StructureKeys.Person(p.Id)))))
             .OrderBy(i => i.Name, StringComparer.CurrentCultureIgnoreCase)
             .ToList();
     }
