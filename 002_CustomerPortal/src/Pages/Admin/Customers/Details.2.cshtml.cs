@@ -30,20 +30,20 @@ public partial class DetailsModel : PageModel
         // parse.
         if (value is null || Math.Abs(value.Value) > 100_000_000m)
         {
-            TempData["Error"] = afsy["Enter an amount such as 1.234,56."].Value;
+            TempData["Error"] = _L["Enter an amount such as 1.234,56."].Value;
             return BackToTax(year);
         }
-        afsp.TaxOverviewEntries.Add(new TaxOverviewEntry
+        _db.TaxOverviewEntries.Add(new TaxOverviewEntry
         {
             Id = Guid.NewGuid(), CustomerId = Id, Year = year,
             Kind = TaxEntryKind.Override, RecognitionId = recognitionId, FactKey = factKey,
             Amount = value, Note = TaxInput.Cut(note, 500),
-            CreatedAt = afsx.GetUtcNow(), CreatedByName = ActorName(),
+            CreatedAt = _clock.GetUtcNow(), CreatedByName = ActorName(),
         });
-        afss.Add("tax_overview.figure_overridden", Id, "DocumentRecognition", recognitionId.ToString(),
+        _audit.Add("tax_overview.figure_overridden", Id, "DocumentRecognition", recognitionId.ToString(),
             new { year, factKey, amount = value });
-        await afsp.SaveChangesAsync();
-        TempData["Message"] = afsy["Figure corrected."].Value;
+        await _db.SaveChangesAsync();
+        TempData["Message"] = _L["Figure corrected."].Value;
         return BackToTax(year);
     }
 
@@ -59,7 +59,7 @@ public partial class DetailsModel : PageModel
         // characters.
         if (value is null || Math.Abs(value.Value) > 100_000_000m || string.IsNullOrWhiteSpace(label))
         {
-            TempData["Error"] = afsy["Enter a description and an amount such as 1.234,56."].Value;
+            TempData["Error"] = _L["Enter a description and an amount such as 1.234,56."].Value;
             return BackToTax(year);
         }
         var entry = new TaxOverviewEntry
@@ -67,13 +67,13 @@ public partial class DetailsModel : PageModel
             Id = Guid.NewGuid(), CustomerId = Id, Year = year,
             Kind = TaxEntryKind.Manual, Section = section, Label = TaxInput.Cut(label, 200),
             Amount = value, Note = TaxInput.Cut(note, 500),
-            CreatedAt = afsx.GetUtcNow(), CreatedByName = ActorName(),
+            CreatedAt = _clock.GetUtcNow(), CreatedByName = ActorName(),
         };
-        afsp.TaxOverviewEntries.Add(entry);
-        afss.Add("tax_overview.item_added", Id, "TaxOverviewEntry", entry.Id.ToString(),
+        _db.TaxOverviewEntries.Add(entry);
+        _audit.Add("tax_overview.item_added", Id, "TaxOverviewEntry", entry.Id.ToString(),
             new { year, section, entry.Label, amount = value });
-        await afsp.SaveChangesAsync();
-        TempData["Message"] = afsy["Item added."].Value;
+        await _db.SaveChangesAsync();
+        TempData["Message"] = _L["Item added."].Value;
         return BackToTax(year);
     }
 
@@ -83,16 +83,16 @@ public partial class DetailsModel : PageModel
     {
         if (!await MayUseTaxAsync(requests) || !TaxInput.ValidYear(year) || !await OwnOrLinkedAsync(recognitionId))
             return NotFound();
-        afsp.TaxOverviewEntries.Add(new TaxOverviewEntry
+        _db.TaxOverviewEntries.Add(new TaxOverviewEntry
         {
             Id = Guid.NewGuid(), CustomerId = Id, Year = year,
             Kind = TaxEntryKind.ExcludeDocument, RecognitionId = recognitionId,
-            CreatedAt = afsx.GetUtcNow(), CreatedByName = ActorName(),
+            CreatedAt = _clock.GetUtcNow(), CreatedByName = ActorName(),
         });
-        afss.Add("tax_overview.document_excluded", Id, "DocumentRecognition", recognitionId.ToString(),
+        _audit.Add("tax_overview.document_excluded", Id, "DocumentRecognition", recognitionId.ToString(),
             new { year });
-        await afsp.SaveChangesAsync();
-        TempData["Message"] = afsy["Document left out of this year's overview."].Value;
+        await _db.SaveChangesAsync();
+        TempData["Message"] = _L["Document left out of this year's overview."].Value;
         return BackToTax(year);
     }
 
@@ -101,26 +101,26 @@ public partial class DetailsModel : PageModel
     {
         // The lookup is limited to this customer, so an entry id from another customer's page
         // gives NotFound rather than removing that row.
-        var entry = await afsp.TaxOverviewEntries.SingleOrDefaultAsync(e => e.Id == entryId && e.CustomerId == Id);
+        var entry = await _db.TaxOverviewEntries.SingleOrDefaultAsync(e => e.Id == entryId && e.CustomerId == Id);
         if (entry is null || !await MayUseTaxAsync(requests)) return NotFound();
         // Undoing a correction removes every correction for the same document, figure and year,
         // not just this row. Otherwise an older correction would come back into force. An
         // exclusion is undone the same way, so repeated exclusions of one document all go. Manual
         // items and other kinds remove only the chosen row.
         List<TaxOverviewEntry> removed = entry.Kind == TaxEntryKind.Override
-            ? await afsp.TaxOverviewEntries.Where(e => e.CustomerId == Id
+            ? await _db.TaxOverviewEntries.Where(e => e.CustomerId == Id
                 && e.Year == entry.Year && e.Kind == TaxEntryKind.Override
                 && e.RecognitionId == entry.RecognitionId && e.FactKey == entry.FactKey).ToListAsync()
             : entry.Kind == TaxEntryKind.ExcludeDocument
-            ? await afsp.TaxOverviewEntries.Where(e => e.CustomerId == Id
+            ? await _db.TaxOverviewEntries.Where(e => e.CustomerId == Id
                 && e.Year == entry.Year && e.Kind == TaxEntryKind.ExcludeDocument
                 && e.RecognitionId == entry.RecognitionId).ToListAsync()
             : [entry];
-        afsp.TaxOverviewEntries.RemoveRange(removed);
-        afss.Add("tax_overview.entry_removed", Id, "TaxOverviewEntry", entry.Id.ToString(),
+        _db.TaxOverviewEntries.RemoveRange(removed);
+        _audit.Add("tax_overview.entry_removed", Id, "TaxOverviewEntry", entry.Id.ToString(),
             new { entry.Year, Kind = entry.Kind.ToString(), entry.FactKey, entry.Section, entry.Label, entry.Amount });
-        await afsp.SaveChangesAsync();
-        TempData["Message"] = afsy["Change undone."].Value;
+        await _db.SaveChangesAsync();
+        TempData["Message"] = _L["Change undone."].Value;
         return BackToTax(entry.Year);
     }
 
@@ -129,22 +129,22 @@ public partial class DetailsModel : PageModel
         int year, Guid childId, bool noUsufruct, [FromServices] DocumentRequestService requests)
     {
         if (!await MayUseTaxAsync(requests) || !TaxInput.ValidYear(year)
-            || !await afsp.Persons.AnyAsync(p => p.Id == childId)) return NotFound();
+            || !await _db.Persons.AnyAsync(p => p.Id == childId)) return NotFound();
         var key = childId.ToString();
         // The child's id is kept in Label. Old rows are removed first, so at most one marker
         // exists per child and year, and unchecking leaves none.
-        var stored = await afsp.TaxOverviewEntries.Where(e => e.CustomerId == Id && e.Year == year
+        var stored = await _db.TaxOverviewEntries.Where(e => e.CustomerId == Id && e.Year == year
             && e.Kind == TaxEntryKind.ChildNoUsufruct && e.Label == key).ToListAsync();
-        afsp.TaxOverviewEntries.RemoveRange(stored);
-        if (noUsufruct) afsp.TaxOverviewEntries.Add(new TaxOverviewEntry
+        _db.TaxOverviewEntries.RemoveRange(stored);
+        if (noUsufruct) _db.TaxOverviewEntries.Add(new TaxOverviewEntry
         {
             Id = Guid.NewGuid(), CustomerId = Id, Year = year,
             Kind = TaxEntryKind.ChildNoUsufruct, Label = key,
-            CreatedAt = afsx.GetUtcNow(), CreatedByName = ActorName(),
+            CreatedAt = _clock.GetUtcNow(), CreatedByName = ActorName(),
         });
-        afss.Add("tax_overview.child_usufruct_set", Id, "Person", key, new { year, noUsufruct, replaced = stored.Count > 0 });
-        await afsp.SaveChangesAsync();
-        TempData["Message"] = afsy["Saved."].Value;
+        _audit.Add("tax_overview.child_usufruct_set", Id, "Person", key, new { year, noUsufruct, replaced = stored.Count > 0 });
+        await _db.SaveChangesAsync();
+        TempData["Message"] = _L["Saved."].Value;
         return BackToTax(year);
     }
 
@@ -160,26 +160,26 @@ public partial class DetailsModel : PageModel
         if (!string.IsNullOrWhiteSpace(percent)
             && value is null or < 0 or > 100)
         {
-            TempData["Error"] = afsy["Enter a share between 0 and 100 percent."].Value;
+            TempData["Error"] = _L["Enter a share between 0 and 100 percent."].Value;
             return BackToTax(year);
         }
-        var existing = await afsp.TaxOverviewEntries.Where(e =>
+        var existing = await _db.TaxOverviewEntries.Where(e =>
             e.CustomerId == Id && e.Year == year && e.Kind == TaxEntryKind.Box3Split).ToListAsync();
         // Earlier splits for the year are always removed, so at most one split row remains.
-        afsp.TaxOverviewEntries.RemoveRange(existing);
+        _db.TaxOverviewEntries.RemoveRange(existing);
         var entry = new TaxOverviewEntry
         {
             Id = Guid.NewGuid(), CustomerId = Id, Year = year, Kind = TaxEntryKind.Box3Split,
             Amount = value is { } p ? Math.Round(p, 2) : null,
-            CreatedAt = afsx.GetUtcNow(), CreatedByName = ActorName(),
+            CreatedAt = _clock.GetUtcNow(), CreatedByName = ActorName(),
         };
         // The entry is built even when the share is cleared, so the audit record still has an id
         // to point to. It is only saved when there is a share.
-        if (entry.Amount is not null) afsp.TaxOverviewEntries.Add(entry);
-        afss.Add("tax_overview.box3_split_set", Id, "TaxOverviewEntry", entry.Id.ToString(),
+        if (entry.Amount is not null) _db.TaxOverviewEntries.Add(entry);
+        _audit.Add("tax_overview.box3_split_set", Id, "TaxOverviewEntry", entry.Id.ToString(),
             new { year, percent = entry.Amount, previous = existing.Select(o => o.Amount).LastOrDefault() });
-        await afsp.SaveChangesAsync();
-        TempData["Message"] = afsy["Division of the box 3 base saved."].Value;
+        await _db.SaveChangesAsync();
+        TempData["Message"] = _L["Division of the box 3 base saved."].Value;
         return BackToTax(year);
     }
 
@@ -195,10 +195,10 @@ public partial class DetailsModel : PageModel
         if (!string.IsNullOrWhiteSpace(amount)
             && (value is null || Math.Abs(value.Value) > 1_000_000_000m))
         {
-            TempData["Error"] = afsy["Enter an amount such as 1.234,56."].Value;
+            TempData["Error"] = _L["Enter an amount such as 1.234,56."].Value;
             return BackToTax(year);
         }
-        var stored = await afsp.TaxOverviewEntries.Where(e =>
+        var stored = await _db.TaxOverviewEntries.Where(e =>
             e.CustomerId == Id && e.Year == year && e.Kind == TaxEntryKind.Result).ToListAsync();
         // This is read before anything changes, so the audit record can show what the new value
         // replaced.
@@ -208,18 +208,18 @@ public partial class DetailsModel : PageModel
             Id = Guid.NewGuid(), CustomerId = Id, Year = year,
             Kind = TaxEntryKind.Result, Label = source,
             Amount = value, Note = TaxInput.Cut(note, 500),
-            CreatedAt = afsx.GetUtcNow(), CreatedByName = ActorName(),
+            CreatedAt = _clock.GetUtcNow(), CreatedByName = ActorName(),
         };
         // An empty amount removes every stored result for the year. A filled amount only appends a
         // row and leaves the earlier ones in place, so the history stays and the latest row is
         // taken as current.
-        if (value is null) afsp.TaxOverviewEntries.RemoveRange(stored);
-        else afsp.TaxOverviewEntries.Add(row);
-        afss.Add("tax_overview.result_set", Id, "TaxOverviewEntry", row.Id.ToString(),
+        if (value is null) _db.TaxOverviewEntries.RemoveRange(stored);
+        else _db.TaxOverviewEntries.Add(row);
+        _audit.Add("tax_overview.result_set", Id, "TaxOverviewEntry", row.Id.ToString(),
             new { year, amount = value, source = value is null ? null : source, note = row.Note,
                 replaced = previous is null ? null : new { previous.Amount, previous.Source, previous.Note } });
-        await afsp.SaveChangesAsync();
-        TempData["Message"] = afsy[value is null ? "Result removed." : "Result saved."].Value;
+        await _db.SaveChangesAsync();
+        TempData["Message"] = _L[value is null ? "Result removed." : "Result saved."].Value;
         return BackToTax(year);
     }
 
@@ -233,21 +233,21 @@ public partial class DetailsModel : PageModel
         // a company role at this customer. A null person id is allowed and gets its own key.
         if (!await MayUseTaxAsync(requests) || !TaxInput.ValidYear(year)
             || hours is not (null or "" or "yes" or "no")
-            || personId is { } pid && !await afsp.PersonCompanyRoles.AnyAsync(r => r.PersonId == pid && r.CustomerId == Id))
+            || personId is { } pid && !await _db.PersonCompanyRoles.AnyAsync(r => r.PersonId == pid && r.CustomerId == Id))
             return NotFound();
         var key = BusinessResults.PersonKey(personId);
-        var stored = await afsp.TaxOverviewEntries.Where(e =>
+        var stored = await _db.TaxOverviewEntries.Where(e =>
             e.CustomerId == Id && e.Year == year && e.Kind == TaxEntryKind.Entrepreneur && e.Label == key).ToListAsync();
         var previous = BusinessResults.Flags(stored, personId);
         // Both flags are replaced together. Rows that are not written again below mean "unknown
         // hours" or "not a starter".
-        afsp.TaxOverviewEntries.RemoveRange(stored);
+        _db.TaxOverviewEntries.RemoveRange(stored);
         // Both rows share one timestamp, so they read as a single change.
-        var now = afsx.GetUtcNow();
+        var now = _clock.GetUtcNow();
         // An empty hours value writes no hours row, so it stays unknown. "yes" is stored as 1 and
         // "no" as 0.
         if (hours is "yes" or "no")
-            afsp.TaxOverviewEntries.Add(new TaxOverviewEntry
+            _db.TaxOverviewEntries.Add(new TaxOverviewEntry
             {
                 Id = Guid.NewGuid(), CustomerId = Id, Year = year,
                 Kind = TaxEntryKind.Entrepreneur, Label = key, FactKey = "hours",
@@ -257,18 +257,18 @@ public partial class DetailsModel : PageModel
         // A starter is stored only as a row with amount 1. When the box is unchecked there is no
         // row at all.
         if (starter)
-            afsp.TaxOverviewEntries.Add(new TaxOverviewEntry
+            _db.TaxOverviewEntries.Add(new TaxOverviewEntry
             {
                 Id = Guid.NewGuid(), CustomerId = Id, Year = year,
                 Kind = TaxEntryKind.Entrepreneur, Label = key, FactKey = "starter", Amount = 1m,
                 CreatedAt = now, CreatedByName = ActorName(),
             });
-        afss.Add("tax_overview.entrepreneur_set", Id, "Person", key,
+        _audit.Add("tax_overview.entrepreneur_set", Id, "Person", key,
             new { year, meetsHoursCriterion = hours is "yes" or "no" ? hours : null,
                 isStarter = starter,
                 replaced = new { Hours = previous.Hours is { } h ? (h ? "yes" : "no") : null, previous.Starter } });
-        await afsp.SaveChangesAsync();
-        TempData["Message"] = afsy["Saved."].Value;
+        await _db.SaveChangesAsync();
+        TempData["Message"] = _L["Saved."].Value;
         return BackToTax(year);
     }
 
@@ -282,7 +282,7 @@ public partial class DetailsModel : PageModel
         Guid intakeId, Guid rowId, string back,
         [FromServices] DocumentRequestService requests, [FromServices] NewCompanyWizard wizard)
     {
-        var customer = await afsp.Customers.AsNoTracking().SingleOrDefaultAsync(c => c.Id == Id);
+        var customer = await _db.Customers.AsNoTracking().SingleOrDefaultAsync(c => c.Id == Id);
         var viewer = await requests.ViewerAsync(User, HttpContext.RequestAborted);
         // Only the customer's account manager, as decided by the viewer, may confirm a file's
         // person. Anyone else gets NotFound.

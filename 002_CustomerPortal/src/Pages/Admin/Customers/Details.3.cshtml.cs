@@ -29,17 +29,17 @@ public partial class DetailsModel : PageModel
 
     private async Task<bool> LoadAsync()
     {
-        var customer = await afsp.Customers.AsNoTracking()
+        var customer = await _db.Customers.AsNoTracking()
             .Include(c => c.AccountManager).Include(c => c.ParentCustomer)
             .SingleOrDefaultAsync(c => c.Id == Id);
         // An unknown customer id returns false before anything else is loaded, leaving every other
         // property unset.
         if (customer is null) return false;
         Customer = customer;
-        Now = afsx.GetUtcNow();
-        HasOwnUploadRules = await afsp.UploadPolicies.AnyAsync(p => p.CustomerId == Id);
+        Now = _clock.GetUtcNow();
+        HasOwnUploadRules = await _db.UploadPolicies.AnyAsync(p => p.CustomerId == Id);
 
-        var profile = await afsp.CompanyProfiles.AsNoTracking().SingleOrDefaultAsync(p => p.CustomerId == Id);
+        var profile = await _db.CompanyProfiles.AsNoTracking().SingleOrDefaultAsync(p => p.CustomerId == Id);
         Profile = profile;
         // A missing company profile counts as an unknown legal form, so the kind still depends on
         // the ZZP flag alone.
@@ -47,15 +47,15 @@ public partial class DetailsModel : PageModel
 
         // The main activity comes first, then the rest by position; the same main-first rule
         // orders locations below.
-        SbiActivities = await afsp.CompanySbiActivities.AsNoTracking()
+        SbiActivities = await _db.CompanySbiActivities.AsNoTracking()
             .Where(a => a.CustomerId == Id).OrderByDescending(a => a.IsMain).ThenBy(a => a.Position).ToListAsync();
-        Subsidiaries = await afsp.Customers.AsNoTracking().Where(c => c.ParentCustomerId == Id)
+        Subsidiaries = await _db.Customers.AsNoTracking().Where(c => c.ParentCustomerId == Id)
             .OrderBy(c => c.DisplayName).ToListAsync();
 
         // Only the newest SigningRows requests are loaded; signed count, signer total and names
         // ordered by signer order are computed in the query, so signers are never loaded as
         // entities.
-        SigningRequests = (await afsp.SigningRequests.AsNoTracking().Where(r => r.CustomerId == Id)
+        SigningRequests = (await _db.SigningRequests.AsNoTracking().Where(r => r.CustomerId == Id)
             .OrderByDescending(r => r.CreatedAt).Take(SigningRows)
             .Select(r => new SigningRow(r.Id, r.Title, r.Status,
                 r.Signers.Count(x => x.Status == SignerStatus.Signed), r.Signers.Count,
@@ -63,7 +63,7 @@ public partial class DetailsModel : PageModel
             .ToListAsync());
 
         // Inactive locations are left out of the list.
-        Locations = await afsp.CompanyLocations.AsNoTracking()
+        Locations = await _db.CompanyLocations.AsNoTracking()
             .Where(l => l.CustomerId == Id && l.IsActive)
             .OrderByDescending(l => l.IsMain).ThenBy(l => l.City).ThenBy(l => l.Name).ToListAsync();
 

@@ -15,7 +15,7 @@ public partial class DetailsModel : PageModel
     /// <returns>A task that completes when the upload tab is filled.</returns>
     private async Task LoadUploadsAsync()
     {
-        IQueryable<Upload> uploads = this.db.Uploads
+        IQueryable<Upload> uploads = _db.Uploads
             .AsNoTracking()
             .Where(upload => upload.CustomerId == this.Id);
 
@@ -32,7 +32,7 @@ public partial class DetailsModel : PageModel
             // names and notes both hit
             matched = matched.Where(
                 upload => upload.FileName.ToLower().Contains(term)
-                    || this.db.UploadNotes.Any(
+                    || _db.UploadNotes.Any(
                         note => note.Id == upload.UploadNoteId
                             && note.Text.ToLower().Contains(term)));
         }
@@ -99,7 +99,7 @@ public partial class DetailsModel : PageModel
                 : [this.UploadType];
 
             matched = matched.Where(
-                upload => this.db.DocumentRecognitions.Any(
+                upload => _db.DocumentRecognitions.Any(
                     recognition => recognition.UploadId == upload.Id
                         && recognition.DocumentType != null
                         && types.Contains(recognition.DocumentType)));
@@ -146,7 +146,7 @@ public partial class DetailsModel : PageModel
 
         // Falls back from display name to email, then to an empty string, so every uploader on the
         // page has an entry.
-        this.Uploaders = await this.db.Users
+        this.Uploaders = await _db.Users
             .AsNoTracking()
             .Where(user => userIds.Contains(user.Id))
             .ToDictionaryAsync(

@@ -28,10 +28,10 @@ namespace CustomerPortal.Pages.Admin.Customers
         {
             if (!StaffScopes.IsAdministrator(User)) return Forbid();
 
-            var user = await _db.Users.SingleOrDefaultAsync(u => u.Id == userId && u.UserType == AppUserType.Staff && _db.CustomerMemberships.Any(m => m.UserId == u.Id && m.CustomerId == Id));
+            var user = await _db.Users.SingleOrDefaultAsync(u => u.Id == userId && u.UserType == UserType.Customer && _db.CustomerMemberships.Any(m => m.UserId == u.Id && m.CustomerId == Id));
             if (user == null) return NotFound();
 
-            TempData["Message"] = Loc["Two-factor sign-in reset for {0}. They get an email with a link to set up their authenticator app again. If email isn't working, send them this link yourself. It works once, for 24 hours, and is shown only now:", user.Email ?? ""].Value;
+            TempData["Message"] = _L["Two-factor sign-in reset for {0}. They get an email with a link to set up their authenticator app again. If email isn't working, send them this link yourself. It works once, for 24 hours, and is shown only now:", user.Email ?? ""].Value;
             TempData["Link"] = await reset.ResetAsync(user, token => $"{Request.Scheme}://{Request.Host}{links.Staff("Account/ResetAuthenticator")}?userId={userId}&token={Uri.EscapeDataString(token)}");
             return BackTo("tab-people");
         }
@@ -39,7 +39,7 @@ namespace CustomerPortal.Pages.Admin.Customers
         // Deactivating or reactivating a login.
         public async Task<IActionResult> OnPostSetActiveAsync(Guid userId, bool active)
         {
-            var user = await _db.Users.SingleOrDefaultAsync(u => u.Id == userId && u.UserType == AppUserType.Staff && _db.CustomerMemberships.Any(m => m.UserId == u.Id && m.CustomerId == Id));
+            var user = await _db.Users.SingleOrDefaultAsync(u => u.Id == userId && u.UserType == UserType.Customer && _db.CustomerMemberships.Any(m => m.UserId == u.Id && m.CustomerId == Id));
             if (user == null) return NotFound();
 
             // A login that also works for other companies is not deactivated: only its link to this company is removed.
@@ -48,9 +48,9 @@ namespace CustomerPortal.Pages.Admin.Customers
                 var worksElsewhere = await _db.CustomerMemberships.AnyAsync(m => m.UserId == user.Id && m.CustomerId != Id);
                 if (worksElsewhere)
                 {
-                    await _memberships.RemoveAsync(user.Id, Id, User.Identity?.Name);
-                    await _userManager.UpdateSecurityStampAsync(user); // open sessions lose the access to this company
-                    TempData["Message"] = Loc["{0} no longer has access to this company. Their login stays for their other companies.", user.Email ?? ""].Value;
+                    await _portalAccess.RemoveAsync(user.Id, Id, User.Identity?.Name ?? "");
+                    await _users.UpdateSecurityStampAsync(user); // open sessions lose the access to this company
+                    TempData["Message"] = _L["{0} no longer has access to this company. Their login stays for their other companies.", user.Email ?? ""].Value;
                     return BackTo("tab-people");
                 }
             }
@@ -58,10 +58,10 @@ namespace CustomerPortal.Pages.Admin.Customers
             user.IsActive = active;
             // The lock, not just a flag: Identity refuses the sign-in of a locked-out account.
             user.LockoutEnd = active ? null : DateTimeOffset.MaxValue;
-            await _userManager.UpdateAsync(user);
-            await _userManager.UpdateSecurityStampAsync(user); // an open session is logged out, not only the next sign-in
-            await _audit.WriteAsync(active ? "user.reactivated" : "user.deactivated", Id, "AppUser", user.Id.ToString(), new Redactable<string>(user.Email));
-            TempData["Message"] = active ? Loc["{0} reactivated.", user.Email ?? ""].Value : Loc["{0} deactivated.", user.Email ?? ""].Value;
+            await _users.UpdateAsync(user);
+            await _users.UpdateSecurityStampAsync(user); // an open session is logged out, not only the next sign-in
+            await _audit.WriteAsync(active ? "user.reactivated" : "user.deactivated", Id, "AppUser", user.Id.ToString(), new { user.Email });
+            TempData["Message"] = active ? _L["{0} reactivated.", user.Email ?? ""].Value : _L["{0} deactivated.", user.Email ?? ""].Value;
             return BackTo("tab-people");
         }
     }

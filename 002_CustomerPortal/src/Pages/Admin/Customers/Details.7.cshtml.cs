@@ -55,16 +55,16 @@ public partial class DetailsModel : PageModel
         // One fact per year per thing: drop whatever is there, then one row
         // when something was said. Saying "no" is not the same as not saying,
         // and the screen can tell the two apart.
-        var existing = await this.db.TaxOverviewEntries
+        var existing = await _db.TaxOverviewEntries
             .Where(e => e.CustomerId == this.Id && e.Year == year
                         && e.Kind == TaxEntryKind.AllowanceFact && e.Label == label && e.FactKey == key)
             .ToListAsync();
         // Removal happens even when the new value is empty; that is how an answer goes back to
         // unset.
-        this.db.TaxOverviewEntries.RemoveRange(existing);
+        _db.TaxOverviewEntries.RemoveRange(existing);
         if (value == "yes" || value == "no")
         {
-            this.db.TaxOverviewEntries.Add(new TaxOverviewEntry
+            _db.TaxOverviewEntries.Add(new TaxOverviewEntry
             {
                 Id = Guid.NewGuid(),
                 CustomerId = this.Id,
@@ -74,18 +74,18 @@ public partial class DetailsModel : PageModel
                 FactKey = key,
                 // A yes/no, held as amount 1 for yes and 0 for no.
                 Amount = value == "yes" ? 1m : 0m,
-                CreatedAt = this.clock.GetUtcNow(),
+                CreatedAt = _clock.GetUtcNow(),
                 CreatedByName = this.ActorName()
             });
         }
         // The audit target is the person for per-person facts and the customer otherwise, matching
         // the label check above.
-        this.audit.Add("tax_overview.allowance_fact_set", this.Id, perPerson ? "Person" : "Customer",
+        _audit.Add("tax_overview.allowance_fact_set", this.Id, perPerson ? "Person" : "Customer",
             perPerson ? label : this.Id.ToString(),
             new { Year = year, Key = key, Value = string.IsNullOrEmpty(value) ? null : value,
                 Previous = existing.Select(o => o.Amount == 1m ? "yes" : "no").FirstOrDefault() });
-        await this.db.SaveChangesAsync();
-        this.TempData["Message"] = this.localizer["Saved."].Value;
+        await _db.SaveChangesAsync();
+        this.TempData["Message"] = _L["Saved."].Value;
 
         return this.BackToTax(year);
     }
@@ -105,7 +105,7 @@ public partial class DetailsModel : PageModel
             coHolder = holding![6..];
             if (Guid.TryParse(coHolder, out var childId))
             {
-                var child = await this.db.Persons.AsNoTracking().Where(p => p.Id == childId)
+                var child = await _db.Persons.AsNoTracking().Where(p => p.Id == childId)
                     .Select(p => new { p.DisplayName, p.FirstName, p.LastName })
                     .FirstOrDefaultAsync();
                 if (child == null)
@@ -137,16 +137,16 @@ public partial class DetailsModel : PageModel
         // not-found, so staff see why nothing was saved.
         if (percent is null || percent < 0 || percent > 100)
         {
-            this.TempData["Error"] = this.localizer["Enter a share between 0 and 100 percent."].Value;
+            this.TempData["Error"] = _L["Enter a share between 0 and 100 percent."].Value;
             return this.BackToTax(year);
         }
 
         // Replacement is per customer, year and normalized account; the new row is added in the
         // same save, so the account never ends up with two holders for a year.
-        var existing = await this.db.TaxAccountHolders
+        var existing = await _db.TaxAccountHolders
             .Where(h => h.CustomerId == this.Id && h.Year == year && h.Account == account)
             .ToListAsync();
-        this.db.TaxAccountHolders.RemoveRange(existing);
+        _db.TaxAccountHolders.RemoveRange(existing);
         var row = new TaxAccountHolder
         {
             Id = Guid.NewGuid(),
@@ -158,18 +158,18 @@ public partial class DetailsModel : PageModel
             CoHolder = hold is AccountHolding.JointWithOther or AccountHolding.MinorChild
                 ? DetailsModel.TaxInput.Cut(coHolder, 200)
                 : null,
-            CreatedAt = this.clock.GetUtcNow(),
+            CreatedAt = _clock.GetUtcNow(),
             CreatedByName = this.ActorName()
         };
-        this.db.TaxAccountHolders.Add(row);
+        _db.TaxAccountHolders.Add(row);
         // The account number is masked before it goes into the audit record; the previous row, if
         // any, is kept for comparison.
-        this.audit.Add("tax_overview.account_holder_set", this.Id, nameof(TaxAccountHolder), row.Id.ToString(),
+        _audit.Add("tax_overview.account_holder_set", this.Id, nameof(TaxAccountHolder), row.Id.ToString(),
             new { Year = year, Account = CustomerPortal.Services.Recognition.BankBalanceFacts.Mask(account), Holding = hold.ToString(),
                 row.Share, row.CoHolder,
                 Previous = existing.Select(o => new { Holding = o.Holding.ToString(), o.Share, o.CoHolder }).FirstOrDefault() });
-        await this.db.SaveChangesAsync();
-        this.TempData["Message"] = this.localizer["Account holder saved."].Value;
+        await _db.SaveChangesAsync();
+        this.TempData["Message"] = _L["Account holder saved."].Value;
 
         return this.BackToTax(year);
     }

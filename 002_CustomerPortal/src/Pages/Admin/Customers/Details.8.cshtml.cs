@@ -45,9 +45,9 @@ public partial class DetailsModel : PageModel
     private async Task<bool> ReviewsRecognitionAsync(Guid recognitionId)
     {
         // Checked first so a recognition of another customer fails without querying the links.
-        if (!await db.DocumentRecognitions.AnyAsync(r => r.Id == recognitionId && r.CustomerId == Id))
+        if (!await _db.DocumentRecognitions.AnyAsync(r => r.Id == recognitionId && r.CustomerId == Id))
             return false;
-        return await db.DocumentPersonLinks.AnyAsync(l => l.RecognitionId == recognitionId
-                                                            && db.Persons.Any(p => p.Id == l.PersonId && p.ClientCustomerId == Id));
+        return await _db.DocumentPersonLinks.AnyAsync(l => l.RecognitionId == recognitionId
+                                                            && _db.Persons.Any(p => p.Id == l.PersonId && p.ClientCustomerId == Id));
     }
 }
