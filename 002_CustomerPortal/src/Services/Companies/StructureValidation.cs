@@ -3,7 +3,6 @@
 // "make contact person" suggestion.
 
 using CustomerPortal.Data;
-using CustomerPortal.Data.Folders;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;
 

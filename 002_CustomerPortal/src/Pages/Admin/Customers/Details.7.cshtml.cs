@@ -2,7 +2,6 @@ using System.Text.RegularExpressions;
 using CustomerPortal.Data;
 using CustomerPortal.Services;
 using CustomerPortal.Services.DocumentRequests;
-using CustomerPortal.Services.Exchange;
 using CustomerPortal.Services.Imports;
 using CustomerPortal.Services.Recognition;
 using CustomerPortal.Services.Tax;

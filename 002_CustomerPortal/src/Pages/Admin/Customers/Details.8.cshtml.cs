@@ -9,7 +9,6 @@ using CustomerPortal.Data;
 using CustomerPortal.Pages.Shared;
 using CustomerPortal.Services;
 using CustomerPortal.Services.Companies;
-using CustomerPortal.Services.DataExport;
 using CustomerPortal.Services.M365;
 
 namespace CustomerPortal.Pages.Admin.Customers;
