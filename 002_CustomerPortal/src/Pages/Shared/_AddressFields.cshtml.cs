@@ -9,13 +9,14 @@ using CustomerPortal.Services.Persons;
 using Microsoft.AspNetCore.Mvc.ModelBinding;
 using Microsoft.Extensions.Localization;
 
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(CustomerPortal.Pages.Shared.Pages_Shared__AddressFields), @"mvc.1.0.view", @"/Pages/Shared/_AddressFields.cshtml")]
 namespace CustomerPortal.Pages.Shared;
 
 [Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemMetadataAttribute("Identifier", "/Pages/Shared/_AddressFields.cshtml")]
 [System.Runtime.CompilerServices.CreateNewOnMetadataUpdateAttribute]
 internal sealed class Pages_Shared__AddressFields : global::Microsoft.AspNetCore.Mvc.Razor.RazorPage<global::CustomerPortal.Services.Persons.AddressForm>
 {
-    [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute] public global::Microsoft.AspNetCore.Mvc.Localization.IHtmlLocalizer<global::CustomerPortal.Pages.Shared.SharedResource> H {get; private set;}
+    [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute] public global::Microsoft.AspNetCore.Mvc.Localization.IHtmlLocalizer<global::CustomerPortal.SharedResource> H {get; private set;}
     [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute] public global::Microsoft.Extensions.Localization.IStringLocalizer<SharedResource> L {get; private set;}
     [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute] public global::Microsoft.AspNetCore.Mvc.ViewFeatures.IModelExpressionProvider ModelExpressionProvider {get; private set;}
     [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute] public global::Microsoft.AspNetCore.Mvc.IUrlHelper Url {get; private set;}

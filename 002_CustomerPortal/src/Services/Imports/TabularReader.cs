@@ -15,7 +15,7 @@ public static partial class TabularReader
     /// Uploads larger than this are meant to be refused before reading; nothing in this class
     /// checks it.
     /// </summary>
-    public const int MaxBytes = 10 * 1024 * 1024;
+    public const int MaxFileBytes = 10 * 1024 * 1024;
     /// <summary>
     /// Rows counted after blank rows are dropped, so a file with many empty lines may still fit.
     /// </summary>

@@ -275,5 +275,3 @@ public class RvoTracker
 
     private static string Cut(string s, int max) => s.Length <= max ? s : s[..max];
 }
-
-public sealed record RvoFetchSummary(bool Ok, int Pages, int Items, int Added, int Changed, int NewMatches, string? Error);

@@ -18,7 +18,6 @@ using PdfSharp.Fonts;
 
 namespace CustomerPortal.Pages.Admin.Customers
 {
-    [CompanyScope]
     public partial class DetailsModel : PageModel
     {
         // Resetting a login's two-factor sign-in. The setup link is shown to the administrator once.
