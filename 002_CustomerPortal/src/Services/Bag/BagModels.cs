@@ -9,12 +9,12 @@ public sealed record BagVerblijfsobject(
     IReadOnlyList<string> Gebruiksdoelen,
     string Status);
 
-/// <summary>Pand boundary as (lon, lat) pairs.</summary>
+/// <summary>Pand boundary as (x, y) pairs in the Dutch national grid, in metres.</summary>
 public sealed record BagPand(
     string Id,
     int? Bouwjaar,
     string Status,
-    IReadOnlyList<(double Lon, double Lat)> Outline);
+    IReadOnlyList<(double X, double Y)> Outline);
 
 /// <summary>
 /// Panden is a list because one dwelling unit can lie in several buildings.

@@ -67,7 +67,7 @@ public static class ClientKinds
             return ClientKind.Partnership;
         }
 
-        if (rule is LegalForm.Foundation or LegalForm.Association or LegalForm.SatInEstate or LegalForm.MutualFund or LegalForm.Kerkgenootschap)
+        if (rule is LegalForm.Foundation or LegalForm.Association or LegalForm.Estate or LegalForm.TrustOrFund or LegalForm.Kerkgenootschap)
         {
             return ClientKind.NonProfit;
         }

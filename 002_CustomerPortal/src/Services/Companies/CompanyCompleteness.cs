@@ -96,7 +96,7 @@ public class CompanyCompleteness(
                 NoAccount, NoAccountEffect, PeoplePage, FragmentId: PeopleFragment));
 
         // Private individuals, foreign clients and estates are not expected to have a KvK number.
-        if (!f.HasKvk && f.LegalForm is not (LegalForm.PrivateIndividual or LegalForm.Foreign or LegalForm.Estate))
+        if (!f.HasKvk && f.LegalForm is not (LegalForm.PrivateIndividual or LegalForm.ForeignEntity or LegalForm.Estate))
             items.Add(new CompletenessItem(
                 NoKvk, NoKvkEffect, "/Admin/Customers/Company", FragmentId: "general"));
 
@@ -334,6 +334,6 @@ public class CompanyCompleteness(
     {
         // The form is first mapped by LegalForms.RuleForm, so a variant form follows the rules of
         // the form it maps to.
-        return LegalForms.RuleForm(form) is LegalForm.BV or LegalForm.NV or LegalForm.StichtingCommerciele or LegalForm.VOF or LegalForm.Commanditaire or LegalForm.Maatschap;
+        return LegalForms.RuleForm(form) is LegalForm.PrivateLimitedCompany or LegalForm.PublicLimitedCompany or LegalForm.StichtingAdministratiekantoor or LegalForm.GeneralPartnership or LegalForm.LimitedPartnership or LegalForm.ProfessionalPartnership;
     }
 }

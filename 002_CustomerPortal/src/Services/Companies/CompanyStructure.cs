@@ -270,7 +270,7 @@ public static class CompanyStructure
             .Where(r => peopleOf.Contains(r.CustomerId)
                 && (r.EndDate == null || r.EndDate >= today)
                 && (r.Role == CompanyRole.Shareholder || r.Role == CompanyRole.Director
-                    || r.Role == CompanyRole.CertificateHolder || r.Role == CompanyRole.BoardMember))
+                    || r.Role == CompanyRole.CertificateHolder || r.Role == CompanyRole.SupervisoryDirector))
             .Select(r => new { r.CustomerId, r.PersonId, Name = r.Person.DisplayName, r.Role, r.SharePercent })
             .ToListAsync(ct);
         var roles = roleRows.ToLookup(r => r.CustomerId,

@@ -8,12 +8,12 @@ public sealed record CompletenessItem(
     string Missing,
     string Consequence,
     string Page,
-    string? Fragment = null,
-    object[]? Args = null,
+    string? FragmentId = null,
+    object[]? PageArgs = null,
     /// <summary>
     /// The person the row is <em>about</em>, if any.
     /// </summary>
-    Guid? InvitePersonId = null,
+    Guid? RelatedPersonId = null,
     /// <summary>
     /// The concrete case for this client (<em>this person has no e-mail</em>), rather than the generic need
     /// (<em>the people need an e-mail address</em>).

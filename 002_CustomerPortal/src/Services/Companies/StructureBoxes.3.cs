@@ -54,7 +54,7 @@ public partial class StructureBoxes
         else
         {
             var query = db.Customers.AsNoTracking().Where(c
-                => c.Status != CustomerStatus.Closed
+                => c.Status != CustomerStatus.Archived
                 && (c.Profile == null ? noForm : formList.Contains(c.Profile.LegalForm)));
             if (string.IsNullOrWhiteSpace(search))
             {

@@ -45,7 +45,7 @@ public partial class StructureEditor
 
     /// <summary>True when giving <paramref name="holderId"/> its stake in <paramref name="companyId"/>
     /// would close a cycle.</summary>
-    public static async Task<bool> WouldLoopAsync(Guid holderId, Guid companyId, AppDbContext db, CancellationToken ct)
+    public static async Task<bool> WouldLoopAsync(AppDbContext db, Guid holderId, Guid companyId, CancellationToken ct)
     {
         // A company holding a stake in itself is a loop of length one, answered before any query
         // runs.

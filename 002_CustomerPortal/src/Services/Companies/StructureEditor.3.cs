@@ -65,7 +65,7 @@ public partial class StructureEditor
             return made.Ok ? Outcome.Error(L["The holding could not be made."]) : made;
         }
 
-        var holdingId = parsed.Value.Id;
+        var holdingId = parsed.Value.id;
         var today = Today();
         var roles = await Db.PersonCompanyRoles
             .AsNoTracking()
@@ -87,13 +87,13 @@ public partial class StructureEditor
             || await Db.CompanyRelations
                 .AsNoTracking()
                 .AnyAsync(
-                    r => r.CustomerId == companyId && r.Role == CompanyRole.ParentCompany,
+                    r => r.CustomerId == companyId && r.Role == CompanyRole.Shareholder,
                     ct);
 
         // Summed only when every chosen role has a cap, so one unknown cap leaves the whole
         // exposure unknown.
-        decimal? exposure = roles.Count > 0 && roles.All(r => r.ControlCapPercent.HasValue)
-            ? roles.Sum(r => r.ControlCapPercent!.Value)
+        decimal? exposure = roles.Count > 0 && roles.All(r => r.SharePercent.HasValue)
+            ? roles.Sum(r => r.SharePercent!.Value)
             : null;
         // When another shareholder or a parent company keeps part of the company, the holding gets
         // only the summed caps of the chosen owners, and null when any cap is unknown. Otherwise
@@ -114,7 +114,7 @@ public partial class StructureEditor
         foreach (var personId in personIds.Distinct())
         {
             var percentage = roles.Where(r => r.PersonId == personId)
-                .Select(r => r.ControlCapPercent)
+                .Select(r => r.SharePercent)
                 .FirstOrDefault();
             // Each owner's holding stake is their share of the summed caps, so caps of 30 and 20
             // give 60.00 and 40.00. A single owner always gets 100, and an owner without a current
@@ -131,11 +131,11 @@ public partial class StructureEditor
                         personId,
                         holdingId,
                         role,
-                        role == CompanyRole.Shareholder ? taken : null),
+                        role == CompanyRole.Shareholder ? taken : null, false, null, null, null),
                     ct);
-                if (done.Problem != null)
+                if (done.Error != null)
                 {
-                    problems.Add(done.Problem);
+                    problems.Add(done.Error);
                 }
             }
         }
@@ -172,7 +172,7 @@ public partial class StructureEditor
         {
             // Results are not checked here, so a failed contact copy never reaches the outcome.
             await Persons.AddRoleWithNoticeAsync(
-                new RoleInput(personId, holdingId, CompanyRole.Contact),
+                new RoleInput(personId, holdingId, CompanyRole.Contact, null, false, null, null, null),
                 ct);
         }
 

@@ -170,7 +170,7 @@ public partial class StructureEditor
     edges.AddRange(stakes
       .Where(l => inGraph.Contains(l.StakCustomerId) && inGraph.Contains(l.HolderCustomerId))
       .Select(l => new StructureEdge(Node(l.HolderCustomerId), Node(l.StakCustomerId),
-        l.Role, l.SharePercent, EdgeSource.Certificate, l.Id, -1)));
+        CompanyRole.CertificateHolder, l.SharePercent, EdgeSource.Certificate, l.Id, -1)));
 
     // The persons holding a current structural role in a drawn company.
     var today = Today();

@@ -8,7 +8,7 @@ namespace CustomerPortal.Services.Companies;
 public partial class StructureEditor
 {
     public async Task<Outcome> NewCompanyAsync(
-        Guid anchorId, string? kvk, string? name, bool? asClient, string? fill, LegalForm form, CancellationToken ct)
+        Guid anchorId, string? name, string? kvk, LegalForm form, string? fill, bool? asClient, CancellationToken ct)
     {
         var anchor = await Db.Customers.AsNoTracking()
             .SingleOrDefaultAsync(c => c.Id == anchorId, ct);
@@ -72,7 +72,7 @@ public partial class StructureEditor
                 AccountManagerId = anchor.AccountManagerId,
                 CreatedAt = now,
                 UpdatedAt = now,
-                Status = asClient == true ? CustomerStatus.Active : CustomerStatus.ProspectNotInvited,
+                Status = asClient == true ? CustomerStatus.Active : CustomerStatus.StructureOnly,
                 Profile = new CompanyProfile { LegalForm = legalForm, KvkNumber = number, UpdatedAt = now,
                     UpdatedByName = Http.HttpContext?.User.Identity?.Name },
             };
@@ -109,9 +109,9 @@ public partial class StructureEditor
         return new Outcome(linked.Ok, note + " " + linked.Message, filled);
     }
 
-    public async Task<Dictionary<string, int>> SharesSettledAsync(StructureGraph graph, CancellationToken ct)
+    public async Task<Dictionary<string, int>> PersonCompanyCountsAsync(StructureGraph graph, CancellationToken ct = default)
     {
-        var ids = graph.Nodes.Where(n => n.Kind == 'p').Select(n => n.Id).ToList();
+        var ids = graph.Nodes.Where(n => n.IsPerson && !n.IsDraft).Select(n => n.Id).ToList();
         var today = Today();
         var structural = StructureRoles.All.ToList();
         // Only roles with no end date or ending today or later count; with no person nodes the
@@ -121,7 +121,7 @@ public partial class StructureEditor
                         && (r.EndDate == null || r.EndDate >= today))
             .Select(r => new { r.PersonId, r.CustomerId }).Distinct().ToListAsync(ct);
         var settled = new Dictionary<string, int>(StringComparer.Ordinal);
-        foreach (var person in graph.Nodes.Where(n => n.Kind == 'p'))
+        foreach (var person in graph.Nodes.Where(n => n.IsPerson && !n.IsDraft))
         {
             var held = holders.Where(h => h.PersonId == person.Id)
                 .Select(h => StructureKeys.Company(h.CustomerId)).ToHashSet(StringComparer.Ordinal);

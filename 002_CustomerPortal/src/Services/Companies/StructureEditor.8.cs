@@ -114,8 +114,8 @@ public partial class StructureEditor
                 Lines = changed.Select(c => new
                 {
                     c.Edge.Ref,
-                    Holder = graph.Boxes.FirstOrDefault(b => b.Id == c.Edge.ParentBoxId)?.Name,
-                    Subject = graph.Boxes.FirstOrDefault(b => b.Id == c.Edge.SubjectBoxId)?.Name,
+                    Holder = graph.Find(c.Edge.From)?.Name,
+                    Subject = graph.Find(c.Edge.To)?.Name,
                     Before = c.Edge.Percent,
                     After = c.Percent
                 })

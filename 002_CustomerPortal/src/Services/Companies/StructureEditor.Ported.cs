@@ -43,21 +43,6 @@ public partial class StructureEditor
         return (people, HoldingName(first?.NamePrefix, first?.LastName, company));
     }
 
-    /// <summary>For each person in the graph, in how many companies they hold a current structural role.</summary>
-    public async Task<Dictionary<string, int>> PersonCompanyCountsAsync(StructureGraph graph, CancellationToken ct = default)
-    {
-        var ids = graph.Nodes.Where(n => n.IsPerson && !n.IsDraft && n.Id != null).Select(n => n.Id!.Value).ToList();
-        var today = Today();
-        var structural = StructureRoles.All.ToList();
-        var counts = await Db.PersonCompanyRoles.AsNoTracking()
-            .Where(r => ids.Contains(r.PersonId) && structural.Contains(r.Role) && (r.EndDate == null || r.EndDate >= today))
-            .Select(r => new { r.PersonId, r.CustomerId })
-            .Distinct()
-            .ToListAsync(ct);
-        return counts.GroupBy(r => r.PersonId)
-            .ToDictionary(g => StructureKeys.Person(g.Key), g => g.Count());
-    }
-
     /// <summary>
     /// The chart centred on one person: the person, the companies they hold a current structural
     /// role in, and what <paramref name="graph"/> already shows of those companies. Null when the

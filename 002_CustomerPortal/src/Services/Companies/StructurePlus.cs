@@ -67,6 +67,41 @@ public static class StructurePlus
         CompanyRole.Member,
     ];
 
+    /// <summary>Which company forms a holder may hold below it, and in which ownership roles;
+    /// the mirror of <see cref="Above"/>.</summary>
+    public static List<PlusOption> Below(RuleHolder holder)
+    {
+        var list = new List<PlusOption>();
+        foreach (var form in CompanyForms)
+        {
+            var target = new RuleTarget(form, "");
+            var allowed = LegalStructureRules.AllowedStructural(holder, target);
+            var roles = allowed
+                .Where(r => OwnerRoles.Contains(r) && (r != CompanyRole.CertificateHolder || target.IsStak))
+                .ToList();
+            if (roles.Count > 0)
+                list.Add(new PlusOption(false, form, roles,
+                    allowed.Contains(CompanyRole.Director) ? CompanyRole.Director : null));
+        }
+        return list;
+    }
+
+    /// <summary>Whether the menu at <paramref name="spot"/> of <paramref name="box"/> offers a new
+    /// person or company of <paramref name="form"/> in every one of <paramref name="roles"/>.</summary>
+    public static bool Allows(PlusSpot spot, RuleTarget box, bool isPerson, LegalForm form,
+        IReadOnlyCollection<CompanyRole> roles, bool ownerTaken)
+    {
+        bool Offers(PlusOption o) => o.IsPerson == isPerson && (isPerson || o.Form == form)
+            && roles.All(r => o.Roles.Contains(r) || o.Also == r);
+        return spot switch
+        {
+            PlusSpot.Above => Above(box, ownerTaken).Any(Offers),
+            PlusSpot.Below => !isPerson && Below(new RuleHolder(false, box.Form, box.Name)).Any(Offers),
+            PlusSpot.Side => isPerson && roles.All(Side(box, ownerTaken).Contains),
+            _ => false,
+        };
+    }
+
     /// <summary>The roles from the target's checklist that a natural person may
     /// take on it; the owner of an eenmanszaak is left out once it has one.</summary>
     public static List<CompanyRole> Side(RuleTarget target, bool ownerTaken = false) =>
