@@ -12,5 +12,6 @@ public class CompanyRelation
     public Customer Holder { get; set; } = null!;
     public CompanyRole Role { get; set; }
     public decimal? SharePercent { get; set; }
+    public DateOnly? EndDate { get; set; }
     public DateTimeOffset CreatedAt { get; set; }
 }

@@ -12,8 +12,8 @@ public sealed record CorporateProposal(
     CorporateProposalState State,
     IReadOnlyList<CorporateChoice> Choices,
     string Choice,
-    bool AskClient,
-    string Note);
+    bool AskClient = false,
+    string? Note = null);
 
 public sealed record CorporateDocumentReview(
     string Type,
@@ -25,11 +25,11 @@ public sealed record CorporateDocumentReview(
     List<(string Label, string Value)> Facts)
 {
     /// <summary>
-    /// Counts only proposals in the Missing or Changed state as still open; every other state,
+    /// Counts only proposals in the Open or Check state as still open; every other state,
     /// including any added later, is left out of the count.
     /// </summary>
-    public int Open => Rows.Count(r => r.State is CorporateProposalState.Missing
-        or CorporateProposalState.Changed);
+    public int Open => Rows.Count(r => r.State is CorporateProposalState.Open
+        or CorporateProposalState.Check);
 }
 
 public sealed record CorporateDocumentSource(

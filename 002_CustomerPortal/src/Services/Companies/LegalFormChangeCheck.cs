@@ -36,12 +36,12 @@ public class LegalFormChangeCheck(AppDbContext db, StructureValidation validatio
             return null;
 
         var before = await validation.IssuesAsync(customerId, oldForm, ct);
-        // The null form reads the saved form. Only New-severity issues that were absent under the
+        // The null form reads the saved form. Only illegal issues that were absent under the
         // old form are counted.
         var relaxed = (await validation.IssuesAsync(customerId, null, ct))
-            .Where(a => a.Severity == Severity.New && !before.Any(b => b.Code == a.Code && b.EdgeRef == a.EdgeRef && b.Node == a.Node))
+            .Where(a => a.Severity == IssueSeverity.Illegal && !before.Any(b => b.Code == a.Code && b.EdgeRef == a.EdgeRef && b.Node == a.Node))
             .ToList();
-        return relaxed.Count == 0 ? null : LegalStructureRules.Say(L, ChangedText, LegalStructureRules.FormArg(newForm));
+        return relaxed.Count == 0 ? null : LegalStructureRules.Say(L, ChangedText, [LegalStructureRules.FormArg(newForm)]);
     }
 
     public async Task OnLegalFormChangedAsync(LegalFormChange change, CancellationToken ct = default)
@@ -52,7 +52,7 @@ public class LegalFormChangeCheck(AppDbContext db, StructureValidation validatio
 
         var before = await validation.IssuesAsync(change.CustomerId, change.Before, ct);
         var relaxed = (await validation.IssuesAsync(change.CustomerId, change.After, ct))
-            .Where(a => a.Severity == Severity.New && !before.Any(b => b.Code == a.Code && b.EdgeRef == a.EdgeRef && b.Node == a.Node))
+            .Where(a => a.Severity == IssueSeverity.Illegal && !before.Any(b => b.Code == a.Code && b.EdgeRef == a.EdgeRef && b.Node == a.Node))
             .ToList();
 
         // Only the code and edge of each issue are logged, not the node.

@@ -213,7 +213,7 @@ public partial class StructureBoxes
         // cut off.
         var boxes = graph.Nodes.Where(n => !n.IsPerson && n.Key != removed).Select(n => n.Key).ToHashSet();
         var links = graph.Edges.Where(e => boxes.Contains(e.From) && boxes.Contains(e.To))
-            .SelectMany(e => new[] { (e.From, e.To), (e.To, e.From) }).ToLookup(x => x.From, x => x.To);
+            .SelectMany(e => new[] { (From: e.From, To: e.To), (From: e.To, To: e.From) }).ToLookup(x => x.From, x => x.To);
         var stay = new HashSet<string> { graph.Anchor };
         var queue = new Queue<string>([graph.Anchor]);
         while (queue.TryDequeue(out var id)) foreach (var next in links[id]) if (stay.Add(next)) queue.Enqueue(next);

@@ -202,7 +202,7 @@ public partial class StructureEditor
     var personKeys = draft.Links
       .SelectMany(l => new[] { l.From, l.To })
       .Where(k => k.StartsWith('p') && !nodes.Any(n => n.Key == k))
-      .Select(k => Guid.Parse(k[1..]))
+      .Select(k => Guid.Parse(k[2..]))
       .Distinct()
       .ToList();
 

@@ -9,4 +9,5 @@ public enum StructureFixKind
     ChangeRole,
     AddLink,
     ChangeLegalForm,
+    SetPercent,
 }

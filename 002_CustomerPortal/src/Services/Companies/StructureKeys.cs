@@ -1,14 +1,14 @@
 namespace CustomerPortal.Services.Companies;
 
 /// <summary>
-/// The keys of the boxes in a structure drawing: a company ("c" and its id), a person ("p" and
-/// its id) or a dashed box of the draft ("d:" and the box's own key).
+/// The keys of the boxes in a structure drawing: a company ("c:" and its id), a person ("p:"
+/// and its id) or a dashed box of the draft ("d:" and the box's own key).
 /// </summary>
 public static class StructureKeys
 {
-    public static string Company(Guid id) => "c" + id.ToString("N");
+    public static string Company(Guid id) => "c:" + id;
 
-    public static string Person(Guid id) => "p" + id.ToString("N");
+    public static string Person(Guid id) => "p:" + id;
 
     public static string Draft(string boxKey) => "d:" + boxKey;
 
@@ -18,11 +18,10 @@ public static class StructureKeys
     /// </summary>
     public static (char Kind, Guid id, string Text)? Parse(string? key)
     {
-        if (string.IsNullOrEmpty(key)) return null;
-        if (key.StartsWith("d:", StringComparison.Ordinal))
-            return key.Length > 2 ? ('d', Guid.Empty, key[2..]) : null;
-        if ((key[0] == 'c' || key[0] == 'p') && Guid.TryParse(key[1..], out var id))
-            return (key[0], id, key[1..]);
+        if (key is not { Length: > 2 } || key[1] != ':') return null;
+        if (key[0] == 'd') return ('d', Guid.Empty, key[2..]);
+        if ((key[0] == 'c' || key[0] == 'p') && Guid.TryParse(key[2..], out var id))
+            return (key[0], id, key[2..]);
         return null;
     }
 }

@@ -56,7 +56,7 @@ public class StructureValidation(AppDbContext db, TimeProvider clock, IStringLoc
         // Companies without a node, or whose node has no Id, get no missing-contact issue.
         foreach (var n in graph.Nodes.Where(n => wanted.Contains(n.Key) && n.Id is { } and var cid && !withContact.Contains(cid)))
             result[n.Id!.Value].Add(new StructureIssue(n.Key, n.Name, "contact.missing", NoContactText, [],
-                IssueSeverity.Missing, [new StructureFix(StructureFixKind.AddLink, AddContactLabel, role: CompanyRole.Contact)]));
+                IssueSeverity.Missing, [new StructureFix(StructureFixKind.AddLink, AddContactLabel, Role: CompanyRole.Contact)]));
         return result;
     }
 
@@ -160,8 +160,8 @@ public class StructureValidation(AppDbContext db, TimeProvider clock, IStringLoc
     {
         var list = ids.Distinct().ToList();
         var today = Today();
-        var visible = FolderVisibility.ActiveMemberships(
-            db.PersonCompanyRoles.AsNoTracking(), Roles.Contact, _ => true, today);
+        var visible = db.PersonCompanyRoles.AsNoTracking()
+            .Where(r => r.Role == CompanyRole.Contact && (r.EndDate == null || r.EndDate >= today));
         var found = await db.Customers.AsNoTracking()
             .Where(c => list.Contains(c.Id) && !c.IsShielded
                 && visible.Any(m => m.CustomerId == c.Id && m.Person.Email != null && m.Person.Email != ""))

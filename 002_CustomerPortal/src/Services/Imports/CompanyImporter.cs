@@ -275,12 +275,12 @@ public partial class CompanyImporter(
         {
             // Matching by KvK is used only when the cell has a KvK number. Automatic mode falls
             // back to the reference when the KvK finds nothing.
-            case ImportMatchBy.KvkNumber or ImportMatchBy.Automatically when kvk is not null:
+            case ImportMatchBy.Kvk or ImportMatchBy.KvkThenReference when kvk is not null:
                 key2 = "kvk:" + kvk;
                 matches = ctx.Customers.Where(c => c.Profile?.KvkNumber == kvk).ToList();
                 break;
         }
-        if (matches.Count == 0 && mapping.MatchBy is ImportMatchBy.Automatically or ImportMatchBy.Reference && reference is not null)
+        if (matches.Count == 0 && mapping.MatchBy is ImportMatchBy.KvkThenReference or ImportMatchBy.Reference && reference is not null)
         {
             // ??= keeps the KvK key when one was set, so duplicates are judged by the first key
             // the row has.
@@ -721,9 +721,9 @@ public partial class CompanyImporter(
         }
 
         // The follow-up work for each edit runs only after the commit, so it sees saved data.
-        // New-client notices are turned off for the import.
+        // Folders are renamed below, once, so the edit leaves them alone.
         foreach (var edit in edits)
-            await companyData.AfterSaveAsync(edit, ct, notifyNewClient: false);
+            await companyData.AfterSaveAsync(edit, ct, renameFolder: false);
 
         // Renamed companies that already had a folder get it brought in line with the new name;
         // the old name is passed as the folder's previous name.
@@ -756,7 +756,7 @@ public partial class CompanyImporter(
         string? Get(string key) => work.Values.GetValueOrDefault(key);
         void Set(string key, string value)
         {
-            if (edit is not null) companyData.Set(edit, key, value, allowEmpty: false);
+            if (edit is not null) companyData.Set(edit, key, value, strict: false);
         }
         void Change(string label, string? current, string? value, Action<string> set, bool canOverwrite = true, Func<string, string>? show = null)
         {

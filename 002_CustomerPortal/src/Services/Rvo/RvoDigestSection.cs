@@ -39,7 +39,7 @@ public class RvoDigestSection
         var rows = await (from m in db.RvoMatches.AsNoTracking()
                           join c in db.Customers.AsNoTracking() on m.CustomerId equals c.Id
                           where m.Active
-                             && m.Status == RvoMatchStatus.Active
+                             && m.Status == RvoMatchStatus.New
                              && m.FirstMatchedAt > since && m.FirstMatchedAt <= until
                              && c.AccountManagerId == advisorId
                              && c.Status == CustomerStatus.Active

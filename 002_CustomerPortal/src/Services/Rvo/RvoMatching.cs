@@ -180,7 +180,7 @@ public static class RvoMatching
 
     /// <summary>True when a rule's SBI code covers a company's: "A" covers every code in it.</summary>
     public static bool Covers(string key, string code) => key.Length == 1
-        ? SbiCodes.Section(code)?.Section == key[0]
+        ? SbiCodes.Section(code)?.Letter == key[0]
         : code.StartsWith(key, StringComparison.Ordinal);
 
     /// <summary>A trailing "*" turns the comparison from exact to a prefix.</summary>
