@@ -117,7 +117,7 @@ public class CompanyModel(
             .Where(u => u.Id == userId)
             .Select(u => u.DisplayName)
             .SingleOrDefaultAsync() ?? User.Identity?.Name ?? "";
-        return new ProfileActor(userId, name, IsClient: true);
+        return new ProfileActor(userId, name, IsCustomer: true);
     }
 
     public async Task<IActionResult> OnGetAsync()
@@ -138,11 +138,11 @@ public class CompanyModel(
             return Forbid();
         }
 
-        // A field is kept only if it is not Private, lies in the posted section (or no section was
+        // A field is kept only if the client has access to it, lies in the posted section (or no section was
         // given), and this profile asks for it. A key that CompanyFields does not know counts as
         // Direct.
         var posted = CompanyProfileInput.Posted(Request.Form, "Input.")
-            .Where(k => (CompanyFields.Find(k)?.Client ?? ClientAccess.Direct) != ClientAccess.Private
+            .Where(k => (CompanyFields.Find(k)?.Client ?? ClientAccess.Direct) != ClientAccess.None
                 && (section == null || SectionOf(k) == section)
                 && !NotAsked.Contains(k))
             .ToList();
@@ -154,7 +154,7 @@ public class CompanyModel(
                 kv.Value!.Errors.Count > 0 && kv.Key.StartsWith("Input.", StringComparison.Ordinal)
                 && posted.Contains(kv.Key.Substring("Input".Length + 1)))
             .ToDictionary(kv => kv.Key.Substring("Input".Length + 1), kv => kv.Value!.Errors[0].ErrorMessage);
-        foreach (var (key, message) in _data.Validate(values, Profile.Country, forProposals: true))
+        foreach (var (key, message) in _data.Validate(values, Profile.Country, byCustomer: true))
         {
             // TryAdd keeps the binding error when both sources report the same field.
             invalid.TryAdd(key, message);
@@ -172,7 +172,7 @@ public class CompanyModel(
         if (invalid.Count == 0 && direct.Count > 0)
         {
             var actor = await ActorAsync();
-            saved = await _data.SaveAsync(Customer.Id, direct, actor, "customer", status: null, HttpContext.RequestAborted);
+            saved = await _data.SaveAsync(Customer.Id, direct, actor, "customer", commit: null, HttpContext.RequestAborted);
             foreach (var (key, message) in saved.Errors)
             {
                 invalid.TryAdd(key, message);

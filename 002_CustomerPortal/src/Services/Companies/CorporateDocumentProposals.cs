@@ -51,6 +51,17 @@ public class CorporateDocumentProposals
         return new(file.Value.Item1.DocumentType, file.Value.Item1.FileName, extracted.Text);
     }
 
+    /// <summary>What one of the company's uploads gets judged against: its recognised text. None if the upload is not this company's, has no finished reading, or is not a corporate document.</summary>
+    public async Task<CorporateDocumentSource?> FromUploadAsync(Guid customerId, Guid uploadId, CancellationToken ct = default)
+    {
+        var upload = await db.Uploads.AsNoTracking().Where(u => u.Id == uploadId && u.CustomerId == customerId)
+            .Select(u => new { u.FileName }).SingleOrDefaultAsync(ct);
+        var read = upload is null ? null : await db.DocumentRecognitions.AsNoTracking()
+            .Where(r => r.UploadId == uploadId && r.CustomerId == customerId && r.Text != null)
+            .OrderByDescending(r => r.FinishedAt).Select(r => new { r.DocumentType, r.Text }).FirstOrDefaultAsync(ct);
+        return read is null || !IsCorporate(read.DocumentType) ? null : new(read.DocumentType, upload!.FileName, read.Text!);
+    }
+
     /// <summary>What a document says, as rows to judge against the company's file.</summary>
     public async Task<CorporateDocumentReview> ReviewAsync(Guid customerId, CorporateDocumentSource source, CancellationToken ct = default)
     {
@@ -340,7 +351,7 @@ public class CorporateDocumentProposals
     private static string? Join(string? a, string? b) => (a, b) switch { (null, var s) => s, (var s, null) => s, (var x, var y) => $"{x} · {y}" };
 
     /// <summary>Takes one row of a reading over: a shareholder into the structure, a UBO onto the person's role, the UBO register check into the Wwft file, and the articles into the company's details. The reading is judged again first, so a row that is done or only informative changes nothing. <paramref name="choice"/> brings the page's choice along where the row offered one. Returns whether it worked and what it did.</summary>
-    public async Task<(bool, string)> ApplyAsync(Guid customerId, CorporateDocumentSource source, string key, string? choice, bool? asClient, ProfileActor actor, CancellationToken ct = default)
+    public async Task<(bool Ok, string Note)> ApplyAsync(Guid customerId, CorporateDocumentSource source, string key, string? choice, bool? asClient, ProfileActor actor, CancellationToken ct = default)
     {
         CorporateDocumentReview review = await this.ReviewAsync(customerId, source, ct);
         CorporateProposal? row = review.Rows.FirstOrDefault(r => r.Key == key);

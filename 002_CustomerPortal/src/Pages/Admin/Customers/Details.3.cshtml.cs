@@ -64,11 +64,11 @@ public partial class DetailsModel : PageModel
             .Where(l => l.CustomerId == Id && l.IsActive)
             .OrderByDescending(l => l.IsMain).ThenBy(l => l.City).ThenBy(l => l.Name).ToListAsync();
 
-        var pairs = await DuplicateLocations.PossibleAsync(afsp, Id);
+        var pairs = await DuplicateLocations.PossibleAsync(_db, Id);
         PossibleDuplicateLocations = pairs.Count;
 
-        RecognitionsToConfirm = await RecognitionToConfirm.Query(afsp, Id).CountAsync();
-        DuplicatesRemoved = await DuplicateUploadCleanup.RemovedCountAsync(afsp, Id);
+        RecognitionsToConfirm = await RecognitionToConfirm.Query(_db, Id).CountAsync();
+        DuplicatesRemoved = await DuplicateUploadCleanup.RemovedCountAsync(_db, Id);
         IntakeRecognition = await HttpContext.RequestServices.GetRequiredService<BulkIntakeRecognitionProgress>().ForCustomerAsync(Id);
         await LoadUploadsAsync();
         // File counts and deletion job state are loaded only for staff who may delete all files;

@@ -62,7 +62,7 @@ public partial class DetailsModel : PageModel
         {
             // Kept as a query, so the waiting ids run as a subquery instead of being loaded first.
             IQueryable<Guid> waiting = RecognitionToConfirm.Query(
-                this.db,
+                _db,
                 this.Id).Select(recognition => recognition.UploadId);
 
             matched = matched.Where(upload => waiting.Contains(upload.Id));

@@ -254,7 +254,7 @@ public partial class DetailsModel : PageModel
         [FromServices] CustomerPortal.Services.Onboarding.NewCompanyWizard wizard)
     {
         var managerId = await _db.Customers.AsNoTracking().Where(c => c.Id == Id)
-            .Select(c => c.AccountManagerId).SingleOrDefaultAsync();
+            .Select(c => (Guid?)c.AccountManagerId).SingleOrDefaultAsync();
         // SingleOrDefault gives null both when the company does not exist and when it has no
         // account manager. Either way the result is NotFound.
         if (managerId == null) return NotFound();
@@ -335,7 +335,7 @@ public partial class DetailsModel : PageModel
     private async Task<bool> MayUseTaxAsync(CustomerPortal.Services.DocumentRequests.DocumentRequestService requests)
     {
         var manager = await _db.Customers.Where(c => c.Id == Id)
-            .Select(c => c.AccountManagerId).SingleOrDefaultAsync();
+            .Select(c => (Guid?)c.AccountManagerId).SingleOrDefaultAsync();
         // Without an account manager nobody may use the tax tab, including when the company row is
         // missing.
         return manager != null && (await requests.ViewerAsync(User)).MayManage(manager.Value);

@@ -75,7 +75,7 @@ public class EditModel(AppDbContext db, CompanyDataService data, CompanyCreation
             ["Notes"] = Input.Notes
         };
         // Field errors discard the draft and skip creation, so folder stays null.
-        var errors = data.SetAll(edit, vals, edit: true);
+        var errors = data.SetAll(edit, vals, strict: true);
         FolderResult? folder = null;
         if (errors.Count > 0) data.Discard(edit);
         else (errors, folder) = await data.CreateAsync(edit, vals, HttpContext.RequestAborted);

@@ -198,7 +198,7 @@ namespace CustomerPortal.Pages.Admin.Customers
         /// <summary>
         /// The WWFT regime in force, used to find the UBOs.
         /// </summary>
-        public ComplianceRegime Regime { get; private set; } = null!;
+        public ComplianceRegime Regime { get; private set; }
 
         /// <summary>
         /// Client company fields still empty (strip, reminder). Uses completeness service rules.
@@ -283,7 +283,7 @@ namespace CustomerPortal.Pages.Admin.Customers
                 // A sidebar box is built fresh on each read, with the legal form unknown, so roles
                 // offered for it are the ones for an unknown form.
                 return si is null ? null
-                    : new StructureNode(si.Key, si.IsPerson, false, si.Name, LegalForm.Unknown, StructureKind.Auto);
+                    : new StructureNode(si.Key, si.IsPerson, false, si.Name, LegalForm.Unknown, StructureKind.Auto, StructureKeys.Parse(si.Key)?.id);
             }
         }
 
@@ -356,7 +356,7 @@ namespace CustomerPortal.Pages.Admin.Customers
 
             Warnings = StructureChecks.Warnings(graph);
             Issues = LegalStructureRules.Validate(graph);
-            Issues.AddRange((await validation.IssuesAsync(Id, cancellationToken: HttpContext.RequestAborted))
+            Issues.AddRange((await validation.IssuesAsync(Id, ct: HttpContext.RequestAborted))
                 .Where(i => i.Code == "contact.missing"));
 
             // Only a capital company with no parent line into the top box is offered the "own new
@@ -772,7 +772,7 @@ namespace CustomerPortal.Pages.Admin.Customers
         {
             string form = node.Form == LegalForm.Unknown ? L["Legal form not set"] : L[LegalForms.Name(node.Form)];
             return node.IsPerson ? L["Person"]
-                : node.Kind is StructureKind.Company or StructureKind.Holding or StructureKind.Stak
+                : node.Kind is StructureKind.OperatingCompany or StructureKind.Holding or StructureKind.Stak
                     ? $"{form} · {L[CompanyStructure.KindName(node.Kind)]}"
                     : form;
         }

@@ -66,7 +66,7 @@ public class IndexModel(AppDbContext db, StructureValidation validation, Company
         {
             // Judge over every company, or a page of them looks clean when the page itself is.
             var all = await source.Select(c => c.Id).ToListAsync(ct);
-            var found = await validation.ManyAsync(all, cancellationToken: ct);
+            var found = await validation.ManyAsync(all, ct: ct);
 
             // Advice-level issues alone do not put a company on the fix list; any other severity
             // does.
@@ -88,7 +88,7 @@ public class IndexModel(AppDbContext db, StructureValidation validation, Company
         }
 
         // Judged over the given companies as a whole, so a holder that sits beneath one of them counts.
-        var graph = await validation.GraphAsync(ids, cancellationToken: ct);
+        var graph = await validation.GraphAsync(ids, ct: ct);
         var issues = StructureValidation.IssuesFrom(graph, ids, await validation.WithContactAsync(ids, ct));
 
         var companies = await db.Customers.AsNoTracking().Where(c => ids.Contains(c.Id)).Select(c => new
@@ -114,7 +114,7 @@ public class IndexModel(AppDbContext db, StructureValidation validation, Company
             // to carry one.
             var people = graph.Edges.Where(e => e.To == key && e.Source == EdgeSource.PersonRole && graph.Find(e.From) != null)
                 .Select(e => (graph.Find(e.From)!.Id!.Value, graph.Find(e.From)!.Name, e.Role, e.Percent))
-                .OrderBy(p => p.Item3 is CompanyRole.Gf or CompanyRole.Bg or CompanyRole.Shareholder ? 0 : 1)
+                .OrderBy(p => p.Item3 is CompanyRole.Owner or CompanyRole.Director or CompanyRole.Shareholder ? 0 : 1)
                 // What the register holds collates awkwardly, so the list is ordered by name.
                 .ThenBy(p => p.Item2, folder)
                 .ToList();
