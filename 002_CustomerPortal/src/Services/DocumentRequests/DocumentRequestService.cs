@@ -10,23 +10,6 @@ using Microsoft.Extensions.Localization;
 
 namespace CustomerPortal.Services.DocumentRequests;
 
-/// <summary>What a staff member is allowed to see of the request lists: everything, or only the
-/// customers of one account manager.</summary>
-public sealed record DocumentRequestViewer(bool SeesAll, Guid? AccountManagerId);
-
-/// <summary>Whether sending a request went out, or why it was refused.</summary>
-public enum RequestMailOutcome
-{
-    Queued,
-    NoAddress,
-    NothingOpen,
-    Inactive
-}
-
-/// <summary>What happened when sending a request. [Recipients] is empty when the send was
-/// refused.</summary>
-public sealed record RequestMailResult(RequestMailOutcome Outcome, IReadOnlyList<string> Recipients, string? Explanation = null);
-
 /// <summary>The home of document requests and their rules. Staff pages, the customer page,
 /// template runs, schedules and the menu badge go through here, so "what does overdue mean" and
 /// "when is a batch complete" have exactly one answer. The service never saves: callers save

@@ -63,11 +63,12 @@ public partial class UploadService(
         ?? await db.UploadPolicies.AsNoTracking()
             .SingleAsync(p => p.CustomerId == null, ct);
 
-    /// <summary>The policy's allowed extensions, lower-cased.</summary>
+    /// <summary>The policy's allowed extensions, lower-cased, each with its dot as
+    /// FileChecks.Extension gives it.</summary>
     public static IReadOnlyList<string> AllowedExtensions(UploadPolicy policy) =>
         policy.AllowedExtensions
             .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            .Select(e => e.ToLowerInvariant())
+            .Select(e => "." + e.TrimStart('.').ToLowerInvariant())
             .ToList();
 
     /// <summary>
@@ -81,7 +82,7 @@ public partial class UploadService(
     public async Task<UploadStart> StartAsync(
         Customer customer, Guid userId, string? requestedName, long size,
         CancellationToken ct = default, Guid? requestId = null, Guid? noteId = null,
-        Person? privateFor = null, string? contentSha256 = null, Guid? privateTo = null)
+        Person? privateFor = null, string? contentSha256 = null, Guid? personId = null)
     {
         // Cleaned once here, so the duplicate lookup and the stored session use the same form of
         // the hash.
@@ -111,9 +112,9 @@ public partial class UploadService(
             noteId = null;
             requestFolder = UploadService.PrivateFolder(privateFor.DisplayName);
         }
-        // A person passed as privateFor wins over privateTo. This id also scopes the duplicate
+        // A person passed as privateFor wins over personId. This id also scopes the duplicate
         // lookup and the resume match below.
-        var privatePersonId = privateFor?.Id ?? privateTo;
+        var privatePersonId = privateFor?.Id ?? personId;
 
         var policy = await GetPolicyAsync(customer.Id, ct);
 

@@ -91,7 +91,7 @@ public class IndexModel(
         // written.
         await db.SaveChangesAsync();
 
-        if (result.Outcome == RequestMailOutcome.Sent)
+        if (result.Outcome == RequestMailOutcome.Queued)
             TempData["Message"] = L["Request emailed to {0}.", string.Join(", ", result.To)].Value;
         else
             TempData["Error"] = result.Outcome switch
