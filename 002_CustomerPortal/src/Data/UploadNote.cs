@@ -10,6 +10,7 @@ public class UploadNote
     public Guid Id { get; set; }
     public Guid CustomerId { get; set; }
     public Guid UserId { get; set; }
+    public AppUser? User { get; set; }
     public DateTimeOffset CreatedAt { get; set; }
 
     public string Text { get; set; } = "";

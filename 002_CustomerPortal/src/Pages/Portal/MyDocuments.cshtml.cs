@@ -107,7 +107,7 @@ public class MyDocumentsModel : PageModel
         UploadsAvailable = (await microsoft.GetAsync()).IsComplete
             && !string.IsNullOrEmpty(await microsoft.GetValueAsync("Microsoft:DriveId"))
             && await db.GraphCredentials.AnyAsync(
-                c => c.Status == GraphConnectionStatus.Authorized && c.NotAfter > now,
+                c => c.Status == GraphCredentialStatus.Active && c.NotAfter > now,
                 cancellationToken);
 
         return Page();

@@ -114,7 +114,7 @@ public class DocumentRequestEmails(
             db.EmailOutbox.Add(new EmailOutboxMessage
             {
                 Id = Guid.NewGuid(),
-                Kind = kind == DocumentRequestEmailKind.Manual ? EmailKind.DocumentRequestReminder : EmailKind.DocumentRequestAutomatic,
+                Kind = kind == DocumentRequestEmailKind.Requested ? EmailKind.DocumentRequest : EmailKind.DocumentReminder,
                 To = contact.Email,
                 Subject = subject.Value.Length <= 300 ? subject : subject.Value[..297] + "...",
                 BodyText = body.ToString(),
@@ -225,7 +225,7 @@ public class DocumentRequestEmails(
         // The active portal logins of those customers.
         var logins = (await db.CustomerMemberships.AsNoTracking()
             .Where(m => customerIds.Contains(m.CustomerId)
-                && m.User.UserType == UserType.Portal && m.User.IsActive && m.User.Email != null)
+                && m.User.UserType == UserType.Customer && m.User.IsActive && m.User.Email != null)
             .Select(m => new
             {
                 m.CustomerId,
@@ -256,7 +256,7 @@ public class DocumentRequestEmails(
         // The active portal accounts of those people, one per person, for when the record has no address.
         var appointedOnlyByPerson = (personIds.Count == 0 ? [] : await db.Users.AsNoTracking()
             .Where(u => u.PersonId != null && personIds.Contains(u.PersonId.Value)
-                && u.UserType == UserType.Portal && u.IsActive && u.Email != null)
+                && u.UserType == UserType.Customer && u.IsActive && u.Email != null)
             .Select(u => new { PersonId = u.PersonId!.Value, u.Email, u.Language })
             .ToListAsync(ct))
             .Where(u => !string.IsNullOrWhiteSpace(u.Email))
@@ -351,7 +351,7 @@ public class DocumentRequestEmails(
 
         var messages = await db.EmailOutbox.AsNoTracking()
             .Where(m => m.RelatedRequestBatchId != null && ids.Contains(m.RelatedRequestBatchId.Value)
-                && m.Kind == EmailKind.DocumentRequestReminder)
+                && m.Kind == EmailKind.DocumentRequest)
             .Select(m => new { BatchId = m.RelatedRequestBatchId!.Value, m.CreatedAt, m.Status, m.To })
             .ToListAsync(ct);
         var messagesByRequest = messages.ToLookup(m => m.BatchId);
@@ -371,12 +371,12 @@ public class DocumentRequestEmails(
             // Still being emailed: the request is queued and every reminder since its last mailing waits
             // in the outbox.
             var pendingNow = state?.EmailState == DocumentRequestEmailState.Queued
-                && pending.Count > 0 && pending.All(m => m.Status is EmailStatus.Pending or EmailStatus.Sending);
+                && pending.Count > 0 && pending.All(m => m.Status is EmailStatus.Pending);
             views[requestId] = new RequestMailView(
                 state?.EmailState ?? DocumentRequestEmailState.NotAsked,
                 state?.EmailedAt,
                 pendingNow,
-                pending.Where(m => m.Status is EmailStatus.Pending or EmailStatus.Sending).Select(m => m.To).ToList(),
+                pending.Where(m => m.Status is EmailStatus.Pending).Select(m => m.To).ToList(),
                 recipients[(customerId, personId)].Select(x => x.Email).ToList());
         }
 

@@ -1,6 +1,5 @@
 using System.Globalization;
 using CustomerPortal.Data;
-using CustomerPortal.Services.AllowanceSchemes;
 using CustomerPortal.Services.Documents;
 using CustomerPortal.Services.Licensing;
 using CustomerPortal.Services.Uploads;

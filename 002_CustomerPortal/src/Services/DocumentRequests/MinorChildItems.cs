@@ -45,7 +45,7 @@ public static class MinorChildItems
         AppDbContext db, Customer customer, IReadOnlyList<DocumentRequestItem> items, int taxYear, CancellationToken ct)
     {
         var form = await db.CompanyProfiles.AsNoTracking()
-            .Where(p => p.CustomerId == customer.Id).Select(p => p.LegalForm).SingleOrDefaultAsync(ct);
+            .Where(p => p.CustomerId == customer.Id).Select(p => (LegalForm?)p.LegalForm).SingleOrDefaultAsync(ct);
         if (!Applies(form.GetValueOrDefault(), items.Select(i => RequestTemplates.NormalizeKey(i.Key)))
             || taxYear < 1900 || taxYear > 3000)
             return items;

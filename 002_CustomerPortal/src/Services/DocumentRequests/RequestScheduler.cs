@@ -75,7 +75,7 @@ public class RequestScheduler
             TemplateId = template.Id,
             Frequency = settings.Frequency,
             SendRule = settings.SendRule,
-            SendDay = Math.Clamp(settings.SendDay, 1, settings.SendRule == SendRules.OnDay ? 28 : 20),
+            SendDay = Math.Clamp(settings.SendDay, 1, settings.SendRule == ScheduleSendRule.DayOfMonth ? 28 : 20),
             SendMonthOffset = Math.Clamp(settings.MonthOffset, 0, 11),
             DueDays = Math.Clamp(settings.DueDays, 0, 365),
             SendEmail = settings.SendEmail,

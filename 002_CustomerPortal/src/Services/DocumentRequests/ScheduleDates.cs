@@ -12,7 +12,7 @@ public static class ScheduleDates
         // The month after the period ends, moved forward by the offset of 0 to 11 months; a Q1
         // period with offset 1 gives May.
         var month = period.End.AddDays(1).AddMonths(Math.Clamp(monthOffset, 0, MaxMonthOffset));
-        if (rule == ScheduleSendRule.WorkingDayOfMonth)
+        if (rule == ScheduleSendRule.WorkingDay)
         {
             // Capped at 23 working days.
             return WorkingDays.NthOfMonth(month, Math.Clamp(sendDay, 1, 23));

@@ -86,7 +86,7 @@ public static class RequestTemplateText
     }
 
     /// <summary>When a request goes out, in portal terms - for the requests list.</summary>
-    public static string SendRule(DocumentRequestSchedule s, IStringLocalizer L) => s.SendRule == CustomerPortal.Data.SendRule.WorkingDay
+    public static string SendRule(DocumentRequestSchedule s, IStringLocalizer L) => s.SendRule == ScheduleSendRule.WorkingDay
         ? (s.SendMonthOffset == 0 ? L["Working day {0} of the month after the period", s.SendDay] : L["Working day {0}, {1} month(s) later", s.SendDay, s.SendMonthOffset])
         : (s.SendMonthOffset == 0 ? L["Day {0} of the month after the period", s.SendDay] : L["Day {0}, {1} month(s) later", s.SendDay, s.SendMonthOffset]);
 }

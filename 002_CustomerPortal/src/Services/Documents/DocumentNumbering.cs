@@ -85,7 +85,7 @@ public class DocumentNumbering
         // C# and not in the database.
         Dictionary<string, int> byType = (await db.DocumentRecognitions.AsNoTracking()
                 .Where(r => r.CustomerId == customerId
-                    && r.Status == DocumentRecognitionStatus.Processed
+                    && r.Status == RecognitionStatus.Done
                     && r.DocumentType != null)
                 .GroupJoin(db.Uploads.AsNoTracking(), r => r.UploadId, u => u.Id, (r, uploads) => new { r, uploads })
                 .SelectMany(x => x.uploads.DefaultIfEmpty(),

@@ -5,5 +5,5 @@ namespace CustomerPortal.Services.Documents
     /// <summary>
     /// Represents a document number with its count and type information.
     /// </summary>
-    public sealed record NumberCount(DocumentNumber Number, int Count, string Type, string Category);
+    public sealed record NumberCount(DocumentNumber Number, int Count, string? DocumentType = null, string? Category = null);
 }

@@ -1,5 +1,4 @@
 using System.Buffers;
-using CustomerPortal.Security;
 using Microsoft.AspNetCore.Antiforgery;
 using Microsoft.Extensions.Localization;
 

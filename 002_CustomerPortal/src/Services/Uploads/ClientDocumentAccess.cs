@@ -1,6 +1,5 @@
 using System.Security.Claims;
 using CustomerPortal.Data;
-using CustomerPortal.Security;
 using Microsoft.EntityFrameworkCore;
 
 namespace CustomerPortal.Services.Uploads;

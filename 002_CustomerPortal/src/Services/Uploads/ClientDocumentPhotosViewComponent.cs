@@ -1,6 +1,4 @@
 using CustomerPortal.Data;
-using CustomerPortal.Identity;
-using CustomerPortal.Localization;
 using CustomerPortal.Services.Recognition;
 using CustomerPortal.Services.Wwft;
 using Microsoft.AspNetCore.Mvc;

@@ -155,6 +155,6 @@ public class UploadNotes(AppDbContext db, TimeProvider clock, IStringLocalizer<S
         db.UploadNotes
             .Where(n => n.CreatedAt < before
                 && !db.Uploads.Any(u => u.UploadNoteId == n.Id)
-                && !db.UploadSessions.Any(s => s.UploadNoteId == n.Id && s.Status == UploadStatus.Pending))
+                && !db.UploadSessions.Any(s => s.UploadNoteId == n.Id && s.Status == UploadStatus.Uploading))
             .ExecuteDeleteAsync(ct);
 }

@@ -87,7 +87,7 @@ public class IndexModel(AppDbContext db, AuditLog audit, TimeProvider clock,
         // Distinct keeps the first occurrence, so "PDF, .pdf, jpg" is stored as "pdf,jpg".
         policy.AllowedExtensions = string.Join(",", extensions.Distinct());
         policy.MaxFilesPerDay = Input.MaxFilesPerDay;
-        policy.UpdatedUtc = clock.GetUtcNow().UtcDateTime;
+        policy.UpdatedAt = clock.GetUtcNow();
         if (isNew)
         {
             db.UploadPolicies.Add(policy);
