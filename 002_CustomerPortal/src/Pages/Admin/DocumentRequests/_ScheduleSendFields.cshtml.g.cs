@@ -1,4 +1,5 @@
 #pragma warning disable 1591
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(CustomerPortal.Pages.Admin.DocumentRequests.Pages_Admin_DocumentRequests__ScheduleSendFields), @"mvc.1.0.view", @"/Pages/Admin/DocumentRequests/_ScheduleSendFields.cshtml")]
 
 namespace CustomerPortal.Pages.Admin.DocumentRequests
 {

@@ -1,4 +1,5 @@
 #pragma warning disable 1591
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(CustomerPortal.Pages.Admin.DocumentRequests.Templates.Pages_Admin_DocumentRequests_Templates_Index), @"mvc.1.0.razor-page", @"/Pages/Admin/DocumentRequests/Templates/Index.cshtml")]
 
 namespace CustomerPortal.Pages.Admin.DocumentRequests.Templates
 {
