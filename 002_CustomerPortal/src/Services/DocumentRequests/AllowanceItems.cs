@@ -63,4 +63,25 @@ public static class AllowanceItems
 
         return list;
     }
+
+    /// <summary>
+    /// Adds the allowance items of the tax year to a request when this customer's letters show it
+    /// has an allowance: a recognised allowance letter of that year or the year before. The
+    /// recovery item is added only when a recovery letter came in. An item already on the request
+    /// is not added twice.
+    /// </summary>
+    public static async Task<IReadOnlyList<DocumentRequestItem>> AddAsync(
+        AppDbContext db, Customer customer, IReadOnlyList<DocumentRequestItem> items, int taxYear, CancellationToken ct)
+    {
+        var types = await db.DocumentRecognitions.AsNoTracking()
+            .Where(r => r.CustomerId == customer.Id && r.DocumentType != null && Letters.Contains(r.DocumentType)
+                && (r.DetectedYear == taxYear || r.DetectedYear == taxYear - 1))
+            .Select(r => r.DocumentType!).Distinct().ToListAsync(ct);
+        if (types.Count == 0) return items;
+
+        var existing = items.Select(i => RequestTemplates.NormalizeKey(i.Key)).OfType<string>().ToHashSet();
+        var added = For(taxYear, customer.PreferredLanguage == "en", types.Contains(DocumentTypes.AllowanceRecovery))
+            .Where(i => existing.Add(i.Key!)).ToList();
+        return added.Count == 0 ? items : [.. items, .. added];
+    }
 }

@@ -19,7 +19,7 @@ public class DocumentRequestEmails(
     // Adds the reminder mails to the outbox without saving; they are stored with the caller's changes.
     public async Task<int> QueueAsync(
         Customer customer, IReadOnlyList<DocumentRequest> items, DocumentRequestEmailKind kind,
-        string baseUrl, CancellationToken ct = default, string? requestTitle = null)
+        string baseUrl, CancellationToken ct = default, string? batchTitle = null)
     {
         // An inactive customer or an empty list queues nothing and returns zero.
         if (items.Count == 0 || customer.Status is not CustomerStatus.Active)
@@ -69,8 +69,8 @@ public class DocumentRequestEmails(
                 }).Append('\n');
 
             // The title of the request, when it has one.
-            if (!string.IsNullOrWhiteSpace(requestTitle))
-                body.Append(Plain(requestTitle)).Append('\n');
+            if (!string.IsNullOrWhiteSpace(batchTitle))
+                body.Append(Plain(batchTitle)).Append('\n');
 
             // Only readers on the customer's behalf are told whom the documents are for; the
             // person himself is addressed directly.
@@ -187,7 +187,7 @@ public class DocumentRequestEmails(
     // Who the mails of one request reach, and the name of the person the request is for; that name is
     // null for a request of the customer as a whole or when the person has died.
     public async Task<(List<RequestRecipient> Contacts, string? For)> RecipientsAsync(
-        Guid customerId, Guid? personId, CancellationToken ct = default)
+        Guid customerId, Guid? personId = null, CancellationToken ct = default)
     {
         var all = await RecipientsAsync([(customerId, personId)], ct);
 

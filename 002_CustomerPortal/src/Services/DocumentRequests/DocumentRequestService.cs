@@ -153,8 +153,8 @@ public class DocumentRequestService(AppDbContext db, AuditLog audit, DocumentReq
 
     /// <summary>Creates one batch and its open requests and returns both; unlike [CreateAsync] it
     /// does not check the licence restrictions.</summary>
-    public async Task<(DocumentRequestBatch Batch, List<DocumentRequest> Requests)> CreateRequestAsync(Customer customer, IReadOnlyList<DocumentRequestItem> items, DateOnly? dueDate,
-        bool sendEmail, string baseUrl, Guid? byUserId, string? byName, DocumentRequestOrigin? origin, CancellationToken ct = default)
+    public async Task<(DocumentRequestBatch Batch, List<DocumentRequest> Requests)> CreateRequestAsync(Customer customer, IReadOnlyList<DocumentRequestItem> items, DateOnly? deadline = null,
+        bool sendNow = false, string baseUrl = "", Guid? byUserId = null, string? createdByName = null, DocumentRequestOrigin? origin = null, CancellationToken ct = default)
     {
         var now = clock.GetUtcNow();
 
@@ -169,7 +169,7 @@ public class DocumentRequestService(AppDbContext db, AuditLog audit, DocumentReq
             CampaignId = origin?.CampaignId,
             ScheduleId = origin?.ScheduleId,
             CreatedAt = now,
-            CreatedByName = byName
+            CreatedByName = createdByName
         };
         db.DocumentRequestBatches.Add(batch);
 
@@ -193,11 +193,11 @@ public class DocumentRequestService(AppDbContext db, AuditLog audit, DocumentReq
             Section = i.Section == null ? null : Cut(Plain(i.Section), 100),
             ItemKey = RequestTemplates.NormalizeKey(i.Key),
             SortOrder = n,
-            DueDate = dueDate,
+            DueDate = deadline,
             Status = DocumentRequestStatus.Open,
             CreatedAt = now,
             CreatedByUserId = byUserId,
-            CreatedByName = byName,
+            CreatedByName = createdByName,
             BaseUrl = baseUrl,
             PersonId = origin?.PersonId
         }).ToList();
@@ -208,10 +208,10 @@ public class DocumentRequestService(AppDbContext db, AuditLog audit, DocumentReq
         foreach (var r in requests)
         {
             // Each request gets its own audit row, carrying its batch and person.
-            audit.Add("docrequest.created", customer.Id, "DocumentRequest", r.Id.ToString(), new { r.Title, r.Section, r.ItemKey, DueDate = r.DueDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), BatchId = batch.Id, BatchTitle = batch.Title, batch.PeriodKey, r.PersonId }, userId: byUserId, userName: byName);
+            audit.Add("docrequest.created", customer.Id, "DocumentRequest", r.Id.ToString(), new { r.Title, r.Section, r.ItemKey, DueDate = r.DueDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), BatchId = batch.Id, BatchTitle = batch.Title, batch.PeriodKey, r.PersonId }, userId: byUserId, userName: createdByName);
         }
 
-        if (sendEmail)
+        if (sendNow)
         {
             var queued = await emails.QueueAsync(customer, requests, DocumentRequestEmailKind.Requested, baseUrl, ct, batchTitle: batch.Title);
             // Zero queued mails means no address was found, so the batch is marked NoAddress
@@ -227,7 +227,7 @@ public class DocumentRequestService(AppDbContext db, AuditLog audit, DocumentReq
                 batch.EmailState = DocumentRequestEmailState.NoAddress;
                 // The Recipients field carries the person id, or null for the company, to match
                 // the refusal rows written when a request is sent again.
-                audit.Add("docrequest.mail_refused", customer.Id, "DocumentRequestBatch", batch.Id.ToString(), new { Reason = "no_address", batch.Title, Recipients = origin?.PersonId }, userId: byUserId, userName: byName);
+                audit.Add("docrequest.mail_refused", customer.Id, "DocumentRequestBatch", batch.Id.ToString(), new { Reason = "no_address", batch.Title, Recipients = origin?.PersonId }, userId: byUserId, userName: createdByName);
             }
         }
 
@@ -247,7 +247,7 @@ public class DocumentRequestService(AppDbContext db, AuditLog audit, DocumentReq
         var (recipients, _) = await emails.RecipientsAsync(customer.Id, personId, ct);
         // The order matters: inactive beats nothing open, which beats no address. The first that
         // applies becomes the one refusal reason written to the audit log.
-        RequestMailOutcome? refusal = customer.Status is not CompanyStatus.Active ? RequestMailOutcome.Inactive
+        RequestMailOutcome? refusal = customer.Status is not CustomerStatus.Active ? RequestMailOutcome.Inactive
             : open.Count == 0 ? RequestMailOutcome.NothingOpen
             : recipients.Count == 0 ? RequestMailOutcome.NoAddress
             : null;

@@ -81,7 +81,7 @@ public class RequestCampaigns
 
         HashSet<Guid> requested = periodKey == null ? [] : (await db.DocumentRequestBatches.AsNoTracking()
             .Where(b => ids.Contains(b.CustomerId) && b.TemplateId == (Guid?)template.Id && b.PeriodKey == periodKey
-                     && db.DocumentRequests.Any(r => r.BatchId == b.Id && r.Status != DocumentRequestStatus.Closed && r.PersonId == null))
+                     && db.DocumentRequests.Any(r => r.BatchId == b.Id && r.Status != DocumentRequestStatus.Cancelled && r.PersonId == null))
             .Select(b => b.CustomerId)
             .ToListAsync(ct))
             .ToHashSet();
@@ -179,7 +179,7 @@ public class RequestCampaigns
 
         HashSet<(Guid PersonId, Guid CustomerId)> alreadyRequested = periodKey == null ? [] : (await db.DocumentRequests.AsNoTracking()
             .Where(r => r.PersonId != null && candidateIds.Contains(r.PersonId.Value)
-                     && r.Status != DocumentRequestStatus.Closed
+                     && r.Status != DocumentRequestStatus.Cancelled
                      && db.DocumentRequestBatches.Any(b => b.Id == r.BatchId && b.TemplateId == (Guid?)template.Id && b.PeriodKey == periodKey))
             .Select(r => new { PersonId = r.PersonId!.Value, r.CustomerId })
             .Distinct()

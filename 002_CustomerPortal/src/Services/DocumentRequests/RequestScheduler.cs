@@ -283,7 +283,7 @@ public class RequestScheduler
                 var (batch, _) = await _requests.CreateRequestAsync(s.Customer,
                     RequestTemplates.Fill(RequestTemplates.Items(s.Template), period, language, today),
                     s.DueDays > 0 ? dueOn : null,
-                    s.SendEmail, s.BaseUrl, createdBy: "system",
+                    s.SendEmail, s.BaseUrl, createdByName: "system",
                     origin: new DocumentRequestOrigin(RequestTemplates.RequestTitle(s.Template, period, language, today),
                         s.TemplateId, period, ScheduleId: s.Id, PersonId: s.PersonId),
                     ct: ct);

@@ -43,15 +43,15 @@ public static class ScheduleDates
     /// Lists at most max sends from the schedule's next period up to and including until; an
     /// unreadable NextPeriodKey gives an empty list.
     /// </summary>
-    public static List<(RequestPeriod Period, DateOnly SendOn)> Upcoming(DocumentRequestSchedule s, DateOnly until, int max = 12)
+    public static List<(RequestPeriod Period, DateOnly SendDate)> Upcoming(DocumentRequestSchedule s, DateOnly until, int perSchedule = 12)
     {
-        var result = new List<(RequestPeriod Period, DateOnly SendOn)>();
+        var result = new List<(RequestPeriod Period, DateOnly SendDate)>();
         if (!RequestPeriod.TryParse(s.NextPeriodKey, out var period))
         {
             return result;
         }
 
-        for (var count = 0; count < max; count++)
+        for (var count = 0; count < perSchedule; count++)
         {
             var sendOn = SendDate(s, period);
             if (sendOn > until) break;

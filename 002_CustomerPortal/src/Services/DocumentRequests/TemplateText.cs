@@ -24,9 +24,9 @@ public class RequestClientTypes
     /// [BV] and Employer set, a sole proprietorship that employs staff matches as well. An empty
     /// selection matches every client.
     /// </summary>
-    public bool Matches(LegalForm form, bool isEmployer, bool isLandlord, bool isZzp) =>
+    public bool Matches(LegalForm form, bool employer, bool landlord, bool zzp) =>
         IsEmpty || LegalForms.Contains(form)
-        || (Employer && isEmployer) || (Landlord && isLandlord) || (Zzp && isZzp);
+        || (Employer && employer) || (Landlord && landlord) || (Zzp && zzp);
 
     public string ToJson() => System.Text.Json.JsonSerializer.Serialize(this);
 

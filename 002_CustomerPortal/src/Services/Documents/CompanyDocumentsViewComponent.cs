@@ -27,7 +27,7 @@ public class CompanyDocumentsViewComponent : ViewComponent
         // Unknown customer and a customer without a manager both give null here, and both hide the
         // section.
         var ownerId = await _db.Customers.AsNoTracking().Where(c => c.Id == customerId)
-            .Select(c => c.AccountManagerId).SingleOrDefaultAsync();
+            .Select(c => (Guid?)c.AccountManagerId).SingleOrDefaultAsync();
         // Rights follow the account manager: the viewer must be allowed to manage that manager,
         // not just see the customer.
         if (ownerId is not Guid owner || !(await _requests.ViewerAsync(UserClaimsPrincipal)).MayManage(owner))

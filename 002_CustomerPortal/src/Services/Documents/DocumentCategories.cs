@@ -149,7 +149,7 @@ public static class DocumentCategories
             DocumentTypes.Allowance or DocumentTypes.AllowanceDecision or DocumentTypes.AllowanceRecovery
             or DocumentTypes.AllowanceFinal
             => Tax,
-        DocumentTypes.PaySlip => Payslips,
+        DocumentTypes.Payslip => Payslips,
         DocumentTypes.AnnualStatement or DocumentTypes.PensionOverview or DocumentTypes.EmploymentContract => Payroll,
         "healthcare" => Healthcare,
         DocumentTypes.RentalContract or DocumentTypes.Woz => HomeWoz,
@@ -355,7 +355,7 @@ public sealed record CustomerFileCounts(
 /// far the SharePoint copy came with it, and a reason the caller can show.
 /// </summary>
 public sealed record DeletionResult(bool Ok, string? FileName, SharePointRemoval SharePoint,
-    string? Error, string? Detail = null)
+    string? Error = null, string? Detail = null)
 {
     /// <summary>
     /// A failed deletion reports the SharePoint copy as NotLinked, so a caller never reads a

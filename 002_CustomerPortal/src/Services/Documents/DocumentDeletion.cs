@@ -446,7 +446,7 @@ public class DocumentDeletion
             await _db.Uploads.CountAsync(u => u.CustomerId == customerId, ct),
             await _db.DocumentRecognitions.CountAsync(r => r.CustomerId == customerId, ct),
             await _db.TaxOverviewEntries.CountAsync(e => e.CustomerId == customerId && e.RecognitionId != null && recognitionIds.Contains(e.RecognitionId.Value), ct),
-            await _db.WwftIdDocuments.CountAsync(d => d.CustomerId == customerId && d.Status != WwftIdDocumentStatus.Removed && uploadIds.Contains(d.UploadId!.Value), ct),
+            await _db.WwftIdDocuments.CountAsync(d => d.CustomerId == customerId && d.Status != WwftIdDocumentStatus.Dismissed && uploadIds.Contains(d.UploadId!.Value), ct),
             await _db.DocumentRequests.CountAsync(r => r.CustomerId == customerId && (r.Status == DocumentRequestStatus.Received || r.Status == DocumentRequestStatus.Accepted)
                 && (uploadIds.Contains(r.ReceivedUploadId!.Value) || _db.DocumentRequestUploads.Any(l => l.RequestId == r.Id && uploadIds.Contains(l.UploadId!.Value))), ct));
     }

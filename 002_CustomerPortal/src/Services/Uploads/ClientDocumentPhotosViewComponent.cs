@@ -142,7 +142,7 @@ public class ClientDocumentPhotosViewComponent : ViewComponent
             .Select(r => new { r.UploadId, r.PictureEditJson }).ToListAsync();
         // The latest non-rejected WWFT document kind each scan is filed under.
         var positions = await db.WwftIdDocuments.AsNoTracking()
-            .Where(d => nullable.Contains(d.UploadId) && d.Status != WwftIdDocumentStatus.Rejected)
+            .Where(d => nullable.Contains(d.UploadId) && d.Status != WwftIdDocumentStatus.Dismissed)
             .Select(d => new { d.UploadId, d.DocumentKind, d.CreatedAt }).ToListAsync();
         // A scan can be filed under several WWFT documents; the newest non-rejected one decides
         // its kind, and any such filing alone makes the scan sensitive below.

@@ -552,7 +552,7 @@ public class StaffUploadService
             var job = await db.DocumentRecognitions.SingleOrDefaultAsync(r => r.Id == jobId, ct);
             // Only a job that is still pending is brought forward to now, undoing the delay set
             // when it was queued; a job that has started or finished is left alone.
-            if (job is { Status: RecognitionStatus.Pending })
+            if (job is { Status: RecognitionStatus.Waiting })
             {
                 job.NextAttemptAt = clock.GetUtcNow();
                 await db.SaveChangesAsync(ct);

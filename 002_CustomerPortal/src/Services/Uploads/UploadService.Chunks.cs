@@ -5,6 +5,7 @@ using System.Text.Json;
 using CustomerPortal.Data;
 using CustomerPortal.Services.M365;
 using CustomerPortal.Services.VirusScan;
+using Microsoft.AspNetCore.DataProtection;
 using Microsoft.EntityFrameworkCore;
 
 namespace CustomerPortal.Services.Uploads;

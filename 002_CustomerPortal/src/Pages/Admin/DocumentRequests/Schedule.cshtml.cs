@@ -69,7 +69,7 @@ public class ScheduleModel : PageModel
     /// before they are put in force.</summary>
     public List<(string Key, string Label, DateOnly Send)> FirstPeriods { get; private set; } = [];
 
-    public string Language { get; private set; } = LanguageSettings.English;
+    public string Language { get; private set; } = Languages.English;
 
     public async Task<IActionResult> OnGetAsync(Guid? templateId)
     {

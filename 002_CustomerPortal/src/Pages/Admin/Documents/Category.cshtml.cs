@@ -36,7 +36,7 @@ public class CategoryModel : PageModel
     {
         var managerId = await db.Customers.AsNoTracking()
             .Where(c => c.Id == customerId)
-            .Select(c => c.AccountManagerId)
+            .Select(c => (Guid?)c.AccountManagerId)
             .SingleOrDefaultAsync();
 
         if (managerId is null) return NotFound();
