@@ -105,7 +105,7 @@ public class DocumentNumbering
 
         return numbers.Active
             .Select(n => n.DocumentType != null
-                ? new NumberCount(n, byType.GetValueOrDefault(n.DocumentType), DocumentType: n.DocumentType)
+                ? new NumberCount(n, byType.GetValueOrDefault(n.DocumentType), Type: n.DocumentType)
                 : new NumberCount(n, byCategory.GetValueOrDefault(n.Category ?? ""), Category: n.Category))
             .ToList();
     }

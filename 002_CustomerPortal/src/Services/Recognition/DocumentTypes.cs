@@ -3,12 +3,8 @@ using System.Linq;
 using System.Numerics;
 using System.Text;
 using System.Text.RegularExpressions;
-using CustomerPortal.Services.Banking;
 using CustomerPortal.Services.Companies;
-using CustomerPortal.Services.Contacts;
 using CustomerPortal.Services.Persons;
-using CustomerPortal.Services.Relations;
-using CustomerPortal.Services.Settings;
 using CustomerPortal.Services.Signing;
 using CustomerPortal.Services.Wwft;
 
@@ -949,7 +945,7 @@ public static partial class DocumentTypes
         }
 
         var body = " " + DocumentClassifier.Normalize(text) + " ";
-        var banks = CustomerPortal.Services.Banking.BankBalances.KindsNamed(text);
+        var banks = BankBalances.KindsNamed(text);
         // With needsBankAccount the check fails early when no payment or savings account kind is
         // named.
         if (needsBankAccount && !banks.Contains("payment") && !banks.Contains("savings"))
