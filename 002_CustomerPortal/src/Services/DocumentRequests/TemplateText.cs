@@ -24,9 +24,9 @@ public class RequestClientTypes
     /// [BV] and Employer set, a sole proprietorship that employs staff matches as well. An empty
     /// selection matches every client.
     /// </summary>
-    public bool Matches(LegalForm form, bool isEmployer, bool isLandlord, bool isZzp) =>
+    public bool Matches(LegalForm form, bool employer, bool landlord, bool zzp) =>
         IsEmpty || LegalForms.Contains(form)
-        || (Employer && isEmployer) || (Landlord && isLandlord) || (Zzp && isZzp);
+        || (Employer && employer) || (Landlord && landlord) || (Zzp && zzp);
 
     public string ToJson() => System.Text.Json.JsonSerializer.Serialize(this);
 
@@ -86,7 +86,7 @@ public static class RequestTemplateText
     }
 
     /// <summary>When a request goes out, in portal terms - for the requests list.</summary>
-    public static string SendRule(DocumentRequestSchedule s, IStringLocalizer L) => s.SendRule == CustomerPortal.Data.SendRule.WorkingDay
+    public static string SendRule(DocumentRequestSchedule s, IStringLocalizer L) => s.SendRule == ScheduleSendRule.WorkingDay
         ? (s.SendMonthOffset == 0 ? L["Working day {0} of the month after the period", s.SendDay] : L["Working day {0}, {1} month(s) later", s.SendDay, s.SendMonthOffset])
         : (s.SendMonthOffset == 0 ? L["Day {0} of the month after the period", s.SendDay] : L["Day {0}, {1} month(s) later", s.SendDay, s.SendMonthOffset]);
 }
