@@ -43,35 +43,35 @@ public partial class Notifier
         if (string.IsNullOrEmpty(user.Email)) return;
 
         // In the customer's language, not in the advisor's ambient one.
-        var language = await wcl.ForAsync(ct, user.Language);
+        var language = await languages.ForAsync(ct, user.Language);
         // Culture is switched before any localized string or the portal name is read. The using
         // ends the scope when the method returns, restoring the caller's culture.
         using var _ = CultureScope.Use(language);
 
-        var portalName = (await wch.GetAsync(ct)).Settings.PortalName;
+        var portalName = (await branding.GetAsync(ct)).Settings.PortalName;
         // One timestamp serves the text, CreatedAt and NextAttemptAt, so the time in the mail
         // matches the time stored with the row.
-        var now = wcj.GetUtcNow();
+        var now = clock.GetUtcNow();
         // Displayed in UTC at the instant of sending rather than in an advisor's time zone.
         var body =
-            wck["Hello {0},", user.DisplayName] + "\n\n" +
-            wck["The two-factor sign-in for your {0} account was reset on {1} UTC.",
+            L["Hello {0},", user.DisplayName] + "\n\n" +
+            L["The two-factor sign-in for your {0} account was reset on {1} UTC.",
                 portalName, now.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture)] + "\n\n" +
-            wck["Sign in with Microsoft, as usual. The second step is at Microsoft; right after it the portal asks you to set up your authenticator app again."] + "\n" +
-            BrandedEmail.Button(wck["Sign in with Microsoft"], link) + "\n\n" +
-            wck["This works for 24 hours."] + "\n" +
-            wck["If you did not ask for this, contact your advisor right away."] + "\n\n" +
-            wck["Button not working? Copy this address into your browser:"] + "\n" + link;
+            L["Sign in with Microsoft, as usual. The second step is at Microsoft; right after it the portal asks you to set up your authenticator app again."] + "\n" +
+            BrandedEmail.Button(L["Sign in with Microsoft"], link) + "\n\n" +
+            L["This works for 24 hours."] + "\n" +
+            L["If you did not ask for this, contact your advisor right away."] + "\n\n" +
+            L["Button not working? Copy this address into your browser:"] + "\n" + link;
 
         // Only added to the change tracker. Nothing is sent or saved until the caller saves, so a
         // rolled-back transaction also drops this mail.
-        wcf.EmailOutbox.Add(new EmailOutboxMessage
+        db.EmailOutbox.Add(new EmailOutboxMessage
         {
             Id = Guid.NewGuid(),
             Kind = EmailKind.TwoFactorReset,
             To = user.Email,
-            Subject = wck["{0}: your two-factor sign-in was reset", portalName],
-            BodyText = wcg.CreateProtector("CustomerPortal.EmailBody.v1").Protect(body),
+            Subject = L["{0}: your two-factor sign-in was reset", portalName],
+            BodyText = protection.CreateProtector("CustomerPortal.EmailBody.v1").Protect(body),
             BodyProtected = true,
             Language = language,
             RelatedCustomerId = user.CustomerId,
@@ -87,26 +87,26 @@ public partial class Notifier
         // Same rule as the two-factor mail: no address means nothing is queued.
         if (string.IsNullOrEmpty(user.Email)) return;
 
-        var language = await wcl.ForAsync(ct, user.Language);
+        var language = await languages.ForAsync(ct, user.Language);
         using var _ = CultureScope.Use(language);
 
-        var portalName = (await wch.GetAsync(ct)).Settings.PortalName;
-        var now = wcj.GetUtcNow();
+        var portalName = (await branding.GetAsync(ct)).Settings.PortalName;
+        var now = clock.GetUtcNow();
         var body =
-            wck["Hello {0},", BrandedEmail.Plain(user.DisplayName, false)] + "\n\n" +
-            wck["The password of your {0} account was changed on {1} UTC.",
+            L["Hello {0},", BrandedEmail.Plain(user.DisplayName, false)] + "\n\n" +
+            L["The password of your {0} account was changed on {1} UTC.",
                 portalName, now.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture)] + "\n\n" +
-            wck["If you did not do this, contact your advisor right away."];
+            L["If you did not do this, contact your advisor right away."];
 
         // Like the two-factor mail, the body is protected with the same purpose string. Reading it
         // back needs a protector created with that exact purpose.
-        wcf.EmailOutbox.Add(new EmailOutboxMessage
+        db.EmailOutbox.Add(new EmailOutboxMessage
         {
             Id = Guid.NewGuid(),
             Kind = EmailKind.TwoFactorReset,
             To = user.Email,
-            Subject = wck["{0}: your password was changed", portalName],
-            BodyText = wcg.CreateProtector("CustomerPortal.EmailBody.v1").Protect(body),
+            Subject = L["{0}: your password was changed", portalName],
+            BodyText = protection.CreateProtector("CustomerPortal.EmailBody.v1").Protect(body),
             BodyProtected = true,
             Language = language,
             RelatedCustomerId = user.CustomerId,
@@ -120,22 +120,22 @@ public partial class Notifier
     /// The Owners once per backup state change, each in their own language: either that the
     /// off-site backup failed and why, or that it succeeded again.
     /// </summary>
-    public async Task QueueBackupStateAsync(bool failed, string? error, CancellationToken ct = default)
+    public async Task QueueBackupStatusAsync(bool failing, string? detail, CancellationToken ct = default)
     {
         // The brand settings are read once, before the loop, and shared by every owner's message.
-        var brand = await wch.GetAsync(ct);
+        var brand = await branding.GetAsync(ct);
         var portalName = brand.Settings.PortalName;
-        var now = wcj.GetUtcNow();
+        var now = clock.GetUtcNow();
 
         // SingleAsync throws when no role is named "Owner" or when more than one is, so a missing
         // role fails the call instead of silently queuing no mail.
-        var ownerRole = await wcf.Roles.AsNoTracking()
+        var ownerRole = await db.Roles.AsNoTracking()
             .Where(r => r.Name == "Owner").Select(r => r.Id)
             .SingleAsync(ct);
         // Only active owners with an email address are selected, so every row that follows has a
         // non-null Email. An empty list queues nothing and is not an error.
-        var owners = await wcf.UserRoles
-            .Join(wcf.Users, ur => ur.UserId, u => u.Id, (ur, u) => new { ur, u })
+        var owners = await db.UserRoles
+            .Join(db.Users, ur => ur.UserId, u => u.Id, (ur, u) => new { ur, u })
             .Where(x => x.ur.RoleId == ownerRole && x.u.IsActive && x.u.Email != null)
             .Select(x => new { x.u.Email, x.u.Language })
             .ToListAsync(ct);
@@ -144,26 +144,26 @@ public partial class Notifier
         {
             // The culture is resolved per owner, so two owners with different languages each get
             // their own wording of the same state change.
-            var language = await wcl.ForAsync(ct, owner.Language);
+            var language = await languages.ForAsync(ct, owner.Language);
             // The scope is disposed at the end of each loop pass, so every owner's text is built
             // in that owner's culture and never picks up the previous owner's.
             using var _ = CultureScope.Use(language);
             // The error text passes through Plain before it goes into the body, so raw error
             // content is not inserted into the mail unchanged.
-            var body = failed
-                ? wck["The off-site backup of {0} failed. What went wrong:", portalName] + "\n\n" +
-                  Plain(error) + "\n\n" +
-                  wck["Open Settings > Back-up to see the details, test the connection and make a backup by hand. You get this email once; when a backup succeeds again you get another one."]
-                : wck["The off-site backup of {0} succeeded again.", portalName];
+            var body = failing
+                ? L["The off-site backup of {0} failed. What went wrong:", portalName] + "\n\n" +
+                  Plain(detail) + "\n\n" +
+                  L["Open Settings > Back-up to see the details, test the connection and make a backup by hand. You get this email once; when a backup succeeds again you get another one."]
+                : L["The off-site backup of {0} succeeded again.", portalName];
 
-            wcf.EmailOutbox.Add(new EmailOutboxMessage
+            db.EmailOutbox.Add(new EmailOutboxMessage
             {
                 Id = Guid.NewGuid(),
                 Kind = EmailKind.SystemNotice,
                 To = owner.Email!,
-                Subject = failed
-                    ? wck["{0}: the off-site backup failed", portalName]
-                    : wck["{0}: the off-site backup works again", portalName],
+                Subject = failing
+                    ? L["{0}: the off-site backup failed", portalName]
+                    : L["{0}: the off-site backup works again", portalName],
                 BodyText = body,
                 Language = language,
                 Status = EmailStatus.Pending,

@@ -20,18 +20,18 @@ namespace CustomerPortal.Services;
 public partial class Notifier
 {
     // The messages go out in the language of their recipients.
-    public async Task QueueAsync(ExpiringItem item, int daysLeft, string? pageUrl, CancellationToken ct)
+    public async Task QueueExpiryWarningAsync(ExpiringItem item, int daysLeft, string? pageUrl, CancellationToken ct)
     {
         // The portal name goes into the mail subject.
-        var brand = await _brand.GetAsync(ct);
+        var brand = await branding.GetAsync(ct);
         var portalName = brand.Settings.PortalName;
 
         // A single timestamp is used for the expiry check and for both outbox times.
-        var now = _clock.GetUtcNow();
-        var ownerRoles = await _db.Roles.AsNoTracking()
+        var now = clock.GetUtcNow();
+        var ownerRoles = await db.Roles.AsNoTracking()
             .Where(r => r.Name == "Owner").Select(r => r.Id).ToListAsync(ct);
-        var owners = await (from ur in _db.UserRoles
-                            join u in _db.Users on ur.UserId equals u.Id
+        var owners = await (from ur in db.UserRoles
+                            join u in db.Users on ur.UserId equals u.Id
                             where ownerRoles.Contains(ur.RoleId) && u.IsActive && u.Email != null
                             select new { u.Email, u.Language }).Distinct().ToListAsync(ct);
 
@@ -51,15 +51,15 @@ public partial class Notifier
         // merge addresses that differ only in case.
         foreach (var owner in owners.DistinctBy(o => o.Email!.ToLowerInvariant()))
         {
-            var language = await _languages.ForAsync(ct, owner.Language);
+            var language = await languages.ForAsync(ct, owner.Language);
             // The culture scope has to stay open until the outbox row is built, because the
             // subject and body are localized while it is active.
             using var culture = CultureScope.Use(language);
 
-            var what = _localizer[item.Name, item.NameArgs.Select(a => (object)_localizer[a].Value).ToArray()].Value;
+            var what = L[item.Name, item.NameArgs.Select(a => (object)L[a].Value).ToArray()].Value;
             var body = new System.Text.StringBuilder();
-            body.Append(_localizer[logicKey, when, Plain(item.TextArg)]);
-            if (!expired) body.Append(' ').Append(_localizer["{0} day(s) left.", daysLeft]);
+            body.Append(L[logicKey, when, Plain(item.TextArg)]);
+            if (!expired) body.Append(' ').Append(L["{0} day(s) left.", daysLeft]);
             body.Append("\n\n");
 
             var (whatTitleKey, how) = IntegrationHealth.HowToFix(item.Key);
@@ -67,26 +67,26 @@ public partial class Notifier
             // "What to do" block is left out.
             if (whatTitleKey.Length > 0)
             {
-                body.Append(_localizer["What to do: {0}", _localizer[whatTitleKey].Value]).Append('\n');
+                body.Append(L["What to do: {0}", L[whatTitleKey].Value]).Append('\n');
                 if (how is not null) body.Append(how).Append('\n');
                 body.Append('\n');
             }
 
             body.Append(pageUrl is null
-                ? _localizer["The overview of all integrations is in the portal under Management > Integrations > Overview."].Value
-                : _localizer["Open the page: {0}", pageUrl].Value).Append("\n\n");
-            body.Append(_localizer["You get this email once per step: {0} days before it expires, and on the day it expires.", steps]);
+                ? L["The overview of all integrations is in the portal under Management > Integrations > Overview."].Value
+                : L["Open the page: {0}", pageUrl].Value).Append("\n\n");
+            body.Append(L["You get this email once per step: {0} days before it expires, and on the day it expires.", steps]);
 
             // Rows are only added to the context here. Nothing is sent or saved until the caller
             // saves the changes.
-            _db.EmailOutbox.Add(new EmailOutboxMessage
+            db.EmailOutbox.Add(new EmailOutboxMessage
             {
                 Id = Guid.NewGuid(),
                 Kind = EmailKind.SystemNotice,
                 To = owner.Email!,
                 Subject = expired
-                    ? _localizer["{0}: {1} has expired", portalName, what]
-                    : _localizer["{0}: {1} expires on {2}", portalName, what, when],
+                    ? L["{0}: {1} has expired", portalName, what]
+                    : L["{0}: {1} expires on {2}", portalName, what, when],
                 BodyText = body.ToString(),
                 Language = language,
                 Status = EmailStatus.Pending,

@@ -17,13 +17,13 @@ public partial class Notifier
     /// Queues one outbox email per active Owner or Admin address, all sharing one subject. The
     /// messages are only added to the context, and nothing here saves them.
     /// </summary>
-    public async Task SendHealthWarningAsync(IReadOnlyList<HealthItem> items, CancellationToken ct)
+    public async Task QueueHealthWarningsAsync(IReadOnlyList<HealthItem> items, CancellationToken ct)
     {
-        var brand = await _brands.GetAsync(ct);
+        var brand = await branding.GetAsync(ct);
         string portalName = brand.Settings.PortalName;
-        DateTimeOffset now = _time.GetUtcNow();
+        DateTimeOffset now = clock.GetUtcNow();
 
-        List<Guid> roleIds = await _db.Roles
+        List<Guid> roleIds = await db.Roles
             .AsNoTracking()
             .Where(r => r.Name == "Owner" || r.Name == "Admin")
             .Select(r => r.Id)
@@ -32,8 +32,8 @@ public partial class Notifier
         // A user with both roles joins twice, so Distinct collapses rows with the same email and
         // language.
         var recipients = await (
-                from ur in _db.UserRoles
-                join u in _db.Users on ur.UserId equals u.Id
+                from ur in db.UserRoles
+                join u in db.Users on ur.UserId equals u.Id
                 where roleIds.Contains(ur.RoleId) && u.IsActive && u.Email != null
                 select new { u.Email, u.Language })
             .Distinct()
@@ -45,41 +45,41 @@ public partial class Notifier
         // Addresses differing only in case get one email, and the first row's language is used.
         foreach (var recipient in recipients.DistinctBy(r => r.Email.ToLowerInvariant()))
         {
-            string language = await _languages.ForAsync(ct, recipient.Language);
+            string language = await languages.ForAsync(ct, recipient.Language);
             // Every localizer call must stay inside this scope so the subject and body share the
             // recipient's language.
             using (CultureScope.Use(language))
             {
                 var body = new StringBuilder()
-                    .Append(_localizer["The daily check of {0} found something that needs action to keep the connections working:", portalName].Value)
+                    .Append(L["The daily check of {0} found something that needs action to keep the connections working:", portalName].Value)
                     .Append("\n\n");
 
                 foreach (var item in items)
                 {
                     body.Append("- ")
-                        .Append(_localizer[item.Text, item.Args.Cast<object>().ToArray()].Value)
+                        .Append(L[item.Text, item.Args.Cast<object>().ToArray()].Value)
                         .Append('\n');
                     var (hint, link) = IntegrationHealth.HowToFix(item.Key);
                     // An empty hint adds no line, and a null link is skipped, so an item may show
                     // only its text.
                     if (hint.Length > 0)
-                        body.Append("  ").Append(_localizer[hint].Value).Append('\n');
+                        body.Append("  ").Append(L[hint].Value).Append('\n');
                     if (link != null)
                         body.Append("  ").Append(link).Append('\n');
                     body.Append('\n');
                 }
 
-                body.Append(_localizer["You get this email once per step (60, 30, 14 and 7 days before an expiry, and when something stops working). The current status is on the home page and under Settings > Microsoft 365."].Value);
+                body.Append(L["You get this email once per step (60, 30, 14 and 7 days before an expiry, and when something stops working). The current status is on the home page and under Settings > Microsoft 365."].Value);
 
                 // NextAttemptAt equal to CreatedAt makes the message due at once.
-                _db.EmailOutbox.Add(new EmailOutboxMessage
+                db.EmailOutbox.Add(new EmailOutboxMessage
                 {
                     Id = Guid.NewGuid(),
                     Kind = EmailKind.SystemNotice,
                     To = recipient.Email,
                     Subject = critical
-                        ? _localizer["{0}: action needed to keep the connections working", portalName].Value
-                        : _localizer["{0}: a connection needs attention soon", portalName].Value,
+                        ? L["{0}: action needed to keep the connections working", portalName].Value
+                        : L["{0}: a connection needs attention soon", portalName].Value,
                     BodyText = body.ToString(),
                     Language = language,
                     Status = EmailStatus.Pending,

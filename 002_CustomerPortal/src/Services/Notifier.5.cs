@@ -13,9 +13,9 @@ public partial class Notifier
 {
     /// <summary>Queues a mail to every active owner of the office, in their own language, about a KVK
     /// Dataservice certificate that expires soon or has expired. The caller saves the changes.</summary>
-    public async Task KvkCertificateDueAsync(KvkCertificateDue due, int daysLeft, string? pageUrl, CancellationToken ct)
+    public async Task QueueKvkCertificateWarningAsync(KvkCertificateDue due, int daysLeft, string? pageUrl, CancellationToken ct)
     {
-        var brand = await brands.GetAsync(ct);
+        var brand = await branding.GetAsync(ct);
         var portalName = brand.Settings.PortalName;
         var now = clock.GetUtcNow();
         // Role ids are fetched first because several roles may be named "Owner"; an empty list
@@ -43,43 +43,43 @@ public partial class Notifier
         foreach (var owner in owners.DistinctBy(o => o.Email!.ToLowerInvariant()))
         {
             var language = await languages.ForAsync(ct, owner.Language);
-            // The owner's culture must be active before any localizer lookup below, including the
+            // The owner's culture must be active before any L lookup below, including the
             // environment name; texts looked up outside this scope would use the request's
             // culture.
             using (CultureScope.Use(language))
             {
-                var environment = localizer[IndexModel.EnvironmentName(due.Environment)].Value;
+                var environment = L[IndexModel.EnvironmentName(due.Environment)].Value;
                 var body = new StringBuilder();
                 string subject;
                 if (due.IsKvks)
                 {
                     subject = expired
-                        ? localizer["{0}: KVK's certificate for the KVK Dataservice ({1}) has expired", portalName, environment]
-                        : localizer["{0}: KVK's certificate for the KVK Dataservice ({1}) expires on {2}", portalName, environment, notAfter];
+                        ? L["{0}: KVK's certificate for the KVK Dataservice ({1}) has expired", portalName, environment]
+                        : L["{0}: KVK's certificate for the KVK Dataservice ({1}) expires on {2}", portalName, environment, notAfter];
                     body.Append((string)(expired
-                        ? localizer["KVK's certificate {0} for the KVK Dataservice ({1}) expired on {2}.", due.Name, environment, notAfter]
-                        : localizer["KVK's certificate {0} for the KVK Dataservice ({1}) is valid until {2}: {3} day(s) left.", due.Name, environment, notAfter, daysLeft])).Append("\n\n");
-                    body.Append((string)localizer["KVK will replace its certificate soon. Download the new certificates on the KVK page ({0}) and upload them under Integrations > KVK Dataservice.",
+                        ? L["KVK's certificate {0} for the KVK Dataservice ({1}) expired on {2}.", due.Name, environment, notAfter]
+                        : L["KVK's certificate {0} for the KVK Dataservice ({1}) is valid until {2}: {3} day(s) left.", due.Name, environment, notAfter, daysLeft])).Append("\n\n");
+                    body.Append((string)L["KVK will replace its certificate soon. Download the new certificates on the KVK page ({0}) and upload them under Integrations > KVK Dataservice.",
                         "https://www.kvk.nl/producten-bestellen/kvk-dataservice-aansluiten-bedrijf/"]);
                 }
                 else
                 {
                     subject = expired
-                        ? localizer["{0}: your certificate for the KVK Dataservice ({1}) has expired", portalName, environment]
-                        : localizer["{0}: your certificate for the KVK Dataservice ({1}) expires on {2}", portalName, environment, notAfter];
+                        ? L["{0}: your certificate for the KVK Dataservice ({1}) has expired", portalName, environment]
+                        : L["{0}: your certificate for the KVK Dataservice ({1}) expires on {2}", portalName, environment, notAfter];
                     body.Append((string)(expired
-                        ? localizer["Your office's certificate {0} for the KVK Dataservice ({1}) expired on {2}. KVK refuses requests with it.", due.Name, environment, notAfter]
-                        : localizer["Your office's certificate {0} for the KVK Dataservice ({1}) is valid until {2}: {3} day(s) left. KVK refuses requests once it has expired.", due.Name, environment, notAfter, daysLeft])).Append("\n\n");
-                    body.Append((string)localizer["What to do: 1. Order a new PKIoverheid certificate (RSA 4096, no wildcard) at your certificate provider; this often takes one to two weeks. 2. Choose it under Integrations > KVK Dataservice (from the Windows certificate store or as a .pfx). 3. Download its public key there and send the .txt to KVK; KVK needs 2 to 5 working days to process it."]);
+                        ? L["Your office's certificate {0} for the KVK Dataservice ({1}) expired on {2}. KVK refuses requests with it.", due.Name, environment, notAfter]
+                        : L["Your office's certificate {0} for the KVK Dataservice ({1}) is valid until {2}: {3} day(s) left. KVK refuses requests once it has expired.", due.Name, environment, notAfter, daysLeft])).Append("\n\n");
+                    body.Append((string)L["What to do: 1. Order a new PKIoverheid certificate (RSA 4096, no wildcard) at your certificate provider; this often takes one to two weeks. 2. Choose it under Integrations > KVK Dataservice (from the Windows certificate store or as a .pfx). 3. Download its public key there and send the .txt to KVK; KVK needs 2 to 5 working days to process it."]);
                 }
                 // Without a page URL the mail still goes out, just without the link paragraph.
                 if (pageUrl != null)
                 {
-                    body.Append("\n\n").Append(localizer["Open the page: {0}", pageUrl].Value);
+                    body.Append("\n\n").Append(L["Open the page: {0}", pageUrl].Value);
                 }
                 // The steps listed here are only text; which days actually trigger this method is
                 // decided by its caller.
-                body.Append("\n\n").Append((string)localizer["You get this email once per step: 60, 30, 14 and 7 days before the certificate expires, and on the day it expires."]);
+                body.Append("\n\n").Append((string)L["You get this email once per step: 60, 30, 14 and 7 days before the certificate expires, and on the day it expires."]);
 
                 // Only added to the context; nothing reaches the outbox until the caller saves.
                 // NextAttemptAt equal to now makes the message eligible at once.

@@ -8,6 +8,7 @@ namespace CustomerPortal.Services;
 /// </summary>
 public partial class Notifier
 {
+#if NOTIFIER_6_SIGNING_REPEAT // a garbled repeat of Notifier.7's QueueSigningCertificateWarningAsync, for warnings (Missing, WrongMaterial) that do not exist; Notifier.7's copy is built
     /// <summary>
     /// daysLeft is used only by the Expiring case and explainerUrl only by the Missing case; the
     /// other cases ignore them.
@@ -102,17 +103,18 @@ public partial class Notifier
             });
         }
     }
-    public async Task QueueWwftDownloadFailureAsync(DateTimeOffset lastGood, string listName, string error, CancellationToken ct)
+#endif
+    public async Task QueueSanctionsListStaleAsync(string listName, DateTimeOffset lastGood, string error, CancellationToken ct)
     {
-        var brand = await _brand.GetAsync(ct);
+        var brand = await branding.GetAsync(ct);
         var portalName = brand.Settings.PortalName;
-        var now = _clock.GetUtcNow();
+        var now = clock.GetUtcNow();
 
         // Same owner query as the certificate warning: active owners with an email, across all
         // tenants.
-        var ownerRoles = await _db.Roles.AsNoTracking().Where(r => r.Name == "Owner").Select(r => r.Id).ToListAsync(ct);
-        var owners = await (from ur in _db.UserRoles
-                            join u in _db.Users on ur.UserId equals u.Id
+        var ownerRoles = await db.Roles.AsNoTracking().Where(r => r.Name == "Owner").Select(r => r.Id).ToListAsync(ct);
+        var owners = await (from ur in db.UserRoles
+                            join u in db.Users on ur.UserId equals u.Id
                             where ownerRoles.Contains(ur.RoleId) && u.IsActive && u.Email != null
                             select new { Email = u.Email!, u.Language })
                             .Distinct().ToListAsync(ct);
@@ -122,21 +124,21 @@ public partial class Notifier
         var lastGoodDate = lastGood.UtcDateTime.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
         foreach (var o in owners.DistinctBy(o => o.Email.ToLowerInvariant()))
         {
-            var language = await _languageCatalog.ForAsync(ct, o.Language);
+            var language = await languages.ForAsync(ct, o.Language);
             using var _ = Localization.CultureScope.Use(language);
 
             // The list name is itself a resource key, so it is looked up inside the culture scope
             // to be translated per recipient.
-            var list = _localizer[listName].Value;
-            _db.EmailOutbox.Add(new Data.EmailOutboxMessage
+            var list = L[listName].Value;
+            db.EmailOutbox.Add(new Data.EmailOutboxMessage
             {
                 Id = Guid.NewGuid(),
                 Kind = Data.EmailKind.SystemNotice,
                 To = o.Email,
-                Subject = _localizer["{0}: the {1} could not be downloaded", portalName, list],
-                BodyText = _localizer["{0} could not download the {1}. The last good copy is from {2}; the screening keeps using it. What went wrong:", portalName, list, lastGoodDate].Value
+                Subject = L["{0}: the {1} could not be downloaded", portalName, list],
+                BodyText = L["{0} could not download the {1}. The last good copy is from {2}; the screening keeps using it. What went wrong:", portalName, list, lastGoodDate].Value
                          + "\n\n" + Plain(error) + "\n\n"
-                         + _localizer["Open Settings > WWFT and sanctions list: check the address, take over a new address the portal found, or upload the file by hand. You get this email at most once a week while the list is out of date."].Value,
+                         + L["Open Settings > WWFT and sanctions list: check the address, take over a new address the portal found, or upload the file by hand. You get this email at most once a week while the list is out of date."].Value,
                 Language = language,
                 Status = Data.EmailStatus.Pending,
                 CreatedAt = now,

@@ -9,9 +9,9 @@ namespace CustomerPortal.Services;
 public partial class Notifier
 {
     // Warns every active owner and admin about a missing or expiring signing certificate.
-    public async Task SigningCertificateProblemAsync(SigningCertificate certificate, SigningCertificateWarning warning,
-                                                     DateTimeOffset? missingSince, int daysLeft,
-                                                     string? explainerUrl, CancellationToken ct)
+    public async Task QueueSigningCertificateWarningAsync(SigningCertificate certificate, SigningCertificateWarning warning,
+                                                     int daysLeft, string? explainerUrl, CancellationToken ct,
+                                                     DateTimeOffset? missingSince = null)
     {
         Brand brand = await branding.GetAsync(ct);
         var portalName = brand.Settings.PortalName;
@@ -50,39 +50,39 @@ public partial class Notifier
             switch (warning)
             {
                 case SigningCertificateWarning.Expired:
-                    subject = localizer["{0}: the signing certificate has expired", portalName];
-                    body.Append(localizer["The certificate that seals the documents signed in {0} ({1}) expired on {2}.",
+                    subject = L["{0}: the signing certificate has expired", portalName];
+                    body.Append(L["The certificate that seals the documents signed in {0} ({1}) expired on {2}.",
                         portalName, who, validUntil]).Append("\n\n");
                     body.Append(certificate.Source == SigningCertificateSource.Managed
-                        ? localizer["What to do: nothing is required, the portal makes a new certificate of its own when the next document is sealed. You can also select Make a new certificate under Settings > Signing."]
-                        : localizer["What to do: renew the certificate with your provider, then choose the new certificate under Settings > Signing and select Test signature. Until then, signed documents are not sealed."]);
+                        ? L["What to do: nothing is required, the portal makes a new certificate of its own when the next document is sealed. You can also select Make a new certificate under Settings > Signing."]
+                        : L["What to do: renew the certificate with your provider, then choose the new certificate under Settings > Signing and select Test signature. Until then, signed documents are not sealed."]);
                     break;
                 case SigningCertificateWarning.TokenMissing:
-                    subject = localizer["{0}: the USB token for sealing is not found", portalName];
+                    subject = L["{0}: the USB token for sealing is not found", portalName];
                     // missingSince must be non-null for TokenMissing, or reading .Value throws
                     // InvalidOperationException.
-                    body.Append(localizer["The certificate on the USB token ({0}) has not been found on the portal's PC since {1}. Signed documents are not sealed until it is back; the portal does not seal with another certificate.",
+                    body.Append(L["The certificate on the USB token ({0}) has not been found on the portal's PC since {1}. Signed documents are not sealed until it is back; the portal does not seal with another certificate.",
                         who, missingSince!.Value.UtcDateTime.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture) + " UTC"]).Append("\n\n");
-                    body.Append(localizer["What to do: plug the token into the portal's PC and check that the token software sees it. If the token was replaced, choose the new certificate under Settings > Signing and select Test signature."]);
+                    body.Append(L["What to do: plug the token into the portal's PC and check that the token software sees it. If the token was replaced, choose the new certificate under Settings > Signing and select Test signature."]);
                     break;
                 // Covers every other warning value, and only this branch uses daysLeft.
                 default:
-                    subject = localizer["{0}: the signing certificate expires on {1}", portalName, validUntil];
-                    body.Append(localizer["The certificate that seals the documents signed in {0} ({1}) is valid until {2}: {3} day(s) left.",
+                    subject = L["{0}: the signing certificate expires on {1}", portalName, validUntil];
+                    body.Append(L["The certificate that seals the documents signed in {0} ({1}) is valid until {2}: {3} day(s) left.",
                         portalName, who, validUntil, daysLeft]).Append("\n\n");
                     body.Append(certificate.Source == SigningCertificateSource.Managed
-                        ? localizer["What to do: select Make a new certificate under Settings > Signing before then."]
-                        : localizer["What to do: renew the certificate with your provider in time (checks by the provider can take days to weeks). Then choose the new certificate under Settings > Signing and select Test signature."]);
+                        ? L["What to do: select Make a new certificate under Settings > Signing before then."]
+                        : L["What to do: renew the certificate with your provider in time (checks by the provider can take days to weeks). Then choose the new certificate under Settings > Signing and select Test signature."]);
                     break;
             }
 
             // .Value turns both branches into plain strings so the conditional has a single type.
             body.Append("\n\n").Append(explainerUrl is null
-                ? localizer["The explanation is in the portal under Settings > Signing."].Value
-                : localizer["Explanation: {0}", explainerUrl].Value).Append("\n\n");
+                ? L["The explanation is in the portal under Settings > Signing."].Value
+                : L["Explanation: {0}", explainerUrl].Value).Append("\n\n");
             body.Append(warning == SigningCertificateWarning.TokenMissing
-                ? localizer["You get this email once, until the token is found again."]
-                : localizer["You get this email once per step: 60, 30, 14 and 7 days before the certificate expires, and on the day it expires."]);
+                ? L["You get this email once, until the token is found again."]
+                : L["You get this email once per step: 60, 30, 14 and 7 days before the certificate expires, and on the day it expires."]);
 
             // Messages are only added to the context. This method never saves, so nothing is
             // queued until the context is saved.

@@ -151,6 +151,63 @@ public partial class Notifier
         });
     }
 
+    /// <summary>
+    /// Tells the advisor that a customer uploaded a file. Files the same person uploads while an
+    /// earlier message still waits are added to it, so a bulk upload produces one e-mail, sent
+    /// <see cref="UploadBatchWindow"/> after the first file and listing at most
+    /// <see cref="MaxFilesPerEmail"/> files; the note sent with the files is quoted once.
+    /// </summary>
+    public async Task QueueUploadAsync(Customer customer, string fileName, long size, string? senderName, string? senderEmail,
+        CancellationToken ct = default, UploadNote? note = null)
+    {
+        var manager = await db.AccountManagers.AsNoTracking().Include(m => m.User)
+            .SingleOrDefaultAsync(m => m.Id == customer.AccountManagerId, ct);
+        if (manager is not { IsActive: true })
+            return;
+        if (await IsOffAsync(NotificationSettings.UploadsKey, ct))
+            return;
+
+        var language = await languages.ForAsync(ct, manager.User?.Language, manager.Language);
+        using var _ = CultureScope.Use(language);
+        var brand = (await branding.GetAsync(ct)).Settings;
+        var author = senderName ?? senderEmail ?? "";
+        var subject = $"{brand.PortalName}: {customer.DisplayName} - {L["new files uploaded"]}";
+        var now = clock.GetUtcNow();
+        var line = "- " + BrandedEmail.Plain(fileName) + " (" + Uploads.UploadService.FormatSize(size) + ")"
+            + (author.Length > 0 ? " " + L["by {0}", BrandedEmail.Plain(author)] : "");
+        var safeAfter = now + TimeSpan.FromSeconds(15);
+        var open = (await db.EmailOutbox
+            .Where(m => m.RelatedCustomerId == customer.Id && m.To == manager.Email && m.Subject == subject
+                     && m.Status == EmailStatus.Pending && m.Attempts == 0 && !m.BodyProtected)
+            .ToListAsync(ct))
+            .Where(m => m.NextAttemptAt > safeAfter && m.BodyText.Split('\n').Count(l => l.StartsWith("- ")) < MaxFilesPerEmail)
+            .OrderBy(m => m.CreatedAt)
+            .FirstOrDefault();
+        var noteBlock = note is null ? "" : NoteBlock(note, author);
+        if (open != null)
+        {
+            open.BodyText += "\n" + line;
+            if (noteBlock.Length > 0 && !open.BodyText.Contains(noteBlock))
+                open.BodyText += "\n" + noteBlock;
+            return;
+        }
+
+        db.EmailOutbox.Add(new EmailOutboxMessage
+        {
+            Id = Guid.NewGuid(),
+            Kind = EmailKind.StaffNotification,
+            To = manager.Email,
+            Subject = subject,
+            BodyText = CustomerLine(customer) + L["The customer uploaded these files in the portal:"] + "\n\n" + line
+                + (noteBlock.Length > 0 ? "\n" + noteBlock : ""),
+            Language = language,
+            RelatedCustomerId = customer.Id,
+            Status = EmailStatus.Pending,
+            CreatedAt = now,
+            NextAttemptAt = now + UploadBatchWindow,
+        });
+    }
+
     /// <summary>The note as the outbox will read it back.</summary>
     private string NoteBlock(UploadNote note, string author)
         => "\n" + L["Message from {0} with the files below:", string.IsNullOrWhiteSpace(author) ? L["the customer"].Value : author]
