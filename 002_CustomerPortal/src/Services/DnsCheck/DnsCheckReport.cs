@@ -1,5 +1,6 @@
 namespace CustomerPortal.Services.DnsCheck;
 
+#if DNSCHECK_REPORT_REPEATS // repeats of DnsCheckStatus (DnsCheckStatus.cs) and DnsRecordSuggestion (DnsLookup.cs), the copies the check and its page use
 /// <summary>The state of one check.</summary>
 public enum DnsCheckStatus
 {
@@ -15,6 +16,8 @@ public enum DnsCheckStatus
     /// <summary>Could not check right now, for example lookup timeouts.</summary>
     Unknown,
 }
+
+#endif
 
 /// <summary>One check on a domain, with what we found.</summary>
 /// <param name="Title">What was checked, for example "SPF" or "CAA".</param>
@@ -33,6 +36,7 @@ public record DnsCheckResult(
     DnsRecordSuggestion? Record = null,
     string? DocsUrl = null);
 
+#if DNSCHECK_REPORT_REPEATS
 /// <summary>
 /// A DNS record that would add the missing enforcement, for example put
 /// SPF on a subdomain via its parent (subdomain spoofing protection).
@@ -41,6 +45,7 @@ public record DnsCheckResult(
 /// <param name="Value">Record value.</param>
 /// <param name="Explanation">What to tell the customer's IT or DNS provider.</param>
 public record DnsRecordSuggestion(string Host, string Value, string Explanation);
+#endif
 
 /// <summary>The whole domain check, in the order shown on screen.</summary>
 public record DnsCheckReport(

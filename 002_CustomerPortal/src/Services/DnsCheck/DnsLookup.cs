@@ -25,13 +25,17 @@ public class DnsLookupException : Exception
 /// </summary>
 public class PublicDnsLookup : IDnsLookup
 {
-    public PublicDnsLookup(IStringLocalizer<Resources.SharedResource> L)
+    public PublicDnsLookup(IStringLocalizer<SharedResource> L, IConfiguration configuration)
     {
         _L = L;
+        // DnsCheck:PublicServers ("host:port" each) replaces the public resolvers, e.g. with one on this machine.
+        var servers = configuration.GetSection("DnsCheck:PublicServers").Get<string[]>() is { Length: > 0 } configured
+            ? configured.Select(s => new NameServer(System.Net.IPEndPoint.Parse(s))).ToArray()
+            : new[] { NameServer.Cloudflare, NameServer.GooglePublicDns };
         // A resolver that does not answer at all within 3 seconds and one retry surfaces as
         // DnsResponseException, which triggers the fallback. An error code in an actual answer is
         // returned as a response and checked in Answers.
-        _public = new LookupClient(new LookupClientOptions(NameServer.Cloudflare, NameServer.GooglePublicDns)
+        _public = new LookupClient(new LookupClientOptions(servers)
         {
             UseCache = false,
             Timeout = TimeSpan.FromSeconds(3),
@@ -48,7 +52,7 @@ public class PublicDnsLookup : IDnsLookup
 
     private readonly LookupClient _public;
     private readonly LookupClient _local;
-    private readonly IStringLocalizer<Resources.SharedResource> _L;
+    private readonly IStringLocalizer<SharedResource> _L;
     /// <summary>
     /// Once set, this flag is never cleared, so this instance keeps using the machine's resolvers
     /// from then on. Lookups running at the same time may each still try the public resolvers

@@ -338,7 +338,7 @@ public partial class EmailDnsCheck(
     private static DnsRecordSuggestion Suggest(string type, string name, string domain, string value) => new(
         Type: type,
         Name: name,
-        HostLabel: name == domain ? "@" : name.EndsWith("." + domain, StringComparison.Ordinal)
+        Host: name == domain ? "@" : name.EndsWith("." + domain, StringComparison.Ordinal)
             ? name[..^(domain.Length + 1)] : name,
         Value: value);
 

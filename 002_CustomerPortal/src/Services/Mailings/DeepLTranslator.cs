@@ -223,9 +223,13 @@ public partial class DeepLTranslator(
     )
     {
         // A free key goes to the free endpoint; any other key goes to the paid one.
+        var client = _http.CreateClient(HttpClientName);
+        var url = settings.IsFree ? FreeUrl : ProUrl;
+        // A base address given to the named client (setting DeepL:BaseUrl) stands in for DeepL's host.
+        if (client.BaseAddress is { } host) url = new Uri(host, new Uri(url).AbsolutePath).ToString();
         using var request = new HttpRequestMessage(
             HttpMethod.Post,
-            settings.IsFree ? FreeUrl : ProUrl
+            url
         )
         {
             Content = JsonContent.Create(
@@ -248,7 +252,7 @@ public partial class DeepLTranslator(
 
         try
         {
-            using var response = await _http.CreateClient(HttpClientName).SendAsync(request, ct);
+            using var response = await client.SendAsync(request, ct);
 
             // 401 and 403 mean a refused key, 456 a used-up quota.
             if (

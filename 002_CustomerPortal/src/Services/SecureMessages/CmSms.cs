@@ -126,8 +126,11 @@ public class CmSms : ISmsSender
                 Reference: reference,
                 AllowedChannels: ["sms"])]));
 
-        using var message = new HttpRequestMessage(
-            HttpMethod.Post, settings.Trial ? TrialUrl : Url);
+        var client = _http.CreateClient(HttpClientName);
+        var url = settings.Trial ? TrialUrl : Url;
+        // A base address given to the named client (setting CmCom:BaseUrl) stands in for CM.com's host.
+        if (client.BaseAddress is { } host) url = new Uri(host, new Uri(url).AbsolutePath).ToString();
+        using var message = new HttpRequestMessage(HttpMethod.Post, url);
         message.Content = JsonContent.Create(request);
 
         // The product token goes both in the request body and in a header.
@@ -137,7 +140,7 @@ public class CmSms : ISmsSender
 
         try
         {
-            using var response = await _http.CreateClient(HttpClientName).SendAsync(message, ct);
+            using var response = await client.SendAsync(message, ct);
             CmResponse? body = null;
             try { body = await response.Content.ReadFromJsonAsync<CmResponse>(ct); }
             catch (JsonException) { }

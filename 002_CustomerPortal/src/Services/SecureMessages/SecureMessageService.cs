@@ -1021,7 +1021,9 @@ public partial class SecureMessageService(
     private sealed record CheckedFile(string FileName, string ContentType, byte[] Content);
 }
 
+#if SECURE_MESSAGE_SERVICE_REPEATS // repeats of ContactChoice and SendResult; SecureMessageModels.cs holds the copies callers use
 /// A contact person at the client who can receive messages, for selection in the new message screen.
 public record ContactChoice(Guid UserId, string Name, string Email);
 
 public record SendResult(Guid? Id, string? Error);
+#endif
