@@ -91,7 +91,7 @@ public class NewModel : PageModel
     {
         // No company chosen yet: the user picks one first, just like the folder pages.
         if (CustomerId == Guid.Empty)
-            return RedirectToPage("Start", new { audience = audience?.ToString(), relation });
+            return RedirectToPage("Start", new { kind = audience?.ToString(), relation });
 
         if (!await LoadAsync(ct)) return NotFound();
 
@@ -146,7 +146,7 @@ public class NewModel : PageModel
             ? _L["Sent. The recipient gets an email with a link and then a code by text message."].Value
             : _L["Sent. The recipient gets an email without content and reads the message after signing in."].Value;
         // Redirecting after the post keeps a browser refresh from sending the message again.
-        return RedirectToPage("Message", new { messageId = result.MessageId });
+        return RedirectToPage("Message", new { id = result.MessageId });
     }
 
     /// <summary>

@@ -119,7 +119,7 @@ namespace CustomerPortal.Pages.Admin.Messages
 
             // Both external and staff messages require SMS, so either one is refused while SMS is
             // unavailable.
-            if (Kind is SecureAudience.External or SecureAudience.Staff && !SmsAvailable)
+            if (Kind is SecureAudience.External or SecureAudience.OneOff && !SmsAvailable)
                 Errors.Add(SecureMessageService.CmMissing(L));
 
             if (chosen is null) Errors.Add(L["Choose on behalf of which client you send the message."]);
@@ -129,7 +129,7 @@ namespace CustomerPortal.Pages.Admin.Messages
             // chosen.
             return Errors.Count > 0
                 ? Page()
-                : RedirectToPage("New", new { customer = chosen!.Id, kind = Kind!.Value.ToString(), relation = Kind == SecureAudience.External ? RelationId : null, next = true });
+                : RedirectToPage("New", new { customerId = chosen!.Id, audience = Kind!.Value.ToString(), relation = Kind == SecureAudience.External ? RelationId : null, start = true });
         }
 
         /// <summary>
