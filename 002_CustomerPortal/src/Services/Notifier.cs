@@ -174,7 +174,8 @@ public partial class Notifier
         var subject = $"{brand.PortalName}: {customer.DisplayName} - {L["new files uploaded"]}";
         var now = clock.GetUtcNow();
         var line = "- " + BrandedEmail.Plain(fileName) + " (" + Uploads.UploadService.FormatSize(size) + ")"
-            + (author.Length > 0 ? " " + L["by {0}", BrandedEmail.Plain(author)] : "");
+            + (author.Length > 0 ? " " + L["by {0}", BrandedEmail.Plain(author)] : "")
+            + ", " + now.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture) + " UTC";
         var safeAfter = now + TimeSpan.FromSeconds(15);
         var open = (await db.EmailOutbox
             .Where(m => m.RelatedCustomerId == customer.Id && m.To == manager.Email && m.Subject == subject
@@ -198,7 +199,8 @@ public partial class Notifier
             Kind = EmailKind.StaffNotification,
             To = manager.Email,
             Subject = subject,
-            BodyText = CustomerLine(customer) + L["The customer uploaded these files in the portal:"] + "\n\n" + line
+            BodyText = CustomerLine(customer) + L["The customer uploaded these files in the portal:"]
+                + (customer.SharePointFolderUrl is { Length: > 0 } folder ? " " + folder : "") + "\n\n" + line
                 + (noteBlock.Length > 0 ? "\n" + noteBlock : ""),
             Language = language,
             RelatedCustomerId = customer.Id,

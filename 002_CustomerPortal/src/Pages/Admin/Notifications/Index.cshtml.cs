@@ -1,4 +1,5 @@
 using System.ComponentModel.DataAnnotations;
+using System.Security.Claims;
 using CustomerPortal.Data;
 using CustomerPortal.Services;
 using CustomerPortal.Services.Documents;
@@ -9,7 +10,7 @@ using Microsoft.Extensions.Localization;
 
 namespace CustomerPortal.Pages.Admin.Notifications;
 
-public class IndexModel(AppDbContext db, AuditLogger audit, IStringLocalizer<SharedResource> L) : PageModel
+public class IndexModel(NotificationSettings settings, IStringLocalizer<SharedResource> L) : PageModel
 {
     [BindProperty]
     public bool UploadEmails { get; set; }
@@ -26,40 +27,22 @@ public class IndexModel(AppDbContext db, AuditLogger audit, IStringLocalizer<Sha
     [BindProperty]
     public bool WwftDigestEmails { get; set; }
 
-    public IActionResult OnGet()
+    public async Task<IActionResult> OnGetAsync(CancellationToken ct)
     {
-        // First takes one row without ordering and throws when the table is empty, so a settings
-        // row must exist before this page loads.
-        var settings = db.NotificationSettings.AsNoTracking().First();
-        UploadEmails = settings.UploadEmails;
-        CustomerChangeEmails = settings.CustomerChangeEmails;
-        RequestUploadEmails = settings.RequestUploadEmails;
-        RequestCompleteEmails = settings.RequestCompleteEmails;
-        WwftDigestEmails = settings.WwftDigestEmails;
+        // The switches live in the settings table, where a missing row reads as on.
+        UploadEmails = await settings.UploadEmailsAsync(ct);
+        CustomerChangeEmails = await settings.CustomerChangeEmailsAsync(ct);
+        RequestUploadEmails = await settings.RequestUploadEmailsAsync(ct);
+        RequestCompleteEmails = await settings.RequestCompleteEmailsAsync(ct);
+        WwftDigestEmails = await settings.WwftDigestEmailsAsync(ct);
         return Page();
     }
 
-    public async Task<IActionResult> OnPostAsync()
+    public async Task<IActionResult> OnPostAsync(CancellationToken ct)
     {
-        var settings = await db.NotificationSettings.FirstAsync();
-        // Compared before the assignments below; afterwards every flag would equal its bound
-        // value, so no change would ever be audited.
-        var changed = settings.UploadEmails != UploadEmails
-            || settings.CustomerChangeEmails != CustomerChangeEmails
-            || settings.RequestUploadEmails != RequestUploadEmails
-            || settings.RequestCompleteEmails != RequestCompleteEmails
-            || settings.WwftDigestEmails != WwftDigestEmails;
-
-        settings.UploadEmails = UploadEmails;
-        settings.CustomerChangeEmails = CustomerChangeEmails;
-        settings.RequestUploadEmails = RequestUploadEmails;
-        settings.RequestCompleteEmails = RequestCompleteEmails;
-        settings.WwftDigestEmails = WwftDigestEmails;
-        if (changed)
-        {
-            audit.Record("NotificationSettings.Updated", null, null);
-        }
-        await db.SaveChangesAsync();
+        // SaveAsync audits each switch that changed and saves them together.
+        await settings.SaveAsync(UploadEmails, CustomerChangeEmails, Guid.Parse(User.FindFirstValue(ClaimTypes.NameIdentifier)!), ct,
+            RequestUploadEmails, RequestCompleteEmails, WwftDigestEmails);
 
         // TempData keeps the message across the redirect, and redirecting means a browser refresh
         // reloads the page instead of posting again.
