@@ -1,5 +1,4 @@
 using CustomerPortal.Services.Backup;
-using CustomerPortal.Services.Bookings;
 
 namespace CustomerPortal.Services.Mailings;
 
@@ -27,7 +26,7 @@ public class MailingRunnerService(MaintenanceState moving, IServiceScopeFactory 
                 // outlives one pass.
                 await using var scope = scopes.CreateAsyncScope();
                 var runner = scope.ServiceProvider.GetRequiredService<MailingRunner>();
-                await runner.RunDueAsync(token: stoppingToken);
+                await runner.RunDueAsync(ct: stoppingToken);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {

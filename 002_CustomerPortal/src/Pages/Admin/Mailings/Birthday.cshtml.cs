@@ -204,7 +204,7 @@ public sealed class BirthdayModel(
         var text = Transient();
         var queued = MailingTexts.HasAnyText(text)
             ? await runner.SendTestAsync(Mailing, [text], me, links.Build(Request), null, ct,
-                audience: audience)
+                found: audience)
             : 0;
 
         TempData["Message"] = queued == 0

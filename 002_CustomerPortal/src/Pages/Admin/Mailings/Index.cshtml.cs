@@ -127,7 +127,7 @@ public class IndexModel : PageModel
                     queued.GetValueOrDefault(run.Id),
                     Count(run.Id, EmailStatus.Sent),
                     Count(run.Id, EmailStatus.Failed, EmailStatus.Cancelled),
-                    Count(run.Id, EmailStatus.Created))
+                    Count(run.Id, EmailStatus.Pending))
                 : null;
             return new Row(m, last, lastRun.ContainsKey(m.Id));
         }).ToList();
@@ -175,7 +175,7 @@ public class IndexModel : PageModel
         // The next run is counted from now, not from the stored NextRunAt, so a long pause skips
         // the dates it missed. Null means the schedule has no date left.
         DateTimeOffset? next = MailingSchedule.FirstRun(
-            mailing, now, MailingSchedule.Zone, roundToQuarter: true);
+            mailing, now, MailingSchedule.Zone, resuming: true);
 
         if (next == null)
         {
