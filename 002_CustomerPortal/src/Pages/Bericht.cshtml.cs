@@ -1,6 +1,5 @@
 using CustomerPortal.Data;
 using CustomerPortal.Pages.Shared;
-using CustomerPortal.Resources;
 using CustomerPortal.Services;
 using CustomerPortal.Services.SecureMessages;
 using Microsoft.AspNetCore.Authorization;

@@ -50,7 +50,7 @@ public abstract class SecureThreadPageModel : PageModel
     { get => Recipient!.Name; }
 
     /// <summary>Look the message up by however this page identifies it. Null if there is nothing to show.</summary>
-    protected abstract Task<(SecureMessage, SecureMessageRecipient)?> FindAsync(CancellationToken ct);
+    protected abstract Task<(SecureMessage Message, SecureMessageRecipient Recipient)?> FindAsync(CancellationToken ct);
     protected abstract SecureAuthor Author { get; }
 
     protected async Task<bool> LoadAsync(CancellationToken ct)

@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using CustomerPortal.Models;
 using Microsoft.EntityFrameworkCore;
 
 namespace CustomerPortal.Services.Mailings;

@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Text;
 using CustomerPortal.Data;
 using CustomerPortal.Services.Branding;
-using CustomerPortal.Services.Cm;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.WebUtilities;

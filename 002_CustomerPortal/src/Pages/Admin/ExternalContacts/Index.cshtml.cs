@@ -10,10 +10,10 @@ namespace CustomerPortal.Pages.Admin.ExternalContacts;
 
 [Authorize(Policy = "Admin")]
 public class IndexModel(
-    AppDbContext db, ExternalContacts externals, OneOffAccess oneOff, IStringLocalizer<SharedResource> L) : PageModel
+    AppDbContext db, Services.SecureMessages.ExternalContacts externals, OneOffAccess oneOff, IStringLocalizer<SharedResource> L) : PageModel
 {
     private readonly AppDbContext _db = db;
-    private readonly ExternalContacts _externals = externals;
+    private readonly Services.SecureMessages.ExternalContacts _externals = externals;
     private readonly OneOffAccess _oneOff = oneOff;
     private readonly IStringLocalizer<SharedResource> L = L;
 

@@ -1,5 +1,4 @@
 using CustomerPortal.Data;
-using CustomerPortal.Infrastructure;
 using CustomerPortal.Services.Lists;
 using CustomerPortal.Services.Mailings;
 using Microsoft.AspNetCore.Mvc;

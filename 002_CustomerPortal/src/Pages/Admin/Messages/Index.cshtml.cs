@@ -1,3 +1,4 @@
+using CustomerPortal.Services;
 using CustomerPortal.Services.SecureMessages;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;

@@ -26,13 +26,13 @@ public class NewModel : PageModel
 
     private readonly AppDbContext _db;
     private readonly SecureMessageService _messages;
-    private readonly ExternalContacts _externals;
+    private readonly Services.SecureMessages.ExternalContacts _externals;
     private readonly OneOffAccess _oneOff;
     private readonly SecureMessageSettings _settings;
     private readonly PortalLinks _links;
     private readonly IStringLocalizer<SharedResource> _L;
 
-    public NewModel(AppDbContext db, SecureMessageService messages, ExternalContacts externals, OneOffAccess oneOff,
+    public NewModel(AppDbContext db, SecureMessageService messages, Services.SecureMessages.ExternalContacts externals, OneOffAccess oneOff,
         SecureMessageSettings settings, PortalLinks links, IStringLocalizer<SharedResource> L)
     {
         _db = db;

@@ -18,7 +18,7 @@ namespace CustomerPortal.Pages.Admin.Messages
     public class StartModel(
         AppDbContext db,
         StaffScopes scopes,
-        ExternalContacts externals,
+        Services.SecureMessages.ExternalContacts externals,
         OneOffAccess oneOff,
         IStringLocalizer<SharedResource> L) : PageModel
     {
