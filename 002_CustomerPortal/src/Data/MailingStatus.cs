@@ -13,4 +13,5 @@ public enum MailingStatus
     [Display(Name = "Paused")]    Paused = 2,
     [Display(Name = "Finished")]  Finished = 3,
     [Display(Name = "Archived")]  Archived = 4,
+    [Display(Name = "Failed")]    Failed = 5,
 }

@@ -94,7 +94,7 @@ public class MailingRunner
 
 			var now = clock.GetUtcNow();
 			var due = from m in db.Mailings.AsNoTracking()
-					  where m.Status == MailingStatus.Active
+					  where m.Status == MailingStatus.Scheduled
 						  && m.NextRunAt != null && m.NextRunAt <= now
 						  && (mailingId == null || m.Id == mailingId)
 					  orderby m.NextRunAt
@@ -244,8 +244,8 @@ public class MailingRunner
 				{
 					Id = Guid.NewGuid(),
 					// Birthday greetings and mail sent from the account manager get their own kind.
-					Kind = BirthdayMail.IsBirthday(mailing) ? EmailKind.BirthdayGreeting
-						: mailing.SendFromAdvisor ? EmailKind.MailingAccountManager
+					Kind = BirthdayMail.IsBirthday(mailing) ? EmailKind.BirthdayMail
+						: mailing.SendFromAdvisor ? EmailKind.MailingFromAdvisor
 						: EmailKind.Mailing,
 					To = recipient.Email,
 					Subject = email.Subject,
@@ -289,7 +289,7 @@ public class MailingRunner
 	{
 		db.ChangeTracker.Clear();
 		var mailing = await db.Mailings.SingleOrDefaultAsync(
-			m => m.Id == mailingId && m.Status == MailingStatus.Active && m.NextRunAt != null, ct);
+			m => m.Id == mailingId && m.Status == MailingStatus.Scheduled && m.NextRunAt != null, ct);
 		if (mailing == null)
 			return null;
 		var scheduledAt = mailing.NextRunAt!.Value;

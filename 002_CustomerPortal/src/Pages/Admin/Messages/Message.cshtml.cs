@@ -53,7 +53,7 @@ public class MessageModel : PageModel
     /// True when any recipient is reached by external email or SMS rather than inside the portal.
     /// </summary>
     public bool HasOutsiders => Message.Recipients.Any(r =>
-        r.Kind is SecureRecipientKind.ExternalEmail or SecureRecipientKind.ExternalSms);
+        r.Kind is SecureRecipientKind.External or SecureRecipientKind.OneOff);
     public DateTimeOffset Now => _clock.GetUtcNow();
 
     /// <summary>

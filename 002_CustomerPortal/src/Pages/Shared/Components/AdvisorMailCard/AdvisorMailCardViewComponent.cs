@@ -58,5 +58,8 @@ public partial class AdvisorMailCardViewComponent(
         /// Recounted on every read, since this property is computed, not stored.
         /// </summary>
         public int Working => Advisors.Count(Works);
+
+        /// <summary>An advisor's mailbox works when its address is usable, its last test succeeded and no mail failed since.</summary>
+        public static bool Works(AdvisorMailboxStatus advisor) => advisor.UsableAddress && advisor.TestResult == "ok" && advisor.Problem is null;
     }
 }
