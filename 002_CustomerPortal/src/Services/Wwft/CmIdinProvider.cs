@@ -289,6 +289,88 @@ public partial class CmIdinProvider : IIdentityVerificationProvider
         return null;
     }
 
+    /// <summary>
+    /// One call to CM.com: the body as JSON to the path under the base address (live or test). The named client's base
+    /// address, when set, stands in for <see cref="LiveBase"/>, with "test/" under it for the test environment.
+    /// </summary>
+    async Task<JsonDocument> PostAsync(CmIdinSettings s, string path, Dictionary<string, object?> body, CancellationToken ct)
+    {
+        var client = _clients.CreateClient(HttpClientName);
+        var baseUrl = client.BaseAddress is { } b ? new Uri(b, s.TestMode ? "test/" : "").AbsoluteUri : BaseUrl(s.TestMode);
+        using var response = await client.PostAsJsonAsync(baseUrl + path, body, ct);
+        var text = await response.Content.ReadAsStringAsync(ct);
+        if (!response.IsSuccessStatusCode)
+        {
+            await _activity.FailedAsync(ActivityName, response.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden, ct);
+            throw new CmIdinException("CM.com refused the request.", ErrorMessage(text));
+        }
+        try
+        {
+            var doc = JsonDocument.Parse(text);
+            await _activity.SucceededAsync(ActivityName, ct);
+            return doc;
+        }
+        catch (JsonException)
+        {
+            await _activity.FailedAsync(ActivityName, false, ct);
+            throw new CmIdinException("CM.com sent an answer that could not be read.");
+        }
+    }
+
+    /// <summary>
+    /// The return from the bank: the entrance code must be the one kept and the transaction this check's own. The status
+    /// is asked until it is final (<see cref="CmIdinOptions"/>); on success the name, date of birth and address come back.
+    /// </summary>
+    public async Task<VerifiedIdentity> CompleteAsync(WwftSettings settings, string callbackUrl, IdentityChallenge kept,
+        string? state, string? code, string? error, CancellationToken ct)
+    {
+        var s = settings.CmIdin;
+        if (string.IsNullOrEmpty(state) || string.IsNullOrEmpty(code) || !FixedEquals(kept.State, state)
+            || !Guid.TryParseExact(kept.Nonce, "N", out var rowId))
+            throw new IdentityVerificationException(NotThisCheck);
+        var row = await _db.IdinTransactions.SingleOrDefaultAsync(t => t.Id == rowId, ct);
+        if (row?.TransactionId is null || !FixedEquals(row.TransactionId, code) || !FixedEquals(row.EntranceCodeHash, Hash(state)))
+            throw new IdentityVerificationException(NotThisCheck);
+        if (IdinTransactionStatus.IsFinal(row.Status) || row.MerchantReference is null)
+            throw new IdentityVerificationException("This identity check was already completed. Start again.");
+
+        var reference = Protector.Unprotect(row.MerchantReference);
+        for (var attempt = 1; ; attempt++)
+        {
+            using var doc = await PostAsync(s, "status", new Dictionary<string, object?>
+            {
+                ["merchant_token"] = s.MerchantToken,
+                ["transaction_id"] = row.TransactionId,
+                ["merchant_reference"] = reference,
+            }, ct);
+            var root = doc.RootElement;
+            var status = Text(root, "status")?.ToLowerInvariant() ?? IdinTransactionStatus.Failure;
+            if (status == IdinTransactionStatus.Success)
+            {
+                var name = VerifiedName(root) ?? throw new CmIdinException("CM.com sent no name.");
+                DateOnly? birth = DateOnly.TryParseExact(Text(root, "date_of_birth"), ["yyyy-MM-dd", "yyyyMMdd"],
+                    CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d : null;
+                var bin = Text(root, "bin");
+                row.Bin = bin is { Length: > 256 } ? bin[..256] : bin;
+                await SaveStatusAsync(row, status, ct);
+                return new VerifiedIdentity(name, birth, row.Bin ?? row.TransactionId, row.TestMode ? TestProviderName : ProviderName,
+                    true, Address(root));
+            }
+            if (IdinTransactionStatus.IsFinal(status) || attempt >= Math.Max(1, _defaults.StatusAttempts))
+            {
+                await SaveStatusAsync(row, status, ct);
+                throw new IdentityVerificationException(status switch
+                {
+                    IdinTransactionStatus.Cancelled => "You cancelled the identification at your bank.",
+                    IdinTransactionStatus.Expired => "The identification at your bank expired. Start again.",
+                    IdinTransactionStatus.Open or IdinTransactionStatus.Pending => "Your bank has not finished the identification yet. Try again in a moment.",
+                    _ => "Your bank could not identify you.",
+                });
+            }
+            await Task.Delay(_defaults.StatusRetryDelay, _clock, ct);
+        }
+    }
+
     async Task SaveStatusAsync(IdinTransaction row, string status, CancellationToken ct)
     {
         row.Status = status;

@@ -404,4 +404,22 @@ public partial class IdRedaction(
         }
         return done;
     }
+
+    /// <summary>
+    /// Deletes the stored original so that the number does not linger in SharePoint's recycle bin: permanently where
+    /// SharePoint allows it, otherwise an ordinary delete. Says which of the two happened, for the audit entry.
+    /// </summary>
+    private static async Task<string> DeleteForGoodAsync(GraphClient graph, string itemPath, CancellationToken ct)
+    {
+        try
+        {
+            await graph.PostAsync($"{itemPath}/permanentDelete", new { }, ct);
+            return "deleted";
+        }
+        catch (GraphException)
+        {
+            await graph.DeleteAsync(itemPath, ct);
+            return "recycle bin";
+        }
+    }
 }

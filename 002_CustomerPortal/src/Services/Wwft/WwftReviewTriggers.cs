@@ -270,6 +270,55 @@ public partial class WwftReviewTriggers(AppDbContext db, WwftService wwft, Audit
             .DistinctBy(p => p.PersonId)
             .ToDictionary(p => p.PersonId, p => p.Name);
 
+    /// <summary>
+    /// What changed since the last completed review: the legal form, UBOs and PEPs against the reviewed baseline,
+    /// the holding above the company, new possible sanctions matches, and expired ID documents of the UBOs and the
+    /// representative. Nothing for a file that was never completed.
+    /// </summary>
+    public async Task<List<WwftReviewReason>> DetectAsync(WwftFileView view, CancellationToken ct = default)
+    {
+        if (view.File is not { CompletedAt: { } completedAt } file) return [];
+        var reasons = new List<WwftReviewReason>();
+
+        var baseline = Baseline(file, view.Reviews.FirstOrDefault());
+        if (baseline is not null)
+        {
+            reasons.AddRange(Compare(baseline, view));
+            if (!baseline.FromSnapshot && baseline.ParentCustomerId != view.Customer.ParentCustomerId)
+            {
+                var ids = new[] { baseline.ParentCustomerId, view.Customer.ParentCustomerId }.OfType<Guid>().ToList();
+                var names = await db.Customers.AsNoTracking().Where(c => ids.Contains(c.Id))
+                    .ToDictionaryAsync(c => c.Id, c => c.DisplayName, ct);
+                string Name(Guid? id) => id is { } k ? names.GetValueOrDefault(k, "?") : "";
+                reasons.Add(new WwftReviewReason(Structure,
+                    Cut($"{Name(baseline.ParentCustomerId)}|{Name(view.Customer.ParentCustomerId)}", 500)));
+            }
+        }
+
+        foreach (var subject in view.Hits
+                     .Where(h => h.Status != WwftHitStatus.FalsePositive && h.FoundAt > completedAt)
+                     .Select(h => h.SubjectName).Distinct())
+            reasons.Add(new WwftReviewReason(Sanctions, subject));
+
+        // The people whose identity the file rests on: the UBOs and the representative.
+        var people = view.Ubos.Select(u => u.PersonId).ToList();
+        if (file.RepresentativePersonId is { } representative) people.Add(representative);
+        var expired = (await db.WwftIdDocuments.AsNoTracking()
+                .Where(d => d.CustomerId == view.Customer.Id && d.Status == WwftIdDocumentStatus.Confirmed
+                    && d.PersonId != null && people.Contains(d.PersonId.Value) && d.ExpiryDate != null)
+                .Select(d => new { PersonId = d.PersonId!.Value, Expiry = d.ExpiryDate!.Value })
+                .ToListAsync(ct))
+            .GroupBy(d => d.PersonId)
+            .Where(g => g.Max(d => d.Expiry) < view.Today)
+            .Select(g => g.Key).ToList();
+        var namesOf = Names(view);
+        foreach (var id in expired)
+            reasons.Add(new WwftReviewReason(IdExpired, namesOf.GetValueOrDefault(id,
+                file.RepresentativePersonId == id ? file.RepresentativeName ?? "" : "")));
+
+        return reasons;
+    }
+
     /// <summary>Checks every completed file of an active customer and returns the ones that
     /// got new reasons.</summary>
     public async Task<List<Guid>> MarkNeededAsync(CancellationToken ct = default)

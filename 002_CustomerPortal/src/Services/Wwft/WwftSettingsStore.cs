@@ -14,12 +14,17 @@ public class WwftSettingsStore
 
     private readonly TimeProvider _clock;
 
-    public WwftSettingsStore(AppDbContext db, IDataProtectionProvider protection, IHostEnvironment environment, TimeProvider clock)
+    /// <summary>The list addresses used while none is saved: the same keys in the configuration, else the official ones.</summary>
+    private readonly IConfiguration? _configuration;
+
+    public WwftSettingsStore(AppDbContext db, IDataProtectionProvider protection, IHostEnvironment environment, TimeProvider clock,
+        IConfiguration? configuration = null)
     {
         _db = db;
         _protection = protection;
         _environment = environment;
         _clock = clock;
+        _configuration = configuration;
     }
 
     private const string Prefix = "Wwft:";
@@ -124,7 +129,7 @@ public class WwftSettingsStore
             ClientCheckWeeks = int.TryParse(G(ClientCheckWeeksKey), out var cw) && cw is >= 1 and <= 26 ? cw : 8,
             RegimeMode = ComplianceRegimes.NormalizeMode(G(RegimeKey)),
             HighRiskCountries = WwftSettings.Parse(G(HighRiskKey) ?? WwftSettings.DefaultHighRiskCountries),
-            SanctionsUrl = G(SanctionsUrlKey) ?? "https://webgate.ec.europa.eu/fsd/fsf/public/files/csvFullSanctionsList_1_1/content?token=dG9rZW4tMjAxNw",
+            SanctionsUrl = G(SanctionsUrlKey) ?? _configuration?[SanctionsUrlKey] ?? "https://webgate.ec.europa.eu/fsd/fsf/public/files/csvFullSanctionsList_1_1/content?token=dG9rZW4tMjAxNw",
             InviteCustomerWhenDue = G(InviteKey) != "false",
             IdentityProvider =
                 G(ProviderKey) is "cmcom" or "oidc" or "simulated" ? G(ProviderKey)! : "none",
@@ -134,7 +139,7 @@ public class WwftSettingsStore
                 : null,
             SanctionsEntryCount = int.TryParse(G(SanctionsCountKey), out var sc) ? sc : 0,
             SanctionsError = G(SanctionsErrorKey),
-            TerrorismListUrl = G(TerrorismUrlKey) ?? "https://www.rijksoverheid.nl/site/binaries/site-content/collections/documents/2015/08/27/nationale-terrorismelijst/ned-terrorismelijst.ods",
+            TerrorismListUrl = G(TerrorismUrlKey) ?? _configuration?[TerrorismUrlKey] ?? "https://www.rijksoverheid.nl/site/binaries/site-content/collections/documents/2015/08/27/nationale-terrorismelijst/ned-terrorismelijst.ods",
             TerrorismListOn = G(TerrorismOnKey) != "false",
             TerrorismUpdatedAt = long.TryParse(G(TerrorismUpdatedKey), out var tu)
                 ? new DateTimeOffset(tu, TimeSpan.Zero)
@@ -142,7 +147,7 @@ public class WwftSettingsStore
             TerrorismEntryCount = int.TryParse(G(TerrorismCountKey), out var tc) ? tc : 0,
             TerrorismError = G(TerrorismErrorKey),
             TerrorismWarning = G(TerrorismWarningKey),
-            TerrorismPageUrl = G(TerrorismPageUrlKey) ?? "https://www.rijksoverheid.nl/nationaleterrorismelijst",
+            TerrorismPageUrl = G(TerrorismPageUrlKey) ?? _configuration?[TerrorismPageUrlKey] ?? "https://www.rijksoverheid.nl/nationaleterrorismelijst",
             TerrorismFoundUrl = G(TerrorismFoundUrlKey),
             TerrorismFoundReason = G(TerrorismFoundReasonKey),
             TerrorismUploaded = G(TerrorismUploadedKey),

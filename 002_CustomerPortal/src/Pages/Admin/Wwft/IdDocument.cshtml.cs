@@ -327,6 +327,29 @@ public partial class IdDocumentModel(AppDbContext db, WwftService wwft, WwftIdDo
         return true;
     }
 
+    /// <summary>
+    /// The picture of this document's own upload, then of the other side, each with its reading job, its edit and what
+    /// the BSN redaction says about it. An upload without a reading job has no picture here.
+    /// </summary>
+    private async Task<IReadOnlyList<IdSidePicture>> SidesAsync(Guid own, Guid? other)
+    {
+        var ids = other is { } o ? new[] { own, o } : [own];
+        var rows = await db.DocumentRecognitions.AsNoTracking()
+            .Where(r => ids.Contains(r.UploadId))
+            .Join(db.Uploads, r => r.UploadId, u => u.Id, (r, u) => new
+            {
+                RecognitionId = r.Id, UploadId = u.Id, r.FileName, u.IdSide, r.PictureEditJson, r.Pages,
+                u.BsnState, u.BsnCheckedAt,
+            })
+            .ToListAsync();
+        return ids.SelectMany(id => rows.Where(r => r.UploadId == id).Take(1))
+            .Select(r => new IdSidePicture(r.RecognitionId, r.UploadId, r.FileName, r.IdSide ?? "",
+                PictureEdit.Parse(r.PictureEditJson) ?? PictureEdit.None,
+                IdPictureState.Of(r.BsnState, r.BsnCheckedAt, redaction.CanRedact),
+                RecognitionWorker.CanEditPicture(r.FileName), r.Pages ?? 1, r.UploadId == own))
+            .ToList();
+    }
+
     /// <summary>The pictures of this document's sides.</summary>
     public IReadOnlyList<IdSidePicture> Sides { get; private set; } = [];
 
