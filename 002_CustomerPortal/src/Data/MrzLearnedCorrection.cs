@@ -9,4 +9,7 @@ public class MrzLearnedCorrection
     public string CorrectValue { get; set; } = "";
     public int LearnSource { get; set; }
     public long Occurrences { get; set; }
+    /// <summary>How often staff corrected this read value to this value.</summary>
+    public int Count { get; set; }
+    public DateTimeOffset LastSeenAt { get; set; }
 }

@@ -67,12 +67,12 @@ public static class AmlrUbos
             case LegalForm.GeneralPartnership or LegalForm.LimitedPartnership or LegalForm.ProfessionalPartnership:
                 // the partners; the limited partner holds its share as well
                 foreach (var partner in company.Roles.Where(r =>
-                             r.Role is CompanyRole.Partner or CompanyRole.GeneralPartner or CompanyRole.LimitedPartner))
+                             r.Role is CompanyRole.Partner or CompanyRole.LimitedPartner))
                 {
                     // A limited partner without a share is left out: the threshold check below
                     // fails on null.
                     if (!partner.SharePercent.HasValue &&
-                        partner.Role is CompanyRole.Partner or CompanyRole.GeneralPartner)
+                        partner.Role is CompanyRole.Partner)
                     {
                         // a partner or general partner kept without a share
                         // stays on the list, the human answers for the person
@@ -110,7 +110,7 @@ public static class AmlrUbos
         // beneficial owner
         foreach (var r in company.Roles.Where(r =>
                      r.IsUbo && r.Role is not (CompanyRole.Director or CompanyRole.SupervisoryDirector
-                         or CompanyRole.Beneficiary or CompanyRole.Controller or CompanyRole.Founder)))
+                         or CompanyRole.Beneficiary or CompanyRole.ActualControl or CompanyRole.Founder)))
             Take(r.PersonId, r.Name, null, MarkedReason,
                 r.Role == CompanyRole.VotingRights ? UboBasis.VotingRights : UboBasis.Control);
 
@@ -209,7 +209,7 @@ public static class AmlrUbos
                     reason = BeneficiaryReason;
                     basis = UboBasis.Ownership;
                     break;
-                case CompanyRole.Controller:
+                case CompanyRole.ActualControl:
                     reason = ControlReason;
                     basis = UboBasis.Control;
                     break;

@@ -283,7 +283,7 @@ public static class UboFinder
 
     internal enum Kind { Shares, Certificates, Beneficiary, Partnership }
 
-    internal static Dictionary<Guid, (string Name, decimal Percent, Kind Kind)> Interests(Guid companyId, IReadOnlyDictionary<Guid, UboCompany> companies, int depth, List<UboSignal>? signals, bool controlUplift = true)
+    internal static Dictionary<Guid, (string Name, decimal Percent, Kind Kind)> Interests(Guid companyId, IReadOnlyDictionary<Guid, UboCompany> companies, int depth = 0, List<UboSignal>? signals = null, bool controlUplift = true)
     {
         var result = new Dictionary<Guid, (string Name, decimal Percent, Kind Kind)>();
 

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using CustomerPortal.Data;
-using CustomerPortal.Models;
 using Microsoft.EntityFrameworkCore;
 
 namespace CustomerPortal.Services.Wwft;
@@ -22,25 +21,6 @@ public interface IUboSource
     /// <param name="customerId">The registered company.</param>
     /// <param name="ct">Cancels it.</param>
     Task<UboSourceResult> GetAsync(Guid customerId, CancellationToken ct = default);
-}
-
-/// <summary>
-/// Where the UBO data came from.
-/// </summary>
-public enum UboSourceKind
-{
-    /// <summary>Someone checked the register by hand and recorded it in the file.</summary>
-    Manual,
-
-    /// <summary>
-    /// Data taken from an extract of the register rather than checked by hand.
-    /// </summary>
-    RegisterExtract,
-
-    /// <summary>
-    /// Data fetched from the register through an API.
-    /// </summary>
-    Api,
 }
 
 /// <summary>One row in a UBO register extract.</summary>

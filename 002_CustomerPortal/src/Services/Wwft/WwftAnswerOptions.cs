@@ -1,5 +1,4 @@
 using CustomerPortal.Data;
-using CustomerPortal.Models;
 using CustomerPortal.Services.Lists;
 using Microsoft.AspNetCore.Html;
 using Microsoft.AspNetCore.Http;

@@ -1,5 +1,4 @@
 using CustomerPortal.Data;
-using CustomerPortal.Models;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;

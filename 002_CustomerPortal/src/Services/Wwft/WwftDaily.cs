@@ -179,7 +179,7 @@ public class WwftDaily
 
         // The reminder is sent only for a questionnaire still in the invited state and only once,
         // since RemindedAt is set afterwards; without an invite time the creation time is used.
-        if (open.Status == WwftQuestionnaireStatus.Invited && open.RemindedAt == null
+        if (open.Status == WwftQuestionnaireStatus.Open && open.RemindedAt == null
             && _clock.GetUtcNow() - (open.InvitedAt ?? open.CreatedAt) >= WwftReviewPlanning.ReminderAfter)
             await _questionnaires.RemindAsync(open, f.Customer, f.NextReviewDate, ct);
     }

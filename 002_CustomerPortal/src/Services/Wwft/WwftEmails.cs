@@ -51,7 +51,7 @@ public class WwftEmails
         Reminder = 2,
     }
 
-    public async Task<string> BaseUrlAsync(string? fallback, CancellationToken ct = default)
+    public async Task<string> BaseUrlAsync(string? fallback = null, CancellationToken ct = default)
     {
         // A configured public address always wins, even inside a request, so links do not depend
         // on the host the request happened to arrive on.

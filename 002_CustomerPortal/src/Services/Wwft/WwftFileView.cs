@@ -61,5 +61,5 @@ public class WwftFileView
     public required ComplianceRegime Regime { get; init; }
 
     /// <summary>True once any person is confirmed or probable PEP.</summary>
-    public bool AnyPep => PersonChecks.Values.Any(c => c.PepStatus is WwftPepStatus.Confirmed or WwftPepStatus.Probable);
+    public bool AnyPep => PersonChecks.Values.Any(c => c.PepStatus is WwftPepStatus.Pep or WwftPepStatus.FamilyOrAssociate);
 }

@@ -104,7 +104,7 @@ public class WwftIdAutoVerify(AppDbContext db, WwftService wwft, AuditLog audit,
 
     /// <summary>The note text naming each person's document kind, last four characters and read date.</summary>
     public string BlockText(IEnumerable<Source> sources) => L["Verified with ID documents read: {0}", string.Join("; ", sources.OrderBy(s => s.PersonName, StringComparer.CurrentCultureIgnoreCase).Select(s =>
-        L["{0} ({1}, number ending {2}, read on {3})", s.PersonName, L[WwftIdDocumentText.Kind(s.Kind)].Value.ToLowerInvariant(), s.Last4 ?? "-", s.ReadOn.ToString("dd-MM-yyyy", CultureInfo.InvariantCulture)]).Value)].Value;
+        L["{0} ({1}, number ending {2}, read on {3})", s.PersonName, L[WwftIdDocumentText.Kind(s.Kind)].Value.ToLowerInvariant(), s.Last4 ?? "-", s.ReadOn.ToString("dd-MM-yyyy", CultureInfo.InvariantCulture)].Value))].Value;
 
     /// <summary>
     /// Recomputes the automatic ticks on this customer's file. Returns true when something was changed.

@@ -52,14 +52,12 @@ public static class WwftPeople
         var today = DateOnly.FromDateTime(DateTime.UtcNow);
 
         // Only links active today are kept: date bounds are inclusive and a null bound is
-        // open-ended. Self links ignore ResignedDate, so they stay in even after a resignation
-        // date has passed.
-        var people = await db.RelatedParties
+        // open-ended. Self links ignore the end date, so they stay in even after it has passed.
+        var people = await db.PersonCompanyRoles
             .Where(r => customerIds.Contains(r.CustomerId)
-                        && (r.EffectiveFrom == null || r.EffectiveFrom <= today)
-                        && (r.EffectiveTo == null || r.EffectiveTo >= today)
+                        && (r.StartDate == null || r.StartDate <= today)
                         && (r.Role == CompanyRole.Self
-                            || (r.ResignedDate == null || r.ResignedDate >= today)))
+                            || (r.EndDate == null || r.EndDate >= today)))
             .Join(db.Persons, r => r.PersonId, p => p.Id, (r, p) => new { r, p })
             .Select(x => new
             {
@@ -68,7 +66,7 @@ public static class WwftPeople
                 x.p.DisplayName,
                 x.p.DateOfBirth,
                 x.p.Nationality,
-                Country = x.p.CountryOfResidence,
+                Country = x.p.Country,
                 x.r.Role,
                 x.r.SharePercent,
             })

@@ -31,9 +31,12 @@ public class WwftQuestionnaires(
     /// pending it is reused, and marked for review when asked.
     /// </summary>
     public async Task<WwftQuestionnaire> OpenAsync(
-        Customer customer, string? byName, string? baseUrl, CancellationToken ct = default,
-        bool forReview = false, DateOnly? reviewDate = null)
+        Customer customer, string? createdBy, string? baseUrl = null, CancellationToken ct = default,
+        bool forReview = false, DateOnly? reviewDue = null)
     {
+        var byName = createdBy;
+        var reviewDate = reviewDue;
+        baseUrl ??= await emails.BaseUrlAsync(null, ct);
         var pending = await PendingAsync(customer.Id, ct);
         if (pending is not null)
         {
@@ -63,7 +66,7 @@ public class WwftQuestionnaires(
         // InvitedAt is set only when at least one e-mail was queued; the questionnaire is still
         // added and returned either way.
         if (await emails.QueueQuestionnaireAsync(customer, baseUrl, ct,
-                forReview ? WwftEmails.QuestionnaireMail.Review : WwftEmails.QuestionnaireMail.Invitation,
+                forReview ? WwftEmails.QuestionnaireMail.ReviewCheck : WwftEmails.QuestionnaireMail.Questions,
                 reviewDate) > 0)
             q.InvitedAt = now;
 
@@ -116,7 +119,7 @@ public class WwftQuestionnaires(
         // are forced to null whatever the caller passed.
         q.CompanyDataCorrect = q.ForReview ? companyDataCorrect : null;
         q.IdDocumentsValid = q.ForReview ? idDocumentsValid : null;
-        var people = await WwftPeople.LoadAsync(db, q.CustomerId, ct);
+        var people = await WwftPeople.LoadAsync(db, [q.CustomerId], ct);
         var ubos = await wwft.UbosAsync(q.CustomerId, ct);
         var allowed = people.Select(p => p.PersonId).Concat(ubos.Select(u => u.PersonId))
             .Concat(alsoPeople ?? []).ToHashSet();
@@ -224,7 +227,7 @@ public class WwftQuestionnaires(
             // recorded as not editable by the customer.
             if (edit is not null && string.IsNullOrWhiteSpace(edit.Profile?.SourceOfFunds))
             {
-                companyData.Set(edit, nameof(Customer.SourceOfFunds),
+                companyData.Set(edit, nameof(CompanyProfile.SourceOfFunds),
                     WwftAnswerOptions.Describe(q.SourceOfFundsKinds, q.SourceOfFunds, L), editable: false);
                 companyData.Record(edit, null);
             }
@@ -236,8 +239,8 @@ public class WwftQuestionnaires(
             var check = await wwft.PersonCheckAsync(q.CustomerId, answer.PersonId, ct);
             // Family applies only to a yes answer; a no answer is Not regardless of Family.
             check.PepStatus = answer.Pep!.Value
-                ? (answer.Family ? WwftPepStatus.IsFamilyOrCloseAssociate : WwftPepStatus.IsPep)
-                : WwftPepStatus.Not;
+                ? (answer.Family ? WwftPepStatus.FamilyOrAssociate : WwftPepStatus.Pep)
+                : WwftPepStatus.NotPep;
             check.PepCheckedOn = today;
             // The note is cut to 1000 characters after the detail is appended, so a long detail is
             // truncated rather than the date.

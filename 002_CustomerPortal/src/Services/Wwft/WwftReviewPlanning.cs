@@ -118,7 +118,7 @@ public class WwftReviewPlanning(AppDbContext db, WwftService wwft, WwftReviewTri
         var ids = files.Select(r => r.Id).ToList();
         // These rows are only read, so they are not tracked.
         var checks = await db.WwftQuestionnaires.AsNoTracking()
-            .Where(q => ids.Contains(q.CustomerId) && q.ForReview && q.Status != WwftQuestionnaireStatus.Expired)
+            .Where(q => ids.Contains(q.CustomerId) && q.ForReview && q.Status != WwftQuestionnaireStatus.Cancelled)
             .Select(q => new { q.CustomerId, q.CreatedAt, q.Status })
             .ToListAsync(ct);
         // Only the newest questionnaire per customer is kept, by creation time. Expired ones were
@@ -210,5 +210,3 @@ public class WwftReviewPlanning(AppDbContext db, WwftService wwft, WwftReviewTri
     }
 }
 
-/// <summary>A periodic review's place on the register.</summary>
-public enum WwftReviewGroup { Overdue, WithinThreeMonths, Planned }

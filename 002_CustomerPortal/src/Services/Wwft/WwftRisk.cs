@@ -46,7 +46,7 @@ public static class WwftRisk
 
             // What counts as a company here: anything that holds or heads the entity, and the parent.
             var linked = (c.CompanyHolders ?? [])
-                .Where(h => h.Role is CompanyRole.Shareholder or CompanyRole.Member or CompanyRole.Parent
+                .Where(h => h.Role is CompanyRole.Shareholder or CompanyRole.Member or CompanyRole.ParentCompany
                     or CompanyRole.Founder or CompanyRole.Director or CompanyRole.Partner)
                 .Select(h => h.CompanyId)
                 .Concat(c.ParentId is { } p ? [p] : Array.Empty<Guid>())

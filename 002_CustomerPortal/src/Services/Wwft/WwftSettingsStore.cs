@@ -101,7 +101,7 @@ public class WwftSettingsStore
     /// "nl-terror" maps to the terrorism-list state keys, which include a warning key; every other
     /// code shares the sanctions keys and has none.
     /// </summary>
-    public static (string Updated, string Count, string Error, string? Warning) StateKeys(string code) =>
+    public static (string At, string Count, string Error, string? Warnings) StateKeys(string code) =>
         code == "nl-terror"
             ? (TerrorismUpdatedKey, TerrorismCountKey, TerrorismErrorKey, TerrorismWarningKey)
             : (SanctionsUpdatedKey, SanctionsCountKey, SanctionsErrorKey, null);
@@ -203,7 +203,7 @@ public class WwftSettingsStore
     };
 
     /// <summary>One keyed settings value; true when it changed.</summary>
-    public async Task<bool> SetAsync(string key, string? value, Guid? userId, bool isProtected = false, CancellationToken ct = default)
+    public async Task<bool> SetAsync(string key, string? value, Guid? userId = null, bool isProtected = false, CancellationToken ct = default)
     {
         // Tracked, not AsNoTracking, so the edits below are saved with the context.
         var row = await _db.Settings.SingleOrDefaultAsync(s => s.Key == key, ct);

@@ -129,7 +129,7 @@ public class FileModel(AppDbContext db, WwftService wwft,
             // The newest questions for a review that were not rejected.
             ClientCheck = await db.WwftQuestionnaires.AsNoTracking()
                 .Where(q => q.CustomerId == CustomerId && q.ForReview
-                    && q.Status != WwftQuestionnaireStatus.Rejected)
+                    && q.Status != WwftQuestionnaireStatus.Cancelled)
                 .OrderByDescending(q => q.CreatedAt).FirstOrDefaultAsync();
 
             // Questions from before the last completed review do not belong with the current file.
@@ -474,7 +474,7 @@ public class FileModel(AppDbContext db, WwftService wwft,
             var check = await wwft.PersonCheckAsync(CustomerId, personId);
             // Any status other than NoCheck is an earlier decision and stays as it was, including
             // an earlier NotPep.
-            if (check.PepStatus != WwftPepStatus.NoCheck) continue;
+            if (check.PepStatus != WwftPepStatus.Unknown) continue;
 
             check.PepStatus = WwftPepStatus.NotPep;
             check.PepCheckedOn = wwft.Today();
@@ -553,7 +553,7 @@ public class FileModel(AppDbContext db, WwftService wwft,
 
         // Only rounds that are Sent or Submitted are cancelled. Any other status redirects back
         // without a change or a message.
-        if (q.Status is WwftQuestionnaireStatus.Sent or WwftQuestionnaireStatus.Submitted)
+        if (q.Status is WwftQuestionnaireStatus.Open or WwftQuestionnaireStatus.Submitted)
         {
             questionnaires.Cancel(q);
             await db.SaveChangesAsync();

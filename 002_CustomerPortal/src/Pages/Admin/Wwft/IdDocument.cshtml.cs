@@ -163,7 +163,7 @@ public partial class IdDocumentModel(AppDbContext db, WwftService wwft, WwftIdDo
 
         // Only a document still to be checked is dismissed; for any other status the post is a
         // no-op that still redirects.
-        if (Document.Status == WwftIdStatus.ToCheck)
+        if (Document.Status == WwftIdDocumentStatus.Proposed)
         {
             idDocuments.Dismiss(Document, User.Identity?.Name);
             await db.SaveChangesAsync();
@@ -316,7 +316,7 @@ public partial class IdDocumentModel(AppDbContext db, WwftService wwft, WwftIdDo
                     // The newest not-dismissed document on the other side's upload is taken; a
                     // dismissed one is never linked as the pair this document belongs to.
                     PartOf = await db.WwftIdDocuments.AsNoTracking()
-                        .Where(d => d.UploadId == other.Id && d.Status != WwftIdStatus.Dismissed)
+                        .Where(d => d.UploadId == other.Id && d.Status != WwftIdDocumentStatus.Dismissed)
                         .OrderByDescending(d => d.CreatedAt).Select(d => (Guid?)d.Id).FirstOrDefaultAsync();
                 }
             }

@@ -173,7 +173,7 @@ public class IndexModel : PageModel
 
             List<Guid> idsSet = ids.Select(p => p.Item1).ToList();
             var docs = await _db.WwftIdDocuments.AsNoTracking()
-                .Where(d => d.CustomerId == customer.Id && d.Status == WwftIdStatus.Absent && d.PersonId != null && idsSet.Contains(d.PersonId.Value))
+                .Where(d => d.CustomerId == customer.Id && d.Status == WwftIdDocumentStatus.Confirmed && d.PersonId != null && idsSet.Contains(d.PersonId.Value))
                 .Select(d => new { PersonId = d.PersonId.Value, d.ExpiryDate })
                 .ToListAsync();
             // Only people with at least one matching document are listed, under the latest expiry
