@@ -66,7 +66,7 @@ public class IndexModel(AppDbContext db, WwftService wwft, WwftSettingsStore set
         var files = await db.WwftFiles.AsNoTracking().Where(f => ids.Contains(f.CustomerId)).ToDictionaryAsync(f => f.CustomerId);
 
         var hitIds = await db.WwftSanctionsHits.AsNoTracking()
-            .Where(h => ids.Contains(h.CustomerId) && h.Status == WwftHitStatus.Open)
+            .Where(h => ids.Contains(h.CustomerId) && h.Status == WwftHitStatus.Possible)
             .Select(h => h.CustomerId).ToListAsync();
         var hits = hitIds.CountBy(id => id).ToDictionary(k => k.Key, k => k.Value);
 

@@ -221,7 +221,7 @@ public class SettingsModel(
             Error = L["The file could not be read; the previous copy stays in use: {0}", problem];
             return RedirectToPage();
         }
-        var newMatches = await sanctions.ScreenAsync(cancellationToken: HttpContext.RequestAborted);
+        var newMatches = await sanctions.ScreenAsync(ct: HttpContext.RequestAborted);
         Message = L["The national terrorism list was read from {0}. New possible matches: {1}.", name, newMatches];
         return RedirectToPage();
     }
@@ -232,7 +232,7 @@ public class SettingsModel(
         var updated = await sanctions.UpdateListAsync(HttpContext.RequestAborted);
         if (updated)
         {
-            var newMatches = await sanctions.ScreenAsync(cancellationToken: HttpContext.RequestAborted);
+            var newMatches = await sanctions.ScreenAsync(ct: HttpContext.RequestAborted);
             Message = L["The sanctions list was updated. New possible matches: {0}.", newMatches];
         }
         var current = await store.GetAsync();
