@@ -55,7 +55,7 @@ public class MyIdModel(StakeholderIds stakeholders, PersonProposals proposals, U
             return Forbid();
         }
         // Runs on every page view once the person has reached Submitted or a later state.
-        if (State >= StakeholderState.Submitted)
+        if (State >= StakeholderState.IdReceived)
         {
             await stakeholders.NotifyForPersonAsync(own.Person.Id, HttpContext.RequestAborted);
         }
@@ -193,7 +193,7 @@ public class MyIdModel(StakeholderIds stakeholders, PersonProposals proposals, U
         // is used.
         var idRequest = await db.DocumentRequests.AsNoTracking()
             .Where(r => r.CustomerId == own.Customer.Id && r.PersonId == own.Person.Id
-                     && r.ItemKey == "identity.stakeholder" && (r.Status == DocumentRequestStatus.Open || r.Status == DocumentRequestStatus.Completed))
+                     && r.ItemKey == "identity.stakeholder" && (r.Status == DocumentRequestStatus.Open || r.Status == DocumentRequestStatus.Received))
             .OrderByDescending(r => r.CreatedAt)
             .FirstOrDefaultAsync(ct);
         IdRequest = idRequest;
@@ -215,7 +215,7 @@ public class MyIdModel(StakeholderIds stakeholders, PersonProposals proposals, U
             // drive id set, and at least one active credential whose NotAfter is still after now.
             var blurCheckAvailable = detection.IsComplete
                 && !string.IsNullOrEmpty(await microsoft.GetValueAsync("Microsoft:DriveId", CancellationToken.None))
-                && (await db.GraphCredentials.AnyAsync(c => c.Status == CredentialStatus.Active && c.NotAfter > now, ct));
+                && (await db.GraphCredentials.AnyAsync(c => c.Status == GraphCredentialStatus.Active && c.NotAfter > now, ct));
             Upload = new StakeholderIdUploadModel(IdRequest.Id, own.Person.Id, own.Person.DisplayName,
                 policy.MaxFileBytes, UploadService.AllowedExtensions(policy), blurCheckAvailable);
         }
@@ -230,7 +230,7 @@ public class MyIdModel(StakeholderIds stakeholders, PersonProposals proposals, U
         // Rejected documents are left out, so a rejected file finds no kind and KindName shows it
         // as "Being read...".
         var kinds = await db.WwftIdDocuments.AsNoTracking()
-            .Where(d => uploadIdSet.Contains(d.UploadId) && d.Status != IdDocumentStatus.Rejected)
+            .Where(d => uploadIdSet.Contains(d.UploadId) && d.Status != WwftIdDocumentStatus.Dismissed)
             .Select(d => new { d.UploadId, d.DocumentKind })
             .ToListAsync(ct);
         // If one upload has several non-rejected documents, the first one returned supplies the

@@ -25,7 +25,7 @@ public class WwftReadinessViewComponent(NewCompanyWizard wizard, AppDbContext db
                 .AnyAsync(f => f.CustomerId == customerId && f.CompletedAt != null, HttpContext.RequestAborted);
             // A missing customer gives null, which fails the pattern, so the card stays hidden
             // then too.
-            if (customer is not { Status: CustomerStatus.Open } | completed)
+            if (customer is not { Status: CustomerStatus.Active } | completed)
             {
                 return Content("");
             }
