@@ -161,8 +161,9 @@ public class WwftService(AppDbContext db, StaffScopes scopes, WwftSettingsStore 
         var highRisk = s.HighRiskCountries.Where(countries.Contains).ToList();
 
         var anyPep = checks.Values.Any(c => WwftReviewTriggers.IsPep(c.PepStatus));
+        var companyIds = companies.Keys.ToList();
         var foreign = (await db.Customers.AsNoTracking()
-                .Where(c => companies.Keys.Contains(c.Id) && c.Profile != null && c.Profile.Country != "NL")
+                .Where(c => companyIds.Contains(c.Id) && c.Profile != null && c.Profile.Country != "NL")
                 .Select(c => c.Id).ToListAsync(ct))
             .ToHashSet();
         var stak = companies.Values.Where(UboFinder.IsStak).Select(c => c.Id).ToHashSet();
