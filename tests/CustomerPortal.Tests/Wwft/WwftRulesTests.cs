@@ -1,0 +1,44 @@
+using CustomerPortal.Data;
+using CustomerPortal.Services.Wwft;
+using Microsoft.AspNetCore.DataProtection;
+
+namespace CustomerPortal.Tests.Wwft;
+
+public class WwftRulesTests
+{
+    [Fact]
+    public void Terrorism_list_reads_persons_with_aliases_and_skips_sheets_without_a_header()
+    {
+        var list = TerrorismListOds.Parse(new MemoryStream(Ods.Sheet(
+            ["Nationale terrorismelijst"],
+            ["Achternaam", "Voornamen", "Alias", "Geboortedatum", "Datum plaatsing"],
+            ["Jansen", "Piet", "P. J.", "01-02-1980", "03-04-2020"],
+            ["de Boer", "Anna", "", "onbekend", ""])));
+
+        Assert.Equal(["Piet Jansen", "P. J.", "Anna de Boer"], list.Names.Select(n => n.Name));
+        Assert.All(list.Names, n => Assert.True(n.IsPerson));
+        Assert.Equal("1980-02-01", list.Names[0].BirthDates);
+        Assert.Equal(list.Names[0].LogicalId, list.Names[1].LogicalId);
+        Assert.Contains(list.Warnings, w => w.Contains("Anna de Boer"));
+
+        Assert.Empty(TerrorismListOds.Parse(new MemoryStream(Ods.Sheet(["no header here"]))).Names);
+    }
+
+    [Fact]
+    public async Task Simulated_answer_needs_the_kept_state_and_an_untampered_code()
+    {
+        var provider = new SimulatedIdentityProvider(new EphemeralDataProtectionProvider());
+        var settings = new WwftSettings();
+        var kept = await provider.BeginAsync(settings, "/cb", default);
+        var code = provider.Code("Piet Jansen", new DateOnly(1980, 2, 1), "Dorpsstraat 1, 1234 AB Dorp");
+
+        var identity = await provider.CompleteAsync(settings, "/cb", kept, kept.State, code, null, default);
+        Assert.Equal("Piet Jansen", identity.Name);
+        Assert.Equal("Dorpsstraat 1, 1234 AB Dorp", identity.Address);
+
+        await Assert.ThrowsAsync<IdentityVerificationException>(() =>
+            provider.CompleteAsync(settings, "/cb", kept, "another-state", code, null, default));
+        await Assert.ThrowsAsync<IdentityVerificationException>(() =>
+            provider.CompleteAsync(settings, "/cb", kept, kept.State, code[..^2], null, default));
+    }
+}
