@@ -110,14 +110,14 @@ public class WwftQuestionnaires(
     public async Task SubmitAsync(
         WwftQuestionnaire q, string? purpose, bool? ubosCorrect, string? uboChanges,
         string? sourceOfFunds, IReadOnlyList<PepAnswer> peps, Guid userId, string? userName,
-        CancellationToken ct = default, bool? companyDataCorrect = null,
+        CancellationToken ct = default, bool? companyDataOk = null,
         bool? idDocumentsValid = null, IReadOnlyList<string>? fundsKinds = null,
         bool? highRiskTies = null, IReadOnlyList<string>? highRiskCountries = null,
         IReadOnlyCollection<Guid>? alsoPeople = null)
     {
         // Review-only confirmations are kept only on a review questionnaire; on an invitation they
         // are forced to null whatever the caller passed.
-        q.CompanyDataCorrect = q.ForReview ? companyDataCorrect : null;
+        q.CompanyDataCorrect = q.ForReview ? companyDataOk : null;
         q.IdDocumentsValid = q.ForReview ? idDocumentsValid : null;
         var people = await WwftPeople.LoadAsync(db, [q.CustomerId], ct);
         var ubos = await wwft.UbosAsync(q.CustomerId, ct);

@@ -233,7 +233,7 @@ public class WwftSettingsStore
     /// Returns the display names of the settings that changed, for the audit record.
     /// </summary>
     public async Task<List<string>> SaveAsync(
-        WwftSettings s, string? newClientSecret, bool clearSecret, Guid userId, CancellationToken ct = default,
+        WwftSettings s, string? newClientSecret = null, bool clearSecret = false, Guid userId = default, CancellationToken ct = default,
         string? newMerchantToken = null, bool clearMerchantToken = false)
     {
         var changed = new List<string>();
