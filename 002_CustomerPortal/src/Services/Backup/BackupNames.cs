@@ -30,6 +30,9 @@ public static partial class BackupNames
         return $"portal-backup-{machine}-{stamp}{suffix}.cpbak";
     }
 
+    /// <summary>Whether <paramref name="name"/> is a backup file name of the portal (see <see cref="For"/>).</summary>
+    public static bool IsBackupName(string name) => NamePattern().IsMatch(name);
+
     /// <summary>Whether <paramref name="name"/> is an hourly copy (see <see cref="For"/>).</summary>
     public static bool IsHourly(string name)
     {

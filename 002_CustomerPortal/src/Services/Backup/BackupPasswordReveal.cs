@@ -1,6 +1,5 @@
 using CustomerPortal.Data;
 using CustomerPortal.Services.Backup;
-using CustomerPortal.Models;
 using CustomerPortal.Services;
 using CustomerPortal.Services.Branding;
 using CustomerPortal.Services.Licensing;

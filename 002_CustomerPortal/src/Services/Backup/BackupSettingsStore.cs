@@ -170,13 +170,13 @@ public class BackupSettingsStore(AppDbContext db, IDataProtectionProvider protec
     {
         var settings = await GetAsync(ct);
         return new BackupSecurity(
-            Encrypted: settings.HasPassword,
-            Strong: settings.HasPassword && settings.PasswordStrong,
-            SharePoint: settings.UsesSharePoint,
-            Library: settings.SharePointLibrary,
-            Locked: settings.SharePointLocked,
-            LockedAt: settings.SharePointLocked ? settings.SharePointLockedAt : null,
-            LockedFolder: settings.SharePointFolder);
+            PasswordSet: settings.HasPassword,
+            PasswordStrong: settings.HasPassword && settings.PasswordStrong,
+            UsesSharePoint: settings.UsesSharePoint,
+            SharePointLibrary: settings.SharePointLibrary,
+            SharePointLocked: settings.SharePointLocked,
+            SharePointLockedAt: settings.SharePointLocked ? settings.SharePointLockedAt : null,
+            LegacyFolder: settings.SharePointFolder);
     }
 
     /// <summary>

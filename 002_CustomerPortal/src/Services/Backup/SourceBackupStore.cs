@@ -16,7 +16,7 @@ public sealed class SftpHostKeyMismatchException(string seenFingerprint, string 
 
 /// <summary>The SFTP connector (SSH.NET). Fingerprints take the form
 /// "SHA256:&lt;base64 without padding&gt;".</summary>
-public class SshNetSftpConnector(Microsoft.Extensions.Localization.IStringLocalizer<Resources.SharedResource> L) : ISftpConnector
+public class SshNetSftpConnector(Microsoft.Extensions.Localization.IStringLocalizer<SharedResource> L) : ISftpConnector
 {
     /// <summary>
     /// SSH.NET gives the SHA-256 fingerprint as padded base64; dropping the trailing "=" and adding

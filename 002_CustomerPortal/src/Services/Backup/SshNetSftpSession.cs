@@ -1,4 +1,3 @@
-using CustomerPortal.Resources;
 using Microsoft.Extensions.Localization;
 using Renci.SshNet;
 using Renci.SshNet.Common;

@@ -13,7 +13,7 @@ public sealed class ProcessStatusActions : IStatusActions
     /// <summary>
     /// Returns the command's exit code and its standard output followed by standard error, trimmed.
     /// </summary>
-    public async Task<(int ExitCode, string Output)> ResetTwoFactorAsync(string email, CancellationToken ct)
+    public async Task<(int Code, string Output)> ResetTwoFactorAsync(string email, CancellationToken ct)
     {
         var startInfo = new ProcessStartInfo(StatusConsole.ProgramPath())
         {
