@@ -97,17 +97,17 @@ public sealed partial class ManualLibrary
     {
         // In standalone files the first chapter is written as index.html and every other chapter
         // as slug.html; portal routes always use the slug.
-        var page = style == ManualLinkStyle.PortalRoutes ? (PortalBase + "/" + chapter.Slug) : (chapter == Home ? "index.html" : chapter.Slug + ".html");
+        var page = style == ManualLinkStyle.Portal ? (PortalBase + "/" + chapter.Slug) : (chapter == Home ? "index.html" : chapter.Slug + ".html");
         return string.IsNullOrEmpty(anchor) ? page : page + "#" + anchor;
     }
 
     /// <summary>De verwijzing naar een schermafbeelding, in beide opmaaksoorten.</summary>
     public static string ImageHref(string file, ManualLinkStyle style) =>
-        style == ManualLinkStyle.PortalRoutes ? $"{PortalBase}/{ImageFolder}/{file}" : $"{ImageFolder}/{file}";
+        style == ManualLinkStyle.Portal ? $"{PortalBase}/{ImageFolder}/{file}" : $"{ImageFolder}/{file}";
 
     /// <summary>De verwijzing naar een ingesloten stijl- of werkbestand, in beide opmaaksoorten.</summary>
     public static string AssetHref(string file, ManualLinkStyle style) =>
-        style == ManualLinkStyle.PortalRoutes ? $"/handleiding/{file}" : file;
+        style == ManualLinkStyle.Portal ? $"/handleiding/{file}" : file;
 
     /// <summary>Het lichaam van dit hoofdstuk in HTML, eenmalig gebouwd en daarna onthouden.</summary>
     public string BodyHtml(ManualChapter chapter, ManualLinkStyle style) => _html.GetOrAdd((chapter.Slug, style), _ => Render(chapter, style));

@@ -9,8 +9,8 @@ namespace CustomerPortal.Services.Manual;
 /// De handleiding als opmaak: één hoofdstuk per pagina, met op elke pagina de inhoudsopgave,
 /// een zoekveld en bij het huidige hoofdstuk de eigen delen.
 ///
-/// In het portal staat de handleiding onder /handleiding (<see cref="ManualLinkStyle.PortalRoutes"/>);
-/// <see cref="ManualLinkStyle.ChapterPerFile"/> geeft een los bestand per hoofdstuk.
+/// In het portal staat de handleiding onder /handleiding (<see cref="ManualLinkStyle.Portal"/>);
+/// <see cref="ManualLinkStyle.Static"/> geeft een los bestand per hoofdstuk.
 /// </summary>
 public static class ManualPage
 {
@@ -18,7 +18,7 @@ public static class ManualPage
     public const string ProductName = "Klantportaal";
 
     /// <summary>De HTML van één hoofdstuk.</summary>
-    public static string Render(ManualLibrary library, ManualChapter chapter, ManualLinkStyle style, bool showVersion = true)
+    public static string Render(ManualLibrary library, ManualChapter chapter, ManualLinkStyle style, bool signedIn = true)
     {
         string E(string text) => ManualLibrary.Encode(text);
 
@@ -56,7 +56,7 @@ public static class ManualPage
             """);
         // The link back to the portal appears only in the portal, because standalone files have no
         // portal root.
-        if (style == ManualLinkStyle.PortalRoutes) page.Append("<a class=\"hb-button hb-button-quiet\" href=\"/\">Naar het portaal</a>\n");
+        if (style == ManualLinkStyle.Portal) page.Append("<a class=\"hb-button hb-button-quiet\" href=\"/\">Naar het portaal</a>\n");
         page.Append("""
             </div>
             </header>
@@ -113,7 +113,7 @@ public static class ManualPage
             </nav>
             </main>
             </div>
-            <footer class="hb-footer">Handleiding {ProductName}{(showVersion ? E(VersionText()) : "")} &middot; Afdrukken of opslaan als pdf: Ctrl+P</footer>
+            <footer class="hb-footer">Handleiding {ProductName}{(signedIn ? E(VersionText()) : "")} &middot; Afdrukken of opslaan als pdf: Ctrl+P</footer>
             </body>
             </html>
             """);
