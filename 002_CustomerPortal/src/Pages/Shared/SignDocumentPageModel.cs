@@ -30,7 +30,7 @@ public abstract class SignDocumentPageModel(SigningService signing, CurrentCusto
     /// <summary>This person's own part of the document.</summary>
     public Data.SigningSigner? Me { get; private set; }
 
-    public bool CanSign => Document!.Status == Data.SigningStatus.Open
+    public bool CanSign => Document!.Status == Data.SigningRequestStatus.Open
         && Me?.Status == Data.SignerStatus.Pending;
 
     [BindProperty] public SignInput Sign { get; set; } = new();

@@ -24,6 +24,12 @@ public sealed class SealingCertificate : IDisposable
     /// <summary>PIN of the token holding the key; kept in memory for this process only.</summary>
     public string? TokenPin { get; set; }
 
+    /// <summary>The timestamp server the seal asks, or null for a seal without a timestamp.</summary>
+    public Uri? TimestampUrl { get; set; }
+
+    /// <summary>Whether the key is on a token from the Windows store that the portal holds the PIN of.</summary>
+    public bool HasTokenAccess => FromWindowsStore && TokenPin is not null;
+
     public void Dispose()
     {
         Certificate.Dispose();

@@ -86,9 +86,12 @@ public class SigningCertificateStore
 
         // A certificate chosen from Windows is never regenerated and never replaced silently:
         // it belongs to a qualified identity, and a new key would change who signs.
+        var timestampUrl = await GetTimestampUrlAsync(ct);
         if (record?.Source == SigningCertificateSource.WindowsStore)
         {
-            return (record, OpenFromWindows(record));
+            var fromWindows = OpenFromWindows(record);
+            fromWindows.TimestampUrl = timestampUrl;
+            return (record, fromWindows);
         }
 
         // The check uses the stored NotAfter, so a generated or uploaded certificate that has
@@ -100,7 +103,9 @@ public class SigningCertificateStore
             record = await GenerateAsync(record == null ? "first use" : "expired", ct);
         }
 
-        return (record, Load(record));
+        var seal = Load(record);
+        seal.TimestampUrl = timestampUrl;
+        return (record, seal);
     }
 
     /// <summary>
@@ -651,7 +656,7 @@ public class SigningCertificateStore
         var setting = await db.Settings.AsNoTracking().SingleOrDefaultAsync(s => s.Key == TimestampUrlKey, ct);
         // A missing setting means the default server; a stored empty value fails TryCreate and
         // yields null, which turns stamping off. Only http and https are accepted.
-        return Uri.TryCreate(setting == null ? DefaultTimestampUrl : setting.Value, UriKind.Absolute, out var uri)
+        return Uri.TryCreate(setting == null ? TimestampAuthority.DefaultUrl : setting.Value, UriKind.Absolute, out var uri)
                && (uri.Scheme == "http" || uri.Scheme == "https")
             ? uri
             : null;

@@ -1,4 +1,5 @@
 #pragma warning disable 1591
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(CustomerPortal.Pages.Admin.Signing.Pages_Admin_Signing_Token), @"mvc.1.0.razor-page", @"/Pages/Admin/Signing/Token.cshtml")]
 
 namespace CustomerPortal.Pages.Admin.Signing
 {
