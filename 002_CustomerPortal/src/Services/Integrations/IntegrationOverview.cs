@@ -324,7 +324,7 @@ public partial class IntegrationOverview(
 
         // A public test key is flagged as a test environment even when the environment setting
         // says otherwise.
-        if (settings.Environment == KvkApiEnvironment.Test || settings.IsPublicTestKey)
+        if (settings.Environment == KvkEnvironment.Test || settings.IsPublicTestKey)
         {
             row = row with { Note = "Test environment: fictitious companies only." };
         }
@@ -367,7 +367,7 @@ public partial class IntegrationOverview(
         var checkedAt = settings.Environment == KvkDataserviceEnvironment.Production ? settings.ProductionCheckedAt : settings.TestCheckedAt;
         row = row with { LastSuccess = IntegrationOverview.Latest(last, checkedAt) };
 
-        if (settings.Environment == KvkDataserviceEnvironment.Preprod)
+        if (settings.Environment == KvkDataserviceEnvironment.Test)
         {
             row = row with { Note = "Test environment (PREPROD): KVK's test set only." };
         }

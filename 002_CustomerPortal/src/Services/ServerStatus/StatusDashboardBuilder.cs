@@ -242,7 +242,7 @@ public class StatusDashboardBuilder(AppDbContext db, DataPaths paths, IOptions<P
         // The database does the counting, grouped by status and private/business. That way the
         // whole customer table is never loaded into memory.
         var clients = await db.Customers.AsNoTracking()
-            .GroupBy(c => new { c.Status, Private = c.Profile != null && c.Profile.LegalForm == LegalForm.Prive })
+            .GroupBy(c => new { c.Status, Private = c.Profile != null && c.Profile.LegalForm == LegalForm.PrivateIndividual })
             .Select(g => new { g.Key.Status, g.Key.Private, N = g.Count() })
             .ToListAsync(ct);
 
@@ -264,12 +264,12 @@ public class StatusDashboardBuilder(AppDbContext db, DataPaths paths, IOptions<P
             clientCount(false),
             clientCount(true),
             clients.Where(c => c.Status == CustomerStatus.StructureOnly).Sum(c => c.N),
-            clients.Where(c => c.Status is CustomerStatus.StructureOnly or CustomerStatus.CynoroOwns).Sum(c => c.N),
+            clients.Where(c => c.Status is CustomerStatus.StructureOnly or CustomerStatus.Archived).Sum(c => c.N),
             await db.Persons.CountAsync(ct),
             await db.Families.CountAsync(ct),
             await db.Uploads.CountAsync(ct),
-            recs.Where(r => r.Key is RecognitionStatus.Queued or RecognitionStatus.Processing).Sum(r => r.N),
-            recs.Where(r => r.Key is RecognitionStatus.Failed or RecognitionStatus.NoPhoto).Sum(r => r.N),
+            recs.Where(r => r.Key is RecognitionStatus.Waiting or RecognitionStatus.Reading).Sum(r => r.N),
+            recs.Where(r => r.Key is RecognitionStatus.Failed or RecognitionStatus.NotRecognised).Sum(r => r.N),
             (await learned.CountsAsync(ct)).Total,
             await db.TrainingDocuments.CountAsync(ct),
             mailCount(EmailStatus.Sent),

@@ -75,7 +75,7 @@ public sealed class WindowsCertificateStore(ILogger<WindowsCertificateStore> log
         }
 
         // Null when no certificate matched or the store could not be opened.
-        return match is null ? null : new SealingCertificate(match, ChainOf(match), OwnedByCaller: true);
+        return match is null ? null : new SealingCertificate(match, ChainOf(match), fromWindowsStore: true);
     }
 
     // The certificates above the leaf, as far as the chain could be built. Revocation is not checked.
