@@ -46,6 +46,22 @@ public abstract class SignDocumentPageModel(SigningService signing, CurrentCusto
         return Page();
     }
 
+    /// <summary>The PDF to read before signing: opening it is what lets this person sign.</summary>
+    public async Task<IActionResult> OnGetPdfAsync()
+    {
+        var viewer = await ViewerAsync();
+        var opened = viewer is null ? null : await signing.OpenOriginalAsync(Id, viewer, HttpContext.RequestAborted);
+        return opened is { } found ? File(found.Content, "application/pdf") : NotFound();
+    }
+
+    /// <summary>The signed PDF, once everyone has signed.</summary>
+    public async Task<IActionResult> OnGetSignedAsync()
+    {
+        var viewer = await ViewerAsync();
+        var signed = viewer is null ? null : await signing.DownloadSignedAsync(Id, viewer, HttpContext.RequestAborted);
+        return signed is { } found ? File(found.Content, "application/pdf", found.Request.SignedFileName) : NotFound();
+    }
+
     /// <summary>
     /// Sign it, with the checksum this page showed, the code and who is signing.
     /// </summary>
