@@ -446,7 +446,7 @@ public class SigningService
         try
         {
             GraphConnection connection = await ydd.ConnectAsync(ct, true);
-            (string, string) folder = await yde.SubfolderAsync(connection, request.CustomerId, [SharePointFolderName], ct);
+            (string, string) folder = await yde.SubfolderAsync(connection, request.CustomerId, SharePointFolderName, ct);
             request.SharePointItemId = (await yde.UploadAsync(connection, folder, request.SignedFileName, content, ct)).Id;
             request.SharePointError = null;
             ycz.Add("signing.saved_to_sharepoint", request.CustomerId, nameof(SigningRequest), request.Id.ToString(),
