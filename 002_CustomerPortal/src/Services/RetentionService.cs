@@ -112,5 +112,16 @@ public class RetentionService : BackgroundService
         {
             _logger.LogError(ex, "The daily check of the expiry dates failed.");
         }
+
+        // The signing certificate's expiry and its USB token are warned about here: the expiry
+        // watch leaves that certificate's mail to this check.
+        try
+        {
+            await services.GetRequiredService<Signing.SigningCertificateWatch>().RunAsync(stoppingToken);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            _logger.LogError(ex, "The daily check of the signing certificate failed.");
+        }
     }
 }
