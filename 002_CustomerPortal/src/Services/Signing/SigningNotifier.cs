@@ -209,7 +209,7 @@ public class SigningNotifier(
         var message = new EmailOutboxMessage
         {
             Id = Guid.NewGuid(),
-            Kind = recipient.IsStaff ? EmailKind.SigningRequested : EmailKind.SigningRequestedToSigner,
+            Kind = recipient.IsStaff ? EmailKind.StaffNotification : EmailKind.SigningRequest,
             To = recipient.Email,
             Subject = subject.Length <= 300 ? subject : subject[..297] + "...",
             BodyText = body,
