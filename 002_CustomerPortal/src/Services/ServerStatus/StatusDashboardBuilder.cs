@@ -220,7 +220,7 @@ public class StatusDashboardBuilder(AppDbContext db, DataPaths paths, IOptions<P
     {
         var now = clock.GetUtcNow();
         return (await db.Users.AsNoTracking()
-            .Select(u => new { u.DisplayName, u.Email, u.UserName, Role = u.Role.Name, u.IsPrimaryOwner, u.TwoFactorEnabled, u.IsActive, u.LockoutEnd, u.LastSignInAt })
+            .Select(u => new { u.DisplayName, u.Email, u.UserName, Role = db.UserRoles.Where(ur => ur.UserId == u.Id).Join(db.Roles, ur => ur.RoleId, r => r.Id, (ur, r) => r.Name).OrderBy(n => n == "Owner" ? 0 : 1).FirstOrDefault(), u.IsPrimaryOwner, u.TwoFactorEnabled, u.IsActive, u.LockoutEnd, u.LastSignInAt })
             .ToListAsync(ct))
             // One row per address; where an address has more than one, the owner's row wins.
             .GroupBy(u => u.Email ?? u.UserName ?? "")
