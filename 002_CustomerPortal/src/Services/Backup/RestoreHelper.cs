@@ -48,6 +48,8 @@ public sealed class RestoreHelper(IRestoreMachine machine, TimeProvider clock, T
             {
                 Step(folder, job, "Putting back the backup made just before…");
                 await machine.StopPortalAsync(ct);
+                // The data goes back to how it was, so there is no restore for the next start to record.
+                File.Delete(Path.Combine(dataDirectory, "restore-done.json"));
                 var safety = Path.Combine(folder, job.SafetyName);
                 await PutInPlaceAsync(dataDirectory, safety, password, null, ct);
                 await machine.StartPortalAsync(ct);
