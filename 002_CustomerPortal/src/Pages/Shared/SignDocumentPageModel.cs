@@ -30,7 +30,7 @@ public abstract class SignDocumentPageModel(SigningService signing, CurrentCusto
     /// <summary>This person's own part of the document.</summary>
     public Data.SigningSigner? Me { get; private set; }
 
-    public bool CanSign => Document!.Status == Data.SigningStatus.Open
+    public bool CanSign => Document!.Status == Data.SigningRequestStatus.Open
         && Me?.Status == Data.SignerStatus.Pending;
 
     [BindProperty] public SignInput Sign { get; set; } = new();
@@ -44,6 +44,22 @@ public abstract class SignDocumentPageModel(SigningService signing, CurrentCusto
         if (!await LoadAsync()) return NotFound();
         Sign.Sha256 = Document!.OriginalSha256; /* carried, so what is shown is what gets signed */
         return Page();
+    }
+
+    /// <summary>The PDF to read before signing: opening it is what lets this person sign.</summary>
+    public async Task<IActionResult> OnGetPdfAsync()
+    {
+        var viewer = await ViewerAsync();
+        var opened = viewer is null ? null : await signing.OpenOriginalAsync(Id, viewer, HttpContext.RequestAborted);
+        return opened is { } found ? File(found.Content, "application/pdf") : NotFound();
+    }
+
+    /// <summary>The signed PDF, once everyone has signed.</summary>
+    public async Task<IActionResult> OnGetSignedAsync()
+    {
+        var viewer = await ViewerAsync();
+        var signed = viewer is null ? null : await signing.DownloadSignedAsync(Id, viewer, HttpContext.RequestAborted);
+        return signed is { } found ? File(found.Content, "application/pdf", found.Request.SignedFileName) : NotFound();
     }
 
     /// <summary>
