@@ -39,12 +39,11 @@ public class TwoFactorReset
     public async Task<bool> SignsInWithMicrosoftAsync(AppUser user,
         CancellationToken ct = default)
     {
-        // Only staff who can see Microsoft settings get the per-customer, per-employee-class
-        // check; anyone else falls back to the user's own flag.
-        if (staffAccess.CanSeeMicrosoft())
+        // Staff get the check against the staff access settings (none while Microsoft sign-in
+        // is off); anyone else falls back to the user's own flag.
+        if (StaffAccess.IsStaffRole(await users.GetRolesAsync(user)))
         {
-            var settings = await staffAccess.GetAsync(user.CustomerId,
-                EmployeeClass.Of(await users.GetRolesAsync(user)), ct);
+            var settings = await microsoft.IsActiveAsync(ct) ? await staffAccess.GetAsync(ct) : null;
             // A null settings object or an offer that is not made both count as not signing in
             // with Microsoft.
             return microsoft.For(settings)?.Offered(user) == true;

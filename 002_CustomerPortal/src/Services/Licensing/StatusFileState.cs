@@ -11,8 +11,8 @@ public sealed record StatusFileState(
     DateTimeOffset? LastSuccessUtc,
     string? LastError,
     DateTimeOffset? Issued,
-    IReadOnlyList<StatusFileEntry> Entries,
-    StatusFileUnlock? Unlock,
+    IReadOnlyList<StatusEntry> Entries,
+    UnlockGrant? Unlock,
     RestrictionLevel RecordedLevel = RestrictionLevel.None)
 {
     public static readonly StatusFileState Empty =
@@ -22,8 +22,8 @@ public sealed record StatusFileState(
     public DateTimeOffset? LastSuccessUtc { get; init; } = LastSuccessUtc;
     public string? LastError { get; init; } = LastError;
     public DateTimeOffset? Issued { get; init; } = Issued;
-    public IReadOnlyList<StatusFileEntry> Entries { get; init; } = Entries;
-    public StatusFileUnlock? Unlock { get; init; } = Unlock;
+    public IReadOnlyList<StatusEntry> Entries { get; init; } = Entries;
+    public UnlockGrant? Unlock { get; init; } = Unlock;
     public RestrictionLevel RecordedLevel { get; init; } = RecordedLevel;
 
     /// <summary>Whether the most recent attempt failed.</summary>

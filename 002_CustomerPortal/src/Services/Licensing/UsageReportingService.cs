@@ -29,6 +29,7 @@ public class UsageReportingService : BackgroundService
             {
                 // A fresh scope per run, so the change tracker is short-lived.
                 await using var scope = scopes.CreateAsyncScope();
+                await scope.ServiceProvider.GetRequiredService<PriceFileCheck>().RunIfDueAsync(stoppingToken);
                 await scope.ServiceProvider.GetRequiredService<UsageReporting>()
                     .RunAsync(stoppingToken);
             }

@@ -1,0 +1,64 @@
+using System.Text.Json;
+using CustomerPortal.Data;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Options;
+
+namespace CustomerPortal.Services.Licensing;
+
+/// <summary>
+/// Reads the supplier's price file (<see cref="PriceFileOptions"/>) once a day and keeps the
+/// prices in the settings table for the monthly usage report.
+/// </summary>
+public class PriceFileCheck(
+    AppDbContext db,
+    IHttpClientFactory httpFactory,
+    IOptions<PriceFileOptions> options,
+    TimeProvider clock,
+    ILogger<PriceFileCheck> logger)
+{
+    public const string SettingKey = "Licensing:PriceFile";
+
+    public static async Task<PriceFileState> LoadAsync(AppDbContext db, CancellationToken ct = default)
+    {
+        var json = await db.Settings.AsNoTracking().Where(s => s.Key == SettingKey).Select(s => s.Value).SingleOrDefaultAsync(ct);
+        if (string.IsNullOrEmpty(json)) return PriceFileState.None;
+        try { return JsonSerializer.Deserialize<PriceFileState>(json) ?? PriceFileState.None; }
+        catch (JsonException) { return PriceFileState.None; }
+    }
+
+    public async Task RunIfDueAsync(CancellationToken ct = default)
+    {
+        var state = await LoadAsync(db, ct);
+        if (state.LastAttemptUtc is { } last && clock.GetUtcNow() - last < TimeSpan.FromHours(23))
+            return;
+
+        var now = clock.GetUtcNow();
+        try
+        {
+            using var client = httpFactory.CreateClient("StatusFile");
+            var content = await client.GetStringAsync(options.Value.EffectiveUrl, ct);
+            var sheet = PriceSheet.Parse(content);
+            state = state with
+            {
+                LastAttemptUtc = now, LastSuccessUtc = now, LastError = null,
+                Prices = state.Prices.Where(p => p.From != sheet.From).Append(sheet)
+                    .OrderByDescending(p => p.From ?? DateOnly.MinValue).Take(24).ToList(),
+            };
+        }
+        catch (Exception e) when (e is HttpRequestException or FormatException or TaskCanceledException && !ct.IsCancellationRequested)
+        {
+            logger.LogWarning("The price file could not be read: {Error}", e.Message);
+            state = state with { LastAttemptUtc = now, LastError = e.Message.Length > 300 ? e.Message[..300] : e.Message };
+        }
+
+        var row = await db.Settings.SingleOrDefaultAsync(s => s.Key == SettingKey, ct);
+        if (row is null)
+        {
+            row = new Setting { Key = SettingKey };
+            db.Settings.Add(row);
+        }
+        row.Value = JsonSerializer.Serialize(state);
+        row.UpdatedAt = now;
+        await db.SaveChangesAsync(ct);
+    }
+}
