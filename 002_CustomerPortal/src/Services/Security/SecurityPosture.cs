@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Runtime.Versioning;
-using CustomerPortal.Support;
 
 namespace CustomerPortal.Services.Security;
 
