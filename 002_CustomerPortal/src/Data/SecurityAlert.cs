@@ -8,4 +8,8 @@ public class SecurityAlert
     public string? Kind { get; set; }
     public string? Subject { get; set; }
     public string? Text { get; set; }
+    public Guid? CustomerId { get; set; }
+    public Guid? UserId { get; set; }
+    public bool Mailed { get; set; }
+    public DateTimeOffset? SeenAt { get; set; }
 }

@@ -19,4 +19,21 @@ public class UsageReport
     public string? ProcessingUnit { get; set; }
     public long ExecutionsTotal { get; set; }
     public long? BatchsTotal { get; set; }
+
+    // The monthly report as the usage reporting queues it.
+    public Guid LicenseId { get; set; }
+    public Guid InstallationId { get; set; }
+    public int PeakTotal { get; set; }
+    public int PeakCompanies { get; set; }
+    public int PeakPrivate { get; set; }
+    public int LastTotal { get; set; }
+    public string To { get; set; } = "";
+    public string? Copies { get; set; }
+    public string Subject { get; set; } = "";
+    public string BodyText { get; set; } = "";
+    public UsageReportStatus Status { get; set; }
+    public DateTimeOffset CreatedAt { get; set; }
+    public Guid? EmailOutboxMessageId { get; set; }
+    public DateTimeOffset? SentAt { get; set; }
+    public string? LastError { get; set; }
 }

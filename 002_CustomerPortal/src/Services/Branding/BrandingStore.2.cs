@@ -325,10 +325,3 @@ public class BrandingStore
         return stored;   // a string
     }
 }
-
-/// <summary>Whether an uploaded image is a logo or a favicon.</summary>
-public enum BrandImageKind
-{
-    Logo,
-    Favicon
-}

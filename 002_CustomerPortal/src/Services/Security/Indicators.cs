@@ -45,14 +45,14 @@ public sealed class BackupHardeningStatus : IBackupHardeningStatus
 		var s = await _store.GetSecurityAsync(ct);
 		// No password is None whatever PasswordStrong says; only a set password is rated Strong or
 		// Weak.
-		return !s.PasswordSet ? BackupPasswordStrength.None : s.PasswordStrong ? BackupPasswordStrength.Strong : BackupPasswordStrength.Weak;
+		return !s.PasswordSet ? BackupPasswordStrength.NotSet : s.PasswordStrong ? BackupPasswordStrength.Strong : BackupPasswordStrength.Weak;
 	}
 
 	public async Task<BackupLocationState> LocationAsync(CancellationToken ct = default)
 	{
 		var s = await _store.GetSecurityAsync(ct);
 		// Local is reported whenever SharePoint is not used, even if SharePointLocked is set.
-		return !s.UsesSharePoint ? BackupLocationState.Local : s.SharePointLocked ? BackupLocationState.SharePointLocked : BackupLocationState.SharePointOpen;
+		return !s.UsesSharePoint ? BackupLocationState.NotSharePoint : s.SharePointLocked ? BackupLocationState.FolderClosed : BackupLocationState.FolderOpen;
 	}
 }
 

@@ -28,7 +28,7 @@ public sealed record WindowsFactsSnapshot(bool IsWindows, WindowsFacts? Live, Wi
     /// the other fact answers: a live read that could not see the tasks cannot say that no such task exists; the probe can.
     /// </para>
     /// </remarks>
-    public (T Value, WindowsFacts Fact)? Pick<T>(Func<WindowsFacts, T> select) where T : class
+    public (T Facts, WindowsFacts Fact)? Pick<T>(Func<WindowsFacts, T> select) where T : class
     {
         // Newest first, whichever source it is: a probe collected after the last live read beats
         // the cached live value.

@@ -266,7 +266,7 @@ public class SecurityAlerts
                 return await SignInAsync(e, ct);
             case "invitation.redeemed":
                 if (Guid.TryParse(e.TargetId, out var invitationId)
-                    && await db.Invitations.AsNoTracking().AnyAsync(i => i.Id == invitationId && i.Kind == InvitationKind.AdminInvitation, ct))
+                    && await db.Invitations.AsNoTracking().AnyAsync(i => i.Id == invitationId && i.Kind == InvitationKind.Admin, ct))
                 {
                     var email = Detail(e, "Email") ?? e.ActorName ?? "";
                     // The subject is the user id when known, otherwise the email, so repeated

@@ -31,7 +31,7 @@ public sealed class DiskSpaceCheck : ISecurityCheck
         // Either limit sets the level. Danger is below 2 % or 1 GiB, Warning below 10 % or 5 GiB.
         // Example: 8 GiB free of 1 TiB is 0.78 %, so Danger although it is above 5 GiB.
         var level = disk.FreePercent < 2 || disk.FreeBytes < 1024L * 1024 * 1024
-            ? SecurityLevel.Danger
+            ? SecurityLevel.Critical
             : disk.FreePercent < 10 || disk.FreeBytes < 5L * 1024 * 1024 * 1024
                 ? SecurityLevel.Warning
                 : SecurityLevel.Ok;

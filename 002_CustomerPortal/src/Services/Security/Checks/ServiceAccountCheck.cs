@@ -52,7 +52,7 @@ public sealed class ServiceAccountCheck : ISecurityCheck
         // account Modify on the data folder, then restarts, because the account change only takes
         // effect on start.
         return new SecurityCheckResult(Key, SecurityGroup.Server, Title,
-            isLocalSystem ? SecurityLevel.Danger : SecurityLevel.Warning,
+            isLocalSystem ? SecurityLevel.Critical : SecurityLevel.Warning,
             isLocalSystem
                 ? new SecurityText("The portal runs as {0} (LocalSystem), which may do everything on this PC. A flaw in the portal would then reach all of Windows.", account)
                 : new SecurityText("The portal runs as {0} instead of its own account {1}.", account, "NT SERVICE\\CustomerPortal"))
