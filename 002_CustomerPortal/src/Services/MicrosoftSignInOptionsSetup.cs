@@ -41,8 +41,6 @@ public class MicrosoftSignInOptionsSetup(IServiceScopeFactory scopes, IOptions<P
         var tenant = Guid.TryParse(settings.TenantId, out var t) ? t.ToString() : NoTenant;
 
         o.Authority = MicrosoftSignIn.Authority(tenant);
-        // Only a sign-in address on this machine (Microsoft:LoginBase) may be plain http.
-        o.RequireHttpsMetadata = !MicrosoftSignIn.LoginBase.StartsWith("http://127.0.0.1", StringComparison.Ordinal);
         o.ClientId = Guid.TryParse(settings.ClientId, out var c) ? c.ToString() : NoTenant;
 
         // No secret: the certificate is sent as a client assertion instead.
