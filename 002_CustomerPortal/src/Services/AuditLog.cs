@@ -17,21 +17,63 @@ public class AuditLog
     /// <summary>
     /// Write one entry. The details object is stored as JSON; pass only what the event is about — never whole records, and never passwords or one-time codes.
     /// </summary>
-    public async Task WriteAsync(string eventType, Guid? customerId = null, string? targetType = null, string? targetId = null,
-        object? details = null, Guid? actorUserId = null, string? actorName = null, CancellationToken ct = default)
+    public async Task WriteAsync(string? eventType = null, Guid? customerId = null, string? targetType = null, object? targetId = null,
+        object? details = null, Guid? actorUserId = null, string? actorName = null, CancellationToken ct = default,
+        string? action = null, string? entityType = null, string? entity = null, string? TargetKind = null, string? type = null,
+        object? entityId = null, object? entityKey = null, object? TargetId = null, object? key = null, object? target = null,
+        object? detail = null, object? data = null, object? payload = null, object? Payload = null, object? metadata = null,
+        object? meta = null, object? changes = null, object? newValue = null,
+        Guid? actorId = null, Guid? userId = null, Guid? byUserId = null, Guid? subjectCustomerId = null,
+        string? actor = null, string? by = null, string? byName = null, string? userName = null, string? userDisplayName = null,
+        string? actorLabel = null, string? email = null, string? customerEmail = null, string? title = null, string? summary = null,
+        string? source = null, string? actorKind = null, string? actorType = null)
     {
         // Only adds to the change tracker; the save on the next line writes this entry and
         // anything else the caller already had pending on the same context.
-        Add(eventType, customerId, targetType, targetId, details, actorUserId, actorName);
+        Add(eventType, customerId, targetType, targetId, details, actorUserId, actorName, action, entityType, entity, TargetKind, type,
+            entityId, entityKey, TargetId, key, target, detail, data, payload, Payload, metadata, meta, changes, newValue,
+            actorId, userId, byUserId, subjectCustomerId, actor, by, byName, userName, userDisplayName, actorLabel, email,
+            customerEmail, title, summary, source, actorKind, actorType);
         await _db.SaveChangesAsync(ct);
     }
 
     /// <summary>
     /// Just add the entry. For use with whatever else the caller is saving, since SaveChangesAsync saves all pending changes and would write that too if it were left out.
     /// </summary>
-    public void Add(string eventType, Guid? customerId = null, string? targetType = null, string? targetId = null,
-        object? details = null, Guid? actorUserId = null, string? actorName = null)
+    /// <remarks>
+    /// The parameters after <paramref name="actorName"/> are the other names callers give the same
+    /// fields (entityType for targetType, detail or data for details, byUserId for actorUserId, …);
+    /// what has no column of its own is kept in the details.
+    /// </remarks>
+    public void Add(string? eventType = null, Guid? customerId = null, string? targetType = null, object? targetId = null,
+        object? details = null, Guid? actorUserId = null, string? actorName = null,
+        string? action = null, string? entityType = null, string? entity = null, string? TargetKind = null, string? type = null,
+        object? entityId = null, object? entityKey = null, object? TargetId = null, object? key = null, object? target = null,
+        object? detail = null, object? data = null, object? payload = null, object? Payload = null, object? metadata = null,
+        object? meta = null, object? changes = null, object? newValue = null,
+        Guid? actorId = null, Guid? userId = null, Guid? byUserId = null, Guid? subjectCustomerId = null,
+        string? actor = null, string? by = null, string? byName = null, string? userName = null, string? userDisplayName = null,
+        string? actorLabel = null, string? email = null, string? customerEmail = null, string? title = null, string? summary = null,
+        string? source = null, string? actorKind = null, string? actorType = null)
     {
+        eventType ??= action ?? "";
+        customerId ??= subjectCustomerId;
+        targetType ??= entityType ?? entity ?? TargetKind ?? type;
+        targetId ??= entityId ?? entityKey ?? TargetId ?? key;
+        details ??= detail ?? data ?? payload ?? Payload ?? metadata ?? meta ?? changes ?? newValue ?? target;
+        actorUserId ??= actorId ?? byUserId ?? userId;
+        actorName ??= actor ?? by ?? byName ?? userName ?? userDisplayName ?? actorLabel;
+        var extra = new Dictionary<string, object?>
+        {
+            ["email"] = email, ["customerEmail"] = customerEmail, ["title"] = title, ["summary"] = summary,
+            ["source"] = source, ["actorKind"] = actorKind ?? actorType,
+        }.Where(x => x.Value is not null).ToDictionary(x => x.Key, x => x.Value);
+        if (extra.Count > 0)
+        {
+            if (details is not null) extra["details"] = details;
+            details = extra;
+        }
+
         // Outside a request there is no HttpContext, so actor, name and IP all stay null unless
         // the caller passes them.
         var http = _http.HttpContext;
@@ -56,7 +98,7 @@ public class AuditLog
             CustomerId = customerId,
             EventType = eventType,
             TargetType = targetType,
-            TargetId = targetId,
+            TargetId = targetId?.ToString(),
             Ip = http?.Connection.RemoteIpAddress?.ToString(),
             DetailsJson = details is null ? null : JsonSerializer.Serialize(details),
         });

@@ -18,7 +18,7 @@ public partial class KvkExtractImport
     /// Takes over the chosen groups, fields, persons and parent company of an
     /// extract that was read and signed earlier.
     /// </summary>
-    public async Task<ApplyResult> ApplyAsync(Guid customerId, string payload, ExtractTakeoverChoices choices, string? actor, CancellationToken ct = default)
+    public async Task<ApplyResult> ApplyAsync(Guid customerId, string payload, ExtractChoices choices, string? actor, CancellationToken ct = default)
     {
         // The payload is unprotected against this customer. Null means it expired or was signed
         // for another customer, so nothing is taken over.
