@@ -3,6 +3,7 @@ using CustomerPortal.Services;
 using CustomerPortal.Services.Companies;
 using CustomerPortal.Services.Persons;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.EntityFrameworkCore;
 
 namespace CustomerPortal.Pages.Shared.Components.CompanyPeople;
 
@@ -71,4 +72,50 @@ public class CompanyPeopleViewComponent(
         List<PersonPickHit> Hits,
         int Total,
         string SearchUrl);
+
+    /// <summary>
+    /// The company's people with their roles and portal state, and the logins that work for the
+    /// company with their open invitations.
+    /// </summary>
+    public async Task<IViewComponentResult> InvokeAsync(Guid customerId)
+    {
+        var ct = HttpContext.RequestAborted;
+        var now = clock.GetUtcNow();
+        var today = DateOnly.FromDateTime(now.UtcDateTime);
+        var customer = await db.Customers.AsNoTracking().Include(c => c.Profile).Include(c => c.ParentCustomer)
+            .SingleAsync(c => c.Id == customerId, ct);
+        var roles = await db.PersonCompanyRoles.AsNoTracking().Include(r => r.Person)
+            .Where(r => r.CustomerId == customerId).OrderBy(r => r.Person.DisplayName).ToListAsync(ct);
+        var persons = roles.Select(r => r.Person).DistinctBy(p => p.Id).ToList();
+        var statuses = await personAccounts.StatusesAsync(customerId, persons, ct);
+        var none = new PortalStatus(PortalState.NoAccount);
+        var rows = roles.Select(r => new Row(r, r.EndDate == null || r.EndDate >= today, r.IsUbo,
+            statuses.GetValueOrDefault(r.PersonId) ?? none)).ToList();
+
+        var invitations = await db.Invitations.AsNoTracking().Where(i => i.CustomerId == customerId)
+            .OrderByDescending(i => i.ExpiresAt).ToListAsync(ct);
+        var members = (await db.CustomerMemberships.AsNoTracking().Include(m => m.User)
+                .Where(m => m.CustomerId == customerId).ToListAsync(ct))
+            .Select(m =>
+            {
+                var person = persons.FirstOrDefault(p => p.Id == m.User.PersonId);
+                return new Member(person, m.User.DisplayName, m.User.Email,
+                    rows.Where(r => person != null && r.Role.PersonId == person.Id).ToList(),
+                    person is null ? null : statuses.GetValueOrDefault(person.Id), m.User,
+                    invitations.FirstOrDefault(i => i.IsOpen(now) && string.Equals(i.Email, m.User.Email, StringComparison.OrdinalIgnoreCase)));
+            })
+            .OrderBy(m => m.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
+
+        var form = customer.Profile?.LegalForm ?? LegalForm.Unknown;
+        var model = new ViewModel(customerId, customer.DisplayName, form, rows, [], [],
+            rows.Where(r => r.Current && r.Role.Role == CompanyRole.Shareholder).Sum(r => r.Role.SharePercent ?? 0),
+            customer.ParentCustomer?.DisplayName, customer.ParentSharePercent, null,
+            HttpContext.Request.Path + HttpContext.Request.QueryString, [], null,
+            await personAccounts.ProposalsAsync(customerId, ct),
+            await personAccounts.MayManageAsync(HttpContext.User, customerId, ct), members,
+            invitations.Where(i => !i.IsOpen(now)).ToList(), await remembered.AllowedAsync(ct), now,
+            ClientKinds.Of(form, customer.IsZzp));
+        ViewData[CountKey] = persons.Count;
+        return View(model);
+    }
 }
