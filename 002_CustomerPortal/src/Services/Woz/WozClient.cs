@@ -26,7 +26,8 @@ public class WozClient(
     // The HttpClient name registered for DI.
     public const string HttpClientName = "woz";
 
-    public const string BaseUrl = "https://woz-api.nl";
+    // The API root; the setting Woz:BaseUrl points it elsewhere at start.
+    public static string BaseUrl { get; set; } = "https://woz-api.nl";
     public const string SiteUrl = "https://woz-api.nl";
     public const string DocsUrl = "https://wozapi.github.io/";
     public const string SpecUrl = "https://woz-api.nl/swagger/index.html";
