@@ -9,8 +9,8 @@ public sealed record RoleInput(
 	Guid PersonId,
 	Guid CustomerId,
 	CompanyRole Role,
-	decimal? SharePercent,
-	bool IsUbo,
-	string? Title,
-	DateOnly? StartDate,
-	DateOnly? EndDate);
+	decimal? SharePercent = null,
+	bool IsUbo = false,
+	string? Title = null,
+	DateOnly? StartDate = null,
+	DateOnly? EndDate = null);

@@ -14,12 +14,17 @@ public class WwftSettingsStore
 
     private readonly TimeProvider _clock;
 
-    public WwftSettingsStore(AppDbContext db, IDataProtectionProvider protection, IHostEnvironment environment, TimeProvider clock)
+    /// <summary>The list addresses used while none is saved: the same keys in the configuration, else the official ones.</summary>
+    private readonly IConfiguration? _configuration;
+
+    public WwftSettingsStore(AppDbContext db, IDataProtectionProvider protection, IHostEnvironment environment, TimeProvider clock,
+        IConfiguration? configuration = null)
     {
         _db = db;
         _protection = protection;
         _environment = environment;
         _clock = clock;
+        _configuration = configuration;
     }
 
     private const string Prefix = "Wwft:";
@@ -96,7 +101,7 @@ public class WwftSettingsStore
     /// "nl-terror" maps to the terrorism-list state keys, which include a warning key; every other
     /// code shares the sanctions keys and has none.
     /// </summary>
-    public static (string Updated, string Count, string Error, string? Warning) StateKeys(string code) =>
+    public static (string At, string Count, string Error, string? Warnings) StateKeys(string code) =>
         code == "nl-terror"
             ? (TerrorismUpdatedKey, TerrorismCountKey, TerrorismErrorKey, TerrorismWarningKey)
             : (SanctionsUpdatedKey, SanctionsCountKey, SanctionsErrorKey, null);
@@ -124,7 +129,7 @@ public class WwftSettingsStore
             ClientCheckWeeks = int.TryParse(G(ClientCheckWeeksKey), out var cw) && cw is >= 1 and <= 26 ? cw : 8,
             RegimeMode = ComplianceRegimes.NormalizeMode(G(RegimeKey)),
             HighRiskCountries = WwftSettings.Parse(G(HighRiskKey) ?? WwftSettings.DefaultHighRiskCountries),
-            SanctionsUrl = G(SanctionsUrlKey) ?? "https://webgate.ec.europa.eu/fsd/fsf/public/files/csvFullSanctionsList_1_1/content?token=dG9rZW4tMjAxNw",
+            SanctionsUrl = G(SanctionsUrlKey) ?? _configuration?[SanctionsUrlKey] ?? "https://webgate.ec.europa.eu/fsd/fsf/public/files/csvFullSanctionsList_1_1/content?token=dG9rZW4tMjAxNw",
             InviteCustomerWhenDue = G(InviteKey) != "false",
             IdentityProvider =
                 G(ProviderKey) is "cmcom" or "oidc" or "simulated" ? G(ProviderKey)! : "none",
@@ -134,7 +139,7 @@ public class WwftSettingsStore
                 : null,
             SanctionsEntryCount = int.TryParse(G(SanctionsCountKey), out var sc) ? sc : 0,
             SanctionsError = G(SanctionsErrorKey),
-            TerrorismListUrl = G(TerrorismUrlKey) ?? "https://www.rijksoverheid.nl/site/binaries/site-content/collections/documents/2015/08/27/nationale-terrorismelijst/ned-terrorismelijst.ods",
+            TerrorismListUrl = G(TerrorismUrlKey) ?? _configuration?[TerrorismUrlKey] ?? "https://www.rijksoverheid.nl/site/binaries/site-content/collections/documents/2015/08/27/nationale-terrorismelijst/ned-terrorismelijst.ods",
             TerrorismListOn = G(TerrorismOnKey) != "false",
             TerrorismUpdatedAt = long.TryParse(G(TerrorismUpdatedKey), out var tu)
                 ? new DateTimeOffset(tu, TimeSpan.Zero)
@@ -142,7 +147,7 @@ public class WwftSettingsStore
             TerrorismEntryCount = int.TryParse(G(TerrorismCountKey), out var tc) ? tc : 0,
             TerrorismError = G(TerrorismErrorKey),
             TerrorismWarning = G(TerrorismWarningKey),
-            TerrorismPageUrl = G(TerrorismPageUrlKey) ?? "https://www.rijksoverheid.nl/nationaleterrorismelijst",
+            TerrorismPageUrl = G(TerrorismPageUrlKey) ?? _configuration?[TerrorismPageUrlKey] ?? "https://www.rijksoverheid.nl/nationaleterrorismelijst",
             TerrorismFoundUrl = G(TerrorismFoundUrlKey),
             TerrorismFoundReason = G(TerrorismFoundReasonKey),
             TerrorismUploaded = G(TerrorismUploadedKey),
@@ -198,7 +203,7 @@ public class WwftSettingsStore
     };
 
     /// <summary>One keyed settings value; true when it changed.</summary>
-    public async Task<bool> SetAsync(string key, string? value, Guid? userId, bool isProtected = false, CancellationToken ct = default)
+    public async Task<bool> SetAsync(string key, string? value, Guid? userId = null, bool isProtected = false, CancellationToken ct = default)
     {
         // Tracked, not AsNoTracking, so the edits below are saved with the context.
         var row = await _db.Settings.SingleOrDefaultAsync(s => s.Key == key, ct);
@@ -228,7 +233,7 @@ public class WwftSettingsStore
     /// Returns the display names of the settings that changed, for the audit record.
     /// </summary>
     public async Task<List<string>> SaveAsync(
-        WwftSettings s, string? newClientSecret, bool clearSecret, Guid userId, CancellationToken ct = default,
+        WwftSettings s, string? newClientSecret = null, bool clearSecret = false, Guid userId = default, CancellationToken ct = default,
         string? newMerchantToken = null, bool clearMerchantToken = false)
     {
         var changed = new List<string>();
