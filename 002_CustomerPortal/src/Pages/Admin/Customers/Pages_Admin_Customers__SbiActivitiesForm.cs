@@ -54,7 +54,7 @@ using Microsoft.AspNetCore.Mvc.TagHelpers;
     [global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemMetadataAttribute("Identifier", @"/Pages/Admin/Customers/_SbiActivitiesForm.cshtml")]
     [global::System.Runtime.CompilerServices.CreateNewOnMetadataUpdateAttribute]
     #nullable restore
-    internal sealed class Pages_Admin_Customers__SbiActivitiesForm : global::Microsoft.AspNetCore.Mvc.Razor.RazorPage<CustomerPortal.Models.CompanyModel>
+    internal sealed class Pages_Admin_Customers__SbiActivitiesForm : global::Microsoft.AspNetCore.Mvc.Razor.RazorPage<CustomerPortal.Pages.Admin.Customers.CompanyModel>
     #nullable disable
     {
         private static readonly global::Microsoft.AspNetCore.Razor.TagHelpers.TagHelperAttribute __tagHelperAttribute_0 = new global::Microsoft.AspNetCore.Razor.TagHelpers.TagHelperAttribute("method", "post", global::Microsoft.AspNetCore.Razor.TagHelpers.HtmlAttributeValueStyle.DoubleQuotes);
@@ -540,7 +540,7 @@ WriteAttributeValue("", 4058, global::System.Convert.ToString(L["Main activity"]
         [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute]
         public global::Microsoft.AspNetCore.Mvc.Rendering.IJsonHelper Json { get; private set; }
         [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute]
-        public global::Microsoft.AspNetCore.Mvc.Rendering.IHtmlHelper<CustomerPortal.Models.CompanyModel> Html { get; private set; }
+        public global::Microsoft.AspNetCore.Mvc.Rendering.IHtmlHelper<CustomerPortal.Pages.Admin.Customers.CompanyModel> Html { get; private set; }
     }
 }
 #pragma warning restore 1591
