@@ -137,7 +137,7 @@ public class WozAddresses(CustomerPortal.Data.AppDbContext db, TaxOverviewServic
         // The newest assessments come first, so after de-duplication the name on a repeated
         // address is the most recent year.
         var decisions = await db.DocumentRecognitions.AsNoTracking()
-            .Where(r => r.CustomerId == customerId && r.Status == DocumentRecognitionStatus.Succeeded && r.DocumentType == "woz")
+            .Where(r => r.CustomerId == customerId && r.Status == RecognitionStatus.Done && r.DocumentType == "woz")
             .OrderByDescending(r => r.FinishedAt)
             .Select(r => new { r.FactsJson, r.DetectedYear })
             .ToListAsync(ct);
