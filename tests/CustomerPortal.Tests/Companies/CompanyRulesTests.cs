@@ -1,0 +1,52 @@
+using System.IO.Compression;
+using System.Text;
+using CustomerPortal.Services.Imports;
+using CustomerPortal.Services.Rvo;
+
+namespace CustomerPortal.Tests.Companies;
+
+/// <summary>The rules the import and subsidy jobs rest on.</summary>
+public class CompanyRulesTests
+{
+    private static byte[] Workbook(params (string Path, string Xml)[] parts)
+    {
+        using var memory = new MemoryStream();
+        using (var zip = new ZipArchive(memory, ZipArchiveMode.Create))
+            foreach (var (path, xml) in parts)
+                using (var writer = new StreamWriter(zip.CreateEntry(path).Open(), Encoding.UTF8)) writer.Write(xml);
+        return memory.ToArray();
+    }
+
+    private const string Main = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+    private const string Rel = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
+
+    [Fact]
+    public void An_xlsx_workbook_is_read_sheet_by_sheet_with_shared_strings()
+    {
+        var file = TabularReader.Read("clients.xlsx", Workbook(
+            ("xl/workbook.xml", $"<workbook xmlns=\"{Main}\" xmlns:r=\"{Rel}\"><sheets><sheet name=\"Clients\" sheetId=\"1\" r:id=\"rId1\"/></sheets></workbook>"),
+            ("xl/_rels/workbook.xml.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Target=\"worksheets/sheet1.xml\"/></Relationships>"),
+            ("xl/sharedStrings.xml", $"<sst xmlns=\"{Main}\"><si><t>Name</t></si><si><t>Acme BV</t></si></sst>"),
+            ("xl/worksheets/sheet1.xml", $"<worksheet xmlns=\"{Main}\"><sheetData><row r=\"1\"><c r=\"A1\" t=\"s\"><v>0</v></c><c r=\"B1\" t=\"inlineStr\"><is><t>KvK</t></is></c></row><row r=\"2\"><c r=\"A2\" t=\"s\"><v>1</v></c><c r=\"B2\"><v>12345678</v></c></row></sheetData></worksheet>")));
+
+        var sheet = Assert.Single(file.Sheets);
+        Assert.Equal("Clients", sheet.Name);
+        Assert.Equal(new[] { "Acme BV", "12345678" }, sheet.Rows[1].Cells);
+        Assert.Throws<ImportFileException>(() => TabularReader.Read("broken.xlsx", Workbook(("xl/other.xml", "<x/>"))));
+    }
+
+    [Fact]
+    public void Rvo_open_data_gives_schemes_with_their_lists_and_dates()
+    {
+        var items = RvoOpenData.Parse("""
+            [{"id":"wbso","title":"WBSO","url":"https://x/wbso","sectors":[{"name":"ICT"},"Industrie"],"status":"Open","closesOn":"2026-12-31"},
+             {"title":"no id"}]
+            """);
+        var wbso = Assert.Single(items);
+        Assert.Equal(new[] { "ICT", "Industrie" }, wbso.Sectors);
+        Assert.Equal(new DateOnly(2026, 12, 31), wbso.ClosesOn);
+        Assert.Equal("open", RvoOpenData.StatusKind(wbso.Status));
+        Assert.Equal("closed", RvoOpenData.StatusKind("Gesloten"));
+        Assert.Empty(RvoOpenData.Parse("not json"));
+    }
+}
