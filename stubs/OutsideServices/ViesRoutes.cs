@@ -14,8 +14,14 @@ public static class ViesRoutes
             var entries = File.Exists(path)
                 ? JsonSerializer.Deserialize<List<VatEntry>>(File.ReadAllText(path), new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? []
                 : [];
+            // A listed number may be written with or without its country prefix.
+            string Bare(VatEntry e)
+            {
+                var n = e.VatNumber.Replace(" ", "");
+                return n.StartsWith(e.CountryCode, StringComparison.OrdinalIgnoreCase) ? n[e.CountryCode.Length..] : n;
+            }
             var hit = entries.FirstOrDefault(e => string.Equals(e.CountryCode, country, StringComparison.OrdinalIgnoreCase)
-                && string.Equals(e.VatNumber.Replace(" ", ""), number, StringComparison.OrdinalIgnoreCase));
+                && string.Equals(Bare(e), number, StringComparison.OrdinalIgnoreCase));
             return Results.Json(new
             {
                 isValid = hit != null,
