@@ -1,11 +1,13 @@
 using System.IO.Compression;
 using System.Text;
+using CustomerPortal.Data;
+using CustomerPortal.Services.Companies;
 using CustomerPortal.Services.Imports;
 using CustomerPortal.Services.Rvo;
 
 namespace CustomerPortal.Tests.Companies;
 
-/// <summary>The rules the import and subsidy jobs rest on.</summary>
+/// <summary>The rules the locations, import and subsidy jobs rest on.</summary>
 public class CompanyRulesTests
 {
     private static byte[] Workbook(params (string Path, string Xml)[] parts)
@@ -48,5 +50,22 @@ public class CompanyRulesTests
         Assert.Equal("open", RvoOpenData.StatusKind(wbso.Status));
         Assert.Equal("closed", RvoOpenData.StatusKind("Gesloten"));
         Assert.Empty(RvoOpenData.Parse("not json"));
+    }
+
+    [Fact]
+    public void Locations_at_one_address_merge_only_when_nothing_typed_disagrees()
+    {
+        static CompanyLocation At(string? name, string? number, bool main = false) => new()
+        {
+            Id = Guid.NewGuid(), Postcode = "1011 AB", HouseNumber = "12", Street = "Damrak", City = "Amsterdam",
+            Name = name, Vestigingsnummer = number, IsMain = main,
+        };
+        var (head, twin, shop) = (At("Head office", "000012345678", main: true), At(null, null), At("Shop", "000087654321"));
+
+        Assert.True(DuplicateLocations.Exact(head, twin));
+        Assert.False(DuplicateLocations.Exact(head, shop));
+        Assert.Equal(2, DuplicateLocations.Possible([head, twin, shop], new HashSet<string>()).Count);
+        var pair = Assert.Single(DuplicateLocations.Possible([head, twin, shop], new HashSet<string> { DuplicateLocations.KeptKey(twin.Id, shop.Id) }));
+        Assert.Same(head, pair.Keep);
     }
 }
