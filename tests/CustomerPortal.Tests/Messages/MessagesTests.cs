@@ -184,6 +184,52 @@ public class MessagesTests
     }
 
     [Fact]
+    public async Task A_client_reads_and_answers_secure_messages_in_the_portal_and_starts_one()
+    {
+        using var portal = new MessagesPortal();
+        var owner = await portal.CreateOwnerAsync();
+        var client = await portal.ClientAsync();
+        var (browser, userId) = await ContactAsync(portal, client, "jan@klant.test");
+        var sent = await PortalFactory.PostFormAsync(owner, $"/Admin/Messages/New/{client}", Fields(("Input.Audience", "Contacts"),
+            ("Input.ContactIds", userId.ToString()), ("Input.Subject", "Uw jaarrekening"), ("Input.Body", "<p>De jaarrekening staat klaar.</p>"), ("Input.Expires", "0")));
+        var messageId = PortalFactory.Location(sent).Split('/')[^1];
+
+        Assert.Contains("Uw jaarrekening", await browser.GetStringAsync("/Portal/Messages"));
+        Assert.Contains("De jaarrekening staat klaar.", await browser.GetStringAsync($"/Portal/Messages/View/{messageId}"));
+        await PortalFactory.PostFormAsync(browser, $"/Portal/Messages/View/{messageId}", Fields(("text", "Dank, ik kijk ernaar.")), "Reply");
+        Assert.Contains("Dank, ik kijk ernaar.", await owner.GetStringAsync($"/Admin/Messages/Message/{messageId}"));
+
+        var started = await PortalFactory.PostFormAsync(browser, "/Portal/Messages/New", Fields(("Subject", "Vraag over btw"), ("Text", "Wanneer moet de aangifte binnen zijn?")));
+        Assert.StartsWith("/Portal/Messages/View/", PortalFactory.Location(started));
+        Assert.Contains("Vraag over btw", await owner.GetStringAsync("/Admin/Messages"));
+    }
+
+    /// <summary>A contact person of the client with a portal login and an enrolled authenticator, signed in.</summary>
+    private static async Task<(HttpClient Browser, Guid UserId)> ContactAsync(MessagesPortal portal, Guid company, string email)
+    {
+        using var scope = portal.Services.CreateScope();
+        var users = scope.ServiceProvider.GetRequiredService<Microsoft.AspNetCore.Identity.UserManager<AppUser>>();
+        var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+        var person = new Person { Id = Guid.NewGuid(), FirstName = "Jan", LastName = "Klant", Country = "NL" };
+        db.Persons.Add(person);
+        db.PersonCompanyRoles.Add(new PersonCompanyRole { Id = Guid.NewGuid(), PersonId = person.Id, CustomerId = company, Role = CompanyRole.Director, CreatedAt = DateTimeOffset.UtcNow });
+        await db.SaveChangesAsync();
+        var user = new AppUser
+        {
+            Id = Guid.NewGuid(), UserName = email, Email = email, EmailConfirmed = true, DisplayName = "Jan Klant", UserType = UserType.Customer,
+            CustomerId = company, PersonId = person.Id, CreatedAt = DateTimeOffset.UtcNow,
+        };
+        Assert.True((await users.CreateAsync(user, PortalFactory.OwnerPassword)).Succeeded);
+        await users.AddToRoleAsync(user, "Customer");
+        await users.ResetAuthenticatorKeyAsync(user);
+        var key = await users.GetAuthenticatorKeyAsync(user);
+        await users.SetTwoFactorEnabledAsync(user, true);
+        db.CustomerMemberships.Add(new CustomerMembership { UserId = user.Id, CustomerId = company, CompanyAccess = true, CreatedAt = DateTimeOffset.UtcNow });
+        await db.SaveChangesAsync();
+        return (await portal.SignInAsync(email, PortalFactory.OwnerPassword, key!), user.Id);
+    }
+
+    [Fact]
     public async Task The_DNS_check_reports_SPF_DKIM_and_DMARC_of_the_mail_domain_with_the_records_to_add()
     {
         using var portal = new MessagesPortal();
