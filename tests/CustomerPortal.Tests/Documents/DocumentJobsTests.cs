@@ -1,0 +1,197 @@
+using System.Net;
+using CustomerPortal.Data;
+using CustomerPortal.Services.Uploads;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace CustomerPortal.Tests.Documents;
+
+/// <summary>The documents part's jobs: upload rules and uploads, the document dashboard, document requests and numbers.</summary>
+public class DocumentJobsTests
+{
+    private static async Task<T> WithDbAsync<T>(PortalFactory portal, Func<AppDbContext, Task<T>> work)
+    {
+        using var scope = portal.Services.CreateScope();
+        return await work(scope.ServiceProvider.GetRequiredService<AppDbContext>());
+    }
+
+    /// <summary>A customer of a new account manager, as the office keeps it.</summary>
+    private static Task<Customer> CustomerAsync(PortalFactory portal, string name) => WithDbAsync(portal, async db =>
+    {
+        var now = DateTimeOffset.UtcNow;
+        var manager = new AccountManager { Id = Guid.NewGuid(), DisplayName = "Anna Advisor", Email = "anna@office.test", CreatedAt = now, UpdatedAt = now };
+        var customer = new Customer
+        {
+            Id = Guid.NewGuid(), CustomerKey = "K-" + Random.Shared.Next(1000, 9999), DisplayName = name,
+            Status = CustomerStatus.Active, AccountManagerId = manager.Id, CreatedAt = now, UpdatedAt = now,
+        };
+        db.AccountManagers.Add(manager);
+        db.Customers.Add(customer);
+        await db.SaveChangesAsync();
+        return customer;
+    });
+
+    /// <summary>Posts to a page handler with the browser's antiforgery token, taken from a page that shows a form.</summary>
+    private static async Task<HttpResponseMessage> PostAsync(HttpClient browser, string target, IDictionary<string, string> fields)
+    {
+        var token = await PortalFactory.TokenAsync(browser, "/Admin/DocumentNumbers");
+        return await browser.PostAsync(target, new FormUrlEncodedContent(
+            new Dictionary<string, string>(fields) { ["__RequestVerificationToken"] = token }));
+    }
+
+    [Fact]
+    public async Task Upload_rules_are_saved_and_a_list_without_a_file_type_is_refused()
+    {
+        using var portal = new PortalFactory();
+        var owner = await portal.CreateOwnerAsync();
+        var fields = new Dictionary<string, string>
+        {
+            ["Input.MaxFileMegabytes"] = "20", ["Input.AllowedExtensions"] = "pdf, .JPG, pdf", ["Input.MaxFilesPerDay"] = "",
+        };
+
+        var saved = await PortalFactory.PostFormAsync(owner, "/Admin/UploadRules", fields);
+        Assert.Equal(HttpStatusCode.Redirect, saved.StatusCode);
+        var policy = await WithDbAsync(portal, db => db.UploadPolicies.AsNoTracking().SingleAsync(p => p.CustomerId == null));
+        Assert.Equal("pdf,jpg", policy.AllowedExtensions);
+        Assert.Equal(20L * 1024 * 1024, policy.MaxFileBytes);
+
+        fields["Input.AllowedExtensions"] = ", ,";
+        var refused = await PortalFactory.PostFormAsync(owner, "/Admin/UploadRules", fields);
+        Assert.Equal(HttpStatusCode.OK, refused.StatusCode);
+        Assert.Equal("pdf,jpg", (await WithDbAsync(portal, db => db.UploadPolicies.AsNoTracking().SingleAsync(p => p.CustomerId == null))).AllowedExtensions);
+    }
+
+    [Fact]
+    public async Task An_upload_of_a_refused_type_or_over_the_limit_is_refused_before_anything_is_stored()
+    {
+        using var portal = new PortalFactory();
+        var customer = await CustomerAsync(portal, "Bakkerij Jansen");
+        using var scope = portal.Services.CreateScope();
+        var uploads = scope.ServiceProvider.GetRequiredService<UploadService>();
+        var policy = await uploads.GetPolicyAsync(customer.Id);
+
+        var type = await Assert.ThrowsAsync<UploadException>(() => uploads.StartAsync(customer, Guid.NewGuid(), "invoice.exe", 1000));
+        Assert.Equal("type_not_allowed", type.Code);
+        var size = await Assert.ThrowsAsync<UploadException>(() => uploads.StartAsync(customer, Guid.NewGuid(), "invoice.pdf", policy.MaxFileBytes + 1));
+        Assert.Equal("too_large", size.Code);
+        Assert.Equal(0, await scope.ServiceProvider.GetRequiredService<AppDbContext>().UploadSessions.CountAsync());
+    }
+
+    [Fact]
+    public async Task The_dashboard_finds_an_upload_and_staff_set_its_kind()
+    {
+        using var portal = new PortalFactory();
+        var owner = await portal.CreateOwnerAsync();
+        var customer = await CustomerAsync(portal, "Garage De Vries");
+        var upload = await WithDbAsync(portal, async db =>
+        {
+            var u = new Upload
+            {
+                Id = Guid.NewGuid(), CustomerId = customer.Id, UserId = Guid.NewGuid(), FileName = "rabobank-2024.pdf",
+                SizeBytes = 1234, SharePointItemId = "item-1", UploadSessionId = Guid.NewGuid(), CompletedAt = DateTimeOffset.UtcNow,
+            };
+            db.Uploads.Add(u);
+            await db.SaveChangesAsync();
+            return u;
+        });
+
+        Assert.Contains("rabobank-2024.pdf", await owner.GetStringAsync("/Admin/Documents?q=rabobank"));
+
+        var fields = new Dictionary<string, string>
+        {
+            ["customerId"] = customer.Id.ToString(), ["uploadId"] = upload.Id.ToString(), ["returnUrl"] = "/Admin/Documents",
+        };
+        fields["category"] = "no-such-kind";
+        await PostAsync(owner, "/Admin/Documents/Category", fields);
+        Assert.Null((await WithDbAsync(portal, db => db.Uploads.AsNoTracking().SingleAsync(u => u.Id == upload.Id))).Category);
+
+        fields["category"] = "bank";
+        Assert.Equal(HttpStatusCode.Redirect, (await PostAsync(owner, "/Admin/Documents/Category", fields)).StatusCode);
+        Assert.Equal("bank", (await WithDbAsync(portal, db => db.Uploads.AsNoTracking().SingleAsync(u => u.Id == upload.Id))).Category);
+    }
+
+    [Fact]
+    public async Task A_request_is_made_from_free_lines_handled_and_deleted_after_a_preview()
+    {
+        using var portal = new PortalFactory();
+        var owner = await portal.CreateOwnerAsync();
+        var customer = await CustomerAsync(portal, "Kapsalon Smit");
+        var page = "/Admin/DocumentRequests/New?customerId=" + customer.Id;
+
+        var past = await PortalFactory.PostFormAsync(owner, page, new Dictionary<string, string>
+        {
+            ["Input.Title"] = "Jaarwerk", ["Input.Items"] = "Bankafschriften\nLoonstroken", ["Input.DueDate"] = "2000-01-01", ["Input.SendEmail"] = "false",
+        });
+        Assert.Equal(HttpStatusCode.OK, past.StatusCode);
+        Assert.Equal(0, await WithDbAsync(portal, db => db.DocumentRequests.CountAsync()));
+
+        var made = await PortalFactory.PostFormAsync(owner, page, new Dictionary<string, string>
+        {
+            ["Input.Title"] = "Jaarwerk", ["Input.Items"] = "Bankafschriften\nLoonstroken", ["Input.SendEmail"] = "false",
+        });
+        Assert.Equal(HttpStatusCode.Redirect, made.StatusCode);
+        var requests = await WithDbAsync(portal, db => db.DocumentRequests.AsNoTracking().OrderBy(r => r.SortOrder).ToListAsync());
+        Assert.Equal(new[] { "Bankafschriften", "Loonstroken" }, requests.Select(r => r.Title));
+
+        await PostAsync(owner, "/Admin/DocumentRequests?handler=Received", new Dictionary<string, string> { ["id"] = requests[0].Id.ToString() });
+        await PostAsync(owner, "/Admin/DocumentRequests?handler=Cancel", new Dictionary<string, string> { ["id"] = requests[1].Id.ToString() });
+        var states = await WithDbAsync(portal, db => db.DocumentRequests.AsNoTracking().OrderBy(r => r.SortOrder).Select(r => r.Status).ToListAsync());
+        Assert.Equal(new[] { DocumentRequestStatus.Received, DocumentRequestStatus.Cancelled }, states);
+
+        Assert.Contains("Jaarwerk", await owner.GetStringAsync("/Admin/DocumentRequests/Delete?ids=" + requests[0].BatchId));
+        await PostAsync(owner, "/Admin/DocumentRequests/Delete", new Dictionary<string, string> { ["ids"] = requests[0].BatchId.ToString() });
+        Assert.Equal(0, await WithDbAsync(portal, db => db.DocumentRequests.CountAsync()));
+    }
+
+    [Fact]
+    public async Task The_built_in_request_templates_are_seeded_and_listed()
+    {
+        using var portal = new PortalFactory();
+        var owner = await portal.CreateOwnerAsync();
+        Assert.Contains("Nieuwe klant", await owner.GetStringAsync("/Admin/DocumentRequests/Templates"));
+    }
+
+    [Fact]
+    public async Task A_document_number_is_added_and_one_without_type_or_kind_is_refused()
+    {
+        using var portal = new PortalFactory();
+        var owner = await portal.CreateOwnerAsync();
+        var before = await WithDbAsync(portal, db => db.DocumentNumbers.CountAsync());
+
+        await PortalFactory.PostFormAsync(owner, "/Admin/DocumentNumbers", new Dictionary<string, string>
+        {
+            ["Input.Number"] = "90", ["Input.Name"] = "Zonder soort", ["Input.Active"] = "true",
+        }, "Save");
+        Assert.Equal(before, await WithDbAsync(portal, db => db.DocumentNumbers.CountAsync()));
+
+        await PortalFactory.PostFormAsync(owner, "/Admin/DocumentNumbers", new Dictionary<string, string>
+        {
+            ["Input.Number"] = "91", ["Input.Name"] = "Bankzaken", ["Input.Category"] = "bank", ["Input.Active"] = "true",
+        }, "Save");
+        Assert.Equal(before + 1, await WithDbAsync(portal, db => db.DocumentNumbers.CountAsync()));
+    }
+
+    [Fact]
+    public async Task The_clean_up_ends_an_idle_upload_session()
+    {
+        using var portal = new PortalFactory();
+        var customer = await CustomerAsync(portal, "Drukkerij Bos");
+        var old = DateTimeOffset.UtcNow.AddHours(-3);
+        var session = await WithDbAsync(portal, async db =>
+        {
+            var s = new UploadSession
+            {
+                Id = Guid.NewGuid(), CustomerId = customer.Id, UserId = Guid.NewGuid(), FileName = "scan.pdf", DeclaredSize = 10,
+                Status = UploadStatus.Uploading, ExpiresAt = DateTimeOffset.UtcNow.AddHours(1), CreatedAt = old, LastActivityAt = old,
+            };
+            db.UploadSessions.Add(s);
+            await db.SaveChangesAsync();
+            return s;
+        });
+
+        using var scope = portal.Services.CreateScope();
+        Assert.Equal(1, await scope.ServiceProvider.GetRequiredService<UploadService>().AbandonIdleAsync());
+        Assert.Equal(UploadStatus.Abandoned,
+            (await WithDbAsync(portal, db => db.UploadSessions.AsNoTracking().SingleAsync(s => s.Id == session.Id))).Status);
+    }
+}
