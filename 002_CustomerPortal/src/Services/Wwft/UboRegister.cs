@@ -23,25 +23,6 @@ public interface IUboSource
     Task<UboSourceResult> GetAsync(Guid customerId, CancellationToken ct = default);
 }
 
-/// <summary>
-/// Where the UBO data came from.
-/// </summary>
-public enum UboSourceKind
-{
-    /// <summary>Someone checked the register by hand and recorded it in the file.</summary>
-    Manual,
-
-    /// <summary>
-    /// Data taken from an extract of the register rather than checked by hand.
-    /// </summary>
-    RegisterExtract,
-
-    /// <summary>
-    /// Data fetched from the register through an API.
-    /// </summary>
-    Api,
-}
-
 /// <summary>One row in a UBO register extract.</summary>
 public sealed record UboRegisterEntry(
     string Name,
