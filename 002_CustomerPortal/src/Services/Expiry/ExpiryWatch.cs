@@ -209,7 +209,7 @@ public class ExpiryWatch(
             var daysLeft = ExpiryRule.DaysLeft(item.NotAfter, now);
             if (item.Kvk is { } kvk)
             {
-                await notifier.KvkCertificateDueAsync(kvk, daysLeft, PageUrl(item.Page), ct);
+                await notifier.QueueKvkCertificateWarningAsync(kvk, daysLeft, PageUrl(item.Page), ct);
 
                 // Without the certificate body: only which certificate and how
                 // long remains.
@@ -220,7 +220,7 @@ public class ExpiryWatch(
             }
             else
             {
-                await notifier.QueueAsync(item, daysLeft, PageUrl(item.Page), ct);
+                await notifier.QueueExpiryWarningAsync(item, daysLeft, PageUrl(item.Page), ct);
                 audit.Add(item.AuditEvent, type: "Expiry", key: item.Key,
                     data: new { item.Key, Step = step.Value, DaysLeft = daysLeft, item.NotAfter });
             }
