@@ -181,6 +181,15 @@ public partial class UploadService
             }
 
             logger.LogWarning("SharePoint refused a piece of upload {UploadId}: {Status}", upload.Id, (int)response.StatusCode);
+            // A last piece sent again after its answer was lost finds the file already saved.
+            if (last && await FindSavedFileAsync(customer, upload, ct) is { } stored)
+            {
+                using (stored)
+                {
+                    return await CompleteAsync(customer, upload, stored.RootElement, ct);
+                }
+            }
+
             // The session at Graph is gone: it can't be continued.
             if (response.StatusCode is HttpStatusCode.NotFound or HttpStatusCode.Gone)
             {
