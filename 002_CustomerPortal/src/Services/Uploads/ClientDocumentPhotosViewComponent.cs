@@ -162,7 +162,7 @@ public class ClientDocumentPhotosViewComponent : ViewComponent
             }
             else if (!recognised && info is not null)
             {
-                docType = info.DocumentType == "id-document" ? L["Identity document"].Value : RecognitionView.Summary(info, L, title: true);
+                docType = info.DocumentType == "id-document" ? L["Identity document"].Value : RecognitionView.Summary(info, L, forCustomer: true);
             }
             // Missing or unparsable edit JSON falls back to no edit.
             PictureEdit edit = PictureEdit.Parse(edits.FirstOrDefault(e => e.UploadId == u.Id)?.PictureEditJson) ?? PictureEdit.None;
