@@ -85,11 +85,18 @@ public class DocumentJobsTests
         var customer = await CustomerAsync(portal, "Garage De Vries");
         var upload = await WithDbAsync(portal, async db =>
         {
+            var now = DateTimeOffset.UtcNow;
+            var session = new UploadSession
+            {
+                Id = Guid.NewGuid(), CustomerId = customer.Id, UserId = Guid.NewGuid(), FileName = "rabobank-2024.pdf", DeclaredSize = 1234,
+                BytesReceived = 1234, Status = UploadStatus.Completed, ExpiresAt = now, CreatedAt = now, LastActivityAt = now,
+            };
             var u = new Upload
             {
-                Id = Guid.NewGuid(), CustomerId = customer.Id, UserId = Guid.NewGuid(), FileName = "rabobank-2024.pdf",
-                SizeBytes = 1234, SharePointItemId = "item-1", UploadSessionId = Guid.NewGuid(), CompletedAt = DateTimeOffset.UtcNow,
+                Id = Guid.NewGuid(), CustomerId = customer.Id, UserId = session.UserId, FileName = "rabobank-2024.pdf",
+                SizeBytes = 1234, SharePointItemId = "item-1", UploadSessionId = session.Id, CompletedAt = now,
             };
+            db.UploadSessions.Add(session);
             db.Uploads.Add(u);
             await db.SaveChangesAsync();
             return u;
