@@ -153,8 +153,8 @@ public class DocumentRequestService(AppDbContext db, AuditLog audit, DocumentReq
 
     /// <summary>Creates one batch and its open requests and returns both; unlike [CreateAsync] it
     /// does not check the licence restrictions.</summary>
-    public async Task<(DocumentRequestBatch Batch, List<DocumentRequest> Requests)> CreateRequestAsync(Customer customer, IReadOnlyList<DocumentRequestItem> items, DateOnly? deadline = null,
-        bool sendNow = false, string baseUrl = "", Guid? byUserId = null, string? createdByName = null, DocumentRequestOrigin? origin = null, CancellationToken ct = default)
+    public async Task<(DocumentRequestBatch Batch, List<DocumentRequest> Requests)> CreateRequestAsync(Customer customer, IReadOnlyList<DocumentRequestItem> items, DateOnly? dueDate = null,
+        bool sendEmail = false, string baseUrl = "", Guid? byUserId = null, string? createdByName = null, DocumentRequestOrigin? origin = null, CancellationToken ct = default)
     {
         var now = clock.GetUtcNow();
 
@@ -193,7 +193,7 @@ public class DocumentRequestService(AppDbContext db, AuditLog audit, DocumentReq
             Section = i.Section == null ? null : Cut(Plain(i.Section), 100),
             ItemKey = RequestTemplates.NormalizeKey(i.Key),
             SortOrder = n,
-            DueDate = deadline,
+            DueDate = dueDate,
             Status = DocumentRequestStatus.Open,
             CreatedAt = now,
             CreatedByUserId = byUserId,
@@ -211,7 +211,7 @@ public class DocumentRequestService(AppDbContext db, AuditLog audit, DocumentReq
             audit.Add("docrequest.created", customer.Id, "DocumentRequest", r.Id.ToString(), new { r.Title, r.Section, r.ItemKey, DueDate = r.DueDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), BatchId = batch.Id, BatchTitle = batch.Title, batch.PeriodKey, r.PersonId }, userId: byUserId, userName: createdByName);
         }
 
-        if (sendNow)
+        if (sendEmail)
         {
             var queued = await emails.QueueAsync(customer, requests, DocumentRequestEmailKind.Requested, baseUrl, ct, batchTitle: batch.Title);
             // Zero queued mails means no address was found, so the batch is marked NoAddress
