@@ -113,8 +113,8 @@ public static partial class GraphRoutes
         });
         app.MapDelete("/upload/{id}", (string id) =>
         {
-            File.Delete(store.PathOf("uploads", id + ".json"));
-            File.Delete(store.PathOf("uploads", id + ".bin"));
+            foreach (var file in new[] { store.PathOf("uploads", id + ".json"), store.PathOf("uploads", id + ".bin") })
+                if (File.Exists(file)) File.Delete(file);
             return Results.NoContent();
         });
     }
@@ -325,8 +325,8 @@ public static partial class GraphRoutes
     static void Remove(M365Store store, string drive, string id)
     {
         foreach (var child in Children(store, drive, id).ToList()) Remove(store, drive, M365Store.Str(child, "id")!);
-        File.Delete(store.PathOf("drives", drive, "items", id + ".json"));
-        File.Delete(store.PathOf("drives", drive, "content", id));
+        foreach (var file in new[] { store.PathOf("drives", drive, "items", id + ".json"), store.PathOf("drives", drive, "content", id) })
+            if (File.Exists(file)) File.Delete(file);
     }
 
     static JsonObject Render(M365Store store, string drive, JsonObject item, string baseAddress)
