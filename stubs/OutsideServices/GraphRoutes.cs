@@ -702,7 +702,7 @@ public static partial class GraphRoutes
         {
             if (M365Store.Str(key, "key") is not { } der) continue;
             using var certificate = System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadCertificate(Convert.FromBase64String(der));
-            key!["customKeyIdentifier"] = certificate.Thumbprint;
+            key!["customKeyIdentifier"] = Convert.ToBase64String(Convert.FromHexString(certificate.Thumbprint));
             key["endDateTime"] = certificate.NotAfter.ToUniversalTime().ToString("o", CultureInfo.InvariantCulture);
             key["keyId"] ??= M365Store.NewId();
         }
