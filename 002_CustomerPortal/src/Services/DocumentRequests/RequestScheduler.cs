@@ -75,7 +75,7 @@ public class RequestScheduler
             TemplateId = template.Id,
             Frequency = settings.Frequency,
             SendRule = settings.SendRule,
-            SendDay = Math.Clamp(settings.SendDay, 1, settings.SendRule == SendRules.OnDay ? 28 : 20),
+            SendDay = Math.Clamp(settings.SendDay, 1, settings.SendRule == ScheduleSendRule.DayOfMonth ? 28 : 20),
             SendMonthOffset = Math.Clamp(settings.MonthOffset, 0, 11),
             DueDays = Math.Clamp(settings.DueDays, 0, 365),
             SendEmail = settings.SendEmail,
@@ -283,7 +283,7 @@ public class RequestScheduler
                 var (batch, _) = await _requests.CreateRequestAsync(s.Customer,
                     RequestTemplates.Fill(RequestTemplates.Items(s.Template), period, language, today),
                     s.DueDays > 0 ? dueOn : null,
-                    s.SendEmail, s.BaseUrl, createdBy: "system",
+                    s.SendEmail, s.BaseUrl, createdByName: "system",
                     origin: new DocumentRequestOrigin(RequestTemplates.RequestTitle(s.Template, period, language, today),
                         s.TemplateId, period, ScheduleId: s.Id, PersonId: s.PersonId),
                     ct: ct);

@@ -12,7 +12,7 @@ public static class ScheduleDates
         // The month after the period ends, moved forward by the offset of 0 to 11 months; a Q1
         // period with offset 1 gives May.
         var month = period.End.AddDays(1).AddMonths(Math.Clamp(monthOffset, 0, MaxMonthOffset));
-        if (rule == ScheduleSendRule.WorkingDayOfMonth)
+        if (rule == ScheduleSendRule.WorkingDay)
         {
             // Capped at 23 working days.
             return WorkingDays.NthOfMonth(month, Math.Clamp(sendDay, 1, 23));
@@ -43,15 +43,15 @@ public static class ScheduleDates
     /// Lists at most max sends from the schedule's next period up to and including until; an
     /// unreadable NextPeriodKey gives an empty list.
     /// </summary>
-    public static List<(RequestPeriod Period, DateOnly SendOn)> Upcoming(DocumentRequestSchedule s, DateOnly until, int max = 12)
+    public static List<(RequestPeriod Period, DateOnly SendDate)> Upcoming(DocumentRequestSchedule s, DateOnly until, int perSchedule = 12)
     {
-        var result = new List<(RequestPeriod Period, DateOnly SendOn)>();
+        var result = new List<(RequestPeriod Period, DateOnly SendDate)>();
         if (!RequestPeriod.TryParse(s.NextPeriodKey, out var period))
         {
             return result;
         }
 
-        for (var count = 0; count < max; count++)
+        for (var count = 0; count < perSchedule; count++)
         {
             var sendOn = SendDate(s, period);
             if (sendOn > until) break;
