@@ -44,8 +44,11 @@ public sealed class M365Portal : PortalFactory
 
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "CustomerPortal.sln"))) root = Path.GetDirectoryName(root)!;
-        _stub = Process.Start(new ProcessStartInfo("dotnet",
-            ["run", "--project", Path.Combine(root, "stubs", "OutsideServices"), "--", "--urls", Stub, "--data", StubData])
+        // The built stand-in when the solution was built, else built and run here.
+        var dll = new[] { "Debug", "Release" }.Select(c => Path.Combine(root, "stubs", "OutsideServices", "bin", c, "net10.0", "OutsideServices.dll"))
+            .Where(File.Exists).OrderByDescending(File.GetLastWriteTimeUtc).FirstOrDefault();
+        string[] start = dll is null ? ["run", "--project", Path.Combine(root, "stubs", "OutsideServices"), "--"] : [dll];
+        _stub = Process.Start(new ProcessStartInfo("dotnet", [.. start, "--urls", Stub, "--data", StubData])
             { RedirectStandardOutput = true, RedirectStandardError = true })!;
         _stub.BeginOutputReadLine();
         _stub.BeginErrorReadLine();
