@@ -104,6 +104,26 @@ public class M365Tests
     }
 
     [Fact]
+    public async Task Without_User_Read_All_the_user_list_says_the_permission_is_missing()
+    {
+        using var portal = new M365Portal();
+        var owner = await portal.ConnectAsync();
+        // The grant is taken back in the tenant after the portal connected.
+        var graph = Directory.GetFiles(Path.Combine(portal.StubData, "m365", "servicePrincipals"))
+            .Select(f => System.Text.Json.JsonDocument.Parse(File.ReadAllText(f)).RootElement)
+            .Single(sp => sp.GetProperty("appId").GetString() == "00000003-0000-0000-c000-000000000000");
+        var role = graph.GetProperty("appRoles").EnumerateArray().Single(r => r.GetProperty("value").GetString() == "User.Read.All").GetProperty("id").GetString()!;
+        foreach (var file in Directory.GetFiles(Path.Combine(portal.StubData, "m365", "appRoleAssignments"), "*.json", SearchOption.AllDirectories))
+            if (File.ReadAllText(file).Contains(role)) File.Delete(file);
+        // The token issued before still carries the permission until it runs out.
+        portal.Services.GetRequiredService<IGraphTokenSource>().Forget();
+
+        var list = await owner.GetStringAsync("/Admin/AccountManagers/Microsoft365Users");
+        Assert.Contains("The portal may not read the users of your Microsoft 365 organization yet.", list);
+        Assert.DoesNotContain("Bram Collega", list);
+    }
+
+    [Fact]
     public async Task A_tenant_user_photo_is_served_and_a_user_without_one_gets_404()
     {
         using var portal = new M365Portal();
