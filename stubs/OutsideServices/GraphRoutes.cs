@@ -417,6 +417,14 @@ public static partial class GraphRoutes
             lock (c.Store.Gate) Remove(c.Store, c.G("drive"), c.G("item"));
             return Results.NoContent();
         });
+        // Deleted for good, without the recycle bin.
+        On("POST", ItemAt + "/permanentDelete", c =>
+        {
+            Drive(c, write: true);
+            Item(c.Store, c.G("drive"), c.G("item"));
+            lock (c.Store.Gate) Remove(c.Store, c.G("drive"), c.G("item"));
+            return Results.NoContent();
+        });
         On("GET", ItemAt + "/content", c =>
         {
             Drive(c, write: false);
