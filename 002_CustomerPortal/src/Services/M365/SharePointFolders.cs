@@ -52,10 +52,10 @@ public class SharePointFolders(AppDbContext db, GraphConnector connector, AuditL
                 }
             }
 
+            // The folder for customer folders may be a path inside the library, such as "Klanten/Actief".
             var parent = "root";
-            var root = connection.Settings.CustomerFolderRoot?.Trim('/', ' ');
-            if (!string.IsNullOrEmpty(root))
-                parent = (await FindOrCreateAsync(graph, drive, parent, root, ct)).GetProperty("id").GetString()!;
+            foreach (var part in (connection.Settings.CustomerFolderRoot ?? "").Split('/', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                parent = (await FindOrCreateAsync(graph, drive, parent, part, ct)).GetProperty("id").GetString()!;
 
             // A folder still under the old name is taken over and renamed; otherwise it is found or made.
             JsonElement? folder = null;
