@@ -1,5 +1,4 @@
 using CustomerPortal.Services.Manual;
-using Microsoft.AspNetCore.Mvc.Testing;
 
 namespace CustomerPortal.Tests.Operations;
 
@@ -8,9 +7,8 @@ public class ManualTests
     [Fact]
     public async Task Manual_pages_are_served_without_signing_in()
     {
-        await using var factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b =>
-            b.UseSetting("Portal:DataDirectory", Directory.CreateTempSubdirectory("portal-").FullName));
-        var client = factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+        await using var portal = new PortalFactory();
+        var client = portal.Browser();
 
         var home = await client.GetStringAsync("/handleiding");
         var backup = await client.GetStringAsync("/handleiding/back-up");

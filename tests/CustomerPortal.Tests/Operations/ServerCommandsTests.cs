@@ -1,13 +1,9 @@
 using CustomerPortal.Services;
-using Microsoft.AspNetCore.Mvc.Testing;
 
 namespace CustomerPortal.Tests.Operations;
 
 public class ServerCommandsTests
 {
-    private static WebApplicationFactory<Program> Portal() => new WebApplicationFactory<Program>().WithWebHostBuilder(b =>
-        b.UseSetting("Portal:DataDirectory", Directory.CreateTempSubdirectory("portal-").FullName));
-
     [Theory]
     [InlineData("status")]
     [InlineData("help")]
@@ -22,7 +18,7 @@ public class ServerCommandsTests
     [Fact]
     public async Task Status_once_shows_the_dashboard_and_help_lists_the_commands()
     {
-        await using var factory = Portal();
+        await using var factory = new PortalFactory();
         _ = factory.Server;
         var status = new StringWriter();
         var help = new StringWriter();
@@ -37,7 +33,7 @@ public class ServerCommandsTests
     [Fact]
     public async Task Reset_two_factor_refuses_an_unknown_address_and_admin_networks_needs_an_administrator()
     {
-        await using var factory = Portal();
+        await using var factory = new PortalFactory();
         _ = factory.Server;
         var output = new StringWriter();
         var error = new StringWriter();
