@@ -10,7 +10,7 @@ public class NightlyTests
     public async Task Nightly_backup_writes_the_database_and_keys_and_keeps_the_newest_14()
     {
         using var portal = new PortalFactory();
-        _ = portal.Browser();
+        await portal.Browser().GetStringAsync("/Setup");   // the first form makes the key ring's first key
         var backups = Path.Combine(portal.DataDirectory, "backups");
         for (var day = 1; day <= 15; day++)
             Directory.CreateDirectory(Path.Combine(backups, $"daily-202001{day:00}"));
