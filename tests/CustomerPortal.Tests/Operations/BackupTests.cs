@@ -1,6 +1,11 @@
 using System.Net;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using CustomerPortal.Data;
+using CustomerPortal.Services.Backup;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 
 namespace CustomerPortal.Tests.Operations;
 
@@ -146,5 +151,32 @@ public class BackupTests
 
         Assert.Matches("data-password>[a-z]", await shown.Content.ReadAsStringAsync());
         Assert.Contains("data-already-viewed", again);
+    }
+
+    [Fact]
+    public async Task The_daily_scheduled_backup_runs_once_a_day_and_mails_the_owner_when_it_fails_and_when_it_works_again()
+    {
+        var (portal, owner, folder) = await StartAsync();
+        using var _ = portal;
+        var schedule = portal.Services.GetServices<IHostedService>().OfType<BackupScheduleService>().Single();
+        async Task<List<string>> MailsAsync()
+        {
+            using var scope = portal.Services.CreateScope();
+            return await scope.ServiceProvider.GetRequiredService<AppDbContext>().EmailOutbox
+                .Where(m => m.To == PortalFactory.OwnerEmail).Select(m => m.Subject).ToListAsync();
+        }
+
+        // SFTP chosen without a confirmed server: that destination fails.
+        await PortalFactory.PostFormAsync(owner, Page, Settings(folder, ("Input.Enabled", "true"), ("Input.RunAt", "00:00"), ("Input.UseSftp", "true"),
+            ("Input.SftpHost", "127.0.0.1"), ("Input.SftpUserName", "nobody"), ("Input.SftpPassword", "secret")));
+        Assert.True(await schedule.RunIfDueAsync(default));
+        Assert.False(await schedule.RunIfDueAsync(default));
+        Assert.Contains(await MailsAsync(), subject => subject.Contains("the off-site backup failed"));
+        Assert.Single(Directory.GetFiles(folder, "*.cpbak"));
+
+        await PortalFactory.PostFormAsync(owner, Page, Settings(folder, ("Input.UseSftp", "false")), null);
+        await PortalFactory.PostFormAsync(owner, Page, new Dictionary<string, string>(), "Run");
+        await FinishedAsync(owner);
+        Assert.Contains(await MailsAsync(), subject => subject.Contains("works again"));
     }
 }
