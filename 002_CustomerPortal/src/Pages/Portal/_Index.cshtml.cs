@@ -135,7 +135,7 @@ public class IndexModel : PageModel
         var now = Clock.GetUtcNow();
         UploadsAvailable = (await Microsoft_.GetAsync()).IsComplete
             && !string.IsNullOrEmpty(await Microsoft_.GetValueAsync("Microsoft:DriveId"))
-            && await Db.GraphCredentials.AnyAsync(c => c.Status == GraphConnectionStatus.Authorized && c.NotAfter > now, ct);
+            && await Db.GraphCredentials.AnyAsync(c => c.Status == GraphCredentialStatus.Active && c.NotAfter > now, ct);
         return Page();
     }
 }

@@ -395,7 +395,7 @@ public class StakeholderIds(AppDbContext db, AuditLog audit, PersonAccounts acco
 
         return (await requests.CreateRequestAsync(customer,
             [new DocumentRequestItem(RequestTitle, RequestDescription, RequestSection, IdItemKey)],
-            dueDate: null, sendEmail: false, baseUrl, byUserId, byName,
+            deadline: null, sendNow: false, baseUrl, byUserId, byName,
             new DocumentRequestOrigin(RequestTitle, null, null, null, null, personId), ct)).Requests[0];
     }
 
