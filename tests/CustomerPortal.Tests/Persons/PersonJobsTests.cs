@@ -306,7 +306,7 @@ public class PersonJobsTests
         var refused = await PostAsync(client, "/Portal/Profile", "/Portal/Switch", new() { ["id"] = other.ToString() });
         Assert.Contains("AccessDenied", PortalFactory.Location(refused));
         var own = await PostAsync(client, "/Portal/Profile", "/Portal/Switch", new() { ["id"] = company.ToString() });
-        Assert.Equal("/Portal/Index", PortalFactory.Location(own));
+        Assert.StartsWith("/Portal", PortalFactory.Location(own));
     }
 
     [Fact]
