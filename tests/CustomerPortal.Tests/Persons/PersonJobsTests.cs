@@ -197,7 +197,7 @@ public class PersonJobsTests
 
         // A login of the company without a person is proposed for the person of the same address.
         var (_, login) = await ClientAsync(portal, company, null, "DORA@client.test");
-        Assert.Contains("dora@client.test", (await admin.GetStringAsync(card)).ToLowerInvariant());
+        Assert.Contains($"name=\"userId\" value=\"{login}\"", await admin.GetStringAsync(card));
         await PostAsync(admin, card, "/Admin/Persons/Accounts?handler=Reject", new() { ["userId"] = login.ToString(), ["personId"] = silent.ToString() });
         Assert.True(await DbAsync(portal, db => db.PersonAccountRejections.AnyAsync(r => r.UserId == login && r.PersonId == silent)));
         await PostAsync(admin, card, "/Admin/Persons/Accounts?handler=Link", new() { ["userId"] = login.ToString(), ["personId"] = director.ToString() });
