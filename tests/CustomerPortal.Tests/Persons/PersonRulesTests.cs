@@ -91,4 +91,25 @@ public class PersonRulesTests
         Assert.False(KvkExtractParser.LooksLikeOrganisation("Jan de Vries"));
         Assert.Equal(KvkExtractParser.CompanyKey("Voorbeeld Bèheer b.v."), KvkExtractParser.CompanyKey("voorbeeld beheer"));
     }
+
+    [Fact]
+    public void A_KvK_extract_gives_its_company_and_its_people()
+    {
+        var x = KvkExtractParser.Parse("""
+            Uittreksel Handelsregister Kamer van Koophandel
+            KvK-nummer 12345678
+            Statutaire naam Voorbeeld Holding B.V.
+            Bezoekadres Keizersgracht 12 A, 1015 CS Amsterdam
+            Bestuurder
+            Naam Jansen, Jan Pieter van
+            Geboortedatum en -plaats 12-07-1970, Utrecht
+            Bevoegdheid Gezamenlijk bevoegd
+            Uittreksel is vervaardigd op 12 maart 2026 om 10.15 uur.
+            """);
+        Assert.Equal(("12345678", "Voorbeeld Holding B.V.", new DateOnly(2026, 3, 12)), (x.KvkNumber, x.CompanyName, x.ExtractDate));
+        Assert.Equal("1015 CS", x.Company.VisitingAddress?.Postcode);
+        var jan = Assert.Single(x.Entries);
+        Assert.Equal((ExtractRole.Director, "Jan Pieter", "van", "Jansen", new DateOnly(1970, 7, 12), "Utrecht", ExtractAuthority.Joint),
+            (jan.Role, jan.FirstName, jan.NamePrefix, jan.LastName, jan.DateOfBirth, jan.PlaceOfBirth, jan.Authority));
+    }
 }
