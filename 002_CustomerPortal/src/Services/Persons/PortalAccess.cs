@@ -431,7 +431,7 @@ public class PortalAccess(AppDbContext db, AuditLog audit, PersonAccounts accoun
         }
 
         audit.Add("access.removed", customerId, "AppUser", userId.ToString(),
-            new { user.Email, Disabled = remaining.Count == 0 }, byUserId: null, byName);
+            new { user.Email, Disabled = remaining.Count == 0 }, null, byName);
         await db.SaveChangesAsync(ct);
         return true;
     }
