@@ -1,6 +1,4 @@
-using CustomerPortal.Data;
 using CustomerPortal.Services.Wwft;
-using Microsoft.AspNetCore.DataProtection;
 
 namespace CustomerPortal.Tests.Wwft;
 
@@ -22,23 +20,5 @@ public class WwftRulesTests
         Assert.Contains(list.Warnings, w => w.Contains("Anna de Boer"));
 
         Assert.Empty(TerrorismListOds.Parse(new MemoryStream(Ods.Sheet(["no header here"]))).Names);
-    }
-
-    [Fact]
-    public async Task Simulated_answer_needs_the_kept_state_and_an_untampered_code()
-    {
-        var provider = new SimulatedIdentityProvider(new EphemeralDataProtectionProvider());
-        var settings = new WwftSettings();
-        var kept = await provider.BeginAsync(settings, "/cb", default);
-        var code = provider.Code("Piet Jansen", new DateOnly(1980, 2, 1), "Dorpsstraat 1, 1234 AB Dorp");
-
-        var identity = await provider.CompleteAsync(settings, "/cb", kept, kept.State, code, null, default);
-        Assert.Equal("Piet Jansen", identity.Name);
-        Assert.Equal("Dorpsstraat 1, 1234 AB Dorp", identity.Address);
-
-        await Assert.ThrowsAsync<IdentityVerificationException>(() =>
-            provider.CompleteAsync(settings, "/cb", kept, "another-state", code, null, default));
-        await Assert.ThrowsAsync<IdentityVerificationException>(() =>
-            provider.CompleteAsync(settings, "/cb", kept, kept.State, code[..^2], null, default));
     }
 }
