@@ -7,7 +7,15 @@ export STUB_DATA="${STUB_DATA:-$(mktemp -d)}"
 dotnet build stubs/OutsideServices -v q -nologo >/dev/null || exit 1
 dotnet stubs/OutsideServices/bin/Debug/net10.0/OutsideServices.dll --urls http://127.0.0.1:5090 --data "$STUB_DATA" >"$STUB_DATA/stub.log" 2>&1 &
 stub=$!
-trap 'kill $stub 2>/dev/null' EXIT
+trap 'kill $stub 2>/dev/null; [ -f "$STUB_DATA/sshd.pid" ] && kill "$(cat "$STUB_DATA/sshd.pid")" 2>/dev/null' EXIT
+# SFTP for the backup tests: Debian's openssh-server on 127.0.0.1:2222 with a test account.
+if [ -x /usr/sbin/sshd ] && [ "$(id -u)" = 0 ]; then
+  id portalbackup >/dev/null 2>&1 || { useradd -m portalbackup && echo 'portalbackup:backup-test-pw' | chpasswd; }
+  mkdir -p /run/sshd
+  ssh-keygen -q -t ed25519 -N '' -f "$STUB_DATA/host_key"
+  /usr/sbin/sshd -p 2222 -o ListenAddress=127.0.0.1 -o HostKey="$STUB_DATA/host_key" -o PasswordAuthentication=yes -o PidFile="$STUB_DATA/sshd.pid"
+  export SFTP_TEST_HOST=127.0.0.1 SFTP_TEST_PORT=2222 SFTP_TEST_USER=portalbackup SFTP_TEST_PASSWORD=backup-test-pw
+fi
 dotnet test tests/CustomerPortal.Tests -nologo 2>&1 | tee "$STUB_DATA/test.log"
 status=${PIPESTATUS[0]}
 # The plain closing line: "N passed, N failed".
