@@ -57,7 +57,7 @@ public partial class Notifier
                 foreach (var item in items)
                 {
                     body.Append("- ")
-                        .Append(L[item.Text, item.Args.Cast<object>().ToArray()].Value)
+                        .Append(L[item.Text, (item.Args ?? []).Cast<object>().ToArray()].Value)
                         .Append('\n');
                     var (hint, link) = IntegrationHealth.HowToFix(item.Key);
                     // An empty hint adds no line, and a null link is skipped, so an item may show

@@ -342,7 +342,7 @@ public class BirthdayMail
 
     // Hoeveel er binnen de komende paar dagen jarig zijn, tellend zoals de mail ze telt:
     // één persoon die bij meerdere klanten het contact is telt één keer.
-    public async Task<int> UpcomingAsync(DateOnly from, int days, CancellationToken ct = default)
+    public async Task<int> UpcomingAsync(DateOnly from, int days = 30, CancellationToken ct = default)
     {
         var candidates = await db.ContactMemberships(from)
             .AsNoTracking()

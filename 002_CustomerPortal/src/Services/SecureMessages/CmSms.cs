@@ -92,13 +92,13 @@ public class CmSms : ISmsSender
                 case SmsProblem.BadToken:
                 case SmsProblem.NoBalance:
                     // These need an owner to mend them.
-                    await _activity.FailedAsync(HttpClientName, mustFix: true, ct);
+                    await _activity.FailedAsync(HttpClientName, keyRefused: true, ct);
                     break;
                 // These may pass on their own or depend on the single message, so an owner is not
                 // asked to act.
                 case SmsProblem.Refused:
                 case SmsProblem.Failed:
-                    await _activity.FailedAsync(HttpClientName, mustFix: false, ct);
+                    await _activity.FailedAsync(HttpClientName, keyRefused: false, ct);
                     break;
             }
 
