@@ -395,7 +395,7 @@ public class StakeholderIds(AppDbContext db, AuditLog audit, PersonAccounts acco
 
         return (await requests.CreateRequestAsync(customer,
             [new DocumentRequestItem(RequestTitle, RequestDescription, RequestSection, IdItemKey)],
-            deadline: null, sendNow: false, baseUrl, byUserId, byName,
+            null, false, baseUrl, byUserId, byName,
             new DocumentRequestOrigin(RequestTitle, null, null, null, null, personId), ct)).Requests[0];
     }
 
