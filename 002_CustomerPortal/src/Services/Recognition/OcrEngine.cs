@@ -129,4 +129,4 @@ public static class OcrLanguageScript
 /// <summary>
 /// A block of a printed Office document.
 /// </summary>
-public abstract record OfficeBlock;
+public abstract partial record OfficeBlock;

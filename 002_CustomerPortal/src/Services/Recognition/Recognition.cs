@@ -217,7 +217,7 @@ public static partial class BirthDates
         // Text from two or more spaces on is cut off as the next column, and only a single person,
         // not a company or a couple, is returned.
         var name = AccountHolders.ParseNames(Regex.Replace(NameLabel().Replace(line[..index], "").Trim(' ', ',', ':', '-', '|'), @"\s{2,}.*$", "", RegexOptions.None, TimeSpan.FromSeconds(1)))
-            is { Count: 1 } one && one[0] is { Kind: AccountHolder.Person } person ? person.Name : null;
+            is { Count: 1 } one && one[0] is { Kind: HolderKind.Person } person ? person.Name : null;
         return name;
     }
 
@@ -230,7 +230,7 @@ public static partial class BirthDates
             if (NameOn(lines[j]) is { } same) return same;
             // A label alone on its line has the name on the line below it.
             if (j < at && NameLabelAlone().IsMatch(lines[j]))
-                if (AccountHolders.ParseNames(lines[j + 1]) is { Count: 1 } one && one[0] is { Kind: AccountHolder.Person } person) return person.Name;
+                if (AccountHolders.ParseNames(lines[j + 1]) is { Count: 1 } one && one[0] is { Kind: HolderKind.Person } person) return person.Name;
         }
         for (var j = at + 1; j < lines.Count && j <= at + 3; j++)
         {
@@ -251,7 +251,7 @@ public static partial class BirthDates
         // Cuts the name at three or more spaces, a '|', or the start of a birth-date or
         // citizen-number field on the same line.
         if (Regex.Match(rest, @"\s{3,}|\||\b(?:geb|geboren|bsn|burgerservicenummer|sofi)", RegexOptions.IgnoreCase, TimeSpan.FromSeconds(1)) is { Success: true } cut) rest = rest[..cut.Index];
-        return AccountHolders.ParseNames(rest) is { Count: 1 } one && one[0] is { Kind: AccountHolder.Person } person ? person.Name : null;
+        return AccountHolders.ParseNames(rest) is { Count: 1 } one && one[0] is { Kind: HolderKind.Person } person ? person.Name : null;
     }
 
     /// <summary>

@@ -397,7 +397,7 @@ public static class RecognitionView
             => L["Balance {0}", BoxKeyText(key, L)],
         _ when AccountFacts.Parse(key) is { } account
             => L["{0}, {1}", FactLabel(account.Field == "kind" ? "account-kind" : account.Field, L),
-                BankBalanceFacts.Mask(account.Number)],
+                BankBalanceFacts.Mask(account.Iban)],
         _ when key.StartsWith("woz-value-", StringComparison.Ordinal) && key.Length == 14
             => L["WOZ value for tax year {0}", key[10..]],
         _ when key.EndsWith("-not-found", StringComparison.Ordinal)
@@ -550,7 +550,7 @@ public static class RecognitionView
         // Only pending and filed requests are offered, oldest first and then by their sort order
         // within a batch, up to 1000 across all the given companies together.
         var raw = await db.DocumentRequests.AsNoTracking()
-            .Where(r => ids.Contains(r.CustomerId) && (r.Status == DocumentRequestStatus.Pending || r.Status == DocumentRequestStatus.Filed))
+            .Where(r => ids.Contains(r.CustomerId) && (r.Status == DocumentRequestStatus.Open || r.Status == DocumentRequestStatus.Received))
             .OrderBy(r => r.CreatedAt).ThenBy(r => r.SortOrder)
             .Select(r => new { r.CustomerId, r.Id, r.Title, r.BatchId, r.Status })
             .Take(1000)
