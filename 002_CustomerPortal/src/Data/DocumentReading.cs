@@ -4,6 +4,8 @@ public class DocumentReading
 {
     public Guid Id { get; set; }
     public Guid RecognitionId { get; set; }
-    public byte[] ReadAt { get; set; }
+    /// <summary>The reading (ExtractedText as gzipped JSON), protected with DataProtection.</summary>
+    public byte[] Data { get; set; } = [];
+    public DateTimeOffset ReadAt { get; set; }
     public long ReadMs { get; set; }
 }

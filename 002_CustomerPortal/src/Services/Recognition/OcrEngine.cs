@@ -27,7 +27,7 @@ public interface IOcrEngine
         => (await ReadPdfPagesAsync(pdf, pageIndexes, ct)).Select(t => new OcrPage(t, null)).ToList();
 
     /// <summary>One page of the content rendered as a picture. Null when the content cannot be turned into a picture.</summary>
-    Task<RenderedPicture?> RenderAsync(byte[] content, bool pdf, int pageIndex, PictureEdit edit, bool png, int maxSide, CancellationToken ct) => Task.FromResult<RenderedPicture?>(null);
+    Task<RenderedPicture?> RenderAsync(byte[] content, bool pdf, int pageIndex, PictureEdit? edit, bool png = false, int maxSide = 2000, CancellationToken ct = default) => Task.FromResult<RenderedPicture?>(null);
 
     /// <summary>
     /// Readings of a rectangle of a page, each with the engine that made it. None by default.

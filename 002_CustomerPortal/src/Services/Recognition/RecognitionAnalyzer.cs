@@ -218,7 +218,7 @@ public class RecognitionAnalyzer(
         // only when this upload is linked to them, so this read stays small
         var requests = await db.DocumentRequests.AsNoTracking()
             .Where(r => r.CustomerId == customerId
-                && (r.Status == DocumentRequestStatus.NotComplete || r.Status == DocumentRequestStatus.Complete || r.Id == linked))
+                && (r.Status == DocumentRequestStatus.Open || r.Status == DocumentRequestStatus.Received || r.Id == linked))
             .OrderByDescending(r => r.CreatedAt).Take(200)
             .Select(r => new { r.Id, r.Title, r.Section, r.ItemKey, r.BatchId, r.CreatedAt })
             .ToListAsync(ct);
@@ -231,7 +231,7 @@ public class RecognitionAnalyzer(
         {
             (int? Year, string? PeriodKey) batch = batches.GetValueOrDefault(r.BatchId);
             return batch.PeriodKey is null
-                ? new ClassifierItem(r.Id, r.Title, r.Section, r.ItemKey)
+                ? new ClassifierItem(r.Id, r.Title, r.Section, r.ItemKey, null, null)
                 : new ClassifierItem(r.Id, r.Title, r.Section, r.ItemKey, batch.Year, batch.PeriodKey);
         }).ToList();
     }

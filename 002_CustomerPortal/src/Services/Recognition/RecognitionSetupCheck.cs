@@ -45,7 +45,7 @@ public class RecognitionSetupCheck(
         else if (health.LastCheckAt is not { } checked1 || DateTimeOffset.UtcNow - checked1 > Quiet)
             lines.Add(new SetupCheckLine(L["Background reader"], "warn", health.LastCheckAt is null
                 ? L["Started at {0} UTC; it has not finished a round through the queue yet.", [Time(started)]]
-                : L["Started at {0} UTC, but it last looked at the queue at {1} UTC. It may be busy with a large file, or stuck: restart the portal service if this stays.", [Time(started), Time(checked1)]]));
+                : L["Started at {0} UTC, but it last looked at the queue at {1} UTC. It may be busy with a large file, or stuck: restart the portal service if this stays.", [Time(started), Time(health.LastCheckAt.GetValueOrDefault())]]));
         else
             lines.Add(new SetupCheckLine(L["Background reader"], "ok", L["Running since {0} UTC; last looked at the queue at {1} UTC. Files read since the start: {2}.", [Time(started), Time(checked1), health.ReadSinceStart]]));
 

@@ -603,17 +603,44 @@ public partial class RecognitionWorker
         if (!settings.AutoFile)
         {
             // The suggestion is kept so the file can be filed by hand.
-            _filing.Record(upload, suggested, auto: false);
+            _filing.Record(upload, suggested, manual: false, byName: null);
             return;
         }
-        var result = await _filing.FileAsync(upload, suggested, documentLabelYear, ct: ct);
+        var result = await _filing.FileAsync(upload, suggested, documentLabelYear, manual: false, byName: null, ct: ct);
         if (!result.Ok)
         {
             // The document stays where it is, and the suggestion is kept so that it can be filed
             // by hand later.
             _logger.LogInformation("{File} not filed: {Reason}", job.FileName, result.Error);
-            _filing.Record(upload, suggested, auto: false);
+            _filing.Record(upload, suggested, manual: false, byName: null);
         }
+    }
+
+    /// <summary>
+    /// A file that was sent in loose and matches an open request with at least
+    /// <see cref="AutoReceiveConfidence"/> is received under that request.
+    /// </summary>
+    private async Task AutoReceiveAsync(DocumentRecognition job, Upload upload, CancellationToken ct)
+    {
+        if (job.SuggestedRequestId is not { } requestId || job.Confidence is not { } confidence
+            || confidence < AutoReceiveConfidence
+            || await _db.DocumentRequestUploads.AnyAsync(l => l.UploadId == upload.Id, ct))
+        {
+            return;
+        }
+        var request = await _db.DocumentRequests.FirstOrDefaultAsync(r => r.Id == requestId
+            && r.CustomerId == upload.CustomerId && r.Status == DocumentRequestStatus.Open, ct);
+        if (request == null)
+        {
+            return;
+        }
+        if (await _documentRequests.AssignFileAsync(upload, request, "system", ct) is { } error)
+        {
+            _logger.LogInformation("{File} not received under {Request}: {Error}", job.FileName, request.Title, error);
+            return;
+        }
+        _audit.Add(AuditEvents.RecognitionAutoReceived, job.CustomerId, "DocumentRecognition", job.Id.ToString(),
+            new { job.FileName, request.Title, Confidence = confidence });
     }
 
     /// <summary>
@@ -646,9 +673,9 @@ public partial class RecognitionWorker
         {
             _logger.LogInformation(
                 "Machine readable zone of {Id} read by {Engine}, check digits {Valid}.",
-                job.Id, chosen.Index < zone.Count ? zone[chosen.Index].Engine : "the whole page", chosen.Data.ChecksValid ? "valid" : "invalid");
+                job.Id, chosen.Reading < zone.Count ? zone[chosen.Reading].Engine : "the whole page", chosen.Mrz.ChecksValid ? "valid" : "invalid");
         }
-        return zone2?.Data;
+        return zone2?.Mrz;
     }
 
     /// <summary>
@@ -711,8 +738,8 @@ public partial class RecognitionWorker
         {
             return content;
         }
-        var rendered = await ocr.RenderAsync(content, pdf: false, page: 0, edit: edit, enhance: true,
-            scaleTo: 6000, ct: ct);
+        var rendered = await ocr.RenderAsync(content, pdf: false, pageIndex: 0, edit: edit, png: true,
+            maxSide: 6000, ct: ct);
         return rendered?.Bytes ?? content; // nothing readable survived: read the file as it was put in
     }
 
@@ -728,8 +755,8 @@ public partial class RecognitionWorker
     /// </summary>
     private static async Task<byte[]?> EditedPdfAsync(IOcrEngine ocr, byte[] content, PictureEdit edit, CancellationToken ct)
     {
-        var rendered = await ocr.RenderAsync(content, pdf: true, page: 0, edit: edit, enhance: false,
-            scaleTo: 3000, ct: ct);
+        var rendered = await ocr.RenderAsync(content, pdf: true, pageIndex: 0, edit: edit, png: false,
+            maxSide: 3000, ct: ct);
         // A render with no width or height would give a page of zero size, so the PDF is kept as
         // it was.
         if (rendered == null || rendered.Width < 1 || rendered.Height < 1)
@@ -895,7 +922,7 @@ public partial class RecognitionWorker
         job.TemplateId = result.Learned?.Template.Id;
         job.ScoresJson = Cut(System.Text.Json.JsonSerializer.Serialize(new RecognitionScores(
             TextExtractor.Letters(extracted.Text),
-            type.Runners.Select(r => new RecognitionScore(r.Type, r.Points)).ToList())), 1000);
+            type.Runners.Select(r => new RecognitionScore(r.Type, r.Score)).ToList())), 1000);
 
         var match = result.Match;
         // The type's year comes first, and the year from the request match is used only when the

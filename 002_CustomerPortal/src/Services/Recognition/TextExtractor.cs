@@ -40,7 +40,7 @@ public partial class TextExtractor(IOcrEngine ocr, ReadHelperPool? helpers = nul
         // With no pool, or a pool that is switched off, the file is read in this process.
         if (helpers is { Enabled: true })
         {
-            var (text, _, _) = await helpers.CallAsync<ExtractedText>(
+            var (text, _) = await helpers.CallAsync<ExtractedText>(
                 new ReadRequest("extract", fileName), content, ct);
             // A null result from the separate reader is turned into the same exception a file that
             // cannot be read gives here.
@@ -58,7 +58,7 @@ public partial class TextExtractor(IOcrEngine ocr, ReadHelperPool? helpers = nul
         if (helpers is { Enabled: true })
         {
             // Only the PDF bytes of the reply are used; the typed value is ignored.
-            var (_, pdf, _) = await helpers.CallAsync<bool>(new ReadRequest("office-pages", fileName), content, ct);
+            var (_, pdf) = await helpers.CallAsync<bool>(new ReadRequest("office-pages", fileName), content, ct);
             return pdf;
         }
         return OfficeReading.ForPages(fileName, content);
@@ -73,7 +73,7 @@ public partial class TextExtractor(IOcrEngine ocr, ReadHelperPool? helpers = nul
             return ReadHelperHost.PdfPageCount(content);
         try
         {
-            var (count, _, _) = await helpers.CallAsync<int?>(new ReadRequest("pdf-page-count"), content, ct);
+            var (count, _) = await helpers.CallAsync<int?>(new ReadRequest("pdf-page-count"), content, ct);
             return count;
         }
         catch (UnreadableFileException)
@@ -228,6 +228,82 @@ public partial class TextExtractor(IOcrEngine ocr, ReadHelperPool? helpers = nul
                 pages.Select((p, i) => new PageText(i + 1, Letters(p), null, 0, false)).ToList(),
                 false, layout.SelectMany(l => l).ToList(), boxes);
         }
+    }
+
+    /// <summary>A PDF: PdfPig's words page by page; a page with fewer than
+    /// <see cref="MinCharsPerTextPage"/> letters, or with garbled text, is read with the OCR
+    /// engine. The method says which: "pdf-text", "pdf-text+ocr" or "ocr".</summary>
+    private async Task<ExtractedText> PdfAsync(byte[] content, CancellationToken ct)
+    {
+        var texts = new List<string>();
+        var layout = new List<LayoutLine>();
+        var boxes = new List<PageBoxes>();
+        var toOcr = new List<int>();
+        var garbled = new HashSet<int>();
+        int count;
+        try
+        {
+            using var document = PdfDocument.Open(content);
+            count = document.NumberOfPages;
+            for (var i = 1; i <= Math.Min(count, 50); i++)
+            {
+                ct.ThrowIfCancellationRequested();
+                var page = document.GetPage(i);
+                var lines = PageLines(page, i);
+                var text = string.Join("\n", lines.Select(l => l.Text));
+                texts.Add(text);
+                layout.AddRange(lines);
+                if (i <= WordBoxes.MaxPages) boxes.Add(WordBoxes.FromPage(page, i));
+                if (LooksGarbled(text)) garbled.Add(i - 1);
+                if (Letters(text) < MinCharsPerTextPage || garbled.Contains(i - 1)) toOcr.Add(i - 1);
+            }
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException and not OutOfMemoryException)
+        {
+            throw ex.Message.Contains("password", StringComparison.OrdinalIgnoreCase) || ex.Message.Contains("encrypt", StringComparison.OrdinalIgnoreCase)
+                ? new UnreadableFileException("protected", "The PDF is protected with a password.")
+                : new UnreadableFileException("unreadable", "The PDF could not be opened.");
+        }
+
+        var ocrTexts = new Dictionary<int, OcrPage>();
+        var unavailable = false;
+        if (toOcr.Count > 0)
+        {
+            try
+            {
+                var read = await ocr.ReadPdfPagesWithWordsAsync(content, toOcr, ct);
+                for (var k = 0; k < toOcr.Count && k < read.Count; k++) ocrTexts[toOcr[k]] = read[k];
+            }
+            catch (OcrUnavailableException) { unavailable = true; }
+        }
+
+        var pages = new List<PageText>();
+        for (var index = 0; index < texts.Count; index++)
+        {
+            var chars = Letters(texts[index]);
+            if (ocrTexts.TryGetValue(index, out var read))
+            {
+                var ocrChars = Letters(read.Text);
+                pages.Add(new PageText(index + 1, chars, "read", ocrChars, garbled.Contains(index)));
+                // The OCR text takes the page's place when it holds more than the text layer, or
+                // the text layer is garbled.
+                if (ocrChars > chars || garbled.Contains(index))
+                {
+                    texts[index] = read.Text;
+                    layout.RemoveAll(l => l.Page == index + 1);
+                    layout.AddRange(TextLayout.FromText(read.Text, index + 1));
+                    if (read.Boxes is { } b && index < WordBoxes.MaxPages)
+                        boxes[index] = b with { Number = index + 1 };
+                }
+            }
+            else
+                pages.Add(new PageText(index + 1, chars, toOcr.Contains(index) ? (unavailable ? "unavailable" : null) : null, 0, garbled.Contains(index)));
+        }
+        var textPages = texts.Count - ocrTexts.Count;
+        var method = ocrTexts.Count == 0 ? "pdf-text" : textPages == 0 ? "ocr" : "pdf-text+ocr";
+        // Garbled text that OCR could not replace marks the whole read as garbled.
+        return new ExtractedText(Cut(string.Join("\n\n", texts)), method, count, unavailable, pages,
+            garbled.Any(i => !ocrTexts.ContainsKey(i)), layout.OrderBy(l => l.Page).ToList(), boxes);
     }
 
     private static string Cut(string text)
