@@ -514,16 +514,16 @@ public class IntegrationHealth(
 	/// <summary>The off-site back-up: not set up, or the last successful run is too long ago to trust.</summary>
 	async Task CheckBackupAsync(List<HealthItem> items, DateTimeOffset now, CancellationToken ct)
 	{
-		// A null warning means the backup is fine, so a null result is the Ok case.
+		// Null means no backup is switched on and set up; otherwise Warn says whether the last success is too old.
 		var backup = await backups.WarningAsync(now, ct);
 		items.Add(backup switch
 		{
-			null => new HealthItem("backup", HealthLevel.Ok, "The off-site backup succeeded in the last two days."),
-			{ Enabled: false } => new HealthItem("backup", HealthLevel.Warning,
+			null => new HealthItem("backup", HealthLevel.Warning,
 				"There is no off-site backup yet. Set it up under Settings > Back-up."),
+			{ Warn: false } => new HealthItem("backup", HealthLevel.Ok, "The off-site backup succeeded in the last two days."),
 
 			// A timestamp of MinValue or MaxValue is no real date: such a backup counts as not yet succeeded.
-			{ LastSucceededAt: { } last } when last != DateTimeOffset.MinValue && last != DateTimeOffset.MaxValue =>
+			{ LastUtc: { } last } when last != DateTimeOffset.MinValue && last != DateTimeOffset.MaxValue =>
 				new HealthItem("backup", HealthLevel.Critical,
 					"The last successful off-site backup was on {0}. See Settings > Back-up.", [Date(last)]),
 			_ => new HealthItem("backup", HealthLevel.Critical,
@@ -598,7 +598,7 @@ public class IntegrationHealth(
 
 		items.Add(token.Failure switch
 		{
-			Signing.TokenFailure.Missing => new HealthItem("signing.token", HealthLevel.Critical,
+			Signing.TokenFailure.NotFound => new HealthItem("signing.token", HealthLevel.Critical,
 				"The USB token's certificate is not found on this PC. Signed documents are not sealed until "
 				+ "it is back."),
 			{ } => new HealthItem("signing.token", HealthLevel.Warning,
