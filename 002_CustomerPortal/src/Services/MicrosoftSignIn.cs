@@ -133,11 +133,8 @@ public class MicrosoftSignIn(
             IssuedAt = now.UtcDateTime,
             NotBefore = now.UtcDateTime,
             Expires = now.AddMinutes(10).UtcDateTime,
+            // The handler puts the certificate's thumbprint (x5t) in the header itself.
             SigningCredentials = credentials,
-            AdditionalHeaderClaims = new Dictionary<string, object>
-            {
-                ["x5t"] = Base64UrlEncoder.Encode(certificate.GetCertHash()),
-            },
         });
     }
 
