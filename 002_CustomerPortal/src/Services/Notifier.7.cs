@@ -53,7 +53,7 @@ public partial class Notifier
                     subject = L["{0}: the signing certificate has expired", portalName];
                     body.Append(L["The certificate that seals the documents signed in {0} ({1}) expired on {2}.",
                         portalName, who, validUntil]).Append("\n\n");
-                    body.Append(certificate.Source == SigningCertificateSource.Managed
+                    body.Append(certificate.Source == SigningCertificateSource.Generated
                         ? L["What to do: nothing is required, the portal makes a new certificate of its own when the next document is sealed. You can also select Make a new certificate under Settings > Signing."]
                         : L["What to do: renew the certificate with your provider, then choose the new certificate under Settings > Signing and select Test signature. Until then, signed documents are not sealed."]);
                     break;
@@ -70,7 +70,7 @@ public partial class Notifier
                     subject = L["{0}: the signing certificate expires on {1}", portalName, validUntil];
                     body.Append(L["The certificate that seals the documents signed in {0} ({1}) is valid until {2}: {3} day(s) left.",
                         portalName, who, validUntil, daysLeft]).Append("\n\n");
-                    body.Append(certificate.Source == SigningCertificateSource.Managed
+                    body.Append(certificate.Source == SigningCertificateSource.Generated
                         ? L["What to do: select Make a new certificate under Settings > Signing before then."]
                         : L["What to do: renew the certificate with your provider in time (checks by the provider can take days to weeks). Then choose the new certificate under Settings > Signing and select Test signature."]);
                     break;

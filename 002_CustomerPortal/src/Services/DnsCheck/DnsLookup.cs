@@ -30,7 +30,7 @@ public class PublicDnsLookup : IDnsLookup
         _L = L;
         // DnsCheck:PublicServers ("host:port" each) replaces the public resolvers, e.g. with one on this machine.
         var servers = configuration.GetSection("DnsCheck:PublicServers").Get<string[]>() is { Length: > 0 } configured
-            ? configured.Select(s => new NameServer(System.Net.IPEndPoint.Parse(s))).ToArray()
+            ? configured.Select(System.Net.IPEndPoint.Parse).ToArray()
             : new[] { NameServer.Cloudflare, NameServer.GooglePublicDns };
         // A resolver that does not answer at all within 3 seconds and one retry surfaces as
         // DnsResponseException, which triggers the fallback. An error code in an actual answer is
@@ -106,7 +106,7 @@ public class PublicDnsLookup : IDnsLookup
     {
         // NXDOMAIN counts as a valid, empty answer, so a name that does not exist yields an empty
         // list. Any other error code throws, so it never reads as "no records".
-        if (response.HasError && response.Header.ResponseCode != DnsHeaderResponseCode.NameError)
+        if (response.HasError && response.Header.ResponseCode != DnsHeaderResponseCode.NotExistentDomain)
             throw new DnsLookupException(_L["The DNS server answered with an error: {0}", response.ErrorMessage ?? ""]);
         return response.Answers;
     }

@@ -42,7 +42,7 @@ public partial class EmailDnsCheck(
         var senderDomain = at > 0 ? sender![(at + 1)..].Trim().ToLowerInvariant() : null;
         // IdnHost gives the punycode (ASCII) form of an international host name, which is the form
         // DNS lookups need. A missing or relative PublicBaseUrl gives null.
-        var portalHost = Uri.TryCreate(this.portal.Value.PublicBaseUrl, UriKind.Absolute, out var uri)
+        var portalHost = Uri.TryCreate(portal.Value.PublicBaseUrl, UriKind.Absolute, out var uri)
             ? uri.IdnHost.ToLowerInvariant()
             : null;
 

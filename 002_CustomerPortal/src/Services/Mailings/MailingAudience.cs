@@ -149,7 +149,7 @@ public class MailingAudience(AppDbContext db, LanguageSettings languages, TimePr
                     .AsNoTracking()
                     .Where(m => ids.Contains(m.CustomerId)
                                 && m.User.IsActive
-                                && (int)m.User.UserType == (int)UserType.Contact
+                                && (int)m.User.UserType == (int)UserType.Customer
                                 && m.User.Email != null)
                     .Select(m => new
                     {
@@ -328,7 +328,7 @@ public class MailingAudience(AppDbContext db, LanguageSettings languages, TimePr
         var signIns = await db.Users.AsNoTracking()
             .Where(u => u.PersonId != null
                         && personIds.Contains(u.PersonId.Value)
-                        && u.IsActive && (int)u.UserType == (int)UserType.Contact
+                        && u.IsActive && (int)u.UserType == (int)UserType.Customer
                         && u.Email != null)
             .Select(u => new { Id = u.Id, Person = u.PersonId!.Value, u.Email, u.Language })
             .ToListAsync(ct);

@@ -306,7 +306,7 @@ public class MailingRunner
 		var restriction = await restricted.GetAsync(ct);
 		if (restriction is { IsRestricted: true })
 		{
-			var reason = restriction.ByLicenseCheck ? RefusedRestrictedLicenseCheck : RefusedRestricted;
+			var reason = restriction.Cause == Licensing.RestrictionCause.LicenseCheck ? RefusedRestrictedLicenseCheck : RefusedRestricted;
 			db.MailingRuns.Add(new MailingRun
 			{
 				Id = Guid.NewGuid(),

@@ -619,11 +619,15 @@ public partial class SecureMessageService(
             .Where(f => f.MessageId != null && ids.Contains(f.MessageId!.Value) && f.Kind == SecureFileKind.Attachment)
             .GroupBy(f => f.MessageId).Select(g => new { g.Key, Count = g.Count() })
             .ToListAsync(ct);
-        return messages.Select(row => new MessageRow(row.Message, row.Customer!,
+        return messages.Select(row => new MessageRow(row.Message.Id, row.Message.CustomerId, row.Customer!, Unprotect(row.Message.SubjectProtected),
+            row.Message.CreatedAt, row.Message.CreatedByName, row.Message.LastActivityAt, row.Message.StartedByClient, row.Message.RetractedAt is not null,
+            row.Message.ExpiresAt, row.Message.ClientConsent, row.Message.ConsentByName, row.Message.ConsentAt,
             recipients.Where(r => r.MessageId == row.Message.Id).OrderBy(r => r.Name)
                 .Select(r => new RecipientStatus(r.Id, r.Kind, r.Name, r.Organisation, r.Email, r.Mobile,
                     r.NotifiedAt, r.ReadAt, r.DownloadedAt, r.LastReminderAt, r.AccessExpiresAt)).ToList(),
-            items.Where(i => i.MessageId == row.Message.Id).OrderBy(i => i.CreatedAt).Last().AuthorKind,
+            items.Count(i => i.MessageId == row.Message.Id),
+            // An answer waits when the last post is not the office's.
+            items.Where(i => i.MessageId == row.Message.Id).OrderBy(i => i.CreatedAt).Last().AuthorKind != SecureAuthorKind.Staff,
             files.FirstOrDefault(f => f.Key == row.Message.Id)?.Count ?? 0)).ToList();
     }
 
@@ -1017,6 +1021,13 @@ public partial class SecureMessageService(
     private static partial Regex ImageTag();
 
     private static readonly FileExtensionContentTypeProvider ContentTypes = new();
+
+    /// Removes an attachment from SharePoint; one that is already gone counts as removed.
+    private static async Task RemoveFileAsync(GraphClient graph, string path, CancellationToken ct)
+    {
+        try { await graph.DeleteAsync(path, ct); }
+        catch (GraphException e) when (e.Status == HttpStatusCode.NotFound) { }
+    }
 
     private sealed record CheckedFile(string FileName, string ContentType, byte[] Content);
 }

@@ -46,7 +46,7 @@ public class OptOutsModel : PageModel
     /// <summary>
     /// The part of the list the table shows.
     /// </summary>
-    public ListWindow Window { get; private set; } = new(0, 0, ListSearch.Page);
+    public ListWindow Window { get; private set; } = new(0, 0, ListSearch.PageSize);
 
     public async Task OnGetAsync(CancellationToken ct)
     {

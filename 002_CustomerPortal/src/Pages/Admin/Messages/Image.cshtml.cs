@@ -36,7 +36,7 @@ public class ImageModel : PageModel
             // A message id pointing at no row yields a null customer id, which is refused like an
             // out-of-scope customer.
             var customerId = await _db.SecureMessages.Where(m => m.Id == messageId)
-                .Select(m => m.CustomerId).SingleOrDefaultAsync(ct);
+                .Select(m => (Guid?)m.CustomerId).SingleOrDefaultAsync(ct);
             if (customerId is null || !await _scopes.MayManageCustomerAsync(
                     User, customerId.Value, ct)) return NotFound();
         }

@@ -27,6 +27,6 @@ public class IndexModel : PageModel
         // Only the latest 100 conversations across the whole scope are listed; older ones are
         // reached through their own page.
         var rows = await _messages.ForScopeAsync(scope, 100, ct);
-        List = new SecureMessageListModel(rows, showCustomer: true, _clock.GetUtcNow());
+        List = new SecureMessageListModel(rows, ShowCustomer: true, _clock.GetUtcNow());
     }
 }
