@@ -176,6 +176,23 @@ public class PersonJobsTests
     }
 
     [Fact]
+    public async Task Giving_a_person_with_an_email_an_access_role_invites_them_automatically()
+    {
+        using var portal = new PortalFactory();
+        var admin = await portal.CreateOwnerAsync();
+        var company = await CompanyAsync(portal, "Auto BV");
+        var (with, without) = (await AddPersonAsync(admin, "Mail", "Wel", "1970-01-01", "mail@client.test"), await AddPersonAsync(admin, "Geen", "Mail", "1970-01-01"));
+        foreach (var person in new[] { with, without })
+            await PostAsync(admin, $"/Admin/Persons/Details/{person}", "/Admin/Persons/Roles?handler=Add", new()
+            {
+                ["personId"] = person.ToString(), ["customerId"] = company.ToString(), ["role"] = ((int)CompanyRole.Director).ToString(),
+            });
+
+        var invited = await DbAsync(portal, db => db.Invitations.AsNoTracking().Where(i => i.CustomerId == company).Select(i => i.PersonId).ToListAsync());
+        Assert.Equal(new Guid?[] { with }, invited);
+    }
+
+    [Fact]
     public async Task Access_invites_and_withdraws_and_accounts_are_linked_rejected_and_unlinked()
     {
         using var portal = new PortalFactory();
