@@ -86,6 +86,9 @@ public class IndexModel : PageModel
 
     public bool IsPrivate { get; private set; }
 
+    /// <summary>The companies this client may act for, to switch between (/Portal/Switch).</summary>
+    public IReadOnlyList<PortalCompany> Companies { get; private set; } = [];
+
     public async Task<IActionResult> OnGetAsync()
     {
         var ct = HttpContext.RequestAborted;
@@ -93,6 +96,7 @@ public class IndexModel : PageModel
         // Someone who only sends their own ID has no company to show here.
         if (Customer is null) return RedirectToPage("/Portal/MyId");
         var userId = Guid.TryParse(User.FindFirstValue(ClaimTypes.NameIdentifier), out var id) ? id : Guid.Empty;
+        Companies = await Current.ContactCompaniesAsync(ct);
         Today = DateOnly.FromDateTime(Clock.GetUtcNow().UtcDateTime);
         IsPrivate = await Db.CompanyProfiles.AsNoTracking()
             .AnyAsync(p => p.CustomerId == Customer.Id && p.LegalForm == LegalForm.PrivateIndividual, ct);
