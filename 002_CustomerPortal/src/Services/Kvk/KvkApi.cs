@@ -375,8 +375,8 @@ public class KvkApi
             await (result.Problem switch
             {
                 KvkProblem.None or KvkProblem.NotFound => activity.SucceededAsync(HttpClientName, ct),
-                KvkProblem.InvalidKey or KvkProblem.NoAccess => activity.FailedAsync(HttpClientName, attention: true, ct),
-                KvkProblem.Unavailable => activity.FailedAsync(HttpClientName, attention: false, ct),
+                KvkProblem.InvalidKey or KvkProblem.NoAccess => activity.FailedAsync(HttpClientName, keyRefused: true, ct),
+                KvkProblem.Unavailable => activity.FailedAsync(HttpClientName, keyRefused: false, ct),
                 _ => Task.CompletedTask,
             });
         }

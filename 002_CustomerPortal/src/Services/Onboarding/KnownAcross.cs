@@ -44,7 +44,7 @@ public class KnownAcross
         var proposed = (await (from p in _db.PersonProposals.AsNoTracking()
                                where p.PersonId != null
                                   && ids.Contains(p.PersonId!.Value)
-                                  && p.Status == PersonProposalStatus.Pending
+                                  && p.Status == ProposalStatus.Pending
                                   && (companies.Contains(p.CustomerId) || p.ProposedByUserId == userId)
                                select new { PersonId = p.PersonId!.Value, p.Field, NewValue = p.NewValue,
                                             p.CustomerId, p.ProposedAt })
@@ -77,7 +77,7 @@ public class KnownAcross
             .AsNoTracking()
             .Where(p => p.NewPersonKey != null
                      && p.RelatedToPersonId == anchorPersonId
-                     && p.Status == PersonProposalStatus.Pending)
+                     && p.Status == ProposalStatus.Pending)
             .ToListAsync(ct);
 
         // A group is one not-yet-opened person, keyed by NewPersonKey. Groups that

@@ -25,7 +25,7 @@ public partial class OnboardingService
 
     public async Task<List<BoardNeed>> BoardNeedsAsync(ClientOnboarding o, LegalForm form, CancellationToken ct = default)
     {
-        var issues = await structureValidation.IssuesAsync(o.CustomerId, form, ct);
+        var issues = await structure.IssuesAsync(o.CustomerId, form, ct);
         var kind = await db.Customers.AsNoTracking().Where(c => c.Id == o.CustomerId)
             .Select(c => c.StructureKind).SingleAsync(ct);
         // Only pending proposals that introduce a new person count, grouped per person key so each
@@ -79,21 +79,9 @@ public partial class OnboardingService
         return result;
     }
 
-    /// <summary>Of hier een bedrijf als aandeelhouder staat</summary>
-    public async Task<KnownStructure> KnownStructureAsync(Guid customerId, CancellationToken ct = default)
-    {
-        var graph = await structureValidation.GraphAsync([customerId], null, ct);
-        var key = StructureKeys.Company(customerId);
-        // Certificate holders are not shareholders here; only a non-person node with another role
-        // counts as a company shareholder.
-        var hasCompanyShareholder = graph.Edges.Any(e => e.To == key && e.Role is not (CompanyRole.CertificateHolder)
-            && graph.Find(e.From) is { IsPerson: false });
-        return new KnownStructure(hasCompanyShareholder);
-    }
-
     public async Task<List<BoardMember>> BoardKnownAsync(Guid customerId, CancellationToken ct = default)
     {
-        var graph = await structureValidation.GraphAsync([customerId], null, ct);
+        var graph = await structure.GraphAsync([customerId], null, ct);
         var key = StructureKeys.Company(customerId);
         // Edges whose source node is missing from the graph are dropped, so the Find inside the
         // Select cannot return null.

@@ -34,36 +34,36 @@ public partial class OnboardingService
     public async Task<(string Subject, string Body, string Language, bool Existing)> PreviewAsync(
         ClientOnboarding o, string name, string email, string? language, string baseUrl, CancellationToken ct = default)
     {
-        var company = await aarj.Customers.AsNoTracking().Include(c => c.AccountManager)
+        var company = await db.Customers.AsNoTracking().Include(c => c.AccountManager)
             .SingleAsync(c => c.Id == o.CustomerId, ct);
 
         var existing = await ExistingContactAsync(company.Id, email, ct);
 
         // The contact's own language comes first, then the member's choice, then the company's;
         // the preview uses the same order, so it shows the language the contact would receive.
-        var lang = await aars.ForAsync(ct, existing?.Language, language, company.PreferredLanguage);
+        var lang = await languages.ForAsync(ct, existing?.Language, language, company.PreferredLanguage);
         using var culture = CultureScope.Use(lang);
 
-        var brand = (await aarr.GetAsync(ct)).Settings;
+        var brand = (await branding.GetAsync(ct)).Settings;
         // An empty company name in the branding falls back to the localized "We", so the mail
         // never names a blank sender.
-        var us = string.IsNullOrEmpty(brand.CompanyName) ? aary["We"].Value : brand.CompanyName!;
+        var us = string.IsNullOrEmpty(brand.CompanyName) ? L["We"].Value : brand.CompanyName!;
         var missing = await MissingAsync(o, ct);
 
         var body = existing is not null
-            ? OnboardingEmails.ContinueText(name, us, missing, company.AccountManager, baseUrl.TrimEnd('/') + "/Portal/Onboarding", false, aary)
+            ? OnboardingEmails.ContinueText(name, us, missing, company.AccountManager, baseUrl.TrimEnd('/') + "/Portal/Onboarding", false, L)
             : OnboardingEmails.InvitationText(name, email, us, missing, company.AccountManager,
                 baseUrl.TrimEnd('/') + "/Invite/…",
-                aarx.GetUtcNow().AddHours(aarw.Value.InvitationLifetimeHours), TimeZoneInfo.Local, false, aary);
+                clock.GetUtcNow().AddHours(options.Value.InvitationLifetimeHours), TimeZoneInfo.Local, false, L);
 
-        return (OnboardingEmails.Subject(brand.PortalName, false, aary), body, lang, existing is not null);
+        return (OnboardingEmails.Subject(brand.PortalName, false, L), body, lang, existing is not null);
     }
 
     private async Task<Contact?> ExistingContactAsync(Guid customerId, string email, CancellationToken ct)
     {
         // A person the member already added and later linked to a sign-in: they already
         // know this portal, so they receive the note that fits them (CP-23).
-        var user = await aarj.Users.AsNoTracking()
+        var user = await db.Users.AsNoTracking()
             .SingleOrDefaultAsync(u => u.NormalizedEmail == email.ToUpperInvariant()
                 && u.UserType == UserType.Customer, ct);
 
@@ -71,7 +71,7 @@ public partial class OnboardingService
         // invitation path applies.
         if (user?.PersonId is not { } personId) return null;
 
-        var link = await aarj.PersonCompanyRoles.AsNoTracking()
+        var link = await db.PersonCompanyRoles.AsNoTracking()
             .SingleOrDefaultAsync(r => r.CustomerId == customerId && r.PersonId == personId
                 && r.Role == CompanyRole.Contact, ct);
 
@@ -92,17 +92,17 @@ public partial class OnboardingService
         name = Clean(name) ?? "";
         email = (Clean(email) ?? "").ToLowerInvariant();
         if (name.Length == 0 || !new System.ComponentModel.DataAnnotations.EmailAddressAttribute().IsValid(email))
-            return new(aary["Fill in a name and a valid email address."]);
+            return new(L["Fill in a name and a valid email address."]);
 
         // Loaded with tracking, so the changes made below are saved together by the single
         // SaveChangesAsync at the end of each branch.
-        var customer = await aarj.Customers.Include(c => c.AccountManager).SingleAsync(c => c.Id == o.CustomerId, ct);
+        var customer = await db.Customers.Include(c => c.AccountManager).SingleAsync(c => c.Id == o.CustomerId, ct);
         if (customer.Status != CustomerStatus.Active)
-            return new(aary["This customer is not active. Reactivate it before sending invitations."]);
+            return new(L["This customer is not active. Reactivate it before sending invitations."]);
         if (!o.IsActive)
-            return new(aary["This onboarding is closed."]);
+            return new(L["This onboarding is closed."]);
 
-        var now = aarx.GetUtcNow();
+        var now = clock.GetUtcNow();
         // Set before any branch returns, so later reminders and links reuse this base URL even
         // when the invitation takes the note path.
         o.BaseUrl = baseUrl.TrimEnd('/');
@@ -117,14 +117,14 @@ public partial class OnboardingService
             // A null invitation id keeps the previous one, since the note path creates no code.
             MarkInvited(o, now, null);
 
-            aark.Add(Invited, companyId: customer.Id, entityType: "ClientOnboarding", entityId: o.Id.ToString(),
+            audit.Add(Invited, companyId: customer.Id, entityType: "ClientOnboarding", entityId: o.Id.ToString(),
                 data: new { email, existing = true });
 
-            await aarj.SaveChangesAsync(ct);
+            await db.SaveChangesAsync(ct);
             return new(Link: null);
         }
 
-        var signIn = await aarj.Users.AsNoTracking()
+        var signIn = await db.Users.AsNoTracking()
             .SingleOrDefaultAsync(u => u.NormalizedEmail == email.ToUpperInvariant(), ct);
 
         if (signIn is not null)
@@ -132,10 +132,10 @@ public partial class OnboardingService
             // An address that already signs in as staff or another user type is refused rather
             // than turned into a customer contact.
             if (signIn.UserType != UserType.Customer)
-                return new(aary["An account with this email address already exists."]);
+                return new(L["An account with this email address already exists."]);
 
             // This address already signs in, but not yet for this company: it is given access here.
-            var personId = o.ContactPersonId ?? signIn.PersonId ?? (await aarn.CreateAsync(PersonFromName(name, email, customer.AccountManagerId), ct)).Id;
+            var personId = o.ContactPersonId ?? signIn.PersonId ?? (await persons.CreateAsync(PersonFromName(name, email, customer.AccountManagerId), ct)).Id;
             o.ContactPersonId = personId;
 
             var result = await aasa.GrantAsync(customer.Id, personId, true, byUserId, null, baseUrl, email, language, false, ct);
@@ -149,16 +149,16 @@ public partial class OnboardingService
                 // With access granted they receive the note for a contact who signs in (CP-23).
                 await QueueContinueAsync(o, customer, [existing], false, ct);
                 MarkInvited(o, now, null);
-                aark.Add(Invited, companyId: customer.Id, entityType: "ClientOnboarding", entityId: o.Id.ToString(), data: new { email, existing = true, sent = true });
-                await aarj.SaveChangesAsync(ct);
+                audit.Add(Invited, companyId: customer.Id, entityType: "ClientOnboarding", entityId: o.Id.ToString(), data: new { email, existing = true, sent = true });
+                await db.SaveChangesAsync(ct);
                 return new(Link: null);
             }
 
             // Reached when the grant succeeded yet no Contact role for this company can be found.
-            return new(aary["An account with this email address already exists."]);
+            return new(L["An account with this email address already exists."]);
         }
 
-        var problem = await aart.CheckInviteAsync(customer.Id, ct);
+        var problem = await licenses.CheckInviteAsync(customer.Id, ct);
         if (problem is not null) return new(problem);
 
         // Re-sending the code keeps the person the onboarding already points at (CP-20).
@@ -167,16 +167,16 @@ public partial class OnboardingService
         {
             // A person of this company the member had already added under this address is
             // the right one — never a second record for it.
-            var connected = await aarm.ConnectedAsync(customer.Id, null, ct);
+            var connected = await proposals.ConnectedAsync(customer.Id, null, ct);
             // Matches the address without regard to case, so a person added earlier under
             // different capitals is reused.
             personId2 = connected.FirstOrDefault(c => string.Equals(c.Person.Email, email, StringComparison.OrdinalIgnoreCase))?.Person.Id;
             if (!personId2.HasValue)
             {
-                var person = await aarn.CreateAsync(PersonFromName(name, email, customer.AccountManagerId), ct);
+                var person = await persons.CreateAsync(PersonFromName(name, email, customer.AccountManagerId), ct);
                 // They are a contact of this company: registered as one, so the roles page
                 // shows them (CP-48).
-                aarj.PersonCompanyRoles.Add(new PersonCompanyRole
+                db.PersonCompanyRoles.Add(new PersonCompanyRole
                 {
                     Id = Guid.NewGuid(), PersonId = person.Id,
                     CustomerId = customer.Id, Role = CompanyRole.Contact, CreatedAt = now,
@@ -188,7 +188,7 @@ public partial class OnboardingService
 
         // A fresh code supersedes the previous one.
         if (o.InvitationId is { } previous)
-            await aarl.RevokeAsync(previous, ct);
+            await invitations.RevokeAsync(previous, ct);
 
         // The contact reads and writes in the portal, so the first thing they see — the
         // code page — should already be in their language (CP-13). The member's choice
@@ -197,7 +197,7 @@ public partial class OnboardingService
 
         // Any previous code was revoked just above, so at most one onboarding code is open for
         // this company after this step.
-        var created = await aarl.CreateAsync(
+        var created = await invitations.CreateAsync(
             InvitationKind.Onboarding, customerId: customer.Id, email: email, displayName: name,
             createdByUserId: byUserId,
             language: language2, ct: ct, personId: personId2);
@@ -208,10 +208,10 @@ public partial class OnboardingService
 
         MarkInvited(o, now, created.Invitation.Id);
 
-        aark.Add(Invited, companyId: customer.Id, entityType: "ClientOnboarding", entityId: o.Id.ToString(),
+        audit.Add(Invited, companyId: customer.Id, entityType: "ClientOnboarding", entityId: o.Id.ToString(),
             data: new { email, invitationId = created.Invitation.Id });
 
-        await aarj.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
         return new(null, true, link);
     }
 
@@ -235,28 +235,28 @@ public partial class OnboardingService
     private async Task QueueInvitationAsync(ClientOnboarding o, Customer customer, Invitation invitation, string link, bool reminder, CancellationToken ct)
     {
         // The language the contact will read in — the one the portal will show them (CP-13).
-        var lang = await aars.ForAsync(ct, invitation.Language, customer.PreferredLanguage);
+        var lang = await languages.ForAsync(ct, invitation.Language, customer.PreferredLanguage);
         // Disposed at the end of the method, so the localized texts below, including the subject,
         // are built in the contact's language.
         using var culture = CultureScope.Use(lang);
 
-        var brand = (await aarr.GetAsync(ct)).Settings;
-        var us = string.IsNullOrEmpty(brand.CompanyName) ? aary["We"].Value : brand.CompanyName!;
+        var brand = (await branding.GetAsync(ct)).Settings;
+        var us = string.IsNullOrEmpty(brand.CompanyName) ? L["We"].Value : brand.CompanyName!;
         var missing = await MissingAsync(o, ct);
 
         var body = OnboardingEmails.InvitationText(invitation.DisplayName, invitation.Email, us, missing,
-            customer.AccountManager, link, invitation.ExpiresAt, TimeZoneInfo.Local, reminder, aary);
+            customer.AccountManager, link, invitation.ExpiresAt, TimeZoneInfo.Local, reminder, L);
 
         // Stored protected, so no clear text rests in the database.
-        var dp = aarv.CreateProtector("CustomerPortal.EmailBody.v1");
-        var now = aarx.GetUtcNow();
+        var dp = protection.CreateProtector("CustomerPortal.EmailBody.v1");
+        var now = clock.GetUtcNow();
 
         // The outbox row is only added to the context; it is written by the caller's
         // SaveChangesAsync, together with the onboarding changes.
-        aarj.EmailOutbox.Add(new EmailOutboxMessage
+        db.EmailOutbox.Add(new EmailOutboxMessage
         {
             Id = Guid.NewGuid(), Kind = EmailKind.Invitation, To = invitation.Email,
-            Subject = OnboardingEmails.Subject(brand.PortalName, reminder, aary), BodyText = dp.Protect(body), BodyProtected = true,
+            Subject = OnboardingEmails.Subject(brand.PortalName, reminder, L), BodyText = dp.Protect(body), BodyProtected = true,
             Language = lang,
             RelatedCustomerId = customer.Id, RelatedInvitationId = invitation.Id,
             Status = EmailStatus.Pending, CreatedAt = now, NextAttemptAt = now,
@@ -270,25 +270,25 @@ public partial class OnboardingService
     private async Task QueueContinueAsync(ClientOnboarding o, Customer customer, IReadOnlyList<Contact> contacts, bool reminder, CancellationToken ct)
     {
         // A link to the onboarding page of this company, for contacts who sign in (CP-23).
-        var link = (o.BaseUrl ?? aarw.Value.PublicBaseUrl ?? "").TrimEnd('/') + $"/Portal/Onboarding?company={customer.Id}";
-        var now = aarx.GetUtcNow();
+        var link = (o.BaseUrl ?? options.Value.PublicBaseUrl ?? "").TrimEnd('/') + $"/Portal/Onboarding?company={customer.Id}";
+        var now = clock.GetUtcNow();
 
         foreach (var contact in contacts)
         {
             // Each contact gets their own culture scope, so one mail can differ in language from
             // the next.
-            var lang = await aars.ForAsync(ct, contact.Language, customer.PreferredLanguage);
+            var lang = await languages.ForAsync(ct, contact.Language, customer.PreferredLanguage);
             using var culture = CultureScope.Use(lang);
 
-            var brand = (await aarr.GetAsync(ct)).Settings;
-            var us = string.IsNullOrEmpty(brand.CompanyName) ? aary["We"].Value : brand.CompanyName!;
+            var brand = (await branding.GetAsync(ct)).Settings;
+            var us = string.IsNullOrEmpty(brand.CompanyName) ? L["We"].Value : brand.CompanyName!;
             var missing = await MissingAsync(o, ct);
 
-            aarj.EmailOutbox.Add(new EmailOutboxMessage
+            db.EmailOutbox.Add(new EmailOutboxMessage
             {
                 Id = Guid.NewGuid(), Kind = EmailKind.DocumentReminder, To = contact.Email,
-                Subject = OnboardingEmails.Subject(brand.PortalName, reminder, aary),
-                BodyText = OnboardingEmails.ContinueText(contact.DisplayName, us, missing, customer.AccountManager, link, reminder, aary),
+                Subject = OnboardingEmails.Subject(brand.PortalName, reminder, L),
+                BodyText = OnboardingEmails.ContinueText(contact.DisplayName, us, missing, customer.AccountManager, link, reminder, L),
                 Language = lang,
                 RelatedCustomerId = customer.Id,
                 Status = EmailStatus.Pending, CreatedAt = now, NextAttemptAt = now,
@@ -307,14 +307,14 @@ public partial class OnboardingService
 
         // Only customer ids are read up front; each onboarding is then loaded with tracking so its
         // reminder fields can be updated.
-        var onboardings = await aarj.ClientOnboardings.AsNoTracking()
+        var onboardings = await db.ClientOnboardings.AsNoTracking()
             .Where(o => o.Status == OnboardingStatus.Invited || o.Status == OnboardingStatus.PartiallyCompleted)
             .Select(o => o.CustomerId).ToListAsync(ct);
 
-        var cutoff = aarx.GetUtcNow() - aarw.Value.ReminderInterval;
+        var cutoff = clock.GetUtcNow() - options.Value.ReminderInterval;
         foreach (var customerId in onboardings)
         {
-            var o = await aarj.ClientOnboardings.SingleAsync(c => c.CustomerId == customerId, ct);
+            var o = await db.ClientOnboardings.SingleAsync(c => c.CustomerId == customerId, ct);
             // Before any reminder, the interval runs from the invitation; after that, from the
             // last reminder. For example, with a 3-day interval, an invitation sent 4 days ago and
             // no reminder is due.
@@ -322,15 +322,15 @@ public partial class OnboardingService
             if (last is null || last > cutoff) continue;
 
             // Saves any pending changes before this customer's queries and invitation calls.
-            await aarj.SaveChangesAsync(ct);
+            await db.SaveChangesAsync(ct);
 
-            var customer = await aarj.Customers.AsNoTracking().Include(c => c.AccountManager)
+            var customer = await db.Customers.AsNoTracking().Include(c => c.AccountManager)
                 .SingleAsync(c => c.Id == customerId, ct);
 
-            var sent = await InvitationService.OpenAsync(aarj, InvitationKind.Onboarding, customerId, aarx.GetUtcNow(), ct);
+            var sent = await InvitationService.OpenAsync(db, InvitationKind.Onboarding, customerId, clock.GetUtcNow(), ct);
 
             // Everyone who may be working on it — the invited contact and anyone they share it with (CP-23).
-            var contacts = sent is null ? [] : await aarj.Invitations.AsNoTracking()
+            var contacts = sent is null ? [] : await db.Invitations.AsNoTracking()
                 .Where(i => i.CustomerId == customerId && i.Person != null && i.Person.User != null
                     && (i.Id == sent.Id || i.AcceptedAt != null))
                 .Select(i => new Contact(i.Person!.Id, i.Email, i.DisplayName, i.Language))
@@ -342,31 +342,31 @@ public partial class OnboardingService
 
             // Send new links before the previous ones lapse — there is no point in
             // mailing an expired link.
-            if (sent is null || sent.ExpiresAt - aarx.GetUtcNow() < aarw.Value.ReminderInterval)
+            if (sent is null || sent.ExpiresAt - clock.GetUtcNow() < options.Value.ReminderInterval)
             {
                 // The replacement goes to the first contact found; an empty user id marks it as
                 // created by the system.
-                sent = (await aarl.CreateAsync(InvitationKind.Onboarding, customerId: customerId, email: contacts[0].Email,
+                sent = (await invitations.CreateAsync(InvitationKind.Onboarding, customerId: customerId, email: contacts[0].Email,
                     displayName: contacts[0].DisplayName, createdByUserId: Guid.Empty, language: contacts[0].Language, ct: ct)).Invitation;
 
                 // The first code is the member's mail and is sent by them. Only the
                 // replacements the system sends need a sender.
-                await aarl.SendAsync(sent, ct);
+                await invitations.SendAsync(sent, ct);
             }
 
-            var link = (o.BaseUrl ?? aarw.Value.PublicBaseUrl ?? "").TrimEnd('/') + $"/Invite/{sent.Code}";
+            var link = (o.BaseUrl ?? options.Value.PublicBaseUrl ?? "").TrimEnd('/') + $"/Invite/{sent.Code}";
             await QueueInvitationAsync(o, customer, sent, link, true, ct);
             await QueueContinueAsync(o, customer, contacts, true, ct);
 
             o.ReminderCount++;
-            o.LastReminderAt = aarx.GetUtcNow();
-            o.UpdatedAt = aarx.GetUtcNow();
+            o.LastReminderAt = clock.GetUtcNow();
+            o.UpdatedAt = clock.GetUtcNow();
             count++;
         }
 
         // One save for all reminders; if a later customer throws, the reminders queued for earlier
         // customers are not saved either.
-        if (count > 0) await aarj.SaveChangesAsync(ct);
+        if (count > 0) await db.SaveChangesAsync(ct);
         return count;
     }
 

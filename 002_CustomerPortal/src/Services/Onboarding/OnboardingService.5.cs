@@ -23,12 +23,12 @@ public partial class OnboardingService
     {
         // This yields at most one id, the customer's parent, and none when the customer has no
         // parent.
-        var subsidiaries = await _db.Customers.AsNoTracking()
+        var subsidiaries = await db.Customers.AsNoTracking()
             .Where(c => c.Id == customerId && c.ParentCustomerId != null)
             .Select(c => c.ParentCustomerId!.Value)
             .ToListAsync(ct);
 
-        var heldCompanies = await _db.CompanyRelations.AsNoTracking()
+        var heldCompanies = await db.CompanyRelations.AsNoTracking()
             .Where(r => r.CustomerId == customerId && r.Role == CompanyRole.Shareholder)
             .Select(r => r.HolderCustomerId)
             .ToListAsync(ct);
@@ -43,7 +43,7 @@ public partial class OnboardingService
         // Materialised as a list so the Contains below can be translated into the SQL query.
         var own = OnboardingRules.HoldingItems.Values.ToList();
 
-        var accepted = await _db.DocumentRequests.AsNoTracking()
+        var accepted = await db.DocumentRequests.AsNoTracking()
             .Where(r => holdings.Contains(r.CustomerId)
                 && r.Status == RequestStatus.Accepted
                 && r.ItemKey != null
@@ -69,7 +69,7 @@ public partial class OnboardingService
     public async Task<KnownStructure> KnownStructureAsync(Guid customerId, CancellationToken ct)
     {
         // SingleAsync throws if the customer does not exist.
-        var customer = await _db.Customers.AsNoTracking()
+        var customer = await db.Customers.AsNoTracking()
             .Where(c => c.Id == customerId)
             .Select(c => new { c.DisplayName, c.StructureKind })
             .SingleAsync(ct);
@@ -98,7 +98,7 @@ public partial class OnboardingService
             // Null PersonId and NewPersonKey mark the answer as being about the company rather
             // than a person. When several answers are approved, the most recently reviewed one
             // wins.
-            var answer = await _db.PersonProposals.AsNoTracking()
+            var answer = await db.PersonProposals.AsNoTracking()
                 .Where(p => p.CustomerId == customerId
                     && p.PersonId == null
                     && p.NewPersonKey == null

@@ -17,22 +17,22 @@ public partial class OnboardingService
         foreach (var pid in new[] { accountPersonId, o.ContactPersonId })
             if (pid is { } g)
             {
-                var p = await _db.Persons.AsNoTracking().SingleOrDefaultAsync(p => p.Id == g, ct);
+                var p = await db.Persons.AsNoTracking().SingleOrDefaultAsync(p => p.Id == g, ct);
                 if (p is not null)
                 {
                     return p;
                 }
             }
 
-        if (await _db.ContactUsers(o.CustomerId, DateOnly.FromDateTime(_clock.GetUtcNow().UtcDateTime))
+        if (await db.ContactUsers(o.CustomerId, DateOnly.FromDateTime(clock.GetUtcNow().UtcDateTime))
                 .AsNoTracking().Where(u => u.PersonId != null && u.IsActive)
                 .OrderBy(u => u.CreatedAt).Select(u => u.PersonId).FirstOrDefaultAsync(ct) is { } uid)
         {
             // If the chosen contact user's person row is missing, this returns null without
             // falling through to the earliest-registered person below.
-            return await _db.Persons.AsNoTracking().SingleOrDefaultAsync(p => p.Id == uid, ct);
+            return await db.Persons.AsNoTracking().SingleOrDefaultAsync(p => p.Id == uid, ct);
         }
 
-        return await _db.Persons.AsNoTracking().Where(p => p.ClientCustomerId == o.CustomerId).OrderBy(p => p.CreatedAt).FirstOrDefaultAsync(ct);
+        return await db.Persons.AsNoTracking().Where(p => p.ClientCustomerId == o.CustomerId).OrderBy(p => p.CreatedAt).FirstOrDefaultAsync(ct);
     }
 }

@@ -10,6 +10,8 @@ using System.Security.Claims;
 
 namespace CustomerPortal.Pages.Admin.Customers;
 
+using KvkDataservice = CustomerPortal.Services.Kvk.Dataservice.KvkDataservice;
+
 // The whole dataservice extract of one company, or a saved fetch of it: fetched
 // through the certificate chosen under Integrations > KVK Dataservice.
 [CompanyScope]

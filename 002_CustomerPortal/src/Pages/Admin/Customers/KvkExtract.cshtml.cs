@@ -13,6 +13,8 @@ using Microsoft.Extensions.Localization;
 
 namespace CustomerPortal.Pages.Admin.Customers;
 
+using KvkDataservice = CustomerPortal.Services.Kvk.Dataservice.KvkDataservice;
+
 /// <summary>The extract imports behind one page: a KvK Handelsregister extract (an upload, a bulk-intake
 /// item or a saved upload) and the KvK Handelsregister data feed fetch behind the record. Every path puts
 /// the same preview in front of the admin before anything is saved, so a misread extract can never

@@ -9,6 +9,8 @@ using Microsoft.Extensions.Localization;
 
 namespace CustomerPortal.Pages.Admin.NewCompany;
 
+using BulkIntake = CustomerPortal.Data.BulkIntake;
+
 /// <summary>
 ///     "Files" (bulk import), upload direct into a company that is still being set up
 ///     as a new client.

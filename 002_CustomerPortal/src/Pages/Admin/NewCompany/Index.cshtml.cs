@@ -22,6 +22,8 @@ using Microsoft.Extensions.Localization;
 
 namespace CustomerPortal.Pages.Admin.NewCompany;
 
+using KvkDataservice = CustomerPortal.Services.Kvk.Dataservice.KvkDataservice;
+
 /// <summary>
 /// A company that is about to become a client, which is where it starts life.
 ///

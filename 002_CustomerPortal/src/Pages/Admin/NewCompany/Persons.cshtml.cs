@@ -13,6 +13,8 @@ using Microsoft.Extensions.Localization;
 
 namespace CustomerPortal.Pages.Admin.NewCompany;
 
+using KvkDataservice = CustomerPortal.Services.Kvk.Dataservice.KvkDataservice;
+
 /// <summary>Step 2 of the wizard: the people of the company. The role depends on the legal form.</summary>
 [AutoInvite]
 [CompanyScope]

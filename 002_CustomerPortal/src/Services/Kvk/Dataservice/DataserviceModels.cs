@@ -58,11 +58,11 @@ public sealed record KvkDsBranch
     public KvkDsContact Contact { get; init; } = KvkDsContact.Empty;
     public string? ActivityText { get; init; }
     public List<KvkDsSbi> Activities { get; init; } = new();
-    public int? FullTime { get; init; }
-    public int? PartTime { get; init; }
-    public int? Employees { get; init; }
-    public bool? Exports { get; init; }
-    public bool? Imports { get; init; }
-    public KvkDate? Since { get; init; }
-    public KvkDate? Until { get; init; }
+    public int? FullTime { get; set; }
+    public int? PartTime { get; set; }
+    public int? Employees { get; set; }
+    public bool? Exports { get; set; }
+    public bool? Imports { get; set; }
+    public KvkDate? Since { get; set; }
+    public KvkDate? Until { get; set; }
 }

@@ -21,4 +21,6 @@ public enum KvkDataserviceProblem
     Timeout,
     Unreadable,
     Signature,
+    /// <summary>The answer is signed, but by a certificate the portal does not know as KvK's.</summary>
+    UntrustedCertificate,
 }

@@ -13,37 +13,37 @@ public sealed record KvkDsFunction
         this.Relation = "heeft";
     }
 
-    public required string Kind {get; init; }
+    public required string Kind {get; set; }
 
-    public required string Relation { get; init; }
+    public required string Relation { get; set; }
 
-    public required KvkCode Function { get; init; }
+    public required KvkCode Function { get; set; }
 
-    public string? Title { get; init; }
+    public string? Title { get; set; }
 
-    public bool? StatutoryTitle { get; init; }
+    public bool? StatutoryTitle { get; set; }
 
-    public required KvkCode Authority { get; init; }
+    public required KvkCode Authority { get; set; }
 
-    public bool? AuthorisedWithOthers { get; init; }
+    public bool? AuthorisedWithOthers { get; set; }
 
-    public string? AuthorityLimit { get; init; }
+    public string? AuthorityLimit { get; set; }
 
-    public KvkDsVolmacht? Volmacht { get; init; }
+    public KvkDsVolmacht? Volmacht { get; set; }
 
-    public KvkDsCapital? IssuedCapital { get; init; }
+    public KvkDsCapital? IssuedCapital { get; set; }
 
-    public KvkDsCapital? PaidUpCapital { get; init; }
+    public KvkDsCapital? PaidUpCapital { get; set; }
 
-    public required bool Suspended { get; init; }
+    public bool Suspended { get; set; }
 
-    public KvkDate? Since { get; init; }
+    public KvkDate? Since { get; set; }
 
-    public KvkDate? Until { get; init; }
+    public KvkDate? Until { get; set; }
 
-    public KvkDsPerson? Person { get; init; }
+    public KvkDsPerson? Person { get; set; }
 
-    public KvkDsPerson? RepresentedBy { get; init; }
+    public KvkDsPerson? RepresentedBy { get; set; }
 
     /// <summary>
     /// A role whose Until date is today still counts as active; only a date strictly before today

@@ -13,79 +13,79 @@ public sealed record KvkInschrijving
     /// <summary>
     /// A date in combination with a time in YYYYMMDDHHMMSS format.
     /// </summary>
-    public string Peilmoment { get; init; }
+    public string Peilmoment { get; set; }
 
-    public List<KvkMelding> Meldingen { get; init; } = new();
+    public List<KvkMelding> Meldingen { get; set; } = new();
 
-    public bool HasProduct { get; init; }
+    public bool HasProduct { get; set; }
 
-    public string KvkNumber { get; init; }
+    public string KvkNumber { get; set; }
 
-    public string Name { get; init; }
+    public string Name { get; set; }
 
-    public KvkDate RegisteredSince { get; init; }
+    public KvkDate RegisteredSince { get; set; }
 
-    public KvkDate RegisteredUntil { get; init; }
+    public KvkDate RegisteredUntil { get; set; }
 
-    public bool? NonMailing { get; init; }
+    public bool? NonMailing { get; set; }
 
-    public List<string> TradeNames { get; init; } = new();
+    public List<string> TradeNames { get; set; } = new();
 
-    public List<KvkDsSbi> Activities { get; init; } = new();
+    public List<KvkDsSbi> Activities { get; set; } = new();
 
-    public int? FullTime { get; init; }
+    public int? FullTime { get; set; }
 
-    public int? PartTime { get; init; }
+    public int? PartTime { get; set; }
 
-    public int? Employees { get; init; }
+    public int? Employees { get; set; }
 
-    public KvkDate EnterpriseSince { get; init; }
+    public KvkDate EnterpriseSince { get; set; }
 
-    public KvkDsAddress VisitingAddress { get; init; }
+    public KvkDsAddress VisitingAddress { get; set; }
 
-    public KvkDsAddress PostalAddress { get; init; }
+    public KvkDsAddress PostalAddress { get; set; }
 
     /// <summary>
     /// Defaults to KvkContact.Empty rather than null, so readers need no null check unless a caller
     /// sets null explicitly.
     /// </summary>
-    public KvkDsContact Contact { get; init; } = KvkDsContact.Empty;
+    public KvkDsContact Contact { get; set; } = KvkDsContact.Empty;
 
-    public List<KvkDsBranch> Branches { get; init; } = new();
+    public List<KvkDsBranch> Branches { get; set; } = new();
 
-    public KvkDsPerson Owner { get; init; }
+    public KvkDsPerson Owner { get; set; }
 
-    public string Rsin { get; init; }
+    public string Rsin { get; set; }
 
-    public KvkCode LegalForm { get; init; }
+    public KvkCode LegalForm { get; set; }
 
-    public string PersonLegalForm { get; init; }
+    public string PersonLegalForm { get; set; }
 
-    public string ExtendedLegalForm { get; init; }
+    public string ExtendedLegalForm { get; set; }
 
-    public string StatutoryName { get; init; }
+    public string StatutoryName { get; set; }
 
-    public string StatutorySeat { get; init; }
+    public string StatutorySeat { get; set; }
 
-    public KvkDate DeedDate { get; init; }
+    public KvkDate DeedDate { get; set; }
 
-    public KvkDate FoundedDate { get; init; }
+    public KvkDate FoundedDate { get; set; }
 
-    public KvkDate FirstRegistration { get; init; }
+    public KvkDate FirstRegistration { get; set; }
 
-    public KvkDate LastStatutesChange { get; init; }
+    public KvkDate LastStatutesChange { get; set; }
 
-    public KvkCode Structure { get; init; }
+    public KvkCode Structure { get; set; }
 
-    public KvkDsCapital AuthorisedCapital { get; init; }
+    public KvkDsCapital AuthorisedCapital { get; set; }
 
-    public KvkDsCapital IssuedCapital { get; init; }
+    public KvkDsCapital IssuedCapital { get; set; }
 
-    public KvkDsCapital PaidUpCapital { get; init; }
+    public KvkDsCapital PaidUpCapital { get; set; }
 
-    public List<KvkDsFunction> Functions { get; init; } = new();
+    public List<KvkDsFunction> Functions { get; set; } = new();
 
-    public KvkNode Tree { get; init; }
+    public KvkNode Tree { get; set; }
 
     /// <summary>
     /// Picks the branch flagged as main; when none is flagged, falls back to the first branch in

@@ -18,7 +18,7 @@ public static class KvkInschrijvingExtract
 
         // Only a natural-person owner is listed as a person; an organisation or partnership owner
         // is reflected in the company fields instead.
-        if (x.Owner is { Kind: KvkPersonKind.Natural } c)
+        if (x.Owner is { Kind: KvkPersonKind.NaturalPerson } c)
             persons.Add(Entry(ExtractRole.Owner, "Eigenaar", c, f: null));
 
         // Keeps functions that have not ended by today, that name a person and whose relation is
@@ -34,11 +34,11 @@ public static class KvkInschrijvingExtract
         var main  = x.MainBranch;
         // RecordedInTrade is always true for anything built from an inschrijving.
         var result = new KvkExtract(
-            KvkNumber:       x.KvkNumber,
-            Name:            x.StatutoryName ?? x.Owner?.FullName ?? x.Name,
-            LegalFormText:   LegalFormText(x),
-            Persons:         persons,
-            RecordedInTrade: true)
+            KvkNumber:        x.KvkNumber,
+            CompanyName:      x.StatutoryName ?? x.Owner?.FullName ?? x.Name,
+            LegalForm:        LegalFormText(x),
+            Entries:          persons,
+            LooksLikeExtract: true)
             {
                 Company = new KvkExtractCompany
                 {
@@ -104,15 +104,15 @@ public static class KvkInschrijvingExtract
     {
         "bestuursfunctie" when (f.Function?.Text ?? "")
             .Contains("commissaris", StringComparison.OrdinalIgnoreCase)
-                => ExtractRole.Supervisor,
+                => ExtractRole.SupervisoryDirector,
         "bestuursfunctie" => ExtractRole.Director,
         "aansprakelijke" when (f.Function?.Text ?? "")
             .Contains("commanditair", StringComparison.OrdinalIgnoreCase)
-                => ExtractRole.CommanditaireVennoot,
+                => ExtractRole.LimitedPartner,
         "aansprakelijke" when (f.Function?.Text ?? "")
             .Contains("eigenaar", StringComparison.OrdinalIgnoreCase)
-                => ExtractRole.SoleProprietor,
-        "aansprakelijke" => ExtractRole.VofMember,
+                => ExtractRole.Owner,
+        "aansprakelijke" => ExtractRole.Partner,
         "gemachtigde"    => ExtractRole.AuthorisedSignatory,
         "overigeFunctionaris" when (f.Function?.Text ?? "")
             .Contains("enig aandeelhouder", StringComparison.OrdinalIgnoreCase)
@@ -122,7 +122,7 @@ public static class KvkInschrijvingExtract
                 => ExtractRole.Shareholder,
         "overigeFunctionaris" when (f.Function?.Text ?? "")
             .Contains("commissaris", StringComparison.OrdinalIgnoreCase)
-                => ExtractRole.Supervisor,
+                => ExtractRole.SupervisoryDirector,
         _                => ExtractRole.Other,
     };
 
@@ -151,12 +151,12 @@ public static class KvkInschrijvingExtract
         // birth date.
         if (p.IsOrganisation)
             return new KvkExtractEntry(
-                role, heading, DisplayName: p.DisplayName, IsCompany: true,
-                GivenNames: null, Surname: null, Prefix: null, Suffix: null,
-                BirthDate: null, BirthPlace: null,
-                RegisteredSince: f?.Since?.Date, Title: f?.Title,
+                role, heading, Name: p.DisplayName, IsOrganisation: true,
+                FirstName: null, Initials: null, NamePrefix: null, LastName: null,
+                DateOfBirth: null, PlaceOfBirth: null,
+                Since: f?.Since?.Date, Title: f?.Title,
                 AuthorityText: f?.AuthorityText, Authority: AuthorityOf(f),
-                KvkNumber: p.KvkNumber);
+                KvkNumber: p.KvkNumber ?? "");
 
         // Rebuild the name as "prefix surname, given names".
         var surname = p.Surname ?? p.SurnameAsPrinted;
@@ -168,16 +168,16 @@ public static class KvkInschrijvingExtract
             : p.DisplayName;
         // The rebuilt name is split again so the prefix and suffix come from a single parser,
         // whichever source field the name came from.
-        var (g, s, pre2, suf) = KvkExtractParser.SplitName(name);
+        var (first, initials, prefix, last) = KvkExtractParser.SplitName(name);
 
         // An empty given-name part is stored as null rather than as an empty string.
         return new KvkExtractEntry(
-            role, heading, DisplayName: name, IsCompany: false,
-            GivenNames: g.Length == 0 ? null : g, Surname: s, Prefix: pre2, Suffix: suf,
-            BirthDate: p.BirthDate?.Date, BirthPlace: null,
-            RegisteredSince: f?.Since?.Date, Title: f?.Title,
+            role, heading, Name: name, IsOrganisation: false,
+            FirstName: first.Length == 0 ? null : first, Initials: initials, NamePrefix: prefix, LastName: last,
+            DateOfBirth: p.BirthDate?.Date, PlaceOfBirth: null,
+            Since: f?.Since?.Date, Title: f?.Title,
             AuthorityText: f?.AuthorityText, Authority: AuthorityOf(f),
-            KvkNumber: null);
+            KvkNumber: "");
     }
 
     /// <summary>

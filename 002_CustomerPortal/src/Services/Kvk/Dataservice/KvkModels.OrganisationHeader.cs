@@ -32,7 +32,7 @@ namespace CustomerPortal.Services.Kvk.Dataservice
         /// Any kind other than the two person kinds counts as an organisation, including kinds
         /// added later.
         /// </summary>
-        public bool IsOrganisation => Kind is not (KvkPersonKind.NatuurlijkPersoon or KvkPersonKind.NamedPerson);
+        public bool IsOrganisation => Kind is not (KvkPersonKind.NaturalPerson or KvkPersonKind.NamedPerson);
 
         /// <summary>Display name for the PDF: rechtspersonen → FullName; natuurlijk personen → voornaam + tussenvoegsel + achternaam.</summary>
         public string DisplayName => FullName

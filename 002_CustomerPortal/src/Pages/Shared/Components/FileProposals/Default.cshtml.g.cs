@@ -1,3 +1,4 @@
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(CustomerPortal.Pages.Shared.Components.FileProposals.Pages_Shared_Components_FileProposals_Default), @"mvc.1.0.view", @"/Pages/Shared/Components/FileProposals/Default.cshtml")]
 namespace CustomerPortal.Pages.Shared.Components.FileProposals
 {
     using System;

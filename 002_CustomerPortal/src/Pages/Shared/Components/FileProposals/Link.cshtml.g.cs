@@ -1,3 +1,4 @@
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(CustomerPortal.Pages.Shared.Components.FileProposals.Pages_Shared_Components_FileProposals_Link), @"mvc.1.0.view", @"/Pages/Shared/Components/FileProposals/Link.cshtml")]
 #pragma warning disable 1591
 
 namespace CustomerPortal.Pages.Shared.Components.FileProposals
@@ -20,7 +21,6 @@ namespace CustomerPortal.Pages.Shared.Components.FileProposals
     using Microsoft.AspNetCore.Mvc.ViewFeatures;
 #nullable restore
 #nullable disable
-    [global::Microsoft.AspNetCore.Razor.Hosting.RazorLanguageVersionAttribute("11")]
     [global::Microsoft.AspNetCore.Razor.Hosting.RazorSourceChecksumAttribute(@"SHA1", @"e3118c9fcec935383ad14564b8650939258ec913", @"/Pages/Shared/Components/FileProposals/Link.cshtml")]
     #nullable restore
     [global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemMetadataAttribute("Identifier", "/Pages/Shared/Components/FileProposals/Link.cshtml")]
