@@ -113,8 +113,8 @@ public static partial class GraphRoutes
         });
         app.MapDelete("/upload/{id}", (string id) =>
         {
-            File.Delete(store.PathOf("uploads", id + ".json"));
-            File.Delete(store.PathOf("uploads", id + ".bin"));
+            foreach (var file in new[] { store.PathOf("uploads", id + ".json"), store.PathOf("uploads", id + ".bin") })
+                if (File.Exists(file)) File.Delete(file);
             return Results.NoContent();
         });
     }
@@ -325,8 +325,8 @@ public static partial class GraphRoutes
     static void Remove(M365Store store, string drive, string id)
     {
         foreach (var child in Children(store, drive, id).ToList()) Remove(store, drive, M365Store.Str(child, "id")!);
-        File.Delete(store.PathOf("drives", drive, "items", id + ".json"));
-        File.Delete(store.PathOf("drives", drive, "content", id));
+        foreach (var file in new[] { store.PathOf("drives", drive, "items", id + ".json"), store.PathOf("drives", drive, "content", id) })
+            if (File.Exists(file)) File.Delete(file);
     }
 
     static JsonObject Render(M365Store store, string drive, JsonObject item, string baseAddress)
@@ -411,6 +411,14 @@ public static partial class GraphRoutes
             }
         });
         On("DELETE", ItemAt, c =>
+        {
+            Drive(c, write: true);
+            Item(c.Store, c.G("drive"), c.G("item"));
+            lock (c.Store.Gate) Remove(c.Store, c.G("drive"), c.G("item"));
+            return Results.NoContent();
+        });
+        // Deleted for good, without the recycle bin.
+        On("POST", ItemAt + "/permanentDelete", c =>
         {
             Drive(c, write: true);
             Item(c.Store, c.G("drive"), c.G("item"));
@@ -702,7 +710,7 @@ public static partial class GraphRoutes
         {
             if (M365Store.Str(key, "key") is not { } der) continue;
             using var certificate = System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadCertificate(Convert.FromBase64String(der));
-            key!["customKeyIdentifier"] = certificate.Thumbprint;
+            key!["customKeyIdentifier"] = Convert.ToBase64String(Convert.FromHexString(certificate.Thumbprint));
             key["endDateTime"] = certificate.NotAfter.ToUniversalTime().ToString("o", CultureInfo.InvariantCulture);
             key["keyId"] ??= M365Store.NewId();
         }
