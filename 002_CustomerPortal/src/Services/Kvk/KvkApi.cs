@@ -56,10 +56,10 @@ public class KvkApi
     public const string HttpClientName = "kvk";
 
     /// <summary>The production base address of the KVK API.</summary>
-    public const string ProductionBase = "https://api.kvk.nl/api/";
+    public static string ProductionBase = "https://api.kvk.nl/api/";
 
     /// <summary>The test base address of the KVK API.</summary>
-    public const string TestBase = "https://api.kvk.nl/test/api/";
+    public static string TestBase = "https://api.kvk.nl/test/api/";
 
     /// <summary>The key of the public KVK test environment.</summary>
     public const string PublicTestApiKey = "<kvk-test-api-key>";
