@@ -101,6 +101,23 @@ public static partial class LayoutVariants
         return common.Count >= MinLabels ? common : [.. old];
     }
 
+    /// <summary>
+    /// How well a page agrees with a learned layout, 0 to 100: the anchors
+    /// (<see cref="LearnedLayouts.Match"/>), and where the layout keeps at least
+    /// <see cref="MinLabels"/> labels, the share of them the page carries as well; the two count
+    /// alike, and a layout without anchors is judged by its labels alone.
+    /// </summary>
+    public static int Match(IReadOnlyList<string> layoutIds, IReadOnlyList<string> layoutHeader,
+        IReadOnlyList<string> layoutLabels, IReadOnlyList<string> ids, IReadOnlyList<string> header,
+        IReadOnlyList<string> labels)
+    {
+        var anchors = LearnedLayouts.Match(layoutIds, layoutHeader, ids, header);
+        if (layoutLabels.Count < MinLabels || labels.Count == 0) return anchors;
+        var shown = labels.ToHashSet(StringComparer.Ordinal);
+        var share = (int)Math.Round(layoutLabels.Count(shown.Contains) * 100.0 / layoutLabels.Count);
+        return layoutIds.Count + layoutHeader.Count == 0 ? share : (anchors + share) / 2;
+    }
+
     /// <summary>Words from the values a person filled in: they must never become part of a layout.</summary>
     public static HashSet<string> PersonalWords(IEnumerable<string> values) =>
         values.Where(v => !string.IsNullOrWhiteSpace(v)).SelectMany(v => DocumentClassifier.Normalize(v).Split(' ', StringSplitOptions.RemoveEmptyEntries))

@@ -83,6 +83,25 @@ public partial class LearnedLayoutService
                 .SetProperty(t => t.TimesUsed, t => t.TimesUsed + 1)
                 .SetProperty(t => t.LastUsedAt, clock.GetUtcNow()), ct);
 
+    /// What was just taught applies to the sender's other documents too: those already on this
+    /// template, and those whose kept text carries its anchors, go back in the queue (at most
+    /// 500, the taught one aside) and are read with the new rules.
+    private async Task RereadSameSenderAsync(RecognitionTemplate template, Guid taughtId, CancellationToken ct) {
+        var rows = await db.DocumentRecognitions
+            .Where(r => r.Id != taughtId && r.Status != RecognitionStatus.Reading && r.Status != RecognitionStatus.Waiting
+                && (r.TemplateId == template.Id || r.Text != null))
+            .OrderByDescending(r => r.FinishedAt).Take(3000).ToListAsync(ct);
+        var same = rows.Where(r => r.TemplateId == template.Id
+            || Best([template], LearnedLayouts.Fingerprint(r.Text!).Ids, LearnedLayouts.Fingerprint(r.Text!).Header, LayoutVariants.Labels(r.Text!)) is not null)
+            .Take(500).ToList();
+        if (same.Count == 0) {
+            return;
+        }
+        same.ForEach(queue.Requeue);
+        await db.SaveChangesAsync(ct);
+        signal.Wake();
+    }
+
     /// Teaching by pointing: marks the value BY WORDS — exactly the words you
     /// selected, however they wrap — and the label those words stand next to,
     /// learns a rule by their positions (LearnedLayouts.Learn), applies it

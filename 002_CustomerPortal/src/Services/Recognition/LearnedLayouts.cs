@@ -127,16 +127,28 @@ public static partial class LearnedLayouts
     /// unclassified document can still be taught anything.
     /// </summary>
     public static IReadOnlyList<TeachField> FieldsFor(string type)
-        => Fields.Where(f => f.Types.Length == 0 || type == null || type == "other" || f.Types.Contains(type)).ToList();
+        => Fields.Where(f => f.Types is null or { Count: 0 } || type == null || type == "other" || f.Types.Contains(type)).ToList();
 
     /// <summary>Looks a field up by key among these fields, then among the identity document
     /// fields.</summary>
     public static TeachField Field(string key) => Fields.FirstOrDefault(f => f.Key == key) ?? IdLayouts.Field(key);
 
+    /// <summary>How well a page's fingerprint agrees with a learned layout's anchors, 0 to 100:
+    /// the share of the layout's ids and letterhead words that the page carries. A layout with no
+    /// anchors matches nothing.</summary>
+    public static int Match(IReadOnlyList<string> layoutIds, IReadOnlyList<string> layoutHeader,
+        IReadOnlyList<string> ids, IReadOnlyList<string> header)
+    {
+        var anchors = layoutIds.Concat(layoutHeader).Distinct(StringComparer.Ordinal).ToList();
+        if (anchors.Count == 0) return 0;
+        var page = ids.Concat(header).ToHashSet(StringComparer.Ordinal);
+        return (int)Math.Round(anchors.Count(page.Contains) * 100.0 / anchors.Count);
+    }
+
     /// <summary>Fingerprints a page set: the identifiers found in its text and the words of its
     /// letterhead.</summary>
     public static (List<string> Ids, List<string> Header) Fingerprint(
-        string text, IReadOnlyList<PageBoxes> boxes, string ownKvk = null)
+        string text, IReadOnlyList<PageBoxes>? boxes = null, string ownKvk = null)
     {
         var ids = new List<string>();
         foreach (Match m in LoonheffingenPattern().Matches(text))
@@ -165,7 +177,7 @@ public static partial class LearnedLayouts
     /// <summary>The letterhead given to the matcher. A scan keeps its words and positions, so the
     /// top of the first page is the letterhead; a converted page keeps only text, so its first
     /// lines stand in. Words that say nothing are set aside on both sides.</summary>
-    private static List<string> HeaderWords(string text, IReadOnlyList<PageBoxes> boxes)
+    private static List<string> HeaderWords(string text, IReadOnlyList<PageBoxes>? boxes)
     {
         IEnumerable<string> raw;
         // A scan with word boxes uses the words whose top lies above 0.22 on the first page; text
@@ -325,7 +337,7 @@ public static partial class LearnedLayouts
                 // sign, so "500,00 cr" stays positive.
                 var core = Regex.Replace(trimmed, @"(?i)\b(af|bij|d|c|db|cr|debet|credit)$", "", RegexOptions.None, TimeSpan.FromSeconds(1)).Trim().Trim('-', '+').Trim();
                 var parsed = AmountReader.Parse(core.Replace(" ", ""));
-                return parsed is { } amount ? AmountReader.Format(negative ? -amount.Amount : amount.Amount) : null;
+                return parsed is { } amount ? AmountReader.Format(negative ? -amount.Value : amount.Value) : null;
             case "period":
                 return DocumentTypes.PeriodValue(text);
             case "year":

@@ -97,6 +97,31 @@ public class RecognitionQueue
         return failed.Count;
     }
 
+    /// <summary>Puts every file the review could not make anything of back in the queue, and
+    /// reports how many there were.</summary>
+    public Task<int> RetryNotRecognisedAsync(CancellationToken ct = default) =>
+        RetryWhereAsync(r => r.Status == RecognitionStatus.NotRecognised, "not_recognised", ct);
+
+    /// <summary>Puts every file that is not being read right now back in the queue, so that all
+    /// are read again with the current rules; reports how many.</summary>
+    public Task<int> RetryAllAsync(CancellationToken ct = default) =>
+        RetryWhereAsync(r => r.Status != RecognitionStatus.Reading, "all", ct);
+
+    private async Task<int> RetryWhereAsync(System.Linq.Expressions.Expression<Func<DocumentRecognition, bool>> which, string scope, CancellationToken ct)
+    {
+        var jobs = await _db.DocumentRecognitions.Where(which).ToListAsync(ct);
+        foreach (var job in jobs)
+        {
+            Requeue(job);
+        }
+        if (jobs.Count > 0)
+        {
+            _audit.Add("recognition.retried", null, null, null, new { count = jobs.Count, scope });
+            await _db.SaveChangesAsync(ct);
+        }
+        return jobs.Count;
+    }
+
     /// <summary>Resets the retry counter and clears the reason, so the next read starts from zero.</summary>
     public void Requeue(DocumentRecognition job)
     {

@@ -6,7 +6,7 @@ namespace CustomerPortal.Services.Recognition;
 /// One field an administrator teaches; Types lists the accepted types, which the shown code never
 /// checks.
 /// </summary>
-public sealed record TeachField(string Key, string Kind, string[] Types);
+public sealed record TeachField(string Key, string Kind, IReadOnlyList<string>? Types = null);
 
 public sealed record TemplateField(string Key, string Anchor, string Where,
     int Page, double X, double Y, double W, double Dx, double Dy, int Words,

@@ -90,11 +90,9 @@ public partial class IndexModel(AppDbContext db,
     public bool IsOwner => User.IsInRole("Owner");
 
     /// <summary>
-    /// What has been learned back from corrections, and what it has done - one
-    /// number per place the correction reached, so the page can say which of
-    /// the three it was.
+    /// The training loop in numbers: documents in its queue, variants learned and examples kept.
     /// </summary>
-    public (int Layouts, int MrzFormats, int Fixes) Training { get; private set; }
+    public (int Queue, int Rules, int Examples) Training { get; private set; }
 
     /// <summary>Now, for how long a file has waited.</summary>
     public DateTimeOffset Now { get; private set; }
@@ -167,6 +165,37 @@ public partial class IndexModel(AppDbContext db,
             TempData["Message"] = L["The learned layout was deleted."].Value;
         }
         return RedirectToPage(null, null, "learned-layouts");
+    }
+
+    private async Task LoadAsync()
+    {
+        Now = clock.GetUtcNow();
+        Settings = await store.GetAsync();
+        Ocr = ocr.Status();
+        Setup = await setup.RunAsync();
+        Counts = await db.DocumentRecognitions.GroupBy(r => r.Status)
+            .Select(g => new { g.Key, N = g.Count() }).ToDictionaryAsync(g => g.Key, g => g.N);
+        NotRecognisedCount = Counts.GetValueOrDefault(RecognitionStatus.NotRecognised);
+        Reading = await RowsAsync(db.DocumentRecognitions.Where(r => r.Status == RecognitionStatus.Reading).OrderBy(r => r.StartedAt), 50);
+        Waiting = await RowsAsync(db.DocumentRecognitions.Where(r => r.Status == RecognitionStatus.Waiting).OrderBy(r => r.NextAttemptAt), 50);
+        Failed = await RowsAsync(db.DocumentRecognitions.Where(r => r.Status == RecognitionStatus.Failed).OrderByDescending(r => r.FinishedAt), 50);
+        var recent = db.DocumentRecognitions
+            .Where(r => r.Status == RecognitionStatus.Done || r.Status == RecognitionStatus.NotRecognised)
+            .OrderByDescending(r => r.FinishedAt);
+        var rows = await RowsAsync(recent, 25);
+        var ids = rows.Select(r => r.Id).ToList();
+        var infos = await db.DocumentRecognitions.AsNoTracking().Where(r => ids.Contains(r.Id))
+            .Select(RecognitionView.Projection).ToDictionaryAsync(i => i.Id);
+        Recent = rows.Select(r => r with { Info = infos.GetValueOrDefault(r.Id) }).ToList();
+        Texts = await db.DocumentRecognitions.AsNoTracking().Where(r => ids.Contains(r.Id) && r.Text != null)
+            .ToDictionaryAsync(r => r.Id, r => r.Text!);
+        Training = (
+            await db.TrainingDocuments.CountAsync(t => t.Status == TrainingStatus.Waiting || t.Status == TrainingStatus.Reading || t.Status == TrainingStatus.Ready),
+            await db.RecognitionTemplates.CountAsync(),
+            await db.TrainingDocuments.CountAsync(t => t.Status == TrainingStatus.Example));
+        IdStats = await mrzLearning.StatsAsync();
+        Learned = await learned.CountsAsync();
+        await LoadDiagnosisAsync();
     }
 
     private async Task LoadDiagnosisAsync()
