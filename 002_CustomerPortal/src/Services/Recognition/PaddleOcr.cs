@@ -16,5 +16,5 @@ public sealed record PaddleOcrState(
     long Done,
     long Total,
     string? Error,
-    bool Enabled,
+    bool Enabled = false,
     bool AllDocuments = false);

@@ -169,6 +169,19 @@ public sealed class PaddleOcrInstall
         else if (File.Exists(AllDocumentsMarker)) File.Delete(AllDocumentsMarker);
     }
 
+    /// <summary>Removes the installation, switches and all. Refused while a download runs; false
+    /// when there was nothing to remove.</summary>
+    public bool Uninstall()
+    {
+        lock (gate)
+        {
+            if (running is { IsCompleted: false } || !Directory.Exists(Folder)) return false;
+            Directory.Delete(Folder, true);
+            progress = null;
+            return true;
+        }
+    }
+
     /// <summary>For tests that must see the file in place. Nothing else waits on an install.</summary>
     public Task WaitAsync() => running ?? Task.CompletedTask;
 
@@ -207,4 +220,3 @@ public sealed class PaddleOcrInstall
         }
     }
 }
-public sealed record PaddlePackage(string Id, string Version, string Sha256, long Bytes, string License);

@@ -184,7 +184,6 @@ public static partial class TeachBox
 
 // The part page links with the browser's own move, not a closure, so this
 // file takes no position from the page it lays out (z).
-public sealed record GuideStep(string Key, string Label, string Kind, string Value, string Source);
 
 // What the man did on one field. Page, Words and Label name the line he
 // pointed at, so the rule it keeps is made of the words he chose here.
