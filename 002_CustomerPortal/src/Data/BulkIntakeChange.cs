@@ -4,11 +4,11 @@ public class BulkIntakeChange
 {
     public Guid Id { get; set; }
     public Guid BulkIntakeId { get; set; }
-    public string TargetId { get; set; } = "";
-    public Guid TraineeUserId { get; set; }
-    public string? TraineeEmail { get; set; }
-    public string? TraineeFirstName { get; set; }
-    public string? TraineeLastName { get; set; }
-    public string TraineeUsername { get; set; } = "";
-    public long Kind { get; set; }
+    public Guid TargetId { get; set; }
+    public string Kind { get; set; } = "";
+    public DateTimeOffset At { get; set; }
+    public string Field { get; set; } = "";
+    public string? Label { get; set; }
+    public string? Before { get; set; }
+    public string? After { get; set; }
 }

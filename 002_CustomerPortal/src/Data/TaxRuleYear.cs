@@ -4,4 +4,7 @@ public class TaxRuleYear
 {
     public Guid Id { get; set; }
     public int Year { get; set; }
+    public int? CopiedFromYear { get; set; }
+    public DateTimeOffset CreatedAt { get; set; }
+    public string? CreatedByName { get; set; }
 }
