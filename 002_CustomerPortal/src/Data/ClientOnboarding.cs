@@ -40,6 +40,8 @@ public class ClientOnboarding
 
     public DateTimeOffset? SubmittedAt { get; set; }
     public string? SubmittedByName { get; set; }
+    /// <summary>Submitted while checklist items were still missing; they stay open with the company.</summary>
+    public bool SubmitWithOpenItems { get; set; }
     public DateTimeOffset? CompletedAt { get; set; }
 
     /// <summary>

@@ -497,7 +497,7 @@ public partial class OnboardingModel : PageModel
         // contact person, then the service's fallback.
         Self = (connected.FirstOrDefault(c => c.Kind == ConnectedKind.Self)
                 ?? connected.FirstOrDefault(c => c.Person.Id == found.ContactPersonId))?.Person
-            ?? await _onboarding.SelfPersonAsync(found, actor?.PersonId, HttpContext.RequestAborted);
+            ?? await _onboarding.FindExistingPersonAsync(found, actor?.PersonId, HttpContext.RequestAborted);
         Partner = connected.FirstOrDefault(c => c.Kind == ConnectedKind.Partner);
         KnownChildren = connected.Where(c => c.Kind == ConnectedKind.Child).ToList();
         BoardForm = OnboardingRules.FormOf(Answers) ?? Profile?.LegalForm ?? LegalForm.Unknown;
@@ -543,7 +543,7 @@ public partial class OnboardingModel : PageModel
                 && await _onboarding.KvkFetchedAsync(Customer.Id, HttpContext.RequestAborted);
             if (OnboardingRules.AsksHolding(form))
             {
-                var holdings = await _onboarding.HoldingDocumentsKnownAsync(Customer.Id, HttpContext.RequestAborted);
+                var holdings = await _onboarding.AcceptedHoldingItemsAsync(Customer.Id, HttpContext.RequestAborted);
                 if (holdings.Count > 0)
                 {
                     HoldingDocumentsFrom = Structure?.Holdings.ToList() ?? new();

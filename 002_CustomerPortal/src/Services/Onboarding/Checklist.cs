@@ -29,8 +29,8 @@ public sealed record OnboardingDocumentState(OnboardingDocument Document, Docume
 public sealed record IdentityPerson(Guid PersonId, string Name, StakeholderState State, bool IsYou)
 {
     /// <summary>
-    /// Counts on StakeholderState being ordered, so any state at or past FormSigned is done. A new
-    /// state added after FormSigned would count as done as well.
+    /// Counts on StakeholderState being ordered, so any state at or past IdReceived is done. A new
+    /// state added after IdReceived would count as done as well.
     /// </summary>
-    public bool Done => State >= StakeholderState.FormSigned;
+    public bool Done => State >= StakeholderState.IdReceived;
 }

@@ -86,14 +86,14 @@ public static class OnboardingRules
     /// <summary>Whether the legal-form question is answered: a proposable business form
     /// is recorded and, where the form asks about a holding, that is known too.</summary>
     public static bool LegalFormStepKnown(LegalForm? recorded, bool holdingKnown) =>
-        recorded is { } form && form != LegalForm.None && form != LegalForm.PrivateIndividual
+        recorded is { } form && form != LegalForm.Unknown && form != LegalForm.PrivateIndividual
             && ProposableForms.Contains(form) && (!AsksHolding(form) || holdingKnown);
 
     /// <summary>With a recorded form: private for a private individual, business
     /// otherwise. Without one: private for a private client file, business if there are
     /// business signs, undecided otherwise.</summary>
     public static string? KnownKind(LegalForm? form, bool hasBusinessSigns, bool isPrivateClientFile) =>
-        form is null or LegalForm.None
+        form is null or LegalForm.Unknown
             ? isPrivateClientFile
                 ? Private
                 : hasBusinessSigns

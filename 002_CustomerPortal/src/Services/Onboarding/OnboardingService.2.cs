@@ -66,8 +66,8 @@ public partial class OnboardingService
             // counts as in review rather than missing; a code with no open issue is ready.
             var state = issues.Any(i => i.Code == need.Code)
                 ? need.Roles.Any(proposedRoles.Contains) || (need.Code == "capital.shareholder" && capitalKnown)
-                    ? ChecklistState.InReview : ChecklistState.Missing
-                : ChecklistState.Ready;
+                    ? ChecklistState.Waiting : ChecklistState.Missing
+                : ChecklistState.Known;
             result.Add(new BoardNeed(need.Code, line, need.Roles, state));
         }
         // The share percentage is added apart from the loop and goes to review as soon as any
@@ -75,7 +75,7 @@ public partial class OnboardingService
         if (issues.Any(i => i.Code == "percent.missing"))
             result.Add(new BoardNeed("percent.missing", BoardText("percent.missing")!,
                 [CompanyRole.Shareholder],
-                waiting.Any(g => g.Any(p => p.Field == "CompanyShare")) ? ChecklistState.InReview : ChecklistState.Missing));
+                waiting.Any(g => g.Any(p => p.Field == "CompanyShare")) ? ChecklistState.Waiting : ChecklistState.Missing));
         return result;
     }
 
@@ -108,7 +108,7 @@ public partial class OnboardingService
         o.LastStep = Math.Max(o.LastStep, step);
         // Only the two pre-start states move to in progress, so saving never undoes a submitted or
         // closed status.
-        if (o.Status is OnboardingStatus.Invited or OnboardingStatus.LinkOpened)
+        if (o.Status is OnboardingStatus.Invited or OnboardingStatus.Open)
             o.Status = OnboardingStatus.InProgress;
         o.UpdatedAt = clock.GetUtcNow();
         audit.Add(StepSaved, o.CustomerId, nameof(ClientOnboarding), o.Id.ToString(),
@@ -187,9 +187,9 @@ public partial class OnboardingService
         // The batch filter and the customer check keep a file or request of another onboarding
         // from being linked.
         if (upload is null || target is null || o.CustomerId != customerId)
-            return local["This file or document is not part of your onboarding."];
+            return L["This file or document is not part of your onboarding."];
         var error = await requests.AssignFileAsync(upload, target, byName, ct);
-        if (error is not null) return local[error].Value;
+        if (error is not null) return L[error].Value;
         audit.Add(DocumentNamed, customerId, nameof(Upload), upload.Id.ToString(),
             new { file = upload.FileName, document = target.Title }, actor: byName);
         await db.SaveChangesAsync(ct);
@@ -213,14 +213,13 @@ public partial class OnboardingService
         // fail.
         await db.SaveChangesAsync(ct);
         var recipients = (await db.Persons.AsNoTracking()
-            .Where(p => p.CustomerId == o.CustomerId && p.IsSolePerson && p.Email != null)
+            .Where(p => p.ClientCustomerId == o.CustomerId && p.Email != null)
             .Select(p => p.Email!).ToListAsync(ct))
-            .Select(PersonService.NormalizeEmail).ToList();
-        // Only active, verified, not deleted client users of this customer are added; user emails
-        // are not normalized like person emails.
-        recipients = recipients.Concat(await db.Users.AsNoTracking()
-            .Where(u => u.EntityType == nameof(Customer) && u.EntityId == o.CustomerId && u.Role == UserRole.Client
-                        && u.IsActive && u.VerifiedAt != null && u.DeletedAt == null && u.Email != null)
+            .Select(e => e.Trim().ToLowerInvariant()).ToList();
+        // Only the company's active contact users are added; user emails are not normalized like
+        // person emails.
+        recipients = recipients.Concat(await db.ContactUsers(o.CustomerId, Today()).AsNoTracking()
+            .Where(u => u.IsActive && u.Email != null)
             .Select(u => u.Email!).ToListAsync(ct)).ToList();
         // Distinct after sorting gives a sorted list without duplicates, compared exactly, case
         // included.
@@ -258,7 +257,7 @@ public partial class OnboardingService
     {
         var missing = (await ChecklistAsync(o, ct)).Where(i => i.State == ChecklistState.Missing).ToList();
         // Het wettelijk verplichte blad voorop.
-        var wwft = local["First, for the Wwft (required by law)"].Value;
+        var wwft = L["First, for the Wwft (required by law)"].Value;
         // Wwft items come first under one shared heading; the rest keep their own group, each part
         // in checklist order.
         return missing.Where(i => ForWwft(i.Key)).Select(i => (wwft, i.Text))

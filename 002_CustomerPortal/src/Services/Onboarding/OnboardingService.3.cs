@@ -117,11 +117,11 @@ public partial class OnboardingService
             // A null invitation id keeps the previous one, since the note path creates no code.
             MarkInvited(o, now, null);
 
-            audit.Add(Invited, companyId: customer.Id, entityType: "ClientOnboarding", entityId: o.Id.ToString(),
+            audit.Add(Invited, customerId: customer.Id, entityType: "ClientOnboarding", entityId: o.Id.ToString(),
                 data: new { email, existing = true });
 
             await db.SaveChangesAsync(ct);
-            return new(Link: null);
+            return new(null, Link: null);
         }
 
         var signIn = await db.Users.AsNoTracking()
@@ -138,7 +138,7 @@ public partial class OnboardingService
             var personId = o.ContactPersonId ?? signIn.PersonId ?? (await persons.CreateAsync(PersonFromName(name, email, customer.AccountManagerId), ct)).Id;
             o.ContactPersonId = personId;
 
-            var result = await aasa.GrantAsync(customer.Id, personId, true, byUserId, null, baseUrl, email, language, false, ct);
+            var result = await portalAccess.GrantAsync(customer.Id, personId, true, byUserId, null, baseUrl, email, language, false, ct);
             if (!result.Succeeded) return new(result.Error);
 
             // Checked again after granting, because the grant is what adds the Contact role that
@@ -149,9 +149,9 @@ public partial class OnboardingService
                 // With access granted they receive the note for a contact who signs in (CP-23).
                 await QueueContinueAsync(o, customer, [existing], false, ct);
                 MarkInvited(o, now, null);
-                audit.Add(Invited, companyId: customer.Id, entityType: "ClientOnboarding", entityId: o.Id.ToString(), data: new { email, existing = true, sent = true });
+                audit.Add(Invited, customerId: customer.Id, entityType: "ClientOnboarding", entityId: o.Id.ToString(), data: new { email, existing = true, sent = true });
                 await db.SaveChangesAsync(ct);
-                return new(Link: null);
+                return new(null, Link: null);
             }
 
             // Reached when the grant succeeded yet no Contact role for this company can be found.
@@ -198,8 +198,8 @@ public partial class OnboardingService
         // Any previous code was revoked just above, so at most one onboarding code is open for
         // this company after this step.
         var created = await invitations.CreateAsync(
-            InvitationKind.Onboarding, customerId: customer.Id, email: email, displayName: name,
-            createdByUserId: byUserId,
+            InvitationKind.Customer, customerId: customer.Id, email: email, displayName: name,
+            createdBy: byUserId,
             language: language2, ct: ct, personId: personId2);
 
         var link = o.BaseUrl + "/Invite/" + created.Token;
@@ -208,7 +208,7 @@ public partial class OnboardingService
 
         MarkInvited(o, now, created.Invitation.Id);
 
-        audit.Add(Invited, companyId: customer.Id, entityType: "ClientOnboarding", entityId: o.Id.ToString(),
+        audit.Add(Invited, customerId: customer.Id, entityType: "ClientOnboarding", entityId: o.Id.ToString(),
             data: new { email, invitationId = created.Invitation.Id });
 
         await db.SaveChangesAsync(ct);
@@ -226,8 +226,8 @@ public partial class OnboardingService
         o.ReminderCount = 0;
         o.LastReminderAt = null;
         o.UpdatedAt = now;
-        // A PartiallyCompleted onboarding keeps its status when it is re-invited.
-        if (o.Status == OnboardingStatus.Empty) o.Status = OnboardingStatus.Invited;
+        // An onboarding in progress keeps its status when it is re-invited.
+        if (o.Status == OnboardingStatus.Open) o.Status = OnboardingStatus.Invited;
     }
 
     // ---- E-mail ----
@@ -307,19 +307,20 @@ public partial class OnboardingService
 
         // Only customer ids are read up front; each onboarding is then loaded with tracking so its
         // reminder fields can be updated.
-        var onboardings = await db.ClientOnboardings.AsNoTracking()
-            .Where(o => o.Status == OnboardingStatus.Invited || o.Status == OnboardingStatus.PartiallyCompleted)
+        var onboardings = await db.Onboardings.AsNoTracking()
+            .Where(o => o.Status == OnboardingStatus.Invited || o.Status == OnboardingStatus.InProgress)
             .Select(o => o.CustomerId).ToListAsync(ct);
 
-        var cutoff = clock.GetUtcNow() - options.Value.ReminderInterval;
+        var interval = TimeSpan.FromDays(await ReminderDaysAsync(ct));
+        var cutoff = clock.GetUtcNow() - interval;
         foreach (var customerId in onboardings)
         {
-            var o = await db.ClientOnboardings.SingleAsync(c => c.CustomerId == customerId, ct);
+            var o = await db.Onboardings.SingleAsync(c => c.CustomerId == customerId && (c.Status == OnboardingStatus.Invited || c.Status == OnboardingStatus.InProgress), ct);
             // Before any reminder, the interval runs from the invitation; after that, from the
             // last reminder. For example, with a 3-day interval, an invitation sent 4 days ago and
-            // no reminder is due.
+            // no reminder is due. After MaxReminders reminders the onboarding is left alone.
             var last = o.ReminderCount == 0 ? o.InvitedAt : o.LastReminderAt;
-            if (last is null || last > cutoff) continue;
+            if (last is null || last > cutoff || o.ReminderCount >= MaxReminders) continue;
 
             // Saves any pending changes before this customer's queries and invitation calls.
             await db.SaveChangesAsync(ct);
@@ -327,36 +328,37 @@ public partial class OnboardingService
             var customer = await db.Customers.AsNoTracking().Include(c => c.AccountManager)
                 .SingleAsync(c => c.Id == customerId, ct);
 
-            var sent = await InvitationService.OpenAsync(db, InvitationKind.Onboarding, customerId, clock.GetUtcNow(), ct);
+            var sent = o.InvitationId is { } invitationId
+                ? await db.Invitations.AsNoTracking().SingleOrDefaultAsync(i => i.Id == invitationId, ct)
+                : null;
 
-            // Everyone who may be working on it — the invited contact and anyone they share it with (CP-23).
-            var contacts = sent is null ? [] : await db.Invitations.AsNoTracking()
-                .Where(i => i.CustomerId == customerId && i.Person != null && i.Person.User != null
-                    && (i.Id == sent.Id || i.AcceptedAt != null))
-                .Select(i => new Contact(i.Person!.Id, i.Email, i.DisplayName, i.Language))
+            // Everyone who may be working on it: the company's contacts who sign in, else the
+            // invited contact (CP-23).
+            var contacts = await db.ContactUsers(customerId, Today()).AsNoTracking()
+                .Where(u => u.IsActive && u.Email != null)
+                .Select(u => new Contact(u.Id, u.Email!, u.DisplayName, u.Language ?? ""))
                 .ToListAsync(ct);
+            var signedIn = contacts.Count > 0;
+            if (!signedIn && sent is not null)
+                contacts.Add(new Contact(sent.PersonId ?? Guid.Empty, sent.Email, sent.DisplayName, sent.Language ?? ""));
 
-            // A customer without a contact who signs in gets no reminder, and its count and time
-            // stay unchanged, so it is checked again on the next run.
+            // A customer without a contact gets no reminder, and its count and time stay
+            // unchanged, so it is checked again on the next run.
             if (contacts.Count == 0) continue;
 
-            // Send new links before the previous ones lapse — there is no point in
-            // mailing an expired link.
-            if (sent is null || sent.ExpiresAt - clock.GetUtcNow() < options.Value.ReminderInterval)
+            // An invitation not yet taken up is replaced by a fresh one, so the mail carries a
+            // link that still works; the previous code is revoked.
+            if (sent is not null && sent.RedeemedAt is null)
             {
-                // The replacement goes to the first contact found; an empty user id marks it as
-                // created by the system.
-                sent = (await invitations.CreateAsync(InvitationKind.Onboarding, customerId: customerId, email: contacts[0].Email,
-                    displayName: contacts[0].DisplayName, createdByUserId: Guid.Empty, language: contacts[0].Language, ct: ct)).Invitation;
-
-                // The first code is the member's mail and is sent by them. Only the
-                // replacements the system sends need a sender.
-                await invitations.SendAsync(sent, ct);
+                await invitations.RevokeAsync(sent.Id, ct);
+                var created = await invitations.CreateAsync(InvitationKind.Customer, customerId, sent.Email,
+                    sent.DisplayName, Guid.Empty, language: sent.Language, ct: ct, personId: sent.PersonId ?? o.ContactPersonId);
+                o.InvitationId = created.Invitation.Id;
+                var link = (o.BaseUrl ?? options.Value.PublicBaseUrl ?? "").TrimEnd('/') + $"/Invite/{created.Token}";
+                await QueueInvitationAsync(o, customer, created.Invitation, link, true, ct);
             }
-
-            var link = (o.BaseUrl ?? options.Value.PublicBaseUrl ?? "").TrimEnd('/') + $"/Invite/{sent.Code}";
-            await QueueInvitationAsync(o, customer, sent, link, true, ct);
-            await QueueContinueAsync(o, customer, contacts, true, ct);
+            if (signedIn)
+                await QueueContinueAsync(o, customer, contacts, true, ct);
 
             o.ReminderCount++;
             o.LastReminderAt = clock.GetUtcNow();

@@ -19,7 +19,7 @@ public partial class OnboardingService
     /// holding item kinds resolve across the whole group, because shares can be registered in
     /// any of its entities.
     /// </summary>
-    private async Task<HashSet<string>> AcceptedHoldingItemsAsync(Guid customerId, CancellationToken ct)
+    public async Task<HashSet<string>> AcceptedHoldingItemsAsync(Guid customerId, CancellationToken ct)
     {
         // This yields at most one id, the customer's parent, and none when the customer has no
         // parent.
@@ -45,7 +45,7 @@ public partial class OnboardingService
 
         var accepted = await db.DocumentRequests.AsNoTracking()
             .Where(r => holdings.Contains(r.CustomerId)
-                && r.Status == RequestStatus.Accepted
+                && r.Status == DocumentRequestStatus.Accepted
                 && r.ItemKey != null
                 && own.Contains(r.ItemKey))
             .Select(r => new { r.CustomerId, r.ItemKey })

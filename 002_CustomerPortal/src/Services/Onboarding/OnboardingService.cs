@@ -126,7 +126,7 @@ public partial class OnboardingService(AppDbContext db, AuditLog audit, Invitati
     {
         var name = Clean(input.Name);
         if (name is null) return (L["Fill in a name."], null);
-        if (input.Route == OnboardingRoute.Invite && string.IsNullOrWhiteSpace(input.Email))
+        if (input.Route == OnboardingRoute.SelfService && string.IsNullOrWhiteSpace(input.Email))
             return (L["Fill in the email address to send the invitation to."], null);
         var manager = await db.AccountManagers.AsNoTracking()
             .SingleOrDefaultAsync(m => m.Id == input.AccountManagerId && m.IsActive, ct);
@@ -273,7 +273,7 @@ public partial class OnboardingService(AppDbContext db, AuditLog audit, Invitati
         var form = await FormAsync(o, ct);
         var registered = await KvkFetchedAsync(o.CustomerId, ct);
         // Already sent in: the scans are being listed only when holding is asked for.
-        var known = holding ? await HoldingDocumentsKnownAsync(o.CustomerId, ct) : null;
+        var known = holding ? await AcceptedHoldingItemsAsync(o.CustomerId, ct) : null;
         return OnboardingRules.Documents(form, holding, registered, known);
     }
 
@@ -301,5 +301,53 @@ public partial class OnboardingService(AppDbContext db, AuditLog audit, Invitati
         return rows.OrderBy(r => r.IsYou ? 0 : 1)
             .ThenBy(r => r.Name, StringComparer.CurrentCultureIgnoreCase)
             .ToList();
+    }
+
+    /// <summary>
+    /// What the onboarding still needs, item by item: the legal form, the board and shareholders the
+    /// form requires, and each document ("doc:" + its key). With <paramref name="requestsDue"/> a
+    /// document counts only once its request has gone out, so the client sees what is asked of them.
+    /// </summary>
+    public async Task<List<OnboardingItem>> ChecklistAsync(ClientOnboarding o, CancellationToken ct = default, bool requestsDue = false)
+    {
+        var items = new List<OnboardingItem>();
+        var form = await FormAsync(o, ct);
+        var structureKnown = await KnownStructureAsync(o.CustomerId, ct);
+        items.Add(new OnboardingItem("legal-form", "Company", "Legal form",
+            OnboardingRules.LegalFormStepKnown(form, structureKnown.HasHolding is not null) ? ChecklistState.Known : ChecklistState.Missing));
+        if (form is { } f)
+            items.AddRange((await BoardNeedsAsync(o, f, ct))
+                .Select(n => new OnboardingItem("structure:" + n.Code, "Structure", n.Text, n.State)));
+        foreach (var d in await DocumentStatesAsync(o, ct))
+            if (!requestsDue || d.Request is not null)
+                items.Add(new OnboardingItem("doc:" + d.Document.Key, d.Document.Section, d.Document.Title, d.State));
+        return items;
+    }
+
+    /// <summary>
+    /// Each document the onboarding asks for, with its request in the onboarding's batch: known once
+    /// accepted (or not applicable), waiting once a file is in, missing otherwise. Identity documents
+    /// carry who is to identify themselves, and whether the signed-in person already did.
+    /// </summary>
+    public async Task<List<OnboardingDocumentState>> DocumentStatesAsync(ClientOnboarding o, CancellationToken ct = default, Guid? selfId = null)
+    {
+        var documents = await DocumentsAsync(o, ct);
+        var requests = o.DocumentBatchId is { } batchId
+            ? await db.DocumentRequests.AsNoTracking().Where(r => r.BatchId == batchId && r.Status != DocumentRequestStatus.Cancelled).ToListAsync(ct)
+            : [];
+        var people = documents.Any(d => OnboardingRules.IsIdentityItem(d.Key)) ? await IdentityPeopleAsync(o.CustomerId, selfId, ct) : null;
+        return documents.Select(d =>
+        {
+            var request = requests.FirstOrDefault(r => r.ItemKey == d.Key);
+            var state = request?.Status switch
+            {
+                DocumentRequestStatus.Accepted or DocumentRequestStatus.NotApplicable => ChecklistState.Known,
+                DocumentRequestStatus.Received => ChecklistState.Waiting,
+                _ => ChecklistState.Missing,
+            };
+            var identity = OnboardingRules.IsIdentityItem(d.Key) ? people : null;
+            return new OnboardingDocumentState(d, request, state, request?.ReceivedUploadId is not null, identity,
+                identity?.Any(p => p.IsYou && p.Done) == true);
+        }).ToList();
     }
 }

@@ -535,7 +535,7 @@ public class IndexModel : PageModel
         var open = await db.Onboardings.AsNoTracking()
             .Where(o => customers.Contains(o.CustomerId)
                         && o.Status != OnboardingStatus.Completed
-                        && o.Status != OnboardingStatus.Abandoned)
+                        && o.Status != OnboardingStatus.Cancelled)
             .Select(o => new { o, o.Customer.DisplayName, Manager = o.Customer.AccountManager.DisplayName })
             .ToListAsync();
         // Sorting by last update happens after the query, in memory, on the rows already fetched.

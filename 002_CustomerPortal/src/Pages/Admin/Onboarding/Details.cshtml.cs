@@ -164,7 +164,7 @@ public class DetailsModel(AppDbContext db, OnboardingService onboarding, Documen
         Onboarding = found;
         Customer = customer;
         Profile = await db.CompanyProfiles.AsNoTracking().SingleOrDefaultAsync(p => p.CustomerId == customer.Id);
-        Contact = await onboarding.SelfPersonAsync(found, null, HttpContext.RequestAborted);
+        Contact = await onboarding.FindExistingPersonAsync(found, null, HttpContext.RequestAborted);
         // The checklist is read through the service, which settles reminders and overdue state as
         // it reads.
         Checklist = await onboarding.ChecklistAsync(found, HttpContext.RequestAborted);

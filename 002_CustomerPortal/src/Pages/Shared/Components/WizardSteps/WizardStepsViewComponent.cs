@@ -39,12 +39,11 @@ public class WizardStepsViewComponent : ViewComponent
             hasStructure = profile is null
                 || NewCompanyWizard.HasStructure(profile.Form, profile.IsZzp);
 
-            // Only the newest onboarding that is neither declined nor abandoned counts; with none,
+            // Only the newest onboarding that is not stopped counts; with none,
             // this yields 0.
             reached = await _db.Onboardings.AsNoTracking()
                 .Where(o => o.CustomerId == id
-                    && o.Status != OnboardingStatus.Declined
-                    && o.Status != OnboardingStatus.Abandoned)
+                    && o.Status != OnboardingStatus.Cancelled)
                 .OrderByDescending(o => o.CreatedAt)
                 .Select(o => o.AdvisorStep)
                 .FirstOrDefaultAsync();
