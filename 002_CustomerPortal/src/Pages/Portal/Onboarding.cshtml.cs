@@ -558,7 +558,7 @@ public partial class OnboardingModel : PageModel
             // active credential has not expired at this moment.
             UploadsAvailable = (await _microsoft.GetAsync()).IsComplete
                 && !string.IsNullOrEmpty(await _microsoft.GetValueAsync("Microsoft:DriveId"))
-                && await _db.GraphCredentials.AnyAsync(c => c.Status == CredentialStatus.Active && c.NotAfter > now);
+                && await _db.GraphCredentials.AnyAsync(c => c.Status == GraphCredentialStatus.Active && c.NotAfter > now);
 
             // Wat de klant sinds het begin van de onboarding zelf heeft geüpload en nog nergens aan hangt.
             var since = Onboarding.CreatedAt;
@@ -591,7 +591,7 @@ public partial class OnboardingModel : PageModel
                 {
                     Recognised.Add(new(u.FileName, typed, suggested, r?.DetectedYear));
                 }
-                else if (r is { Status: RecognitionStatus.Queued or RecognitionStatus.Processing })
+                else if (r is { Status: RecognitionStatus.Waiting or RecognitionStatus.Reading })
                 {
                     BeingRead.Add(u.FileName);
                 }

@@ -300,7 +300,7 @@ public class IndexModel : PageModel
         Input.Postcode = DutchNumbers.NormalizePostcode(address?.Postcode, Input.Country) ?? address?.Postcode;
         if (form is { } f)
         {
-            var (key, other) = LegalFormChoices.KeyFor(f);
+            var (key, other) = LegalFormChoices.KeyFor(f, false);
             Input.FormChoice = key;
             Input.OtherLegalForm = other;
         }
@@ -410,7 +410,7 @@ public class IndexModel : PageModel
                 : L["The details were not filled in: {0}", L[KvkApi.Message(company.Problem)]];
             // Only the usage limits are treated as something an administrator must act on; other
             // failures are shown as an ordinary notice.
-            NoticeIsSetup = company.Problem is KvkProblem.UsageLimitReached or KvkProblem.MonthlyLimitReached;
+            NoticeIsSetup = company.Problem is KvkProblem.RateLimited;
             return Page();
         }
 
@@ -470,7 +470,7 @@ public class IndexModel : PageModel
         Input.LegalName = company.StatutoryName ?? company.Name;
         if (company.LegalForm is { } form)
         {
-            var (key, other) = LegalFormChoices.KeyFor(form);
+            var (key, other) = LegalFormChoices.KeyFor(form, false);
             Input.FormChoice = key;
             Input.OtherLegalForm = other;
         }

@@ -109,7 +109,7 @@ public class InviteModel(AppDbContext db, NewCompanyWizard wizard, OnboardingSer
 
             var grant = await access.GrantAsync(
                 Id, line.Id, line.Kind == InviteKind.Contact, me, User.Identity?.Name, baseUrl,
-                accountManagerMessage: null, language: null, overrideLanguage: true, ct: ct);
+                language: null, ct: ct);
 
             switch (grant.Outcome)
             {

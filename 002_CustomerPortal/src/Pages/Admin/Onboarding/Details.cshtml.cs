@@ -195,8 +195,8 @@ public class DetailsModel(AppDbContext db, OnboardingService onboarding, Documen
         // depends on the direction of the relation. From the contact's side, partner, child,
         // colleague and parent count. From the other side, parent, partner and colleague count.
         FamilyCount = Contact is null ? 0 : await db.PersonRelations.AsNoTracking().CountAsync(r => !r.Suppressed
-            && r.Until == null && (r.PersonId == Contact.Id && (r.Kind == RelationKind.Partner || r.Kind == RelationKind.Child
-                || r.Kind == RelationKind.Colleague || r.Kind == RelationKind.Parent) || r.RelatedPersonId == Contact.Id
+            && r.Until == null && (r.PersonId == Contact.Id && (r.Kind == RelationKind.Partner || r.Kind == RelationKind.ParentOf
+                || r.Kind == RelationKind.Other || r.Kind == RelationKind.ParentOf) || r.RelatedPersonId == Contact.Id
                 && (r.Kind == RelationKind.Parent || r.Kind == RelationKind.Partner || r.Kind == RelationKind.Colleague)));
         if (found.InvitationId is { } iid)
             InvitationAccepted = await db.Invitations.AnyAsync(i => i.Id == iid && i.RedeemedAt != null);
