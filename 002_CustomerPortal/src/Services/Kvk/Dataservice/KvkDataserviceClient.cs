@@ -34,10 +34,10 @@ public class KvkDataserviceClient
     public static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(30);
 
     /// <summary>Test environment (PREPROD).</summary>
-    public const string PreprodEndpoint = "https://dataservice.preprod.kvk.nl";
+    public static string PreprodEndpoint = "https://dataservice.preprod.kvk.nl";
 
     /// <summary>Production environment.</summary>
-    public const string ProductionEndpoint = "https://dataservice.kvk.nl";
+    public static string ProductionEndpoint = "https://dataservice.kvk.nl";
 
     readonly IKvkDataserviceHandlerFactory _handlers;
     readonly TimeProvider _clock;
