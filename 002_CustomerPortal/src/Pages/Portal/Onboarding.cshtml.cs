@@ -362,6 +362,89 @@ public partial class OnboardingModel : PageModel
         return (persons, settings.HighRiskCountries);
     }
 
+    /// <summary>
+    /// Reads the posted step into the answers and returns the names of the fields it filled. With
+    /// <paramref name="strict"/> (moving forward) an answer the step needs and did not get is an error
+    /// on the page; otherwise whatever was filled in is kept.
+    /// </summary>
+    private List<string> Read(bool strict)
+    {
+        var fields = new List<string>();
+        string? V(string key) => Values.GetValueOrDefault(key) is { } v && !string.IsNullOrWhiteSpace(v) ? v.Trim() : null;
+        bool? YesNo(string key) => V(key) switch { "yes" or "true" => true, "no" or "false" => false, _ => null };
+        void Require(bool answered, string message)
+        {
+            if (strict && !answered) Errors.Add(_localizer[message]);
+        }
+
+        switch (Step)
+        {
+            case OnboardingRules.KindStep:
+                Answers.Kind = V("Kind") is OnboardingRules.Business or OnboardingRules.Private ? V("Kind") : Answers.Kind;
+                Require(Answers.Kind != null || KindKnown, "Choose whether you come with a business or as a private person.");
+                fields.Add("Kind");
+                break;
+            case OnboardingRules.PersonalStep:
+                foreach (var f in OnboardingRules.PersonalFields(Regime))
+                    Answers.Self[f] = V(f);
+                // A field the office already knows for this person needs no answer.
+                foreach (var f in OnboardingRules.RequiredPersonalFields(Regime))
+                    Require(Answers.Self.GetValueOrDefault(f) != null
+                        || typeof(Person).GetProperty(f)?.GetValue(Self) is { } known && known.ToString() is { Length: > 0 },
+                        "Fill in all your details.");
+                fields.AddRange(Answers.Self.Where(a => a.Value != null).Select(a => a.Key));
+                break;
+            case OnboardingRules.FamilyStep:
+                Answers.HasPartner = YesNo("HasPartner");
+                Answers.Partner = new[] { "FirstName", "NamePrefix", "LastName", "DateOfBirth", "Email" }
+                    .ToDictionary(f => f, f => Answers.HasPartner == true ? V("Partner." + f) : null);
+                Answers.HasChildren = YesNo("HasChildren");
+                Answers.Children = Answers.HasChildren == true ? Children.Where(c => !c.IsEmpty).ToList() : [];
+                Answers.KnownBirthDates = BirthDates.Where(b => !string.IsNullOrWhiteSpace(b.Value)).ToDictionary(b => b.Key, b => b.Value.Trim());
+                Require(Answers.HasPartner != null && Answers.HasChildren != null, "Answer both questions about your partner and children.");
+                fields.AddRange(["Partner", "Children"]);
+                break;
+            case OnboardingRules.LegalFormStep:
+                Answers.LegalForm = V("LegalForm") ?? Answers.LegalForm;
+                Answers.HasHolding = YesNo("HasHolding") ?? Answers.HasHolding;
+                Answers.HoldingKvk = V("HoldingKvk");
+                Answers.StructureNote = V("StructureNote");
+                Answers.CompanyNote = V("CompanyNote");
+                Require(LegalFormKnown || OnboardingRules.FormOf(Answers) is { } form
+                    && (!OnboardingRules.AsksHolding(form) || Answers.HasHolding != null), "Choose the legal form.");
+                fields.AddRange(["LegalForm", "HasHolding"]);
+                break;
+            case OnboardingRules.BoardStep:
+                ReadBoard(fields);
+                break;
+            case OnboardingRules.ServicesStep:
+                Answers.VatFiling = V("VatFiling");
+                Answers.AnnualAccounts = YesNo("AnnualAccounts");
+                Answers.AnnualAccountsFrom = int.TryParse(V("AnnualAccountsFrom"), out var from) ? from : null;
+                Answers.CorporateTax = YesNo("CorporateTax");
+                Answers.Payroll = YesNo("Payroll");
+                fields.AddRange(["VatFiling", "AnnualAccounts", "CorporateTax", "Payroll"]);
+                break;
+            case OnboardingRules.SoftwareStep:
+                Answers.Software = V("Software");
+                Answers.SoftwareOther = V("SoftwareOther");
+                Answers.SoftwareChange = YesNo("SoftwareChange") == true;
+                Require(SoftwareKnown || OnboardingRules.SoftwareOf(Answers) != null, "Choose your bookkeeping software.");
+                fields.Add("Software");
+                break;
+            case OnboardingRules.AuthorisationStep:
+                Answers.VatAuthorisation = YesNo("VatAuthorisation");
+                Answers.PayrollAuthorisation = YesNo("PayrollAuthorisation");
+                fields.AddRange(["VatAuthorisation", "PayrollAuthorisation"]);
+                break;
+            case OnboardingRules.ConfirmStep:
+                Answers.Consent = V("Consent") == "true";
+                fields.Add("Consent");
+                break;
+        }
+        return fields;
+    }
+
     /// <summary>De rollen van de klant, de e-mailadressen die de adviseur nog miste en de extra bestuursleden.</summary>
     private void ReadBoard(List<string> fields)
     {
