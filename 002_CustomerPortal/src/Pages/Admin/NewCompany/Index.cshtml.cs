@@ -208,6 +208,69 @@ public class IndexModel : PageModel
         return Page();
     }
 
+    /// <summary>
+    /// Creates the prospect from the form — by hand, or as the KVK lookup, the extract or the
+    /// Dataservice filled it in: its card as a typed edit, its company details, the locations and
+    /// activities ticked from the lookup, and the new-company onboarding; then on to step 2.
+    /// </summary>
+    public async Task<IActionResult> OnPostAsync()
+    {
+        var ct = HttpContext.RequestAborted;
+        if (Input.AccountManagerId == null) ModelState.AddModelError("Input.AccountManagerId", L["Choose an advisor."]);
+        if (await creation.CheckLicenseAsync(ct) is { } limit) ModelState.AddModelError(string.Empty, limit);
+        var number = DutchNumbers.NormalizeKvk(Input.KvkNumber);
+        if (!string.IsNullOrWhiteSpace(Input.KvkNumber) && number is null)
+            ModelState.AddModelError("Input.KvkNumber", L["A KvK number has eight digits."]);
+        // A second card for a company the portal already has needs a deliberate tick.
+        Duplicates = number == null ? [] : await DuplicatesAsync(number);
+        if (Duplicates.Count > 0 && !Input.ConfirmDuplicate)
+            ModelState.AddModelError("Input.ConfirmDuplicate", L["This KvK number is already in the portal. Tick the box to add the company anyway."]);
+        if (!ModelState.IsValid)
+        {
+            await LoadAsync();
+            Details = true;
+            return Page();
+        }
+
+        var byName = await MyNameAsync();
+        var actor = new ProfileActor(UserId(), byName, false);
+        var (form, zzp) = LegalFormChoices.Resolve(Input.FormChoice, Input.OtherLegalForm);
+        var edit = await data.NewAsync(actor, "staff", ct);
+        var values = new Dictionary<string, string?>
+        {
+            ["DisplayName"] = Input.DisplayName,
+            ["Reference"] = Input.Reference,
+            ["AccountManagerId"] = Input.AccountManagerId?.ToString(),
+            ["PreferredLanguage"] = Input.PreferredLanguage,
+            ["IsZzp"] = CompanyFields.Bool(zzp),
+            ["Notes"] = Input.Notes,
+        };
+        var errors = data.SetAll(edit, values, strict: true);
+        FolderResult? folder = null;
+        if (errors.Count > 0) data.Discard(edit);
+        else (errors, folder) = await data.CreateAsync(edit, values, ct);
+        if (folder == null)
+        {
+            foreach (var (field, error) in errors) ModelState.AddModelError("Input." + field, error);
+            await LoadAsync();
+            Details = true;
+            return Page();
+        }
+
+        var customer = edit.Customer!;
+        var profile = ProfileInput(number);
+        profile.LegalForm = form;
+        profile.LegalName = Input.LegalName;
+        await profiles.SaveAsync(customer.Id, profile, actor, ct);
+        // The branches ticked from the KVK lookup become the company's locations.
+        if (Unseal(Input.Answer) is { Locations: { } list } found && Input.Locations.Count > 0)
+            await locationImport.ImportAsync(customer.Id, list, found.Environment, Input.Locations, byName, ct);
+
+        await wizard.EnsureAsync(customer.Id, byName, ct);
+        TempData["Message"] = L["Company {0} created.", customer.DisplayName].Value;
+        return Redirect(WizardLinks.Url(Url, 2, customer.Id));
+    }
+
     /// <summary>Fills the details in from a KvK extract (uittreksel).</summary>
     public async Task<IActionResult> OnPostExtractAsync(IFormFile file)
     {
