@@ -36,5 +36,6 @@ public enum LegalForm
     /// Other is 99, which leaves 22–98 free. Add new forms within that range, and keep the existing
     /// numbers unchanged because saved companies refer to them.
     /// </summary>
+    [Display(Name = "Estate (nalatenschap)")]                    Estate = 22,
     [Display(Name = "Other")]                                    Other = 99,
 }

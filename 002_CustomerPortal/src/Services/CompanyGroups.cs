@@ -314,7 +314,7 @@ public partial class CompanyGroups(AppDbContext db, AuditLog audit, Notifier not
         if (stakId == holderId)
             return L["A company cannot hold its own certificates."];
         // The form is read from the company, not from the choice in the page.
-        if (stak.Profile?.LegalForm is not (LegalForm.Stichting or LegalForm.Foundation or LegalForm.StichtingAdministratiekantoor))
+        if (stak.Profile?.LegalForm is not (LegalForm.Foundation or LegalForm.StichtingAdministratiekantoor))
             return L["Only a STAK (a stichting) issues certificates."];
         // The link rules for a certificate holding, asked by the structure guard.
         if (await guard.CheckCertificateAsync(holderId, stakId, share, ct: ct) is { } refusal)

@@ -77,7 +77,7 @@ public class CustomerRemoval
         await using var tx = await _db.Database.BeginTransactionAsync(ct);
 
         // Queued invitation mails are cancelled here, before their invitations are deleted below.
-        foreach (var message in await _db.EmailOutbox.Where(m => m.RelatedCustomerId == customerId && m.Status == EmailStatus.Queued && m.RelatedInvitationId != null).ToListAsync(ct))
+        foreach (var message in await _db.EmailOutbox.Where(m => m.RelatedCustomerId == customerId && m.Status == EmailStatus.Pending && m.RelatedInvitationId != null).ToListAsync(ct))
         {
             message.Status = EmailStatus.Cancelled;
             message.BodyText = "";
@@ -94,7 +94,7 @@ public class CustomerRemoval
 
         // Only messages still queued are cancelled. Their body is cleared so nothing of the
         // customer is left to send.
-        foreach (var message in await _db.EmailOutbox.Where(m => messagesWithFiles.Contains(m.Id) && m.Status == EmailStatus.Queued).ToListAsync(ct))
+        foreach (var message in await _db.EmailOutbox.Where(m => messagesWithFiles.Contains(m.Id) && m.Status == EmailStatus.Pending).ToListAsync(ct))
         {
             message.Status = EmailStatus.Cancelled;
             message.BodyText = "";

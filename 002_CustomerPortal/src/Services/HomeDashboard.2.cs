@@ -368,7 +368,7 @@ public class HomeDashboard
         // Documents the viewer still has to sign.
         view.ToSignMyself = await _db.SigningRequests.AsNoTracking()
             .Where(r =>
-                r.Status == SigningRequestStatus.Pending &&
+                r.Status == SigningRequestStatus.Open &&
                 r.Signers.Any(s => s.UserId == userId && s.IsStaff && s.Status == SignerStatus.Pending))
             .OrderBy(r => r.CreatedAt)
             .Select(r => new SigningTodo(r.Id, r.Title, r.Customer.DisplayName, r.CreatedAt))
@@ -378,7 +378,7 @@ public class HomeDashboard
         // Documents waiting for a customer's signature.
         var waiting = _db.SigningRequests.AsNoTracking()
             .Where(r =>
-                r.Status == SigningRequestStatus.Pending &&
+                r.Status == SigningRequestStatus.Open &&
                 r.Signers.Any(s => !s.IsStaff && s.Status == SignerStatus.Pending) &&
                 (all || (manager != null && r.Customer.AccountManagerId == manager)));
         view.WaitingForCustomerSignatureCount = await waiting.CountAsync(ct);
@@ -403,7 +403,7 @@ public class HomeDashboard
 
         // Open person proposals, per company.
         var proposals = await _db.PersonProposals.AsNoTracking()
-            .Where(p => p.Status == ProposalStatus.Open &&
+            .Where(p => p.Status == ProposalStatus.Pending &&
                         (all || (manager != null && p.Customer!.AccountManagerId == manager)))
             .GroupBy(p => new { p.CustomerId, p.Customer!.DisplayName })
             .Select(g => new { g.Key.CustomerId, g.Key.DisplayName, Count = g.Count() })

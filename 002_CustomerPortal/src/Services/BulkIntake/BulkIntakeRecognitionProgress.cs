@@ -119,7 +119,7 @@ public class BulkIntakeRecognitionProgress
             // An upload with no recognition row is counted as processed, the same as a finished
             // one; only a pending or running row counts as still recognising.
             if (recognition is not null
-                && recognition.Status is RecognitionStatus.Pending or RecognitionStatus.Running)
+                && recognition.Status is RecognitionStatus.Waiting or RecognitionStatus.Reading)
             {
                 recognising++;
             }

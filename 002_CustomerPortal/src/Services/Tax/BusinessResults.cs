@@ -16,7 +16,7 @@ public static class BusinessResults
 {
     /// <summary>Einzelunternehmer und Personengesellschaften: Einkommensteuer.</summary>
     public static bool IsIncomeTax(LegalForm form) =>
-        LegalForms.RuleForm(form) is LegalForm.SoleTrader or LegalForm.PartnershipLP or LegalForm.Partnership or LegalForm.GbR;
+        LegalForms.RuleForm(form) is LegalForm.SoleProprietorship or LegalForm.LimitedPartnership or LegalForm.GeneralPartnership or LegalForm.ProfessionalPartnership;
 
     /// <summary>Kapitalgesellschaft: Körperschaftsteuer.</summary>
     public static bool IsCorporate(LegalForm form) => LegalStructureRules.IsCapitalCompany(form);

@@ -132,7 +132,7 @@ public partial class DetailsModel : PageModel
     /// Counts only drafts and requests whose seal failed, as both still need action from the
     /// office.
     /// </summary>
-    public int SigningOpen => SigningRequests.Count(r => r.Status == SigningRequestStatus.Draft || r.Status == SigningRequestStatus.SealFailed);
+    public int SigningOpen => SigningRequests.Count(r => r.Status == SigningRequestStatus.Open || r.Status == SigningRequestStatus.SealFailed);
     public DateTimeOffset Now { get; private set; }
     public int PossibleDuplicateLocations { get; private set; }
 
