@@ -176,6 +176,23 @@ public class PersonJobsTests
     }
 
     [Fact]
+    public async Task Giving_a_person_with_an_email_an_access_role_invites_them_automatically()
+    {
+        using var portal = new PortalFactory();
+        var admin = await portal.CreateOwnerAsync();
+        var company = await CompanyAsync(portal, "Auto BV");
+        var (with, without) = (await AddPersonAsync(admin, "Mail", "Wel", "1970-01-01", "mail@client.test"), await AddPersonAsync(admin, "Geen", "Mail", "1970-01-01"));
+        foreach (var person in new[] { with, without })
+            await PostAsync(admin, $"/Admin/Persons/Details/{person}", "/Admin/Persons/Roles?handler=Add", new()
+            {
+                ["personId"] = person.ToString(), ["customerId"] = company.ToString(), ["role"] = ((int)CompanyRole.Director).ToString(),
+            });
+
+        var invited = await DbAsync(portal, db => db.Invitations.AsNoTracking().Where(i => i.CustomerId == company).Select(i => i.PersonId).ToListAsync());
+        Assert.Equal(new Guid?[] { with }, invited);
+    }
+
+    [Fact]
     public async Task Access_invites_and_withdraws_and_accounts_are_linked_rejected_and_unlinked()
     {
         using var portal = new PortalFactory();
@@ -310,7 +327,7 @@ public class PersonJobsTests
     }
 
     [Fact]
-    public async Task External_contacts_are_added_edited_and_deleted()
+    public async Task External_contacts_are_added_edited_enabled_again_and_deleted()
     {
         using var portal = new PortalFactory();
         var admin = await portal.CreateOwnerAsync();
@@ -324,6 +341,9 @@ public class PersonJobsTests
             ["contactId"] = id.ToString(), ["Input.Name"] = "Nora de Notaris", ["Input.Organisation"] = "Notariaat", ["Input.Email"] = "nora@notaris.test",
         }, "Edit");
         Assert.Contains("Nora de Notaris", await admin.GetStringAsync("/Admin/ExternalContacts"));
+        await DbAsync(portal, async db => (await db.ExternalContacts.SingleAsync(c => c.Id == id)).IsActive = false);
+        await PortalFactory.PostFormAsync(admin, "/Admin/ExternalContacts", new Dictionary<string, string> { ["contactId"] = id.ToString() }, "TurnOn");
+        Assert.True(await DbAsync(portal, db => db.ExternalContacts.Where(c => c.Id == id).Select(c => c.IsActive).SingleAsync()));
         await PortalFactory.PostFormAsync(admin, "/Admin/ExternalContacts", new Dictionary<string, string> { ["contactId"] = id.ToString() }, "Delete");
         Assert.DoesNotContain("Nora de Notaris", await admin.GetStringAsync("/Admin/ExternalContacts"));
     }
