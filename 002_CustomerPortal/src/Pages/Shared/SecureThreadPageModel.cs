@@ -88,7 +88,7 @@ public abstract class SecureThreadPageModel : PageModel
     {
         if (!await LoadAsync(ct)) return NotFound();
         var error = await messages.ReplyAsync(
-            Message!.Id, Author, text, files, links.Build(Request), ct);
+            Message!.Id, Author, text, files ?? [], links.Build(Request), ct);
         if (error is null) Notice = L["Your reply has been sent securely."];
         else Error = error;
         // Redirecting after the post stops a browser refresh from sending the reply again; Notice

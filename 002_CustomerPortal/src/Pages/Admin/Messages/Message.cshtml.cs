@@ -101,7 +101,7 @@ public class MessageModel : PageModel
         if (!await LoadAsync(ct)) return NotFound();
         var error = await _messages.ReplyAsync(Message.Id,
             new SecureAuthor(SecureAuthorKind.Staff, UserId, User.Identity?.Name ?? ""),
-            text, files, _links.Build(Request), ct);
+            text, files ?? [], _links.Build(Request), ct);
         // Post/redirect/get: the outcome travels in TempData, so a browser reload does not send
         // the reply again.
         if (error is null) Notice = L["Reply sent. The recipients get an email without content."];

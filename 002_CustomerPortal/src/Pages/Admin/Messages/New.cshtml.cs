@@ -128,7 +128,7 @@ public class NewModel : PageModel
             OneOffOrganisation = Input.Organisation,
             ClientConsent = Input.Consent,
             ExpiresInDays = ExpiryChoices.Contains(Input.Expires) && Input.Expires > 0 ? Input.Expires : null,
-            Files = files
+            Files = files ?? []
         };
         // A missing identity name becomes an empty author name.
         var result = await _messages.SendAsync(draft, new SecureAuthor(SecureAuthorKind.Staff, UserId, User.Identity?.Name ?? ""),

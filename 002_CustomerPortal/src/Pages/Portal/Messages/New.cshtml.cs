@@ -56,7 +56,7 @@ public class NewModel(AppDbContext db, CurrentCustomer currentCustomer, SecureMe
         var name = await db.Users.Where(u => u.Id == me).Select(u => u.DisplayName != "" ? u.DisplayName : u.Email).SingleAsync(ct) ?? "";
 
         var result = await messages.StartFromClientAsync(
-            customer.Id, new SecureAuthor(SecureAuthorKind.Client, me, name), Subject, Text, files, links.Build(Request), ct);
+            customer.Id, new SecureAuthor(SecureAuthorKind.Client, me, name), Subject, Text, files ?? [], links.Build(Request), ct);
 
         if (!result.Ok)
         {
