@@ -64,7 +64,7 @@ public class BulkIntakeService
     /// What the operator sees: per company it manages, plus the ones it created itself. An upload
     /// without a company is only seen by its owner and administrators, until it is given one.
     /// </summary>
-    public IQueryable<BulkIntake> Visible(DocumentRequestViewer viewer, Guid userId)
+    public IQueryable<CustomerPortal.Data.BulkIntake> Visible(DocumentRequestViewer viewer, Guid userId)
     {
         if (viewer.SeesAll) return db.BulkIntakes;
 
@@ -78,7 +78,7 @@ public class BulkIntakeService
     }
 
     /// <summary>One intake, if the viewer may see it.</summary>
-    public async Task<BulkIntake?> FindAsync(DocumentRequestViewer viewer, Guid userId, Guid id,
+    public async Task<CustomerPortal.Data.BulkIntake?> FindAsync(DocumentRequestViewer viewer, Guid userId, Guid id,
         CancellationToken ct = default)
     {
         return await Visible(viewer, userId).SingleOrDefaultAsync(b => b.Id == id, ct);
@@ -331,7 +331,7 @@ public class BulkIntakeService
         => L["{0} file(s) are not stored at the client yet.", count];
 
     /// <summary>Audits and removes the intakes along with their items, persons and changes.</summary>
-    private async Task RemoveAsync(IReadOnlyList<BulkIntake> intakes, bool clearedList, CancellationToken ct)
+    private async Task RemoveAsync(IReadOnlyList<CustomerPortal.Data.BulkIntake> intakes, bool clearedList, CancellationToken ct)
     {
         if (intakes.Count == 0) return;
         var ids = intakes.Select(b => b.Id).ToList();
@@ -367,7 +367,7 @@ public class BulkIntakeService
     }
 
     /// <summary>The intake, if the viewer may see it and it is ready for review.</summary>
-    private async Task<BulkIntake> ReviewableAsync(DocumentRequestViewer viewer, Guid userId, Guid id,
+    private async Task<CustomerPortal.Data.BulkIntake> ReviewableAsync(DocumentRequestViewer viewer, Guid userId, Guid id,
         CancellationToken ct)
     {
         var intake = await FindAsync(viewer, userId, id, ct)
@@ -422,7 +422,7 @@ public class BulkIntakeService
     /// <summary>
     /// Like <see cref="ReviewableAsync"/>, but the batch may still be in the process of being read.
     /// </summary>
-    private async Task<BulkIntake> ReviewableOrReadingAsync(DocumentRequestViewer viewer, Guid userId, Guid id,
+    private async Task<CustomerPortal.Data.BulkIntake> ReviewableOrReadingAsync(DocumentRequestViewer viewer, Guid userId, Guid id,
         CancellationToken ct)
     {
         var intake = await FindAsync(viewer, userId, id, ct)

@@ -19,7 +19,7 @@ public static class BulkIntakeText
     /// Where a ZIP ended up, in the reader's language. L is the Razor IStringLocalizer; the
     /// counters are filled in when the word has them.
     /// </summary>
-    public static string StatusLabel(BulkIntake i, IStringLocalizer L) => i.Status switch
+    public static string StatusLabel(CustomerPortal.Data.BulkIntake i, IStringLocalizer L) => i.Status switch
     {
         BulkIntakeStatus.Uploading => L["Upload not finished"],
         BulkIntakeStatus.Queued or BulkIntakeStatus.Unpacking => L["Unpacking"],

@@ -47,15 +47,15 @@ public class BulkIntakeUndo(
     }
 
     /// <summary>An executed ZIP (or one cancelled after it did some of its work).</summary>
-    public static bool CanUndo(BulkIntake intake)
+    public static bool CanUndo(CustomerPortal.Data.BulkIntake intake)
         => intake.Status is BulkIntakeStatus.Done or BulkIntakeStatus.Cancelled && intake.UndoneAt is null;
 
     public async Task<BulkUndoPreview> PreviewAsync(
-        BulkIntake intake, bool unlinkDocuments, CancellationToken ct = default)
+        CustomerPortal.Data.BulkIntake intake, bool unlinkDocuments, CancellationToken ct = default)
         => (await BuildAsync(intake, unlinkDocuments, ct)).Preview;
 
     private async Task<(BulkUndoPreview Preview, Plan Plan, HashSet<Guid> Uploads)> BuildAsync(
-        BulkIntake intake, bool unlink, CancellationToken ct)
+        CustomerPortal.Data.BulkIntake intake, bool unlink, CancellationToken ct)
     {
         var plan = intake.TracksChanges
             ? await TrackedAsync(intake, ct)
@@ -175,7 +175,7 @@ public class BulkIntakeUndo(
         => why.Count == 0 ? null : string.Join("; ", why);
 
     /// <summary>The exact log: a report of "how many were added" is no proof that you have the right list.</summary>
-    private async Task<Plan> TrackedAsync(BulkIntake intake, CancellationToken ct)
+    private async Task<Plan> TrackedAsync(CustomerPortal.Data.BulkIntake intake, CancellationToken ct)
     {
         var plan = new Plan();
         var changes = await db.BulkIntakeChanges.AsNoTracking()
@@ -209,7 +209,7 @@ public class BulkIntakeUndo(
     }
 
     /// <summary>An audit log without the exact log: only what the log and the numbers support on their own.</summary>
-    private async Task<Plan> FromAuditLogAsync(BulkIntake intake, CancellationToken ct)
+    private async Task<Plan> FromAuditLogAsync(CustomerPortal.Data.BulkIntake intake, CancellationToken ct)
     {
         var plan = new Plan();
         var from = intake.CreatedAt;
@@ -323,7 +323,7 @@ public class BulkIntakeUndo(
 
     /// <summary>Which of the rows hold this person or company still — beside the ZIP's own rows.</summary>
     private async Task<List<string>> UsesAsync(
-        Type principal, Guid id, BulkIntake intake, Plan plan, bool unlink, HashSet<Guid> uploads, CancellationToken ct)
+        Type principal, Guid id, CustomerPortal.Data.BulkIntake intake, Plan plan, bool unlink, HashSet<Guid> uploads, CancellationToken ct)
     {
         var reasons = new List<string>();
         // When the type is not in the model, there is no reason to keep it, so the row counts as
@@ -352,7 +352,7 @@ public class BulkIntakeUndo(
         return reasons.Distinct().ToList();
     }
 
-    private static bool Ignored(object row, BulkIntake intake, Plan plan, bool unlink, HashSet<Guid> uploads) =>
+    private static bool Ignored(object row, CustomerPortal.Data.BulkIntake intake, Plan plan, bool unlink, HashSet<Guid> uploads) =>
         row switch
         {
             PersonCompanyRole r => plan.Roles.Contains(r.Id),
@@ -360,7 +360,7 @@ public class BulkIntakeUndo(
             CompanyRelation r => plan.CompanyRelations.Contains(r.Id),
             BulkIntakeItem r => r.BulkIntakeId == intake.Id,
             BulkIntakePerson r => r.BulkIntakeId == intake.Id,
-            BulkIntake r => r.Id == intake.Id,
+            CustomerPortal.Data.BulkIntake r => r.Id == intake.Id,
             WwftIdDocument r => r.Status == WwftStatus.Pending && r.PersonId is null,
             DocumentPersonLink r => unlink && uploads.Contains(r.UploadId),
             _ => false,
@@ -375,7 +375,7 @@ public class BulkIntakeUndo(
         nameof(AppUser) => principal == typeof(Customer) ? L["it has portal accounts"].Value : L["has a portal account"].Value,
         nameof(DocumentPersonLink) => L["documents are linked (tick \"also unlink the documents\")"].Value,
         nameof(CompanyRelation) => L["is in another part of the structure"].Value,
-        nameof(BulkIntakeItem) or nameof(BulkIntake) or nameof(BulkIntakePerson) => L["is used in another ZIP"].Value,
+        nameof(BulkIntakeItem) or nameof(CustomerPortal.Data.BulkIntake) or nameof(BulkIntakePerson) => L["is used in another ZIP"].Value,
         nameof(PersonProposal) => L["has proposals"].Value,
         nameof(DocumentRequest) or nameof(DocumentRequestSchedule) => L["has document requests"].Value,
         nameof(PersonPhoto) => L["has a photo"].Value,

@@ -9,7 +9,7 @@ public partial class BulkIntakeWizard
 	// Builds the company proposal from the evidence files, applies the
 	// operator's chosen address and links an existing customer with the
 	// same KvK number.
-	public async Task<BulkCompanyProposal> BuildProposalAsync(Guid intakeId, CancellationToken ct)
+	public async Task<BulkCompanyProposal> ProposalAsync(Guid intakeId, CancellationToken ct = default)
 	{
 		// Failed items are left out; the last flag marks a file as low-confidence when its score
 		// is above zero and at most 20, so a zero score is never flagged.
@@ -67,9 +67,9 @@ public partial class BulkIntakeWizard
 	}
 
 	// Customers visible to the viewer, searchable by customer name or KvK number.
-	public async Task<List<(Guid Id, string DisplayName, string? Kvk)>> CustomerChoicesAsync(DocumentRequestViewer viewer, string? text, CancellationToken ct)
+	public async Task<List<(Guid Id, string DisplayName, string? Kvk)>> SearchCompaniesAsync(DocumentRequestViewer viewer, string? text, CancellationToken ct = default)
 	{
-		var linked = customerVisibility.VisibleCustomers(viewer)
+		var linked = requests.VisibleCustomers(viewer)
 			.AsNoTracking();
 		var search = text?.Trim();
 		if (!string.IsNullOrEmpty(search))

@@ -10,26 +10,26 @@ public partial class BulkIntakeWizard
     /// Reads only, all via AsNoTracking, so nothing loaded here is attached to the context; an
     /// intake with no CustomerId yields a null customer name.
     /// </summary>
-    public async Task<BulkSummary> GetSummaryAsync(Data.BulkIntake intake, CancellationToken ct = default)
+    public async Task<BulkSummary> SummaryAsync(Data.BulkIntake intake, CancellationToken ct = default)
     {
         string? customerName = null;
         if (intake.CustomerId is Guid cid)
-            customerName = await Db.Customers.AsNoTracking()
+            customerName = await db.Customers.AsNoTracking()
                 .Where(c => c.Id == cid)
                 .Select(c => c.DisplayName)
                 .SingleOrDefaultAsync(ct);
 
-        var participants = await Db.BulkIntakePersons.AsNoTracking()
+        var participants = await db.BulkIntakePersons.AsNoTracking()
             .Where(p => p.BulkIntakeId == intake.Id && p.PersonId != null
-                        && (p.Decision == ParticipantDecision.Existing || p.Decision == ParticipantDecision.New))
+                        && (p.Decision == BulkPersonDecision.Existing || p.Decision == BulkPersonDecision.New))
             .ToListAsync(ct);
         // PersonId is non-null for every row here because the query above filters on it.
         var ids = participants.Select(r => r.PersonId!.Value).ToList();
-        var people = await Db.Persons.AsNoTracking()
+        var people = await db.Persons.AsNoTracking()
             .Where(p => ids.Contains(p.Id))
             .ToDictionaryAsync(p => p.Id, p => p.DisplayName, ct);
 
-        var items = await Db.BulkIntakeItems.AsNoTracking()
+        var items = await db.BulkIntakeItems.AsNoTracking()
             .Where(i => i.BulkIntakeId == intake.Id)
             .Select(i => new { i.Bucket, i.Status, i.DocumentType, i.Sequence, i.Id, i.Sha256 })
             .ToListAsync(ct);

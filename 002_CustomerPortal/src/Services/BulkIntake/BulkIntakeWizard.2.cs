@@ -17,26 +17,26 @@ public partial class BulkIntakeWizard
         var intake = await ReviewableAsync(viewer, userId, intakeId, ct);
         var name = FileChecks.CleanName(fileName);
         if (name is null || length <= 0)
-            throw new BulkIntakeException(adpz["Choose a file."]);
+            throw new BulkIntakeException(L["Choose a file."]);
         // The limit is 31457280 bytes (30 × 1024 × 1024); the declared length is checked, not the
         // bytes copied.
         if (length > 31457280)
-            throw new BulkIntakeException(adpz["The file is larger than the limit of {0}.", UploadService.FormatSize(31457280)]);
+            throw new BulkIntakeException(L["The file is larger than the limit of {0}.", UploadService.FormatSize(31457280)]);
         if (OfficeReading.IsOldFormat(name))
-            throw new BulkIntakeException(adpz["Old Word/Excel format (.doc/.xls): open it in Word or Excel and save it as .docx/.xlsx"]);
+            throw new BulkIntakeException(L["Old Word/Excel format (.doc/.xls): open it in Word or Excel and save it as .docx/.xlsx"]);
         if (!TextExtractor.CanRead(name))
-            throw new BulkIntakeException(adpz["The portal can't read this kind of file. Choose a PDF, a photo or a scan."]);
+            throw new BulkIntakeException(L["The portal can't read this kind of file. Choose a PDF, a photo or a scan."]);
         var id = Guid.NewGuid();
-        Directory.CreateDirectory(adpo.FilesFolder(intakeId));
-        await using (var target = File.Create(adpo.ItemPath(intakeId, id)))
+        Directory.CreateDirectory(storage.FilesFolder(intakeId));
+        await using (var target = File.Create(storage.ItemPath(intakeId, id)))
             await content.CopyToAsync(target, ct);
         // The hash is taken from the stored copy, after the stream is written, so the bytes hashed
         // are the bytes kept on disk.
-        var bytes = await File.ReadAllBytesAsync(adpo.ItemPath(intakeId, id), ct);
+        var bytes = await File.ReadAllBytesAsync(storage.ItemPath(intakeId, id), ct);
         var hash = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(bytes));
         // Sequence continues from the highest in this intake; an empty intake starts at 0 because
         // the null max becomes -1.
-        var next = (await adpl.BulkIntakeItems.Where(i => i.BulkIntakeId == intakeId)
+        var next = (await db.BulkIntakeItems.Where(i => i.BulkIntakeId == intakeId)
             .MaxAsync(i => (int?)i.Sequence, ct) ?? -1) + 1;
         var item = new BulkIntakeItem
         {
@@ -45,31 +45,31 @@ public partial class BulkIntakeWizard
             Status = BulkItemStatus.Pending, Bucket = BulkBucket.Doubt,
         };
         // The same file offered twice: the second copy is deleted again and refused.
-        var twin = await adpl.BulkIntakeItems.AsNoTracking()
+        var twin = await db.BulkIntakeItems.AsNoTracking()
             .FirstOrDefaultAsync(i => i.BulkIntakeId == intakeId && i.Sha256 == hash, ct);
         if (twin is not null)
         {
             // The stored copy is removed before the refusal, so a refused duplicate leaves no file
             // behind on disk.
-            adpo.DeleteItem(intakeId, id);
-            throw new BulkIntakeException(adpz["This file is in the ZIP already ({0}).", twin.FileName]);
+            storage.DeleteItem(intakeId, id);
+            throw new BulkIntakeException(L["This file is in the ZIP already ({0}).", twin.FileName]);
         }
-        adpl.BulkIntakeItems.Add(item);
-        var row = await adpl.BulkIntakes.SingleAsync(b => b.Id == intake.Id, ct);
+        db.BulkIntakeItems.Add(item);
+        var row = await db.BulkIntakes.SingleAsync(b => b.Id == intake.Id, ct);
         row.TotalItems = row.TotalItems + 1;
         row.Status = BulkIntakeStatus.Reading;
-        row.UpdatedAt = adpw.GetUtcNow();
-        adpv.Add("bulk_intake.file_added", intake.CustomerId, "BulkIntake", intakeId.ToString(),
+        row.UpdatedAt = clock.GetUtcNow();
+        audit.Add("bulk_intake.file_added", intake.CustomerId, "BulkIntake", intakeId.ToString(),
             new { name, length });
         // The item, the counter, the status change and the audit entry are saved together in one
         // call.
-        await adpl.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
         // The background reader is woken only after the save, so it finds the new item.
-        adpp.Wake();
+        signal.Wake();
     }
 
     // The people list of the intake.
-    public Task<List<BulkPersonChip>> PersonsAsync(BulkIntake intake, CancellationToken ct = default) =>
+    public Task<List<BulkPersonChip>> PersonsAsync(CustomerPortal.Data.BulkIntake intake, CancellationToken ct = default) =>
         LoadPersonsAsync(intake, false, ct);
 
     // The staff ticks who belongs to the company; one extra name may be written down under the list.
@@ -78,7 +78,7 @@ public partial class BulkIntakeWizard
         string? actor = null, CancellationToken ct = default)
     {
         await ReviewableAsync(viewer, userId, intakeId, ct);
-        var rows = await adpl.BulkIntakePersons.Where(p => p.BulkIntakeId == intakeId).ToListAsync(ct);
+        var rows = await db.BulkIntakePersons.Where(p => p.BulkIntakeId == intakeId).ToListAsync(ct);
         // What leaves the company's list: the files that sat with it move to Not needed.
         var dropped = new List<BulkIntakePerson>();
         // Merged and Reader rows are outside the staff's choice and keep their decision.
@@ -98,14 +98,14 @@ public partial class BulkIntakeWizard
             // A name key shorter than three characters is refused as too thin to be a first name
             // and surname.
             if (key.Length < 3)
-                throw new BulkIntakeException(adpz["Fill in a first name (or initial) and a surname."]);
+                throw new BulkIntakeException(L["Fill in a first name (or initial) and a surname."]);
             // A name already in the list is ticked instead of added twice.
             var exists = rows.FirstOrDefault(r => r.Key == key);
             if (exists is null)
-                adpl.BulkIntakePersons.Add(new BulkIntakePerson
+                db.BulkIntakePersons.Add(new BulkIntakePerson
                 {
                     Id = Guid.NewGuid(), BulkIntakeId = intakeId, Key = key,
-                    Name = typed.Length <= 200 ? typed : typed[..200], Sources = adpz["Added by you"],
+                    Name = typed.Length <= 200 ? typed : typed[..200], Sources = L["Added by you"],
                     Decision = BulkPersonDecision.Chosen,
                 });
             else if (exists.Decision is not (BulkPersonDecision.Merged or BulkPersonDecision.Reader))
@@ -118,18 +118,18 @@ public partial class BulkIntakeWizard
         }
         // Decisions are saved before SetAsideAsync, which reads the persons again from the
         // database.
-        await adpl.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
         if (remember)
             foreach (var row in dropped)
-                await adpn.SaveAsync(BulkRuleKind.Person, row.Name, BulkBucket.NotNeeded,
+                await rules.SaveAsync(BulkRuleKind.Person, row.Name, BulkBucket.NotNeeded,
                     actor: actor, ct: ct);
         // Files of people now unticked or ticked again are placed anew here.
         var moved = await SetAsideAsync(intakeId, ct);
-        var company = await adpl.BulkIntakePersons
+        var company = await db.BulkIntakePersons
             .CountAsync(p => p.BulkIntakeId == intakeId && p.Decision != BulkPersonDecision.NotNeeded, ct);
         return moved > 0
-            ? adpz["{0} person(s) belong to the company. {1} file(s) of people not selected are skipped (Not needed); tick them again to bring the files back.", company, moved]
-            : adpz["{0} person(s) belong to the company.", company];
+            ? L["{0} person(s) belong to the company. {1} file(s) of people not selected are skipped (Not needed); tick them again to bring the files back.", company, moved]
+            : L["{0} person(s) belong to the company.", company];
     }
 
     // The people a file concerns: `null` for the company's own papers or when a name on it is
@@ -177,7 +177,7 @@ public partial class BulkIntakeWizard
             System.Text.RegularExpressions.RegexOptions.None, TimeSpan.FromSeconds(1));
 
     // The files per group of people, and how many files wait because a person was not chosen.
-    public async Task<BulkPeopleFiles> PeopleFilesAsync(BulkIntake intake, CancellationToken ct = default)
+    public async Task<BulkPeopleFiles> PeopleFilesAsync(CustomerPortal.Data.BulkIntake intake, CancellationToken ct = default)
     {
         var (items, rows, name, kvk) =
             await PeopleContextAsync(intake, ct);
@@ -194,7 +194,7 @@ public partial class BulkIntakeWizard
     // The files that waited for their people are placed again once all their people are known.
     public async Task<int> SetAsideAsync(Guid intakeId, CancellationToken ct = default)
     {
-        var intake = await adpl.BulkIntakes.SingleAsync(b => b.Id == intakeId, ct);
+        var intake = await db.BulkIntakes.SingleAsync(b => b.Id == intakeId, ct);
         // Tracking is needed here because the items found are changed and saved.
         var (items, rows, name, kvk) = await PeopleContextAsync(intake, ct, track: true);
         var (byKey, byFile) = PersonIndex(rows, items);
@@ -220,23 +220,23 @@ public partial class BulkIntakeWizard
         }
         // The save and the wake happen only when something changed, so a call with nothing to do
         // leaves UpdatedAt as it is.
-        if (await adpl.ChangeTracker.HasChangesAsync(ct))
+        if (await db.ChangeTracker.HasChangesAsync(ct))
         {
-            intake.UpdatedAt = adpw.GetUtcNow();
-            await adpl.SaveChangesAsync(ct);
-            adpp.Wake();
+            intake.UpdatedAt = clock.GetUtcNow();
+            await db.SaveChangesAsync(ct);
+            signal.Wake();
         }
         return moved;
     }
 
     // The intake's files and people, with the company's name and KvK number.
     async Task<(List<BulkIntakeItem> Items, List<BulkIntakePerson> Rows, string Name, string? Kvk)> PeopleContextAsync(
-        BulkIntake intake, CancellationToken ct, bool track = false)
+        CustomerPortal.Data.BulkIntake intake, CancellationToken ct, bool track = false)
     {
-        var items = await adpl.BulkIntakeItems.Where(i => i.BulkIntakeId == intake.Id)
+        var items = await db.BulkIntakeItems.Where(i => i.BulkIntakeId == intake.Id)
             .TagWith("BulkIntakeWizard.PeopleContext")
             .ToListAsync(ct);
-        var rows = await adpl.BulkIntakePersons.Where(p => p.BulkIntakeId == intake.Id).ToListAsync(ct);
+        var rows = await db.BulkIntakePersons.Where(p => p.BulkIntakeId == intake.Id).ToListAsync(ct);
         return (items, rows, intake.CompanyApproxName, intake.KvkNumber);
     }
 
@@ -271,7 +271,7 @@ public partial class BulkIntakeWizard
     }
 
     // One card per person, with the files that can answer for that person.
-    public async Task<List<BulkOwnerCard>> OwnerCardsAsync(BulkIntake intake, CancellationToken ct = default)
+    public async Task<List<BulkOwnerCard>> OwnerCardsAsync(CustomerPortal.Data.BulkIntake intake, CancellationToken ct = default)
     {
         var (items, rows, _, _) = await PeopleContextAsync(intake, ct);
         return [.. rows.OrderBy(r => r.Decision != BulkPersonDecision.Chosen).ThenBy(r => r.Name)
@@ -303,21 +303,21 @@ public partial class BulkIntakeWizard
         BulkOwnerInput input, CancellationToken ct = default)
     {
         var intake = await ReviewableAsync(viewer, userId, intakeId, ct);
-        var row = await adpl.BulkIntakePersons
+        var row = await db.BulkIntakePersons
             .SingleOrDefaultAsync(p => p.Id == rowId && p.BulkIntakeId == intakeId && p.Decision == BulkPersonDecision.Chosen, ct)
-            ?? throw new BulkIntakeException(adpz["Person not found."]);
+            ?? throw new BulkIntakeException(L["Person not found."]);
         // A holder from the caption and the file's own account exclude each other.
         if (input.HolderOnCaption is not null && input.HasIban)
-            throw new BulkIntakeException(adpz["Pick one, not both: a holder on the file or the file's own account."]);
+            throw new BulkIntakeException(L["Pick one, not both: a holder on the file or the file's own account."]);
         var file = input.ResumedId is { } resumedId
-            ? await adpl.BulkIntakeItems.SingleOrDefaultAsync(i => i.Id == resumedId && i.BulkIntakeId == intakeId, ct)
-                ?? throw new BulkIntakeException(adpz["File not found."])
+            ? await db.BulkIntakeItems.SingleOrDefaultAsync(i => i.Id == resumedId && i.BulkIntakeId == intakeId, ct)
+                ?? throw new BulkIntakeException(L["File not found."])
             : null;
         if (file is not null && !file.CanAnswer(rowId))
-            throw new BulkIntakeException(adpz["This file cannot be someone's sign-off: the reader's choice stands."]);
+            throw new BulkIntakeException(L["This file cannot be someone's sign-off: the reader's choice stands."]);
         // Income papers of these kinds cannot serve as a person's own bank-account file.
         if (file is not null && file.DocumentType is "lonstrook-jaaropgave" or "pensioenstrook" or "inkomensbijlagen" or "pensioenopgave")
-            throw new BulkIntakeException(adpz["Name the eigenrekeningen file as the companion, and hang up what else you notice."]);
+            throw new BulkIntakeException(L["Name the eigenrekeningen file as the companion, and hang up what else you notice."]);
         var (holder, iban) = input.HolderOnCaption is { } kept
             ? (kept.ResolvedLabel, BulkIntakeRules.Tokens(kept.Page).SingleOrDefault(t => BankReader.ValidIban(t.Grid)))
             : input.ResolvedFile is { } picked ? (picked.HolderLabel, picked.IBAN)
@@ -330,14 +330,14 @@ public partial class BulkIntakeWizard
             holder = BulkEvidence.Parse(file.Evidence).AccountHolder;
         }
         // The row is marked completed whichever branch follows.
-        row.IbanCompletedAt = adpw.GetUtcNow();
+        row.IbanCompletedAt = clock.GetUtcNow();
         // The customer's open task names what is still to confirm.
         if (row.Task is { SubmittedAt: null })
         {
             var elder = row.Id == intake.PersonsPanelPersonId;
             row.Task.Request = elder
-                ? adpz["Confirm your own bank account and what your KvK extract says."]
-                : adpz["Confirm your own bank account and your income."];
+                ? L["Confirm your own bank account and what your KvK extract says."]
+                : L["Confirm your own bank account and your income."];
         }
         // The file moves to the bank pile whatever happens to its row.
         if (file is not null)
@@ -351,7 +351,7 @@ public partial class BulkIntakeWizard
         }
         if (holder is not null || iban is not null)
         {
-            var target = await adpl.BulkIntakePersons
+            var target = await db.BulkIntakePersons
                 .SingleOrDefaultAsync(p => p.Id != rowId && p.BulkIntakeId == intakeId && p.Decision == BulkPersonDecision.Chosen
                     && ((iban != null && p.BankAccount == iban) || (holder != null && BulkIntakeWizard.NameFits(p.Name, holder))), ct);
             // A new person is made only from a holder name; an account alone with no match moves
@@ -364,13 +364,13 @@ public partial class BulkIntakeWizard
                     Name = holder, Sources = file is null ? null : $"{holder} ({file.FileName})",
                     Decision = BulkPersonDecision.Chosen,
                 };
-                adpl.BulkIntakePersons.Add(target);
+                db.BulkIntakePersons.Add(target);
             }
             if (target is not null)
             {
                 // An account already on the target is kept; the new one fills only an empty field.
                 target.BankAccount ??= iban;
-                target.AddedAt ??= adpw.GetUtcNow();
+                target.AddedAt ??= clock.GetUtcNow();
                 // The row hands its account over to the target and leaves the chosen list.
                 row.Decision = BulkPersonDecision.Unchosen;
                 row.AddedIbanCompanion = target.Id;
@@ -390,12 +390,12 @@ public partial class BulkIntakeWizard
         }
         else
             row.NoIbanConfirmed = true;
-        await adpl.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
         return (holder, iban) switch
         {
-            (null, not null) => adpz["The account {0} is added as {1}'s.", iban, row.Name],
-            (not null, _) => adpz["{0} is added to the list; the file's account {1} is his.", holder, iban],
-            _ => adpz["{0}'s account is confirmed. Upload a signed sign-off with the account on it at any time.", row.Name],
+            (null, not null) => L["The account {0} is added as {1}'s.", iban, row.Name],
+            (not null, _) => L["{0} is added to the list; the file's account {1} is his.", holder, iban],
+            _ => L["{0}'s account is confirmed. Upload a signed sign-off with the account on it at any time.", row.Name],
         };
     }
 
@@ -404,14 +404,14 @@ public partial class BulkIntakeWizard
         CancellationToken ct = default)
     {
         await ReviewableAsync(viewer, userId, intakeId, ct);
-        var row = await adpl.BulkIntakePersons.SingleOrDefaultAsync(
+        var row = await db.BulkIntakePersons.SingleOrDefaultAsync(
                 p => p.Id == rowId && p.BulkIntakeId == intakeId && p.Decision == BulkPersonDecision.Chosen, ct)
-            ?? throw new BulkIntakeException(adpz["Person not found."]);
+            ?? throw new BulkIntakeException(L["Person not found."]);
         row.Decision = BulkPersonDecision.NotNeeded;
         // The decision is saved before SetAsideAsync reads the persons again.
-        await adpl.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
         // The count is the files moved on by this drop, taken from SetAsideAsync.
         var moved = await SetAsideAsync(intakeId, ct);
-        return adpz["{0} is not needed. {1} file(s) of people not selected are skipped (Not needed).", row.Name, moved];
+        return L["{0} is not needed. {1} file(s) of people not selected are skipped (Not needed).", row.Name, moved];
     }
 }

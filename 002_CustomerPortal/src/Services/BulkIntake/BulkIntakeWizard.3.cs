@@ -55,25 +55,25 @@ public partial class BulkIntakeWizard
         var doubtful = await DoubtfulIdsAsync(intake, ct);
         // Items still in doubt are subtracted after the query, so the group approval skips them
         // even when they sit in this person's group.
-        var ids = (await adpl.BulkIntakeItems.AsNoTracking()
+        var ids = (await db.BulkIntakeItems.AsNoTracking()
             .Where(i => i.BulkIntakeId == intakeId && i.Bucket == BulkBucket.Important
                 && i.PersonId == personId && (i.Status == BulkItemStatus.Read || i.Status == BulkItemStatus.Failed))
             .Select(i => i.Id).ToListAsync(ct)).Except(doubtful).ToList();
         // Only the staff flag is set here; the bucket and owner already stored on the item are
         // kept as they are.
-        await adpl.BulkIntakeItems.Where(i => ids.Contains(i.Id)).ExecuteUpdateAsync(s =>
+        await db.BulkIntakeItems.Where(i => ids.Contains(i.Id)).ExecuteUpdateAsync(s =>
             s.SetProperty(i => i.BucketByStaff, true), ct);
-        return adpz["{0} document(s) approved.", ids.Count];
+        return L["{0} document(s) approved.", ids.Count];
     }
 
     /// <summary>
     /// Only important items that staff have not decided and that have neither a person nor a
     /// customer are checked, so an assignment already made is never reopened.
     /// </summary>
-    private async Task<HashSet<Guid>> DoubtfulIdsAsync(BulkIntake intake, CancellationToken ct)
+    private async Task<HashSet<Guid>> DoubtfulIdsAsync(CustomerPortal.Data.BulkIntake intake, CancellationToken ct)
     {
         var owners = (await OwnersAsync(intake.Id, ct)).Select(o => (o.PersonId, o.Key, o.Hashes)).ToList();
-        return (await adpl.BulkIntakeItems.AsNoTracking()
+        return (await db.BulkIntakeItems.AsNoTracking()
             .Where(i => i.BulkIntakeId == intake.Id && i.Bucket == BulkBucket.Important && !i.BucketByStaff && i.PersonId == null && i.CustomerId == null)
             .ToListAsync(ct)).Where(i => { OwnerOf(i, owners, out var sure); return !sure; }).Select(i => i.Id).ToHashSet();
     }
@@ -81,9 +81,9 @@ public partial class BulkIntakeWizard
     public async Task<string?> DecideItemAsync(DocumentRequestViewer viewer, Guid userId, Guid intakeId, Guid itemId, BulkBucket to, string owner, CancellationToken ct = default)
     {
         await ReviewableAsync(viewer, userId, intakeId, ct);
-        var item = await adpl.BulkIntakeItems.SingleOrDefaultAsync(i => i.Id == itemId && i.BulkIntakeId == intakeId
+        var item = await db.BulkIntakeItems.SingleOrDefaultAsync(i => i.Id == itemId && i.BulkIntakeId == intakeId
             && (i.Status == BulkItemStatus.Read || i.Status == BulkItemStatus.Failed), ct)
-            ?? throw new BulkIntakeException(adpz["File not found."]);
+            ?? throw new BulkIntakeException(L["File not found."]);
         // An item with an empty hash cannot be kept as important, so it is moved to not needed
         // whatever bucket was asked for.
         if (to == BulkBucket.Important && item.Sha256 == "") to = BulkBucket.NotNeeded;
@@ -96,7 +96,7 @@ public partial class BulkIntakeWizard
             // The person must be one of this intake's confirmed owners, which keeps items from
             // being tied to people outside the intake.
             if (!owners.Any(o => o.PersonId == pid))
-                throw new BulkIntakeException(adpz["Person not found."]);
+                throw new BulkIntakeException(L["Person not found."]);
             person = pid;
         }
         item.Bucket = to;
@@ -105,8 +105,8 @@ public partial class BulkIntakeWizard
         // was first sorted; any other reason becomes "staff".
         item.Reason = item.Reason is "type" or "rule_sender" or "rule_documenttype" or "rule_person" ? item.Reason : "staff";
         item.PersonId = person;
-        await adpl.SaveChangesAsync(ct);
-        return adpz["{0} file(s) moved to {1}.", 1, BulkClassifier.BucketName(to, adpz)];
+        await db.SaveChangesAsync(ct);
+        return L["{0} file(s) moved to {1}.", 1, BulkClassifier.BucketName(to, L)];
     }
 
     /// <summary>
@@ -118,25 +118,25 @@ public partial class BulkIntakeWizard
         var intake = await ReviewableAsync(viewer, userId, intakeId, ct);
         // The two sets can overlap, so an id may appear twice; the update matches each row once,
         // so the count is not inflated.
-        var doubtful = (await adpl.BulkIntakeItems.AsNoTracking()
+        var doubtful = (await db.BulkIntakeItems.AsNoTracking()
             .Where(i => i.BulkIntakeId == intakeId && i.Bucket == BulkBucket.Doubt)
             .Select(i => i.Id).ToListAsync(ct)).Concat(await DoubtfulIdsAsync(intake, ct)).ToList();
         // The status filter leaves items that are neither read nor failed where they are, and the
         // returned count covers only the rows actually moved.
-        var count = await adpl.BulkIntakeItems.Where(i => doubtful.Contains(i.Id)
+        var count = await db.BulkIntakeItems.Where(i => doubtful.Contains(i.Id)
             && (i.Status == BulkItemStatus.Read || i.Status == BulkItemStatus.Failed)).ExecuteUpdateAsync(s =>
             s.SetProperty(i => i.Bucket, BulkBucket.NotNeeded).SetProperty(i => i.BucketByStaff, true), ct);
-        return adpz["{0} file(s) moved to {1}.", count, BulkClassifier.BucketName(BulkBucket.NotNeeded, adpz)];
+        return L["{0} file(s) moved to {1}.", count, BulkClassifier.BucketName(BulkBucket.NotNeeded, L)];
     }
 
     public async Task<string?> DecideSenderAsync(DocumentRequestViewer viewer, Guid userId, string actor, Guid intakeId, string sender, BulkBucket bucket, CancellationToken ct = default)
     {
         await ReviewableAsync(viewer, userId, intakeId, ct);
-        var rule = await adpn.SaveAsync(BulkRuleKind.Sender, sender, bucket, null, actor, ct);
+        var rule = await rules.SaveAsync(BulkRuleKind.Sender, sender, bucket, null, actor, ct);
         // The rule is saved before it is applied, so it also affects later intakes and not only
         // this one.
-        var count = await adpn.ApplyToIntakeAsync(intakeId, rule, ct);
-        return adpz["{0} file(s) moved to {1}.", count, BulkClassifier.BucketName(bucket, adpz)];
+        var count = await rules.ApplyToIntakeAsync(intakeId, rule, ct);
+        return L["{0} file(s) moved to {1}.", count, BulkClassifier.BucketName(bucket, L)];
     }
 
     /// <summary>
@@ -191,7 +191,7 @@ public partial class BulkIntakeWizard
     private async Task SortStatementsAsync(Guid intakeId, List<Owner> owners, CancellationToken ct)
     {
         var hashes = owners.SelectMany(o => o.Hashes).ToHashSet();
-        foreach (var item in await adpl.BulkIntakeItems.Where(i => i.BulkIntakeId == intakeId && i.Bucket == BulkBucket.Doubt
+        foreach (var item in await db.BulkIntakeItems.Where(i => i.BulkIntakeId == intakeId && i.Bucket == BulkBucket.Doubt
             && i.Reason == "employee_owners_unknown").ToListAsync(ct))
         {
             // A statement gets an owner only when its employee hash matches one of the owners'
@@ -201,17 +201,17 @@ public partial class BulkIntakeWizard
             item.Reason = determined ? "type" : "employee_annual_statement";
             if (determined) item.PersonId = owners.First(o => o.Hashes.Contains(item.EmployeeKey!)).PersonId;
         }
-        await adpl.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
     }
 
     private async Task<List<Owner>> OwnersAsync(Guid intakeId, CancellationToken ct)
     {
-        var rows = await adpl.BulkIntakePersons.AsNoTracking()
+        var rows = await db.BulkIntakePersons.AsNoTracking()
             .Where(p => p.BulkIntakeId == intakeId && p.PersonId != null
                 && (p.Decision == BulkPersonDecision.Existing || p.Decision == BulkPersonDecision.New))
             .ToListAsync(ct);
         var ids = rows.Select(r => r.PersonId!.Value).ToList();
-        var people = await adpl.Persons.AsNoTracking().Where(p => ids.Contains(p.Id)).ToDictionaryAsync(p => p.Id, ct);
+        var people = await db.Persons.AsNoTracking().Where(p => ids.Contains(p.Id)).ToDictionaryAsync(p => p.Id, ct);
         // People that could not be loaded are skipped, and each person is kept once even when
         // several rows link to them.
         return rows.Where(r => people.ContainsKey(r.PersonId!.Value)).DistinctBy(r => r.PersonId)

@@ -40,11 +40,11 @@ public partial class BulkIntakeWizard
 
     private async Task<CustomerPortal.Data.BulkIntake> ReviewableAsync(DocumentRequestViewer viewer, Guid userId, Guid id, CancellationToken ct)
     {
-        var intake = await service.FindAsync(viewer, userId, id, ct)
-            ?? throw new BulkIntakeException(T["This intake was not found."]);
+        var intake = await bulk.FindAsync(viewer, userId, id, ct)
+            ?? throw new BulkIntakeException(L["This intake was not found."]);
         // Only intakes in ReadyForReview may change; any other status throws instead of returning.
         if (intake.Status != BulkIntakeStatus.ReadyForReview)
-            throw new BulkIntakeException(T["This intake can't be changed now."]);
+            throw new BulkIntakeException(L["This intake can't be changed now."]);
         return intake;
     }
 

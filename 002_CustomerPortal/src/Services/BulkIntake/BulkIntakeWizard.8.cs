@@ -33,7 +33,7 @@ public partial class BulkIntakeWizard
         if (intake.Status == BulkIntakeStatus.ReadyForReview)
             await AutoAssignAsync(intake, owners, ct);
 
-        var items = await _db.BulkIntakeItems.AsNoTracking()
+        var items = await db.BulkIntakeItems.AsNoTracking()
             .Where(i => i.BulkIntakeId == intake.Id && i.Status != 0)
             .OrderBy(i => i.Sequence)
             .ToListAsync(ct);
