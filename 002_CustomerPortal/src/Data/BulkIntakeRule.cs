@@ -6,7 +6,7 @@ public class BulkIntakeRule
     public string Key { get; set; } = "";
     public BulkRuleKind Kind { get; set; }
     public string Label { get; set; } = "";
-    public BulkBucket Bucket { get; set; }
+    public BulkBucket? Bucket { get; set; }
     public string? Topic { get; set; }
     public string? Note { get; set; }
     public int TimesApplied { get; set; }
