@@ -4,7 +4,7 @@ public class BulkIntakeItem
 {
     public Guid Id { get; set; }
     public string? Evidence { get; set; }
-    public int? SetAsideFrom { get; set; }
+    public BulkBucket? SetAsideFrom { get; set; }
     public string? SetAsideReason { get; set; }
     public Guid BulkIntakeId { get; set; }
     public Guid? CustomerId { get; set; }

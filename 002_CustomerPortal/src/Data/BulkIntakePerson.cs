@@ -4,14 +4,14 @@ public class BulkIntakePerson
 {
     public Guid Id { get; set; }
     public string? PartnerKey { get; set; }
-    public int? PartnerKind { get; set; }
+    public RelationKind? PartnerKind { get; set; }
     public Guid BulkIntakeId { get; set; }
     public string Key { get; set; } = "";
     public string Name { get; set; } = "";
     public string? FirstName { get; set; }
     public string? LastName { get; set; }
     public DateOnly? DateOfBirth { get; set; }
-    public string? Role { get; set; }
+    public CompanyRole? Role { get; set; }
     public decimal? SharePercent { get; set; }
     public string? Source { get; set; }
     public string? Sources { get; set; }

@@ -19,4 +19,10 @@ public enum BulkPersonDecision
 
     /// <summary>The advisor settled this one from the example tab (the Choose button; value = the name the example gave).</summary>
     Chosen = 4,
+
+    /// <summary>Folded into another row that names the same person; outside the advisor's choice.</summary>
+    Merged = 5,
+
+    /// <summary>Set by the reading itself (a holder the reader found on a file); outside the advisor's choice.</summary>
+    Reader = 6,
 }

@@ -442,8 +442,8 @@ public partial class BulkIntakeProcessor
                     Key = key,
                     Name = hint.Name.Length <= 200 ? hint.Name : hint.Name[..200],
                     Decision = rules.Any(r => r.Kind == BulkRuleKind.Person && r.Key == key)
-                        ? BulkPersonDecision.Employee
-                        : BulkPersonDecision.Undetermined
+                        ? BulkPersonDecision.NotNeeded
+                        : BulkPersonDecision.Open
                 };
                 db.BulkIntakePersons.Add(person);
             }

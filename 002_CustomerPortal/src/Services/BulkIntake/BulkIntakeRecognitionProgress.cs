@@ -40,7 +40,7 @@ public class BulkIntakeRecognitionProgress
         var batches = await db.BulkIntakes.AsNoTracking()
             .Where(b => b.CustomerId == customerId
                      && (b.Status == BulkIntakeStatus.Approving
-                         || b.Status == BulkIntakeStatus.InReview))
+                         || b.Status == BulkIntakeStatus.ReadyForReview))
             // Project only the columns the card needs, never the entity.
             .Select(b => new { b.Id, b.Status, b.FinishedAt, b.ApprovedAt, b.CreatedAt })
             .ToListAsync(ct);
@@ -59,8 +59,8 @@ public class BulkIntakeRecognitionProgress
                         // Items without a customer belong to the uploader's
                         // own context.
                         && (i.CustomerId == null || i.CustomerId == customerId)
-                        && (i.Status == BulkItemStatus.Queued
-                            || i.Status == BulkItemStatus.Filing
+                        && (i.Status == BulkItemStatus.Read
+                            || i.Status == BulkItemStatus.Failed
                             || i.Status == BulkItemStatus.Filed
                             || i.Status == BulkItemStatus.FileFailed))
             .Select(i => new { i.Status, i.UploadId })
@@ -134,7 +134,7 @@ public class BulkIntakeRecognitionProgress
 
         // Queued and Filing both count as still being filed. FileFailed items are counted
         // separately in the last argument.
-        var filing = items.Count(i => i.Status is BulkItemStatus.Queued or BulkItemStatus.Filing);
+        var filing = items.Count(i => i.Status is BulkItemStatus.Read or BulkItemStatus.Failed);
         // A filed item without an upload has nothing left to recognise.
         processed += items.Count(i => i.Status == BulkItemStatus.Filed && i.UploadId is null);
 

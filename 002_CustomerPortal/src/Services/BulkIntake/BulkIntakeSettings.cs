@@ -121,5 +121,5 @@ public class BulkIntakeSettings
         : type == "shareholder-register" || type == "ubo-extract"
             || type == "articles"
             ? BucketFor("kvk-extract")
-        : BulkBucket.Other;
+        : BulkBucket.Doubt;
 }

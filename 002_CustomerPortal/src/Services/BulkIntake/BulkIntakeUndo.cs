@@ -226,9 +226,9 @@ public class BulkIntakeUndo(
         // Per person: is there an audit line with this ZIP that created them?
         var items = await db.BulkIntakePersons.AsNoTracking()
             .Where(p => p.BulkIntakeId == intake.Id && p.PersonId != null
-                && (p.Decision == BulkPersonDecision.New || p.Decision == BulkPersonDecision.SamePerson))
+                && (p.Decision == BulkPersonDecision.New || p.Decision == BulkPersonDecision.Existing))
             .ToListAsync(ct);
-        // This list also includes SamePerson matches. These are people the ZIP only linked to,
+        // This list also includes Existing matches. These are people the ZIP only linked to,
         // used to find roles and relations, but never removed as persons themselves.
         var people = items.Select(r => r.PersonId!.Value).Distinct().ToList();
         var known = await db.Persons.AsNoTracking().Where(p => people.Contains(p.Id))

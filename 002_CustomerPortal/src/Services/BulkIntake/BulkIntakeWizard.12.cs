@@ -11,7 +11,7 @@ public partial class BulkIntakeWizard
     // not chosen.
     public async Task<int> ReconcileNotNeededAsync(Guid intakeId, CancellationToken ct)
     {
-        var intake = await _db.BulkIntakes.AsNoTracking().SingleAsync(b => b.Id == intakeId, ct);
+        var intake = await db.BulkIntakes.AsNoTracking().SingleAsync(b => b.Id == intakeId, ct);
         var (items, people, pathRoot, nameRoot) = await PeopleContextAsync(intake, ct, true);
         var (personByKey, peopleByKey) = PersonIndex(people, items);
         HashSet<Guid> notNeeded = people.Where(r => r.Decision == BulkPersonDecision.NotNeeded)
@@ -49,7 +49,7 @@ public partial class BulkIntakeWizard
         }
 
         // One save covers every item changed in the loop.
-        await _db.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
         return items.Count(i => i.Reason == NotChosenReason);
     }
 }

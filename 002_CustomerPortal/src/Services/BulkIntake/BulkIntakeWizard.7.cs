@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using CustomerPortal.Data;
+using CustomerPortal.Services.DocumentRequests;
 using CustomerPortal.Services.Persons;
 using CustomerPortal.Services.Woz;
 using Microsoft.EntityFrameworkCore;
@@ -23,18 +24,18 @@ public partial class BulkIntakeWizard
     /// daarna de gekozen rollen, het aandeel en de partnerrelatie vast.
     /// Terug: een melding voor de gebruiker, aangevuld met de meldingen uit rollen en relaties.
     /// </summary>
-    public async Task<string> LinkCreateAsync(UserViewer viewer, string? userId, Guid rowId,
-                                              Guid intakeId, LinkCreateInput input, CancellationToken ct)
+    public async Task<string> ConfirmOwnerAsync(DocumentRequestViewer viewer, Guid userId, Guid intakeId, Guid rowId,
+                                              BulkOwnerInput input, CancellationToken ct = default)
     {
         var intake = await ReviewableAsync(viewer, userId, intakeId, ct);
         if (intake.CustomerId is not { } customerId)
-            throw new BulkIntakeException(_l["Choose the company first (step 1)."]);
+            throw new BulkIntakeException(L["Choose the company first (step 1)."]);
 
         var tracked = await db.BulkIntakePersons.SingleOrDefaultAsync(p => p.Id == rowId && p.BulkIntakeId == intakeId, ct)
-            ?? throw new BulkIntakeException(_l["Person not found."]);
+            ?? throw new BulkIntakeException(L["Person not found."]);
         // A null share passes this check. Only values outside 0..100 are rejected.
         if (input.Share is < 0 or > 100)
-            throw new BulkIntakeException(_l["A share is between 0 and 100 %."]);
+            throw new BulkIntakeException(L["A share is between 0 and 100 %."]);
         var customer = await db.Customers.AsNoTracking().SingleAsync(c => c.Id == customerId, ct);
         // If normalization returns null, the trimmed raw input is kept. An unrecognised postcode
         // is still stored rather than dropped.
@@ -47,7 +48,7 @@ public partial class BulkIntakeWizard
             // Reads an untracked copy for the return value and rereads a tracked one for edits, so
             // this first query alone raises "Person not found."
             person = await db.Persons.AsNoTracking().SingleOrDefaultAsync(p => p.Id == pid, ct)
-                     ?? throw new BulkIntakeException(_l["Person not found."]);
+                     ?? throw new BulkIntakeException(L["Person not found."]);
             // Only this tracked instance is changed and saved. The copy from the line above keeps
             // the values as they were before any fill-in.
             var trackedPerson = await db.Persons.SingleAsync(p => p.Id == pid, ct);
@@ -58,7 +59,7 @@ public partial class BulkIntakeWizard
                 trackedPerson.DateOfBirth = input.DateOfBirth;
                 changed = true;
                 await BulkIntakeChanges.RecordAsync(db, intakeId, "person_details", pid,
-                    trackedPerson.DisplayName, timeProvider, "DateOfBirth", null,
+                    trackedPerson.DisplayName, clock, "DateOfBirth", null,
                     input.DateOfBirth.Value.ToString("yyyy-MM-dd"), ct);
             }
 
@@ -74,14 +75,14 @@ public partial class BulkIntakeWizard
                 trackedPerson.City = Blank(input.City);
                 changed = true;
                 await BulkIntakeChanges.RecordAsync(db, intakeId, "person_details", pid,
-                    trackedPerson.DisplayName, timeProvider, "Address",
+                    trackedPerson.DisplayName, clock, "Address",
                     null,
                     string.Join("|", trackedPerson.Street, trackedPerson.HouseNumber, trackedPerson.Postcode, trackedPerson.City), ct);
             }
 
             if (changed)
             {
-                trackedPerson.UpdatedAt = timeProvider.GetUtcNow();
+                trackedPerson.UpdatedAt = clock.GetUtcNow();
                 audit.Add("person.updated", null, nameof(Person), trackedPerson.Id.ToString(),
                     new { trackedPerson.DisplayName, Source = "ZIP intake wizard" }, null, null);
                 await db.SaveChangesAsync(ct);
@@ -99,7 +100,7 @@ public partial class BulkIntakeWizard
                 AccountManagerId: customer.AccountManagerId), ct);
             modified = true;
             await BulkIntakeChanges.RecordAsync(db, intakeId, "person", person.Id, person.DisplayName,
-                timeProvider, null, null, null, ct);
+                clock, null, null, null, ct);
         }
 
         // Role and relation ids are taken before anything is added. RecordNewLinksAsync then logs
@@ -130,7 +131,7 @@ public partial class BulkIntakeWizard
         var tracked2 = await db.BulkIntakePersons.SingleAsync(p => p.Id == rowId, ct);
         // Only a newly created person counts as Created. Linking an existing one stays WouldLink
         // even when a birth date or address was filled in.
-        tracked2.Decision = modified ? BulkPersonDecision.Created : BulkPersonDecision.WouldLink;
+        tracked2.Decision = modified ? BulkPersonDecision.New : BulkPersonDecision.Existing;
         tracked2.PersonId = person.Id;
         tracked2.DateOfBirth ??= input.DateOfBirth;
         // Requires RolesOf to return at least one role.
@@ -205,8 +206,8 @@ public partial class BulkIntakeWizard
             }
         }
 
-        await BulkIntakeChanges.RecordNewLinksAsync(db, intakeId, [person.Id], beforeRoles, beforeRels, timeProvider, ct);
-        var note = modified ? _l["{0} is added.", person.DisplayName].Value : _l["{0} is linked.", person.DisplayName].Value;
+        await BulkIntakeChanges.RecordNewLinksAsync(db, intakeId, [person.Id], beforeRoles, beforeRels, clock, ct);
+        var note = modified ? L["{0} is added.", person.DisplayName].Value : L["{0} is linked.", person.DisplayName].Value;
         return notes.Count == 0 ? note
             : note + " " + string.Join(" ", notes);
     }

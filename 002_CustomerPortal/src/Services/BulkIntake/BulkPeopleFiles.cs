@@ -30,7 +30,7 @@ public sealed record BulkPersonChip(
     bool Ticked)
 {
     /// <summary>Ticked or skipped.</summary>
-    public bool Done => Row.Decision is BulkPersonDecision.Tick or BulkPersonDecision.Skip;
+    public bool Done => Row.Decision is BulkPersonDecision.Chosen or BulkPersonDecision.NotNeeded;
 }
 
 /// <summary>

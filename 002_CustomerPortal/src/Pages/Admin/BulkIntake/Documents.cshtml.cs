@@ -46,7 +46,7 @@ public class DocumentsModel(AppDbContext db, DocumentRequestService requests, Bu
         if (Intake == null) return NotFound();
 
         // An intake in another state or another mode belongs to the wizard.
-        if (Intake.Status is not (BulkIntakeStatus.OpenForUpload or BulkIntakeStatus.ReadyForReview))
+        if (Intake.Status is not (BulkIntakeStatus.Uploading or BulkIntakeStatus.ReadyForReview))
             return RedirectToPage("Wizard", new { id = Id });
         // The mode is checked only after the status, so an intake in any other state goes to the
         // wizard whatever its mode.

@@ -52,7 +52,7 @@ public class ReviewModel : PageModel
     /// The statuses in which an intake is worked through the wizard instead of this review.
     /// </summary>
     public static bool OpensInWizard(BulkIntakeStatus status)
-        => status is BulkIntakeStatus.Claimed or BulkIntakeStatus.Approved or BulkIntakeStatus.Filed;
+        => status is BulkIntakeStatus.ReadyForReview or BulkIntakeStatus.Approving or BulkIntakeStatus.Done;
 
     [BindProperty(SupportsGet = true)]
     public Guid Id { get; set; }
