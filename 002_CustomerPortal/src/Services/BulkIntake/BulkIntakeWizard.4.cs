@@ -33,6 +33,64 @@ public partial class BulkIntakeWizard
     }
 
     /// <summary>
+    /// The people of the intake as chips: how many files name each, the likely existing record, and
+    /// whether the person is ticked. Rows folded into another are left out.
+    /// </summary>
+    private async Task<List<BulkPersonChip>> LoadPersonsAsync(CustomerPortal.Data.BulkIntake intake, bool track, CancellationToken ct)
+    {
+        var query = db.BulkIntakePersons.Where(p => p.BulkIntakeId == intake.Id && p.Decision != BulkPersonDecision.Merged);
+        var rows = await (track ? query : query.AsNoTracking()).ToListAsync(ct);
+        var candidates = await CandidatesAsync(rows, ct);
+        var here = await LinkedHereAsync(intake, ct);
+        var keys = (await db.BulkIntakeItems.AsNoTracking()
+                .Where(i => i.BulkIntakeId == intake.Id && (i.Subject != null || i.PartnerHint != null))
+                .Select(i => new { i.Subject, i.PartnerHint }).ToListAsync(ct))
+            .Select(n => NamesOf(n.Subject, n.PartnerHint).Select(BulkIntakeRules.NameKey).ToHashSet()).ToList();
+        return rows.Select(r =>
+            {
+                var matches = Matches(r, candidates, here);
+                return new BulkPersonChip(r, Math.Max(keys.Count(k => k.Contains(r.Key)), SourcesOf(r.Sources).Count()),
+                    matches.FirstOrDefault(m => m.Certain) ?? matches.FirstOrDefault(m => m.LinkedHere),
+                    r.Decision == BulkPersonDecision.Chosen);
+            })
+            .OrderByDescending(c => c.Ticked).ThenByDescending(c => c.Files).ThenBy(c => c.Row.Name).ToList();
+    }
+
+    /// <summary>
+    /// One card per chosen person: the likely existing records, the role the legal form suggests,
+    /// what the files say, and the other chosen persons as partner choices.
+    /// </summary>
+    public async Task<List<BulkOwnerCard>> OwnerCardsAsync(CustomerPortal.Data.BulkIntake intake, CancellationToken ct = default)
+    {
+        var chosen = await db.BulkIntakePersons.AsNoTracking()
+            .Where(p => p.BulkIntakeId == intake.Id && p.Decision == BulkPersonDecision.Chosen)
+            .OrderBy(p => p.Name).ToListAsync(ct);
+        if (chosen.Count == 0) return [];
+        var candidates = await CandidatesAsync(chosen, ct);
+        var here = await LinkedHereAsync(intake, ct);
+        var form = intake.CustomerId is { } cid
+            ? await db.CompanyProfiles.AsNoTracking().Where(p => p.CustomerId == cid).Select(p => p.LegalForm).SingleOrDefaultAsync(ct)
+            : LegalForm.Unknown;
+        var kinds = await db.BulkIntakeItems.AsNoTracking()
+            .Where(i => i.BulkIntakeId == intake.Id && i.DocumentType != null)
+            .Select(i => new BulkFileKind(i.FileName, i.DocumentType!, i.Year)).ToListAsync(ct);
+        return chosen.Select(row =>
+        {
+            var matches = Matches(row, candidates, here);
+            var best = matches.FirstOrDefault(m => m.Certain) ?? (matches.Count == 1 && row.DateOfBirth is null ? matches[0] : null);
+            var person = best is null ? null : candidates.FirstOrDefault(p => p.Id == best.PersonId);
+            var partner = row.PartnerKey is { } key ? chosen.FirstOrDefault(r => r.Key == key && r.Id != row.Id) : null;
+            var birth = row.DateOfBirth is not null ? BirthSource(row.Sources, kinds, L)
+                : person?.DateOfBirth is not null ? L["known in the portal ({0})", person.DisplayName].Value : null;
+            return new BulkOwnerCard(row, matches, best, DefaultRole(row.Role, form), row.SharePercent,
+                row.DateOfBirth ?? person?.DateOfBirth,
+                new BulkAddress(person?.Postcode ?? "", person?.HouseNumber ?? "", person?.Street, person?.City),
+                partner is null ? null : "row:" + partner.Id, row.PartnerKind ?? RelationKind.Spouse,
+                chosen.Where(r => r.Id != row.Id).Select(r => (r.Name, "row:" + r.Id)).ToList(), birth);
+        }).ToList();
+    }
+
+    /// <summary>
     /// Whitespace-only input becomes null; anything else comes back trimmed.
     /// </summary>
     private static string? Blank(string? value)

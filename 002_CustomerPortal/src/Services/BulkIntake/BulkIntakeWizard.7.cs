@@ -92,12 +92,12 @@ public partial class BulkIntakeWizard
         {
             var (first, prefix, last, letters) = KvkExtractParser.SplitName(tracked.Name);
             person = await persons.CreateAsync(new PersonInput(
-                FirstName: first, Prefixes: prefix, LastName: last, Initials: letters,
-                DateOfBirth: input.DateOfBirth,
-                Gender: Gender.Unknown, Email: null, Phone: null, MobilePhone: null,
+                FirstName: first, NamePrefix: prefix, LastName: last, Initials: letters,
+                DateOfBirth: input.DateOfBirth, PlaceOfBirth: null, Nationality: null,
+                Gender: Gender.Unknown, Email: null, Phone: null,
                 Street: Blank(input.Street), HouseNumber: Blank(input.HouseNumber),
                 Postcode: normPostcode, City: Blank(input.City), Country: null,
-                AccountManagerId: customer.AccountManagerId), ct);
+                AccountManagerId: customer.AccountManagerId, DateOfDeath: null, Notes: null), ct);
             modified = true;
             await BulkIntakeChanges.RecordAsync(db, intakeId, "person", person.Id, person.DisplayName,
                 clock, null, null, null, ct);
@@ -118,7 +118,7 @@ public partial class BulkIntakeWizard
             if (exists)
                 continue;
             // A share only applies to director or shareholder roles. Other roles get null.
-            decimal? share = r is CompanyRole.DirectorShareholder or CompanyRole.Director or CompanyRole.Shareholder
+            decimal? share = r is CompanyRole.Director or CompanyRole.Shareholder
                 ? input.Share : null;
             var (notice, error) = await persons.AddRoleWithNoticeAsync(
                 new RoleInput(person.Id, customerId, r, share, false, null, null, null), ct);
@@ -195,8 +195,8 @@ public partial class BulkIntakeWizard
                 || (r.PersonId == link.PartnerPersonId && r.RelatedPersonId == person.Id), ct);
             if (!exists)
             {
-                // Any kind other than spouse, cohabitant or LAT relation is stored as Spouse.
-                var partnerRelationKind = link.PartnerKind is RelationKind.Spouse or RelationKind.Cohabitant or RelationKind.LatAffair
+                // Any kind other than spouse, registered partner or partner is stored as Spouse.
+                var partnerRelationKind = link.PartnerKind is RelationKind.Spouse or RelationKind.RegisteredPartner or RelationKind.Partner
                     ? link.PartnerKind : RelationKind.Spouse;
                 var error = await families.AddRelationAsync(
                     new RelationInput(person.Id, partnerRelationKind, link.PartnerPersonId, null, null, null,
