@@ -130,6 +130,18 @@ public partial class BulkIntakeQuestions(
         return L["Saved. UBO: {0}. Ground: {1}.", list, grounds];
     }
 
+    /// <summary>The questions of an intake: the current owners of its company with their shares, and its people.</summary>
+    public async Task<BulkQuestions> LoadAsync(Data.BulkIntake intake, CancellationToken ct = default)
+    {
+        if (intake.CustomerId is not { } cid) return BulkQuestions.None;
+        var owners = await db.PersonCompanyRoles.AsNoTracking()
+            .Where(r => r.CustomerId == cid && ShareRoles.Contains(r.Role) && r.EndDate == null)
+            .Join(db.Persons, r => r.PersonId, p => p.Id, (r, p) => new { r.Id, r.PersonId, p.DisplayName, r.SharePercent })
+            .OrderBy(o => o.DisplayName).ToListAsync(ct);
+        return new BulkQuestions(owners.Select(o => (o.Id, o.PersonId, o.DisplayName, o.SharePercent)).ToList(),
+            await PeopleAsync(intake.Id, ct), DoneCodes(intake.QuestionsDone));
+    }
+
     /// <summary>A typed share as a decimal: a comma counts as the decimal point and
     /// a % sign is ignored ("33.33").</summary>
     public static decimal? ParsePercent(string? text)
@@ -299,7 +311,7 @@ public partial class BulkIntakeQuestions(
     {
         var ids = await db.BulkIntakePersons.AsNoTracking()
             .Where(p => p.BulkIntakeId == intakeId && p.PersonId != null &&
-                (p.Decision == BulkCandidateDecision.Accepted || p.Decision == BulkCandidateDecision.Rejected))
+                (p.Decision == BulkPersonDecision.Existing || p.Decision == BulkPersonDecision.New))
             .Select(p => p.PersonId!.Value).Distinct().ToListAsync(ct);
         var rows = await db.Persons.AsNoTracking().Where(p => ids.Contains(p.Id))
             .OrderBy(p => p.DisplayName).Select(p => new { p.Id, p.DisplayName })

@@ -15,7 +15,7 @@ public partial class BulkIntakeWizard
 		// is above zero and at most 20, so a zero score is never flagged.
 		var files = await db.BulkIntakeItems
 			.AsNoTracking()
-			.Where(i => i.BulkIntakeId == intakeId && i.Status != BulkIntakeItemStatus.Failed)
+			.Where(i => i.BulkIntakeId == intakeId && i.Status != BulkItemStatus.Failed)
 			.Select(i => new BulkEvidenceFile(
 				i.Id,
 				i.FileName,
@@ -28,8 +28,8 @@ public partial class BulkIntakeWizard
 				i.Confidence > 0 && i.Confidence <= 20))
 			.ToListAsync(ct);
 		// Only persons not skipped count toward the proposal.
-		var people = await db.BulkIntakePersons.CountAsync(p => p.BulkIntakeId == intakeId && p.Decision != BulkIntakePersonDecision.Skipped, ct);
-		var proposal = BulkProposal.Build(files, clock, people);
+		var people = await db.BulkIntakePersons.CountAsync(p => p.BulkIntakeId == intakeId && p.Decision != BulkPersonDecision.NotNeeded, ct);
+		var proposal = BulkProposal.Build(files, L, people);
 		// Read after Build so an operator's address choice overrides whatever address the evidence
 		// files proposed; a missing intake row or unparseable address leaves the built proposal
 		// unchanged.
@@ -42,7 +42,7 @@ public partial class BulkIntakeWizard
 		{
 			var picked = BulkAddress.Unpack(choice.ChosenAddress);
 			if (picked is not null)
-				proposal = BulkProposal.WithChoice(proposal, picked, choice.ChosenAddressBy, clock);
+				proposal = BulkProposal.WithChoice(proposal, picked, choice.ChosenAddressBy ?? "", L);
 		}
 		var kvk = proposal.KvkNumber;
 		if (kvk is not null)

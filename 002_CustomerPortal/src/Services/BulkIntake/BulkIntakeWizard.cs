@@ -103,7 +103,7 @@ public partial class BulkIntakeWizard(
             // Only a certain match is attached; an uncertain candidate leaves the match null. The
             // role label falls back from the entry heading to the function, then to "KvK".
             people.Add(new(name, e.Entry?.Heading ?? e.Function ?? "KvK",
-                born, Matches(person, people_).FirstOrDefault(m => m.Certain)));
+                born, Matches(person, people_, []).FirstOrDefault(m => m.Certain)));
         }
         return people;
     }
@@ -168,7 +168,7 @@ public partial class BulkIntakeWizard(
             Postcode = WozAddresses.NormalizePostcode(input.Postcode) ?? Blank(input.Postcode), City = Blank(input.City),
             UpdatedAt = now,
         });
-        await creation.CreateAsync(customer, new() { ["Name"] = customer.DisplayName, ["KvK number"] = kvk,
+        await creation.CreateAsync(customer, new Dictionary<string, string?> { ["Name"] = customer.DisplayName, ["KvK number"] = kvk,
             ["Legal form"] = input.LegalForm.ToString(), ["Advisor"] = manager.DisplayName, ["Source"] = "ZIP intake wizard",
         }, ct);
         // CreateAsync may already have made a main location; if so it is updated in place,
@@ -204,6 +204,48 @@ public partial class BulkIntakeWizard(
         await db.SaveChangesAsync(ct);
         await bulk.SetCompanyAsync(viewer, userId, intakeId, customer.Id, ct);
         return customer.Id;
+    }
+
+    /// <summary>
+    /// Which steps are done: the company chosen, nobody left undecided, every chosen owner linked,
+    /// no file in doubt or waiting for approval, and the questions answered.
+    /// </summary>
+    public async Task<BulkWizardProgress> ProgressAsync(CustomerPortal.Data.BulkIntake intake, CancellationToken ct = default)
+    {
+        var decisions = await db.BulkIntakePersons.AsNoTracking().Where(p => p.BulkIntakeId == intake.Id)
+            .Select(p => p.Decision).ToListAsync(ct);
+        var items = await db.BulkIntakeItems.AsNoTracking()
+            .Where(i => i.BulkIntakeId == intake.Id && !i.BucketByStaff
+                && (i.Status == BulkItemStatus.Read || i.Status == BulkItemStatus.Failed))
+            .Select(i => i.Bucket).ToListAsync(ct);
+        var finished = intake.Status is BulkIntakeStatus.Approving or BulkIntakeStatus.Done;
+        var open = intake.CustomerId is null ? 0 : (await questions.LoadAsync(intake, ct)).Open;
+        return new BulkWizardProgress(intake.CustomerId is not null,
+            decisions.Count(d => d == BulkPersonDecision.Open), decisions.Count(d => d == BulkPersonDecision.Chosen),
+            items.Count(b => b == BulkBucket.Doubt), items.Count(b => b == BulkBucket.Important), finished, open);
+    }
+
+    /// <summary>
+    /// The address staff chose for the company (7.5.14): kept on the intake for the proposal, and
+    /// with a company linked made its main location.
+    /// </summary>
+    public async Task<string> ChooseAddressAsync(DocumentRequestViewer viewer, Guid userId, string? actor, Guid intakeId,
+        BulkAddress chosen, CancellationToken ct = default)
+    {
+        var intake = await ReviewableAsync(viewer, userId, intakeId, ct);
+        var proposal = await ProposalAsync(intakeId, ct);
+        var row = await db.BulkIntakes.SingleAsync(b => b.Id == intakeId, ct);
+        row.ChosenAddress = chosen.Packed;
+        row.ChosenAddressBy = actor;
+        row.UpdatedAt = clock.GetUtcNow();
+        audit.Add(AddressChosenEvent, intake.CustomerId, "BulkIntake", intakeId.ToString(),
+            new { chosen.Postcode, chosen.HouseNumber, Proposed = proposal.Address?.Key }, actorName: actor);
+        await db.SaveChangesAsync(ct);
+        if (intake.CustomerId is { } customerId)
+            await ApplyAddressAsync(customerId, chosen,
+                proposal.Locations.Where(l => l.FromExtract).Select(l => l.Address.LocationKey).ToHashSet(), actor ?? "", ct);
+        return L["The address is now {0}.", string.Join(" ", new[] { chosen.Street, chosen.HouseNumber, chosen.Postcode, chosen.City }
+            .Where(s => !string.IsNullOrWhiteSpace(s)))];
     }
 
     private async Task ApplyAddressAsync(Guid customerId, BulkAddress chosen, IReadOnlySet<string> kvkPlaces,

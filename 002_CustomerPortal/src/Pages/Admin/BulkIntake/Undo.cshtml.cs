@@ -30,7 +30,7 @@ public class UndoModel : PageModel
     [BindProperty(SupportsGet = true)]
     public bool Unlink { get; set; }
 
-    public BulkIntake Intake { get; private set; } = null!;
+    public CustomerPortal.Data.BulkIntake Intake { get; private set; } = null!;
     /// <summary>
     /// Starts empty so the page renders even when no preview is loaded.
     /// </summary>

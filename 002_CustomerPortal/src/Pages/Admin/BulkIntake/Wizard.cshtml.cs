@@ -39,12 +39,12 @@ public class WizardModel : PageModel
     private readonly BulkIntakeService _bulk;
     private readonly BulkIntakeWizard _wizard;
     private readonly BulkIntakeQuestions _questions;
-    private readonly IStringLocalizer<Shared.SharedResource> _localizer;
+    private readonly IStringLocalizer<SharedResource> _localizer;
     private readonly IAddressLookup _addressLookup;
 
     public WizardModel(AppDbContext db, DocumentRequestService requests,
         BulkIntakeService bulk, BulkIntakeWizard wizard,
-        BulkIntakeQuestions questions, IStringLocalizer<Shared.SharedResource> L,
+        BulkIntakeQuestions questions, IStringLocalizer<SharedResource> L,
         IAddressLookup addressLookup)
     {
         _db = db; _requests = requests; _bulk = bulk; _wizard = wizard; _questions = questions; _localizer = L;
