@@ -204,6 +204,46 @@ public partial class BulkIntakeWizard
         await db.SaveChangesAsync(ct);
     }
 
+    /// <summary>
+    /// Gives each important file whose owner is certain to that owner, then sorts the statements
+    /// that waited for the owners to be known.
+    /// </summary>
+    private async Task AutoAssignAsync(CustomerPortal.Data.BulkIntake intake, List<Owner> owners, CancellationToken ct)
+    {
+        var keyed = owners.Select(o => (o.PersonId, o.Key ?? "", o.Hashes)).ToList();
+        foreach (var item in await db.BulkIntakeItems.Where(i => i.BulkIntakeId == intake.Id && i.Bucket == BulkBucket.Important
+            && !i.BucketByStaff && i.PersonId == null && i.CustomerId == null).ToListAsync(ct))
+            if (OwnerOf(item, keyed, out _) is { } person)
+                item.PersonId = person;
+        await db.SaveChangesAsync(ct);
+        if (owners.Count > 0)
+            await SortStatementsAsync(intake.Id, owners, ct);
+    }
+
+    /// <summary>A file still to decide: in doubt, or important with more than one possible owner.</summary>
+    private static bool IsUnassigned(BulkIntakeItem item, IReadOnlyList<(Guid PersonId, string? Key, IReadOnlySet<string> Hashes)> owners)
+    {
+        if (item.Bucket == BulkBucket.Doubt) return true;
+        if (item.Bucket != BulkBucket.Important || item.BucketByStaff || item.PersonId is not null || item.CustomerId is not null) return false;
+        OwnerOf(item, owners.Select(o => (o.PersonId, o.Key ?? "", o.Hashes)).ToList(), out var sure);
+        return !sure;
+    }
+
+    /// <summary>An important file whose owner (a person, or the company) is settled.</summary>
+    private static bool IsAssigned(BulkIntakeItem item, IReadOnlyList<(Guid PersonId, string? Key, IReadOnlySet<string> Hashes)> owners) =>
+        item.Bucket == BulkBucket.Important && !IsUnassigned(item, owners);
+
+    /// <summary>The person an important file goes to; null for the company's own papers.</summary>
+    private static Guid? OwnerOf(BulkIntakeItem item, IReadOnlyList<(Guid PersonId, string? Key, IReadOnlySet<string> Hashes)> owners) =>
+        item.PersonId ?? OwnerOf(item, owners.Select(o => (o.PersonId, o.Key ?? "", o.Hashes)).ToList(), out _);
+
+    /// <summary>One owner's files: counts per kind, and whether staff approved them all.</summary>
+    private BulkOwnerGroup ToOwnerGroup(IGrouping<Guid?, BulkIntakeItem> files, IReadOnlyDictionary<Guid, string> names) =>
+        new(files.Key, files.Key is { } id && names.TryGetValue(id, out var name) ? name : L["The company"].Value,
+            files.GroupBy(f => f.DocumentType ?? "other").Select(k => new BulkKindCount(k.Key, k.Count()))
+                .OrderByDescending(k => k.Count).ToList(),
+            files.Count(), files.All(f => f.BucketByStaff));
+
     private async Task<List<Owner>> OwnersAsync(Guid intakeId, CancellationToken ct)
     {
         var rows = await db.BulkIntakePersons.AsNoTracking()

@@ -23,7 +23,7 @@ public sealed record BulkDocumentsView(
 
 public partial class BulkIntakeWizard
 {
-    public async Task<BulkDocumentsView> DocumentsAsync(CustomerPortal.Data.BulkIntake intake, int page, CancellationToken ct)
+    public async Task<BulkDocumentsView> DocumentsAsync(CustomerPortal.Data.BulkIntake intake, int page, CancellationToken ct = default)
     {
         const int pageSize = 50;
 
