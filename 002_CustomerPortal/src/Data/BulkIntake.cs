@@ -6,9 +6,10 @@ public class BulkIntake
     public string? ChosenAddress { get; set; }
     public string? ChosenAddressBy { get; set; }
     public string? QuestionsDone { get; set; }
+    public int? WizardStep { get; set; }
     public Guid? BannerHiddenForUserId { get; set; }
     public BulkIntakeStatus? BannerHiddenStatus { get; set; }
-    public BulkIntakeMode Mode { get; set; }
+    public BulkIntakeMode? Mode { get; set; }
     public bool TracksChanges { get; set; }
     public DateTimeOffset? UndoneAt { get; set; }
     public string? UndoneByName { get; set; }

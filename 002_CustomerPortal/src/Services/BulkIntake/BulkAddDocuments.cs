@@ -492,6 +492,25 @@ public partial class BulkAddDocuments
         await _db.SaveChangesAsync(ct);
     }
 
+    /// <summary>
+    /// The persons a file of this company may belong to: those with a role at the company, and
+    /// the persons related to them, each with the keys and hashes of the ways their name is written.
+    /// </summary>
+    private async Task<List<Known>> KnownAsync(Customer company, CancellationToken ct)
+    {
+        var inCompany = await _db.PersonCompanyRoles.AsNoTracking().Where(r => r.CustomerId == company.Id)
+            .Select(r => r.PersonId).Distinct().ToListAsync(ct);
+        var related = await _db.PersonRelations.AsNoTracking()
+            .Where(r => inCompany.Contains(r.PersonId) || inCompany.Contains(r.RelatedPersonId))
+            .Select(r => inCompany.Contains(r.PersonId) ? r.RelatedPersonId : r.PersonId).ToListAsync(ct);
+        var ids = inCompany.Concat(related).ToHashSet();
+        var people = await _db.Persons.AsNoTracking().Where(p => ids.Contains(p.Id)).ToListAsync(ct);
+        return people.Select(p => new Known(p.Id, p.DisplayName,
+            BulkIntakeWizard.NameVariants(p).Select(BulkIntakeRules.NameKey).Where(k => k.Length > 0).ToHashSet(),
+            BulkIntakeWizard.NameVariants(p).Select(BulkClassifier.NameHash).ToHashSet(),
+            inCompany.Contains(p.Id))).ToList();
+    }
+
     private sealed record Known(Guid Id, string Name, IReadOnlySet<string> Keys, IReadOnlySet<string> Hashes,
         bool InCompany);
 }

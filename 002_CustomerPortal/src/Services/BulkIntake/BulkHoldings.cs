@@ -57,7 +57,7 @@ public class BulkHoldings(
             var read = await bulk.ReadItemAsync(viewer, userId, id, ct);
             // Items the viewer can't read are skipped rather than failing the whole list.
             if (read is not { } r) continue;
-            var text = await extractor.ExtractAsync(r.Item.FileName, r.Bytes, ct);
+            var text = await extractor.ExtractAsync(r.Item.FileName, r.Content, ct);
             var extract = KvkExtractParser.Parse(text.Text);
             var kvk = DutchNumbers.NormalizeKvk(extract.KvkNumber);
             // The first extract per KvK number wins; later extracts of the same company and
@@ -83,7 +83,7 @@ public class BulkHoldings(
                 // found twice in one extract is kept once.
                 if (holder is not null && holder != extract.KvkNumber && names.ContainsKey(holder)
                     && shares.All(l => l.Holder != holder || l.Owned != extract.KvkNumber))
-                    shares.Add((holder, extract.KvkNumber, KvkExtractImport.RoleFor(e.Role).Share));
+                    shares.Add((holder, extract.KvkNumber, KvkExtractImport.RoleFor(e.Role).CapitalOwnership));
             }
 
         var kvks = names.Keys.ToList();

@@ -68,7 +68,7 @@ public static class BulkIntakeEndpoints
 
             // Counts by bucket in one round trip.
             var counts = await db.BulkIntakeItems.AsNoTracking()
-                .Where(i => i.BulkIntakeId == id && i.Status != FetchStatus.Deleted)
+                .Where(i => i.BulkIntakeId == id && i.Status != BulkItemStatus.Deleted)
                 .GroupBy(i => i.Bucket)
                 .Select(i => new { i.Key, Count = i.Count() })
                 .ToDictionaryAsync(g => g.Key, g => g.Count, http.RequestAborted);

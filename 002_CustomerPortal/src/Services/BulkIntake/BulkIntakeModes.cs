@@ -17,7 +17,7 @@ public static class BulkIntakeModes
         // customer set can still decide.
         if (intake.CustomerId is not { } cid) return BulkIntakeMode.Wizard;
         var mode = await IsExistingCompanyAsync(db, intake, cid, ct)
-            ? BulkIntakeMode.Roster
+            ? BulkIntakeMode.AddDocuments
             : BulkIntakeMode.Wizard;
         // Set in memory too so callers holding this instance see the mode without reloading.
         intake.Mode = mode;
@@ -36,7 +36,7 @@ public static class BulkIntakeModes
     public static async Task<bool> IsExistingCompanyAsync(AppDbContext db, CustomerPortal.Data.BulkIntake intake,
         Guid customerId, CancellationToken ct = default)
     {
-        var createdAt = await db.Customers.AsNoTracking().Where(c => c.Id == customerId).Select(c => c.CreatedAt).SingleOrDefaultAsync(ct);
+        var createdAt = await db.Customers.AsNoTracking().Where(c => c.Id == customerId).Select(c => (DateTimeOffset?)c.CreatedAt).SingleOrDefaultAsync(ct);
         // A missing customer or one created at or after the intake started counts as brand-new, so
         // a company made mid-intake by the resolve step gets the wizard.
         if (createdAt is null || createdAt >= intake.CreatedAt) return false;

@@ -358,6 +358,35 @@ public partial class BulkIntakeProcessor
     }
 
     /// <summary>
+    /// Reads one file in its own scope, so that several run side by side: the checks on name and
+    /// size first, then the text and its analysis. The text is kept beside the file for the
+    /// recognition after filing. A file that can't be read is a doubt, marked failed.
+    /// </summary>
+    private async Task<(BulkVerdict, BulkItemStatus, BulkReadExtras)> ReadOneAsync(Guid intakeId, Guid? customerId,
+        Guid itemId, string fileName, long size, BulkIntakeSettings settings, IReadOnlyCollection<string> names,
+        CancellationToken ct, string stamp)
+    {
+        if (BulkClassifier.PreFilter(fileName, size) is { } early)
+            return (early, BulkItemStatus.Read, BulkReadExtras.None);
+        var path = storage.ItemPath(intakeId, itemId);
+        try
+        {
+            var content = await File.ReadAllBytesAsync(path, ct);
+            using var scope = scopes.CreateScope();
+            var analyser = scope.ServiceProvider.GetRequiredService<RecognitionAnalyzer>();
+            var analysis = await analyser.AnalyseAsync(fileName, content, customerId, null, ct);
+            preReads.Save(path, new PreRead(analysis.Extracted, stamp));
+            return (BulkClassifier.Decide(fileName, analysis, settings, names), BulkItemStatus.Read,
+                new BulkReadExtras(analysis.Learned?.Template.Id, BulkIntakeRules.TextWords(analysis.Extracted.Text)));
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
+        {
+            logger.LogWarning(ex, "Reading bulk intake file {ItemId} failed.", itemId);
+            return (new BulkVerdict(BulkBucket.Doubt, "unreadable"), BulkItemStatus.Failed, BulkReadExtras.None);
+        }
+    }
+
+    /// <summary>
     /// Saves one file's verdict and lets the rules that follow override the model.
     /// </summary>
     private async Task SaveReadAsync(

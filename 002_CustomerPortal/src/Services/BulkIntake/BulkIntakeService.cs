@@ -419,6 +419,12 @@ public class BulkIntakeService
         await db.SaveChangesAsync(ct);
     }
 
+    /// <summary>The wizard step an intake resumes at, set where staff left the wizard for another page.</summary>
+    public async Task PinWizardStepAsync(Guid id, int step, CancellationToken ct = default)
+    {
+        await db.BulkIntakes.Where(b => b.Id == id).ExecuteUpdateAsync(s => s.SetProperty(b => b.WizardStep, step), ct);
+    }
+
     /// <summary>
     /// Like <see cref="ReviewableAsync"/>, but the batch may still be in the process of being read.
     /// </summary>

@@ -276,7 +276,7 @@ public class ReviewModel : PageModel
 
         Counts = await _bulk.CountsAsync(Id);
         var query = _db.BulkIntakeItems.AsNoTracking()
-            .Where(i => i.BulkIntakeId == Id && i.Status != ItemStatus.Superseded);
+            .Where(i => i.BulkIntakeId == Id && i.Status != BulkItemStatus.AlreadyInPortal);
 
         // Types are taken from every non-superseded item before the bucket and type filters, so
         // the type list stays the same while filtering.
