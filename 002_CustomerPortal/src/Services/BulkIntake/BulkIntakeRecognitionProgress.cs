@@ -99,7 +99,7 @@ public class BulkIntakeRecognitionProgress
         var filedBuckets = await db.WwftIdDocuments.AsNoTracking()
             .Where(d => d.CustomerId == customerId
                         && nullableUploadIds.Contains(d.UploadId)
-                        && d.Status == IdDocumentStatus.Confirmed)
+                        && d.Status == WwftIdDocumentStatus.Confirmed)
             .Select(d => d.Id)
             .ToListAsync(ct);
         // Only confirmed identity documents from this customer's filed uploads count, minus the

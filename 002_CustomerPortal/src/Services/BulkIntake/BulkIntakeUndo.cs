@@ -361,7 +361,7 @@ public class BulkIntakeUndo(
             BulkIntakeItem r => r.BulkIntakeId == intake.Id,
             BulkIntakePerson r => r.BulkIntakeId == intake.Id,
             CustomerPortal.Data.BulkIntake r => r.Id == intake.Id,
-            WwftIdDocument r => r.Status == WwftStatus.Pending && r.PersonId is null,
+            WwftIdDocument r => r.Status == WwftIdDocumentStatus.Proposed && r.PersonId is null,
             DocumentPersonLink r => unlink && uploads.Contains(r.UploadId),
             _ => false,
         };
