@@ -90,7 +90,7 @@ public partial class BulkIntakeWizard
         }
         else
         {
-            var (first, prefix, last, letters) = KvkExtractParser.SplitName(tracked.Name);
+            var (first, letters, prefix, last) = KvkExtractParser.SplitName(tracked.Name);
             person = await persons.CreateAsync(new PersonInput(
                 FirstName: first, NamePrefix: prefix, LastName: last, Initials: letters,
                 DateOfBirth: input.DateOfBirth, PlaceOfBirth: null, Nationality: null,
