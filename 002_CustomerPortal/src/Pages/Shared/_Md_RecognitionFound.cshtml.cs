@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Mvc;
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(CustomerPortal.Pages.Shared.Pages_Shared__RecognitionFound), @"mvc.1.0.view", @"/Pages/Shared/_RecognitionFound.cshtml")]
 namespace CustomerPortal.Pages.Shared
 {
     [global::System.Runtime.CompilerServices.CreateNewOnMetadataUpdateAttribute()]

@@ -26,7 +26,7 @@ public class RecognitionAnalyzer(
     /// analyses it. It then fills a learned template's box fields from the file through
     /// <see cref="WithBoxesAsync"/>.</summary>
     public async Task<RecognitionAnalysis> AnalyseAsync(
-        string fileName, byte[] content, Guid? customerId, Guid? uploadId, CancellationToken ct)
+        string fileName, byte[] content, Guid? customerId = null, Guid? uploadId = null, CancellationToken ct = default)
     {
         RecognitionAnalysis analysis = await AnalyseExtractedAsync(
             fileName, await extractor.ExtractAsync(fileName, content, ct),
@@ -88,8 +88,8 @@ public class RecognitionAnalyzer(
 
     /// <summary>The analysis proper, on text already in hand.</summary>
     public async Task<RecognitionAnalysis> AnalyseExtractedAsync(
-        string fileName, ExtractedText extracted, Guid? customerId, Guid? uploadId,
-        CancellationToken ct)
+        string fileName, ExtractedText extracted, Guid? customerId = null, Guid? uploadId = null,
+        CancellationToken ct = default)
     {
         int year = clock.GetUtcNow().Year;
         // Without a customer there are no names to hint with and no candidates, so the classifier

@@ -131,9 +131,9 @@ public class FileModel(AppDbContext db, DocumentRequestService requests,
             if (upload is not null)
             {
                 Sides = await HttpContext.RequestServices.GetRequiredService<IdDocumentSides>().InfoAsync(upload);
-                // Failed checks are skipped, so IdCheck is the newest check that did not fail.
+                // Dismissed checks are skipped, so IdCheck is the newest check that stands.
                 IdCheck = await db.WwftIdDocuments.AsNoTracking()
-                    .Where(d => d.UploadId == idUpload && d.Status != WwftIdDocumentStatus.Failed)
+                    .Where(d => d.UploadId == idUpload && d.Status != WwftIdDocumentStatus.Dismissed)
                     .OrderByDescending(d => d.CreatedAt).FirstOrDefaultAsync();
                 // A confirmed person comes before a proposed one.
                 var person = IdCheck?.PersonId ?? IdCheck?.ProposedPersonId;
@@ -390,7 +390,7 @@ public class FileModel(AppDbContext db, DocumentRequestService requests,
         return new JsonResult(new
         {
             readings = readings.Select(r => new { r.Engine, r.Text,
-                value = teach is null ? null : LearnedLayouts.ValueOf(teach, new { r.Text }) }),
+                value = teach is null ? null : LearnedLayouts.ValueOf(teach, [r.Text]) }),
         });
     }
 

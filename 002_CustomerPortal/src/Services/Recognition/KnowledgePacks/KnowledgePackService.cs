@@ -135,7 +135,7 @@ public class KnowledgePackService(AppDbContext db, AuditLog audit, TimeProvider 
         var file = KnowledgePackFile.Write(name, Today, PortalVersion, plan.Records);
         audit.Add("recognition.knowledge_exported", null, "KnowledgePack", null, new
         {
-            Records = plan.Records.ToDictionary(r => r.Part, r => r.Rows.Count),
+            Records = plan.Records.ToDictionary(r => r.Part, r => r.Records.Count),
             Omitted = plan.Parts.Sum(p => p.Total - p.Going),
         });
         await db.SaveChangesAsync(ct);

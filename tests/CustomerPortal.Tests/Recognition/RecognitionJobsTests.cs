@@ -1,0 +1,157 @@
+using System.IO.Compression;
+using System.Net;
+using System.Text;
+using CustomerPortal.Data;
+using CustomerPortal.Services.Recognition;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace CustomerPortal.Tests.Recognition;
+
+/// <summary>The recognition part's jobs, through the program as it is joined.</summary>
+public class RecognitionJobsTests
+{
+    private static async Task<T> WithAsync<T>(PortalFactory portal, Func<IServiceProvider, Task<T>> work)
+    {
+        using var scope = portal.Services.CreateScope();
+        return await work(scope.ServiceProvider);
+    }
+
+    /// <summary>A finished recognition of a customer's upload, as the queue leaves it.</summary>
+    private static Task<DocumentRecognition> RecognitionAsync(PortalFactory portal, RecognitionStatus status) => WithAsync(portal, async sp =>
+    {
+        var db = sp.GetRequiredService<AppDbContext>();
+        var now = DateTimeOffset.UtcNow;
+        var customer = new Customer { Id = Guid.NewGuid(), CustomerKey = "K-" + Random.Shared.Next(1000, 9999), DisplayName = "Bakker BV", Status = CustomerStatus.Active, CreatedAt = now, UpdatedAt = now };
+        var job = new DocumentRecognition
+        {
+            Id = Guid.NewGuid(), UploadId = Guid.NewGuid(), CustomerId = customer.Id, FileName = "scan.pdf", Status = status,
+            QueuedAt = now, NextAttemptAt = now, FinishedAt = now, Method = "pdf-text", ReasonCode = status == RecognitionStatus.NotRecognised ? "unknown_type" : null,
+        };
+        db.Customers.Add(customer);
+        db.DocumentRecognitions.Add(job);
+        await db.SaveChangesAsync();
+        return job;
+    });
+
+    /// <summary>A Word file with the given paragraphs.</summary>
+    private static byte[] Docx(params string[] lines)
+    {
+        using var output = new MemoryStream();
+        using (var zip = new ZipArchive(output, ZipArchiveMode.Create, true))
+        using (var writer = new StreamWriter(zip.CreateEntry("word/document.xml").Open()))
+            writer.Write("<w:document xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:body>"
+                + string.Concat(lines.Select(l => $"<w:p><w:r><w:t>{l}</w:t></w:r></w:p>")) + "</w:body></w:document>");
+        return output.ToArray();
+    }
+
+    /// <summary>A one-page PDF with the given lines as its own text, printed the way an Office file is.</summary>
+    private static byte[] Pdf(params string[] lines) => OfficeReading.ToPdf(Docx(lines), ".docx");
+
+    private static string Here([System.Runtime.CompilerServices.CallerFilePath] string path = "") => Path.GetDirectoryName(path)!;
+
+    [Fact]
+    public async Task Queue_reads_a_text_pdf_and_detects_its_type_and_year()
+    {
+        using var portal = new PortalFactory();
+        var pdf = Pdf("Jaaropgaaf 2025", "Loonheffingennummer 123456789L01", "Fiscaal loon 41.250", "Ingehouden loonheffing 9.870");
+        var analysis = await WithAsync(portal, sp => sp.GetRequiredService<RecognitionAnalyzer>().AnalyseAsync("scan.pdf", pdf));
+        Assert.Equal("pdf-text", analysis.Extracted.Method);
+        Assert.Equal("annual-statement", analysis.Type.Type);
+        Assert.Equal(2025, analysis.Type.Year);
+    }
+
+    [Fact]
+    public async Task Queue_reports_a_scan_as_not_readable_without_ocr()
+    {
+        using var portal = new PortalFactory();
+        var analysis = await WithAsync(portal, sp => sp.GetRequiredService<RecognitionAnalyzer>().AnalyseAsync("empty.pdf", Pdf("")));
+        Assert.Equal(RecognitionStatus.Failed, analysis.Status);
+        Assert.Equal("ocr_unavailable", analysis.ReasonCode);
+    }
+
+    [Fact]
+    public async Task Status_api_answers_for_the_staff_and_ignores_bad_ids()
+    {
+        using var portal = new PortalFactory();
+        var owner = await portal.CreateOwnerAsync();
+        var job = await RecognitionAsync(portal, RecognitionStatus.Done);
+        var answer = await owner.GetStringAsync($"/api/recognition?ids={job.Id},nonsense");
+        Assert.Contains(job.Id.ToString(), answer);
+    }
+
+    [Fact]
+    public async Task Overview_shows_the_queue_and_puts_all_back()
+    {
+        using var portal = new PortalFactory();
+        var owner = await portal.CreateOwnerAsync();
+        var job = await RecognitionAsync(portal, RecognitionStatus.NotRecognised);
+        Assert.Contains("scan.pdf", await owner.GetStringAsync("/Admin/Settings/Recognition/Overview"));
+
+        var retried = await PortalFactory.PostFormAsync(owner, "/Admin/Settings/Recognition/Overview", new Dictionary<string, string>(), "RetryNotRecognised");
+        Assert.Equal(HttpStatusCode.Redirect, retried.StatusCode);
+        var status = await WithAsync(portal, sp => sp.GetRequiredService<AppDbContext>().DocumentRecognitions.AsNoTracking().Where(r => r.Id == job.Id).Select(r => r.Status).SingleAsync());
+        Assert.Equal(RecognitionStatus.Waiting, status);
+    }
+
+    [Fact]
+    public async Task Engine_settings_are_saved_and_an_out_of_range_text_period_is_refused()
+    {
+        using var portal = new PortalFactory();
+        var owner = await portal.CreateOwnerAsync();
+        var fields = new Dictionary<string, string> { ["Settings.Enabled"] = "true", ["Settings.AutoFile"] = "false", ["Settings.TextDays"] = "30" };
+        var saved = await PortalFactory.PostFormAsync(owner, "/Admin/Settings/Recognition/Engine", fields, "Settings");
+        Assert.Equal(HttpStatusCode.Redirect, saved.StatusCode);
+        var settings = await WithAsync(portal, sp => sp.GetRequiredService<RecognitionSettingsStore>().GetAsync());
+        Assert.Equal(30, settings.TextDays);
+        Assert.False(settings.AutoFile);
+
+        fields["Settings.TextDays"] = "0";
+        var refused = await PortalFactory.PostFormAsync(owner, "/Admin/Settings/Recognition/Engine", fields, "Settings");
+        Assert.Equal(HttpStatusCode.OK, refused.StatusCode);
+    }
+
+    [Fact]
+    public async Task Test_page_reads_an_uploaded_file_and_names_an_old_office_format()
+    {
+        using var portal = new PortalFactory();
+        var owner = await portal.CreateOwnerAsync();
+        async Task<string> TryAsync(string name, byte[] content)
+        {
+            var token = await PortalFactory.TokenAsync(owner, "/Admin/Settings/Recognition/Test");
+            using var form = new MultipartFormDataContent { { new StringContent(token), "__RequestVerificationToken" }, { new ByteArrayContent(content), "file", name } };
+            return await (await owner.PostAsync("/Admin/Settings/Recognition/Test", form)).Content.ReadAsStringAsync();
+        }
+        Assert.Contains("Jaaropgaaf", await TryAsync("opgaaf.txt", Encoding.UTF8.GetBytes("Jaaropgaaf 2025\nFiscaal loon 41.250\nIngehouden loonheffing 9.870\nLoonheffingennummer 123456789L01")));
+        Assert.Contains("test-reason", await TryAsync("old.doc", [0xD0, 0xCF, 0x11, 0xE0]));
+    }
+
+    [Fact]
+    public async Task Old_addresses_redirect_to_their_new_places()
+    {
+        using var portal = new PortalFactory();
+        var owner = await portal.CreateOwnerAsync();
+        var old = await owner.GetAsync("/Admin/Recognition/Engine?x=1");
+        Assert.Equal(HttpStatusCode.Redirect, old.StatusCode);
+        Assert.Equal("/Admin/Settings/Recognition/Engine?x=1", PortalFactory.Location(old));
+    }
+
+    [Fact]
+    public async Task Paddle_adapter_is_loaded_from_the_paddle_folder_and_reads_a_picture()
+    {
+        using var portal = new PortalFactory();
+        var install = portal.Services.GetRequiredService<PaddleOcrInstall>();
+        // What an install leaves: the engine's libraries and the markers, in the install folder.
+        Directory.CreateDirectory(install.Folder);
+        var paddle = Path.Combine(AppContext.BaseDirectory, "paddle");
+        foreach (var file in Directory.EnumerateFiles(paddle, "*", SearchOption.AllDirectories).Where(f => !f.EndsWith("PaddleMrzAdapter.dll")))
+            File.Copy(file, Path.Combine(install.Folder, Path.GetFileName(file)), true);
+        foreach (var marker in new[] { "installed.txt", "enabled.txt", "all-documents.txt" })
+            File.WriteAllText(Path.Combine(install.Folder, marker), "on\n");
+
+        var engine = new PaddleMrzEngine(install);
+        var png = File.ReadAllBytes(Path.Combine(Here(), "mrz.png"));
+        Assert.Contains("NLDDE<BRUIJN", engine.Read(png, CancellationToken.None).Replace(" ", ""));
+        Assert.NotNull(engine.ReadLines(png, CancellationToken.None));
+    }
+}
