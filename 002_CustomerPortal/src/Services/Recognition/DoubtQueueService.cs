@@ -122,6 +122,65 @@ public class DoubtQueueService(
     /// The file's text — the original the worker read, or the picture's
     /// exact bytes — read on demand. Null when the bytes are gone; the
     /// view falls back to the stored read.
+    /// The documents a person should look at, for this viewer: read uploads whose type or key
+    /// facts are in doubt, and intake files whose type is. Handled and not-relevant ones are
+    /// gone; skipped ones come last. DoneToday counts this person's decisions since midnight.
+    public async Task<DoubtQueue> ListAsync(DocumentRequestViewer viewer, string? byName, CancellationToken ct = default)
+    {
+        var marks = await db.RecognitionDoubtMarks.AsNoTracking().ToDictionaryAsync(m => m.Id, ct);
+        var customers = await db.Customers.AsNoTracking()
+            .Select(c => new { c.Id, c.DisplayName, c.AccountManagerId }).ToListAsync(ct);
+        var visible = customers.Where(c => viewer.MayManage(c.AccountManagerId)).ToDictionary(c => c.Id, c => c.DisplayName);
+        var items = new List<DoubtItem>();
+        var jobs = await db.DocumentRecognitions.AsNoTracking()
+            .Where(r => (r.Status == RecognitionStatus.Done || r.Status == RecognitionStatus.NotRecognised) && !r.Sensitive)
+            .OrderByDescending(r => r.FinishedAt).Take(MaxScan)
+            .Select(r => new { r.Id, r.FileName, r.CustomerId, r.DocumentType, r.TypeConfidence, r.TemplateId, r.FactsJson, r.ReasonCode, r.Text, r.FinishedAt })
+            .ToListAsync(ct);
+        foreach (var r in jobs.Where(r => visible.ContainsKey(r.CustomerId) && !NotReadable.Contains(r.ReasonCode)))
+        {
+            var facts = RecognitionView.ParseList<DocumentFact>(r.FactsJson).Select(f => f.Key);
+            if (Doubt(r.DocumentType, r.TypeConfidence, r.TemplateId != null, facts, []) is not { } doubt) continue;
+            var sender = SenderOf(r.Text ?? "");
+            items.Add(new DoubtItem("recognition", r.Id, r.FileName, r.CustomerId, visible[r.CustomerId], doubt.Code,
+                r.DocumentType, r.TypeConfidence, doubt.Missing, sender?.Key, sender?.Name, r.FinishedAt ?? DateTimeOffset.MinValue, false));
+        }
+        var intake = await db.BulkIntakeItems.AsNoTracking()
+            .Where(i => i.Status == BulkItemStatus.Read && !i.BucketByStaff && i.CustomerId != null)
+            .OrderByDescending(i => i.ReadAt).Take(MaxScan).ToListAsync(ct);
+        foreach (var i in intake.Where(i => visible.ContainsKey(i.CustomerId!.Value)
+                     && (IntakeDoubt.Contains(i.Reason) || i.Confidence < LowConfidence)))
+        {
+            items.Add(new DoubtItem("intake", i.Id, i.FileName, i.CustomerId, visible[i.CustomerId!.Value], i.Reason ?? "low",
+                i.DocumentType, i.Confidence, [], i.Sender, i.Sender, i.ReadAt ?? DateTimeOffset.MinValue, false));
+        }
+        items = items.Where(i => marks.GetValueOrDefault(i.Id) is not { State: DoubtMarkState.Handled or DoubtMarkState.NotRelevant })
+            .Select(i => i with { Skipped = marks.ContainsKey(i.Id) }).ToList();
+        var senders = items.Where(i => i.SenderKey != null).GroupBy(i => i.SenderKey!).ToDictionary(g => g.Key, g => g.Count());
+        items = items.Select(i => i with { SameSender = i.SenderKey is { } key ? senders[key] : 1 })
+            .OrderBy(i => i.Skipped).ThenByDescending(i => i.SameSender).ThenBy(i => i.SenderKey).ThenByDescending(i => i.At).ToList();
+        var midnight = new DateTimeOffset(clock.GetLocalNow().Date, clock.GetLocalNow().Offset);
+        var done = marks.Values.Count(m => m.ByName == byName && m.State != DoubtMarkState.Skipped && m.MarkedAt >= midnight);
+        return new DoubtQueue(items, done);
+    }
+
+    /// One document of this viewer's queue, with what is needed to read and teach it; null when
+    /// the viewer may not see it or it is no longer in doubt.
+    public async Task<DoubtDocument?> FindAsync(DocumentRequestViewer viewer, string? source, Guid id, CancellationToken ct = default)
+    {
+        var item = (await ListAsync(viewer, null, ct)).Items.FirstOrDefault(i => i.Id == id && (source is null || i.Source == source));
+        if (item is null) return null;
+        if (item.Source == "recognition")
+            return new DoubtDocument(item, await db.DocumentRecognitions.SingleAsync(r => r.Id == id, ct), null, null);
+        var row = await db.BulkIntakeItems.AsNoTracking().SingleAsync(i => i.Id == id, ct);
+        var job = new DocumentRecognition
+        {
+            Id = row.Id, UploadId = row.UploadId ?? Guid.Empty, CustomerId = row.CustomerId!.Value, FileName = row.FileName,
+            DocumentType = row.DocumentType, TypeConfidence = row.Confidence, TemplateId = row.TemplateId, DetectedYear = row.Year,
+        };
+        return new DoubtDocument(item, job, row.BulkIntakeId, storage.ItemPath(row.BulkIntakeId, row.Id));
+    }
+
     public async Task<ExtractedText?> ExtractAsync(DoubtDocument doc, CancellationToken ct = default)
     {
         try

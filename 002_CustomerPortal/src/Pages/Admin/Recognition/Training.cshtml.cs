@@ -699,7 +699,7 @@ public class TrainingModel(TrainingService training, LearnedOverviewService lear
 
         Current = await training.CurrentAsync(Id, ct, OnlyBy);
         // A document not read yet: wake the reader.
-        if (Current is { Status: TrainingStatus.Pending })
+        if (Current is { Status: TrainingStatus.Waiting })
             HttpContext.RequestServices.GetRequiredService<TrainingSignal>().Wake();
         if (Current is not null)
         {

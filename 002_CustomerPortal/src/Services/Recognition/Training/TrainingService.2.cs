@@ -643,8 +643,8 @@ public partial class TrainingService(
         doc.Turn = edited.Turn;
         doc.CutX = edited.X;
         doc.CutY = edited.Y;
-        doc.CutW = edited.Width;
-        doc.CutH = edited.Height;
+        doc.CutW = edited.W;
+        doc.CutH = edited.H;
         doc.Angle = edited.Angle;
         if (read)
         {
@@ -659,7 +659,7 @@ public partial class TrainingService(
         audit.Add("recognition.training_edited", null, "TrainingDocument", doc.Id.ToString(),
             new
             {
-                edited.Turn, edited.X, edited.Y, edited.Width, edited.Height, edited.Angle,
+                edited.Turn, edited.X, edited.Y, edited.W, edited.H, edited.Angle,
             }, null, byName);
         await db.SaveChangesAsync(ct);
         if (read)
@@ -728,6 +728,12 @@ public partial class TrainingService(
         string.IsNullOrEmpty(byName)
             ? Task.FromResult(false)
             : db.TrainingDocuments.AnyAsync(d => d.Id == id && d.CreatedByName == byName, ct);
+
+    /// <summary>The training queue: the documents still open, in the order they were added (at
+    /// most 500), only this person's when <paramref name="onlyBy"/> is given.</summary>
+    public Task<List<TrainingDocument>> QueueAsync(CancellationToken ct = default, string? onlyBy = null) =>
+        Mine(db.TrainingDocuments.AsNoTracking(), onlyBy).Where(d => Open.Contains(d.Status))
+            .OrderBy(d => d.Sequence).Take(500).ToListAsync(ct);
 
     private static IQueryable<TrainingDocument> Mine(IQueryable<TrainingDocument> q, string? onlyBy) =>
         onlyBy is null ? q : q.Where(d => d.CreatedByName == onlyBy);
@@ -984,7 +990,7 @@ public partial class TrainingService(
     {
         string? type = kind == "other" ? null : kind;
         // The current year is passed to the detection, alongside the type staff confirmed.
-        var detection = DocumentTypes.Detect(read.Text, doc.FileName, clock.GetUtcNow().Year, confirmedType: type);
+        var detection = DocumentTypes.Detect(read.Text, doc.FileName, clock.GetUtcNow().Year, forcedType: type);
         var facts = detection.Facts
             .Select(f => new DocumentFact(f.Key, LayoutVariants.WithoutBsn(f.Value))).ToList();
         int? year = detection.Year;
@@ -1763,14 +1769,15 @@ public partial class TrainingService(
             db.TrainingDocuments.Remove(doc);
         }
 
-        db.AuditLogs.Add(audit.Build("recognition.training_culled", null, "System", null, new { Count = old.Count }));
+        audit.Add("recognition.training_culled", null, "System", null, new { Count = old.Count });
         await db.SaveChangesAsync(ct);
     }
 
     /// <summary>What staff see before choosing to take the rest of the files off too.</summary>
     public async Task<TrainingStored> StoredAsync(CancellationToken ct = default) =>
-        new(await db.TrainingDocuments.AsNoTracking()
-                .Where(d => d.Status != TrainingStatus.Example).CountAsync(ct), TrainingFile.StoredBytes());
+        new(await db.TrainingDocuments.AsNoTracking().Where(d => d.Status != TrainingStatus.Example).CountAsync(ct),
+            await db.TrainingDocuments.AsNoTracking().Where(d => d.Status == TrainingStatus.Example).CountAsync(ct),
+            storage.CountFiles());
 
     /// <summary>
     ///     Deletes every training file: the queue, the examples, the bulk uploads
@@ -1899,6 +1906,21 @@ public partial class TrainingService(
     }
 
     /// <summary>What a reading shows against what its example was put away saying.</summary>
+    /// <summary>Where reading an example now disagrees with what staff confirmed for it: the
+    /// type, the variant (while its layout still exists) and each expected field value.</summary>
+    private static IEnumerable<string> Compare(TrainingDocument doc, TrainingRead read, RecognitionAnalysis analysis,
+        List<Guid> templates, List<BulkIntakeRule> rules)
+    {
+        if (doc.ConfirmedType is { } type && type != analysis.Type.Type) yield return "type";
+        if (doc.VariantId is { } variant && templates.Contains(variant) && analysis.Learned?.Template.Id != variant) yield return "variant";
+        static string Plain(string? value) => new string((value ?? "").Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
+        foreach (var (key, expected) in read.Expected)
+        {
+            var found = (analysis.Type.Facts ?? []).FirstOrDefault(f => f.Key == key)?.Value;
+            if (Plain(found) != Plain(expected)) yield return key;
+        }
+    }
+
     public static List<EntityDifference> Differences(TrainingRead read, RecognitionAnalysis analysis) =>
         read.ExpectedPersons is not null || read.ExpectedLocations is not null
             ? FoundEntities.Compare(read.ExpectedPersons, read.ExpectedLocations,

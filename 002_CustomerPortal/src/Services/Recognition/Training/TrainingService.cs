@@ -7,4 +7,4 @@ public sealed record TrainingAdded(int Added, int Skipped, int Duplicates, bool 
 /// <summary>How far reading the uploaded training files has come.</summary>
 /// <param name="Position">How much has been read so far</param>
 /// <param name="Total">How much there is in all</param>
-public sealed record TrainingProgress(int Position, int Total);
+public sealed record TrainingProgress(int Position, int Total, int? EtaSeconds = null);
