@@ -22,12 +22,14 @@ public class RecognitionJobsTests
     {
         var db = sp.GetRequiredService<AppDbContext>();
         var now = DateTimeOffset.UtcNow;
-        var customer = new Customer { Id = Guid.NewGuid(), CustomerKey = "K-" + Random.Shared.Next(1000, 9999), DisplayName = "Bakker BV", Status = CustomerStatus.Active, CreatedAt = now, UpdatedAt = now };
+        var manager = new AccountManager { Id = Guid.NewGuid(), DisplayName = "Anna Advisor", Email = "anna@office.test", CreatedAt = now, UpdatedAt = now };
+        var customer = new Customer { Id = Guid.NewGuid(), CustomerKey = "K-" + Random.Shared.Next(1000, 9999), DisplayName = "Bakker BV", Status = CustomerStatus.Active, AccountManagerId = manager.Id, CreatedAt = now, UpdatedAt = now };
         var job = new DocumentRecognition
         {
             Id = Guid.NewGuid(), UploadId = Guid.NewGuid(), CustomerId = customer.Id, FileName = "scan.pdf", Status = status,
             QueuedAt = now, NextAttemptAt = now, FinishedAt = now, Method = "pdf-text", ReasonCode = status == RecognitionStatus.NotRecognised ? "unknown_type" : null,
         };
+        db.AccountManagers.Add(manager);
         db.Customers.Add(customer);
         db.DocumentRecognitions.Add(job);
         await db.SaveChangesAsync();
@@ -122,7 +124,7 @@ public class RecognitionJobsTests
             using var form = new MultipartFormDataContent { { new StringContent(token), "__RequestVerificationToken" }, { new ByteArrayContent(content), "file", name } };
             return await (await owner.PostAsync("/Admin/Settings/Recognition/Test", form)).Content.ReadAsStringAsync();
         }
-        Assert.Contains("Jaaropgaaf", await TryAsync("opgaaf.txt", Encoding.UTF8.GetBytes("Jaaropgaaf 2025\nFiscaal loon 41.250\nIngehouden loonheffing 9.870\nLoonheffingennummer 123456789L01")));
+        Assert.Contains("annual-statement", await TryAsync("opgaaf.txt", Encoding.UTF8.GetBytes("Jaaropgaaf 2025\nFiscaal loon 41.250\nIngehouden loonheffing 9.870\nLoonheffingennummer 123456789L01")));
         Assert.Contains("test-reason", await TryAsync("old.doc", [0xD0, 0xCF, 0x11, 0xE0]));
     }
 
