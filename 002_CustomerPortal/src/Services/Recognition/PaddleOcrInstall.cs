@@ -117,7 +117,7 @@ public sealed class PaddleOcrInstall
             foreach (var package in Packages)
             {
                 var id = package.Id.ToLowerInvariant(); var version = package.Version.ToLowerInvariant();
-                var bytes = await client.GetByteArrayAsync(new Uri($"{Source}{id}/{version}/{id}.{version}.nupkg"), ct);
+                var bytes = await client.GetByteArrayAsync(new Uri(client.BaseAddress ?? new Uri(Source), $"{id}/{version}/{id}.{version}.nupkg"), ct);
                 // The hash is checked on the whole package in memory before Extract runs, so
                 // nothing from a mismatched package reaches the disk.
                 if (!string.Equals(Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(bytes)), package.Sha256, StringComparison.Ordinal))
