@@ -147,6 +147,8 @@ public sealed class PaddleMrzEngine : IMrzLineEngine
             var file = unmanagedDllName.EndsWith(".dll", StringComparison.OrdinalIgnoreCase)
                 ? unmanagedDllName : unmanagedDllName + ".dll";
             var path = Path.Combine(folder, file);
+            // Elsewhere than on Windows a native library is named lib<name>.so.
+            if (!File.Exists(path) && !OperatingSystem.IsWindows()) path = Path.Combine(folder, "lib" + unmanagedDllName + ".so");
             // IntPtr.Zero hands the search back to the runtime's default probing.
             return File.Exists(path) ? LoadUnmanagedDllFromPath(path) : IntPtr.Zero;
         }
