@@ -206,4 +206,20 @@ public sealed record ExtractChoices(
     IReadOnlyCollection<string> Groups,
     IReadOnlyCollection<string> Fields,
     IReadOnlyCollection<int>? ParentDirectors = null,
-    bool HoldingAsClient = true);
+    bool HoldingAsClient = true)
+{
+    /// <summary>The person row is ticked.</summary>
+    public bool IncludesRow(ExtractRow row) => Picked.Contains(row.Index);
+
+    /// <summary>The row is ticked as the parent company.</summary>
+    public bool IncludesParent(ExtractRow row) => Parents.Contains(row.Index);
+
+    /// <summary>The row's owner is ticked to become director of the parent company.</summary>
+    public bool OwnerChecked(ExtractRow row) => ParentDirectors?.Contains(row.Index) == true;
+
+    /// <summary>The group of company details is ticked.</summary>
+    public bool IncludesGroup(ExtractGroup group) => Groups.Contains(group.Key);
+
+    /// <summary>The field of a ticked group is ticked.</summary>
+    public bool IncludesField(ExtractField field) => Fields.Contains(field.Key);
+}

@@ -123,7 +123,7 @@ public partial class KvkExtractImport
         {
             if (extract.KvkNumber != current)
             {
-                problems.Add(((IStringLocalizer)aabp)["This extract is about {0} (KvK number {1}), but {2} has KvK number {3}. Check that you chose the right extract.", named, extract.KvkNumber, customer.DisplayName, current]);
+                problems.Add(((IStringLocalizer)L)["This extract is about {0} (KvK number {1}), but {2} has KvK number {3}. Check that you chose the right extract.", named, extract.KvkNumber, customer.DisplayName, current]);
                 return (problems, true);
             }
             return (problems, false);
@@ -132,11 +132,11 @@ public partial class KvkExtractImport
         // missing number is only reported.
         var named2 = extract.CompanyName != null && SimilarNames(extract.CompanyName, customer.DisplayName);
         if (extract.KvkNumber == null)
-            problems.Add(((IStringLocalizer)aabp)["No KvK number was found in the extract. Check that it is about {0}.", customer.DisplayName]);
+            problems.Add(((IStringLocalizer)L)["No KvK number was found in the extract. Check that it is about {0}.", customer.DisplayName]);
         else
-            problems.Add(((IStringLocalizer)aabp)["{0} has no KvK number in the portal, so the extract (KvK number {1}) can't be checked against it.", customer.DisplayName, extract.KvkNumber]);
+            problems.Add(((IStringLocalizer)L)["{0} has no KvK number in the portal, so the extract (KvK number {1}) can't be checked against it.", customer.DisplayName, extract.KvkNumber]);
         if (!named2)
-            problems.Add(((IStringLocalizer)aabp)["The extract is about {0}, which is not the name of {1}.", named, customer.DisplayName]);
+            problems.Add(((IStringLocalizer)L)["The extract is about {0}, which is not the name of {1}.", named, customer.DisplayName]);
         return (problems, !named2);
     }
 
@@ -157,21 +157,21 @@ public partial class KvkExtractImport
         var kvk = DutchNumbers.NormalizeKvk(e.KvkNumber);
         // A company with the same normalised KvK number is reused and no new customer is created,
         // so importing the same extract twice creates no duplicate.
-        if (kvk != null && await aabc.CompanyProfiles.AsNoTracking().Where(p => p.KvkNumber == kvk).Select(p => (Guid?)p.CustomerId).FirstOrDefaultAsync(ct) is { } existing)
+        if (kvk != null && await db.CompanyProfiles.AsNoTracking().Where(p => p.KvkNumber == kvk).Select(p => (Guid?)p.CustomerId).FirstOrDefaultAsync(ct) is { } existing)
             return existing;
         var form = FormOfName(e.Name);
-        var request = await aabr.NewAsync(new ProfileActor(Guid.Empty, "", false), "kvk-extract", ct);
-        aabr.SetAll(request, new Dictionary<string, string>
+        var request = await companyData.NewAsync(new ProfileActor(Guid.Empty, "", false), "kvk-extract", ct);
+        companyData.SetAll(request, new Dictionary<string, string>
         {
             ["DisplayName"] = e.Name.Length <= 200 ? e.Name : e.Name[..200],
             ["AccountManagerId"] = company.AccountManagerId.ToString(),
             ["PreferredLanguage"] = company.PreferredLanguage,
-            ["Status"] = (asClient ? CustomerStatus.Client : CustomerStatus.Prospect).ToString(),
+            ["Status"] = (asClient ? CustomerStatus.Active : CustomerStatus.StructureOnly).ToString(),
             ["LegalForm"] = form.ToString(),
             ["KvkNumber"] = kvk,
         }, false);
         var customer = request.Customer;
-        await aabg.AddAsync(customer, new Dictionary<string, string>
+        await creation.AddAsync(customer, new Dictionary<string, string>
         {
             ["Name"] = customer.DisplayName,
             ["KvK number"] = kvk,
@@ -179,14 +179,14 @@ public partial class KvkExtractImport
             ["Source"] = "KVK extract of " + company.DisplayName,
             ["Client"] = asClient ? "yes" : "no, structure only",
         }, ct);
-        await aabc.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
         return customer.Id;
     }
 
     private async Task<string?> ReplaceAsync(Guid customerId, Guid personId, KvkExtractEntry e, CancellationToken ct)
     {
         // SingleAsync throws when the person is not found.
-        var person = await aabc.Persons.SingleAsync(p => p.Id == personId, ct);
+        var person = await db.Persons.SingleAsync(p => p.Id == personId, ct);
         // Snapshot taken before the change so the audit entry can show old and new values and a
         // no-change run can be recognised.
         var before = new { person.DisplayName, person.Initials, person.FirstName, person.NamePrefix, person.LastName, person.DateOfBirth, person.PlaceOfBirth };
@@ -211,15 +211,15 @@ public partial class KvkExtractImport
         // no audit entry.
         if (before.Equals(after))
             return null;
-        person.UpdatedAt = aabn.GetUtcNow();
-        aabh.Add("person.replaced_from_kvk", customerId, "Person", person.Id.ToString(), new { person.DisplayName, from = before, to = after });
-        await aabc.SaveChangesAsync(ct);
+        person.UpdatedAt = clock.GetUtcNow();
+        audit.Add("person.replaced_from_kvk", customerId, "Person", person.Id.ToString(), new { person.DisplayName, from = before, to = after });
+        await db.SaveChangesAsync(ct);
         return "Updated from the KVK extract: " + before.DisplayName + " -> " + person.DisplayName;
     }
 
     private async Task FillMissingAsync(Guid personId, KvkExtractEntry e, CancellationToken ct)
     {
-        var person = await aabc.Persons.SingleAsync(p => p.Id == personId, ct);
+        var person = await db.Persons.SingleAsync(p => p.Id == personId, ct);
         Dictionary<string, object?> set = [];
         // Only empty fields are filled; values already stored are never overwritten here.
         if (person.DateOfBirth == null && e.DateOfBirth != null)
@@ -235,9 +235,9 @@ public partial class KvkExtractImport
         // Nothing to fill: no timestamp update, audit entry or save.
         if (set.Count == 0)
             return;
-        person.UpdatedAt = aabn.GetUtcNow();
-        aabh.Add("person.updated", person.ClientCustomerId, "Person", person.Id.ToString(), new { person.DisplayName, set });
-        await aabc.SaveChangesAsync(ct);
+        person.UpdatedAt = clock.GetUtcNow();
+        audit.Add("person.updated", person.ClientCustomerId, "Person", person.Id.ToString(), new { person.DisplayName, set });
+        await db.SaveChangesAsync(ct);
     }
 
     private sealed record Payload(Guid CustomerId, KvkExtract Extract);

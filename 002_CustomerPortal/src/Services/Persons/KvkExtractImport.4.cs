@@ -18,28 +18,28 @@ public partial class KvkExtractImport
     /// Takes over the chosen groups, fields, persons and parent company of an
     /// extract that was read and signed earlier.
     /// </summary>
-    public async Task<ApplyResult> ApplyAsync(Guid customerId, string payload, ExtractChoices choices, string? actor, CancellationToken ct = default)
+    public async Task<ApplyResult> ApplyAsync(Guid customerId, string payload, ExtractChoices choices, ProfileActor actor, CancellationToken ct = default)
     {
         // The payload is unprotected against this customer. Null means it expired or was signed
         // for another customer, so nothing is taken over.
         var extract = Unprotect(customerId, payload);
         if (extract == null)
         {
-            return new ApplyResult(sr["The extract was read too long ago or belongs to another company. Upload it again."]);
+            return new ApplyResult(L["The extract was read too long ago or belongs to another company. Upload it again."]);
         }
         // The preview is rebuilt from the unprotected extract, so rows, options and parent
         // candidates come from server data and not from what the form sent back.
         var preview = await PreviewAsync(customerId, extract, payload, ct);
         if (preview.NeedsConfirmation && !choices.Confirmed)
         {
-            return new ApplyResult(sr["The extract may be about another company. Tick that you checked it before taking anything over."]);
+            return new ApplyResult(L["The extract may be about another company. Tick that you checked it before taking anything over."]);
         }
         var takePersons = choices.Groups.Contains("persons");
         var rows = takePersons ? [.. preview.Rows.Where(choices.IncludesRow)] : new List<ExtractRow>();
         var parents = takePersons ? [.. preview.Rows.Where(choices.IncludesParent)] : new List<ExtractRow>();
         if (parents.Count > 1)
         {
-            return new ApplyResult(sr["A company has one parent company. Tick one holding at most."]);
+            return new ApplyResult(L["A company has one parent company. Tick one holding at most."]);
         }
         // The owner-as-director choice only counts when the persons group is ticked, like the
         // person rows and the parent.
@@ -50,7 +50,7 @@ public partial class KvkExtractImport
         // the transaction starts, so a licence problem changes nothing.
         if (parent is { OfferCreate: true } && choices.HoldingAsClient)
         {
-            if (await sharePointLicence.CheckLicenseAsync(ct) is { } licenceProblem)
+            if (await creation.CheckLicenseAsync(ct) is { } licenceProblem)
             {
                 return new ApplyResult(licenceProblem);
             }
@@ -58,7 +58,7 @@ public partial class KvkExtractImport
         var fieldCount = preview.Groups.Where(choices.IncludesGroup).SelectMany(g => g.Fields).Count(choices.IncludesField);
         if (rows.Count == 0 && parents.Count == 0 && !takeOwner && fieldCount == 0)
         {
-            return new ApplyResult(sr["Tick at least one thing to take over."]);
+            return new ApplyResult(L["Tick at least one thing to take over."]);
         }
         var groupSelection = choices.Groups;
         var fieldSelection = choices.Fields;
@@ -87,7 +87,7 @@ public partial class KvkExtractImport
             // attach a role to an arbitrary person.
             if (!Guid.TryParse(value, out var matchId) || !row.Options.Any(o => o.PersonId == matchId))
             {
-                return new ApplyResult(sr["Choose an existing person from the list, or a new person."]);
+                return new ApplyResult(L["Choose an existing person from the list, or a new person."]);
             }
             personIds[row.Index] = matchId;
             if (replace)
@@ -98,7 +98,7 @@ public partial class KvkExtractImport
         // This is checked again because skipped rows may have emptied the selection.
         if (rows.Count == 0 && parents.Count == 0 && !takeOwner && fieldCount == 0)
         {
-            return new ApplyResult(sr["Tick at least one thing to take over."]);
+            return new ApplyResult(L["Tick at least one thing to take over."]);
         }
         var context = new ExtractApplyContext { Actor = actor };
         // Both import passes, the person and role changes, the parent move and the change queue
@@ -106,7 +106,7 @@ public partial class KvkExtractImport
         await using var transaction = await db.Database.BeginTransactionAsync(ct);
         // This first pass only handles groups. Field values follow in the second pass, after
         // context.Persons has been filled.
-        var groupsTouched = await imports.ApplyAsync(customerId, extract, preview.Rows, preview.NeedsConfirmation, groupSelection, fieldSelection, groupsOnly: true, context, ct);
+        var groupsTouched = await details.ApplyAsync(customerId, extract, preview.Rows, preview.NeedsConfirmation, groupSelection, fieldSelection, groupsBeforePeople: true, context, ct);
         var customer = await db.Customers.AsNoTracking().SingleAsync(c => c.Id == customerId, ct);
         var created = new List<string>();
         var roles = new List<string>();
@@ -152,7 +152,9 @@ public partial class KvkExtractImport
                 {
                     var created2 = await persons.CreateAsync(new PersonInput(
                         Initials: entry.Initials, FirstName: entry.FirstName ?? "", NamePrefix: entry.NamePrefix,
-                        LastName: entry.LastName ?? entry.Name, DateOfBirth: entry.DateOfBirth, PlaceOfBirth: entry.PlaceOfBirth), ct);
+                        LastName: entry.LastName ?? entry.Name, DateOfBirth: entry.DateOfBirth, PlaceOfBirth: entry.PlaceOfBirth,
+                        Nationality: null, Email: null, Phone: null, Street: null, HouseNumber: null, Postcode: null, City: null,
+                        Country: null, AccountManagerId: null, DateOfDeath: null, Notes: null), ct);
                     personId = created2.Id;
                     lists[key] = personId;
                     created.Add(created2.DisplayName);
@@ -181,7 +183,7 @@ public partial class KvkExtractImport
                 });
                 continue;
             }
-            var problem = await persons.AddRoleAsync(new RoleInput(personId, customerId, row.Role, row.Share, false, row.Title, Since: entry.Since), ct);
+            var problem = await persons.AddRoleAsync(new RoleInput(personId, customerId, row.Role, row.Share, false, row.Title, StartDate: entry.Since), ct);
             if (problem == null)
             {
                 roles.Add($"{EnumNames.Name(row.Role)}: {name}");
@@ -267,7 +269,7 @@ public partial class KvkExtractImport
             if (tracked.ParentCustomerId is { } currentParentId
                 && currentParentId == ownerParentId
                 && !tracked.ParentIsDirector
-                && await structureGuard.CheckCompanyLinkAsync(currentParentId, customerId, CompanyRole.Director, null, null, ct) == null)
+                && await guard.CheckCompanyLinkAsync(currentParentId, customerId, CompanyRole.Director, null, null, ct) == null)
             {
                 tracked.ParentIsDirector = true;
                 directorAdded = true;
@@ -277,7 +279,7 @@ public partial class KvkExtractImport
         {
             // Nothing is audited when only company fields changed, because the second pass handles
             // those.
-            auditLog.Add("persons.imported_from_kvk_extract", customerId, "Customer", customerId.ToString(), new
+            audit.Add("persons.imported_from_kvk_extract", customerId, "Customer", customerId.ToString(), new
             {
                 kvkNumber = extract.KvkNumber,
                 companyName = extract.CompanyName,
@@ -310,7 +312,7 @@ public partial class KvkExtractImport
             // replaces an entry with the same key.
             groupsTouched["persons"] = lines;
         }
-        foreach (var (group, changed) in await imports.ApplyAsync(customerId, extract, preview.Rows, preview.NeedsConfirmation, groupSelection, fieldSelection, groupsOnly: false, context, ct))
+        foreach (var (group, changed) in await details.ApplyAsync(customerId, extract, preview.Rows, preview.NeedsConfirmation, groupSelection, fieldSelection, groupsBeforePeople: false, context, ct))
         {
             groupsTouched[group] = changed;
         }
@@ -329,7 +331,7 @@ public partial class KvkExtractImport
             }
             // The queue subject depends on whether anything besides persons changed.
             var personsOnly = groupsTouched.Keys.All(k => k == "persons");
-            await changes.QueueAsync(customer, customer.AccountManagerId,
+            await notifier.QueueAsync(customer, customer.AccountManagerId,
                 personsOnly ? "persons imported from KVK extract" : "details taken over from KVK extract", sections, ct);
         }
         await db.SaveChangesAsync(ct);
@@ -338,17 +340,17 @@ public partial class KvkExtractImport
         // uncommitted data.
         if (context.CompanyEdit is { } edit)
         {
-            await companyEdits.AfterSaveAsync(edit, ct, true);
+            await companyData.AfterSaveAsync(edit, ct, true);
         }
         string? folderProblem = null;
         // The SharePoint folder is made after the commit. A failure is only reported as a note and
         // does not undo the import.
         if (newParentId is { } holdingId && choices.HoldingAsClient)
         {
-            var folder = await sharePointLicence.EnsureFolderAsync(holdingId, ct);
+            var folder = await creation.EnsureFolderAsync(holdingId, ct);
             if (folder != null && !folder.Ok)
             {
-                folderProblem = sr["The SharePoint folder was not created yet: {0}", folder.Message];
+                folderProblem = L["The SharePoint folder was not created yet: {0}", folder.Message];
             }
         }
         var notes = new List<string>();
@@ -357,35 +359,35 @@ public partial class KvkExtractImport
         var takenOver = groupsTouched.Keys
             .Where(k => k != "persons")
             .OrderBy(k => Array.IndexOf(new[] { "company", "sbi", "locations", "wwft" }, k))
-            .Select(k => GroupLabel(k))
+            .Select(k => KvkExtractDetails.GroupTitle(k))
             .ToList();
         if (takenOver.Count > 0)
         {
-            notes.Add(string.Format(sr["Taken over from the KVK extract: {0}."].Value, string.Join(", ", takenOver)));
+            notes.Add(string.Format(L["Taken over from the KVK extract: {0}."].Value, string.Join(", ", takenOver)));
         }
         if (rows.Count > 0 || parents.Count > 0)
         {
             notes.Add(string.Format(
-                sr["From the KVK extract: {0} role(s) added, {1} new person(s)."].Value,
+                L["From the KVK extract: {0} role(s) added, {1} new person(s)."].Value,
                 roles.Count,
                 created.Count));
         }
         if (updated.Count > 0)
         {
-            notes.Add(string.Format(sr["{0} existing person(s) updated with the details on the KVK extract."].Value, updated.Count));
+            notes.Add(string.Format(L["{0} existing person(s) updated with the details on the KVK extract."].Value, updated.Count));
         }
         if (newDirectors.Count > 0)
         {
             notes.Add(string.Format(
-                sr["{0} owns 100 % of {1} and has been made director as well."].Value,
+                L["{0} owns 100 % of {1} and has been made director as well."].Value,
                 string.Join(", ", newDirectors),
                 customer.DisplayName));
         }
         if (newParentId != null)
         {
             notes.Add(choices.HoldingAsClient
-                ? string.Format(sr["{0} was added as a company (holding) and linked as parent company. Its own directors and shareholders are on its own KVK extract: read that extract on its page."].Value, newParentName ?? "")
-                : string.Format(sr["{0} was added to the structure only (not a client) and linked as parent company."].Value, newParentName ?? ""));
+                ? string.Format(L["{0} was added as a company (holding) and linked as parent company. Its own directors and shareholders are on its own KVK extract: read that extract on its page."].Value, newParentName ?? "")
+                : string.Format(L["{0} was added to the structure only (not a client) and linked as parent company."].Value, newParentName ?? ""));
         }
         if (parentResult?.Message != null)
         {
@@ -393,7 +395,7 @@ public partial class KvkExtractImport
         }
         if (directorAdded)
         {
-            notes.Add(sr["The parent company is recorded as director."]);
+            notes.Add(L["The parent company is recorded as director."]);
         }
         if (folderProblem != null)
         {
@@ -401,7 +403,7 @@ public partial class KvkExtractImport
         }
         if (groupsTouched.Count == 0)
         {
-            notes.Add(sr["Nothing needed changing."]);
+            notes.Add(L["Nothing needed changing."]);
         }
         // Role problems come last, after the summary of what did change.
         notes.AddRange(noted);

@@ -9,11 +9,11 @@ public partial class KvkExtractImport
     /// Reads an uploaded extract against what is recorded for the customer and returns what it would
     /// change, for the user to decide on. Nothing is written here.
     /// </summary>
-    public async Task<ExtractPreview?> PreviewAsync(Guid customerId, KvkExtract extract, IFormFile payload,
+    public async Task<ExtractPreview?> PreviewAsync(Guid customerId, KvkExtract extract, string payload,
         CancellationToken ct)
     {
         // This throws if the customer does not exist, rather than returning null.
-        var customer = await _db.Customers.AsNoTracking().Include(c => c.Profile)
+        var customer = await db.Customers.AsNoTracking().Include(c => c.Profile)
             .SingleAsync(c => c.Id == customerId, ct);
 
         // Only persons whose surname could be one of the extract's are considered.
@@ -21,7 +21,7 @@ public partial class KvkExtractImport
             .Select(e => NameKey(e.NamePrefix + e.LastName)).ToHashSet();
         var parts = extract.Entries.Where(e => !e.IsOrganisation)
             .SelectMany(e => SurnameParts(e.NamePrefix, e.LastName)).ToHashSet();
-        var all = await _db.Persons.AsNoTracking()
+        var all = await db.Persons.AsNoTracking()
             .Select(p => new Known(p.Id, p.FirstName, p.Initials, p.NamePrefix, p.LastName, p.DisplayName,
                 p.DateOfBirth, p.PlaceOfBirth, p.CallName))
             .ToListAsync(ct);
@@ -30,7 +30,7 @@ public partial class KvkExtractImport
         var kept = all.Where(p => p.ShownBy(surnames, parts)).ToList();
 
         // Whose roles on this company are recorded already, and what each was.
-        var held = await _db.PersonCompanyRoles.AsNoTracking()
+        var held = await db.PersonCompanyRoles.AsNoTracking()
             .Where(r => r.CustomerId == customerId)
             .Select(r => new { r.PersonId, r.Role })
             .ToListAsync(ct);
@@ -38,7 +38,7 @@ public partial class KvkExtractImport
 
         // The recorded companies the extract names by register number.
         var kvkNumbers = extract.Entries.Where(e => e.KvkNumber != null).Select(e => e.KvkNumber).ToList();
-        var children = await _db.CompanyProfiles.AsNoTracking()
+        var children = await db.CompanyProfiles.AsNoTracking()
             .Where(p => kvkNumbers.Contains(p.KvkNumber))
             .Select(p => new { p.CustomerId, p.KvkNumber, p.Customer.DisplayName })
             .ToListAsync(ct);
@@ -115,15 +115,13 @@ public partial class KvkExtractImport
             // The ordering applies only to the certain and possible persons. Because the sort is
             // stable, certain still precede possible within each group, and similar names always
             // come last.
-            var options = certain.Select(p => new ExtractMatch
-                    { Id = p.Id, DisplayName = p.DisplayName, LinkedHere = here.Contains(p.Id) })
-                .Concat(possible.Select(p => new ExtractMatch
-                    { Id = p.Id, DisplayName = p.DisplayName, LinkedHere = here.Contains(p.Id) }))
+            var options = certain.Select(p => new ExtractMatch(p.Id, p.DisplayName, p.DateOfBirth, true)
+                    { LinkedHere = here.Contains(p.Id) })
+                .Concat(possible.Select(p => new ExtractMatch(p.Id, p.DisplayName, p.DateOfBirth, false)
+                    { LinkedHere = here.Contains(p.Id) }))
                 .OrderByDescending(o => o.LinkedHere)
-                .Concat(similar.Select(p => new ExtractMatch
+                .Concat(similar.Select(p => new ExtractMatch(p.Id, p.DisplayName, p.DateOfBirth, false)
                 {
-                    Id = p.Id,
-                    DisplayName = p.DisplayName,
                     LinkedHere = here.Contains(p.Id),
                     Similar = true,
                     Strong = similarHere.Contains(p)
@@ -135,15 +133,15 @@ public partial class KvkExtractImport
             // person with the same birth date, or else exactly one without a birth date who is
             // already linked here, or else, with no same-surname person at all, exactly one
             // similar name already linked here. Every other case is left for the user to choose.
-            var match = certain.Count == 1 ? options.First(m => m.Id == certain[0].Id)
+            var match = certain.Count == 1 ? options.First(m => m.PersonId == certain[0].Id)
                 : certain.Count == 0 && possible.Count == 1 && here.Contains(possible[0].Id)
-                    ? options.First(m => m.Id == possible[0].Id)
+                    ? options.First(m => m.PersonId == possible[0].Id)
                 : same.Count == 0 && strong.Count == 1 ? strong[0] : null;
 
             var proposeReplace = match != null && match.Similar;
             // This is compared with the normalized role, so a role recorded under another legal
             // form's name does not count as recorded.
-            var alreadyRecorded = match != null && held.Any(r => r.PersonId == match.Id && r.Role == role);
+            var alreadyRecorded = match != null && held.Any(r => r.PersonId == match.PersonId && r.Role == role);
 
             // Rows whose person and role are already recorded start unticked, unless a similar
             // name is proposed as a replacement.
@@ -185,7 +183,7 @@ public partial class KvkExtractImport
         }
 
         var (departments, confirmed) = CheckCompany(customer, extract);
-        var registerGroups = await _kvk.PreviewAsync(customerId, extract, rows, confirmed, ct);
+        var registerGroups = await details.PreviewAsync(customerId, extract, rows, confirmed, ct);
 
         return new ExtractPreview(customerId, customer.DisplayName, form, extract, rows, registerGroups,
             departments, confirmed, payload);
