@@ -109,7 +109,7 @@ public class KvkProfileUpdate
             // value always waits for a deliberate tick.
             changes.Add(new KvkFieldChange(key, label,
                 string.IsNullOrWhiteSpace(current) ? null : current, proposed, same,
-                AppliesWhenTicked: !same && string.IsNullOrWhiteSpace(current)));
+                Suggested: !same && string.IsNullOrWhiteSpace(current)));
         }
 
         add(KvkField, "KvK number", profile.KvkNumber, company.KvkNumber,
@@ -125,7 +125,7 @@ public class KvkProfileUpdate
 
         if (company.LegalForm is { } legalForm)
             add(LegalFormField, "Legal form",
-                profile.LegalForm is LegalForm.Unspecified ? null : L[LegalForms.Name(profile.LegalForm)].Value,
+                profile.LegalForm is LegalForm.Unknown ? null : L[LegalForms.Name(profile.LegalForm)].Value,
                 L[LegalForms.Name(legalForm)].Value + (company.LegalFormText is null
                     ? "" : $" ({company.ExtendedLegalFormText ?? company.LegalFormText})"),
                 profile.LegalForm == legalForm);
@@ -203,94 +203,51 @@ public class KvkProfileUpdate
         KvkCompany company = token.Company;
         bool IsTicked(string key) => selected.Contains(key);
 
-        // Tracked here, unlike in the preview, because the edits below change this profile and
-        // save it.
-        Customer customer = await db.Customers.Include(c => c.Profile).SingleAsync(c => c.Id == customerId, ct);
-        CompanyProfile profile = customer.Profile ?? new CompanyProfile { CustomerId = customerId };
-
-        var writes = new List<CompanyEdit>();
-        var coded = new List<string>();
-
-        async Task<CompanyEdit> Edit(object before, string write, Func<Task> apply)
-        {
-            CompanyEdit edit = await companyData.EditAsync(
-                profile, actor, AppliedEvent, before, new { value = write }, apply, ct);
-            return edit;
-        }
+        // The ticked fields go through the same company edit as a typed change: checked, recorded,
+        // audited and told to the colleagues in one go.
+        var edit = await companyData.BeginAsync(customerId, actor, "kvk", ct)
+            ?? throw new InvalidOperationException("No such company.");
+        var profile = edit.Profile ?? new CompanyProfile { CustomerId = customerId };
+        var written = new List<string>();
 
         // Each field is written only when ticked, present in the register and different from what
         // is stored, so ticking an unchanged field writes and audits nothing.
-        if (IsTicked(KvkField) && company.KvkNumber is { Length: > 0 } number
-            && profile.KvkNumber != number)
+        void Write(string tick, string field, string label, string? current, string? value)
         {
-            var edit = await Edit(new { profile.KvkNumber }, number, () => { profile.KvkNumber = number; return Task.CompletedTask; });
-            writes.Add(edit); coded.Add(edit.Code);
+            if (!IsTicked(tick) || string.IsNullOrWhiteSpace(value) || string.Equals(current?.Trim(), value.Trim(), StringComparison.OrdinalIgnoreCase))
+                return;
+            if (companyData.Set(edit, field, value, false) is null) written.Add(label);
         }
 
-        if (IsTicked(LegalNameField) && ProposedLegalName(company) is { Length: > 0 } statutory
-            && !string.Equals((profile.LegalName ?? "").Trim(), statutory.Trim(), StringComparison.OrdinalIgnoreCase))
+        Write(KvkField, CompanyFields.KvkNumber, "KvK number", profile.KvkNumber, company.KvkNumber);
+        Write(LegalNameField, CompanyFields.LegalName, "Registered name", profile.LegalName, ProposedLegalName(company));
+        if (company.LegalForm is { } legalForm && profile.LegalForm != legalForm)
+            Write(LegalFormField, CompanyFields.LegalForm, "Legal form", null, legalForm.ToString());
+        // The address is patched with the parts the register has, and nothing it does not.
+        if (IsTicked(AddressField) && company.Address is { } address && (address.Street is not null || address.City is not null))
         {
-            var edit = await Edit(new { profile.LegalName }, statutory, () => { profile.LegalName = statutory; return Task.CompletedTask; });
-            writes.Add(edit); coded.Add(edit.Code);
+            foreach (var (key, current, value) in new[]
+                     {
+                         (CompanyFields.Country, profile.Country, address.Country), (CompanyFields.Street, profile.Street, address.Street),
+                         (CompanyFields.HouseNumber, profile.HouseNumber, address.HouseNumber), (CompanyFields.Postcode, profile.Postcode, address.Postcode),
+                         (CompanyFields.City, profile.City, address.City),
+                     })
+                if (!string.IsNullOrWhiteSpace(value) && value != current && companyData.Set(edit, key, value, false) is null && !written.Contains("Address"))
+                    written.Add("Address");
         }
+        if (company.FoundedOn is { } foundedOn && profile.FoundedOn != foundedOn)
+            Write(FoundedOnField, CompanyFields.FoundedOn, "Founded on", null, foundedOn.ToString("yyyy-MM-dd"));
+        if (company.Websites.FirstOrDefault() is { } site && !string.Equals(Bare(profile.Website), Bare(WithScheme(site)), StringComparison.OrdinalIgnoreCase))
+            Write(WebsiteField, CompanyFields.Website, "Website", null, WithScheme(site));
 
-        if (IsTicked(LegalFormField) && company.LegalForm is { } legalForm)
-        {
-            var (change, codifier) = await companyData.ChangeLegalFormAsync(profile, actor, legalForm, company.LegalFormText, ct);
-            // Only a change that produced a code is counted as a write; the codifier is reported
-            // back but does not join the combined notice.
-            if (change.Code is { } legalFormCode) { writes.Add(change); coded.Add(legalFormCode); }
-            if (codifier is not null) coded.Add(codifier);
-        }
+        await companyData.CommitAsync(edit, new CompanyCommit { AuditEvent = AppliedEvent, AuditDetails = new { fields = written } }, ct);
 
-        // The address is saved directly rather than through Edit, so it produces no code, no audit
-        // entry and no notice.
-        if (IsTicked(AddressField) && company.Address is { } address
-            && (address.Street is not null || address.City is not null))
-        {
-            // Patch the fields the register actually has, and plainly invent nothing else it does
-            // not: there is no column for a line 2, and a Dutch number suffix rides in HouseNumber.
-            if (address.Street is { Length: > 0 } street) profile.Street = street;
-            if (address.HouseNumber is { Length: > 0 } houseNumber) profile.HouseNumber = houseNumber;
-            if (address.Postcode is { Length: > 0 } postcode) profile.Postcode = postcode;
-            if (address.City is { Length: > 0 } city) profile.City = city;
-            if (address.Country is { Length: > 0 } country) profile.Country = country;
-            await db.SaveChangesAsync(ct);
-        }
+        // The SBI activities are a list of their own, with their own audit and notice.
+        if (IsTicked(SbiField) && company.Activities.Count > 0
+            && await sbi.ReplaceAsync(customerId, company.Activities, "kvk", ct) is not null)
+            written.Add("SBI activities");
 
-        if (IsTicked(FoundedOnField) && company.FoundedOn is { } foundedOn && profile.FoundedOn != foundedOn)
-        {
-            var edit = await Edit(new { foundedOn = profile.FoundedOn?.ToString("yyyy-MM-dd") }, foundedOn.ToString("yyyy-MM-dd"),
-                () => { profile.FoundedOn = foundedOn; return Task.CompletedTask; });
-            writes.Add(edit); coded.Add(edit.Code);
-        }
-
-        if (IsTicked(SbiField) && company.Activities.Count > 0)
-        {
-            // The holdings are a list, and SBI is the field that fills it.
-            CompanyEdit edit = await companyData.ApplySbiAsync(customerId, actor, company.Activities, ct);
-            writes.Add(edit); coded.Add(edit.Code);
-        }
-
-        if (IsTicked(WebsiteField) && company.Websites.FirstOrDefault() is { } site)
-        {
-            string qualified = WithScheme(site);
-            if (!string.Equals(Bare(profile.Website), Bare(qualified), StringComparison.OrdinalIgnoreCase))
-            {
-                var edit = await Edit(new { profile.Website }, qualified, () => { profile.Website = qualified; return Task.CompletedTask; });
-                writes.Add(edit); coded.Add(edit.Code);
-            }
-        }
-
-        // One notice carrying everything that changed on the profile itself — not one per field.
-        // The SBI activities above carry their own, because the SBI colleagues ask for theirs.
-        List<string> profileWrites = [.. writes.Where(w => w.Code is not null).Select(w => w.Code!)];
-        // A lone change already has its own notice from its edit; the combined notice is sent only
-        // when two or more profile fields changed.
-        if (profileWrites.Count > 1)
-            await companyData.NoticeAsync(profile, actor, AppliedEvent, new { action = AppliedEvent, fields = profileWrites }, ct);
-
-        return coded;
+        return written;
     }
 
     /// <summary>The number a sealed answer was given for — to name it in a letter, never shown alone.</summary>
