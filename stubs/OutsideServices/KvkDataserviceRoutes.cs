@@ -1,8 +1,8 @@
 // Stand-in for the KVK Dataservice (SOAP over mutual TLS: ophalenInschrijving and the UBO extract).
-// It listens on its own port, https://127.0.0.1:<KvkDataservicePort, default 5091>, with a self-signed
-// server certificate made at start and written to <data>/kvk-dataservice/server.cer: a try or test
-// uploads that file on /Admin/KvkDataservice as KVK's server certificate, which is how the portal
-// trusts KVK's server. A client certificate is required (any; the portal's own check is the point).
+// It listens on its own port, https://127.0.0.1:<KvkDataservicePort, default 5091>, with a server
+// certificate and its own root made at start and written to <data>/kvk-dataservice/certificates.pem:
+// a try or test drops that file on /Admin/KvkDataservice as KVK's certificates, which is how the
+// portal trusts KVK's server. A client certificate is required (any; the portal's own check is the point).
 // The answer is computed from <data>/kvk-dataservice/<kvkNummer>.xml (inschrijving) or
 // <kvkNummer>.ubo.xml (UBO extract): the contents of the "product" element as KVK delivers them
 // (maatschappelijkeActiviteit …). An unknown number gets a notice "fout" IPD0004. Not signed.
@@ -21,8 +21,8 @@ public static class KvkDataserviceRoutes
         var port = int.Parse(app.Configuration["KvkDataservicePort"] ?? "5091");
         var directory = Path.Combine(dataDirectory, "kvk-dataservice");
         Directory.CreateDirectory(directory);
-        var certificate = ServerCertificate();
-        File.WriteAllBytes(Path.Combine(directory, "server.cer"), certificate.Export(X509ContentType.Cert));
+        var (certificate, root) = ServerCertificate();
+        File.WriteAllText(Path.Combine(directory, "certificates.pem"), certificate.ExportCertificatePem() + "\n" + root.ExportCertificatePem() + "\n");
 
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port, listen => listen.UseHttps(new HttpsConnectionAdapterOptions
@@ -53,18 +53,28 @@ public static class KvkDataserviceRoutes
         _ = service.StartAsync();
     }
 
-    /// <summary>A self-signed certificate for 127.0.0.1, good for a year.</summary>
-    private static X509Certificate2 ServerCertificate()
+    /// <summary>A server certificate for 127.0.0.1 (and localhost), issued by a root made with it; both good for a year.</summary>
+    private static (X509Certificate2 Server, X509Certificate2 Root) ServerCertificate()
     {
+        var from = DateTimeOffset.UtcNow.AddDays(-1);
+        using var rootKey = RSA.Create(2048);
+        var rootRequest = new CertificateRequest("CN=KVK stand-in root", rootKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        rootRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        rootRequest.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, true));
+        using var root = rootRequest.CreateSelfSigned(from, from.AddYears(1).AddDays(1));
+
         using var key = RSA.Create(2048);
         var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         var names = new SubjectAlternativeNameBuilder();
         names.AddIpAddress(IPAddress.Loopback);
+        names.AddDnsName("127.0.0.1");
         names.AddDnsName("localhost");
         request.CertificateExtensions.Add(names.Build());
-        request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        request.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, true));
         request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new("1.3.6.1.5.5.7.3.1")], false));
-        using var made = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
-        return X509CertificateLoader.LoadPkcs12(made.Export(X509ContentType.Pfx), null);
+        using var issued = request.Create(root, from, from.AddYears(1), [1, 2, 3, 4, 5, 6, 7, 8]);
+        using var withKey = issued.CopyWithPrivateKey(key);
+        return (X509CertificateLoader.LoadPkcs12(withKey.Export(X509ContentType.Pfx), null),
+            X509CertificateLoader.LoadCertificate(root.Export(X509ContentType.Cert)));
     }
 }
