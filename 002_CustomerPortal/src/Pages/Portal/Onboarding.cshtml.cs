@@ -369,6 +369,8 @@ public partial class OnboardingModel : PageModel
     /// </summary>
     private List<string> Read(bool strict)
     {
+        // Yes/no questions are radio buttons; the services and authorisations are tick boxes, which
+        // post nothing when unticked, so there an answer left out means no.
         var fields = new List<string>();
         string? V(string key) => Values.GetValueOrDefault(key) is { } v && !string.IsNullOrWhiteSpace(v) ? v.Trim() : null;
         bool? YesNo(string key) => V(key) switch { "yes" or "true" => true, "no" or "false" => false, _ => null };
@@ -419,10 +421,10 @@ public partial class OnboardingModel : PageModel
                 break;
             case OnboardingRules.ServicesStep:
                 Answers.VatFiling = V("VatFiling");
-                Answers.AnnualAccounts = YesNo("AnnualAccounts");
+                Answers.AnnualAccounts = YesNo("AnnualAccounts") ?? false;
                 Answers.AnnualAccountsFrom = int.TryParse(V("AnnualAccountsFrom"), out var from) ? from : null;
-                Answers.CorporateTax = YesNo("CorporateTax");
-                Answers.Payroll = YesNo("Payroll");
+                Answers.CorporateTax = YesNo("CorporateTax") ?? false;
+                Answers.Payroll = YesNo("Payroll") ?? false;
                 fields.AddRange(["VatFiling", "AnnualAccounts", "CorporateTax", "Payroll"]);
                 break;
             case OnboardingRules.SoftwareStep:
@@ -433,8 +435,8 @@ public partial class OnboardingModel : PageModel
                 fields.Add("Software");
                 break;
             case OnboardingRules.AuthorisationStep:
-                Answers.VatAuthorisation = YesNo("VatAuthorisation");
-                Answers.PayrollAuthorisation = YesNo("PayrollAuthorisation");
+                Answers.VatAuthorisation = YesNo("VatAuthorisation") ?? false;
+                Answers.PayrollAuthorisation = YesNo("PayrollAuthorisation") ?? false;
                 fields.AddRange(["VatAuthorisation", "PayrollAuthorisation"]);
                 break;
             case OnboardingRules.ConfirmStep:
