@@ -66,7 +66,7 @@ public class DetailsModel(AppDbContext db, OnboardingService onboarding, Documen
     public string? InviteLanguage { get; set; }
 
     /// <summary>The invitation that would be sent, while the manager is previewing it; null otherwise.</summary>
-    public (string Subject, string Html, string Text, bool NewAccount)? Preview { get; private set; }
+    public (string Subject, string Body, string Language, bool Existing)? Preview { get; private set; }
 
     public async Task<IActionResult> OnGetAsync()
     {
