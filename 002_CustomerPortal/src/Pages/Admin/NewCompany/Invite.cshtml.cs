@@ -29,7 +29,7 @@ public class InviteModel(AppDbContext db, NewCompanyWizard wizard, OnboardingSer
     public List<(string Name, string Rule)> Missing { get; private set; } = [];
 
     /// <summary>The e-mail that would go out to the first person, in the customer's preferred language.</summary>
-    public (string Subject, string Body, string To, bool New)? Preview { get; private set; }
+    public (string Subject, string Body, string Language, bool Existing)? Preview { get; private set; }
 
     public List<InviteLine> Lines { get; private set; } = [];
 
