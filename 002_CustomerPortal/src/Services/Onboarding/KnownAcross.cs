@@ -159,7 +159,7 @@ public class KnownAcross
                           .ThenByDescending(c => c.UpdatedAt)
                           .First())
             .ToDictionary(c => c.PersonId,
-                c => new KnownPep(c.PepStatus, CheckedByStaff: true, Detail: null));
+                c => new KnownPep(c.PepStatus, Recorded: true, Detail: null));
 
         var list = companies.ToList();
         var questionnaires = await _db.WwftQuestionnaires.AsNoTracking()
@@ -173,9 +173,9 @@ public class KnownAcross
             foreach (var a in WwftQuestionnaires.Peps(q).Where(a => a.Pep.HasValue && ids.Contains(a.PersonId)))
                 checks.TryAdd(a.PersonId,   // newest questionnaire wins
                     new KnownPep(a.Pep!.Value
-                        ? (a.Family ? WwftPepStatus.Family : WwftPepStatus.Direct)
-                        : WwftPepStatus.None,
-                        CheckedByStaff: false, Detail: a.Detail));
+                        ? (a.Family ? WwftPepStatus.FamilyOrAssociate : WwftPepStatus.Pep)
+                        : WwftPepStatus.NotPep,
+                        Recorded: false, Detail: a.Detail));
 
         return checks;
     }
