@@ -576,7 +576,7 @@ public class NewCompanyWizard
         var pairs = await IdDocumentSides.PairsAsync(_db, [customerId], ct);
         var hiddenSides = pairs.Hidden;
         var ids = await _db.WwftIdDocuments.AsNoTracking()
-            .Where(d => d.CustomerId == customerId && d.Status == BulkExtractionState.Pending)
+            .Where(d => d.CustomerId == customerId && d.Status == WwftIdDocumentStatus.Proposed)
             .Select(d => d.Id)
             .ToListAsync(ct);
         // Pending ID documents hidden as the other side of a pair are not counted, so a front and
@@ -788,12 +788,12 @@ public class NewCompanyWizard
         // A person counts as identified by an extracted ID document or by a person check with an
         // identity method; the union is made distinct so both together still count once.
         var identified = await _db.WwftIdDocuments.AsNoTracking()
-            .Where(d => d.CustomerId == customerId && d.Status == BulkExtractionState.Extracted
+            .Where(d => d.CustomerId == customerId && d.Status == WwftIdDocumentStatus.Confirmed
                 && d.PersonId != null && ids.Contains(d.PersonId.Value))
             .Select(d => d.PersonId!.Value)
             .Concat(_db.WwftPersonChecks.AsNoTracking()
                 .Where(c => c.CustomerId == customerId && ids.Contains(c.PersonId)
-                    && c.IdentityMethod != IdentityMethod.None)
+                    && c.IdentityMethod != WwftVerificationMethod.None)
                 .Select(c => c.PersonId))
             .Distinct()
             .CountAsync(ct);
