@@ -22,7 +22,7 @@ public static class ReadHelperHost
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
-            throw new UnreadableFileException(ex.Message.Contains("password", StringComparison.OrdinalIgnoreCase) ? "protected" : "unreadable",
+            throw new UnreadableFileException(ex is UglyToad.PdfPig.Exceptions.PdfDocumentEncryptedException ? "protected" : "unreadable",
                 "The PDF could not be opened.");
         }
     }

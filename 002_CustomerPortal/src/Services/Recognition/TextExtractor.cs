@@ -260,7 +260,7 @@ public partial class TextExtractor(IOcrEngine ocr, ReadHelperPool? helpers = nul
         }
         catch (Exception ex) when (ex is not OperationCanceledException and not OutOfMemoryException)
         {
-            throw ex.Message.Contains("password", StringComparison.OrdinalIgnoreCase) || ex.Message.Contains("encrypt", StringComparison.OrdinalIgnoreCase)
+            throw ex is UglyToad.PdfPig.Exceptions.PdfDocumentEncryptedException
                 ? new UnreadableFileException("protected", "The PDF is protected with a password.")
                 : new UnreadableFileException("unreadable", "The PDF could not be opened.");
         }
