@@ -83,7 +83,7 @@ public class PortalFactory : WebApplicationFactory<Program>
         }
         var step = BitConverter.GetBytes(DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 30);
         if (BitConverter.IsLittleEndian) Array.Reverse(step);
-        var hash = HMACSHA1.HashData([.. bytes], step);
+        var hash = HMACSHA1.HashData(bytes.ToArray(), step);
         var offset = hash[^1] & 0x0f;
         var number = ((hash[offset] & 0x7f) << 24) | (hash[offset + 1] << 16) | (hash[offset + 2] << 8) | hash[offset + 3];
         return (number % 1_000_000).ToString("D6");

@@ -149,8 +149,7 @@ public partial class AppDbContext : IdentityDbContext<AppUser, AppRole, Guid>
             e.Property(h => h.Source).HasMaxLength(20).IsRequired().HasDefaultValue("eu");
             e.Property(h => h.MatchKind).HasMaxLength(10).IsRequired();
             e.Property(h => h.MatchedName).HasMaxLength(500);
-            // New hits start as "Hit" when no status is given.
-            e.Property(h => h.Status).HasMaxLength(20).IsRequired().HasDefaultValue("Hit");
+            e.Property(h => h.Status).HasMaxLength(20).IsRequired();
             e.Property(h => h.DismissReason).HasMaxLength(1000);
             e.Property(h => h.ReviewedByName).HasMaxLength(320);
             e.HasIndex(h => h.WwftSanctionsCheckId);

@@ -116,10 +116,12 @@ public partial class AppDbContext : IdentityDbContext<AppUser, AppRole, Guid>
 
         // This is one-to-one. Each customer has at most one profile, and it is removed together
         // with the customer.
-        b.Entity<CompanyProfile>(e => e.HasOne<Customer>()
-            .WithOne().HasForeignKey<CompanyProfile>(p => p.CustomerId)
+        b.Entity<CompanyProfile>(e => e.HasKey(p => p.CustomerId));
+        b.Entity<CompanyProfile>(e => e.HasOne(p => p.Customer)
+            .WithOne(c => c.Profile).HasForeignKey<CompanyProfile>(p => p.CustomerId)
             .OnDelete(DeleteBehavior.Cascade));
 
+        b.Entity<CompanyLogo>(e => e.HasKey(l => l.CustomerId));
         b.Entity<CompanyLogo>(e => e.HasOne<Customer>()
             .WithOne().HasForeignKey<CompanyLogo>(l => l.CustomerId)
             .OnDelete(DeleteBehavior.Cascade));
@@ -180,6 +182,7 @@ public partial class AppDbContext : IdentityDbContext<AppUser, AppRole, Guid>
 
         b.Entity<Setting>(e =>
         {
+            e.HasKey(s => s.Key);
             // Setting keys are unique, so writing a key that already exists must update the
             // existing row rather than insert a new one.
             e.HasIndex(s => s.Key).IsUnique();
@@ -197,6 +200,7 @@ public partial class AppDbContext : IdentityDbContext<AppUser, AppRole, Guid>
 
         b.Entity<SigningDocument>(e =>
         {
+            e.HasKey(d => d.RequestId);
             // Deleting a signing request removes its documents and signers. A signed file stays in
             // Uploads because of the SetNull below.
             e.HasOne<SigningRequest>().WithMany()
@@ -225,6 +229,7 @@ public partial class AppDbContext : IdentityDbContext<AppUser, AppRole, Guid>
 
         b.Entity<BirthdayMailOptOut>(e =>
         {
+            e.HasKey(o => o.CustomerId);
             e.HasOne<Customer>().WithMany()
              .HasForeignKey(o => o.CustomerId).OnDelete(DeleteBehavior.Restrict);
             // There is at most one birthday-mail opt-out row per customer. Its Scope holds what

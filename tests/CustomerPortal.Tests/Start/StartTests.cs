@@ -98,7 +98,7 @@ public class StartTests
         protected override void ConfigureWebHost(Microsoft.AspNetCore.Hosting.IWebHostBuilder builder)
         {
             base.ConfigureWebHost(builder);
-            Microsoft.AspNetCore.Hosting.HostingAbstractionsWebHostBuilderExtensions.UseSetting(builder, "Portal:DataDirectory", data);
+            builder.UseSetting("Portal:DataDirectory", data);
         }
     }
 }
