@@ -15,6 +15,44 @@ public class ClientFactsLoader(AppDbContext db)
     private const string WageType = "annual-statement";
 
     /// <summary>
+    /// The facts of every active client, or of one advisor's clients: legal form and VAT number
+    /// from the profile, the employer/landlord/zzp marks, a home or wage when such a document was
+    /// recognised, and the box-3 estimate.
+    /// </summary>
+    public async Task<List<ClientFacts>> LoadAsync(Guid? advisorId = null, CancellationToken ct = default)
+    {
+        var customers = await db.Customers.AsNoTracking()
+            .Where(c => c.Status == CustomerStatus.Active && (advisorId == null || c.AccountManagerId == advisorId))
+            .Select(c => new
+            {
+                c.Id, c.DisplayName, c.AccountManagerId, c.IsEmployer, c.IsLandlord, c.IsZzp,
+                LegalForm = c.Profile != null ? c.Profile.LegalForm : LegalForm.PrivateIndividual,
+                Vat = c.Profile != null ? c.Profile.VatNumber : null,
+            })
+            .ToListAsync(ct);
+        var ids = customers.Select(c => c.Id).ToList();
+        var recognitions = await db.DocumentRecognitions.AsNoTracking()
+            .Where(r => ids.Contains(r.CustomerId) && r.DocumentType != null)
+            .Select(r => new { r.CustomerId, r.DocumentType, r.DetectedYear, r.FactsJson })
+            .ToListAsync(ct);
+        var manual = await db.TaxOverviewEntries.AsNoTracking()
+            .Where(e => ids.Contains(e.CustomerId))
+            .Select(e => new { e.CustomerId, e.Section, e.Year, e.Amount })
+            .ToListAsync(ct);
+
+        return customers.Select(c =>
+        {
+            var own = recognitions.Where(r => r.CustomerId == c.Id).ToList();
+            return new ClientFacts(c.Id, c.DisplayName, c.AccountManagerId, c.LegalForm,
+                c.IsEmployer, c.IsLandlord, c.IsZzp, !string.IsNullOrWhiteSpace(c.Vat),
+                own.Any(r => HomeTypes.Contains(r.DocumentType)),
+                own.Any(r => r.DocumentType == WageType),
+                Box3(own.Where(r => BankTypes.Contains(r.DocumentType)).Select(r => (r.DetectedYear, r.FactsJson ?? "")),
+                    manual.Where(e => e.CustomerId == c.Id).Select(e => (e.Section, e.Year, e.Amount))));
+        }).ToList();
+    }
+
+    /// <summary>
     /// Box-3 estimate for the most recent year found: the opening balances of that year's
     /// bank statements plus its manual box-3 entries, debts subtracted. Null when nothing
     /// is known.

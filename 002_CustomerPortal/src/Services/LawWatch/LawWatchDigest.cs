@@ -133,7 +133,7 @@ public class LawWatchDigest(AppDbContext db, LawWatchSettingsStore store, Client
             {
                 var item = m.Item;
                 sb.Append('\n').Append((n + 1).ToString(nl)).Append(". ").Append(item.Title).Append('\n');
-                var meta = new List<string> { item.Source == LawWatchSource.Law ? "wetten.overheid.nl" : "Belastingdienst" };
+                var meta = new List<string> { item.Source == LawWatchSource.Wetten ? "wetten.overheid.nl" : "Belastingdienst" };
                 if (item.PublishedAt is { } pub) meta.Add(pub.ToString("d MMMM yyyy", nl));
                 if (item.EffectiveDate is { } from) meta.Add(L["applies from {0}", from.ToString("d MMMM yyyy", nl)]);
                 sb.Append(string.Join(" · ", meta)).Append('\n');
@@ -228,7 +228,7 @@ public class LawWatchDigest(AppDbContext db, LawWatchSettingsStore store, Client
                 sb.Append("- ").Append(AllowanceText.Hint(h.Kind, L));
                 // Only the child-related budget hint names the person, and only when a name is
                 // present.
-                if (h.Kind == AllowanceKind.Kindgebonden && h.PersonName is { Length: > 0 } who)
+                if (h.Kind == AllowanceKind.ChildBudget && h.PersonName is { Length: > 0 } who)
                     sb.Append(" (").Append(who).Append(')');
                 if (h.Amount is { } amount)
                     sb.Append(": ").Append(L["about {0} per year", AllowanceText.Euro(amount)]);

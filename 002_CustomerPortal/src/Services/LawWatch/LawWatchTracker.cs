@@ -90,7 +90,7 @@ public class LawWatchTracker(
             var ok = failures.Count == 0;
             statuses.Add(new LawWatchSourceStatus(
                 WettenSource,
-                LastCheckUtc: now,
+                LastAttemptUtc: now,
                 LastSuccessUtc: ok ? now : previous?.LastSuccessUtc,
                 Ok: ok,
                 NewItems: newTotal,

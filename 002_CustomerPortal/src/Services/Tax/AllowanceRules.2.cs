@@ -51,9 +51,9 @@ public static class AllowanceRules
         decimal? amount,
         IEnumerable<string>? unverified = null) => new(
             kind,
-            reasons.Count > 0 ? AllowanceOutcome.Ineligible
-                : missing.Count > 0 ? AllowanceOutcome.MissingInfo
-                : AllowanceOutcome.Eligible,
+            reasons.Count > 0 ? AllowanceOutcome.Unlikely
+                : missing.Count > 0 ? AllowanceOutcome.Incomplete
+                : AllowanceOutcome.Likely,
             reasons.Count > 0 || missing.Count > 0 ? null : amount,
             missing,
             reasons,

@@ -31,7 +31,7 @@ namespace CustomerPortal.Services.Tax
         /// A supported allowance becomes a hint only while it is not yet covered; once Covered is
         /// set it drops out of Hints.
         /// </summary>
-        public bool IsHint => Outcome == AllowanceOutcome.Supported && !Covered;
+        public bool IsHint => Outcome == AllowanceOutcome.Likely && !Covered;
     }
 
     public sealed record AllowanceCheck(int Year, IReadOnlyList<AllowanceResult> Results)

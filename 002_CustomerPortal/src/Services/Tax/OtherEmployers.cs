@@ -79,7 +79,7 @@ public partial class OtherEmployers(AppDbContext db, TimeProvider clock, AuditLo
                      .Select(r => new { r.PersonId, r.Role })
                      .ToListAsync(ct))
             rank[r.PersonId] = Math.Min(rank.GetValueOrDefault(r.PersonId, 9),
-                r.Role is >= CompanyRole.Director and <= CompanyRole.Shareholder
+                r.Role is >= CompanyRole.Shareholder and <= CompanyRole.Director
                     ? 0
                     : r.Role == CompanyRole.Self
                         ? 1

@@ -11,6 +11,9 @@ public sealed record ResolvedTaxRules(
     bool BuiltIn,                         // no stored override survived → this IS the client fallback
     CustomerPortal.Data.TaxRuleYear? OfficeYear)   // the overrides in force, or null — for "what is this set based on"
 {
+    /// <summary>No rules resolved yet: no year, no rates, no values.</summary>
+    public static readonly ResolvedTaxRules None = new(0, null!, [], true, null);
+
     /// <summary>How many rules the office has overridden.</summary>
     public int ChangedCount => Values.Count(v => v.Changed);
 

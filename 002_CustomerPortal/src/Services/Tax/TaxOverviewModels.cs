@@ -124,7 +124,7 @@ public sealed class TaxOverviewModel
     public bool ResultExpected =>
         BusinessResults.IsIncomeTax(LegalForm) || BusinessResults.IsCorporate(LegalForm);
     public IReadOnlyDictionary<string, TaxHolding> Holdings { get; init; } = new Dictionary<string, TaxHolding>();
-    public Box3Couple Couple { get; init; } = Box3Couple.Single;
+    public Box3Couple? Couple { get; init; }
     public IReadOnlyList<MinorChildAssets> MinorChildren { get; init; } = [];
     /// <summary>
     /// Holdings is keyed by account, so a bank row without an account or with an account missing

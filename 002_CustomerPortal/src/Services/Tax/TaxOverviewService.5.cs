@@ -28,7 +28,7 @@ public partial class TaxOverviewService
         var rows = await (from r in db.DocumentRecognitions.AsNoTracking()
                           join u in db.Uploads.AsNoTracking() on r.UploadId equals u.Id
                           where list.Contains(r.Id)
-                             && r.Status == RecognitionStatus.Completed
+                             && r.Status == RecognitionStatus.Done
                              && r.DocumentType == "annual-statement"
                           select new
                           {

@@ -7,8 +7,8 @@ public static class TaxRates2021
 
     /// <summary>Rate set for 2021, pre-populated with all known rates.</summary>
     public static readonly TaxYearRates Rates = new(
-        Year: 2021,
-        Forfait: new Rated<ForfaitBand[]>(new[]
+        2021,
+        new Rated<ForfaitBand[]>(new[]
         {
             new ForfaitBand(0m,       12500m,  0m,      0m   ),
             new ForfaitBand(12500m,   25000m,  0.0020m, 0m   ),
@@ -17,39 +17,39 @@ public static class TaxRates2021
             new ForfaitBand(75000m,   1110000m,0.0050m, 0m   ),
             new ForfaitBand(1110000m, null,    0.0235m, 5550m),
         }, RateCheck.Official, F(""), false),
-        ForfaitFraction: new Rated<decimal>(0.90m, RateCheck.Official, "https://www.rijksoverheid.nl/binaries/rijksoverheid/documenten/publicaties/2023/04/25/beleidsinformatiekaart-2023/Beleidsinformatiekaart+2023.pdf", false),
-        FullSalaryOf30PercentRuling: new Rated<decimal>(0.43m, RateCheck.Official, "https://www.rijksoverheid.nl/binaries/rijksoverheid/documenten/publicaties/2023/04/25/beleidsinformatiekaart-2023/Beleidsinformatiekaart+2023.pdf", false),
-        Box1Pension: new Rated<Bracket[]>(new[]
+        new Rated<decimal>(0.90m, RateCheck.Official, "https://www.rijksoverheid.nl/binaries/rijksoverheid/documenten/publicaties/2023/04/25/beleidsinformatiekaart-2023/Beleidsinformatiekaart+2023.pdf", false),
+        new Rated<decimal>(0.43m, RateCheck.Official, "https://www.rijksoverheid.nl/binaries/rijksoverheid/documenten/publicaties/2023/04/25/beleidsinformatiekaart-2023/Beleidsinformatiekaart+2023.pdf", false),
+        new Rated<Bracket[]>(new[]
         {
             new Bracket(68_507m, 0.3710m),
             new Bracket(null,    0.4950m),
         }, RateCheck.Official, "https://www.belastingdienst.nl/wps/wcm/connect/bldcontentnl/belastingdienst/prive/werk_en_inkomen/bijzondere_situaties/teruggaaf_door_middeling_berekenen/aow-leeftijd-middeling/tarieven-voor-personen-die-de-aow-leeftijd-nog-niet-hebben-bereikt", false),
-        GrossDahabIntake: new Rated<decimal>(50000m, RateCheck.Official, F("belastingberekening"), false),
-        HeirMaxDeduction: new Rated<decimal>(3200m, RateCheck.Official, F("belastingberekening"), false),
-        PostWorkingBasket: new Rated<decimal>(0.31m, RateCheck.Official, F("belastingberekening"), false),
-        SaverCreditRate: new Rated<decimal>(0.0001m, RateCheck.Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/box-3/content/met-welke-percentages-is-het-fictief-rendement-berekend", false),
-        SaverRate: new Rated<decimal>(0.0569m, RateCheck.Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/box-3/content/met-welke-percentages-is-het-fictief-rendement-berekend", false),
-        InvestorRate: new Rated<decimal>(0.0246m, RateCheck.Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/box-3/content/met-welke-percentages-is-het-fictief-rendement-berekend", false),
-        CareOldDahab: new Rated<CareThreshold>(
+        new Rated<decimal>(50000m, RateCheck.Official, F("belastingberekening"), false),
+        new Rated<decimal>(3200m, RateCheck.Official, F("belastingberekening"), false),
+        new Rated<decimal>(0.31m, RateCheck.Official, F("belastingberekening"), false),
+        new Rated<decimal>(0.0001m, RateCheck.Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/box-3/content/met-welke-percentages-is-het-fictief-rendement-berekend", false),
+        new Rated<decimal>(0.0569m, RateCheck.Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/box-3/content/met-welke-percentages-is-het-fictief-rendement-berekend", false),
+        new Rated<decimal>(0.0246m, RateCheck.Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/box-3/content/met-welke-percentages-is-het-fictief-rendement-berekend", false),
+        new Rated<CareThreshold>(
             new CareThreshold(
-                Threshold: 7_989m,
-                MinOld: 139m,
-                MaxIncome: 42_434m,
-                Percentage: 0.0165m,
-                MinChildren: 700m,
-                HigherPercentage: 0.0575m),
+                7_989m,
+                139m,
+                42_434m,
+                0.0165m,
+                700m,
+                0.0575m),
             RateCheck.Official, F("aftrek_specifieke_zorgkosten"), false),
-        CareYoungDahab: new Rated<CareThreshold>(
+        new Rated<CareThreshold>(
             new CareThreshold(
-                Threshold: 15_978m,
-                MinOld: 278m,
-                MaxIncome: 42_434m,
-                Percentage: 0.0165m,
-                MinChildren: 700m,
-                HigherPercentage: 0.0575m),
+                15_978m,
+                278m,
+                42_434m,
+                0.0165m,
+                700m,
+                0.0575m),
             RateCheck.Official, F("aftrek_specifieke_zorgkosten"), false),
-        GiftDeductionPercentage: new Rated<decimal>(0.01m, RateCheck.Official, F("aftrek_giften"), false),
-        MinDeductibleGiftAmount: new Rated<decimal>(60m, RateCheck.Official, F("aftrek_giften"), false))
+        new Rated<decimal>(0.01m, RateCheck.Official, F("aftrek_giften"), false),
+        new Rated<decimal>(60m, RateCheck.Official, F("aftrek_giften"), false))
     {
         GeneralCreditMax          = new Rated<decimal>(2837m,  RateCheck.Official, F("heffingskortingen"), false),
         GeneralCreditPhaseOutFrom = new Rated<decimal>(21043m, RateCheck.Official, F("heffingskortingen"), false),

@@ -7,8 +7,8 @@ public static class TaxRates2022
 
     /// <summary>Rate set for 2022, pre-populated with all known rates.</summary>
     public static readonly TaxYearRates Rates = new(
-        Year: 2022,
-        Forfait: new Rated<ForfaitBand[]>(new[]
+        2022,
+        new Rated<ForfaitBand[]>(new[]
         {
             new ForfaitBand(0m,       12500m,  0m,      0m ),
             new ForfaitBand(12500m,   25000m,  0.0015m, 0m ),
@@ -17,39 +17,39 @@ public static class TaxRates2022
             new ForfaitBand(75000m,   1130000m,0.0045m, 0m ),
             new ForfaitBand(1130000m, null,    0.0235m, 5085m),
         }, RateCheck.Official, F(""), false),
-        ForfaitFraction: new Rated<decimal>(0.86667m, RateCheck.Official, "https://www.rijksoverheid.nl/binaries/rijksoverheid/documenten/publicaties/2023/04/25/beleidsinformatiekaart-2023/Beleidsinformatiekaart+2023.pdf", false),
-        FullSalaryOf30PercentRuling: new Rated<decimal>(0.40m, RateCheck.Official, "https://www.rijksoverheid.nl/binaries/rijksoverheid/documenten/publicaties/2023/04/25/beleidsinformatiekaart-2023/Beleidsinformatiekaart+2023.pdf", false),
-        Box1Pension: new Rated<Bracket[]>(new[]
+        new Rated<decimal>(0.86667m, RateCheck.Official, "https://www.rijksoverheid.nl/binaries/rijksoverheid/documenten/publicaties/2023/04/25/beleidsinformatiekaart-2023/Beleidsinformatiekaart+2023.pdf", false),
+        new Rated<decimal>(0.40m, RateCheck.Official, "https://www.rijksoverheid.nl/binaries/rijksoverheid/documenten/publicaties/2023/04/25/beleidsinformatiekaart-2023/Beleidsinformatiekaart+2023.pdf", false),
+        new Rated<Bracket[]>(new[]
         {
             new Bracket(69_398m, 0.3707m),
             new Bracket(null,    0.4950m),
         }, RateCheck.Official, "https://www.belastingdienst.nl/wps/wcm/connect/bldcontentnl/belastingdienst/prive/werk_en_inkomen/bijzondere_situaties/teruggaaf_door_middeling_berekenen/aow-leeftijd-middeling/tarieven-voor-personen-die-de-aow-leeftijd-nog-niet-hebben-bereikt", false),
-        GrossDahabIntake: new Rated<decimal>(50650m, RateCheck.Official, F("belastingberekening"), false),
-        HeirMaxDeduction: new Rated<decimal>(3200m, RateCheck.Official, F("belastingberekening"), false),
-        PostWorkingBasket: new Rated<decimal>(0.31m, RateCheck.Official, F("belastingberekening"), false),
-        SaverCreditRate: new Rated<decimal>(0.0000m, RateCheck.Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/box-3/content/met-welke-percentages-is-het-fictief-rendement-berekend", false),
-        SaverRate: new Rated<decimal>(0.0553m, RateCheck.Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/box-3/content/met-welke-percentages-is-het-fictief-rendement-berekend", false),
-        InvestorRate: new Rated<decimal>(0.0228m, RateCheck.Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/box-3/content/met-welke-percentages-is-het-fictief-rendement-berekend", false),
-        CareOldDahab: new Rated<CareThreshold>(
+        new Rated<decimal>(50650m, RateCheck.Official, F("belastingberekening"), false),
+        new Rated<decimal>(3200m, RateCheck.Official, F("belastingberekening"), false),
+        new Rated<decimal>(0.31m, RateCheck.Official, F("belastingberekening"), false),
+        new Rated<decimal>(0.0000m, RateCheck.Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/box-3/content/met-welke-percentages-is-het-fictief-rendement-berekend", false),
+        new Rated<decimal>(0.0553m, RateCheck.Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/box-3/content/met-welke-percentages-is-het-fictief-rendement-berekend", false),
+        new Rated<decimal>(0.0228m, RateCheck.Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/box-3/content/met-welke-percentages-is-het-fictief-rendement-berekend", false),
+        new Rated<CareThreshold>(
             new CareThreshold(
-                Threshold: 8_093m,
-                MinOld: 141m,
-                MaxIncome: 42_986m,
-                Percentage: 0.0165m,
-                MinChildren: 709m,
-                HigherPercentage: 0.0575m),
+                8_093m,
+                141m,
+                42_986m,
+                0.0165m,
+                709m,
+                0.0575m),
             RateCheck.Official, F("aftrek_specifieke_zorgkosten"), false),
-        CareYoungDahab: new Rated<CareThreshold>(
+        new Rated<CareThreshold>(
             new CareThreshold(
-                Threshold: 16_186m,
-                MinOld: 282m,
-                MaxIncome: 42_986m,
-                Percentage: 0.0165m,
-                MinChildren: 709m,
-                HigherPercentage: 0.0575m),
+                16_186m,
+                282m,
+                42_986m,
+                0.0165m,
+                709m,
+                0.0575m),
             RateCheck.Official, F("aftrek_specifieke_zorgkosten"), false),
-        GiftDeductionPercentage: new Rated<decimal>(0.01m, RateCheck.Official, F("aftrek_giften"), false),
-        MinDeductibleGiftAmount: new Rated<decimal>(60m, RateCheck.Official, F("aftrek_giften"), false))
+        new Rated<decimal>(0.01m, RateCheck.Official, F("aftrek_giften"), false),
+        new Rated<decimal>(60m, RateCheck.Official, F("aftrek_giften"), false))
     {
         GeneralCreditMax          = new Rated<decimal>(2888m,  RateCheck.Official, F("heffingskortingen"), false),
         GeneralCreditPhaseOutFrom = new Rated<decimal>(21317m, RateCheck.Official, F("heffingskortingen"), false),

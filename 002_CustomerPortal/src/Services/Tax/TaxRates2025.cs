@@ -17,8 +17,8 @@ public static class TaxRates2025
     /// marks it as provisional for staff review.
     /// </summary>
     public static readonly TaxYearRates Rates = new(
-        Year: 2025,
-        ForfaitBrackets: new Rated<ForfaitBand[]>(
+        2025,
+        new Rated<ForfaitBand[]>(
             [
                 new(0m, 12_500m, 0m, 0m),
                 new(12_500m, 25_000m, 0.0010m, 0m),
@@ -27,31 +27,31 @@ public static class TaxRates2025
                 new(75_000m, 1_330_000m, 0.0035m, 0m),
                 new(1_330_000m, null, 0.0235m, 4_655m),
             ], Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/koopwoning/content/hoe-werkt-eigenwoningforfait"),
-        ImputedReturnRate: new Rated<decimal>(0.76667m, RateCheck.Secondary, Sns),
-        OwnHomeRateRecomputed: new Rated<decimal>(0.03748m, Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/koopwoning/content/tariefsaanpassing-eigen-woning"),
+        new Rated<decimal>(0.76667m, RateCheck.Secondary, Sns),
+        new Rated<decimal>(0.03748m, Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/koopwoning/content/tariefsaanpassing-eigen-woning"),
         // Box 1 brackets: 2025 — 35.82% / 37.48% / 49.5%
-        Box1Bracket: new Rated<Bracket[]>(
+        new Rated<Bracket[]>(
         [
             new(38_441m, 0.3582m),
             new(76_817m, 0.3748m),
             new(null, 0.495m),
         ], Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/werk-en-inkomen/content/hoeveel-inkomstenbelasting-betalen"),
         // Box 3 rates: 2025.
-        Box3Allowance: new Rated<decimal>(57_684m, Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/box-3/content/berekening-box-3-inkomen-2025"),
-        Box3FreeAllowance: new Rated<decimal>(3_800m, Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/box-3/content/berekening-box-3-inkomen-2025"),
-        Box3AllowanceRate: new Rated<decimal>(0.36m, Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/box-3/content/berekening-box-3-inkomen-2025"),
-        Box3Account: new Rated<decimal>(0.0137m, Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/box-3/content/berekening-box-3-inkomen-2025", true),
-        Box3Investment: new Rated<decimal>(0.0588m, Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/box-3/content/berekening-box-3-inkomen-2025", true),
-        Box3OtherAssets: new Rated<decimal>(0.0270m, Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/box-3/content/berekening-box-3-inkomen-2025", true),
+        new Rated<decimal>(57_684m, Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/box-3/content/berekening-box-3-inkomen-2025"),
+        new Rated<decimal>(3_800m, Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/box-3/content/berekening-box-3-inkomen-2025"),
+        new Rated<decimal>(0.36m, Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/box-3/content/berekening-box-3-inkomen-2025"),
+        new Rated<decimal>(0.0137m, Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/box-3/content/berekening-box-3-inkomen-2025", true),
+        new Rated<decimal>(0.0588m, Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/box-3/content/berekening-box-3-inkomen-2025", true),
+        new Rated<decimal>(0.0270m, Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/box-3/content/berekening-box-3-inkomen-2025", true),
         // Health-care deduction threshold: 2025.
-        ZorgThresholds: new Rated<CareThreshold>(
+        new Rated<CareThreshold>(
             new(9_534m, 164m, 50_635m, 0.0165m, 835m, 0.0575m),
             Official, "https://www.belastingdienst.nl/wps/wcm/connect/bldcontentnl/belastingdienst/prive/relatie_familie_en_gezondheid/gezondheid/aftrek_zorgkosten/hoe_berekent_u_uw_aftrek/drempelbedrag_berekenen/drempelbedrag-2025"),
-        ZorgThresholdsForPartners: new Rated<CareThreshold>(
+        new Rated<CareThreshold>(
             new(19_068m, 328m, 50_635m, 0.0165m, 835m, 0.0575m),
             Official, "https://www.belastingdienst.nl/wps/wcm/connect/bldcontentnl/belastingdienst/prive/relatie_familie_en_gezondheid/gezondheid/aftrek_zorgkosten/hoe_berekent_u_uw_aftrek/drempelbedrag_berekenen/drempelbedrag-2025"),
-        InterestRate: new Rated<decimal>(0.01m, Unverified, "https://wetten.overheid.nl/BWBR0011353"),
-        FullDeductionMaxIncome: new Rated<decimal>(60m, Unverified, "https://wetten.overheid.nl/BWBR0011353"))
+        new Rated<decimal>(0.01m, Unverified, "https://wetten.overheid.nl/BWBR0011353"),
+        new Rated<decimal>(60m, Unverified, "https://wetten.overheid.nl/BWBR0011353"))
     {
         // From here to the end, the figures are set by the object initializer rather than the
         // constructor. Every figure in this block up to the VPB rates is still Unverified, so the

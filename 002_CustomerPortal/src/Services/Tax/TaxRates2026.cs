@@ -17,8 +17,8 @@ public static class TaxRates2026
     /// Box3Investment and several credits differ from 2025 in whether they carry that flag.
     /// </summary>
     public static readonly TaxYearRates Rates = new(
-        Year: 2026,
-        ForfaitBrackets: new Rated<ForfaitBand[]>(
+        2026,
+        new Rated<ForfaitBand[]>(
             [
                 new(0m, 12_500m, 0m, 0m),
                 new(12_500m, 25_000m, 0.0010m, 0m),
@@ -27,32 +27,32 @@ public static class TaxRates2026
                 new(75_000m, 1_350_000m, 0.0035m, 0m),
                 new(1_350_000m, null, 0.0235m, 4_725m),
             ], Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/koopwoning/content/hoe-werkt-eigenwoningforfait"),
-        ImputedReturnRate: new Rated<decimal>(0.71867m, RateCheck.Secondary, Wk),
-        OwnHomeRateRecomputed: new Rated<decimal>(0.03756m, Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/koopwoning/content/tariefsaanpassing-eigen-woning"),
+        new Rated<decimal>(0.71867m, RateCheck.Secondary, Wk),
+        new Rated<decimal>(0.03756m, Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/koopwoning/content/tariefsaanpassing-eigen-woning"),
         // Box 1 2026: 35.75% (to €38,883), 37.56% (to €78,426), 49.5%.
-        Box1Bracket: new Rated<Bracket[]>(
+        new Rated<Bracket[]>(
         [
             new(38_883m, 0.3575m),
             new(78_426m, 0.3756m),
             new(null, 0.495m),
         ], Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/werk-en-inkomen/content/hoeveel-inkomstenbelasting-betalen"),
         // Box 3 2026.
-        Box3Allowance: new Rated<decimal>(59_357m, Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/box-3/content/berekening-box-3-inkomen-2026"),
-        Box3FreeAllowance: new Rated<decimal>(3_800m, Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/box-3/content/berekening-box-3-inkomen-2026"),
-        Box3AllowanceRate: new Rated<decimal>(0.36m, Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/box-3/content/berekening-box-3-inkomen-2026"),
-        Box3Account: new Rated<decimal>(0.0128m, Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/box-3/content/berekening-box-3-inkomen-2026", true),
-        Box3Investment: new Rated<decimal>(0.0600m, Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/box-3/content/berekening-box-3-inkomen-2026"),
-        Box3OtherAssets: new Rated<decimal>(0.0270m, Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/box-3/content/berekening-box-3-inkomen-2026", true),
+        new Rated<decimal>(59_357m, Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/box-3/content/berekening-box-3-inkomen-2026"),
+        new Rated<decimal>(3_800m, Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/box-3/content/berekening-box-3-inkomen-2026"),
+        new Rated<decimal>(0.36m, Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/box-3/content/berekening-box-3-inkomen-2026"),
+        new Rated<decimal>(0.0128m, Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/box-3/content/berekening-box-3-inkomen-2026", true),
+        new Rated<decimal>(0.0600m, Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/box-3/content/berekening-box-3-inkomen-2026"),
+        new Rated<decimal>(0.0270m, Official, "https://www.belastingdienst.nl/wps/wcm/connect/nl/box-3/content/berekening-box-3-inkomen-2026", true),
         // Health-care deduction threshold: Belastingdienst "Drempelbedrag" pages — first €9,680 / partners €19,360.
-        ZorgThresholds: new Rated<CareThreshold>(
+        new Rated<CareThreshold>(
             new(9_680m, 166m, 51_411m, 0.0165m, 848m, 0.0575m),
             Official, "https://www.belastingdienst.nl/wps/wcm/connect/bldcontentnl/belastingdienst/prive/relatie_familie_en_gezondheid/gezondheid/aftrek_zorgkosten/hoe_berekent_u_uw_aftrek/drempelbedrag_berekenen/drempelbedrag-2026"),
-        ZorgThresholdsForPartners: new Rated<CareThreshold>(
+        new Rated<CareThreshold>(
             new(19_360m, 332m, 51_411m, 0.0165m, 848m, 0.0575m),
             Official, "https://www.belastingdienst.nl/wps/wcm/connect/bldcontentnl/belastingdienst/prive/relatie_familie_en_gezondheid/gezondheid/aftrek_zorgkosten/hoe_berekent_u_uw_aftrek/drempelbedrag_berekenen/drempelbedrag-2026"),
         // wet IB art. 3.126 — interest rate 1% / full-deduction income cap €60. Provenance unverified.
-        InterestRate: new Rated<decimal>(0.01m, Unverified, "https://wetten.overheid.nl/BWBR0011353"),
-        FullDeductionMaxIncome: new Rated<decimal>(60m, Unverified, "https://wetten.overheid.nl/BWBR0011353"))
+        new Rated<decimal>(0.01m, Unverified, "https://wetten.overheid.nl/BWBR0011353"),
+        new Rated<decimal>(60m, Unverified, "https://wetten.overheid.nl/BWBR0011353"))
     {
         // Algemene heffingskorting: €3,115 max, phase-out at €29,736, 6.398%.
         GeneralCreditMax = new Rated<decimal>(3_115m, Unverified, "https://www.belastingdienst.nl/wps/wcm/connect/bldcontentnl/belastingdienst/prive/inkomstenbelasting/heffingskortingen_boxen_tarieven/heffingskortingen/algemene_heffingskorting/", true),

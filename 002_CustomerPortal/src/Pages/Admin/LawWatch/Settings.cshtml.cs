@@ -205,7 +205,7 @@ public class SettingsModel(
         }
         if (changed.Count > 0)
         {
-            audit.Add("lawwatch.settings_changed", entityType: "LawWatch", summary: new { changed, laws = laws.Select(l => l.Id) });
+            audit.Add("lawwatch.settings_changed", entityType: "LawWatch", details: new { changed, laws = laws.Select(l => l.Id) });
         }
         // The retag, the audit entry and anything SaveAsync left tracked are written together by
         // this single call.
