@@ -8,7 +8,7 @@ public class TaxAccountHolder
     public string Account { get; set; } = "";
     public AccountHolding Holding { get; set; }
     public string? CoHolder { get; set; }
-    public decimal? Share { get; set; }
+    public decimal Share { get; set; }
     public DateTimeOffset CreatedAt { get; set; }
     public string? CreatedByName { get; set; }
 }

@@ -16,7 +16,7 @@ public static class BusinessResults
 {
     /// <summary>Einzelunternehmer und Personengesellschaften: Einkommensteuer.</summary>
     public static bool IsIncomeTax(LegalForm form) =>
-        LegalForms.RuleForm(form) is LegalForm.SoleTrader or LegalForm.PartnershipLP or LegalForm.Partnership or LegalForm.GbR;
+        LegalForms.RuleForm(form) is LegalForm.SoleProprietorship or LegalForm.LimitedPartnership or LegalForm.GeneralPartnership or LegalForm.ProfessionalPartnership;
 
     /// <summary>Kapitalgesellschaft: Körperschaftsteuer.</summary>
     public static bool IsCorporate(LegalForm form) => LegalStructureRules.IsCapitalCompany(form);
@@ -133,12 +133,13 @@ public static class BusinessResults
     {
         var start = new System.DateOnly(year, 1, 1);
         var end = new System.DateOnly(year, 12, 31);
-        var entries = await Overview.YearEntries(db, year, ct);
-        var company = await db.Companies.AsNoTracking().Where(c => c.Id == companyId)
-            .Select(c => new { c.Name, c.LegalForm }).SingleAsync(ct);
+        var entries = await db.TaxOverviewEntries.AsNoTracking()
+            .Where(e => e.CustomerId == companyId && e.Year == year).ToListAsync(ct);
+        var company = await db.Customers.AsNoTracking().Where(c => c.Id == companyId)
+            .Select(c => new { Name = c.DisplayName }).SingleAsync(ct);
         var members = (await db.PersonCompanyRoles
             .AsNoTracking().AsSplitQuery().Include(r => r.Person)
-            .Where(r => r.CompanyId == companyId && r.Person!.SoftDeletedAt == null).ToListAsync(ct))
+            .Where(r => r.CustomerId == companyId).ToListAsync(ct))
             .Where(r => r.EndDate is not { } e || e >= start)
             .Where(r => r.StartDate is not { } s || s <= end)
             .GroupBy(r => r.PersonId)
@@ -165,10 +166,10 @@ public static class BusinessResults
         AppDbContext db, System.Guid personId, int year, CancellationToken ct = default)
     {
         var companies = (await db.PersonCompanyRoles.AsNoTracking()
-            .Where(r => r.PersonId == personId && r.Company!.SoftDeletedAt == null
+            .Where(r => r.PersonId == personId && r.Customer.Status != CustomerStatus.Archived
                 && EntrepreneurRoles.Contains(r.Role))
             .OrderByDescending(r => r.StartDate ?? System.DateOnly.MinValue)
-            .Select(r => r.CompanyId).Distinct().ToListAsync(ct)).ToList();
+            .Select(r => r.CustomerId).Distinct().ToListAsync(ct)).ToList();
         var all = new List<ProfitShare>();
         // Each company is loaded through the full member query and then narrowed to this person,
         // so their share reflects how the rest is distributed among all members.

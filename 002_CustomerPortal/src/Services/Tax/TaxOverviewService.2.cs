@@ -26,6 +26,23 @@ public partial class TaxOverviewService
 
         decimal Item(string section, string key) =>
             rows.Where(r => r.Section == section).Sum(r => r.Amount(key));
+        TaxHolding? HoldingOf(TaxRow r) => r.Account is { } a ? holdings.GetValueOrDefault(a) : null;
+        AccountHolding Holding(TaxRow r) => HoldingOf(r)?.Holding ?? AccountHolding.Own;
+        // What the household holds of an account on 1 January: the whole balance, except the
+        // stored share of one held with someone else; business and children's accounts count apart.
+        decimal Held(TaxRow r) => Holding(r) switch
+        {
+            AccountHolding.Business or AccountHolding.MinorChild => 0m,
+            AccountHolding.JointWithOther => TaxCalculator.Round(r.Amount("jan1") * OwnPart(HoldingOf(r))),
+            _ => r.Amount("jan1"),
+        };
+        // A joint account of the household: with the partner, or with someone not yet chosen.
+        bool JointHere(TaxRow r) => Holding(r) == AccountHolding.JointWithPartner
+            || HoldingOf(r) is { Holding: AccountHolding.JointWithOther, Chosen: false };
+        // An account the partner holds together with someone outside the household.
+        bool PartnerOutside(TaxRow r) => HoldingOf(r) is { Holding: AccountHolding.JointWithOther, Chosen: true } h
+            && partner is not null && string.Equals(h.CoHolder?.Trim(), partner, StringComparison.OrdinalIgnoreCase);
+        decimal PartnerOutsideHeld(TaxRow r) => r.Amount("jan1") - Held(r);
 
         var workIncome = Item("work", "fiscal-wage");
         var wageTax = Item("work", "wage-tax");
@@ -51,7 +68,7 @@ public partial class TaxOverviewService
         Box3Couple? couple = null;
         if (partner is not null && rates is not null)
         {
-            var subjectBank = bankRows.Where(r => Holding(r) == AccountHolding.Separate).Sum(Held);
+            var subjectBank = bankRows.Where(r => Holding(r) == AccountHolding.Own).Sum(Held);
             var partnerAccounts = bankRows.Where(r => Holding(r) == AccountHolding.Partner).Sum(Held);
             var joint = bankRows.Where(r => Holding(r) == AccountHolding.JointWithPartner).Sum(Held);
             // Half of each joint-here account is shown as the partner's part, rounded once over
@@ -66,7 +83,7 @@ public partial class TaxOverviewService
 
             // Balances held by the partner outside the partnership are counted on the subject's
             // side of the couple.
-            var partnerOutside = bankRows.Where(TaxOverviewService.PartnerOutside).Sum(TaxOverviewService.PartnerOutsideHeld);
+            var partnerOutside = bankRows.Where(PartnerOutside).Sum(PartnerOutsideHeld);
             subjectBank += partnerOutside;
 
             var joinedBox3 = TaxCalculator.Box3(subjectBank + partnerAccounts + joint + children.Sum(c => c.Bank),
@@ -112,14 +129,14 @@ public partial class TaxOverviewService
         // A joint account without a known partner can't be split, so the share has to be checked
         // by hand.
         if (partner is null && bankRows.Any(JointHere)) signals.Add(new("joint-account-share"));
-        if (bankRows.Any(r => r.Source?.CustomerType == CustomerType.Company)) signals.Add(new("business-accounts"));
+        if (bankRows.Any(r => Holding(r) == AccountHolding.Business)) signals.Add(new("business-accounts"));
         foreach (var c in children)
             if (c.Warning is not null) signals.Add(new("child-" + c.Warning, c.Name));
             else if (c.NoUsufruct) signals.Add(new("child-no-usufruct", c.Name));
         // Only accounts positively judged not to belong to a minor are flagged. An undecided
         // (null) result stays silent.
-        foreach (var row in bankRows.Where(r => AccountMatch.BelongsToMinor(r) is false))
-            signals.Add(new("child-account-unknown", row.Label, AccountMatch.Of(row).CoHolder ?? ""));
+        foreach (var row in bankRows.Where(r => Holding(r) == AccountHolding.MinorChild && ChildOf(children, HoldingOf(r)?.CoHolder) is null))
+            signals.Add(new("child-account-unknown", row.Label, HoldingOf(row)?.CoHolder ?? ""));
         if (healthcare > 0 && careThreshold is { } hc && healthcare <= hc)
             signals.Add(new("care-below-threshold", hc));
         if (gifts > 0 && giftsThreshold is { } gt && gifts <= gt)
@@ -212,7 +229,7 @@ public partial class TaxOverviewService
         if (person is not null) return person;
 
         var legalForm = await db.CompanyProfiles.AsNoTracking().Where(p => p.CustomerId == customerId)
-            .Select(p => p.LegalForm).FirstOrDefaultAsync(ct);
+            .Select(p => (LegalForm?)p.LegalForm).FirstOrDefaultAsync(ct);
         // A known legal form outside income tax has no personal subject. An unknown form falls
         // through, but then only the Owner role counts.
         if (legalForm is { } form && !BusinessResults.IsIncomeTax(form)) return null;

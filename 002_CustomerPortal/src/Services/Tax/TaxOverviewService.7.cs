@@ -68,7 +68,7 @@ public partial class TaxOverviewService
         var statements = await (
             from l in _db.DocumentPersonLinks.AsNoTracking()
             join r in _db.DocumentRecognitions.AsNoTracking() on l.RecognitionId equals r.Id
-            where l.PersonId == partnerId && r.Status == RecognitionStatus.Completed && r.DocumentType == "annual-statement"
+            where l.PersonId == partnerId && r.Status == RecognitionStatus.Done && r.DocumentType == "annual-statement"
             select r).ToListAsync(ct);
 
         var statementRows = new List<TaxRow>();

@@ -167,7 +167,7 @@ public partial class TaxOverviewService(AppDbContext db, TimeProvider clock)
             // holding, or when it says Partner and there is no partner.
             bool usable = resolvedHolding is { } holding
                 && (coHolder is null || holding is AccountHolding.JointWithPartner
-                    or AccountHolding.JointWithOther or AccountHolding.JointWithChild)
+                    or AccountHolding.JointWithOther or AccountHolding.MinorChild)
                 && (holding != AccountHolding.Partner || hasPartner);
             var byName = usable ? resolution : null;
 

@@ -15,6 +15,8 @@ public static class TaxSections
     public const string Profit = "box1-profit";
     public const string OtherWork = "box1-other-work";
     public const string Provisional = "provisional-assessment";
+    /// <summary>The financing costs (cost-* keys) are figures of the mortgage section.</summary>
+    public const string MortgageCosts = Mortgage;
 
     /// <summary>
     /// A null section is never known. Matching is exact and case sensitive against Manual.

@@ -28,18 +28,18 @@ public static class TaxYearCoverage
             TaxDocumentTypes.Omzetbelasting, TaxDocumentTypes.Jaarrekening,
         };
 
-        var documents = await db.TaxDocuments.AsNoTracking()
-            .Where(d => types.Contains(d.DocumentType))
-            .GroupBy(d => d.TaxYear)
+        var documents = await db.DocumentRecognitions.AsNoTracking()
+            .Where(d => types.Contains(d.DocumentType) && d.DetectedYear != null)
+            .GroupBy(d => d.DetectedYear!.Value)
             .Select(g => new { Year = g.Key, Count = g.Count() })
             .ToListAsync(ct);
 
-        var entries = await db.TaxBookingEntries.AsNoTracking()
-            .GroupBy(e => e.TaxYear)
+        var entries = await db.TaxOverviewEntries.AsNoTracking()
+            .GroupBy(e => e.Year)
             .Select(g => new { Year = g.Key, Count = g.Count() })
             .ToListAsync(ct);
 
-        var withRules = (await TaxRuleYears.WithRulesAsync(db, ct)).ToHashSet();
+        var withRules = (await TaxRulesService.YearsAsync(db, ct)).ToHashSet();
 
         // A year found only in entries still appears, with Documents 0; Distinct keeps a year
         // found in both sources to a single row.

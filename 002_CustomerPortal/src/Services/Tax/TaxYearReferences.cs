@@ -283,13 +283,13 @@ public class TaxYearReferences
         try
         {
             // capAt304 is false here so the call returns the response body for PickVersion.
-            result = await _http.GetAsync(VersionsUrl(bwbId, on, filtered, "x-connection"), capAt304: false, ct);
+            result = await _http.GetAsync(VersionsUrl(bwbId, on, filtered, "x-connection"), conditional: false, ct);
         }
         catch (LawWatchFetchException ex) when (BwbSru.IsUnsupportedParameter(ex.Message))
         {
             // This retry runs only on the unsupported-parameter diagnostic; any other failure
             // propagates to the caller.
-            result = await _http.GetAsync(VersionsUrl(bwbId, on, filtered, "xconnection"), capAt304: false, ct);
+            result = await _http.GetAsync(VersionsUrl(bwbId, on, filtered, "xconnection"), conditional: false, ct);
         }
         // A missing body reads as "no version", not as an error.
         return result.Body is null ? null : PickVersion(result.Body, bwbId, on);

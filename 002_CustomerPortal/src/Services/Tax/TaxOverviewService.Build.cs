@@ -1,0 +1,173 @@
+using CustomerPortal.Data;
+using CustomerPortal.Services.Recognition;
+using Microsoft.EntityFrameworkCore;
+
+namespace CustomerPortal.Services.Tax;
+
+// The overview's assembly: the year's recognised documents and manual entries as rows, then the
+// partner, holdings, business result, estimate and allowances around Compute.
+public partial class TaxOverviewService
+{
+    public async Task<TaxOverviewModel> BuildAsync(Guid customerId, int? requestedYear, bool withChildren, bool withPartner,
+        CancellationToken ct = default, bool withAllowances = true)
+    {
+        var entries = await _db.TaxOverviewEntries.AsNoTracking().Where(e => e.CustomerId == customerId).ToListAsync(ct);
+        var docs = (await _db.DocumentRecognitions.AsNoTracking()
+                .Where(r => r.CustomerId == customerId && r.Status == RecognitionStatus.Done
+                    && r.DocumentType != null && Types.Contains(r.DocumentType))
+                .OrderBy(r => r.FinishedAt).ToListAsync(ct))
+            .Select(r => new Doc(r, ReadFacts(r.FactsJson))).ToList();
+        var years = docs.SelectMany(YearsOf).Concat(entries.Select(e => e.Year)).Distinct().OrderDescending().ToList();
+        var year = requestedYear ?? (years.Count > 0 ? years[0] : _clock.GetLocalNow().Year - 1);
+        var yearEntries = entries.Where(e => e.Year == year).ToList();
+
+        var excludeEntries = yearEntries.Where(e => e.Kind == TaxEntryKind.ExcludeDocument && e.RecognitionId != null)
+            .GroupBy(e => e.RecognitionId!.Value).ToDictionary(g => g.Key, g => g.Last().Id);
+        var inYear = docs.Where(d => YearsOf(d).Contains(year)).ToList();
+        var excluded = inYear.Where(d => excludeEntries.ContainsKey(d.R.Id)).Select(SourceOf).ToList();
+        var kept = inYear.Where(d => !excludeEntries.ContainsKey(d.R.Id)).ToList();
+        var copies = DocumentDuplicates.Find(kept.Select(d => new Tax.DuplicateCandidate(d.R.Id, d.R.UploadId, d.R.FileName,
+            d.R.FinishedAt ?? d.R.QueuedAt, d.R.ContentSha256 ?? "", d.R.DocumentType!, d.R.DetectedYear, d.R.DetectedPeriod, d.Facts)));
+
+        var rows = kept.Where(d => !copies.ContainsKey(d.R.Id)).SelectMany(d => RowsOf(d, year)).ToList();
+        rows.AddRange(yearEntries.Where(e => e.Kind is TaxEntryKind.Manual && TaxSections.IsKnown(e.Section) && e.Amount is not null)
+            .Select(e => new TaxRow(e.Section, e.Label, null!,
+                [new TaxFigure(e.FactKey ?? DefaultKey(e.Section), e.Amount!.Value, null, e.Id, e.Note ?? "")], e.Id, e.Note)));
+
+        var rules = await TaxRulesService.ResolveAsync(_db, year, ct);
+        var rates = rules.Year == 0 ? null : rules.Rates;
+        var subject = await SubjectAsync(customerId, ct);
+        var (partnerId, partnerName, partnerRecorded) = await PartnerAsync(customerId, subject?.Id, year, ct);
+        var holdings = Holdings(rows.Where(r => r.Section == TaxSections.Bank && r.Account is not null)
+                .GroupBy(r => r.Account!, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => (string)null!),
+            await _db.TaxAccountHolders.AsNoTracking().Where(h => h.CustomerId == customerId && h.Year == year).ToListAsync(ct),
+            partnerId is not null, partnerRecordedAt: partnerRecorded);
+
+        PartnerIncome? partnerIncome = null;
+        if (withPartner && partnerId is { } pid)
+            partnerIncome = await PartnerIncomeAsync(ct, [.. rows.Where(r => r.Source is not null).Select(r => r.Source.RecognitionId)],
+                pid, [.. holdings.Keys], year);
+
+        var split = yearEntries.LastOrDefault(e => e.Section == "box3-split")?.Amount;
+        var model = Compute(year, years, rates, rows, excluded, excludeEntries, partnerName, null,
+            docs.Any(d => d.R.DocumentType == "pension-overview" && YearsOf(d).Contains(year)),
+            holdings, split, [], partnerIncome);
+        model.Rules = rules;
+        model.RuleYears = await TaxRulesService.YearsAsync(_db, ct);
+        model.Duplicates = [.. kept.Where(d => copies.ContainsKey(d.R.Id)).Select(d => new TaxDuplicate(SourceOf(d), copies[d.R.Id]))];
+        model.SubjectIsClient = subject is not null;
+        model.ClientName = subject is null ? null : NameOf(subject);
+        model.Signals = await NotChildSignalsAsync(model.Signals, ct);
+        await AddBusinessResultAsync(model, customerId, year, yearEntries, subject?.Id, subject is not null, ct);
+        if (rates is not null) model.Estimate = TaxEstimator.Estimate(model, subject?.DateOfBirth, subject is not null);
+
+        if (withAllowances && rates is not null)
+        {
+            var client = ClientIncome(model);
+            var partnerPerson = partnerId is { } id ? await _db.Persons.AsNoTracking().SingleOrDefaultAsync(p => p.Id == id, ct) : null;
+            var partnerIncomeOf = PartnerIncomeOf(model);
+            AllowancePerson Person(Person p, PersonIncome income) =>
+                new(p.Id, NameOf(p), p.DateOfBirth, income.Income, income.Labour?.Total, p.Nationality, p.Country)
+                { MissingResults = income.MissingResults };
+            model.Allowances = AllowanceRules.Check(new AllowanceInput(year,
+                subject is null ? null : Person(subject, client),
+                partnerPerson is null ? null : Person(partnerPerson, partnerIncomeOf),
+                [], model.Box3?.Assets), rates);
+        }
+        return model;
+    }
+
+    private static string DefaultKey(string section) => section switch
+    {
+        TaxSections.Work => "fiscal-wage",
+        TaxSections.Woz => "woz-value",
+        TaxSections.Mortgage => "interest-paid",
+        TaxSections.Bank or TaxSections.Investments or TaxSections.Debts => "jan1",
+        TaxSections.Healthcare => "not-reimbursed",
+        TaxSections.Annuity => "premium-paid",
+        _ => "amount",
+    };
+
+    /// <summary>The rows one recognised document gives for the year.</summary>
+    private static IEnumerable<TaxRow> RowsOf(Doc d, int year)
+    {
+        var f = d.Facts;
+        var source = SourceOf(d);
+        TaxFigure? Figure(string key, params string[] from) =>
+            from.Select(k => Amount(f.GetValueOrDefault(k))).FirstOrDefault(a => a is not null) is decimal a
+                ? new TaxFigure(key, a, a, null, "") : null;
+        TaxRow Row(string section, params TaxFigure?[] figures) =>
+            new(section, f.GetValueOrDefault("issuer") ?? d.R.FileName, source, [.. figures.OfType<TaxFigure>()],
+                Note: f.ContainsKey("benefit") ? "benefit" : null);
+        // A balance of 1 January: the year's own opening, or the previous year's closing.
+        string Opening(string prefix) => d.R.DetectedYear == year ? prefix + "-jan1" : prefix + "-dec31";
+
+        switch (d.R.DocumentType)
+        {
+            case "annual-statement":
+                yield return Row(TaxSections.Work, Figure("fiscal-wage", "fiscal-wage"), Figure("wage-tax", "wage-tax"));
+                break;
+            case "woz":
+                yield return Row(TaxSections.Woz, Figure("woz-value", "woz-value-" + Y(year), "woz-value"));
+                break;
+            case "mortgage-statement":
+                yield return Row(TaxSections.Mortgage, Figure("interest-paid", "interest-paid"));
+                break;
+            case "investment-statement":
+                yield return Row(TaxSections.Investments, Figure("jan1", Opening("value")));
+                break;
+            case "loan-statement":
+                yield return Row(TaxSections.Debts, Figure("jan1", Opening("debt")));
+                break;
+            case "healthcare":
+                yield return Row(TaxSections.Healthcare, Figure("not-reimbursed", "not-reimbursed", "amount"));
+                break;
+            case "annuity-statement":
+                yield return Row(TaxSections.Annuity, Figure("premium-paid", "premium-paid", "amount"));
+                break;
+            case "provisional-assessment":
+                yield return Row(TaxSections.Provisional, Figure("amount", "amount-due", "amount"));
+                break;
+            case "bank-statement" or "financial-annual-overview":
+                var pairs = f.Where(kv => BankBalanceFacts.Parse(kv.Key) is { } p && p.Year == year).ToList();
+                if (pairs.Count > 0)
+                    foreach (var (key, value) in pairs)
+                    {
+                        var iban = BankBalanceFacts.Parse(key)!.Value.Iban;
+                        yield return Row(TaxSections.Bank, Amount(value) is decimal a ? new TaxFigure("jan1", a, a, null, "") : null)
+                            with { Account = iban, Label = f.GetValueOrDefault(key + "-label") ?? d.R.FileName,
+                                Info = AccountInfo(d, iban ?? "", null) };
+                    }
+                else
+                    yield return Row(TaxSections.Bank, Figure("jan1", Opening("balance"))) with { Account = f.GetValueOrDefault("iban") };
+                break;
+        }
+    }
+
+    /// <summary>The annual statements among <paramref name="ids"/> that repeat one of <paramref name="here"/>.</summary>
+    private async Task<HashSet<Guid>> CopiesAmongAsync(List<DuplicateCandidate> here, IEnumerable<Guid> ids, CancellationToken ct)
+    {
+        Tax.DuplicateCandidate Of(DuplicateCandidate c, int priority) => new(c.DocumentId, c.UploadId, c.FileName,
+            c.CompletedAt, c.ContentSha256, c.DocumentType, c.DetectedYear, c.DetectedPeriod, ReadFacts(c.FactsJson), priority);
+        var there = await FindDuplicateCandidatesAsync(ids, 0, ct);
+        // This household's statements come first, so a copy is always the partner's one.
+        var found = DocumentDuplicates.Find(here.Select(c => Of(c, 1)).Concat(there.Select(c => Of(c, 0))));
+        return [.. there.Select(c => c.DocumentId).Where(found.ContainsKey)];
+    }
+
+    private Task<List<DuplicateCandidate>> CandidatesAsync(IEnumerable<Guid> ids, int priority, CancellationToken ct) =>
+        FindDuplicateCandidatesAsync(ids, priority, ct);
+
+    private static bool IsNotCopy(TaxRow row, HashSet<Guid> copies) => row.Source is null || !copies.Contains(row.Source.RecognitionId);
+
+    private static bool IsPartnerAccount(TaxBankPart part, HashSet<string> accountsHere) =>
+        part.Row.Account is null || !accountsHere.Contains(part.Row.Account);
+
+    /// <summary>A statement of the year that is not in this household's own return.</summary>
+    private static bool IsPartnerStatement(DocumentRecognition r, HashSet<Guid> here, int year) =>
+        r.DetectedYear == year && !here.Contains(r.Id);
+
+    /// <summary>A partner statement that repeats none of this household's statements.</summary>
+    private static bool IsOwnStatement(DocumentRecognition r, HashSet<Guid> here, int year, HashSet<Guid> copies) =>
+        IsPartnerStatement(r, here, year) && !copies.Contains(r.Id);
+}
