@@ -56,4 +56,22 @@ public sealed class TaxEstimate
     public IReadOnlyList<string> Unreliable { get; init; } = [];
     /// <summary>Rules applied whose parameters are not verified.</summary>
     public IReadOnlyList<string> UnverifiedRules { get; init; } = [];
+
+    // The client's figures, as the estimate view reads them from the estimate itself.
+    public decimal Work => Client.Work;
+    public decimal OtherIncome => Client.OtherIncome;
+    public decimal Home => Client.Home;
+    public decimal Deductions => Client.Deductions;
+    public decimal Box1Income => Client.Box1Income;
+    public decimal Box1Tax => Client.Box1Tax;
+    public decimal LabourIncome => Client.LabourIncome;
+    public decimal CollectiveIncome => Client.CollectiveIncome;
+    public decimal GeneralCredit => Client.GeneralCredit;
+    public decimal LabourCredit => Client.LabourCredit;
+    public decimal Credits => Client.Credits;
+    public decimal CreditsAvailable => Client.CreditsAvailable;
+    public decimal Box3Tax => Client.Box3Tax;
+    public decimal IncomeTax => Client.IncomeTax;
+    public decimal WageTax => Client.WageTax;
+    public decimal? ProvisionalPaid => Client.ProvisionalPaid;
 }

@@ -1,4 +1,5 @@
 #pragma warning disable 1591
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(CustomerPortal.Pages.Admin.Customers.Pages_Admin_Customers__TaxEstimate), @"mvc.1.0.view", @"/Pages/Admin/Customers/_TaxEstimate.cshtml")]
 
 namespace CustomerPortal.Pages.Admin.Customers
 {

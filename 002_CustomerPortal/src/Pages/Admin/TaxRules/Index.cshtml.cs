@@ -121,7 +121,7 @@ public class IndexModel(
         if (!CanEdit) return Forbid();
 
         var error = await service.SetAsync(
-            year, key, value, check, source, provisional, reason, Actor, ct);
+            year, key, value, check ?? RateCheck.Unverified, source, provisional, reason, Actor, ct);
         if (error is not null)
         {
             // The page is redrawn with the attempt in the form, so the error
