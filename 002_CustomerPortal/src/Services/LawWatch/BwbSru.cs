@@ -15,7 +15,8 @@ namespace CustomerPortal.Services.LawWatch;
 /// </summary>
 public static class BwbSru
 {
-    public const string BaseUrl = "https://zoekservice.overheid.nl/sru/Search";
+    /// <summary>The SRU endpoint; the start sets it from the setting LawWatch:SruBaseUrl.</summary>
+    public static string BaseUrl { get; set; } = "https://zoekservice.overheid.nl/sru/Search";
 
     /// <summary>
     /// The parameter that names the collection. It is not in the published

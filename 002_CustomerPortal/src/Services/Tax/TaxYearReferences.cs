@@ -91,7 +91,7 @@ public class TaxYearReferences
         string cql = filtered
             ? $"dcterms.identifier=={bwbId} and overheidbwb.geldigheidsdatum=={on:yyyy-MM-dd}"
             : $"dcterms.identifier=={bwbId}";
-        return $"https://zoekservice.overheid.nl/sru/Search?operation=searchRetrieve&version=2.0&{connection}=BWB"
+        return $"{BwbSru.BaseUrl}?operation=searchRetrieve&version=2.0&{connection}=BWB"
              + $"&maximumRecords={(filtered ? 10 : 1000)}&query={Uri.EscapeDataString(cql)}";
     }
 
