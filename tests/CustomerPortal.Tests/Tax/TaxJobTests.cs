@@ -1,0 +1,191 @@
+using System.Net;
+using System.Text.Json;
+using CustomerPortal.Data;
+using CustomerPortal.Services.LawWatch;
+using CustomerPortal.Services.Recognition;
+using CustomerPortal.Services.Tax;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace CustomerPortal.Tests.Tax;
+
+/// <summary>The tax part's jobs: tax rules, the client's tax overview, the law watch list, settings and fetch.</summary>
+public class TaxJobTests
+{
+    // The stand-in program reads its answers from this folder; the SRU and the feeds need its https address.
+    private static readonly string StubData = Environment.GetEnvironmentVariable("STUB_DATA") ?? "/tmp/stubdata";
+    private const string StubHttps = "https://127.0.0.1:5091";
+
+    private sealed class TaxPortal : PortalFactory
+    {
+        protected override void ConfigureWebHost(IWebHostBuilder builder)
+        {
+            base.ConfigureWebHost(builder);
+            builder.UseSetting("LawWatch:SruBaseUrl", StubHttps + "/sru/Search");
+        }
+
+        public async Task<T> DbAsync<T>(Func<AppDbContext, IServiceProvider, Task<T>> work)
+        {
+            using var scope = Services.CreateScope();
+            return await work(scope.ServiceProvider.GetRequiredService<AppDbContext>(), scope.ServiceProvider);
+        }
+
+        /// <summary>An active client with its advisor and its private person.</summary>
+        public Task<Guid> ClientAsync(string name) => DbAsync(async (db, _) =>
+        {
+            var now = DateTimeOffset.UtcNow;
+            var manager = new AccountManager { Id = Guid.NewGuid(), DisplayName = "Anna Advisor", Email = "anna@office.test", CreatedAt = now, UpdatedAt = now };
+            var customer = new Customer { Id = Guid.NewGuid(), CustomerKey = "K-0001", DisplayName = name, Status = CustomerStatus.Active,
+                AccountManagerId = manager.Id, CreatedAt = now, UpdatedAt = now };
+            db.AccountManagers.Add(manager);
+            db.Customers.Add(customer);
+            db.Persons.Add(new Person { Id = Guid.NewGuid(), FirstName = "Jan", LastName = "de Vries", ClientCustomerId = customer.Id,
+                DateOfBirth = new DateOnly(1980, 5, 1), CreatedAt = now, UpdatedAt = now });
+            await db.SaveChangesAsync();
+            return customer.Id;
+        });
+
+        /// <summary>A recognised document of the client with its facts, over an upload as the reader leaves one.</summary>
+        public Task DocumentAsync(Guid customerId, string type, int year, string sha, params (string Key, string Value)[] facts) => DbAsync(async (db, _) =>
+        {
+            var now = DateTimeOffset.UtcNow;
+            var session = new UploadSession { Id = Guid.NewGuid(), CustomerId = customerId, UserId = Guid.NewGuid(), FileName = type + ".pdf",
+                DeclaredSize = 1, BytesReceived = 1, Status = UploadStatus.Completed, ExpiresAt = now, CreatedAt = now, LastActivityAt = now };
+            var upload = new Upload { Id = Guid.NewGuid(), CustomerId = customerId, UserId = session.UserId, FileName = type + ".pdf",
+                SizeBytes = 1, SharePointItemId = "item-" + sha, UploadSessionId = session.Id, CompletedAt = now };
+            db.UploadSessions.Add(session);
+            db.Uploads.Add(upload);
+            db.DocumentRecognitions.Add(new DocumentRecognition
+            {
+                Id = Guid.NewGuid(), UploadId = upload.Id, CustomerId = customerId, FileName = upload.FileName, Status = RecognitionStatus.Done,
+                QueuedAt = now, NextAttemptAt = now, FinishedAt = now, ContentSha256 = sha, DocumentType = type, DetectedYear = year,
+                FactsJson = JsonSerializer.Serialize(facts.Select(f => new DocumentFact(f.Key, f.Value)).ToList()),
+            });
+            await db.SaveChangesAsync();
+            return 0;
+        });
+    }
+
+    private static async Task<HttpResponseMessage> PostAsync(HttpClient owner, string page, string handler, Dictionary<string, string> fields) =>
+        await PortalFactory.PostFormAsync(owner, page, fields, handler);
+
+    [Fact]
+    public async Task Tax_rules_set_a_value_add_a_year_as_a_copy_and_export_it()
+    {
+        using var portal = new TaxPortal();
+        var owner = await portal.CreateOwnerAsync();
+        var key = CustomerPortal.Services.Tax.TaxRules.All[0].Key;
+
+        Assert.Contains("Tax rules", await owner.GetStringAsync("/Admin/TaxRules/2024"));
+
+        // A value that is no number is refused on the page, and nothing is stored.
+        var refused = await PostAsync(owner, "/Admin/TaxRules/2024", "Set", new() { ["year"] = "2024", ["key"] = key, ["value"] = "not a number", ["reason"] = "" });
+        Assert.Equal(HttpStatusCode.OK, refused.StatusCode);
+        Assert.Equal(0, await portal.DbAsync((db, _) => db.TaxRuleValues.CountAsync(v => v.Year == 2024)));
+
+        var added = await PostAsync(owner, "/Admin/TaxRules/2026", "AddYear", new() { ["newYear"] = "2027", ["from"] = "2026" });
+        Assert.Equal(HttpStatusCode.Redirect, added.StatusCode);
+        Assert.Contains(2027, await portal.DbAsync((db, _) => db.TaxRuleYears.Select(y => y.Year).ToListAsync()));
+
+        var export = await owner.GetAsync("/Admin/TaxRules/2027?handler=Export&year=2027");
+        Assert.Equal(HttpStatusCode.OK, export.StatusCode);
+        Assert.Contains("2027", await export.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task Tax_overview_counts_the_wage_of_the_annual_statement_once_and_estimates_the_income_tax()
+    {
+        using var portal = new TaxPortal();
+        var client = await portal.ClientAsync("Jan de Vries");
+        await portal.DocumentAsync(client, "annual-statement", 2024, "a1", ("issuer", "Bakkerij BV"), ("fiscal-wage", "40.000,00"), ("wage-tax", "8.000,00"));
+        // The same statement scanned again is a copy, not a second wage.
+        await portal.DocumentAsync(client, "annual-statement", 2024, "a1", ("issuer", "Bakkerij BV"), ("fiscal-wage", "40.000,00"), ("wage-tax", "8.000,00"));
+        await portal.DocumentAsync(client, "bank-statement", 2024, "b1", ("iban", "NL91ABNA0417164300"), ("balance-jan1", "120.000,00"));
+
+        var overview = await portal.DbAsync((_, services) => services.GetRequiredService<TaxOverviewService>().BuildAsync(client, 2024));
+
+        Assert.Equal(40000m, overview.WorkIncome);
+        Assert.Single(overview.Duplicates);
+        Assert.Equal(120000m, overview.BankParts.Single().Balance);
+        Assert.NotNull(overview.Estimate);
+        Assert.True(overview.Estimate!.IncomeTax > 0);
+        Assert.True(overview.Box3!.Grondslag > 0);
+    }
+
+    [Fact]
+    public async Task Law_watch_list_filters_items_by_topic_and_shows_the_weekly_mail_of_an_advisor()
+    {
+        using var portal = new TaxPortal();
+        var owner = await portal.CreateOwnerAsync();
+        await portal.ClientAsync("Jan de Vries");
+        await portal.DbAsync(async (db, _) =>
+        {
+            foreach (var (title, topics) in new[] { ("Hypotheekrente 2025", "own-home"), ("Btw-tarief logies", "vat") })
+                db.LawWatchItems.Add(new LawWatchItem { Id = Guid.NewGuid(), Source = LawWatchSource.Belastingdienst, Hash = title,
+                    Title = title, Url = "https://example.invalid/" + topics, Topics = topics, FetchedAt = DateTimeOffset.UtcNow });
+            return await db.SaveChangesAsync();
+        });
+
+        var page = await owner.GetStringAsync("/Admin/LawWatch?All=true&Topic=own-home");
+        Assert.Contains("Hypotheekrente 2025", page);
+        Assert.DoesNotContain("Btw-tarief logies", page);
+
+        var advisor = await portal.DbAsync((db, _) => db.AccountManagers.Select(a => a.Id).FirstAsync());
+        Assert.Equal(HttpStatusCode.OK, (await owner.GetAsync($"/Admin/LawWatch?Preview={advisor}")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await owner.GetAsync($"/Admin/LawWatch?Preview={Guid.NewGuid()}")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Law_watch_settings_refuse_a_rule_and_a_law_id_they_do_not_understand()
+    {
+        using var portal = new TaxPortal();
+        var owner = await portal.CreateOwnerAsync();
+        var fields = new Dictionary<string, string>
+        {
+            ["Input.Enabled"] = "true", ["Input.Laws"] = "not-a-law", ["Input.Feeds"] = StubHttps + "/rss/news",
+            ["Input.KeywordRules"] = "no colon here", ["Input.LawRules"] = "", ["Input.ClientRules"] = "",
+            ["Input.FetchAt"] = "03:30", ["Input.DigestDay"] = "Monday", ["Input.DigestAt"] = "07:00",
+        };
+        var refused = await PortalFactory.PostFormAsync(owner, "/Admin/LawWatch/Settings", fields);
+        var page = await refused.Content.ReadAsStringAsync();
+        Assert.Equal(HttpStatusCode.OK, refused.StatusCode);
+        Assert.Contains("no colon here", page);
+        Assert.Contains("not-a-law", page);
+    }
+
+    [Fact]
+    public async Task Law_watch_fetch_stores_law_versions_and_feed_items_once_with_their_topics()
+    {
+        Directory.CreateDirectory(Path.Combine(StubData, "overheid", "rss"));
+        File.WriteAllText(Path.Combine(StubData, "overheid", "bwb.json"), $$"""
+            [{"identifier":"BWBR0011353","title":"Wet inkomstenbelasting 2001","start":"2026-01-01","modified":"{{DateTime.UtcNow.AddDays(-1):yyyy-MM-dd}}"}]
+            """);
+        File.WriteAllText(Path.Combine(StubData, "overheid", "rss", "news.json"), $$"""
+            [{"title":"Hypotheekrente en eigenwoningforfait 2027","link":"https://example.invalid/a","pubDate":"{{DateTimeOffset.UtcNow:R}}"}]
+            """);
+        using var portal = new TaxPortal();
+        await portal.DbAsync(async (_, services) =>
+        {
+            var store = services.GetRequiredService<LawWatchSettingsStore>();
+            var settings = await store.GetAsync(default);
+            settings.Enabled = true;
+            settings.Laws = [new TrackedLaw("BWBR0011353", "Wet inkomstenbelasting 2001")];
+            settings.Feeds = [StubHttps + "/rss/news"];
+            await store.SaveAsync(settings, null, default);
+            return 0;
+        });
+
+        for (var run = 0; run < 2; run++)
+            await portal.DbAsync(async (db, services) =>
+            {
+                await services.GetRequiredService<LawWatchTracker>().FetchAsync("test", null, null, default);
+                return await db.SaveChangesAsync();
+            });
+
+        var items = await portal.DbAsync((db, _) => db.LawWatchItems.AsNoTracking().ToListAsync());
+        Assert.Equal(2, items.Count);
+        Assert.Contains("own-home", items.Single(i => i.Source == LawWatchSource.Belastingdienst).Topics);
+        Assert.Contains("box3", items.Single(i => i.Source == LawWatchSource.Wetten).Topics);
+    }
+}
