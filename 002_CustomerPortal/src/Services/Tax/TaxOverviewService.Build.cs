@@ -48,10 +48,11 @@ public partial class TaxOverviewService
             partnerIncome = await PartnerIncomeAsync(ct, [.. rows.Where(r => r.Source is not null).Select(r => r.Source.RecognitionId)],
                 pid, [.. holdings.Keys], year);
 
+        var children = withChildren ? WithAccounts(await MinorChildrenAsync(customerId, year, yearEntries, partnerId, ct), rows, holdings) : [];
         var split = yearEntries.LastOrDefault(e => e.Section == "box3-split")?.Amount;
         var model = Compute(year, years, rates, rows, excluded, excludeEntries, partnerName, null,
             docs.Any(d => d.R.DocumentType == "pension-overview" && YearsOf(d).Contains(year)),
-            holdings, split, [], partnerIncome);
+            holdings, split, children, partnerIncome);
         model.Rules = rules;
         model.RuleYears = await TaxRulesService.YearsAsync(_db, ct);
         model.Duplicates = [.. kept.Where(d => copies.ContainsKey(d.R.Id)).Select(d => new TaxDuplicate(SourceOf(d), copies[d.R.Id]))];
@@ -72,9 +73,48 @@ public partial class TaxOverviewService
             model.Allowances = AllowanceRules.Check(new AllowanceInput(year,
                 subject is null ? null : Person(subject, client),
                 partnerPerson is null ? null : Person(partnerPerson, partnerIncomeOf),
-                [], model.Box3?.Assets), rates);
+                [.. children.Select(c => new AllowanceChild(c.PersonId, c.Name, c.Born))], model.Box3?.Assets), rates);
         }
         return model;
+    }
+
+    /// <summary>
+    /// The children of the client's persons who are under 18 on 1 January (or whose birth date is
+    /// unknown), with their own box 3 from their own client file and how many parents they have.
+    /// </summary>
+    private async Task<List<MinorChildAssets>> MinorChildrenAsync(
+        Guid customerId, int year, List<TaxOverviewEntry> yearEntries, Guid? partnerId, CancellationToken ct)
+    {
+        var parentIds = await _db.Persons.AsNoTracking().Where(p => p.ClientCustomerId == customerId).Select(p => p.Id).ToListAsync(ct);
+        if (parentIds.Count == 0 || year < 1900) return [];
+        var jan1 = new DateOnly(year, 1, 1);
+        var relations = await _db.PersonRelations.AsNoTracking()
+            .Where(r => ChildKinds.Contains(r.Kind) && (r.Until == null || r.Until > jan1)).ToListAsync(ct);
+        var childIds = relations.Where(r => parentIds.Contains(r.PersonId)).Select(r => r.RelatedPersonId).Distinct().ToList();
+        var result = new List<MinorChildAssets>();
+        foreach (var child in (await _db.Persons.AsNoTracking().Where(p => childIds.Contains(p.Id)).ToListAsync(ct))
+                     .OrderBy(c => c.DateOfBirth ?? DateOnly.MaxValue).ThenBy(NameOf))
+        {
+            if (child.DateOfBirth is { } born && (born > jan1 || born.AddYears(18) <= jan1)) continue;
+            var parents = relations.Where(r => r.RelatedPersonId == child.Id && r.Kind == RelationKind.ParentOf)
+                .Select(r => r.PersonId).Distinct().ToList();
+            var warning = child.DateOfBirth is null ? "no-birth-date"
+                : !parents.Any(parentIds.Contains) ? "no-parent-authority"
+                : parents.Count > 2 ? "parents-unclear" : null;
+            decimal bank = 0, other = 0, debts = 0;
+            if (child.ClientCustomerId is { } own && own != customerId)
+            {
+                var file = await BuildAsync(own, year, false, false, ct, false);
+                bank = file.BankParts.Sum(p => p.Counted ?? 0m);
+                other = file.Sum(TaxSections.Investments, "jan1");
+                debts = file.Sum(TaxSections.Debts, "jan1");
+            }
+            var noUsufruct = yearEntries.LastOrDefault(e => e.Kind == TaxEntryKind.ChildNoUsufruct && e.Label == child.Id.ToString());
+            result.Add(new MinorChildAssets(child.Id, NameOf(child), child.DateOfBirth, bank, other, debts, parents.Count,
+                partnerId is { } pid && parents.Contains(pid), noUsufruct is not null, noUsufruct?.Id, warning)
+            { NameParts = new ChildNames.Names(child.FirstName, child.CallName, child.Initials, child.NamePrefix, child.LastName, NameOf(child)) });
+        }
+        return result;
     }
 
     private static string DefaultKey(string section) => section switch
