@@ -35,11 +35,15 @@ public partial class TaxOverviewService
                 [new TaxFigure(e.FactKey ?? DefaultKey(e.Section), e.Amount!.Value, null, e.Id, e.Note ?? "")], e.Id, e.Note)));
 
         var rules = await TaxRulesService.ResolveAsync(_db, year, ct);
-        var rates = rules.Year == 0 ? null : rules.Rates;
+        var rates = rules.Rates;
         var subject = await SubjectAsync(customerId, ct);
         var (partnerId, partnerName, partnerRecorded) = await PartnerAsync(customerId, subject?.Id, year, ct);
+        // Each account with the joint holder line its statement carries, if any.
+        var texts = kept.ToDictionary(d => d.R.Id, d => d.R.Text ?? "");
         var holdings = Holdings(rows.Where(r => r.Section == TaxSections.Bank && r.Account is not null)
-                .GroupBy(r => r.Account!, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => (string)null!),
+                .GroupBy(r => r.Account!, StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(g => g.Key, g => g.Select(r => r.Source is null ? null : JointAccounts.Detect(texts.GetValueOrDefault(r.Source.RecognitionId, ""), g.Key))
+                    .FirstOrDefault(h => h is not null)!, StringComparer.OrdinalIgnoreCase),
             await _db.TaxAccountHolders.AsNoTracking().Where(h => h.CustomerId == customerId && h.Year == year).ToListAsync(ct),
             partnerId is not null, partnerRecordedAt: partnerRecorded);
 
