@@ -38,21 +38,34 @@ public partial class TaxOverviewService
         var rates = rules.Rates;
         var subject = await SubjectAsync(customerId, ct);
         var (partnerId, partnerName, partnerRecorded) = await PartnerAsync(customerId, subject?.Id, year, ct);
-        // Each account with the joint holder line its statement carries, if any.
+        var partnerPerson = partnerId is { } id ? await _db.Persons.AsNoTracking().SingleOrDefaultAsync(p => p.Id == id, ct) : null;
+        var minors = withChildren ? await MinorChildrenAsync(customerId, year, yearEntries, partnerId, ct) : [];
+
+        // Each account with the text of its statements: the joint holder line and the holder's name it carries.
         var texts = kept.ToDictionary(d => d.R.Id, d => d.R.Text ?? "");
-        var holdings = Holdings(rows.Where(r => r.Section == TaxSections.Bank && r.Account is not null)
-                .GroupBy(r => r.Account!, StringComparer.OrdinalIgnoreCase)
-                .ToDictionary(g => g.Key, g => g.Select(r => r.Source is null ? null : JointAccounts.Detect(texts.GetValueOrDefault(r.Source.RecognitionId, ""), g.Key))
-                    .FirstOrDefault(h => h is not null)!, StringComparer.OrdinalIgnoreCase),
+        var accounts = rows.Where(r => r.Section == TaxSections.Bank && r.Account is not null)
+            .GroupBy(r => r.Account!, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(g => g.Key, g => g.Where(r => r.Source is not null).Select(r => texts.GetValueOrDefault(r.Source.RecognitionId, "")).ToList(),
+                StringComparer.OrdinalIgnoreCase);
+        HolderCandidate? Candidate(string key, Person? p) => p is null ? null : new(key, NameOf(p), AccountHolderMatch.PartsOf(p, NameOf(p)));
+        List<HolderCandidate> childCandidates = [.. minors.Select(c => new HolderCandidate("child", c.Name, c.Parts))];
+        var named = new Dictionary<string, HolderResolution>(StringComparer.OrdinalIgnoreCase);
+        foreach (var (account, statements) in accounts)
+            if (statements.Select(t => AccountHolders.Read(t, account)).FirstOrDefault(r => r is not null) is { } read
+                && AccountHolderMatch.Resolve(read, Candidate("client", subject), Candidate("partner", partnerPerson), childCandidates) is { } resolution)
+                named[account] = resolution;
+        var holdings = Holdings(
+            accounts.ToDictionary(a => a.Key, a => a.Value.Select(t => JointAccounts.Detect(t, a.Key)).FirstOrDefault(h => h is not null)!,
+                StringComparer.OrdinalIgnoreCase),
             await _db.TaxAccountHolders.AsNoTracking().Where(h => h.CustomerId == customerId && h.Year == year).ToListAsync(ct),
-            partnerId is not null, partnerRecordedAt: partnerRecorded);
+            partnerId is not null, partnerRecordedAt: partnerRecorded, named: named);
 
         PartnerIncome? partnerIncome = null;
         if (withPartner && partnerId is { } pid)
             partnerIncome = await PartnerIncomeAsync(ct, [.. rows.Where(r => r.Source is not null).Select(r => r.Source.RecognitionId)],
                 pid, [.. holdings.Keys], year);
 
-        var children = withChildren ? WithAccounts(await MinorChildrenAsync(customerId, year, yearEntries, partnerId, ct), rows, holdings) : [];
+        var children = WithAccounts(minors, rows, holdings);
         var split = yearEntries.LastOrDefault(e => e.Section == "box3-split")?.Amount;
         var model = Compute(year, years, rates, rows, excluded, excludeEntries, partnerName, null,
             docs.Any(d => d.R.DocumentType == "pension-overview" && YearsOf(d).Contains(year)),
@@ -69,7 +82,6 @@ public partial class TaxOverviewService
         if (withAllowances && rates is not null)
         {
             var client = ClientIncome(model);
-            var partnerPerson = partnerId is { } id ? await _db.Persons.AsNoTracking().SingleOrDefaultAsync(p => p.Id == id, ct) : null;
             var partnerIncomeOf = PartnerIncomeOf(model);
             AllowancePerson Person(Person p, PersonIncome income) =>
                 new(p.Id, NameOf(p), p.DateOfBirth, income.Income, income.Labour?.Total, p.Nationality, p.Country)
