@@ -54,11 +54,23 @@ public partial class TaxOverviewService
             if (statements.Select(t => AccountHolders.Read(t, account)).FirstOrDefault(r => r is not null) is { } read
                 && AccountHolderMatch.Resolve(read, Candidate("client", subject), Candidate("partner", partnerPerson), childCandidates) is { } resolution)
                 named[account] = resolution;
+        // A business account says so (or names one of the client's companies); a child's account names the child.
+        var companyNames = await LoadCompanyNamesAsync(customerId, ct);
+        var business = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var childAccounts = new Dictionary<string, (string Name, string Line)?>(StringComparer.OrdinalIgnoreCase);
+        foreach (var (account, statements) in accounts)
+        {
+            if (statements.Select(t => BusinessAccounts.Detect(t, account, companyNames)).FirstOrDefault(l => l is not null) is { } line)
+                business[account] = line;
+            var near = minors.SelectMany(c => statements.Select(t => (c.Name, Found: ChildNames.Near(t, account, c.Parts))))
+                .Where(x => x.Found is not null).OrderByDescending(x => x.Found!.Value.score).FirstOrDefault();
+            if (near.Found is { } found) childAccounts[account] = (near.Name, found.Line);
+        }
         var holdings = Holdings(
             accounts.ToDictionary(a => a.Key, a => a.Value.Select(t => JointAccounts.Detect(t, a.Key)).FirstOrDefault(h => h is not null)!,
                 StringComparer.OrdinalIgnoreCase),
             await _db.TaxAccountHolders.AsNoTracking().Where(h => h.CustomerId == customerId && h.Year == year).ToListAsync(ct),
-            partnerId is not null, partnerRecordedAt: partnerRecorded, named: named);
+            partnerId is not null, business, childAccounts, partnerRecorded, named);
 
         PartnerIncome? partnerIncome = null;
         if (withPartner && partnerId is { } pid)
