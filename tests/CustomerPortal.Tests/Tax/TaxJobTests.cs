@@ -80,7 +80,7 @@ public class TaxJobTests
         Assert.Contains("Tax rules", await owner.GetStringAsync("/Admin/TaxRules/2024"));
 
         // A value that is no number is refused on the page, and nothing is stored.
-        var refused = await PostAsync(owner, "/Admin/TaxRules/2024", "Set", new() { ["year"] = "2024", ["key"] = key, ["value"] = "not a number", ["reason"] = "" });
+        var refused = await PostAsync(owner, "/Admin/TaxRules/2024", "Set", new() { ["year"] = "2024", ["key"] = key, ["value"] = "not a number", ["reason"] = "Belastingplan", ["source"] = "" });
         Assert.Equal(HttpStatusCode.OK, refused.StatusCode);
         Assert.Equal(0, await portal.DbAsync((db, _) => db.TaxRuleValues.CountAsync(v => v.Year == 2024)));
 
