@@ -98,7 +98,7 @@ public class SbiActivities(AppDbContext db, AuditLog audit, Notifier notifier, I
         // SingleAsync throws when the customer does not exist; the pending audit entry and rows
         // are then never saved.
         var customer = await db.Customers.AsNoTracking().SingleAsync(c => c.Id == customerId, ct);
-        await notifier.QueueAsync(customer, customer.AccountManagerId, "company details changed", new { Activities = change }, ct);
+        await notifier.QueueAsync(customer, customer.AccountManagerId, "company details changed", [change], ct);
 
         // The activities, the audit entry and the queued notification are committed in one
         // SaveChanges call.
