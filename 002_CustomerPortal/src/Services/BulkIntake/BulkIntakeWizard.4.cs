@@ -34,7 +34,8 @@ public partial class BulkIntakeWizard
 
     /// <summary>
     /// The people of the intake as chips: how many files name each, the likely existing record, and
-    /// whether the person is ticked. Rows folded into another are left out.
+    /// whether the person is ticked (chosen, or already linked in the owners step). Rows folded into
+    /// another are left out.
     /// </summary>
     private async Task<List<BulkPersonChip>> LoadPersonsAsync(CustomerPortal.Data.BulkIntake intake, bool track, CancellationToken ct)
     {
@@ -51,7 +52,7 @@ public partial class BulkIntakeWizard
                 var matches = Matches(r, candidates, here);
                 return new BulkPersonChip(r, Math.Max(keys.Count(k => k.Contains(r.Key)), SourcesOf(r.Sources).Count()),
                     matches.FirstOrDefault(m => m.Certain) ?? matches.FirstOrDefault(m => m.LinkedHere),
-                    r.Decision == BulkPersonDecision.Chosen);
+                    r.Decision is BulkPersonDecision.Chosen or BulkPersonDecision.Existing or BulkPersonDecision.New);
             })
             .OrderByDescending(c => c.Ticked).ThenByDescending(c => c.Files).ThenBy(c => c.Row.Name).ToList();
     }
