@@ -1,0 +1,235 @@
+using System.Net;
+using System.Net.Http.Headers;
+using CustomerPortal.Data;
+using CustomerPortal.Services.Wwft;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace CustomerPortal.Tests.Wwft;
+
+/// <summary>The WWFT jobs through the program: the register, a client's file, reviews, ID documents, settings and lists,
+/// the identity provider choice and the daily work.</summary>
+public class WwftJobTests
+{
+    static async Task<(Guid Company, Guid Person)> SeedAsync(PortalFactory portal, string name, string person = "Piet Jansen")
+    {
+        using var scope = portal.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+        var now = DateTimeOffset.UtcNow;
+        var manager = await db.AccountManagers.FirstOrDefaultAsync() ?? db.AccountManagers.Add(new AccountManager
+            { Id = Guid.NewGuid(), DisplayName = "Anna Adviseur", Email = "anna@office.test", CreatedAt = now, UpdatedAt = now }).Entity;
+        var company = new Customer
+        {
+            Id = Guid.NewGuid(), CustomerKey = "K-" + Random.Shared.Next(1000, 9999), DisplayName = name, Status = CustomerStatus.Active,
+            AccountManagerId = manager.Id, CreatedAt = now, UpdatedAt = now,
+            Profile = new CompanyProfile { LegalForm = LegalForm.PrivateLimitedCompany, LegalName = name, KvkNumber = "12345678",
+                Street = "Dorpsstraat", HouseNumber = "1", Postcode = "1234 AB", City = "Dorp", Country = "NL", Nominees = false, UpdatedAt = now },
+        };
+        var owner = new Person { Id = Guid.NewGuid(), DisplayName = person, FirstName = person.Split(' ')[0], LastName = person.Split(' ')[^1],
+            DateOfBirth = new DateOnly(1970, 3, 4), Nationality = "NL", Country = "NL", CreatedAt = now, UpdatedAt = now };
+        db.AddRange(company, owner, new PersonCompanyRole { Id = Guid.NewGuid(), PersonId = owner.Id, CustomerId = company.Id,
+            Role = CompanyRole.Director, SharePercent = 100, CreatedAt = now });
+        db.Add(new PersonCompanyRole { Id = Guid.NewGuid(), PersonId = owner.Id, CustomerId = company.Id, Role = CompanyRole.Shareholder,
+            SharePercent = 100, CreatedAt = now });
+        await db.SaveChangesAsync();
+        return (company.Id, owner.Id);
+    }
+
+    /// <summary>Loads the national terrorism list from an uploaded file, so screening has a list.</summary>
+    static async Task<HttpResponseMessage> UploadListAsync(HttpClient owner, params string[][] people)
+    {
+        var token = await PortalFactory.TokenAsync(owner, "/Admin/Wwft/Settings");
+        var file = new ByteArrayContent(Ods.Sheet([["Achternaam", "Voornamen", "Geboortedatum"], .. people]));
+        file.Headers.ContentType = new MediaTypeHeaderValue("application/vnd.oasis.opendocument.spreadsheet");
+        return await owner.PostAsync("/Admin/Wwft/Settings?handler=UploadTerrorismList",
+            new MultipartFormDataContent { { new StringContent(token), "__RequestVerificationToken" }, { file, "file", "terrorismelijst.ods" } });
+    }
+
+    static Dictionary<string, string> FullFile(Guid person) => new()
+    {
+        ["Input.ClientVerificationMethod"] = "TradeRegister", ["Input.ClientVerifiedOn"] = "2026-12-01",
+        ["Input.RepresentativeName"] = "Piet Jansen", ["Input.RepresentativeConfirmed"] = "true",
+        ["Input.RepresentativeVerified"] = "true", ["Input.RepresentativeAuthorityChecked"] = "true",
+        ["Input.UbosConfirmed"] = "true", ["Input.UboRegisterCheckedOn"] = "2026-12-01",
+        ["Input.Purpose"] = "Annual accounts and tax returns of the bakery.", ["Input.PurposeAccepted"] = "true",
+        ["Input.HighRiskCountryCheckedOn"] = "2026-12-01",
+        ["Input.Persons[0].PersonId"] = person.ToString(), ["Input.Persons[0].Identity"] = "IdDocumentCopy",
+        ["Input.Persons[0].IdentityVerifiedOn"] = "2026-12-01",
+    };
+
+    static async Task<HttpClient> CompletedFileAsync(PortalFactory portal, Guid company, Guid person)
+    {
+        var owner = await portal.CreateOwnerAsync();
+        await UploadListAsync(owner, ["Bakker", "Klaas", "01-01-1960"]);
+        var page = $"/Admin/Wwft/File/{company}";
+        await PortalFactory.PostFormAsync(owner, page, FullFile(person), "Save");
+        var completed = await PortalFactory.PostFormAsync(owner, page, new Dictionary<string, string>(), "Complete");
+        Assert.Equal(HttpStatusCode.Redirect, completed.StatusCode);
+        return owner;
+    }
+
+    [Fact]
+    public async Task Register_lists_client_files_with_status_and_search()
+    {
+        using var portal = new PortalFactory();
+        var owner = await portal.CreateOwnerAsync();
+        await SeedAsync(portal, "Bakkerij Jansen BV");
+        await SeedAsync(portal, "Smederij de Vries BV", "Kees de Vries");
+
+        var all = await owner.GetStringAsync("/Admin/Wwft");
+        Assert.Contains("Bakkerij Jansen BV", all);
+        Assert.Contains("Smederij de Vries BV", all);
+        var found = await owner.GetStringAsync("/Admin/Wwft?Search=Smederij");
+        Assert.DoesNotContain("Bakkerij Jansen BV", found);
+        Assert.Contains("Smederij de Vries BV", found);
+    }
+
+    [Fact]
+    public async Task File_is_completed_only_when_the_checklist_is_done_and_keeps_the_review()
+    {
+        using var portal = new PortalFactory();
+        var (company, person) = await SeedAsync(portal, "Bakkerij Jansen BV");
+        var owner = await portal.CreateOwnerAsync();
+        var page = $"/Admin/Wwft/File/{company}";
+
+        await PortalFactory.PostFormAsync(owner, page, new Dictionary<string, string>(), "Complete");
+        using (var before = portal.Services.CreateScope())
+            Assert.False(await before.ServiceProvider.GetRequiredService<AppDbContext>().WwftReviews.AnyAsync());
+
+        await UploadListAsync(owner, ["Bakker", "Klaas", "01-01-1960"]);
+        await PortalFactory.PostFormAsync(owner, page, FullFile(person), "Save");
+        await PortalFactory.PostFormAsync(owner, page, new Dictionary<string, string>(), "Complete");
+
+        using var scope = portal.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+        var file = await db.WwftFiles.SingleAsync(f => f.CustomerId == company);
+        Assert.NotNull(file.CompletedAt);
+        Assert.NotNull(file.NextReviewDate);
+        var review = await db.WwftReviews.SingleAsync(r => r.CustomerId == company);
+        Assert.Contains("Piet Jansen", review.SnapshotJson);
+        Assert.Contains(review.Id.ToString(), await owner.GetStringAsync(page));
+    }
+
+    [Fact]
+    public async Task Screening_raises_a_possible_match_that_staff_decide()
+    {
+        using var portal = new PortalFactory();
+        var (company, _) = await SeedAsync(portal, "Bakkerij Jansen BV");
+        var owner = await portal.CreateOwnerAsync();
+        await UploadListAsync(owner);
+        using var scope = portal.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+        Assert.False(await db.WwftSanctionsEntries.AnyAsync());
+
+        await UploadListAsync(owner, ["Jansen", "Piet", "04-03-1970"]);
+        var page = $"/Admin/Wwft/File/{company}";
+        await PortalFactory.PostFormAsync(owner, page, new Dictionary<string, string>(), "Screen");
+        var hit = await db.WwftSanctionsHits.SingleAsync(h => h.CustomerId == company);
+        Assert.Equal(WwftHitStatus.Possible, hit.Status);
+        await PortalFactory.PostFormAsync(owner, page, new Dictionary<string, string>
+            { ["hitId"] = hit.Id.ToString(), ["status"] = "FalsePositive", ["note"] = "Other date of birth" }, "Hit");
+        await db.Entry(hit).ReloadAsync();
+        Assert.Equal(WwftHitStatus.FalsePositive, hit.Status);
+    }
+
+    [Fact]
+    public async Task Reviews_register_lists_completed_files_and_starts_a_review()
+    {
+        using var portal = new PortalFactory();
+        var (company, person) = await SeedAsync(portal, "Bakkerij Jansen BV");
+        var (other, _) = await SeedAsync(portal, "Smederij de Vries BV", "Kees de Vries");
+        var owner = await CompletedFileAsync(portal, company, person);
+
+        Assert.Contains("Bakkerij Jansen BV", await owner.GetStringAsync("/Admin/Wwft/Reviews"));
+        var refused = await PortalFactory.PostFormAsync(owner, "/Admin/Wwft/Reviews", new Dictionary<string, string>(), $"Start&customerId={other}");
+        Assert.Equal("/Admin/Wwft/Reviews", PortalFactory.Location(refused));
+        var started = await PortalFactory.PostFormAsync(owner, "/Admin/Wwft/Reviews", new Dictionary<string, string>(), $"Start&customerId={company}");
+        Assert.Equal($"/Admin/Wwft/File/{company}#review", PortalFactory.Location(started));
+    }
+
+    [Fact]
+    public async Task Id_document_is_confirmed_only_after_it_was_compared()
+    {
+        using var portal = new PortalFactory();
+        var (company, person) = await SeedAsync(portal, "Bakkerij Jansen BV");
+        var owner = await portal.CreateOwnerAsync();
+        var id = Guid.NewGuid();
+        using (var scope = portal.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+            db.WwftIdDocuments.Add(new WwftIdDocument { Id = id, CustomerId = company, FileName = "paspoort.jpg", DocumentKind = "passport",
+                Status = WwftIdDocumentStatus.Proposed, ProposedPersonId = person, Surname = "JANSEN", GivenNames = "PIET", MrzValid = true,
+                BirthDate = new DateOnly(1970, 3, 4), ExpiryDate = new DateOnly(2031, 1, 1), IssuingCountry = "NLD", Nationality = "NLD",
+                CreatedAt = DateTimeOffset.UtcNow });
+            await db.SaveChangesAsync();
+        }
+        var page = $"/Admin/Wwft/IdDocument/{id}";
+        var fields = new Dictionary<string, string> { ["Input.PersonId"] = person.ToString(), ["Input.DocumentKind"] = "passport",
+            ["Input.Surname"] = "JANSEN", ["Input.GivenNames"] = "PIET", ["Input.ExpiryDate"] = "2031-01-01" };
+
+        Assert.Equal(HttpStatusCode.OK, (await PortalFactory.PostFormAsync(owner, page, fields, "Confirm")).StatusCode);
+        fields["Input.Checked"] = "true";
+        var confirmed = await PortalFactory.PostFormAsync(owner, page, fields, "Confirm");
+        Assert.Equal($"/Admin/Wwft/File/{company}#wwft-id-documents", PortalFactory.Location(confirmed));
+
+        using var check = portal.Services.CreateScope();
+        var doc = await check.ServiceProvider.GetRequiredService<AppDbContext>().WwftIdDocuments.SingleAsync(d => d.Id == id);
+        Assert.Equal(WwftIdDocumentStatus.Confirmed, doc.Status);
+        Assert.Equal(person, doc.PersonId);
+    }
+
+    [Fact]
+    public async Task Settings_keep_intervals_and_regime_and_refuse_an_unknown_regime()
+    {
+        using var portal = new PortalFactory();
+        var owner = await portal.CreateOwnerAsync();
+        var fields = new Dictionary<string, string> { ["Input.RegimeMode"] = "amlr", ["Input.LowRiskMonths"] = "48",
+            ["Input.StandardRiskMonths"] = "24", ["Input.HighRiskMonths"] = "6", ["Input.ClientCheckWeeks"] = "4",
+            ["Input.HighRiskCountries"] = "KP, IR", ["Input.TerrorismListOn"] = "true", ["Input.InviteCustomerWhenDue"] = "true" };
+        Assert.Equal(HttpStatusCode.Redirect, (await PortalFactory.PostFormAsync(owner, "/Admin/Wwft/Settings", fields)).StatusCode);
+
+        using (var scope = portal.Services.CreateScope())
+        {
+            var s = await scope.ServiceProvider.GetRequiredService<WwftSettingsStore>().GetAsync();
+            Assert.Equal((48, 24, 6, "amlr"), (s.LowRiskMonths, s.StandardRiskMonths, s.HighRiskMonths, s.RegimeMode));
+            Assert.Equal(["IR", "KP"], s.HighRiskCountries);
+        }
+        fields["Input.RegimeMode"] = "other";
+        Assert.Equal(HttpStatusCode.OK, (await PortalFactory.PostFormAsync(owner, "/Admin/Wwft/Settings", fields)).StatusCode);
+    }
+
+    [Fact]
+    public async Task Identity_provider_is_chosen_and_a_bad_merchant_token_refused()
+    {
+        using var portal = new PortalFactory();
+        var owner = await portal.CreateOwnerAsync();
+        var refused = await PortalFactory.PostFormAsync(owner, "/Admin/Idin", new Dictionary<string, string>
+            { ["Input.IdentityProvider"] = "cmcom", ["Input.MerchantToken"] = "not a token" });
+        Assert.Equal(HttpStatusCode.OK, refused.StatusCode);
+
+        await PortalFactory.PostFormAsync(owner, "/Admin/Idin", new Dictionary<string, string>
+            { ["Input.IdentityProvider"] = "simulated", ["Input.AllowSimulated"] = "true" });
+        using var scope = portal.Services.CreateScope();
+        var store = scope.ServiceProvider.GetRequiredService<WwftSettingsStore>();
+        Assert.Equal("simulated", store.ActiveProvider(await store.GetAsync()));
+    }
+
+    [Fact]
+    public async Task Daily_work_marks_an_overdue_review_once_a_day()
+    {
+        using var portal = new PortalFactory();
+        var (company, person) = await SeedAsync(portal, "Bakkerij Jansen BV");
+        await CompletedFileAsync(portal, company, person);
+        using var scope = portal.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+        var file = await db.WwftFiles.SingleAsync(f => f.CustomerId == company);
+        file.NextReviewDate = DateOnly.FromDateTime(DateTime.Today).AddDays(-3);
+        await db.SaveChangesAsync();
+
+        var daily = scope.ServiceProvider.GetRequiredService<WwftDaily>();
+        Assert.True(await daily.RunIfDueAsync());
+        Assert.False(await daily.RunIfDueAsync());
+        await db.Entry(file).ReloadAsync();
+        Assert.NotNull(file.MarkedOverdueAt);
+    }
+}
