@@ -191,7 +191,7 @@ public partial class AppDbContext : IdentityDbContext<AppUser, AppRole, Guid>
 
         b.Entity<SigningRequest>(e =>
         {
-            e.HasOne<Customer>().WithMany()
+            e.HasOne(r => r.Customer).WithMany()
              .HasForeignKey(r => r.CustomerId).OnDelete(DeleteBehavior.Restrict);
             e.HasOne<AppUser>().WithMany()
              .HasForeignKey(r => r.CreatedByUserId).OnDelete(DeleteBehavior.Restrict);
@@ -203,13 +203,13 @@ public partial class AppDbContext : IdentityDbContext<AppUser, AppRole, Guid>
             e.HasKey(d => d.RequestId);
             // Deleting a signing request removes its documents and signers. A signed file stays in
             // Uploads because of the SetNull below.
-            e.HasOne<SigningRequest>().WithMany()
-             .HasForeignKey(d => d.RequestId).OnDelete(DeleteBehavior.Cascade);
+            e.HasOne<SigningRequest>().WithOne()
+             .HasForeignKey<SigningDocument>(d => d.RequestId).OnDelete(DeleteBehavior.Cascade);
         });
 
         b.Entity<SigningSigner>(e =>
         {
-            e.HasOne<SigningRequest>().WithMany()
+            e.HasOne(s => s.Request).WithMany(r => r.Signers)
              .HasForeignKey(s => s.RequestId).OnDelete(DeleteBehavior.Cascade);
         });
 
