@@ -35,4 +35,7 @@ public enum CompanyRole
     [Display(Name = "Voting rights")]
     VotingRights = 15,   // stemrechten
     [Display(Name = "Founder")]              Founder = 16,       // stichter
+    [Display(Name = "Protector")]            Protector = 17,
+    [Display(Name = "Parent company")]       ParentCompany = 18,
+    [Display(Name = "Accountant")]           Accountant = 19,
 }

@@ -11,6 +11,10 @@ namespace CustomerPortal.Services;
 /// </summary>
 public partial class CompanyGroups(AppDbContext db, AuditLog audit, Notifier notifier, IStringLocalizer<SharedResource> L, StructureGuard guard)
 {
+    /// <summary>The company relations that make one company an owner of another: shareholders and owners, not ended.</summary>
+    public static IQueryable<CompanyRelation> OwnershipRelations(AppDbContext db) =>
+        db.CompanyRelations.Where(r => (r.Role == CompanyRole.Shareholder || r.Role == CompanyRole.Owner) && r.EndDate == null);
+
     /// <summary>
     /// Roles that count as holding a share in a company.
     /// </summary>

@@ -288,7 +288,7 @@ public class HomeDashboard
                     .Select(f => new { f.CompletedAt, f.NextReviewDate, f.ReviewNeededAt })
                     .FirstOrDefault(),
                 Hits = _db.WwftSanctionsHits.Count(h =>
-                    h.CustomerId == c.Id && h.Status == SanctionsHitStatus.Open),
+                    h.CustomerId == c.Id && h.Status == WwftHitStatus.Possible),
             })
             .ToListAsync(ct);
 

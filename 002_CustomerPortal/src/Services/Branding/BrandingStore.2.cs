@@ -189,7 +189,7 @@ public class BrandingStore
     /// only a hint. Null when it is none of the supported formats; a favicon may
     /// also be an icon.
     /// </summary>
-    public static string? DetectImage(ReadOnlySpan<byte> data, bool allowIcon)
+    public static string? DetectImage(ReadOnlySpan<byte> data, bool allowIcon = false)
     {
         if (data.StartsWith(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A }))
             return "image/png";

@@ -92,6 +92,10 @@ public class StructureGuard
     /// <summary>
     /// The same check for a company holding a role in a customer.
     /// </summary>
+    /// <summary>The link rules for a company holding certificates of a STAK; null when allowed.</summary>
+    public Task<string> CheckCertificateAsync(Guid holderId, Guid stakId, decimal? share, CancellationToken ct = default)
+        => CheckCompanyLinkAsync(holderId, stakId, CompanyRole.CertificateHolder, share, ct: ct);
+
     public async Task<string> CheckCompanyLinkAsync(Guid holderId, Guid customerId, CompanyRole role,
         decimal? share, LinkBeingReplaced replacing = null!, CancellationToken ct = default)
     {

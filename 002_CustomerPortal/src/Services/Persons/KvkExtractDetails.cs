@@ -300,7 +300,7 @@ public class KvkExtractDetails(
         if (c.FoundedOn is { } founded)
         {
             // founded.Kind is shown beside the date, but the comparison is on the date only.
-            Field("company.foundedOn", "Founded on", p.FoundedOn?.ToString("d MMMM yyyy", L.FormatCulture()), founded.Date.ToString("d MMMM yyyy", L.FormatCulture()) + " (" + founded.Kind + ")", p.FoundedOn == founded.Date, () =>
+            Field("company.foundedOn", "Founded on", p.FoundedOn?.ToString("d MMMM yyyy", L.FormatCulture()), founded.Date.ToString("d MMMM yyyy", L.FormatCulture()) + " (" + founded.Label + ")", p.FoundedOn == founded.Date, () =>
             {
                 var before = p.FoundedOn;
                 Set("FoundedOn", CompanyFields.Date(founded.Date));
@@ -681,7 +681,7 @@ public class KvkExtractDetails(
             ? L["Source: KVK uittreksel of {0}, KvK number {1}.", checkedOn.ToString("dd-MM-yyyy", CultureInfo.InvariantCulture), x.KvkNumber ?? "?"]
             : L["Source: KVK Dataservice of {0}, KvK number {1}.", checkedOn.ToString("dd-MM-yyyy", CultureInfo.InvariantCulture), x.KvkNumber ?? "?"]).Value;
 
-        var currentClient = file is { ClientVerificationMethod: not WwftVerificationMethod.Unknown }
+        var currentClient = file is { ClientVerificationMethod: not WwftVerificationMethod.None }
             ? L[WwftText.Name(file.ClientVerificationMethod)].Value + (file.ClientVerifiedOn is { } d ? " " + d.ToString("d", L.FormatCulture()) : "")
             : null;
 

@@ -18,7 +18,12 @@ public partial class KvkExtractImport
         string DisplayName,
         DateOnly? DateOfBirth,
         string? PlaceOfBirth,
-        string? CallName);
+        string? CallName)
+    {
+        /// <summary>Whether the extract names this person: by the whole surname, or by one of its parts.</summary>
+        public bool ShownBy(IReadOnlySet<string> surnames, IReadOnlySet<string> parts) =>
+            surnames.Contains(NameKey(NamePrefix + LastName)) || SurnameParts(NamePrefix, LastName).Any(parts.Contains);
+    }
 
     /// <summary>
     /// Outcome of applying the confirmed choices. Error must always be given as a non-null string;

@@ -113,7 +113,7 @@ public partial class KvkExtractImport
         var noted = new List<string>();
         var updated = new List<string>();
         var updatedIds = new HashSet<Guid>();
-        var details = new List<object>();
+        var auditDetails = new List<object>();
         var soleOwners = new List<Guid>();
         var lists = new Dictionary<string, Guid>();
         foreach (var row in rows)
@@ -170,7 +170,7 @@ public partial class KvkExtractImport
             // role is written.
             if (duplicate)
             {
-                details.Add(new
+                auditDetails.Add(new
                 {
                     name,
                     personId,
@@ -197,7 +197,7 @@ public partial class KvkExtractImport
             {
                 noted.Add(problem);
             }
-            details.Add(new
+            auditDetails.Add(new
             {
                 name,
                 personId,
@@ -284,7 +284,7 @@ public partial class KvkExtractImport
                 kvkNumber = extract.KvkNumber,
                 companyName = extract.CompanyName,
                 confirmedOtherCompany = preview.NeedsConfirmation ? true : (bool?)null,
-                persons = details,
+                persons = auditDetails,
                 newDirectors,
                 parentCompany = newParentName,
                 newParentId,

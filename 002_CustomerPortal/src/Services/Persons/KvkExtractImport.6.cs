@@ -105,7 +105,7 @@ public partial class KvkExtractImport
             var possible = same.Where(p => p.DateOfBirth == null).ToList();
 
             // Persons with a similar name: those already linked here first, then a matching birth date.
-            var similar = kept.Where(p => !same.Contains(p) && p.SimilarName(e.FirstName, e.LastName))
+            var similar = kept.Where(p => !same.Contains(p) && SimilarName(p.FirstName, p.Initials, p.NamePrefix, p.LastName, e))
                 .OrderByDescending(p => here.Contains(p.Id))
                 .ThenByDescending(p => p.DateOfBirth == e.DateOfBirth)
                 .ThenBy(p => p.DisplayName)

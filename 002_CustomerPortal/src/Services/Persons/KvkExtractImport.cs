@@ -193,6 +193,16 @@ public partial class KvkExtractImport(
 		return scanned.Allowed ? (null, extension, content) : (scanned.Message, null, null);
 	}
 
+	/// <summary>The text of the file through the portal's text extractor; a picture that needs OCR on a
+	/// server without it throws <see cref="OcrUnavailableException"/>.</summary>
+	private async Task<string> ReadTextAsync(string extension, byte[] content, CancellationToken ct)
+	{
+		var read = await new TextExtractor(ocr).ExtractAsync("extract" + extension, content, ct);
+		if (read.OcrUnavailable && string.IsNullOrWhiteSpace(read.Text))
+			throw new OcrUnavailableException("OCR is not available on this server.");
+		return read.Text;
+	}
+
 	/// <summary>Reads the text out of the file and gathers what is in it. The failure, if there is one,
 	/// is what to show.</summary>
 	private async Task<(string? Failure, KvkExtract? Extract)> ParseAsync(string extension, byte[] content, CancellationToken ct)

@@ -142,7 +142,7 @@ public static class FoundEntities
     /// find is added.
     /// </para>
     /// </summary>
-    public static KvkExtract WithBlocks(KvkExtract extract, IReadOnlyList<BlockRead> blocks, bool taughtWins)
+    public static KvkExtract WithBlocks(this KvkExtract extract, IReadOnlyList<BlockRead> blocks, bool taughtWins)
     {
         if (blocks.Count == 0)
         {

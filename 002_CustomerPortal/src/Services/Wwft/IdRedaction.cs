@@ -176,7 +176,7 @@ public partial class IdRedaction(
             // The recorded edit belongs to the first page, so no other page
             // is turned or lit on its account.
             var rendered = await ocr.RenderAsync(content, true, page, null,
-                clearAlpha: true, maxSide: PdfMaxSide, ct);
+                png: false, maxSide: PdfMaxSide, ct);
             var picture = rendered is null ? null : await codec!.DecodeAsync(rendered.Bytes, PdfMaxSide, ct);
             // One page that cannot be rendered or decoded makes the whole PDF Unsupported, so a
             // partial redaction is never stored.

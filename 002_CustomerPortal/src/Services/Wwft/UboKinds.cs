@@ -24,3 +24,11 @@ public enum UboSourceKind
     KvkUboExtract,
     KvkUboJson,
 }
+
+public static class UboBasisNames
+{
+    /// <summary>The ground's display name, as the user sees it (the member name is what gets stored).</summary>
+    public static string Name(this UboBasis basis) =>
+        typeof(UboBasis).GetField(basis.ToString())?.GetCustomAttributes(typeof(System.ComponentModel.DataAnnotations.DisplayAttribute), false)
+            .OfType<System.ComponentModel.DataAnnotations.DisplayAttribute>().FirstOrDefault()?.Name ?? basis.ToString();
+}

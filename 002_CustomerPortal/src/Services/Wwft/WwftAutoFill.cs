@@ -199,7 +199,7 @@ public static class WwftAutoFill
 
         // Recurring schedules that haven't ended, with the built-in key of their template.
         var schedules = await db.DocumentRequestSchedules.AsNoTracking()
-            .Where(s => s.CustomerId == customerId && s.Status != DocumentRequestScheduleStatus.Ended)
+            .Where(s => s.CustomerId == customerId && s.Status != ScheduleStatus.Stopped)
             .Select(s => new { s.Template.BuiltInKey, s.Frequency })
             .ToListAsync(ct);
 

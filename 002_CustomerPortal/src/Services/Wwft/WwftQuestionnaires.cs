@@ -228,7 +228,7 @@ public class WwftQuestionnaires(
             if (edit is not null && string.IsNullOrWhiteSpace(edit.Profile?.SourceOfFunds))
             {
                 companyData.Set(edit, nameof(CompanyProfile.SourceOfFunds),
-                    WwftAnswerOptions.Describe(q.SourceOfFundsKinds, q.SourceOfFunds, L), editable: false);
+                    WwftAnswerOptions.Describe(q.SourceOfFundsKinds, q.SourceOfFunds, L), strict: false);
                 companyData.Record(edit, null);
             }
         }
