@@ -15,7 +15,16 @@ public class PortalFactory : WebApplicationFactory<Program>
     public const string OwnerEmail = "owner@office.test";
     public const string OwnerPassword = "Correct-Horse-Battery-9";
 
-    public string DataDirectory { get; } = Path.Combine(Path.GetTempPath(), "portal-test-" + Guid.NewGuid().ToString("N"));
+    /// <summary>A data folder of its own, or a given one that outlives this factory (a second start on it).</summary>
+    public PortalFactory(string? dataDirectory = null)
+    {
+        ownsData = dataDirectory is null;
+        DataDirectory = dataDirectory ?? Path.Combine(Path.GetTempPath(), "portal-test-" + Guid.NewGuid().ToString("N"));
+    }
+
+    private readonly bool ownsData;
+
+    public string DataDirectory { get; }
 
     /// <summary>The owner's authenticator key, once <see cref="CreateOwnerAsync"/> has enrolled it.</summary>
     public string? OwnerKey { get; private set; }
@@ -92,6 +101,9 @@ public class PortalFactory : WebApplicationFactory<Program>
     protected override void Dispose(bool disposing)
     {
         base.Dispose(disposing);
-        try { Directory.Delete(DataDirectory, true); } catch (IOException) { }
+        if (ownsData)
+        {
+            try { Directory.Delete(DataDirectory, true); } catch (IOException) { }
+        }
     }
 }

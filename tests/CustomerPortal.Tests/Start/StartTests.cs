@@ -77,11 +77,11 @@ public class StartTests
         var data = Path.Combine(Path.GetTempPath(), "portal-restart-" + Guid.NewGuid().ToString("N"));
         try
         {
-            using (var first = new RestartFactory(data))
+            using (var first = new PortalFactory(data))
             {
                 await first.CreateOwnerAsync();
             }
-            using var second = new RestartFactory(data);
+            using var second = new PortalFactory(data);
             var home = await second.Browser().GetAsync("/");
             Assert.Equal("/Account/Login", PortalFactory.Location(home));
             Assert.False(File.Exists(Path.Combine(data, "setup-token.txt")));
@@ -89,16 +89,6 @@ public class StartTests
         finally
         {
             try { Directory.Delete(data, true); } catch (IOException) { }
-        }
-    }
-
-    /// <summary>A portal on a given data folder that outlives the factory.</summary>
-    private sealed class RestartFactory(string data) : PortalFactory
-    {
-        protected override void ConfigureWebHost(Microsoft.AspNetCore.Hosting.IWebHostBuilder builder)
-        {
-            base.ConfigureWebHost(builder);
-            builder.UseSetting("Portal:DataDirectory", data);
         }
     }
 }
