@@ -229,11 +229,11 @@ public class DocumentDeletion
                 keptRecognition.ConfirmedByName = recognition.ConfirmedByName;
             }
             var keptValues = await _db.TaxOverviewEntries
-                .Where(e => e.RecognitionId == keptRecognition.Id && e.Kind == TaxOverviewEntryKind.Data)
+                .Where(e => e.RecognitionId == keptRecognition.Id && e.Kind == TaxEntryKind.Override)
                 .Select(e => new { e.Year, e.FactKey })
                 .ToListAsync(ct);
             var copyValues = await _db.TaxOverviewEntries
-                .Where(e => e.RecognitionId == recognition.Id && e.Kind == TaxOverviewEntryKind.Data)
+                .Where(e => e.RecognitionId == recognition.Id && e.Kind == TaxEntryKind.Override)
                 .ToListAsync(ct);
             // Figures go to the kept recognition only for a Year/FactKey pair it lacks. Clashing
             // figures stay on the copy's recognition and are deleted with it.
