@@ -199,6 +199,7 @@ builder.Services.AddScoped<BagApi>();
 builder.Services.AddScoped<BagSettingsStore>();
 builder.Services.AddScoped<CompanyImporter>();
 builder.Services.AddScoped<ImportStore>();
+builder.Services.AddScoped<WozSettingsStore>();
 builder.Services.AddHttpClient(BagApi.HttpClientName, c => c.BaseAddress = new Uri(builder.Configuration["Bag:BaseAddress"] ?? BagApi.BaseAddress));
 builder.Services.AddHttpClient(PdokAddressLookup.HttpClientName, c => c.BaseAddress = new Uri(builder.Configuration["Pdok:BaseAddress"] ?? PdokAddressLookup.BaseAddress));
 builder.Services.AddHttpClient(ViesVatRegistry.HttpClientName, c => c.BaseAddress = new Uri(builder.Configuration["Vies:BaseAddress"] ?? ViesVatRegistry.BaseAddress));
