@@ -1,5 +1,5 @@
 // Stand-in for the KVK Dataservice (SOAP over mutual TLS: ophalenInschrijving and the UBO extract).
-// It listens on its own port, https://127.0.0.1:<KvkDataservicePort, default 5091>, with a server
+// It listens on its own port, https://127.0.0.1:<KvkDataservicePort, default 5092>, with a server
 // certificate and its own root made at start and written to <data>/kvk-dataservice/certificates.pem:
 // a try or test drops that file on /Admin/KvkDataservice as KVK's certificates, which is how the
 // portal trusts KVK's server. A client certificate is required (any; the portal's own check is the point).
@@ -18,7 +18,7 @@ public static class KvkDataserviceRoutes
 
     public static void Map(WebApplication app, string dataDirectory)
     {
-        var port = int.Parse(app.Configuration["KvkDataservicePort"] ?? "5091");
+        var port = int.Parse(app.Configuration["KvkDataservicePort"] ?? "5092");
         var directory = Path.Combine(dataDirectory, "kvk-dataservice");
         Directory.CreateDirectory(directory);
         var (certificate, root) = ServerCertificate();

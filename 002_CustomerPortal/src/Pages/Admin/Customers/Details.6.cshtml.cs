@@ -29,7 +29,7 @@ namespace CustomerPortal.Pages.Admin.Customers
             if (user == null) return NotFound();
 
             TempData["Message"] = _L["Two-factor sign-in reset for {0}. They get an email with a link to set up their authenticator app again. If email isn't working, send them this link yourself. It works once, for 24 hours, and is shown only now:", user.Email ?? ""].Value;
-            TempData["Link"] = await reset.ResetAsync(user, token => $"{Request.Scheme}://{Request.Host}{links.Staff("Account/ResetAuthenticator")}?userId={userId}&token={Uri.EscapeDataString(token)}");
+            TempData["Link"] = await reset.ResetAsync(user, path => links.Build(Request, path));
             return BackTo("tab-people");
         }
 

@@ -197,9 +197,9 @@ public partial class DetailsModel : PageModel
         // than stored, so a bad value cannot end up on the person.
         var language = CustomerPortal.Services.Localization.Languages.Normalize(Invite.Language) ?? DefaultInvitationLanguage();
         var created = await _invitations.CreateAsync(InvitationKind.Customer, Customer!.Id, Invite.Email,
-            Invite.DisplayName, CurrentUserId(), preferredLanguage: language);
+            Invite.DisplayName, CurrentUserId(), language: language);
         await _notifier.QueueAsync(Customer!, Customer!.AccountManagerId, "contact invited",
-            new { contact = $"{created.Invitation.DisplayName} <{created.Invitation.Email}>" });
+            new[] { $"contact: {created.Invitation.DisplayName} <{created.Invitation.Email}>" });
         // The invitation is saved before the link is built and mailed. A queued mail therefore
         // never points at an invitation that failed to save.
         await _db.SaveChangesAsync();
