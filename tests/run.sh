@@ -19,7 +19,7 @@ if [ -x /usr/sbin/sshd ] && [ "$(id -u)" = 0 ]; then
   /usr/sbin/sshd -p 2222 -o ListenAddress=127.0.0.1 -o HostKey="$STUB_DATA/host_key" -o PasswordAuthentication=yes -o PidFile="$STUB_DATA/sshd.pid"
   export SFTP_TEST_HOST=127.0.0.1 SFTP_TEST_PORT=2222 SFTP_TEST_USER=portalbackup SFTP_TEST_PASSWORD=backup-test-pw
 fi
-dotnet test tests/CustomerPortal.Tests -nologo 2>&1 | tee "$STUB_DATA/test.log"
+dotnet test tests/CustomerPortal.Tests -nologo "$@" 2>&1 | tee "$STUB_DATA/test.log"
 status=${PIPESTATUS[0]}
 # The plain closing line: "N passed, N failed".
 summary=$(grep -E "(Passed|Failed)!? +- Failed: +[0-9]+, Passed: +[0-9]+" "$STUB_DATA/test.log" | tail -1)
