@@ -104,7 +104,7 @@ public class BackupTests
             ("Input.SftpUserName", user), ("Input.SftpFolder", "portal-test-" + Guid.NewGuid().ToString("N")), ("Input.NewPassword", ""), ("Input.ConfirmPassword", "")];
 
         await PortalFactory.PostFormAsync(owner, Page, Settings(folder, [.. sftp, ("Input.SftpPassword", "not the password"), ("destination", "Sftp")]), "Test");
-        var seen = Regex.Match(await owner.GetStringAsync(Page + "?tab=sftp"), "name=\"fingerprint\" value=\"([^\"]+)\"").Groups[1].Value;
+        var seen = WebUtility.HtmlDecode(Regex.Match(await owner.GetStringAsync(Page + "?tab=sftp"), "name=\"fingerprint\" value=\"([^\"]+)\"").Groups[1].Value);
         Assert.StartsWith("SHA256:", seen);
         await PortalFactory.PostFormAsync(owner, Page, new Dictionary<string, string> { ["fingerprint"] = seen }, "TrustHostKey");
 

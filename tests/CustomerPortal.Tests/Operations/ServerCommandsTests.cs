@@ -1,4 +1,5 @@
 using CustomerPortal.Services;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace CustomerPortal.Tests.Operations;
 
