@@ -180,3 +180,21 @@ public class BackupTests
         Assert.Contains(await MailsAsync(), subject => subject.Contains("works again"));
     }
 }
+
+/// <summary>When the hourly backup is due: whole hours from the start of the window, on working days only.</summary>
+public class BackupScheduleTests
+{
+    [Theory]
+    [InlineData("2026-12-14T10:45", "2026-12-14T10:30")]   // Monday: the slot that began at 10:30
+    [InlineData("2026-12-14T08:10", null)]                 // before the window
+    [InlineData("2026-12-14T18:40", null)]                 // the slot would begin after its end
+    [InlineData("2026-12-12T10:45", null)]                 // Saturday
+    public void The_hourly_slot_is_a_whole_hour_from_the_start_on_working_days(string now, string? slot)
+    {
+        var local = new DateTimeOffset(DateTime.Parse(now), TimeSpan.FromHours(1));
+
+        var found = BackupSchedule.HourlySlot(local, new TimeOnly(8, 30), new TimeOnly(18, 0));
+
+        Assert.Equal(slot, found?.ToString("yyyy-MM-ddTHH:mm"));
+    }
+}
