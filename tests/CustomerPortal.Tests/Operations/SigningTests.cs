@@ -69,7 +69,9 @@ public class SigningTests
         var signed = await PortalFactory.PostFormAsync(owner, sign, fields(), "Sign");
         Assert.Equal(HttpStatusCode.Redirect, signed.StatusCode);
 
-        Assert.Contains("data-status>Completed<", await owner.GetStringAsync(details));
+        var completed = await owner.GetStringAsync(details);
+        Assert.Contains("data-status>Completed<", completed);
+        Assert.Contains("(with timestamp)", completed);
         var pdf = System.Text.Encoding.Latin1.GetString(await owner.GetByteArrayAsync(details + "?handler=Signed"));
         Assert.Contains("/ByteRange", pdf);
     }
@@ -86,5 +88,47 @@ public class SigningTests
         Assert.Equal(HttpStatusCode.Redirect, withdrawn.StatusCode);
         Assert.Contains("data-status>Withdrawn<", await owner.GetStringAsync(details));
         Assert.DoesNotContain("Sign.Code", await owner.GetStringAsync(details.Replace("/Details/", "/Sign/")));
+    }
+
+    [Fact]
+    public async Task A_signer_who_declines_must_say_why_and_the_request_is_then_declined()
+    {
+        using var portal = new PortalFactory();
+        var owner = await portal.CreateOwnerAsync();
+        var details = await SendAsync(owner, await ClientAsync(portal), "Tax return");
+        var sign = details.Replace("/Details/", "/Sign/");
+
+        var silent = await PortalFactory.PostFormAsync(owner, sign, new Dictionary<string, string> { ["DeclineReason"] = "" }, "Decline");
+        Assert.Contains("Say why you decline", WebUtility.HtmlDecode(await silent.Content.ReadAsStringAsync()));
+
+        var declined = await PortalFactory.PostFormAsync(owner, sign, new Dictionary<string, string> { ["DeclineReason"] = "The amount is wrong" }, "Decline");
+        Assert.Equal(HttpStatusCode.Redirect, declined.StatusCode);
+        var page = await owner.GetStringAsync(details);
+        Assert.Contains("data-status>Declined<", page);
+        Assert.Contains("The amount is wrong", page);
+    }
+
+    [Fact]
+    public async Task An_uploaded_certificate_is_refused_with_the_wrong_password_and_used_with_the_right_one()
+    {
+        using var portal = new PortalFactory();
+        var owner = await portal.CreateOwnerAsync();
+        using var key = System.Security.Cryptography.RSA.Create(2048);
+        var request = new System.Security.Cryptography.X509Certificates.CertificateRequest("CN=Office seal", key,
+            System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1);
+        using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
+        var pfx = certificate.Export(System.Security.Cryptography.X509Certificates.X509ContentType.Pfx, "seal-password");
+        async Task<HttpResponseMessage> UploadAsync(string password) => await owner.PostAsync("/Admin/Signing/Settings?handler=Upload", new MultipartFormDataContent
+        {
+            { new StringContent(await PortalFactory.TokenAsync(owner, "/Admin/Signing/Settings")), "__RequestVerificationToken" },
+            { new StringContent(password), "PfxPassword" },
+            { new ByteArrayContent(pfx), "pfx", "seal.pfx" },
+        });
+
+        var wrong = await UploadAsync("not the password");
+        Assert.Contains("The file could not be opened", WebUtility.HtmlDecode(await wrong.Content.ReadAsStringAsync()));
+
+        Assert.Equal(HttpStatusCode.Redirect, (await UploadAsync("seal-password")).StatusCode);
+        Assert.Contains($"data-active-certificate=\"{certificate.Thumbprint}\"", await owner.GetStringAsync("/Admin/Signing/Settings"));
     }
 }
