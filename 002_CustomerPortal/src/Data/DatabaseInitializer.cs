@@ -6,7 +6,7 @@ namespace CustomerPortal.Data;
 
 /// <summary>
 /// Brings the database up at start: creates the schema from the model when the database is new,
-/// and seeds the roles. The migrations in Data/Migrations are not applied: the schema is the model.
+/// and seeds the roles and the global upload policy. The migrations in Data/Migrations are not applied: the schema is the model.
 /// </summary>
 public static class DatabaseInitializer
 {
@@ -27,6 +27,19 @@ public static class DatabaseInitializer
             {
                 await roles.CreateAsync(new AppRole(name));
             }
+        }
+
+        // The global upload policy (the row without a customer) that UploadService falls back to;
+        // staff change it under /Admin/UploadRules.
+        if (!await db.UploadPolicies.AnyAsync(p => p.CustomerId == null))
+        {
+            db.UploadPolicies.Add(new UploadPolicy
+            {
+                MaxFileBytes = 52_428_800,
+                AllowedExtensions = "pdf,jpg,jpeg,png,heic,doc,docx,xls,xlsx,csv,txt",
+                UpdatedAt = DateTimeOffset.UtcNow,
+            });
+            await db.SaveChangesAsync();
         }
     }
 

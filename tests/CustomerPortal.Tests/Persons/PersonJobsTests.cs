@@ -28,11 +28,13 @@ public class PersonJobsTests
         return result;
     }
 
+    private static int advisorCount;
+
     /// <summary>An active BV with its advisor, as the companies part would have made it.</summary>
     private static Task<Guid> CompanyAsync(PortalFactory portal, string name) => DbAsync(portal, db =>
     {
         var now = DateTimeOffset.UtcNow;
-        var advisor = new AccountManager { Id = Guid.NewGuid(), DisplayName = "Adriaan Adviseur", Email = "adriaan@office.test", CreatedAt = now };
+        var advisor = new AccountManager { Id = Guid.NewGuid(), DisplayName = "Adriaan Adviseur", Email = $"adriaan-{advisorCount++}@office.test", CreatedAt = now };
         var company = new Customer
         {
             Id = Guid.NewGuid(), CustomerKey = "K-" + name, DisplayName = name, AccountManagerId = advisor.Id, Status = CustomerStatus.Active,
@@ -333,19 +335,19 @@ public class PersonJobsTests
         var admin = await portal.CreateOwnerAsync();
         await PortalFactory.PostFormAsync(admin, "/Admin/ExternalContacts", new Dictionary<string, string>
         {
-            ["Input.Name"] = "Nora Notaris", ["Input.Organisation"] = "Notariaat", ["Input.Email"] = "nora@notaris.test",
+            ["Input.Name"] = "Nora Notaris", ["Input.Organisation"] = "Notariaat", ["Input.Email"] = "nora@notaris.test", ["Input.Mobile"] = "06 12345678",
         }, "Add");
         var id = await DbAsync(portal, db => db.ExternalContacts.Where(c => c.Name == "Nora Notaris").Select(c => c.Id).SingleAsync());
         await PortalFactory.PostFormAsync(admin, "/Admin/ExternalContacts", new Dictionary<string, string>
         {
-            ["contactId"] = id.ToString(), ["Input.Name"] = "Nora de Notaris", ["Input.Organisation"] = "Notariaat", ["Input.Email"] = "nora@notaris.test",
+            ["contactId"] = id.ToString(), ["Input.Name"] = "Nora de Notaris", ["Input.Organisation"] = "Notariaat", ["Input.Email"] = "nora@notaris.test", ["Input.Mobile"] = "06 12345678",
         }, "Edit");
         Assert.Contains("Nora de Notaris", await admin.GetStringAsync("/Admin/ExternalContacts"));
         await DbAsync(portal, async db => (await db.ExternalContacts.SingleAsync(c => c.Id == id)).IsActive = false);
         await PortalFactory.PostFormAsync(admin, "/Admin/ExternalContacts", new Dictionary<string, string> { ["contactId"] = id.ToString() }, "TurnOn");
         Assert.True(await DbAsync(portal, db => db.ExternalContacts.Where(c => c.Id == id).Select(c => c.IsActive).SingleAsync()));
         await PortalFactory.PostFormAsync(admin, "/Admin/ExternalContacts", new Dictionary<string, string> { ["contactId"] = id.ToString() }, "Delete");
-        Assert.DoesNotContain("Nora de Notaris", await admin.GetStringAsync("/Admin/ExternalContacts"));
+        Assert.False(await DbAsync(portal, db => db.ExternalContacts.AnyAsync(c => c.Id == id)));
     }
 
     [Fact]
