@@ -454,10 +454,11 @@ if (!app.Environment.IsDevelopment())
 }
 app.Use(StaffAccessGate.RememberConnectionAddressAsync);
 app.UseForwardedHeaders();
-app.UseRequestLocalization();
 app.UseStaticFiles();
 app.Use(RecognitionRoutes.RedirectOldAsync);
 app.UseAuthentication();
+// After authentication: the signed-in user's own language comes first (UserLanguageProvider).
+app.UseRequestLocalization();
 app.Use(StaffAccessGate.NetworkPathGateAsync);
 app.Use(StaffAccessGate.SessionGateAsync);
 app.UseRouting();

@@ -241,7 +241,7 @@ public partial class AppDbContext : IdentityDbContext<AppUser, AppRole, Guid>
         {
         });
 
-        b.Entity<MailingVariant>(e => e.HasOne<Mailing>().WithMany()
+        b.Entity<MailingVariant>(e => e.HasOne<Mailing>().WithMany(m => m.Variants)
             .HasForeignKey(v => v.MailingId).OnDelete(DeleteBehavior.Cascade));
 
 
@@ -249,7 +249,7 @@ public partial class AppDbContext : IdentityDbContext<AppUser, AppRole, Guid>
         {
             // Runs, their recipients and the mailing's files, variants and templates all go with
             // the mailing.
-            e.HasOne<Mailing>().WithMany()
+            e.HasOne(r => r.Mailing).WithMany()
              .HasForeignKey(r => r.MailingId).OnDelete(DeleteBehavior.Cascade);
             e.HasIndex(r => new { r.MailingId, r.Status });
         });
@@ -258,7 +258,7 @@ public partial class AppDbContext : IdentityDbContext<AppUser, AppRole, Guid>
         {
             // Deleting a run removes its recipient rows. Deleting the outbox message only clears
             // the link.
-            e.HasOne<MailingRun>().WithMany()
+            e.HasOne(r => r.Run).WithMany()
              .HasForeignKey(r => r.RunId).OnDelete(DeleteBehavior.Cascade);
             e.HasOne<AppUser>().WithMany()
              .HasForeignKey(r => r.UserId).OnDelete(DeleteBehavior.Cascade);
@@ -275,7 +275,7 @@ public partial class AppDbContext : IdentityDbContext<AppUser, AppRole, Guid>
         // ── Document requests ─────────────────────────────────────────────
         b.Entity<DocumentRequest>(e =>
         {
-            e.HasOne<Customer>().WithMany()
+            e.HasOne(r => r.Customer).WithMany()
              .HasForeignKey(r => r.CustomerId)
              .OnDelete(DeleteBehavior.Restrict);
         });

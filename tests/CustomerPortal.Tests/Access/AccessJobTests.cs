@@ -142,7 +142,9 @@ public class AccessJobTests
             s.GetRequiredService<StaffAccessCache>().Clear();
             return 0;
         });
-        Assert.Contains("Staff sign-in is not available from this network.", await owner.GetStringAsync("/Admin/Admins"));
+        var blocked = await owner.GetAsync("/Admin/Admins");
+        Assert.Equal(HttpStatusCode.Forbidden, blocked.StatusCode);
+        Assert.Contains("Staff sign-in is not available from this network.", await blocked.Content.ReadAsStringAsync());
         Assert.True(await InScopeAsync(portal, s => s.GetRequiredService<StaffAccess>().TurnNetworksOffFromServerAsync("test")));
         Assert.Equal(HttpStatusCode.OK, (await owner.GetAsync("/Admin/Admins")).StatusCode);
     }
@@ -211,7 +213,8 @@ public class AccessJobTests
             return await db.SaveChangesAsync();
         });
 
-        Assert.Contains("Bakkerij Zonnebloem", await owner.GetStringAsync("/Admin/Search?q=zonne"));
+        // One hit opens the client straight away.
+        Assert.StartsWith("/Admin/Customers/Details", PortalFactory.Location(await owner.GetAsync("/Admin/Search?q=zonne")));
         Assert.Contains("data-search-none", await owner.GetStringAsync("/Admin/Search?q=nobody-by-this-name"));
         Assert.Contains("data-search-too-short", await owner.GetStringAsync("/Admin/Search?q=z"));
     }

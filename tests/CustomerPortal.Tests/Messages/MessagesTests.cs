@@ -210,7 +210,7 @@ public class MessagesTests
         using var scope = portal.Services.CreateScope();
         var users = scope.ServiceProvider.GetRequiredService<Microsoft.AspNetCore.Identity.UserManager<AppUser>>();
         var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
-        var person = new Person { Id = Guid.NewGuid(), FirstName = "Jan", LastName = "Klant", Country = "NL" };
+        var person = new Person { Id = Guid.NewGuid(), FirstName = "Jan", LastName = "Klant", DisplayName = "Jan Klant", Country = "NL" };
         db.Persons.Add(person);
         db.PersonCompanyRoles.Add(new PersonCompanyRole { Id = Guid.NewGuid(), PersonId = person.Id, CustomerId = company, Role = CompanyRole.Director, CreatedAt = DateTimeOffset.UtcNow });
         await db.SaveChangesAsync();
