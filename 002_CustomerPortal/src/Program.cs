@@ -19,6 +19,7 @@ using CustomerPortal.Services.M365;
 using CustomerPortal.Services.Manual;
 using CustomerPortal.Services.Persons;
 using CustomerPortal.Services.Recognition;
+using CustomerPortal.Services.Recognition.Training;
 using CustomerPortal.Services.Rvo;
 using CustomerPortal.Services.SecureMessages;
 using CustomerPortal.Services.Security;
@@ -221,6 +222,8 @@ builder.Services.AddHostedService<CustomerPortal.Services.Onboarding.OnboardingR
 
 // ── persons (issue 7) ────────────────────────────────────────────────────────
 builder.Services.AddScoped<PersonService>();
+builder.Services.AddScoped<KvkExtractImport>();
+builder.Services.AddScoped<KvkExtractDetails>();
 builder.Services.AddScoped<FiscalPartnerService>();
 builder.Services.AddScoped<ChildNationality>();
 builder.Services.AddScoped<FamilyService>();
@@ -290,6 +293,17 @@ builder.Services.AddScoped<RecognitionAnalyzer>();
 builder.Services.AddScoped<RecognitionWorker>();
 builder.Services.AddScoped<RecognitionSetupCheck>();
 builder.Services.AddScoped<LearnedLayoutService>();
+builder.Services.AddSingleton<CustomerPortal.Services.Recognition.Training.TrainingSignal>();
+builder.Services.AddSingleton<CustomerPortal.Services.Recognition.Training.TrainingUploadSignal>();
+builder.Services.AddSingleton<CustomerPortal.Services.Recognition.Training.TrainingStorage>();
+builder.Services.AddScoped<CustomerPortal.Services.Recognition.Training.TrainingService>();
+builder.Services.AddScoped<CustomerPortal.Services.Recognition.Training.TrainingUploads>();
+builder.Services.AddScoped<DoubtQueueService>();
+builder.Services.AddScoped<CustomerPortal.Services.Recognition.KnowledgePacks.KnowledgePackService>();
+builder.Services.AddSingleton(new CustomerPortal.Services.Recognition.KnowledgePacks.KnowledgePackFolders(
+    Path.Combine(builder.Environment.ContentRootPath, "KnowledgePacks"), Path.Combine(dataDirectory, "knowledge")));
+builder.Services.AddHostedService<CustomerPortal.Services.Recognition.Training.TrainingReaderService>();
+builder.Services.AddHostedService<CustomerPortal.Services.Recognition.Training.TrainingUploadJob>();
 builder.Services.AddScoped<LearnedOverviewService>();
 builder.Services.AddScoped<StoredReadings>();
 builder.Services.AddHostedService<RecognitionService>();
@@ -472,6 +486,7 @@ app.MapCompanyEndpoints();
 app.MapPersonEndpoints();
 app.MapUploadEndpoints();
 app.MapRecognitionEndpoints();
+app.MapTrainingUploadEndpoints();
 app.MapBulkIntakeEndpoints();
 app.MapManualEndpoints();
 

@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using System.IO.Compression;
 using System.Net;
 using System.Text;
@@ -155,5 +156,55 @@ public class RecognitionJobsTests
         var png = File.ReadAllBytes(Path.Combine(Here(), "mrz.png"));
         Assert.Contains("NLDDE<BRUIJN", engine.Read(png, CancellationToken.None).Replace(" ", ""));
         Assert.NotNull(engine.ReadLines(png, CancellationToken.None));
+    }
+
+    /// <summary>A learned layout, as teaching leaves it.</summary>
+    private static Task<Guid> LayoutAsync(PortalFactory portal) => WithAsync(portal, async sp =>
+    {
+        var db = sp.GetRequiredService<AppDbContext>();
+        var layout = new RecognitionTemplate
+        {
+            Id = Guid.NewGuid(), Name = "Jaaropgaaf Bakker", DocumentType = "annual-statement", Examples = 2,
+            HeaderWordsJson = """["jaaropgaaf","loonheffingennummer"]""", CreatedAt = DateTimeOffset.UtcNow, UpdatedAt = DateTimeOffset.UtcNow,
+        };
+        db.RecognitionTemplates.Add(layout);
+        await db.SaveChangesAsync();
+        return layout.Id;
+    });
+
+    private static Task<bool> LayoutKeptAsync(PortalFactory portal, string name) =>
+        WithAsync(portal, sp => sp.GetRequiredService<AppDbContext>().RecognitionTemplates.AnyAsync(t => t.Name == name));
+
+    [Fact]
+    public async Task Learned_layouts_are_listed_and_deleted()
+    {
+        using var portal = new PortalFactory();
+        var owner = await portal.CreateOwnerAsync();
+        var id = await LayoutAsync(portal);
+        Assert.Contains("Jaaropgaaf Bakker", await owner.GetStringAsync("/Admin/Settings/Recognition/Learned?tab=kinds"));
+        await PortalFactory.PostFormAsync(owner, "/Admin/Settings/Recognition/Learned?tab=kinds",
+            new Dictionary<string, string> { ["id"] = id.ToString(), ["tab"] = "kinds" }, "DeleteTemplate");
+        Assert.False(await LayoutKeptAsync(portal, "Jaaropgaaf Bakker"));
+    }
+
+    [Fact]
+    public async Task A_knowledge_pack_is_exported_and_imported_again()
+    {
+        using var portal = new PortalFactory();
+        var owner = await portal.CreateOwnerAsync();
+        await LayoutAsync(portal);
+        const string page = "/Admin/Settings/Recognition/Knowledge";
+        var ticked = Regex.Matches(await owner.GetStringAsync(page + "?step=export"), "name=\"(part|sender)\" value=\"([^\"]+)\"");
+        var fields = ticked.Select(m => KeyValuePair.Create(m.Groups[1].Value, m.Groups[2].Value)).Append(KeyValuePair.Create("__RequestVerificationToken", await PortalFactory.TokenAsync(owner, page)));
+        var export = await owner.PostAsync(page + "?handler=Export", new FormUrlEncodedContent(fields));
+        Assert.Equal("application/zip", export.Content.Headers.ContentType?.MediaType);
+        var pack = await export.Content.ReadAsByteArrayAsync();
+
+        await WithAsync(portal, sp => sp.GetRequiredService<AppDbContext>().RecognitionTemplates.ExecuteDeleteAsync());
+        using var upload = new MultipartFormDataContent { { new StringContent(await PortalFactory.TokenAsync(owner, page)), "__RequestVerificationToken" }, { new ByteArrayContent(pack), "file", "pack.zip" } };
+        var preview = await (await owner.PostAsync(page + "?handler=Upload", upload)).Content.ReadAsStringAsync();
+        var token = Regex.Match(preview, "name=\"token\" value=\"([^\"]+)\"").Groups[1].Value;
+        await PortalFactory.PostFormAsync(owner, page, new Dictionary<string, string> { ["token"] = token, ["mode"] = "add" }, "Apply");
+        Assert.True(await LayoutKeptAsync(portal, "Jaaropgaaf Bakker"));
     }
 }
