@@ -207,4 +207,39 @@ public class RecognitionJobsTests
         await PortalFactory.PostFormAsync(owner, page, new Dictionary<string, string> { ["token"] = token, ["mode"] = "add" }, "Apply");
         Assert.True(await LayoutKeptAsync(portal, "Jaaropgaaf Bakker"));
     }
+
+    [Fact]
+    public async Task A_training_document_is_uploaded_read_and_classified_into_a_new_variant()
+    {
+        using var portal = new PortalFactory();
+        var owner = await portal.CreateOwnerAsync();
+        const string page = "/Admin/Settings/Recognition/Training";
+        var pdf = Pdf("Jaaropgaaf 2025", "Bakkerij Zonnebloem", "Loonheffingennummer 123456789L01", "Fiscaal loon 41.250");
+        using var upload = new MultipartFormDataContent { { new StringContent(await PortalFactory.TokenAsync(owner, page)), "__RequestVerificationToken" }, { new ByteArrayContent(pdf), "files", "opgaaf.pdf" } };
+        Assert.Equal(HttpStatusCode.Redirect, (await owner.PostAsync(page + "?handler=Upload", upload)).StatusCode);
+
+        var id = await WithAsync(portal, async sp =>
+        {
+            while (await sp.GetRequiredService<CustomerPortal.Services.Recognition.Training.TrainingService>().ReadNextAsync(CancellationToken.None)) { }
+            return await sp.GetRequiredService<AppDbContext>().TrainingDocuments.Where(d => d.FileName == "opgaaf.pdf").Select(d => d.Id).SingleAsync();
+        });
+        await PortalFactory.PostFormAsync(owner, $"{page}?id={id}", new Dictionary<string, string>
+        {
+            ["id"] = id.ToString(), ["kind"] = "annual-statement", ["variant"] = "new", ["newVariant"] = "Model 2025",
+        }, "Classify");
+        Assert.True(await WithAsync(portal, sp => sp.GetRequiredService<AppDbContext>().RecognitionTemplates
+            .AnyAsync(t => t.DocumentType == "annual-statement" && t.Variant == "Model 2025")));
+    }
+
+    [Fact]
+    public async Task A_recognised_file_is_shown_and_confirmed_as_another_document()
+    {
+        using var portal = new PortalFactory();
+        var owner = await portal.CreateOwnerAsync();
+        var job = await RecognitionAsync(portal, RecognitionStatus.NotRecognised);
+        Assert.Contains("scan.pdf", await owner.GetStringAsync($"/Admin/Recognition/File/{job.Id}"));
+        await PortalFactory.PostFormAsync(owner, $"/Admin/Recognition/File/{job.Id}", new Dictionary<string, string> { ["type"] = "other" }, "Type");
+        var type = await WithAsync(portal, sp => sp.GetRequiredService<AppDbContext>().DocumentRecognitions.Where(r => r.Id == job.Id).Select(r => r.DocumentType).SingleAsync());
+        Assert.Equal("other", type);
+    }
 }
