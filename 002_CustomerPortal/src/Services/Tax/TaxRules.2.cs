@@ -16,6 +16,9 @@ public static partial class TaxRules
     public const int MinYear = 2000;
     public const int MaxYear = 2100;
 
+    /// <summary>The latest year whose rules are built in.</summary>
+    public static int LatestYear => TaxRates.All[^1].Year;
+
     /// <summary>
     /// Export writes the rules in this order, and Find returns the first rule with a key, so every
     /// key must appear only once.

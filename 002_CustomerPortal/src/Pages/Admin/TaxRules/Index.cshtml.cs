@@ -244,6 +244,89 @@ public class IndexModel(
         ImportFileName = fileName is null ? null : Path.GetFileName(fileName);
     }
 
+    // --- Texts of the view ----------------------------------------------
+
+    /// <summary>The value as the office types it, one line per bracket or band.</summary>
+    public IEnumerable<string> ValueText(TaxRule rule, string json) => rule.EditText(json).Split('\n');
+
+    public string CheckName(RateCheck check) => check switch
+    {
+        RateCheck.Official => L["verified at the source"],
+        RateCheck.Secondary => L["verified in a secondary source"],
+        _ => L["not verified"],
+    };
+
+    /// <summary>An import or value error, with the rule it is about.</summary>
+    public string Reason(TaxRuleError error) =>
+        (error.Rule is not null ? RuleName(error.Rule) + ": " : "") + L[error.Message, error.Args];
+
+    /// <summary>How a value of the rule is typed.</summary>
+    public string ValueKindText(string key) => Services.Tax.TaxRules.Find(key)?.Kind switch
+    {
+        TaxRuleKind.Amount => L["An amount in euros, e.g. 57.684."],
+        TaxRuleKind.Percentage => L["A percentage, e.g. 35,82."],
+        TaxRuleKind.Brackets => L["One bracket per line: upper limit; percentage. The last line has no limit, e.g. \"; 49,50\"."],
+        TaxRuleKind.LabourCreditTable => L["One band per line: from income; percentage (negative for the phase-out); credit at that income. The last band is where the credit has gone, e.g. \"129.078; 0; 0\"."],
+        TaxRuleKind.ForfaitTable => L["One band per line: from; to; percentage; fixed amount (top band only). The last band has no upper limit."],
+        TaxRuleKind.Box3BracketTable => L["One bracket per line: upper limit of the base; share at the savings return (%). The last line has no limit, e.g. \"; 0\". Empty from 2023 (actual categories)."],
+        _ => L["Six numbers: fixed up to; fixed amount; percentage up to; percentage; amount at that limit; percentage above it."],
+    };
+
+    public string RuleName(string key) => key switch
+    {
+        "box1-brackets" => L["Box 1 brackets (below the AOW age)"],
+        "home-forfait" => L["Eigenwoningforfait table"],
+        "home-hillen" => L["Hillen percentage"],
+        "home-max-deduction-rate" => L["Maximum deduction rate"],
+        "box3-tax-free" => L["Tax-free allowance (per person)"],
+        "box3-debt-threshold" => L["Debt threshold (per person)"],
+        "box3-rate" => L["Box 3 rate"],
+        "box3-return-bank" => L["Deemed return on bank balances"],
+        "box3-return-other" => L["Deemed return on other assets"],
+        "box3-return-debts" => L["Deemed return on debts"],
+        "box3-brackets" => L["Box 3 brackets of the base (up to 2022)"],
+        "box3-mix-return-savings" => L["Brackets: return on the savings part"],
+        "box3-mix-return-investments" => L["Brackets: return on the investment part"],
+        "credits-general-min" => L["General tax credit: minimum after phase-out"],
+        "care-single" => L["Threshold for healthcare costs (single)"],
+        "care-partner" => L["Threshold for healthcare costs (with fiscal partner)"],
+        "gifts-percentage" => L["Gifts threshold: percentage of the threshold income"],
+        "gifts-minimum" => L["Gifts threshold: minimum"],
+        "credits-general-max" => L["General tax credit: maximum (below the AOW age)"],
+        "credits-general-phaseout-from" => L["General tax credit: phase-out from income"],
+        "credits-general-phaseout-rate" => L["General tax credit: phase-out percentage"],
+        "credits-labour" => L["Labour tax credit table (below the AOW age)"],
+        "zvw-rate-employer" => L["Zvw: employer's levy percentage"],
+        "zvw-rate-own" => L["Zvw: percentage on income without employer levy"],
+        "zvw-max-income" => L["Zvw: maximum contribution income"],
+        "entrepreneur-self-employed" => L["Self-employed deduction (zelfstandigenaftrek)"],
+        "entrepreneur-starter" => L["Starter's deduction (startersaftrek)"],
+        "entrepreneur-mkb" => L["MKB profit exemption percentage"],
+        "vpb-low-rate" => L["Corporate income tax: lower rate"],
+        "vpb-bracket" => L["Corporate income tax: first bracket up to"],
+        "vpb-high-rate" => L["Corporate income tax: rate above the first bracket"],
+        "credits-iack-min-income" => L["IACK: income from work above which it starts"],
+        "credits-iack-rate" => L["IACK: percentage of the income above that"],
+        "credits-iack-max" => L["IACK: maximum"],
+        "credits-iack-rate-aow" => L["IACK: percentage from the AOW age"],
+        "credits-iack-max-aow" => L["IACK: maximum from the AOW age"],
+        "allowance-threshold-income" => L["Allowances: threshold income (drempelinkomen)"],
+        "allowance-assets-single" => L["Allowances: asset limit (single)"],
+        "allowance-assets-partner" => L["Allowances: asset limit (with partner)"],
+        "allowance-minimum" => L["Allowances: minimum amount per year"],
+        "allowance-health-premium" => L["Healthcare allowance: standard premium"],
+        "allowance-health-norm-single" => L["Healthcare allowance: norm premium on the threshold income (single)"],
+        "allowance-health-norm-partner" => L["Healthcare allowance: norm premium on the threshold income (with partner)"],
+        "allowance-health-norm-rate" => L["Healthcare allowance: percentage of the income above the threshold income"],
+        "allowance-child-per-child" => L["Child budget: amount per child"],
+        "allowance-child-12" => L["Child budget: extra for a child of 12 to 15"],
+        "allowance-child-16" => L["Child budget: extra for a child of 16 or 17"],
+        "allowance-child-single-parent" => L["Child budget: extra for a single parent"],
+        "allowance-child-partner-extra" => L["Child budget: extra income threshold with a partner"],
+        "allowance-child-rate" => L["Child budget: phase-out percentage"],
+        _ => key,
+    };
+
     public async Task<IActionResult> OnPostImportAsync(
         string? json, string? fileName, string? reason, CancellationToken ct)
     {
