@@ -40,8 +40,8 @@ public class TaxJobTests
                 AccountManagerId = manager.Id, CreatedAt = now, UpdatedAt = now };
             db.AccountManagers.Add(manager);
             db.Customers.Add(customer);
-            db.Persons.Add(new Person { Id = Guid.NewGuid(), FirstName = "Jan", LastName = "de Vries", ClientCustomerId = customer.Id,
-                DateOfBirth = new DateOnly(1980, 5, 1), CreatedAt = now, UpdatedAt = now });
+            db.Persons.Add(new Person { Id = Guid.NewGuid(), FirstName = "Jan", LastName = "de Vries", DisplayName = "Jan de Vries", ClientCustomerId = customer.Id,
+                DateOfBirth = new DateOnly(1980, 5, 1), Country = "NL", CreatedAt = now, UpdatedAt = now });
             await db.SaveChangesAsync();
             return customer.Id;
         });
@@ -165,7 +165,7 @@ public class TaxJobTests
             [{"title":"Hypotheekrente en eigenwoningforfait 2027","link":"https://example.invalid/a","pubDate":"{{DateTimeOffset.UtcNow:R}}"}]
             """);
         using var portal = new TaxPortal();
-        await portal.DbAsync(async (_, services) =>
+        await portal.DbAsync(async (db, services) =>
         {
             var store = services.GetRequiredService<LawWatchSettingsStore>();
             var settings = await store.GetAsync(default);
@@ -173,7 +173,7 @@ public class TaxJobTests
             settings.Laws = [new TrackedLaw("BWBR0011353", "Wet inkomstenbelasting 2001")];
             settings.Feeds = [StubHttps + "/rss/news"];
             await store.SaveAsync(settings, null, default);
-            return 0;
+            return await db.SaveChangesAsync();
         });
 
         for (var run = 0; run < 2; run++)

@@ -21,9 +21,11 @@ public static partial class TaxRules
 
     /// <summary>
     /// Export writes the rules in this order, and Find returns the first rule with a key, so every
-    /// key must appear only once.
+    /// key must appear only once. Built on first use: the table rules stand in another part of the class,
+    /// whose fields are not yet set while this part's are.
     /// </summary>
-    public static readonly IReadOnlyList<TaxRule> All =
+    public static IReadOnlyList<TaxRule> All => AllRules.Value;
+    private static readonly Lazy<IReadOnlyList<TaxRule>> AllRules = new(() =>
     [
         Brackets,
 
@@ -120,7 +122,7 @@ public static partial class TaxRules
             (r, v) => r with { GiftsThresholdPercentage = v }, 0.1m, 0m),
         AmountRule("gifts-minimum", "other", r => r.GiftsThresholdMinimum,
             (r, v) => r with { GiftsThresholdMinimum = v }, 100000m),
-    ];
+    ]);
 
     /// <summary>
     /// A rule for a money amount between 0 and max inclusive. Text uses Dutch number format, so
