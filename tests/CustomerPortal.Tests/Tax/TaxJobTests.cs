@@ -31,8 +31,8 @@ public class TaxJobTests
             return await work(scope.ServiceProvider.GetRequiredService<AppDbContext>(), scope.ServiceProvider);
         }
 
-        /// <summary>An active client with its advisor and its private person.</summary>
-        public Task<Guid> ClientAsync(string name) => DbAsync(async (db, _) =>
+        /// <summary>An active client with its advisor and (unless a company alone) its private person.</summary>
+        public Task<Guid> ClientAsync(string name, bool person = true) => DbAsync(async (db, _) =>
         {
             var now = DateTimeOffset.UtcNow;
             var manager = new AccountManager { Id = Guid.NewGuid(), DisplayName = "Anna Advisor", Email = "anna@office.test", CreatedAt = now, UpdatedAt = now };
@@ -40,7 +40,7 @@ public class TaxJobTests
                 AccountManagerId = manager.Id, CreatedAt = now, UpdatedAt = now };
             db.AccountManagers.Add(manager);
             db.Customers.Add(customer);
-            db.Persons.Add(new Person { Id = Guid.NewGuid(), FirstName = "Jan", LastName = "de Vries", DisplayName = "Jan de Vries", ClientCustomerId = customer.Id,
+            if (person) db.Persons.Add(new Person { Id = Guid.NewGuid(), FirstName = "Jan", LastName = "de Vries", DisplayName = "Jan de Vries", ClientCustomerId = customer.Id,
                 DateOfBirth = new DateOnly(1980, 5, 1), Country = "NL", CreatedAt = now, UpdatedAt = now });
             await db.SaveChangesAsync();
             return customer.Id;
@@ -82,6 +82,7 @@ public class TaxJobTests
         // A value that is no number is refused on the page, and nothing is stored.
         var refused = await PostAsync(owner, "/Admin/TaxRules/2024", "Set", new() { ["year"] = "2024", ["key"] = key, ["value"] = "not a number", ["reason"] = "Belastingplan", ["source"] = "" });
         Assert.Equal(HttpStatusCode.OK, refused.StatusCode);
+        Assert.Contains("Line 1 could not be read.", await refused.Content.ReadAsStringAsync());
         Assert.Equal(0, await portal.DbAsync((db, _) => db.TaxRuleValues.CountAsync(v => v.Year == 2024)));
 
         var added = await PostAsync(owner, "/Admin/TaxRules/2026", "AddYear", new() { ["newYear"] = "2027", ["from"] = "2026" });
@@ -111,6 +112,16 @@ public class TaxJobTests
         Assert.NotNull(overview.Estimate);
         Assert.True(overview.Estimate!.IncomeTax > 0);
         Assert.True(overview.Box3!.Grondslag > 0);
+    }
+
+    [Fact]
+    public async Task Tax_overview_of_a_company_without_a_private_person_has_no_allowance_check()
+    {
+        using var portal = new TaxPortal();
+        var client = await portal.ClientAsync("Bakkerij BV", person: false);
+        var overview = await portal.DbAsync((_, services) => services.GetRequiredService<TaxOverviewService>().BuildAsync(client, 2024));
+        Assert.Null(overview.Allowances);
+        Assert.NotNull(overview.Estimate);
     }
 
     [Fact]

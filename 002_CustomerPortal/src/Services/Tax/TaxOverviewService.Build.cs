@@ -91,7 +91,8 @@ public partial class TaxOverviewService
         await AddBusinessResultAsync(model, customerId, year, yearEntries, subject?.Id, subject is not null, ct);
         if (rates is not null) model.Estimate = TaxEstimator.Estimate(model, subject?.DateOfBirth, subject is not null);
 
-        if (withAllowances && rates is not null)
+        // The allowance check is about a private person: a client without one (a company alone) has none.
+        if (withAllowances && rates is not null && subject is not null)
         {
             var client = ClientIncome(model);
             var partnerIncomeOf = PartnerIncomeOf(model);
