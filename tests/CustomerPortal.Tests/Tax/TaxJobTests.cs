@@ -5,6 +5,7 @@ using CustomerPortal.Services.LawWatch;
 using CustomerPortal.Services.Recognition;
 using CustomerPortal.Services.Tax;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -145,6 +146,23 @@ public class TaxJobTests
         var advisor = await portal.DbAsync((db, _) => db.AccountManagers.Select(a => a.Id).FirstAsync());
         Assert.Equal(HttpStatusCode.OK, (await owner.GetAsync($"/Admin/LawWatch?Preview={advisor}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await owner.GetAsync($"/Admin/LawWatch?Preview={Guid.NewGuid()}")).StatusCode);
+
+        // The advisor, signed in as a manager, stops the weekly mail.
+        var key = await portal.DbAsync(async (db, services) =>
+        {
+            var users = services.GetRequiredService<UserManager<AppUser>>();
+            var user = new AppUser { UserName = "anna@office.test", Email = "anna@office.test", EmailConfirmed = true, DisplayName = "Anna Advisor", UserType = UserType.Manager };
+            await users.CreateAsync(user, PortalFactory.OwnerPassword);
+            await users.AddToRoleAsync(user, "Manager");
+            await users.ResetAuthenticatorKeyAsync(user);
+            await users.SetTwoFactorEnabledAsync(user, true);
+            (await db.AccountManagers.SingleAsync(a => a.Id == advisor)).UserId = user.Id;
+            await db.SaveChangesAsync();
+            return (await users.GetAuthenticatorKeyAsync(user))!;
+        });
+        var anna = await portal.SignInAsync("anna@office.test", PortalFactory.OwnerPassword, key);
+        Assert.Equal(HttpStatusCode.Redirect, (await PostAsync(anna, "/Admin/LawWatch", "OptOut", new() { ["off"] = "true" })).StatusCode);
+        Assert.True(await portal.DbAsync((_, services) => services.GetRequiredService<LawWatchSettingsStore>().IsOptedOutAsync(advisor, default)));
     }
 
     [Fact]
