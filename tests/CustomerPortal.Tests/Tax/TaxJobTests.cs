@@ -184,7 +184,7 @@ public class TaxJobTests
     }
 
     [Fact]
-    public async Task Law_watch_fetch_stores_law_versions_and_feed_items_once_with_their_topics()
+    public async Task Law_watch_schedule_fetches_law_versions_and_feed_items_once_and_queues_the_weekly_mail()
     {
         Directory.CreateDirectory(Path.Combine(StubData, "overheid", "rss"));
         File.WriteAllText(Path.Combine(StubData, "overheid", "bwb.json"), $$"""
@@ -194,27 +194,35 @@ public class TaxJobTests
             [{"title":"Hypotheekrente en eigenwoningforfait 2027","link":"https://example.invalid/a","pubDate":"{{DateTimeOffset.UtcNow:R}}"}]
             """);
         using var portal = new TaxPortal();
+        await portal.ClientAsync("Jan de Vries");
         await portal.DbAsync(async (db, services) =>
         {
             var store = services.GetRequiredService<LawWatchSettingsStore>();
             var settings = await store.GetAsync(default);
-            settings.Enabled = true;
+            settings.Enabled = settings.DigestEnabled = true;
+            // Both are due now: the fetch from midnight on, the weekly mail today from midnight on.
+            settings.FetchAt = settings.DigestAt = TimeOnly.MinValue;
+            settings.DigestDay = DateTime.Now.DayOfWeek;
             settings.Laws = [new TrackedLaw("BWBR0011353", "Wet inkomstenbelasting 2001")];
             settings.Feeds = [StubHttps + "/rss/news"];
             await store.SaveAsync(settings, null, default);
             return await db.SaveChangesAsync();
         });
 
-        for (var run = 0; run < 2; run++)
-            await portal.DbAsync(async (db, services) =>
-            {
-                await services.GetRequiredService<LawWatchTracker>().FetchAsync("test", null, null, default);
-                return await db.SaveChangesAsync();
-            });
+        Assert.Equal((true, 1), await portal.Services.GetRequiredService<LawWatchScheduleService>().RunIfDueAsync(default));
+        // A second fetch stores nothing twice.
+        await portal.DbAsync(async (db, services) =>
+        {
+            await services.GetRequiredService<LawWatchTracker>().FetchAsync("test", null, null, default);
+            return await db.SaveChangesAsync();
+        });
 
         var items = await portal.DbAsync((db, _) => db.LawWatchItems.AsNoTracking().ToListAsync());
         Assert.Equal(2, items.Count);
         Assert.Contains("own-home", items.Single(i => i.Source == LawWatchSource.Belastingdienst).Topics);
         Assert.Contains("box3", items.Single(i => i.Source == LawWatchSource.Wetten).Topics);
+        var mail = await portal.DbAsync((db, _) => db.EmailOutbox.SingleAsync());
+        Assert.Equal("anna@office.test", mail.To);
+        Assert.Contains("Wet inkomstenbelasting 2001", mail.BodyText);
     }
 }
