@@ -44,11 +44,12 @@ public sealed class M365Portal : PortalFactory
 
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "CustomerPortal.sln"))) root = Path.GetDirectoryName(root)!;
-        // The built stand-in when the solution was built, else built and run here.
+        // The built stand-in when the solution was built, else built and run here; its name server and KVK
+        // Dataservice take free ports, beside the stand-in that tests/run.sh started.
         var dll = new[] { "Debug", "Release" }.Select(c => Path.Combine(root, "stubs", "OutsideServices", "bin", c, "net10.0", "OutsideServices.dll"))
             .Where(File.Exists).OrderByDescending(File.GetLastWriteTimeUtc).FirstOrDefault();
         string[] start = dll is null ? ["run", "--project", Path.Combine(root, "stubs", "OutsideServices"), "--"] : [dll];
-        _stub = Process.Start(new ProcessStartInfo("dotnet", [.. start, "--urls", Stub, "--data", StubData])
+        _stub = Process.Start(new ProcessStartInfo("dotnet", [.. start, "--urls", Stub, "--data", StubData, "--dns-port", "0", "--KvkDataservicePort", "0"])
             { RedirectStandardOutput = true, RedirectStandardError = true })!;
         _stub.BeginOutputReadLine();
         _stub.BeginErrorReadLine();
@@ -60,7 +61,7 @@ public sealed class M365Portal : PortalFactory
                 http.GetAsync($"{Stub}/{Domain}/v2.0/.well-known/openid-configuration").GetAwaiter().GetResult();
                 break;
             }
-            catch (HttpRequestException) when (waited < 240) { Thread.Sleep(500); }
+            catch (HttpRequestException) when (waited < 240 && !_stub.HasExited) { Thread.Sleep(500); }
         }
     }
 
