@@ -77,7 +77,7 @@ public class M365Tests
     }
 
     [Fact]
-    public async Task List_the_tenant_users_and_invite_one_as_advisor()
+    public async Task List_the_tenant_users_invite_one_as_advisor_and_turn_his_access_off()
     {
         using var portal = new M365Portal();
         var owner = await portal.ConnectAsync();
@@ -91,7 +91,15 @@ public class M365Tests
         var invited = await M365Portal.PostAsync(owner, "/Admin/AccountManagers/Microsoft365Users",
             $"/Admin/AccountManagers/Microsoft365Users?handler=InviteManager&userId={portal.ColleagueId}", new());
         Assert.Equal(HttpStatusCode.Redirect, invited.StatusCode);
-        Assert.Contains("bram@office.test is invited", await owner.GetStringAsync("/Admin/AccountManagers/Microsoft365Users"));
+        var page = await owner.GetStringAsync("/Admin/AccountManagers/Microsoft365Users");
+        Assert.Contains("bram@office.test is invited", page);
+
+        // Bram takes the invitation; then the owner turns his access off again.
+        var link = new Uri(Regex.Match(page, "id=\"invitation-link\" value=\"([^\"]+)\"").Groups[1].Value).AbsolutePath;
+        await PortalFactory.PostFormAsync(portal.Browser(), link, new Dictionary<string, string> { ["Input.Password"] = "Bram-Horse-Battery-77", ["Input.ConfirmPassword"] = "Bram-Horse-Battery-77" });
+        var account = Regex.Match(await owner.GetStringAsync("/Admin/AccountManagers/Microsoft365Users"), "name=\"accountId\" value=\"([^\"]+)\"").Groups[1].Value;
+        await M365Portal.PostAsync(owner, "/Admin/AccountManagers/Microsoft365Users", "/Admin/AccountManagers/Microsoft365Users?handler=NoAccess", new() { ["accountId"] = account });
+        Assert.Contains("bram@office.test has no access any more", await owner.GetStringAsync("/Admin/AccountManagers/Microsoft365Users"));
 
         // Someone who is not (or no longer) in the tenant is not invited.
         using var scope = portal.Services.CreateScope();
