@@ -249,4 +249,27 @@ public class MessagesTests
         Assert.Contains("There is no DMARC record.", page);
         Assert.Contains("v=DMARC1; p=none; rua=mailto:portal@kantoor-test.nl", page);
     }
+
+    [Fact]
+    public async Task An_advisor_mailbox_is_tested_from_the_Microsoft_365_page()
+    {
+        using var portal = new CustomerPortal.Tests.M365.M365Portal();
+        var owner = await portal.ConnectAsync();
+        var (bram, nobody) = (Guid.NewGuid(), Guid.NewGuid());
+        using (var scope = portal.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+            db.AccountManagers.AddRange(new AccountManager { Id = bram, DisplayName = "Bram Collega", Email = "bram@office.test", IsActive = true },
+                new AccountManager { Id = nobody, DisplayName = "Niemand", Email = "niemand@office.test", IsActive = true });
+            await db.SaveChangesAsync();
+        }
+        foreach (var id in new[] { bram, nobody })
+            await PortalFactory.PostFormAsync(owner, "/Admin/Microsoft365", Fields(("accountManagerId", id.ToString())), "AdvisorMailTest");
+
+        Assert.Contains(portal.Sent(), s => s.Contains("bram@office.test") && s.Contains("test email"));
+        using var check = portal.Services.CreateScope();
+        var advisors = await check.ServiceProvider.GetRequiredService<AdvisorMail>().AdvisorsAsync();
+        Assert.Equal("ok", advisors.Single(a => a.Id == bram).TestResult);
+        Assert.NotEqual("ok", advisors.Single(a => a.Id == nobody).TestResult);
+    }
 }
