@@ -275,8 +275,8 @@ public class CompanyModel(
         else
         {
             (errors, _) = await _proposals.ProposeAsync(Customer, actor, personId,
-                new Dictionary<string, string?> { ["Email"] = email }, ct,
-                force: true);
+                new Dictionary<string, string> { ["Email"] = email }, ct,
+                inviteEmail: true);
         }
 
         if (errors.Count > 0)

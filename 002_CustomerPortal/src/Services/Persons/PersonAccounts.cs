@@ -347,4 +347,9 @@ public enum PortalState { NotInvited, Invited, HasAccount, AccountElsewhere, Nam
 /// <param name="Contact">For a login that is a member here: set when it is not among the company's current contacts.</param>
 public record PortalStatus(PortalState State, string? Email = null, DateTimeOffset? Expires = null,
     string? Company = null, Guid? CustomerId = null, bool Contact = false);
-public record InviteCandidate(Person Person, IReadOnlyList<CompanyRole> Roles, PortalStatus Status, bool Suggested = false);
+public record InviteCandidate(Person Person, IReadOnlyList<CompanyRole> Roles, PortalStatus Status, bool Suggested = false)
+{
+    public bool HasEmail => !string.IsNullOrWhiteSpace(Person.Email);
+    // InviteAsync refuses a person who has died, has a login here or an open invitation.
+    public bool CanInvite => Person.DateOfDeath is null && Status.State is not (PortalState.HasAccount or PortalState.Invited);
+}

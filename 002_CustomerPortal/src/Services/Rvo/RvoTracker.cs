@@ -43,7 +43,7 @@ public class RvoTracker
             // the items gathered so far are still stored.
             for (var page = 0; page < 40; page++)
             {
-                var fetch = await _http.GetAsync(RvoOpenData.PageUrl(page), noCache: false, ct);
+                var fetch = await _http.GetAsync(RvoOpenData.PageUrl(page), conditional: true, ct);
                 pages++;
                 var batch = fetch.Body is null ? [] : RvoOpenData.Parse(fetch.Body);
                 if (page == 0 && fetch.Body is not null)

@@ -118,12 +118,12 @@ public class WozClient(
                 // A key, access or credits problem will not clear by retrying, so it is reported
                 // as fatal.
                 case WozProblem.InvalidKey or WozProblem.NoAccess or WozProblem.NoCredits:
-                    await activity.FailedAsync(HttpClientName, fatal: true, ct: ct);
+                    await activity.FailedAsync(HttpClientName, keyRefused: true, ct: ct);
                     break;
                 // BadRequest and RateLimited fall through unrecorded. They come from this question
                 // or from load, not from the integration's health.
                 case WozProblem.Unavailable:
-                    await activity.FailedAsync(HttpClientName, fatal: false, ct: ct);
+                    await activity.FailedAsync(HttpClientName, keyRefused: false, ct: ct);
                     break;
             }
         return result;

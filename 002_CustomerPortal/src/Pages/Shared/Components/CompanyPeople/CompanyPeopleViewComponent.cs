@@ -88,7 +88,7 @@ public class CompanyPeopleViewComponent(
             .Where(r => r.CustomerId == customerId).OrderBy(r => r.Person.DisplayName).ToListAsync(ct);
         var persons = roles.Select(r => r.Person).DistinctBy(p => p.Id).ToList();
         var statuses = await personAccounts.StatusesAsync(customerId, persons, ct);
-        var none = new PortalStatus(PortalState.NoAccount);
+        var none = new PortalStatus(PortalState.NotInvited);
         var rows = roles.Select(r => new Row(r, r.EndDate == null || r.EndDate >= today, r.IsUbo,
             statuses.GetValueOrDefault(r.PersonId) ?? none)).ToList();
 
