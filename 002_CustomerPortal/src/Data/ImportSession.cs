@@ -13,7 +13,7 @@ public class ImportSession
     public Guid CreatedByUserId { get; set; }
     public string ProtectedData { get; set; } = null!;
     public string FileName { get; set; } = "";
-    public string MappingJson { get; set; } = null!;
+    public string? MappingJson { get; set; }
     public string? ProtectedResult { get; set; }
     public DateTimeOffset CreatedAt { get; set; }
     public DateTimeOffset ExpiresAt { get; set; }

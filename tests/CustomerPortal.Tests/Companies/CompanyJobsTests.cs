@@ -21,8 +21,10 @@ public class CompanyJobsTests
     private static async Task<(HttpClient Owner, string Advisor)> OwnerWithAdvisorAsync(PortalFactory portal)
     {
         var owner = await portal.CreateOwnerAsync();
+        await PortalFactory.PostFormAsync(owner, "/Admin/AccountManagers/Edit", new Dictionary<string, string>
+            { ["Input.DisplayName"] = "Anna Advisor", ["Input.Email"] = "anna@office.test", ["Input.IsActive"] = "true" });
         var refused = await (await NewClientAsync(owner, "Nobody", null)).Content.ReadAsStringAsync();
-        var advisor = Regex.Match(refused, "name=\"Input.AccountManagerId\"[^>]*>\\s*<option value=\"\">-</option>\\s*<option value=\"([^\"]+)\"").Groups[1].Value;
+        var advisor = Regex.Match(refused, "name=\"Input.AccountManagerId\".*?<option value=\"([0-9A-F-]{36})\"", RegexOptions.Singleline).Groups[1].Value;
         Assert.NotEmpty(advisor);
         return (owner, advisor);
     }
