@@ -38,7 +38,7 @@ public class CompanyJobsTests
             Assert.Equal(HttpStatusCode.Redirect, (await NewClientAsync(owner, name, advisor)).StatusCode);
 
         var fourth = await NewClientAsync(owner, "Delta BV", advisor);
-        Assert.Equal(HttpStatusCode.OK, fourth.StatusCode);
+        Assert.Contains("allows 3 active customers", await fourth.Content.ReadAsStringAsync());
 
         var list = await owner.GetStringAsync("/Admin/Customers?Search=acme");
         Assert.Contains("licence-banner", list);

@@ -32,7 +32,7 @@ public class InvitePersonsModel(
     [BindProperty(SupportsGet = true)]
     public bool Stakeholders { get; set; }
 
-    public StakeholderSummary StakeholderSummary { get; private set; } = new();
+    public StakeholderSummary? StakeholderSummary { get; private set; }
 
     public LegalForm Form { get; private set; }
 
