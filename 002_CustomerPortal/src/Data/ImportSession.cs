@@ -11,7 +11,7 @@ public class ImportSession
 {
     public Guid Id { get; set; }
     public Guid CreatedByUserId { get; set; }
-    public string ProtectedData { get; set; } = null!;
+    public string? ProtectedData { get; set; }
     public string FileName { get; set; } = "";
     public string? MappingJson { get; set; }
     public string? ProtectedResult { get; set; }

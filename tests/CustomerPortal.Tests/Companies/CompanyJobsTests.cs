@@ -56,7 +56,17 @@ public class CompanyJobsTests
         var id = details.Split('/', '?')[4];
 
         Assert.Contains("Acme BV", await owner.GetStringAsync(details));
-        Assert.Contains("Acme BV", await owner.GetStringAsync($"/Admin/Customers/Company/{id}"));
+        var company = $"/Admin/Customers/Company/{id}";
+        var general = new Dictionary<string, string> { ["Input.KvkNumber"] = "1234", ["Input.LegalName"] = "Acme B.V." };
+        Assert.Contains("8 digits", await (await PortalFactory.PostFormAsync(owner, company + "?Edit=general", general)).Content.ReadAsStringAsync());
+        general["Input.KvkNumber"] = "12345678";
+        await owner.PostAsync(company + "?section=general", new FormUrlEncodedContent(new Dictionary<string, string>(general)
+            { ["__RequestVerificationToken"] = await PortalFactory.TokenAsync(owner, company) }));
+        Assert.Contains("Acme B.V.", await owner.GetStringAsync(company));
+
+        var shield = $"/Admin/Customers/Shield/{id}";
+        await PortalFactory.PostFormAsync(owner, shield, new Dictionary<string, string> { ["Shielded"] = "true", ["Advisors"] = advisor });
+        Assert.Contains("checked", await owner.GetStringAsync(shield));
 
         var page = $"/Admin/Customers/Structure/{id}";
         var drawn = await PortalFactory.PostFormAsync(owner, page, new Dictionary<string, string> { ["template"] = "HoldingOperating" }, "Template");
@@ -65,10 +75,10 @@ public class CompanyJobsTests
     }
 
     [Fact]
-    public async Task Import_reads_the_uploaded_csv_and_refuses_an_old_excel_file()
+    public async Task Import_maps_the_csv_columns_creates_the_valid_rows_and_lists_the_errors()
     {
         using var portal = new PortalFactory();
-        var owner = await portal.CreateOwnerAsync();
+        var (owner, advisor) = await OwnerWithAdvisorAsync(portal);
 
         async Task<HttpResponseMessage> Upload(string name, string content)
         {
@@ -81,9 +91,16 @@ public class CompanyJobsTests
             return await owner.PostAsync("/Admin/Customers/Import", form);
         }
 
-        var mapped = await Upload("clients.csv", "Naam;KvK-nummer\nAcme BV;12345678\nBeta BV;87654321\n");
-        Assert.Equal(HttpStatusCode.Redirect, mapped.StatusCode);
-        Assert.Contains("KvK-nummer", await owner.GetStringAsync(PortalFactory.Location(mapped)));
+        var columns = PortalFactory.Location(await Upload("clients.csv", "Naam;KvK-nummer\nAcme BV;12345678\nBeta BV;1234\n"));
+        Assert.Contains("KvK-nummer", await owner.GetStringAsync(columns));
+        var preview = PortalFactory.Location(await PortalFactory.PostFormAsync(owner, columns, new Dictionary<string, string>
+            { ["Sheet"] = "0", ["Header"] = "true", ["Columns[name]"] = "0", ["Columns[kvk]"] = "1", ["DefaultAccountManagerId"] = advisor }));
+        Assert.Contains("8 digits", await owner.GetStringAsync(preview));
+        var result = PortalFactory.Location(await PortalFactory.PostFormAsync(owner, preview, new Dictionary<string, string>()));
+        Assert.Contains("Acme BV", await owner.GetStringAsync(result));
+        var errors = await owner.GetStringAsync(result + "?handler=Errors");
+        Assert.Contains("Beta BV", errors);
+        Assert.DoesNotContain("Acme BV", errors);
 
         Assert.Equal(HttpStatusCode.OK, (await Upload("clients.xls", "\u00d0\u00cf\u0011\u00e0 old")).StatusCode);
     }
@@ -113,19 +130,85 @@ public class CompanyJobsTests
     }
 
     [Fact]
-    public async Task Address_lookup_answers_from_pdok_and_subsidy_pages_open()
+    public async Task Company_endpoints_answer_the_logo_and_the_address_lookup()
     {
         Directory.CreateDirectory(StubData);
         await File.WriteAllTextAsync(Path.Combine(StubData, "addresses.json"),
             """[{"postcode":"1011AB","huisnummer":12,"huisletter":"A","straat":"Damrak","woonplaats":"Amsterdam"}]""");
         using var portal = new PortalFactory();
-        var owner = await portal.CreateOwnerAsync();
+        var (owner, advisor) = await OwnerWithAdvisorAsync(portal);
 
         var address = await owner.GetStringAsync("/api/address?postcode=1011 AB&number=12A");
         Assert.Contains("Damrak", address);
         Assert.Equal(HttpStatusCode.NotFound, (await owner.GetAsync("/api/address?postcode=1011 AB&number=14")).StatusCode);
+        Assert.Equal(HttpStatusCode.ServiceUnavailable, (await owner.GetAsync("/api/bag?postcode=1011AB&number=12")).StatusCode);
 
-        Assert.Equal(HttpStatusCode.OK, (await owner.GetAsync("/Admin/Subsidies")).StatusCode);
-        Assert.Equal(HttpStatusCode.OK, (await owner.GetAsync("/Admin/Subsidies/Settings")).StatusCode);
+        var id = PortalFactory.Location(await NewClientAsync(owner, "Acme BV", advisor)).Split('/', '?')[4];
+        var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg==");
+        var form = new MultipartFormDataContent
+        {
+            { new StringContent(await PortalFactory.TokenAsync(owner, $"/Admin/Customers/Company/{id}")), "__RequestVerificationToken" },
+            { new ByteArrayContent(png), "logo", "logo.png" },
+        };
+        await owner.PostAsync($"/Admin/Customers/Company/{id}?handler=Logo", form);
+        Assert.Equal(png, await owner.GetByteArrayAsync($"/customers/{id}/logo"));
+    }
+
+    [Fact]
+    public async Task An_invited_director_sees_the_company_and_proposes_its_data_in_the_portal()
+    {
+        using var portal = new PortalFactory();
+        var (owner, advisor) = await OwnerWithAdvisorAsync(portal);
+        var id = PortalFactory.Location(await NewClientAsync(owner, "Beta BV", advisor)).Split('/', '?')[4];
+        var structure = $"/Admin/Customers/Structure/{id}";
+        var person = Uri.UnescapeDataString(Regex.Match(PortalFactory.Location(await PortalFactory.PostFormAsync(owner, structure,
+            new Dictionary<string, string> { ["name"] = "Jan de Vries" }, "NewPerson")), "pick=([^&#]+)").Groups[1].Value);
+        await PortalFactory.PostFormAsync(owner, structure, new Dictionary<string, string> { ["from"] = person, ["to"] = "c:" + id, ["role"] = "Director" }, "Link");
+
+        var invite = $"/Admin/Customers/InvitePersons/{id}?personId={person[2..]}";
+        async Task<string> Send(string email) => await (await PortalFactory.PostFormAsync(owner, invite, new Dictionary<string, string>
+            { ["Email"] = email, ["Language"] = "nl", ["Contact"] = "true", ["SendEmail"] = "false" }, "Send")).Content.ReadAsStringAsync();
+        Assert.Contains("not a valid email address", await Send("geen-adres"));
+        var token = Regex.Match(await Send("jan@client.test"), "/Invite/([A-Za-z0-9_-]+)").Groups[1].Value;
+
+        var client = portal.Browser();
+        var redeemed = await PortalFactory.PostFormAsync(client, "/Invite/" + token, new Dictionary<string, string>
+            { ["Input.Password"] = PortalFactory.OwnerPassword, ["Input.ConfirmPassword"] = PortalFactory.OwnerPassword });
+        Assert.Equal("/Account/EnableAuthenticator", PortalFactory.Location(redeemed));
+        var key = Regex.Match(await client.GetStringAsync("/Account/EnableAuthenticator"), "id=\"shared-key\">([^<]+)<").Groups[1].Value.Replace(" ", "").ToUpperInvariant();
+        await PortalFactory.PostFormAsync(client, "/Account/EnableAuthenticator", new Dictionary<string, string> { ["Code"] = PortalFactory.Totp(key) });
+
+        Assert.Contains("Jan de Vries", await client.GetStringAsync("/Portal/Company"));
+        var wrong = await PortalFactory.PostFormAsync(client, "/Portal/Company?section=address", new Dictionary<string, string> { ["Input.Email"] = "geen-adres" });
+        Assert.Contains("not a valid e-mail address", await wrong.Content.ReadAsStringAsync());
+        var proposed = await PortalFactory.PostFormAsync(client, "/Portal/Company?section=general", new Dictionary<string, string> { ["Input.LegalName"] = "Beta B.V." });
+        Assert.Equal(HttpStatusCode.Redirect, proposed.StatusCode);
+        Assert.Contains("Beta B.V.", await owner.GetStringAsync($"/Admin/Customers/Company/{id}"));
+    }
+
+    [Fact]
+    public async Task Subsidy_schemes_are_fetched_matched_to_a_client_by_trade_and_marked()
+    {
+        Directory.CreateDirectory(StubData);
+        await File.WriteAllTextAsync(Path.Combine(StubData, "rvo-schemes.json"), """
+            [{"id":"wbso","title":"WBSO","url":"https://rvo.test/wbso","intro":"Speur- en ontwikkelingswerk","sectors":["Industrie"],"targets":["Ondernemer"],"status":"Open"},
+             {"id":"eia","title":"Energie-investeringsaftrek","url":"https://rvo.test/eia","sectors":["Industrie"],"targets":["Ondernemer"],"status":"Gesloten"}]
+            """);
+        using var portal = new PortalFactory();
+        var (owner, advisor) = await OwnerWithAdvisorAsync(portal);
+        var id = PortalFactory.Location(await NewClientAsync(owner, "Staalbouw BV", advisor)).Split('/', '?')[4];
+        await PortalFactory.PostFormAsync(owner, $"/Admin/Customers/Company/{id}", new Dictionary<string, string>
+            { ["Sbi[0].Code"] = "2511", ["Sbi[0].Description"] = "Vervaardiging van metalen constructiewerken", ["SbiMain"] = "0" }, "Sbi");
+
+        await PortalFactory.PostFormAsync(owner, "/Admin/Subsidies/Settings", new Dictionary<string, string>(), "Fetch");
+        for (var i = 0; i < 60 && (await owner.GetStringAsync("/Admin/Subsidies/Settings?handler=Status")).Contains("\"running\":true"); i++) await Task.Delay(500);
+        var list = await owner.GetStringAsync("/Admin/Subsidies");
+        Assert.Contains("WBSO", list);
+        Assert.DoesNotContain("Energie-investeringsaftrek", list);
+
+        var match = Regex.Match(list, "name=\"matchId\" value=\"([^\"]+)\"").Groups[1].Value;
+        await PortalFactory.PostFormAsync(owner, "/Admin/Subsidies", new Dictionary<string, string> { ["matchId"] = match, ["status"] = "Discussed" }, "Mark");
+        Assert.DoesNotContain("WBSO", await owner.GetStringAsync("/Admin/Subsidies"));
+        Assert.Contains("WBSO", await owner.GetStringAsync("/Admin/Subsidies?Show=discussed"));
     }
 }

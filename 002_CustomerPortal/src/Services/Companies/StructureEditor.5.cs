@@ -39,10 +39,11 @@ public partial class StructureEditor
     var relations = await Db.CompanyRelations.AsNoTracking().ToListAsync(ct);
     var stakes = await Db.CompanyCertificateHoldings.AsNoTracking().ToListAsync(ct);
 
-    // A shielded customer is drawn with its name and KvK number taken out.
+    // A shielded customer is drawn with its name and KvK number taken out; the anchor, which the
+    // user has opened, is drawn as it is.
     var hidden = (await Db.Customers.AsNoTracking().IgnoreQueryFilters()
         .Where(c => c.IsShielded).Select(c => c.Id).ToListAsync(ct))
-      .Where(id => all.ContainsKey(id))
+      .Where(id => all.ContainsKey(id) && id != anchorId)
       .ToHashSet();
 
     // The posted graph: parent links, relations and certificate holdings.
