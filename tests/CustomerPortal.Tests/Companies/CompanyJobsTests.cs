@@ -72,6 +72,9 @@ public class CompanyJobsTests
         var drawn = await PortalFactory.PostFormAsync(owner, page, new Dictionary<string, string> { ["template"] = "HoldingOperating" }, "Template");
         Assert.Equal(HttpStatusCode.Redirect, drawn.StatusCode);
         Assert.Contains("d:holding", await owner.GetStringAsync(page));
+        Assert.Contains("Acme BV", await owner.GetStringAsync("/Admin/Structures"));
+        var kind = await PortalFactory.PostFormAsync(owner, "/Admin/Structures", new Dictionary<string, string> { ["companyId"] = id, ["kind"] = "Holding" }, "Kind");
+        Assert.Contains("company-structure", PortalFactory.Location(kind));
     }
 
     [Fact]
