@@ -34,11 +34,15 @@ public class CompanyJobsTests
     {
         using var portal = new PortalFactory();
         var (owner, advisor) = await OwnerWithAdvisorAsync(portal);
+        var ids = new List<string>();
         foreach (var name in new[] { "Acme BV", "Beta BV", "Gamma BV" })
-            Assert.Equal(HttpStatusCode.Redirect, (await NewClientAsync(owner, name, advisor)).StatusCode);
+            ids.Add(PortalFactory.Location(await NewClientAsync(owner, name, advisor)).Split('/', '?')[4]);
 
         var fourth = await NewClientAsync(owner, "Delta BV", advisor);
         Assert.Contains("allows 3 active customers", await fourth.Content.ReadAsStringAsync());
+        var deleted = await PortalFactory.PostFormAsync(owner, $"/Admin/Customers/Company/{ids[2]}", new Dictionary<string, string>(), "Delete");
+        Assert.Equal("/Admin/Customers", PortalFactory.Location(deleted));
+        Assert.Equal(HttpStatusCode.Redirect, (await NewClientAsync(owner, "Delta BV", advisor)).StatusCode);
 
         var list = await owner.GetStringAsync("/Admin/Customers?Search=acme");
         Assert.Contains("licence-banner", list);
@@ -63,6 +67,12 @@ public class CompanyJobsTests
         await owner.PostAsync(company + "?section=general", new FormUrlEncodedContent(new Dictionary<string, string>(general)
             { ["__RequestVerificationToken"] = await PortalFactory.TokenAsync(owner, company) }));
         Assert.Contains("Acme B.V.", await owner.GetStringAsync(company));
+        async Task<string> SaveLocation(string postcode) => await (await PortalFactory.PostFormAsync(owner, company, new Dictionary<string, string>
+            { ["Location.Name"] = "Winkel", ["Location.Street"] = "Damrak", ["Location.HouseNumber"] = "12", ["Location.Postcode"] = postcode,
+              ["Location.City"] = "Amsterdam", ["Location.Country"] = "NL" }, "SaveLocation")).Content.ReadAsStringAsync();
+        Assert.Contains("four digits", await SaveLocation("99"));
+        await SaveLocation("1011 AB");
+        Assert.Contains("Damrak 12, 1011 AB", await owner.GetStringAsync(company));
 
         var shield = $"/Admin/Customers/Shield/{id}";
         await PortalFactory.PostFormAsync(owner, shield, new Dictionary<string, string> { ["Shielded"] = "true", ["Advisors"] = advisor });
@@ -187,6 +197,11 @@ public class CompanyJobsTests
         var proposed = await PortalFactory.PostFormAsync(client, "/Portal/Company?section=general", new Dictionary<string, string> { ["Input.LegalName"] = "Beta B.V." });
         Assert.Equal(HttpStatusCode.Redirect, proposed.StatusCode);
         Assert.Contains("Beta B.V.", await owner.GetStringAsync($"/Admin/Customers/Company/{id}"));
+
+        var logins = await owner.GetStringAsync($"/Admin/Customers/Details/{id}");
+        var user = Regex.Match(logins, "handler=SetActive.*?name=\"userId\" value=\"([^\"]+)\"", RegexOptions.Singleline).Groups[1].Value;
+        await PortalFactory.PostFormAsync(owner, $"/Admin/Customers/Details/{id}", new Dictionary<string, string> { ["userId"] = user, ["active"] = "false" }, "SetActive");
+        await Assert.ThrowsAsync<InvalidOperationException>(() => portal.SignInAsync("jan@client.test", PortalFactory.OwnerPassword, key));
     }
 
     [Fact]
