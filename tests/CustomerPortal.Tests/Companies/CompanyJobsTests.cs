@@ -198,6 +198,13 @@ public class CompanyJobsTests
         Assert.Equal(HttpStatusCode.Redirect, proposed.StatusCode);
         Assert.Contains("Beta B.V.", await owner.GetStringAsync($"/Admin/Customers/Company/{id}"));
 
+        Directory.CreateDirectory(StubData);
+        await File.WriteAllTextAsync(Path.Combine(StubData, "vat-numbers.json"), """[{"countryCode":"NL","vatNumber":"123456782B01","name":"BETA BV"}]""");
+        await owner.PostAsync($"/Admin/Customers/Company/{id}?section=general", new FormUrlEncodedContent(new Dictionary<string, string>
+            { ["Input.VatNumber"] = "NL123456782B01", ["__RequestVerificationToken"] = await PortalFactory.TokenAsync(owner, $"/Admin/Customers/Company/{id}") }));
+        var vat = await PortalFactory.PostFormAsync(client, "/Portal/Company", new Dictionary<string, string>(), "CheckVat");
+        Assert.Contains("EU VAT register", await client.GetStringAsync(PortalFactory.Location(vat)));
+
         var logins = await owner.GetStringAsync($"/Admin/Customers/Details/{id}");
         var user = Regex.Match(logins, "handler=SetActive.*?name=\"userId\" value=\"([^\"]+)\"", RegexOptions.Singleline).Groups[1].Value;
         await PortalFactory.PostFormAsync(owner, $"/Admin/Customers/Details/{id}", new Dictionary<string, string> { ["userId"] = user, ["active"] = "false" }, "SetActive");
