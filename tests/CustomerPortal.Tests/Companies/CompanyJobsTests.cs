@@ -60,6 +60,13 @@ public class CompanyJobsTests
         var id = details.Split('/', '?')[4];
 
         Assert.Contains("Acme BV", await owner.GetStringAsync(details));
+        var upload = new MultipartFormDataContent
+        {
+            { new StringContent(await PortalFactory.TokenAsync(owner, details)), "__RequestVerificationToken" },
+            { new ByteArrayContent("%PDF-1.4\n%%EOF\n"u8.ToArray()), "files", "statuten.pdf" },
+        };
+        var added = await owner.PostAsync($"/Admin/Customers/AddDocument/{id}", upload);
+        Assert.Contains("SharePoint did not accept", await owner.GetStringAsync(PortalFactory.Location(added)));
         var company = $"/Admin/Customers/Company/{id}";
         var general = new Dictionary<string, string> { ["Input.KvkNumber"] = "1234", ["Input.LegalName"] = "Acme B.V." };
         Assert.Contains("8 digits", await (await PortalFactory.PostFormAsync(owner, company + "?Edit=general", general)).Content.ReadAsStringAsync());
