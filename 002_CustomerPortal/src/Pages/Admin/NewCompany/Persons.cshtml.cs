@@ -212,7 +212,7 @@ public class PersonsModel(AppDbContext db, NewCompanyWizard wizard, DocumentRequ
                 badges.Add((L[ComplianceRegimes.FallbackLabel(Ubos.Regime)].Value + " · " + Lower(RoleName(CompanyRole.Director)), "secondary"));
             else if (u.ShareUnknown)
                 badges.Add((L["Possibly UBO"].Value + " · " + L["percentage unknown"].Value, "warning"));
-            else if (u.Basis == UboBasis.Depositary)
+            else if (u.Basis == UboBasis.Ownership)
                 Beneficial(u, own != default ? Lower(RoleName(own)) : L["through the structure"].Value);
             else
                 badges.Add(("UBO · " + Lower(L[WwftText.Name(u.Basis)].Value) + (u.Percent is { } p ? " " + CompanyGroups.FormatShare(p) : ""), "primary"));

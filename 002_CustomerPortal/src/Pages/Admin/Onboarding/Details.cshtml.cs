@@ -192,12 +192,12 @@ public class DetailsModel(AppDbContext db, OnboardingService onboarding, Documen
             && !await db.CompanyProfiles.AnyAsync(p => p.KvkNumber == holdingKvk && p.CustomerId != customer.Id)
                 ? holdingKvk : null;
         // A relation counts only while it is neither suppressed nor ended. Which kinds count
-        // depends on the direction of the relation. From the contact's side, partner, child,
-        // colleague and parent count. From the other side, parent, partner and colleague count.
+        // depends on the direction of the relation: from the contact's side partner, child and other count,
+        // from the other side parent, partner and other.
         FamilyCount = Contact is null ? 0 : await db.PersonRelations.AsNoTracking().CountAsync(r => !r.Suppressed
             && r.Until == null && (r.PersonId == Contact.Id && (r.Kind == RelationKind.Partner || r.Kind == RelationKind.ParentOf
                 || r.Kind == RelationKind.Other || r.Kind == RelationKind.ParentOf) || r.RelatedPersonId == Contact.Id
-                && (r.Kind == RelationKind.Parent || r.Kind == RelationKind.Partner || r.Kind == RelationKind.Colleague)));
+                && (r.Kind == RelationKind.ParentOf || r.Kind == RelationKind.Partner || r.Kind == RelationKind.Other)));
         if (found.InvitationId is { } iid)
             InvitationAccepted = await db.Invitations.AnyAsync(i => i.Id == iid && i.RedeemedAt != null);
         // A reminder is only expected while the onboarding is active, has been sent, is still
