@@ -29,7 +29,7 @@ public class KvkDataserviceJobTests
         var kvk = await File.ReadAllBytesAsync(Path.Combine(StubData, "kvk-dataservice", "certificates.pem"));
         Assert.DoesNotContain("alert-danger", await PostFileAsync(owner, "KvkCertificates", "files", "certificates.pem", kvk));
 
-        using var key = RSA.Create(2048);
+        using var key = RSA.Create(4096);
         using var client = new CertificateRequest("CN=Office test", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
             .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
         var pfx = client.Export(X509ContentType.Pfx, "secret");

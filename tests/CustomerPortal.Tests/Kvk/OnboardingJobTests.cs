@@ -10,6 +10,8 @@ public class OnboardingJobTests
     private static async Task<(HttpClient Owner, HttpResponseMessage Created)> NewCompanyAsync(PortalFactory portal, string name, string kvk)
     {
         var owner = await portal.CreateOwnerAsync();
+        await PortalFactory.PostFormAsync(owner, "/Admin/AccountManagers/Edit", new Dictionary<string, string>
+            { ["Input.DisplayName"] = "Anna Advisor", ["Input.Email"] = "anna@office.test", ["Input.IsActive"] = "true" });
         var form = await owner.GetStringAsync("/Admin/NewCompany?manual=true");
         var advisor = Regex.Match(form, "name=\"Input.AccountManagerId\"[^>]*>\\s*<option value=\"\">-</option>\\s*<option value=\"([^\"]+)\"").Groups[1].Value;
         var created = await PortalFactory.PostFormAsync(owner, "/Admin/NewCompany", new Dictionary<string, string>
@@ -30,7 +32,7 @@ public class OnboardingJobTests
         var created = await PortalFactory.PostFormAsync(owner, "/Admin/NewCompany", new Dictionary<string, string>
         {
             ["Input.DisplayName"] = "Voorbeeld BV", ["Input.KvkNumber"] = "12345678", ["Input.FormChoice"] = "BV",
-            ["Input.AccountManagerId"] = Regex.Match(await refused.Content.ReadAsStringAsync(), "<option value=\"([0-9a-f-]{36})\"").Groups[1].Value,
+            ["Input.AccountManagerId"] = Regex.Match(await refused.Content.ReadAsStringAsync(), "<option value=\"([0-9A-Fa-f-]{36})\"").Groups[1].Value,
             ["Input.PreferredLanguage"] = "nl", ["Input.Country"] = "NL",
         });
         Assert.Equal(HttpStatusCode.Redirect, created.StatusCode);
