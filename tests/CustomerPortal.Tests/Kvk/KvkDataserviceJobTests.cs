@@ -27,7 +27,7 @@ public class KvkDataserviceJobTests
         var owner = await portal.CreateOwnerAsync();
 
         var kvk = await File.ReadAllBytesAsync(Path.Combine(StubData, "kvk-dataservice", "certificates.pem"));
-        Assert.DoesNotContain("alert-danger", await PostFileAsync(owner, "KvkCertificates", "files", "certificates.pem", kvk));
+        Assert.DoesNotContain("class=\"error\"", await PostFileAsync(owner, "KvkCertificates", "files", "certificates.pem", kvk));
 
         using var key = RSA.Create(4096);
         using var client = new CertificateRequest("CN=Office test", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
