@@ -1,4 +1,6 @@
 using System.Net;
+using System.Text;
+using System.Text.RegularExpressions;
 
 namespace CustomerPortal.Tests.Kvk;
 
@@ -26,5 +28,55 @@ public class KvkJobTests
             await PortalFactory.PostFormAsync(owner, "/Admin/Kvk", new Dictionary<string, string>(), "Test");
             Assert.Contains(expected, await owner.GetStringAsync("/Admin/Kvk"));
         }
+    }
+
+    /// <summary>A one-page PDF with a text layer holding the given lines.</summary>
+    private static byte[] Pdf(params string[] lines)
+    {
+        var content = "BT /F1 11 Tf 14 TL 50 800 Td " + string.Join(" ", lines.Select(l => $"({l}) '")) + " ET";
+        string[] objects =
+        [
+            "<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 4 0 R >> >> /Contents 5 0 R >>",
+            "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>", $"<< /Length {content.Length} >>\nstream\n{content}\nendstream",
+        ];
+        var pdf = new StringBuilder("%PDF-1.4\n");
+        var offsets = new List<int>();
+        for (var i = 0; i < objects.Length; i++) { offsets.Add(pdf.Length); pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n"); }
+        var xref = pdf.Length;
+        pdf.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n");
+        foreach (var offset in offsets) pdf.Append($"{offset:D10} 00000 n \n");
+        pdf.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+        return Encoding.ASCII.GetBytes(pdf.ToString());
+    }
+
+    [Fact]
+    public async Task A_kvk_extract_is_read_and_its_directors_are_taken_over_and_a_non_extract_is_refused()
+    {
+        using var portal = new PortalFactory();
+        var (owner, created) = await OnboardingJobTests.NewCompanyAsync(portal, "Acme BV", "87654321");
+        var page = "/Admin/Customers/KvkExtract/" + PortalFactory.Location(created).Split('/')[^1];
+        async Task<string> ReadAsync(byte[] file)
+        {
+            var form = new MultipartFormDataContent { { new StringContent(await PortalFactory.TokenAsync(owner, page)), "__RequestVerificationToken" } };
+            form.Add(new ByteArrayContent(file), "file", "uittreksel.pdf");
+            return await (await owner.PostAsync(page + "?handler=Read", form)).Content.ReadAsStringAsync();
+        }
+        Assert.DoesNotContain("name=\"payload\"", await ReadAsync(Pdf("Boodschappenlijst", "Brood en melk")));
+
+        var preview = await ReadAsync(Pdf("Uittreksel Handelsregister Kamer van Koophandel", "KvK-nummer 87654321", "Statutaire naam Acme B.V.",
+            "Bestuurder", "Naam Jansen, Jan Pieter van", "Geboortedatum en -plaats 12-07-1970, Utrecht", "Bevoegdheid Gezamenlijk bevoegd",
+            "Bestuurder", "Naam Vries, Anna de", "Geboortedatum en -plaats 01-02-1980, Delft", "Bevoegdheid Gezamenlijk bevoegd",
+            "Uittreksel is vervaardigd op 12 maart 2026 om 10.15 uur."));
+        var payload = WebUtility.HtmlDecode(Regex.Match(preview, "name=\"payload\" value=\"([^\"]+)\"").Groups[1].Value);
+        var applied = await owner.PostAsync(page + "?handler=Apply", new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["__RequestVerificationToken"] = Regex.Match(preview, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value,
+            ["payload"] = payload, ["group"] = "persons", ["pick"] = "0", ["person[0]"] = "new",
+        }));
+        Assert.Equal(HttpStatusCode.Redirect, applied.StatusCode);
+        var people = await owner.GetStringAsync("/Admin/NewCompany/Persons/" + PortalFactory.Location(created).Split('/')[^1]);
+        Assert.Contains("Jan Pieter van Jansen", people);
+        Assert.DoesNotContain("Anna de Vries", people);
     }
 }

@@ -256,14 +256,9 @@ public partial class OnboardingModel : PageModel
         // place even when this check fails.
         if (actor == null) return Forbid();
 
-        Errors = await _onboarding.SubmitAsync(Onboarding, Customer, actor, HttpContext.RequestAborted);
-        // When submission fails, the errors are shown on the page itself, with its data prepared,
-        // instead of redirecting and losing them.
-        if (Errors.Count > 0)
-        {
-            await PrepareAsync();
-            return Page();
-        }
+        // Submitting is never blocked by open items (the service records them); what it returns is
+        // the list of the company's addresses, not errors.
+        await _onboarding.SubmitAsync(Onboarding, Customer, actor, HttpContext.RequestAborted);
 
         TempData["Message"] = _localizer["Thank you! Your advisor checks your details and lets you know when everything is in order."].Value;
         return RedirectToPage(new { step = 0 });
