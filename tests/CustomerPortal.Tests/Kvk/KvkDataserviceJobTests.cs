@@ -39,5 +39,11 @@ public class KvkDataserviceJobTests
 
         await PortalFactory.PostFormAsync(owner, Page, new Dictionary<string, string> { ["number"] = "12345678" }, "Test");
         Assert.Contains("The connection works", await owner.GetStringAsync(Page));
+
+        // A company's registration, fetched on its KVK data page.
+        var (_, created) = await OnboardingJobTests.NewCompanyAsync(portal, "Voorbeeld BV", "12345678", owner);
+        var data = "/Admin/Customers/KvkData/" + PortalFactory.Location(created).Split('/')[^1];
+        Assert.Contains("/Admin/Customers/KvkExtract/", PortalFactory.Location(await PortalFactory.PostFormAsync(owner, data, new Dictionary<string, string>(), "Fetch")));
+        Assert.Contains("Voorbeeld B.V.", await owner.GetStringAsync(data));
     }
 }

@@ -13,9 +13,9 @@ namespace CustomerPortal.Tests.Kvk;
 public class OnboardingJobTests
 {
     /// <summary>Creates an advisor and a company by hand in the new-company wizard; returns the owner and the response.</summary>
-    internal static async Task<(HttpClient Owner, HttpResponseMessage Created)> NewCompanyAsync(PortalFactory portal, string name, string kvk)
+    internal static async Task<(HttpClient Owner, HttpResponseMessage Created)> NewCompanyAsync(PortalFactory portal, string name, string kvk, HttpClient? signedIn = null)
     {
-        var owner = await portal.CreateOwnerAsync();
+        var owner = signedIn ?? await portal.CreateOwnerAsync();
         await PortalFactory.PostFormAsync(owner, "/Admin/AccountManagers/Edit", new Dictionary<string, string>
             { ["Input.DisplayName"] = "Anna Advisor", ["Input.Email"] = "anna@office.test", ["Input.IsActive"] = "true" });
         var advisor = await AdvisorAsync(owner);
