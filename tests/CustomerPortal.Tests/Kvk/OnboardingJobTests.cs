@@ -85,7 +85,7 @@ public class OnboardingJobTests
     }
 
     [Fact]
-    public async Task Onboarding_invitation_is_previewed_sent_and_completed_and_a_bad_address_is_refused()
+    public async Task Onboarding_invitation_is_previewed_and_sent_documents_are_requested_and_it_completes_and_a_bad_address_is_refused()
     {
         using var portal = new PortalFactory();
         var (owner, created) = await NewCompanyAsync(portal, "Acme BV", "87654321");
@@ -102,6 +102,10 @@ public class OnboardingJobTests
         await PortalFactory.PostFormAsync(owner, details, invite, "Send");
         Assert.Contains("Status: Invited", await owner.GetStringAsync(details));
         Assert.Contains("/Invite/", Assert.Single(await MailsAsync(portal, "jan@acme.test")));
+
+        await PortalFactory.PostFormAsync(owner, details, new Dictionary<string, string>(), "Documents");
+        Assert.Contains("The document checklist is ready.", await owner.GetStringAsync(details));
+        Assert.True(await DbAsync(portal, (_, db) => db.DocumentRequests.AnyAsync()));
 
         await PortalFactory.PostFormAsync(owner, details, new Dictionary<string, string>(), "Complete");
         Assert.Contains("Status: Completed", await owner.GetStringAsync(details));
