@@ -173,7 +173,7 @@ public partial class CompanyGroups(AppDbContext db, AuditLog audit, Notifier not
                 return GroupMoveResult.Refused(companyId, L["The chosen parent company no longer exists."]);
             // The same link rules the company side asks, so a refusal sounds the same
             // wherever it is raised.
-            if (await guard.CheckCompanyLinkAsync(pid, companyId, CompanyRole.Owner, share, new LinkBeingReplaced(null, true, null, null), ct) is { } reason)
+            if (await guard.CheckCompanyLinkAsync(pid, companyId, CompanyRole.Shareholder, share, new LinkBeingReplaced(null, true, null, null), ct) is { } reason)
                 return GroupMoveResult.Refused(companyId, reason);
             // Own parent, loop and depth.
             if (CheckParent(await ParentsAsync(ct), companyId, pid, company.DisplayName, parent.DisplayName) is { } refusal)

@@ -79,4 +79,30 @@ public class KvkJobTests
         Assert.Contains("Jan Pieter van Jansen", people);
         Assert.DoesNotContain("Anna de Vries", people);
     }
+
+    [Fact]
+    public async Task A_holding_named_on_the_extract_is_accepted_above_the_company()
+    {
+        Directory.CreateDirectory(Path.Combine(StubData, "kvk"));
+        await File.WriteAllTextAsync(Path.Combine(StubData, "kvk", "apikey.txt"), "kvk-test-key");
+        await File.WriteAllTextAsync(Path.Combine(StubData, "kvk", "register.json"), """
+            [{ "kvkNummer": "55667788", "naam": "Acme Holding B.V.", "statutaireNaam": "Acme Holding B.V.",
+               "_embedded": { "eigenaar": { "rechtsvorm": "BeslotenVennootschap" } } }]
+            """);
+        using var portal = new PortalFactory();
+        var (owner, created) = await OnboardingJobTests.NewCompanyAsync(portal, "Acme BV", "87654321");
+        await PortalFactory.PostFormAsync(owner, "/Admin/Kvk", new Dictionary<string, string> { ["Input.Environment"] = "0", ["Input.ApiKey"] = "kvk-test-key" });
+        var page = "/Admin/Customers/KvkHolding/" + PortalFactory.Location(created).Split('/')[^1] + "?returnUrl=/Admin/NewCompany";
+
+        var form = new MultipartFormDataContent { { new StringContent(await PortalFactory.TokenAsync(owner, "/Admin/NewCompany")), "__RequestVerificationToken" } };
+        form.Add(new ByteArrayContent(Pdf("Uittreksel Handelsregister Kamer van Koophandel", "KvK-nummer 87654321", "Statutaire naam Acme B.V.",
+            "Bestuurder", "Naam Jansen, Jan", "Geboortedatum en -plaats 12-07-1970, Utrecht",
+            "Enig aandeelhouder", "Naam Acme Holding B.V.", "KvK-nummer 55667788")), "file", "uittreksel.pdf");
+        Assert.Contains("it names a company above it", await (await owner.PostAsync(page.Replace("?", "?handler=Extract&"), form)).Content.ReadAsStringAsync());
+
+        await owner.PostAsync(page.Replace("?", "?handler=Yes&"), new FormUrlEncodedContent(new Dictionary<string, string>
+            { ["__RequestVerificationToken"] = await PortalFactory.TokenAsync(owner, "/Admin/NewCompany"), ["kvk"] = "55667788", ["client"] = "false" }));
+        Assert.Contains("Acme Holding B.V. is now above Acme BV as shareholder",
+            Regex.Match(await owner.GetStringAsync("/Admin/NewCompany"), "<p class=\"(message|error)\">[^<]*").Value);
+    }
 }
