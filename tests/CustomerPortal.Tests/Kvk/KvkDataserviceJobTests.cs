@@ -27,9 +27,9 @@ public class KvkDataserviceJobTests
         var owner = await portal.CreateOwnerAsync();
 
         var kvk = await File.ReadAllBytesAsync(Path.Combine(StubData, "kvk-dataservice", "certificates.pem"));
-        Assert.DoesNotContain("alert-danger", await PostFileAsync(owner, "KvkCertificates", "files", "certificates.pem", kvk));
+        Assert.DoesNotContain("class=\"error\"", await PostFileAsync(owner, "KvkCertificates", "files", "certificates.pem", kvk));
 
-        using var key = RSA.Create(2048);
+        using var key = RSA.Create(4096);
         using var client = new CertificateRequest("CN=Office test", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
             .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
         var pfx = client.Export(X509ContentType.Pfx, "secret");
@@ -39,5 +39,11 @@ public class KvkDataserviceJobTests
 
         await PortalFactory.PostFormAsync(owner, Page, new Dictionary<string, string> { ["number"] = "12345678" }, "Test");
         Assert.Contains("The connection works", await owner.GetStringAsync(Page));
+
+        // A company's registration, fetched on its KVK data page.
+        var (_, created) = await OnboardingJobTests.NewCompanyAsync(portal, "Voorbeeld BV", "12345678", owner);
+        var data = "/Admin/Customers/KvkData/" + PortalFactory.Location(created).Split('/')[^1];
+        Assert.Contains("/Admin/Customers/KvkExtract/", PortalFactory.Location(await PortalFactory.PostFormAsync(owner, data, new Dictionary<string, string>(), "Fetch")));
+        Assert.Contains("Voorbeeld B.V.", await owner.GetStringAsync(data));
     }
 }
