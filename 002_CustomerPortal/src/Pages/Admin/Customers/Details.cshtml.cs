@@ -149,6 +149,14 @@ public partial class DetailsModel : PageModel
         if (!await LoadAsync()) return NotFound();
         // The language is set after loading because the default comes from the loaded customer.
         Invite.Language = DefaultInvitationLanguage();
+        // The tax tab (the compiled _TaxEstimate view) for the year in ?ty=, for a viewer who may manage the client.
+        var services = HttpContext.RequestServices;
+        if (await MayUseTaxAsync(services.GetRequiredService<CustomerPortal.Services.DocumentRequests.DocumentRequestService>()))
+        {
+            var others = services.GetRequiredService<CustomerPortal.Services.Tax.OtherEmployers>();
+            Tax = new(Id, await services.GetRequiredService<CustomerPortal.Services.Tax.TaxOverviewService>().BuildAsync(Id, TaxYear))
+                { OtherStatements = await others.ForCustomerAsync(Id), StatementPersons = await others.PersonsAsync(Id) };
+        }
         return Page();
     }
 
@@ -328,6 +336,8 @@ public partial class DetailsModel : PageModel
             TempData["Message"] = _L["Deleting all files of {0} has started.", name].Value;
         return BackTo("tab-settings");
     }
+
+    public CustomerPortal.Services.Tax.TaxTab? Tax { get; private set; }
 
     [BindProperty(SupportsGet = true, Name = "ty")]
     public int? TaxYear { get; set; }
