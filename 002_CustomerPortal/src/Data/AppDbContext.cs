@@ -275,7 +275,7 @@ public partial class AppDbContext : IdentityDbContext<AppUser, AppRole, Guid>
         // ── Document requests ─────────────────────────────────────────────
         b.Entity<DocumentRequest>(e =>
         {
-            e.HasOne<Customer>().WithMany()
+            e.HasOne(r => r.Customer).WithMany()
              .HasForeignKey(r => r.CustomerId)
              .OnDelete(DeleteBehavior.Restrict);
         });

@@ -104,7 +104,8 @@ public class IndexModel(AppDbContext db, AuditLog audit, TimeProvider clock,
         await db.SaveChangesAsync();
 
         TempData["Message"] = L["Upload rules saved."].Value;
-        return RedirectToPage("/Admin/Customers/Details", new { id = CustomerId });
+        // The default rules belong to no customer: back to this page.
+        return CustomerId is null ? RedirectToPage() : RedirectToPage("/Admin/Customers/Details", new { id = CustomerId });
     }
 
     // Drop the customer's own rules so the portal falls back to the
