@@ -1,5 +1,9 @@
 using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
 using CustomerPortal.Data;
+using CustomerPortal.Tests.M365;
+using Microsoft.AspNetCore.Identity;
 using CustomerPortal.Services.Uploads;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -59,6 +63,61 @@ public class DocumentJobsTests
         var refused = await PortalFactory.PostFormAsync(owner, "/Admin/UploadRules", fields);
         Assert.Equal(HttpStatusCode.OK, refused.StatusCode);
         Assert.Equal("pdf,jpg", (await WithDbAsync(portal, db => db.UploadPolicies.AsNoTracking().SingleAsync(p => p.CustomerId == null))).AllowedExtensions);
+    }
+
+    /// <summary>A contact of the client with a portal login and an enrolled authenticator, signed in.</summary>
+    private static async Task<HttpClient> ClientAsync(PortalFactory portal, Guid company, string email)
+    {
+        using var scope = portal.Services.CreateScope();
+        var users = scope.ServiceProvider.GetRequiredService<UserManager<AppUser>>();
+        var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+        var person = new Person { Id = Guid.NewGuid(), FirstName = "Jan", LastName = "Klant", DisplayName = "Jan Klant", Country = "NL" };
+        db.Persons.Add(person);
+        var user = new AppUser
+        {
+            Id = Guid.NewGuid(), UserName = email, Email = email, EmailConfirmed = true, DisplayName = "Jan Klant",
+            UserType = UserType.Customer, CustomerId = company, PersonId = person.Id, CreatedAt = DateTimeOffset.UtcNow,
+        };
+        Assert.True((await users.CreateAsync(user, PortalFactory.OwnerPassword)).Succeeded);
+        await users.AddToRoleAsync(user, "Customer");
+        await users.ResetAuthenticatorKeyAsync(user);
+        await users.SetTwoFactorEnabledAsync(user, true);
+        db.CustomerMemberships.Add(new CustomerMembership { UserId = user.Id, CustomerId = company, CompanyAccess = true, CreatedAt = DateTimeOffset.UtcNow });
+        await db.SaveChangesAsync();
+        return await portal.SignInAsync(email, PortalFactory.OwnerPassword, (await users.GetAuthenticatorKeyAsync(user))!);
+    }
+
+    [Fact]
+    public async Task A_client_uploads_a_file_in_pieces_into_the_company_folder_for_its_request()
+    {
+        using var portal = new M365Portal();
+        var owner = await portal.ConnectAsync();
+        var customer = await CustomerAsync(portal, "Bakkerij Jansen");
+        await PortalFactory.PostFormAsync(owner, "/Admin/DocumentRequests/New?customerId=" + customer.Id, new Dictionary<string, string>
+        {
+            ["Input.Title"] = "Jaarwerk", ["Input.Items"] = "Jaarrekening", ["Input.SendEmail"] = "false",
+        });
+        var request = await WithDbAsync(portal, db => db.DocumentRequests.SingleAsync());
+        var client = await ClientAsync(portal, customer.Id, "jan@klant.test");
+        client.DefaultRequestHeaders.Add("RequestVerificationToken", await PortalFactory.TokenAsync(client, "/Portal/MyDocuments"));
+        var file = new byte[UploadService.ChunkSize + 100];
+        "%PDF-1.4\n"u8.CopyTo(file);
+
+        var refused = await client.PostAsJsonAsync("/api/uploads", new { fileName = "setup.exe", size = 100 });
+        Assert.Equal("type_not_allowed", (await refused.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("code").GetString());
+        var start = await (await client.PostAsJsonAsync("/api/uploads", new { fileName = "jaarrekening.pdf", size = file.Length, requestId = request.Id }))
+            .Content.ReadFromJsonAsync<JsonElement>();
+        var id = start.GetProperty("id").GetGuid();
+        var first = await client.PutAsync($"/api/uploads/{id}/chunks/0", new ByteArrayContent(file, 0, UploadService.ChunkSize));
+        Assert.False((await first.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("completed").GetBoolean());
+        Assert.Contains("\"received\":" + UploadService.ChunkSize, await client.GetStringAsync($"/api/uploads/{id}"));
+        var last = await client.PutAsync($"/api/uploads/{id}/chunks/{UploadService.ChunkSize}", new ByteArrayContent(file, UploadService.ChunkSize, 100));
+        Assert.True((await last.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("completed").GetBoolean());
+
+        var upload = await WithDbAsync(portal, db => db.Uploads.SingleAsync());
+        Assert.Equal(file, File.ReadAllBytes(Directory.GetFiles(Path.Combine(portal.StubData, "m365", "drives"), upload.SharePointItemId!, SearchOption.AllDirectories).Single()));
+        Assert.Equal(DocumentRequestStatus.Received, (await WithDbAsync(portal, db => db.DocumentRequests.SingleAsync())).Status);
+        Assert.Contains("jaarrekening.pdf", await client.GetStringAsync("/Portal/MyDocuments"));
     }
 
     [Fact]
