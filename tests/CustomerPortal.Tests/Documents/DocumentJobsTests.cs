@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using CustomerPortal.Data;
+using CustomerPortal.Services.DocumentRequests;
 using CustomerPortal.Tests.M365;
 using Microsoft.AspNetCore.Identity;
 using CustomerPortal.Services.Uploads;
@@ -23,7 +24,7 @@ public class DocumentJobsTests
     private static Task<Customer> CustomerAsync(PortalFactory portal, string name) => WithDbAsync(portal, async db =>
     {
         var now = DateTimeOffset.UtcNow;
-        var manager = new AccountManager { Id = Guid.NewGuid(), DisplayName = "Anna Advisor", Email = "anna@office.test", CreatedAt = now, UpdatedAt = now };
+        var manager = new AccountManager { Id = Guid.NewGuid(), DisplayName = "Anna Advisor", Email = $"anna-{Guid.NewGuid():N}@office.test", CreatedAt = now, UpdatedAt = now };
         var customer = new Customer
         {
             Id = Guid.NewGuid(), CustomerKey = "K-" + Random.Shared.Next(1000, 9999), DisplayName = name,
@@ -207,6 +208,64 @@ public class DocumentJobsTests
         Assert.Contains("Jaarwerk", await owner.GetStringAsync("/Admin/DocumentRequests/Delete?ids=" + requests[0].BatchId));
         await PostAsync(owner, "/Admin/DocumentRequests/Delete", new Dictionary<string, string> { ["ids"] = requests[0].BatchId.ToString() });
         Assert.Equal(0, await WithDbAsync(portal, db => db.DocumentRequests.CountAsync()));
+    }
+
+    private static Task<Guid> TemplateAsync(PortalFactory portal, string key)
+        => WithDbAsync(portal, db => db.DocumentRequestTemplates.Where(t => t.BuiltInKey == key).Select(t => t.Id).SingleAsync());
+
+    [Fact]
+    public async Task A_campaign_previews_the_companies_and_requests_from_the_ticked_ones()
+    {
+        using var portal = new PortalFactory();
+        var owner = await portal.CreateOwnerAsync();
+        var bakery = await CustomerAsync(portal, "Bakkerij Jansen");
+        var garage = await CustomerAsync(portal, "Garage De Vries");
+        var template = (await TemplateAsync(portal, "new-client")).ToString();
+        var page = "/Admin/DocumentRequests/Campaign?Form.Preview=true&Form.TemplateId=" + template;
+        var preview = await owner.GetStringAsync(page);
+        Assert.Contains("Bakkerij Jansen", preview);
+        Assert.Contains("Garage De Vries", preview);
+
+        var fields = new List<KeyValuePair<string, string>>
+        {
+            new("__RequestVerificationToken", await PortalFactory.TokenAsync(owner, page)), new("Form.TemplateId", template), new("Form.SendEmail", "false"),
+        };
+        Assert.Equal(HttpStatusCode.OK, (await owner.PostAsync("/Admin/DocumentRequests/Campaign", new FormUrlEncodedContent(fields))).StatusCode);
+        fields.Add(new("companies", bakery.Id.ToString()));
+        Assert.Equal(HttpStatusCode.Redirect, (await owner.PostAsync("/Admin/DocumentRequests/Campaign", new FormUrlEncodedContent(fields))).StatusCode);
+        var asked = await WithDbAsync(portal, db => db.DocumentRequests.Select(r => r.CustomerId).Distinct().ToListAsync());
+        Assert.Equal(new[] { bakery.Id }, asked);
+    }
+
+    [Fact]
+    public async Task A_recurring_request_is_made_by_the_scheduler_when_due_and_not_while_paused()
+    {
+        using var portal = new PortalFactory();
+        var owner = await portal.CreateOwnerAsync();
+        var customer = await CustomerAsync(portal, "Drukkerij Bos");
+        var made = await PortalFactory.PostFormAsync(owner, "/Admin/DocumentRequests/Schedule?customerId=" + customer.Id, new Dictionary<string, string>
+        {
+            ["Input.TemplateId"] = (await TemplateAsync(portal, "vat-quarter")).ToString(), ["Input.Frequency"] = "Quarterly", ["Input.SendRule"] = "WorkingDay",
+            ["Input.SendDay"] = "1", ["Input.MonthOffset"] = "0", ["Input.DueDays"] = "14", ["Input.SendEmail"] = "false",
+        });
+        Assert.Equal(HttpStatusCode.Redirect, made.StatusCode);
+        var schedule = await WithDbAsync(portal, db => db.DocumentRequestSchedules.AsNoTracking().SingleAsync());
+        var lastYear = new RequestPeriod(RequestPeriodKind.Quarter, DateTime.Today.Year - 1, 4).Key;
+        async Task<int> RunDueAsync()
+        {
+            using var scope = portal.Services.CreateScope();
+            await scope.ServiceProvider.GetRequiredService<AppDbContext>().DocumentRequestSchedules
+                .ExecuteUpdateAsync(u => u.SetProperty(s => s.NextPeriodKey, lastYear));
+            return await scope.ServiceProvider.GetRequiredService<RequestScheduler>().RunAsync();
+        }
+        var change = new Dictionary<string, string> { ["id"] = schedule.Id.ToString(), ["returnUrl"] = "/Admin/DocumentRequests/Schedules" };
+
+        await PostAsync(owner, "/Admin/DocumentRequests/Schedules?handler=Pause", change);
+        Assert.Equal(0, await RunDueAsync());
+        await PostAsync(owner, "/Admin/DocumentRequests/Schedules?handler=Resume", change);
+        Assert.True(await RunDueAsync() > 0);
+        Assert.True(await WithDbAsync(portal, db => db.DocumentRequests.AnyAsync(r => r.CustomerId == customer.Id)));
+        Assert.NotEqual(lastYear, (await WithDbAsync(portal, db => db.DocumentRequestSchedules.SingleAsync())).NextPeriodKey);
     }
 
     [Fact]
