@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using CustomerPortal.Data;
 using CustomerPortal.Services.DocumentRequests;
+using CustomerPortal.Services.Expiry;
 using CustomerPortal.Tests.M365;
 using Microsoft.AspNetCore.Identity;
 using CustomerPortal.Services.Uploads;
@@ -137,30 +138,51 @@ public class DocumentJobsTests
         Assert.Equal(0, await scope.ServiceProvider.GetRequiredService<AppDbContext>().UploadSessions.CountAsync());
     }
 
+    /// <summary>A client's finished upload, as the upload job stores it.</summary>
+    private static Task<Upload> UploadAsync(PortalFactory portal, Customer customer, string name, string? category = null) => WithDbAsync(portal, async db =>
+    {
+        var now = DateTimeOffset.UtcNow;
+        var session = new UploadSession
+        {
+            Id = Guid.NewGuid(), CustomerId = customer.Id, UserId = Guid.NewGuid(), FileName = name, DeclaredSize = 1234,
+            BytesReceived = 1234, Status = UploadStatus.Completed, ExpiresAt = now, CreatedAt = now, LastActivityAt = now,
+        };
+        var upload = new Upload
+        {
+            Id = Guid.NewGuid(), CustomerId = customer.Id, UserId = session.UserId, FileName = name, Category = category,
+            SizeBytes = 1234, SharePointItemId = "item-" + name, UploadSessionId = session.Id, CompletedAt = now,
+        };
+        db.UploadSessions.Add(session);
+        db.Uploads.Add(upload);
+        await db.SaveChangesAsync();
+        return upload;
+    });
+
+    [Fact]
+    public async Task The_client_page_shows_the_company_documents_by_kind_and_searches_its_archive()
+    {
+        using var portal = new PortalFactory();
+        var owner = await portal.CreateOwnerAsync();
+        var customer = await CustomerAsync(portal, "Garage De Vries");
+        await UploadAsync(portal, customer, "rabobank-2024.pdf", "bank");
+        await UploadAsync(portal, customer, "loonstrook-mei.pdf");
+
+        var page = await owner.GetStringAsync($"/Admin/Customers/Details/{customer.Id}?aq=rabobank");
+        var byKind = page[page.IndexOf("id=\"documents-by-kind\"")..];
+        Assert.Contains("rabobank-2024.pdf", byKind[..byKind.IndexOf("</section>")]);
+        var archive = page[page.IndexOf("id=\"tab-documents-all\"")..];
+        archive = archive[..archive.IndexOf("</section>")];
+        Assert.Contains("rabobank-2024.pdf", archive);
+        Assert.DoesNotContain("loonstrook-mei.pdf", archive);
+    }
+
     [Fact]
     public async Task The_dashboard_finds_an_upload_and_staff_set_its_kind()
     {
         using var portal = new PortalFactory();
         var owner = await portal.CreateOwnerAsync();
         var customer = await CustomerAsync(portal, "Garage De Vries");
-        var upload = await WithDbAsync(portal, async db =>
-        {
-            var now = DateTimeOffset.UtcNow;
-            var session = new UploadSession
-            {
-                Id = Guid.NewGuid(), CustomerId = customer.Id, UserId = Guid.NewGuid(), FileName = "rabobank-2024.pdf", DeclaredSize = 1234,
-                BytesReceived = 1234, Status = UploadStatus.Completed, ExpiresAt = now, CreatedAt = now, LastActivityAt = now,
-            };
-            var u = new Upload
-            {
-                Id = Guid.NewGuid(), CustomerId = customer.Id, UserId = session.UserId, FileName = "rabobank-2024.pdf",
-                SizeBytes = 1234, SharePointItemId = "item-1", UploadSessionId = session.Id, CompletedAt = now,
-            };
-            db.UploadSessions.Add(session);
-            db.Uploads.Add(u);
-            await db.SaveChangesAsync();
-            return u;
-        });
+        var upload = await UploadAsync(portal, customer, "rabobank-2024.pdf");
 
         Assert.Contains("rabobank-2024.pdf", await owner.GetStringAsync("/Admin/Documents?q=rabobank"));
 
@@ -294,6 +316,30 @@ public class DocumentJobsTests
             ["Input.Number"] = "91", ["Input.Name"] = "Bankzaken", ["Input.Category"] = "bank", ["Input.Active"] = "true",
         }, "Save");
         Assert.Equal(before + 1, await WithDbAsync(portal, db => db.DocumentNumbers.CountAsync()));
+    }
+
+    [Fact]
+    public async Task The_expiry_watch_mails_the_owner_once_about_a_certificate_that_runs_out()
+    {
+        using var portal = new PortalFactory();
+        await portal.CreateOwnerAsync();
+        var now = DateTimeOffset.UtcNow;
+        await WithDbAsync(portal, db =>
+        {
+            db.GraphCredentials.Add(new GraphCredential
+            {
+                Id = Guid.NewGuid(), Thumbprint = "AB12", Subject = "CN=portal", NotBefore = now.AddYears(-1), NotAfter = now.AddDays(10),
+                Status = GraphCredentialStatus.Active, CreatedAt = now,
+            });
+            return db.SaveChangesAsync();
+        });
+
+        for (var night = 0; night < 2; night++)
+        {
+            using var scope = portal.Services.CreateScope();
+            await scope.ServiceProvider.GetRequiredService<ExpiryWatch>().RunAsync();
+        }
+        Assert.Equal(1, await WithDbAsync(portal, db => db.EmailOutbox.CountAsync(m => m.To == PortalFactory.OwnerEmail)));
     }
 
     [Fact]
