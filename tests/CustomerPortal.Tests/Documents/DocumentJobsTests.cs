@@ -38,9 +38,9 @@ public class DocumentJobsTests
     });
 
     /// <summary>Posts to a page handler with the browser's antiforgery token, taken from a page that shows a form.</summary>
-    private static async Task<HttpResponseMessage> PostAsync(HttpClient browser, string target, IDictionary<string, string> fields)
+    private static async Task<HttpResponseMessage> PostAsync(HttpClient browser, string target, IDictionary<string, string> fields, string tokenPage = "/Admin/DocumentNumbers")
     {
-        var token = await PortalFactory.TokenAsync(browser, "/Admin/DocumentNumbers");
+        var token = await PortalFactory.TokenAsync(browser, tokenPage);
         return await browser.PostAsync(target, new FormUrlEncodedContent(
             new Dictionary<string, string>(fields) { ["__RequestVerificationToken"] = token }));
     }
@@ -68,7 +68,7 @@ public class DocumentJobsTests
     }
 
     /// <summary>A contact of the client with a portal login and an enrolled authenticator, signed in.</summary>
-    private static async Task<HttpClient> ClientAsync(PortalFactory portal, Guid company, string email)
+    private static async Task<(HttpClient Browser, Guid UserId)> ClientAsync(PortalFactory portal, Guid company, string email)
     {
         using var scope = portal.Services.CreateScope();
         var users = scope.ServiceProvider.GetRequiredService<UserManager<AppUser>>();
@@ -86,7 +86,7 @@ public class DocumentJobsTests
         await users.SetTwoFactorEnabledAsync(user, true);
         db.CustomerMemberships.Add(new CustomerMembership { UserId = user.Id, CustomerId = company, CompanyAccess = true, CreatedAt = DateTimeOffset.UtcNow });
         await db.SaveChangesAsync();
-        return await portal.SignInAsync(email, PortalFactory.OwnerPassword, (await users.GetAuthenticatorKeyAsync(user))!);
+        return (await portal.SignInAsync(email, PortalFactory.OwnerPassword, (await users.GetAuthenticatorKeyAsync(user))!), user.Id);
     }
 
     [Fact]
@@ -100,7 +100,7 @@ public class DocumentJobsTests
             ["Input.Title"] = "Jaarwerk", ["Input.Items"] = "Jaarrekening", ["Input.SendEmail"] = "false",
         });
         var request = await WithDbAsync(portal, db => db.DocumentRequests.SingleAsync());
-        var client = await ClientAsync(portal, customer.Id, "jan@klant.test");
+        var (client, _) = await ClientAsync(portal, customer.Id, "jan@klant.test");
         client.DefaultRequestHeaders.Add("RequestVerificationToken", await PortalFactory.TokenAsync(client, "/Portal/MyDocuments"));
         var file = new byte[UploadService.ChunkSize + 100];
         "%PDF-1.4\n"u8.CopyTo(file);
@@ -123,6 +123,35 @@ public class DocumentJobsTests
     }
 
     [Fact]
+    public async Task A_client_turns_a_picture_so_it_is_read_again_and_marks_the_side_of_an_ID()
+    {
+        using var portal = new PortalFactory();
+        await portal.CreateOwnerAsync();
+        var customer = await CustomerAsync(portal, "Bakkerij Jansen");
+        var (client, userId) = await ClientAsync(portal, customer.Id, "jan@klant.test");
+        var upload = await UploadAsync(portal, customer, "rijbewijs.jpg", userId: userId);
+        var job = new DocumentRecognition
+        {
+            Id = Guid.NewGuid(), UploadId = upload.Id, CustomerId = customer.Id, FileName = upload.FileName,
+            Status = RecognitionStatus.Failed, QueuedAt = DateTimeOffset.UtcNow, NextAttemptAt = DateTimeOffset.UtcNow.AddDays(1),
+        };
+        await WithDbAsync(portal, db => { db.DocumentRecognitions.Add(job); return db.SaveChangesAsync(); });
+        const string page = "/Portal/MyDocuments";
+
+        var fields = new Dictionary<string, string> { ["uploadId"] = upload.Id.ToString(), ["direction"] = "1", ["returnUrl"] = page };
+        Assert.Equal(page, PortalFactory.Location(await PostAsync(client, "/Portal/UploadPicture?handler=Turn", fields, page)));
+        var turned = await WithDbAsync(portal, db => db.DocumentRecognitions.AsNoTracking().SingleAsync());
+        Assert.Contains("90", turned.PictureEditJson);
+        Assert.NotEqual(RecognitionStatus.Failed, turned.Status);
+
+        fields["side"] = "sideways";
+        Assert.Equal(HttpStatusCode.NotFound, (await PostAsync(client, "/Portal/UploadPicture?handler=Side", fields, page)).StatusCode);
+        fields["side"] = "front";
+        await PostAsync(client, "/Portal/UploadPicture?handler=Side", fields, page);
+        Assert.Equal("front", (await WithDbAsync(portal, db => db.Uploads.AsNoTracking().SingleAsync())).IdSide);
+    }
+
+    [Fact]
     public async Task An_upload_of_a_refused_type_or_over_the_limit_is_refused_before_anything_is_stored()
     {
         using var portal = new PortalFactory();
@@ -139,12 +168,12 @@ public class DocumentJobsTests
     }
 
     /// <summary>A client's finished upload, as the upload job stores it.</summary>
-    private static Task<Upload> UploadAsync(PortalFactory portal, Customer customer, string name, string? category = null) => WithDbAsync(portal, async db =>
+    private static Task<Upload> UploadAsync(PortalFactory portal, Customer customer, string name, string? category = null, Guid? userId = null) => WithDbAsync(portal, async db =>
     {
         var now = DateTimeOffset.UtcNow;
         var session = new UploadSession
         {
-            Id = Guid.NewGuid(), CustomerId = customer.Id, UserId = Guid.NewGuid(), FileName = name, DeclaredSize = 1234,
+            Id = Guid.NewGuid(), CustomerId = customer.Id, UserId = userId ?? Guid.NewGuid(), FileName = name, DeclaredSize = 1234,
             BytesReceived = 1234, Status = UploadStatus.Completed, ExpiresAt = now, CreatedAt = now, LastActivityAt = now,
         };
         var upload = new Upload
