@@ -102,24 +102,31 @@ public class DocumentJobsTests
         var request = await WithDbAsync(portal, db => db.DocumentRequests.SingleAsync());
         var (client, _) = await ClientAsync(portal, customer.Id, "jan@klant.test");
         client.DefaultRequestHeaders.Add("RequestVerificationToken", await PortalFactory.TokenAsync(client, "/Portal/MyDocuments"));
-        var file = new byte[UploadService.ChunkSize + 100];
-        "%PDF-1.4\n"u8.CopyTo(file);
+        var content = new byte[UploadService.ChunkSize + 100];
+        "%PDF-1.4\n"u8.CopyTo(content);
 
         var refused = await client.PostAsJsonAsync("/api/uploads", new { fileName = "setup.exe", size = 100 });
         Assert.Equal("type_not_allowed", (await refused.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("code").GetString());
-        var start = await (await client.PostAsJsonAsync("/api/uploads", new { fileName = "jaarrekening.pdf", size = file.Length, requestId = request.Id }))
+        var start = await (await client.PostAsJsonAsync("/api/uploads", new { fileName = "jaarrekening.pdf", size = content.Length, requestId = request.Id }))
             .Content.ReadFromJsonAsync<JsonElement>();
         var id = start.GetProperty("id").GetGuid();
-        var first = await client.PutAsync($"/api/uploads/{id}/chunks/0", new ByteArrayContent(file, 0, UploadService.ChunkSize));
+        var first = await client.PutAsync($"/api/uploads/{id}/chunks/0", new ByteArrayContent(content, 0, UploadService.ChunkSize));
         Assert.False((await first.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("completed").GetBoolean());
         Assert.Contains("\"received\":" + UploadService.ChunkSize, await client.GetStringAsync($"/api/uploads/{id}"));
-        var last = await client.PutAsync($"/api/uploads/{id}/chunks/{UploadService.ChunkSize}", new ByteArrayContent(file, UploadService.ChunkSize, 100));
+        var last = await client.PutAsync($"/api/uploads/{id}/chunks/{UploadService.ChunkSize}", new ByteArrayContent(content, UploadService.ChunkSize, 100));
         Assert.True((await last.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("completed").GetBoolean());
 
         var upload = await WithDbAsync(portal, db => db.Uploads.SingleAsync());
-        Assert.Equal(file, File.ReadAllBytes(Directory.GetFiles(Path.Combine(portal.StubData, "m365", "drives"), upload.SharePointItemId!, SearchOption.AllDirectories).Single()));
+        Assert.Equal(content, File.ReadAllBytes(Directory.GetFiles(Path.Combine(portal.StubData, "m365", "drives"), upload.SharePointItemId!, SearchOption.AllDirectories).Single()));
         Assert.Equal(DocumentRequestStatus.Received, (await WithDbAsync(portal, db => db.DocumentRequests.SingleAsync())).Status);
         Assert.Contains("jaarrekening.pdf", await client.GetStringAsync("/Portal/MyDocuments"));
+
+        var file = new Dictionary<string, string> { ["fileId"] = (await WithDbAsync(portal, db => db.DocumentRequestUploads.SingleAsync())).Id.ToString(), ["reason"] = " " };
+        await PostAsync(owner, "/Admin/DocumentRequests?handler=RejectFile", file);
+        Assert.Equal(DocumentRequestStatus.Received, (await WithDbAsync(portal, db => db.DocumentRequests.SingleAsync())).Status);
+        file["reason"] = "Dit is de jaarrekening van 2023.";
+        await PostAsync(owner, "/Admin/DocumentRequests?handler=RejectFile", file);
+        Assert.Equal(DocumentRequestStatus.Open, (await WithDbAsync(portal, db => db.DocumentRequests.SingleAsync())).Status);
     }
 
     [Fact]
