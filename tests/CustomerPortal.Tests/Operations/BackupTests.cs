@@ -104,7 +104,7 @@ public class BackupTests
             ("Input.SftpUserName", user), ("Input.SftpFolder", "portal-test-" + Guid.NewGuid().ToString("N")), ("Input.NewPassword", ""), ("Input.ConfirmPassword", "")];
 
         await PortalFactory.PostFormAsync(owner, Page, Settings(folder, [.. sftp, ("Input.SftpPassword", "not the password"), ("destination", "Sftp")]), "Test");
-        var seen = Regex.Match(await owner.GetStringAsync(Page + "?tab=sftp"), "name=\"fingerprint\" value=\"([^\"]+)\"").Groups[1].Value;
+        var seen = WebUtility.HtmlDecode(Regex.Match(await owner.GetStringAsync(Page + "?tab=sftp"), "name=\"fingerprint\" value=\"([^\"]+)\"").Groups[1].Value);
         Assert.StartsWith("SHA256:", seen);
         await PortalFactory.PostFormAsync(owner, Page, new Dictionary<string, string> { ["fingerprint"] = seen }, "TrustHostKey");
 
@@ -178,5 +178,23 @@ public class BackupTests
         await PortalFactory.PostFormAsync(owner, Page, new Dictionary<string, string>(), "Run");
         await FinishedAsync(owner);
         Assert.Contains(await MailsAsync(), subject => subject.Contains("works again"));
+    }
+}
+
+/// <summary>When the hourly backup is due: whole hours from the start of the window, on working days only.</summary>
+public class BackupScheduleTests
+{
+    [Theory]
+    [InlineData("2026-12-14T10:45", "2026-12-14T10:30")]   // Monday: the slot that began at 10:30
+    [InlineData("2026-12-14T08:10", null)]                 // before the window
+    [InlineData("2026-12-14T18:40", null)]                 // the slot would begin after its end
+    [InlineData("2026-12-12T10:45", null)]                 // Saturday
+    public void The_hourly_slot_is_a_whole_hour_from_the_start_on_working_days(string now, string? slot)
+    {
+        var local = new DateTimeOffset(DateTime.Parse(now), TimeSpan.FromHours(1));
+
+        var found = BackupSchedule.HourlySlot(local, new TimeOnly(8, 30), new TimeOnly(18, 0));
+
+        Assert.Equal(slot, found?.ToString("yyyy-MM-ddTHH:mm"));
     }
 }
