@@ -75,20 +75,9 @@ public class StartupTasks(IServiceProvider services, DataPaths paths, SetupToken
         {
             logger.LogInformation("Filled in the Dutch nationality of {Count} children from their parents.", dutch);
         }
-        // The built-in request templates (once per built-in version) and the default upload policy,
-        // which the upload jobs and the upload rules page read and nothing else inserts.
-        var data = scope.ServiceProvider.GetRequiredService<AppDbContext>();
-        var now = scope.ServiceProvider.GetRequiredService<TimeProvider>().GetUtcNow();
-        await DocumentRequests.RequestTemplates.SeedAsync(data, now, cancellationToken);
-        if (!await data.UploadPolicies.AnyAsync(p => p.CustomerId == null, cancellationToken))
-        {
-            data.UploadPolicies.Add(new UploadPolicy
-            {
-                Id = Guid.NewGuid(), MaxFileBytes = Uploads.StaffUploadService.MaxFileBytes, UpdatedAt = now,
-                AllowedExtensions = "pdf,jpg,jpeg,png,heic,tif,tiff,doc,docx,xls,xlsx,csv,txt,zip",
-            });
-            await data.SaveChangesAsync(cancellationToken);
-        }
+        // The built-in request templates, once per built-in version (nothing else seeds them).
+        await DocumentRequests.RequestTemplates.SeedAsync(scope.ServiceProvider.GetRequiredService<AppDbContext>(),
+            scope.ServiceProvider.GetRequiredService<TimeProvider>().GetUtcNow(), cancellationToken);
         // This comes last so the check sees the restored database; a restore that brings users in
         // removes a stale setup token.
         if (!await users.Users.AnyAsync(cancellationToken))
