@@ -75,6 +75,9 @@ public class StartupTasks(IServiceProvider services, DataPaths paths, SetupToken
         {
             logger.LogInformation("Filled in the Dutch nationality of {Count} children from their parents.", dutch);
         }
+        // The built-in request templates, once per built-in version (nothing else seeds them).
+        await DocumentRequests.RequestTemplates.SeedAsync(scope.ServiceProvider.GetRequiredService<AppDbContext>(),
+            scope.ServiceProvider.GetRequiredService<TimeProvider>().GetUtcNow(), cancellationToken);
         // This comes last so the check sees the restored database; a restore that brings users in
         // removes a stale setup token.
         if (!await users.Users.AnyAsync(cancellationToken))

@@ -1,5 +1,11 @@
 using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
 using CustomerPortal.Data;
+using CustomerPortal.Services.DocumentRequests;
+using CustomerPortal.Services.Expiry;
+using CustomerPortal.Tests.M365;
+using Microsoft.AspNetCore.Identity;
 using CustomerPortal.Services.Uploads;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -19,7 +25,7 @@ public class DocumentJobsTests
     private static Task<Customer> CustomerAsync(PortalFactory portal, string name) => WithDbAsync(portal, async db =>
     {
         var now = DateTimeOffset.UtcNow;
-        var manager = new AccountManager { Id = Guid.NewGuid(), DisplayName = "Anna Advisor", Email = "anna@office.test", CreatedAt = now, UpdatedAt = now };
+        var manager = new AccountManager { Id = Guid.NewGuid(), DisplayName = "Anna Advisor", Email = $"anna-{Guid.NewGuid():N}@office.test", CreatedAt = now, UpdatedAt = now };
         var customer = new Customer
         {
             Id = Guid.NewGuid(), CustomerKey = "K-" + Random.Shared.Next(1000, 9999), DisplayName = name,
@@ -32,9 +38,9 @@ public class DocumentJobsTests
     });
 
     /// <summary>Posts to a page handler with the browser's antiforgery token, taken from a page that shows a form.</summary>
-    private static async Task<HttpResponseMessage> PostAsync(HttpClient browser, string target, IDictionary<string, string> fields)
+    private static async Task<HttpResponseMessage> PostAsync(HttpClient browser, string target, IDictionary<string, string> fields, string tokenPage = "/Admin/DocumentNumbers")
     {
-        var token = await PortalFactory.TokenAsync(browser, "/Admin/DocumentNumbers");
+        var token = await PortalFactory.TokenAsync(browser, tokenPage);
         return await browser.PostAsync(target, new FormUrlEncodedContent(
             new Dictionary<string, string>(fields) { ["__RequestVerificationToken"] = token }));
     }
@@ -61,6 +67,97 @@ public class DocumentJobsTests
         Assert.Equal("pdf,jpg", (await WithDbAsync(portal, db => db.UploadPolicies.AsNoTracking().SingleAsync(p => p.CustomerId == null))).AllowedExtensions);
     }
 
+    /// <summary>A contact of the client with a portal login and an enrolled authenticator, signed in.</summary>
+    private static async Task<(HttpClient Browser, Guid UserId)> ClientAsync(PortalFactory portal, Guid company, string email)
+    {
+        using var scope = portal.Services.CreateScope();
+        var users = scope.ServiceProvider.GetRequiredService<UserManager<AppUser>>();
+        var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+        var person = new Person { Id = Guid.NewGuid(), FirstName = "Jan", LastName = "Klant", DisplayName = "Jan Klant", Country = "NL" };
+        db.Persons.Add(person);
+        var user = new AppUser
+        {
+            Id = Guid.NewGuid(), UserName = email, Email = email, EmailConfirmed = true, DisplayName = "Jan Klant",
+            UserType = UserType.Customer, CustomerId = company, PersonId = person.Id, CreatedAt = DateTimeOffset.UtcNow,
+        };
+        Assert.True((await users.CreateAsync(user, PortalFactory.OwnerPassword)).Succeeded);
+        await users.AddToRoleAsync(user, "Customer");
+        await users.ResetAuthenticatorKeyAsync(user);
+        await users.SetTwoFactorEnabledAsync(user, true);
+        db.CustomerMemberships.Add(new CustomerMembership { UserId = user.Id, CustomerId = company, CompanyAccess = true, CreatedAt = DateTimeOffset.UtcNow });
+        await db.SaveChangesAsync();
+        return (await portal.SignInAsync(email, PortalFactory.OwnerPassword, (await users.GetAuthenticatorKeyAsync(user))!), user.Id);
+    }
+
+    [Fact]
+    public async Task A_client_uploads_a_file_in_pieces_into_the_company_folder_for_its_request()
+    {
+        using var portal = new M365Portal();
+        var owner = await portal.ConnectAsync();
+        var customer = await CustomerAsync(portal, "Bakkerij Jansen");
+        await PortalFactory.PostFormAsync(owner, "/Admin/DocumentRequests/New?customerId=" + customer.Id, new Dictionary<string, string>
+        {
+            ["Input.Title"] = "Jaarwerk", ["Input.Items"] = "Jaarrekening", ["Input.SendEmail"] = "false",
+        });
+        var request = await WithDbAsync(portal, db => db.DocumentRequests.SingleAsync());
+        var (client, _) = await ClientAsync(portal, customer.Id, "jan@klant.test");
+        client.DefaultRequestHeaders.Add("RequestVerificationToken", await PortalFactory.TokenAsync(client, "/Portal/MyDocuments"));
+        var content = new byte[UploadService.ChunkSize + 100];
+        "%PDF-1.4\n"u8.CopyTo(content);
+
+        var refused = await client.PostAsJsonAsync("/api/uploads", new { fileName = "setup.exe", size = 100 });
+        Assert.Equal("type_not_allowed", (await refused.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("code").GetString());
+        var start = await (await client.PostAsJsonAsync("/api/uploads", new { fileName = "jaarrekening.pdf", size = content.Length, requestId = request.Id }))
+            .Content.ReadFromJsonAsync<JsonElement>();
+        var id = start.GetProperty("id").GetGuid();
+        var first = await client.PutAsync($"/api/uploads/{id}/chunks/0", new ByteArrayContent(content, 0, UploadService.ChunkSize));
+        Assert.False((await first.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("completed").GetBoolean());
+        Assert.Contains("\"received\":" + UploadService.ChunkSize, await client.GetStringAsync($"/api/uploads/{id}"));
+        var last = await client.PutAsync($"/api/uploads/{id}/chunks/{UploadService.ChunkSize}", new ByteArrayContent(content, UploadService.ChunkSize, 100));
+        Assert.True((await last.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("completed").GetBoolean());
+
+        var upload = await WithDbAsync(portal, db => db.Uploads.SingleAsync());
+        Assert.Equal(content, File.ReadAllBytes(Directory.GetFiles(Path.Combine(portal.StubData, "m365", "drives"), upload.SharePointItemId!, SearchOption.AllDirectories).Single()));
+        Assert.Equal(DocumentRequestStatus.Received, (await WithDbAsync(portal, db => db.DocumentRequests.SingleAsync())).Status);
+        Assert.Contains("jaarrekening.pdf", await client.GetStringAsync("/Portal/MyDocuments"));
+
+        var file = new Dictionary<string, string> { ["fileId"] = (await WithDbAsync(portal, db => db.DocumentRequestUploads.SingleAsync())).Id.ToString(), ["reason"] = " " };
+        await PostAsync(owner, "/Admin/DocumentRequests?handler=RejectFile", file);
+        Assert.Equal(DocumentRequestStatus.Received, (await WithDbAsync(portal, db => db.DocumentRequests.SingleAsync())).Status);
+        file["reason"] = "Dit is de jaarrekening van 2023.";
+        await PostAsync(owner, "/Admin/DocumentRequests?handler=RejectFile", file);
+        Assert.Equal(DocumentRequestStatus.Open, (await WithDbAsync(portal, db => db.DocumentRequests.SingleAsync())).Status);
+    }
+
+    [Fact]
+    public async Task A_client_turns_a_picture_so_it_is_read_again_and_marks_the_side_of_an_ID()
+    {
+        using var portal = new PortalFactory();
+        await portal.CreateOwnerAsync();
+        var customer = await CustomerAsync(portal, "Bakkerij Jansen");
+        var (client, userId) = await ClientAsync(portal, customer.Id, "jan@klant.test");
+        var upload = await UploadAsync(portal, customer, "rijbewijs.jpg", userId: userId);
+        var job = new DocumentRecognition
+        {
+            Id = Guid.NewGuid(), UploadId = upload.Id, CustomerId = customer.Id, FileName = upload.FileName,
+            Status = RecognitionStatus.Failed, QueuedAt = DateTimeOffset.UtcNow, NextAttemptAt = DateTimeOffset.UtcNow.AddDays(1),
+        };
+        await WithDbAsync(portal, db => { db.DocumentRecognitions.Add(job); return db.SaveChangesAsync(); });
+        const string page = "/Portal/MyDocuments";
+
+        var fields = new Dictionary<string, string> { ["uploadId"] = upload.Id.ToString(), ["direction"] = "1", ["returnUrl"] = page };
+        Assert.Equal(page, PortalFactory.Location(await PostAsync(client, "/Portal/UploadPicture?handler=Turn", fields, page)));
+        var turned = await WithDbAsync(portal, db => db.DocumentRecognitions.AsNoTracking().SingleAsync());
+        Assert.Contains("90", turned.PictureEditJson);
+        Assert.NotEqual(RecognitionStatus.Failed, turned.Status);
+
+        fields["side"] = "sideways";
+        Assert.Equal(HttpStatusCode.NotFound, (await PostAsync(client, "/Portal/UploadPicture?handler=Side", fields, page)).StatusCode);
+        fields["side"] = "front";
+        await PostAsync(client, "/Portal/UploadPicture?handler=Side", fields, page);
+        Assert.Equal("front", (await WithDbAsync(portal, db => db.Uploads.AsNoTracking().SingleAsync())).IdSide);
+    }
+
     [Fact]
     public async Task An_upload_of_a_refused_type_or_over_the_limit_is_refused_before_anything_is_stored()
     {
@@ -77,30 +174,51 @@ public class DocumentJobsTests
         Assert.Equal(0, await scope.ServiceProvider.GetRequiredService<AppDbContext>().UploadSessions.CountAsync());
     }
 
+    /// <summary>A client's finished upload, as the upload job stores it.</summary>
+    private static Task<Upload> UploadAsync(PortalFactory portal, Customer customer, string name, string? category = null, Guid? userId = null) => WithDbAsync(portal, async db =>
+    {
+        var now = DateTimeOffset.UtcNow;
+        var session = new UploadSession
+        {
+            Id = Guid.NewGuid(), CustomerId = customer.Id, UserId = userId ?? Guid.NewGuid(), FileName = name, DeclaredSize = 1234,
+            BytesReceived = 1234, Status = UploadStatus.Completed, ExpiresAt = now, CreatedAt = now, LastActivityAt = now,
+        };
+        var upload = new Upload
+        {
+            Id = Guid.NewGuid(), CustomerId = customer.Id, UserId = session.UserId, FileName = name, Category = category,
+            SizeBytes = 1234, SharePointItemId = "item-" + name, UploadSessionId = session.Id, CompletedAt = now,
+        };
+        db.UploadSessions.Add(session);
+        db.Uploads.Add(upload);
+        await db.SaveChangesAsync();
+        return upload;
+    });
+
+    [Fact]
+    public async Task The_client_page_shows_the_company_documents_by_kind_and_searches_its_archive()
+    {
+        using var portal = new PortalFactory();
+        var owner = await portal.CreateOwnerAsync();
+        var customer = await CustomerAsync(portal, "Garage De Vries");
+        await UploadAsync(portal, customer, "rabobank-2024.pdf", "bank");
+        await UploadAsync(portal, customer, "loonstrook-mei.pdf");
+
+        var page = await owner.GetStringAsync($"/Admin/Customers/Details/{customer.Id}?aq=rabobank");
+        var byKind = page[page.IndexOf("id=\"documents-by-kind\"")..];
+        Assert.Contains("rabobank-2024.pdf", byKind[..byKind.IndexOf("</section>")]);
+        var archive = page[page.IndexOf("id=\"tab-documents-all\"")..];
+        archive = archive[..archive.IndexOf("</section>")];
+        Assert.Contains("rabobank-2024.pdf", archive);
+        Assert.DoesNotContain("loonstrook-mei.pdf", archive);
+    }
+
     [Fact]
     public async Task The_dashboard_finds_an_upload_and_staff_set_its_kind()
     {
         using var portal = new PortalFactory();
         var owner = await portal.CreateOwnerAsync();
         var customer = await CustomerAsync(portal, "Garage De Vries");
-        var upload = await WithDbAsync(portal, async db =>
-        {
-            var now = DateTimeOffset.UtcNow;
-            var session = new UploadSession
-            {
-                Id = Guid.NewGuid(), CustomerId = customer.Id, UserId = Guid.NewGuid(), FileName = "rabobank-2024.pdf", DeclaredSize = 1234,
-                BytesReceived = 1234, Status = UploadStatus.Completed, ExpiresAt = now, CreatedAt = now, LastActivityAt = now,
-            };
-            var u = new Upload
-            {
-                Id = Guid.NewGuid(), CustomerId = customer.Id, UserId = session.UserId, FileName = "rabobank-2024.pdf",
-                SizeBytes = 1234, SharePointItemId = "item-1", UploadSessionId = session.Id, CompletedAt = now,
-            };
-            db.UploadSessions.Add(session);
-            db.Uploads.Add(u);
-            await db.SaveChangesAsync();
-            return u;
-        });
+        var upload = await UploadAsync(portal, customer, "rabobank-2024.pdf");
 
         Assert.Contains("rabobank-2024.pdf", await owner.GetStringAsync("/Admin/Documents?q=rabobank"));
 
@@ -150,6 +268,64 @@ public class DocumentJobsTests
         Assert.Equal(0, await WithDbAsync(portal, db => db.DocumentRequests.CountAsync()));
     }
 
+    private static Task<Guid> TemplateAsync(PortalFactory portal, string key)
+        => WithDbAsync(portal, db => db.DocumentRequestTemplates.Where(t => t.BuiltInKey == key).Select(t => t.Id).SingleAsync());
+
+    [Fact]
+    public async Task A_campaign_previews_the_companies_and_requests_from_the_ticked_ones()
+    {
+        using var portal = new PortalFactory();
+        var owner = await portal.CreateOwnerAsync();
+        var bakery = await CustomerAsync(portal, "Bakkerij Jansen");
+        var garage = await CustomerAsync(portal, "Garage De Vries");
+        var template = (await TemplateAsync(portal, "new-client")).ToString();
+        var page = "/Admin/DocumentRequests/Campaign?Form.Preview=true&Form.TemplateId=" + template;
+        var preview = await owner.GetStringAsync(page);
+        Assert.Contains("Bakkerij Jansen", preview);
+        Assert.Contains("Garage De Vries", preview);
+
+        var fields = new List<KeyValuePair<string, string>>
+        {
+            new("__RequestVerificationToken", await PortalFactory.TokenAsync(owner, page)), new("Form.TemplateId", template), new("Form.SendEmail", "false"),
+        };
+        Assert.Equal(HttpStatusCode.OK, (await owner.PostAsync("/Admin/DocumentRequests/Campaign", new FormUrlEncodedContent(fields))).StatusCode);
+        fields.Add(new("companies", bakery.Id.ToString()));
+        Assert.Equal(HttpStatusCode.Redirect, (await owner.PostAsync("/Admin/DocumentRequests/Campaign", new FormUrlEncodedContent(fields))).StatusCode);
+        var asked = await WithDbAsync(portal, db => db.DocumentRequests.Select(r => r.CustomerId).Distinct().ToListAsync());
+        Assert.Equal(new[] { bakery.Id }, asked);
+    }
+
+    [Fact]
+    public async Task A_recurring_request_is_made_by_the_scheduler_when_due_and_not_while_paused()
+    {
+        using var portal = new PortalFactory();
+        var owner = await portal.CreateOwnerAsync();
+        var customer = await CustomerAsync(portal, "Drukkerij Bos");
+        var made = await PortalFactory.PostFormAsync(owner, "/Admin/DocumentRequests/Schedule?customerId=" + customer.Id, new Dictionary<string, string>
+        {
+            ["Input.TemplateId"] = (await TemplateAsync(portal, "vat-quarter")).ToString(), ["Input.Frequency"] = "Quarterly", ["Input.SendRule"] = "WorkingDay",
+            ["Input.SendDay"] = "1", ["Input.MonthOffset"] = "0", ["Input.DueDays"] = "14", ["Input.SendEmail"] = "false",
+        });
+        Assert.Equal(HttpStatusCode.Redirect, made.StatusCode);
+        var schedule = await WithDbAsync(portal, db => db.DocumentRequestSchedules.AsNoTracking().SingleAsync());
+        var lastYear = new RequestPeriod(RequestPeriodKind.Quarter, DateTime.Today.Year - 1, 4).Key;
+        async Task<int> RunDueAsync()
+        {
+            using var scope = portal.Services.CreateScope();
+            await scope.ServiceProvider.GetRequiredService<AppDbContext>().DocumentRequestSchedules
+                .ExecuteUpdateAsync(u => u.SetProperty(s => s.NextPeriodKey, lastYear));
+            return await scope.ServiceProvider.GetRequiredService<RequestScheduler>().RunAsync();
+        }
+        var change = new Dictionary<string, string> { ["id"] = schedule.Id.ToString(), ["returnUrl"] = "/Admin/DocumentRequests/Schedules" };
+
+        await PostAsync(owner, "/Admin/DocumentRequests/Schedules?handler=Pause", change);
+        Assert.Equal(0, await RunDueAsync());
+        await PostAsync(owner, "/Admin/DocumentRequests/Schedules?handler=Resume", change);
+        Assert.True(await RunDueAsync() > 0);
+        Assert.True(await WithDbAsync(portal, db => db.DocumentRequests.AnyAsync(r => r.CustomerId == customer.Id)));
+        Assert.NotEqual(lastYear, (await WithDbAsync(portal, db => db.DocumentRequestSchedules.SingleAsync())).NextPeriodKey);
+    }
+
     [Fact]
     public async Task The_built_in_request_templates_are_seeded_and_listed()
     {
@@ -176,6 +352,30 @@ public class DocumentJobsTests
             ["Input.Number"] = "91", ["Input.Name"] = "Bankzaken", ["Input.Category"] = "bank", ["Input.Active"] = "true",
         }, "Save");
         Assert.Equal(before + 1, await WithDbAsync(portal, db => db.DocumentNumbers.CountAsync()));
+    }
+
+    [Fact]
+    public async Task The_expiry_watch_mails_the_owner_once_about_a_certificate_that_runs_out()
+    {
+        using var portal = new PortalFactory();
+        await portal.CreateOwnerAsync();
+        var now = DateTimeOffset.UtcNow;
+        await WithDbAsync(portal, db =>
+        {
+            db.GraphCredentials.Add(new GraphCredential
+            {
+                Id = Guid.NewGuid(), Thumbprint = "AB12", Subject = "CN=portal", NotBefore = now.AddYears(-1), NotAfter = now.AddDays(10),
+                Status = GraphCredentialStatus.Active, CreatedAt = now,
+            });
+            return db.SaveChangesAsync();
+        });
+
+        for (var night = 0; night < 2; night++)
+        {
+            using var scope = portal.Services.CreateScope();
+            await scope.ServiceProvider.GetRequiredService<ExpiryWatch>().RunAsync();
+        }
+        Assert.Equal(1, await WithDbAsync(portal, db => db.EmailOutbox.CountAsync(m => m.To == PortalFactory.OwnerEmail)));
     }
 
     [Fact]
