@@ -28,7 +28,7 @@ public class BulkIntakeJobTests
         using var buffer = new MemoryStream();
         using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create, true))
             foreach (var (name, text) in files)
-                using (var entry = zip.CreateEntry(name).Open())
+                using (var entry = zip.CreateEntry(name, CompressionLevel.NoCompression).Open())
                     entry.Write(Encoding.UTF8.GetBytes(text));
         return buffer.ToArray();
     }
@@ -44,7 +44,7 @@ public class BulkIntakeJobTests
         var manager = await ManagerAsync(portal);
         var saved = await PortalFactory.PostFormAsync(browser, "/Admin/BulkIntake/Settings", new Dictionary<string, string>
         {
-            ["MaxZipGigabytes"] = "1", ["ParallelReads"] = "2", ["EmployeeAnnualStatements"] = "NotNeeded",
+            ["MaxZipGigabytes"] = "1", ["ParallelReads"] = "2", ["EmployeeAnnualStatements"] = "NotNeeded", ["Buckets[vat-return]"] = "Important",
         });
         Assert.Equal(HttpStatusCode.Redirect, saved.StatusCode);
         browser.DefaultRequestHeaders.Add("RequestVerificationToken", await PortalFactory.TokenAsync(browser, "/Admin/BulkIntake"));
@@ -52,16 +52,16 @@ public class BulkIntakeJobTests
         var tooLarge = await browser.PostAsJsonAsync("/api/bulk-intake", new { fileName = "archief.zip", size = 2L << 30, accountManagerId = manager });
         Assert.Equal(HttpStatusCode.RequestEntityTooLarge, tooLarge.StatusCode);
 
-        var zip = Zip(("kvk.txt", "Uittreksel Handelsregister Kamer van Koophandel"), ("notities.txt", "boodschappen"));
+        var zip = Zip(("kvk.txt", "Uittreksel Handelsregister Kamer van Koophandel"), ("notities.txt", new string('x', 11 << 20)));
         var start = await JsonAsync(await browser.PostAsJsonAsync("/api/bulk-intake", new { fileName = "archief.zip", size = zip.Length, accountManagerId = manager }));
         var id = start.GetProperty("id").GetGuid();
-        var half = zip.Length / 2;
-        var first = await JsonAsync(await browser.PutAsync($"/api/bulk-intake/{id}/chunks/0", new ByteArrayContent(zip[..half])));
+        var part = start.GetProperty("chunkSize").GetInt32();
+        var first = await JsonAsync(await browser.PutAsync($"/api/bulk-intake/{id}/chunks/0", new ByteArrayContent(zip[..part])));
         Assert.False(first.GetProperty("complete").GetBoolean());
         // Started again, the same upload answers where it stopped.
         var resumed = await JsonAsync(await browser.PostAsJsonAsync("/api/bulk-intake", new { fileName = "archief.zip", size = zip.Length, accountManagerId = manager }));
-        Assert.Equal((id, (long)half), (resumed.GetProperty("id").GetGuid(), resumed.GetProperty("received").GetInt64()));
-        var rest = await JsonAsync(await browser.PutAsync($"/api/bulk-intake/{id}/chunks/{half}", new ByteArrayContent(zip[half..])));
+        Assert.Equal((id, (long)part), (resumed.GetProperty("id").GetGuid(), resumed.GetProperty("received").GetInt64()));
+        var rest = await JsonAsync(await browser.PutAsync($"/api/bulk-intake/{id}/chunks/{part}", new ByteArrayContent(zip[part..])));
         Assert.True(rest.GetProperty("complete").GetBoolean());
         Assert.Contains("archief.zip", await browser.GetStringAsync("/Admin/BulkIntake"));
 
@@ -78,6 +78,6 @@ public class BulkIntakeJobTests
         var browser = await portal.CreateOwnerAsync();
         var moved = await browser.GetAsync("/Admin/BulkIntake/Rules");
         Assert.Equal(HttpStatusCode.MovedPermanently, moved.StatusCode);
-        Assert.Contains("/Admin/Recognition/Learned", PortalFactory.Location(moved));
+        Assert.Equal("/Admin/Settings/Recognition/Learned?view=rules", PortalFactory.Location(moved));
     }
 }

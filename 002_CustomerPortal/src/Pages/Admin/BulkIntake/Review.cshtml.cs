@@ -19,15 +19,16 @@ public class ReviewModel : PageModel
     private readonly DocumentRequestService _requests;
     private readonly BulkIntakeService _bulk;
     private readonly KvkExtractImport _kvk;
+    private readonly BulkIntakeWizard _wizard;
     private readonly IStringLocalizer<SharedResource> _L;
 
     /// Items are reviewed a page at a time - never the whole scan.
     public const int PageSize = 50;
 
     public ReviewModel(AppDbContext db, DocumentRequestService requests, BulkIntakeService bulk,
-        KvkExtractImport kvk, IStringLocalizer<SharedResource> L)
+        KvkExtractImport kvk, BulkIntakeWizard wizard, IStringLocalizer<SharedResource> L)
     {
-        _db = db; _requests = requests; _bulk = bulk; _kvk = kvk; _L = L;
+        _db = db; _requests = requests; _bulk = bulk; _kvk = kvk; _wizard = wizard; _L = L;
         // Every list starts empty so the page can render before LoadAsync fills it, and the post
         // handlers never fill them.
         Counts = new BulkIntakeService.Counts(0, 0, 0, 0);
@@ -195,19 +196,20 @@ public class ReviewModel : PageModel
         try
         {
             var (item, bytes) = read.Value;
-            var result = await _kvk.CreateCompanyAsync(item, bytes, accountManagerId, User.Identity?.Name, HttpContext.RequestAborted);
-
-            await _bulk.SetCompanyAsync(viewer, UserId, Id, result.Company.Id, HttpContext.RequestAborted);
+            // Step 1 of the wizard, with the company's fields read from the extract.
+            var (failure, extract, _) = await _kvk.ReadNewAsync(BulkIntakeService.FormFile(item.FileName, bytes), HttpContext.RequestAborted);
+            if (extract is null) throw new BulkIntakeException(failure ?? "");
+            var name = extract.Company.TradeNames.FirstOrDefault() ?? extract.CompanyName ?? "";
+            var address = extract.Company.VisitingAddress ?? extract.MainBranch?.VisitingAddress;
+            var manager = (viewer.SeesAll ? accountManagerId ?? full.AccountManagerId : viewer.AccountManagerId) ?? Guid.Empty;
+            await _wizard.CreateCompanyAsync(viewer, UserId, User.Identity?.Name ?? "", Id, new BulkCompanyInput(name, extract.KvkNumber ?? "",
+                KvkExtractDetails.FormOf(extract) ?? LegalForm.Unknown, address?.Street, address?.HouseNumber, address?.Postcode, address?.City, []),
+                manager, HttpContext.RequestAborted);
             // Step 1 is pinned after the company is set, so the wizard resumes there for the newly
             // created company.
             await _bulk.PinWizardStepAsync(Id, 1, HttpContext.RequestAborted);
 
-            var report = _L["Created company: {0}.", result.Company.DisplayName].Value;
-            // Only mentioned when the import actually removed something; zero adds nothing to the
-            // message.
-            if (result.Cleared > 0)
-                report += " " + _L["Removed {0} item(s) from other folders.", result.Cleared].Value;
-            TempData["Message"] = report;
+            TempData["Message"] = _L["Created company: {0}.", name].Value;
         }
         catch (BulkIntakeException ex) { TempData["Error"] = ex.Message; }
 
