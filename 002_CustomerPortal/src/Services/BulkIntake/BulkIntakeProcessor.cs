@@ -502,7 +502,7 @@ public partial class BulkIntakeProcessor
                 source = $"{item.FileName} ({hint.Heading})";
             }
             // Each source is listed once, up to a small number of them.
-            var sources = person.Sources.Split('\n', StringSplitOptions.RemoveEmptyEntries).ToList();
+            var sources = (person.Sources ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries).ToList();
             // A source is added only if it is new, fewer than 5 are listed, and the joined text
             // stays within 1000 characters.
             if (!sources.Contains(source) &&
