@@ -3,13 +3,17 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using CustomerPortal.Data;
+using CustomerPortal.Services.Recognition;
+using CustomerPortal.Tests.M365;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace CustomerPortal.Tests.BulkIntake;
 
-/// <summary>The bulk intake's jobs through the program: settings, the resumable upload, the list, the rules address.</summary>
+/// <summary>The bulk intake's jobs through the program: settings, the resumable upload, reading, the list, the review and
+/// filing, the wizard, undo and the rules address.</summary>
 public class BulkIntakeJobTests
 {
     private static async Task<Guid> ManagerAsync(PortalFactory portal)
@@ -23,15 +27,61 @@ public class BulkIntakeJobTests
         return manager.Id;
     }
 
-    private static byte[] Zip(params (string Name, string Text)[] files)
+    private static byte[] Zip(params (string Name, byte[] Content)[] files)
     {
         using var buffer = new MemoryStream();
         using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create, true))
-            foreach (var (name, text) in files)
+            foreach (var (name, content) in files)
                 using (var entry = zip.CreateEntry(name, CompressionLevel.NoCompression).Open())
-                    entry.Write(Encoding.UTF8.GetBytes(text));
+                    entry.Write(content);
         return buffer.ToArray();
     }
+
+    private static byte[] Text(string text) => Encoding.UTF8.GetBytes(text);
+
+    /// <summary>A KvK extract as a one-page PDF with its own text, printed the way an Office file is.</summary>
+    private static byte[] Extract(string kvk, string name, string director) => OfficeReading.ToPdf(Zip(("word/document.xml", Text(
+        "<w:document xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:body>" + string.Concat(new[]
+        {
+            "Uittreksel Handelsregister Kamer van Koophandel", $"KvK-nummer {kvk}", $"Statutaire naam {name}", "Rechtsvorm Besloten Vennootschap",
+            "Bezoekadres Keizersgracht 12 A, 1015 CS Amsterdam", "Bestuurder", $"Naam {director}", "Geboortedatum en -plaats 12-07-1970, Utrecht",
+            "Uittreksel is vervaardigd op 12 maart 2026 om 10.15 uur.",
+        }.Select(l => $"<w:p><w:r><w:t>{l}</w:t></w:r></w:p>")) + "</w:body></w:document>"))), ".docx");
+
+    /// <summary>Uploads a ZIP of the files in one part and waits until the processor has read it.</summary>
+    private static async Task<Guid> ReadIntakeAsync(HttpClient browser, Guid manager, params (string Name, byte[] Content)[] files)
+    {
+        browser.DefaultRequestHeaders.Remove("RequestVerificationToken");
+        browser.DefaultRequestHeaders.Add("RequestVerificationToken", await PortalFactory.TokenAsync(browser, "/Admin/BulkIntake"));
+        var zip = Zip(files);
+        var id = (await JsonAsync(await browser.PostAsJsonAsync("/api/bulk-intake", new { fileName = "archief.zip", size = zip.Length, accountManagerId = manager })))
+            .GetProperty("id").GetGuid();
+        await browser.PutAsync($"/api/bulk-intake/{id}/chunks/0", new ByteArrayContent(zip));
+        await UntilAsync(browser, id, "ReadyForReview");
+        return id;
+    }
+
+    private static async Task<JsonElement> UntilAsync(HttpClient browser, Guid id, string status)
+    {
+        for (var i = 0; ; i++)
+        {
+            var now = await JsonAsync(await browser.GetAsync($"/api/bulk-intake/{id}"));
+            if (now.GetProperty("status").GetString() == status || i == 240) return now;
+            await Task.Delay(500);
+        }
+    }
+
+    private static async Task<T> WithDbAsync<T>(PortalFactory portal, Func<AppDbContext, Task<T>> read)
+    {
+        using var scope = portal.Services.CreateScope();
+        return await read(scope.ServiceProvider.GetRequiredService<AppDbContext>());
+    }
+
+    private static Task<Dictionary<string, Guid>> ItemsAsync(PortalFactory portal, Guid id) => WithDbAsync(portal, db =>
+        db.BulkIntakeItems.Where(i => i.BulkIntakeId == id).ToDictionaryAsync(i => i.FileName, i => i.Id));
+
+    private static async Task<string> FollowAsync(HttpClient browser, HttpResponseMessage posted) =>
+        WebUtility.HtmlDecode(await browser.GetStringAsync(PortalFactory.Location(posted)));
 
     private static async Task<JsonElement> JsonAsync(HttpResponseMessage response) =>
         JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
@@ -52,7 +102,7 @@ public class BulkIntakeJobTests
         var tooLarge = await browser.PostAsJsonAsync("/api/bulk-intake", new { fileName = "archief.zip", size = 2L << 30, accountManagerId = manager });
         Assert.Equal(HttpStatusCode.RequestEntityTooLarge, tooLarge.StatusCode);
 
-        var zip = Zip(("kvk.txt", "Uittreksel Handelsregister Kamer van Koophandel"), ("notities.txt", new string('x', 11 << 20)));
+        var zip = Zip(("kvk.txt", Text("Uittreksel Handelsregister Kamer van Koophandel")), ("notities.txt", new byte[11 << 20]));
         var start = await JsonAsync(await browser.PostAsJsonAsync("/api/bulk-intake", new { fileName = "archief.zip", size = zip.Length, accountManagerId = manager }));
         var id = start.GetProperty("id").GetGuid();
         var part = start.GetProperty("chunkSize").GetInt32();
@@ -79,5 +129,118 @@ public class BulkIntakeJobTests
         var moved = await browser.GetAsync("/Admin/BulkIntake/Rules");
         Assert.Equal(HttpStatusCode.MovedPermanently, moved.StatusCode);
         Assert.Equal("/Admin/Settings/Recognition/Learned?view=rules", PortalFactory.Location(moved));
+    }
+
+    [Fact]
+    public async Task Processor_reads_the_zip_sorts_its_files_suggests_the_extract_persons_and_mails_the_uploader()
+    {
+        using var portal = new PortalFactory();
+        var browser = await portal.CreateOwnerAsync();
+        var id = await ReadIntakeAsync(browser, await ManagerAsync(portal), ("uittreksel.pdf", Extract("12345678", "Voorbeeld Holding B.V.", "Jansen, Jan Pieter van")),
+            ("factuur 2024.txt", Text("Factuur 2024-001, bedrag 120 euro")), ("kopie/factuur 2024.txt", Text("Factuur 2024-001, bedrag 120 euro")), ("leeg.txt", []));
+
+        var read = await JsonAsync(await browser.GetAsync($"/api/bulk-intake/{id}"));
+        Assert.Equal((4, 1, 0, 3), (read.GetProperty("totalItems").GetInt32(), read.GetProperty("important").GetInt32(),
+            read.GetProperty("doubt").GetInt32(), read.GetProperty("notNeeded").GetInt32()));
+        var items = await WithDbAsync(portal, db => db.BulkIntakeItems.Where(i => i.BulkIntakeId == id).ToListAsync());
+        Assert.Equal(("kvk-extract", "12345678"), (items.Single(i => i.FileName == "uittreksel.pdf").DocumentType, items.Single(i => i.FileName == "uittreksel.pdf").KvkNumber));
+        Assert.Single(items, i => i.DuplicateOfId != null);
+        Assert.Equal("empty", items.Single(i => i.FileName == "leeg.txt").Reason);
+        Assert.Contains("Jansen", Assert.Single(await WithDbAsync(portal, db => db.BulkIntakePersons.Where(p => p.BulkIntakeId == id).ToListAsync())).Name);
+        Assert.True(await WithDbAsync(portal, db => db.EmailOutbox.AnyAsync(m => m.To == PortalFactory.OwnerEmail && m.Subject.Contains("archief.zip"))));
+    }
+
+    [Fact]
+    public async Task Review_creates_the_company_from_the_extract_and_approval_files_the_important_files_into_SharePoint()
+    {
+        using var portal = new M365Portal();
+        var browser = await portal.ConnectAsync();
+        var id = await ReadIntakeAsync(browser, await ManagerAsync(portal), ("uittreksel.pdf", Extract("12345678", "Voorbeeld Holding B.V.", "Jansen, Jan Pieter van")),
+            ("jaaropgaaf.txt", Text("Jaaropgaaf 2024\nWerkgever: Bakkerij de Vries\nLoon 32.000")), ("notities.txt", Text("boodschappen: melk, brood")));
+        var review = $"/Admin/BulkIntake/Review/{id}?all=true";
+        var items = await ItemsAsync(portal, id);
+
+        var created = await PortalFactory.PostFormAsync(browser, review, new Dictionary<string, string> { ["itemId"] = items["uittreksel.pdf"].ToString() }, "CreateCompany");
+        Assert.Contains("Created company: Voorbeeld Holding B.V.", await FollowAsync(browser, created));
+        var again = await PortalFactory.PostFormAsync(browser, review, new Dictionary<string, string> { ["itemId"] = items["uittreksel.pdf"].ToString() }, "CreateCompany");
+        Assert.Contains("This intake can't be changed now.", await FollowAsync(browser, again));
+        var company = await WithDbAsync(portal, db => db.CompanyProfiles.SingleAsync(p => p.KvkNumber == "12345678"));
+        Assert.Equal(company.CustomerId, await WithDbAsync(portal, db => db.BulkIntakes.Where(b => b.Id == id).Select(b => b.CustomerId).SingleAsync()));
+
+        await PortalFactory.PostFormAsync(browser, review, new Dictionary<string, string> { ["ids[0]"] = items["jaaropgaaf.txt"].ToString(), ["to"] = "Doubt" }, "Move");
+        var early = await PortalFactory.PostFormAsync(browser, review, new Dictionary<string, string>(), "Approve");
+        Assert.Contains("still in Doubt", await FollowAsync(browser, early));
+        await PortalFactory.PostFormAsync(browser, review, new Dictionary<string, string> { ["ids[0]"] = items["jaaropgaaf.txt"].ToString(), ["to"] = "Important" }, "Move");
+        await PortalFactory.PostFormAsync(browser, review, new Dictionary<string, string>(), "Approve");
+        Assert.Equal("Done", (await UntilAsync(browser, id, "Done")).GetProperty("status").GetString());
+
+        var filed = await WithDbAsync(portal, db => db.BulkIntakeItems.Where(i => i.BulkIntakeId == id).ToDictionaryAsync(i => i.FileName, i => i.Status));
+        Assert.Equal((BulkItemStatus.Filed, BulkItemStatus.Filed, BulkItemStatus.Deleted), (filed["uittreksel.pdf"], filed["jaaropgaaf.txt"], filed["notities.txt"]));
+        var stored = Directory.GetFiles(Path.Combine(portal.StubData, "m365", "drives"), "*.json", SearchOption.AllDirectories).Select(File.ReadAllText).ToList();
+        Assert.Contains(stored, f => f.Contains("jaaropgaaf.txt"));
+        Assert.DoesNotContain(stored, f => f.Contains("notities.txt"));
+    }
+
+    [Fact]
+    public async Task The_list_and_banner_show_an_intake_until_it_is_put_off_stopped_or_removed()
+    {
+        using var portal = new PortalFactory();
+        var browser = await portal.CreateOwnerAsync();
+        var manager = await ManagerAsync(portal);
+        var id = await ReadIntakeAsync(browser, manager, ("notities.txt", Text("boodschappen")));
+        Assert.Contains("ZIP archief.zip is ready for review", WebUtility.HtmlDecode(await browser.GetStringAsync("/Admin")));
+        await PortalFactory.PostFormAsync(browser, "/Admin/BulkIntake", new Dictionary<string, string> { ["intakeId"] = id.ToString(), ["returnUrl"] = "/Admin" }, "Later");
+        Assert.DoesNotContain("is ready for review", await browser.GetStringAsync("/Admin"));
+
+        var other = (await JsonAsync(await browser.PostAsJsonAsync("/api/bulk-intake", new { fileName = "tweede.zip", size = 10, accountManagerId = manager }))).GetProperty("id").GetGuid();
+        var stopped = await PortalFactory.PostFormAsync(browser, "/Admin/BulkIntake", new Dictionary<string, string> { ["intakeId"] = other.ToString() }, "Cancel");
+        Assert.Contains("The intake is stopped.", await FollowAsync(browser, stopped));
+        var removed = await PortalFactory.PostFormAsync(browser, "/Admin/BulkIntake", new Dictionary<string, string> { ["intakeId"] = id.ToString() }, "Delete");
+        Assert.Contains("The intake is removed from the list.", await FollowAsync(browser, removed));
+        var unknown = await PortalFactory.PostFormAsync(browser, "/Admin/BulkIntake", new Dictionary<string, string> { ["intakeId"] = id.ToString() }, "Delete");
+        Assert.Contains("This intake was not found.", await FollowAsync(browser, unknown));
+        var list = await browser.GetStringAsync("/Admin/BulkIntake");
+        Assert.Contains("tweede.zip", list);
+        Assert.DoesNotContain("archief.zip", list);
+    }
+
+    [Fact]
+    public async Task Wizard_creates_the_company_links_its_director_and_approves_in_six_steps()
+    {
+        using var portal = new PortalFactory();
+        var browser = await portal.CreateOwnerAsync();
+        var manager = await ManagerAsync(portal);
+        var id = await ReadIntakeAsync(browser, manager, ("uittreksel.pdf", Extract("87654321", "Bakkerij Tulp B.V.", "Tulp, Anna")), ("notities.txt", Text("boodschappen")));
+        var wizard = $"/Admin/BulkIntake/Wizard/{id}";
+        var confirm = PortalFactory.Location(await PortalFactory.PostFormAsync(browser, wizard + "?step=1", new Dictionary<string, string>(), "Accept"));
+        Assert.Contains("kvk=87654321", confirm);
+        var company = new Dictionary<string, string>
+        {
+            ["Name"] = "Bakkerij Tulp B.V.", ["Kvk"] = "8765", ["Form"] = "PrivateLimitedCompany", ["Street"] = "Keizersgracht", ["Number"] = "12 A",
+            ["Postcode"] = "1015 CS", ["City"] = "Amsterdam", ["accountManagerId"] = manager.ToString(),
+        };
+        Assert.Contains("A KvK number has 8 digits", await FollowAsync(browser, await PortalFactory.PostFormAsync(browser, confirm, company, "CreateCompany")));
+        company["Kvk"] = "87654321";
+        Assert.Contains("step=2", PortalFactory.Location(await PortalFactory.PostFormAsync(browser, confirm, company, "CreateCompany")));
+
+        var person = await WithDbAsync(portal, db => db.BulkIntakePersons.Where(p => p.BulkIntakeId == id).Select(p => p.Id).SingleAsync());
+        await PortalFactory.PostFormAsync(browser, wizard + "?step=2", new Dictionary<string, string> { ["chosen[0]"] = person.ToString() }, "Persons");
+        var row = Regex.Match(await browser.GetStringAsync(wizard + "?step=3"), "name=\"rowId\"[^>]*value=\"([^\"]+)\"").Groups[1].Value;
+        await PortalFactory.PostFormAsync(browser, wizard + "?step=3", new Dictionary<string, string>
+        {
+            ["rowId"] = row, ["personId"] = "", ["role"] = "dga", ["share"] = "100", ["dateOfBirth"] = "1970-07-12",
+        }, "Owner");
+        var early = await PortalFactory.PostFormAsync(browser, wizard + "?step=6", new Dictionary<string, string>(), "Approve");
+        Assert.Contains("Finish the steps above first.", await FollowAsync(browser, early));
+        var extract = (await ItemsAsync(portal, id))["uittreksel.pdf"].ToString();
+        await PortalFactory.PostFormAsync(browser, wizard + "?step=4", new Dictionary<string, string> { ["itemId"] = extract, ["to"] = "Important", ["owner"] = "" }, "Item");
+        await PortalFactory.PostFormAsync(browser, wizard + "?step=4", new Dictionary<string, string>(), "Rest");
+        await PortalFactory.PostFormAsync(browser, wizard + "?step=5", new Dictionary<string, string>(), "SkipAll");
+        var approved = await PortalFactory.PostFormAsync(browser, wizard + "?step=6", new Dictionary<string, string>(), "Approve");
+        Assert.Contains("Approved.", await FollowAsync(browser, approved));
+
+        var roles = await WithDbAsync(portal, db => db.PersonCompanyRoles.Where(r => db.CompanyProfiles.Any(p => p.KvkNumber == "87654321" && p.CustomerId == r.CustomerId))
+            .Join(db.Persons, r => r.PersonId, p => p.Id, (r, p) => new { p.LastName, r.Role }).ToListAsync());
+        Assert.Equal([("Tulp", CompanyRole.Shareholder), ("Tulp", CompanyRole.Director)], roles.Select(r => (r.LastName, r.Role)).Order());
     }
 }

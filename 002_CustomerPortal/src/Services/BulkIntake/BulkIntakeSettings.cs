@@ -27,18 +27,18 @@ public class BulkIntakeSettings
     /// </summary>
     [Range(1, 50)]
     [Display(Name = "Largest ZIP for a bulk intake (GB)")]
-    public int MaxZipGigabytes { get; set; }
+    public int MaxZipGigabytes { get; set; } = DefaultMaxZipGigabytes;
 
     /// <summary>
     /// Disjoint from NotNeededTypes once saved; a type in both is read as Important, since
     /// BucketFor tests this set first.
     /// </summary>
-    public HashSet<string> ImportantTypes { get; set; } = [];
+    public HashSet<string> ImportantTypes { get; set; } = [.. DefaultImportant];
     /// <summary>
     /// Holds only types not already in ImportantTypes after SaveAsync; a type in neither set still
     /// has a bucket through BucketFor.
     /// </summary>
-    public HashSet<string> NotNeededTypes { get; set; } = [];
+    public HashSet<string> NotNeededTypes { get; set; } = [.. DefaultNotNeeded];
 
     /// <summary>
     /// Which bucket employee annual statements are sorted into. Stored as Setting row
