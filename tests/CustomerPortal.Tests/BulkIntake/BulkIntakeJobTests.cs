@@ -204,10 +204,9 @@ public class BulkIntakeJobTests
         Assert.DoesNotContain("archief.zip", list);
     }
 
-    [Fact]
-    public async Task Wizard_creates_the_company_links_its_director_and_approves_in_six_steps()
+    /// <summary>Goes through the wizard's six steps for a ZIP with a KvK extract, as staff would, up to the approval.</summary>
+    private static async Task<(HttpClient Browser, Guid Id)> ApprovedByWizardAsync(PortalFactory portal)
     {
-        using var portal = new PortalFactory();
         var browser = await portal.CreateOwnerAsync();
         var manager = await ManagerAsync(portal);
         var id = await ReadIntakeAsync(browser, manager, ("uittreksel.pdf", Extract("87654321", "Bakkerij Tulp B.V.", "Tulp, Anna")), ("notities.txt", Text("boodschappen")));
@@ -238,9 +237,30 @@ public class BulkIntakeJobTests
         await PortalFactory.PostFormAsync(browser, wizard + "?step=5", new Dictionary<string, string>(), "SkipAll");
         var approved = await PortalFactory.PostFormAsync(browser, wizard + "?step=6", new Dictionary<string, string>(), "Approve");
         Assert.Contains("Approved.", await FollowAsync(browser, approved));
+        return (browser, id);
+    }
+
+    [Fact]
+    public async Task Wizard_creates_the_company_links_its_director_and_approves_in_six_steps()
+    {
+        using var portal = new PortalFactory();
+        await ApprovedByWizardAsync(portal);
 
         var roles = await WithDbAsync(portal, db => db.PersonCompanyRoles.Where(r => db.CompanyProfiles.Any(p => p.KvkNumber == "87654321" && p.CustomerId == r.CustomerId))
             .Join(db.Persons, r => r.PersonId, p => p.Id, (r, p) => new { p.LastName, r.Role }).ToListAsync());
         Assert.Equal([("Tulp", CompanyRole.Shareholder), ("Tulp", CompanyRole.Director)], roles.Select(r => (r.LastName, r.Role)).Order());
+    }
+
+    [Fact]
+    public async Task Undo_takes_back_the_people_and_roles_a_finished_intake_added()
+    {
+        using var portal = new PortalFactory();
+        var (browser, id) = await ApprovedByWizardAsync(portal);
+        await UntilAsync(browser, id, "Done");
+        var undo = $"/Admin/BulkIntake/Undo/{id}";
+        Assert.Contains("Role Director of Anna Tulp at Bakkerij Tulp B.V.", WebUtility.HtmlDecode(await browser.GetStringAsync(undo)));
+        Assert.Contains("is undone: 3 thing(s) removed or put back.", await FollowAsync(browser, await PortalFactory.PostFormAsync(browser, undo, new Dictionary<string, string>())));
+        Assert.False(await WithDbAsync(portal, db => db.Persons.AnyAsync(p => p.LastName == "Tulp")));
+        Assert.Contains("This intake can't be undone.", await FollowAsync(browser, await PortalFactory.PostFormAsync(browser, undo, new Dictionary<string, string>())));
     }
 }
