@@ -49,12 +49,12 @@ public class BulkIntakeJobTests
         }.Select(l => $"<w:p><w:r><w:t>{l}</w:t></w:r></w:p>")) + "</w:body></w:document>"))), ".docx");
 
     /// <summary>Uploads a ZIP of the files in one part and waits until the processor has read it.</summary>
-    private static async Task<Guid> ReadIntakeAsync(HttpClient browser, Guid manager, params (string Name, byte[] Content)[] files)
+    private static async Task<Guid> ReadIntakeAsync(HttpClient browser, Guid manager, Guid? company, params (string Name, byte[] Content)[] files)
     {
         browser.DefaultRequestHeaders.Remove("RequestVerificationToken");
         browser.DefaultRequestHeaders.Add("RequestVerificationToken", await PortalFactory.TokenAsync(browser, "/Admin/BulkIntake"));
         var zip = Zip(files);
-        var id = (await JsonAsync(await browser.PostAsJsonAsync("/api/bulk-intake", new { fileName = "archief.zip", size = zip.Length, accountManagerId = manager })))
+        var id = (await JsonAsync(await browser.PostAsJsonAsync("/api/bulk-intake", new { fileName = "archief.zip", size = zip.Length, customerId = company, accountManagerId = manager })))
             .GetProperty("id").GetGuid();
         await browser.PutAsync($"/api/bulk-intake/{id}/chunks/0", new ByteArrayContent(zip));
         await UntilAsync(browser, id, "ReadyForReview");
@@ -136,7 +136,7 @@ public class BulkIntakeJobTests
     {
         using var portal = new PortalFactory();
         var browser = await portal.CreateOwnerAsync();
-        var id = await ReadIntakeAsync(browser, await ManagerAsync(portal), ("uittreksel.pdf", Extract("12345678", "Voorbeeld Holding B.V.", "Jansen, Jan Pieter van")),
+        var id = await ReadIntakeAsync(browser, await ManagerAsync(portal), null, ("uittreksel.pdf", Extract("12345678", "Voorbeeld Holding B.V.", "Jansen, Jan Pieter van")),
             ("factuur 2024.txt", Text("Factuur 2024-001, bedrag 120 euro")), ("kopie/factuur 2024.txt", Text("Factuur 2024-001, bedrag 120 euro")), ("leeg.txt", []));
 
         var read = await JsonAsync(await browser.GetAsync($"/api/bulk-intake/{id}"));
@@ -155,7 +155,7 @@ public class BulkIntakeJobTests
     {
         using var portal = new M365Portal();
         var browser = await portal.ConnectAsync();
-        var id = await ReadIntakeAsync(browser, await ManagerAsync(portal), ("uittreksel.pdf", Extract("12345678", "Voorbeeld Holding B.V.", "Jansen, Jan Pieter van")),
+        var id = await ReadIntakeAsync(browser, await ManagerAsync(portal), null, ("uittreksel.pdf", Extract("12345678", "Voorbeeld Holding B.V.", "Jansen, Jan Pieter van")),
             ("jaaropgaaf.txt", Text("Jaaropgaaf 2024\nWerkgever: Bakkerij de Vries\nLoon 32.000")), ("notities.txt", Text("boodschappen: melk, brood")));
         var review = $"/Admin/BulkIntake/Review/{id}?all=true";
         var items = await ItemsAsync(portal, id);
@@ -187,7 +187,7 @@ public class BulkIntakeJobTests
         using var portal = new PortalFactory();
         var browser = await portal.CreateOwnerAsync();
         var manager = await ManagerAsync(portal);
-        var id = await ReadIntakeAsync(browser, manager, ("notities.txt", Text("boodschappen")));
+        var id = await ReadIntakeAsync(browser, manager, null, ("notities.txt", Text("boodschappen")));
         Assert.Contains("ZIP archief.zip is ready for review", WebUtility.HtmlDecode(await browser.GetStringAsync("/Admin")));
         await PortalFactory.PostFormAsync(browser, "/Admin/BulkIntake", new Dictionary<string, string> { ["intakeId"] = id.ToString(), ["returnUrl"] = "/Admin" }, "Later");
         Assert.DoesNotContain("is ready for review", await browser.GetStringAsync("/Admin"));
@@ -205,11 +205,10 @@ public class BulkIntakeJobTests
     }
 
     /// <summary>Goes through the wizard's six steps for a ZIP with a KvK extract, as staff would, up to the approval.</summary>
-    private static async Task<(HttpClient Browser, Guid Id)> ApprovedByWizardAsync(PortalFactory portal)
+    private static async Task<Guid> ApprovedByWizardAsync(PortalFactory portal, HttpClient browser)
     {
-        var browser = await portal.CreateOwnerAsync();
         var manager = await ManagerAsync(portal);
-        var id = await ReadIntakeAsync(browser, manager, ("uittreksel.pdf", Extract("87654321", "Bakkerij Tulp B.V.", "Tulp, Anna")), ("notities.txt", Text("boodschappen")));
+        var id = await ReadIntakeAsync(browser, manager, null, ("uittreksel.pdf", Extract("87654321", "Bakkerij Tulp B.V.", "Tulp, Anna")), ("notities.txt", Text("boodschappen")));
         var wizard = $"/Admin/BulkIntake/Wizard/{id}";
         var confirm = PortalFactory.Location(await PortalFactory.PostFormAsync(browser, wizard + "?step=1", new Dictionary<string, string>(), "Accept"));
         Assert.Contains("kvk=87654321", confirm);
@@ -237,14 +236,14 @@ public class BulkIntakeJobTests
         await PortalFactory.PostFormAsync(browser, wizard + "?step=5", new Dictionary<string, string>(), "SkipAll");
         var approved = await PortalFactory.PostFormAsync(browser, wizard + "?step=6", new Dictionary<string, string>(), "Approve");
         Assert.Contains("Approved.", await FollowAsync(browser, approved));
-        return (browser, id);
+        return id;
     }
 
     [Fact]
     public async Task Wizard_creates_the_company_links_its_director_and_approves_in_six_steps()
     {
         using var portal = new PortalFactory();
-        await ApprovedByWizardAsync(portal);
+        await ApprovedByWizardAsync(portal, await portal.CreateOwnerAsync());
 
         var roles = await WithDbAsync(portal, db => db.PersonCompanyRoles.Where(r => db.CompanyProfiles.Any(p => p.KvkNumber == "87654321" && p.CustomerId == r.CustomerId))
             .Join(db.Persons, r => r.PersonId, p => p.Id, (r, p) => new { p.LastName, r.Role }).ToListAsync());
@@ -255,12 +254,35 @@ public class BulkIntakeJobTests
     public async Task Undo_takes_back_the_people_and_roles_a_finished_intake_added()
     {
         using var portal = new PortalFactory();
-        var (browser, id) = await ApprovedByWizardAsync(portal);
+        var browser = await portal.CreateOwnerAsync();
+        var id = await ApprovedByWizardAsync(portal, browser);
         await UntilAsync(browser, id, "Done");
         var undo = $"/Admin/BulkIntake/Undo/{id}";
         Assert.Contains("Role Director of Anna Tulp at Bakkerij Tulp B.V.", WebUtility.HtmlDecode(await browser.GetStringAsync(undo)));
         Assert.Contains("is undone: 3 thing(s) removed or put back.", await FollowAsync(browser, await PortalFactory.PostFormAsync(browser, undo, new Dictionary<string, string>())));
         Assert.False(await WithDbAsync(portal, db => db.Persons.AnyAsync(p => p.LastName == "Tulp")));
         Assert.Contains("This intake can't be undone.", await FollowAsync(browser, await PortalFactory.PostFormAsync(browser, undo, new Dictionary<string, string>())));
+    }
+
+    [Fact]
+    public async Task Documents_of_a_ZIP_for_an_existing_company_are_linked_and_filed_into_SharePoint()
+    {
+        using var portal = new M365Portal();
+        var browser = await portal.ConnectAsync();
+        var first = await ApprovedByWizardAsync(portal, browser);
+        await UntilAsync(browser, first, "Done");
+        var intake = await WithDbAsync(portal, db => db.BulkIntakes.SingleAsync(b => b.Id == first));
+        var id = await ReadIntakeAsync(browser, intake.AccountManagerId!.Value, intake.CustomerId, ("jaaropgaaf.txt", Text("Jaaropgaaf 2024\nWerkgever: Bakkerij Tulp B.V.\nLoon 32.000")),
+            ("notities.txt", Text("boodschappen: melk, brood")));
+        var documents = $"/Admin/BulkIntake/Documents/{id}";
+        Assert.Contains("Add 1 of 2 documents", await browser.GetStringAsync(documents));
+
+        var items = await ItemsAsync(portal, id);
+        var linked = await PortalFactory.PostFormAsync(browser, documents, new Dictionary<string, string> { ["keep"] = items["jaaropgaaf.txt"].ToString() }, "Link");
+        await UntilAsync(browser, id, "Done");
+        Assert.Contains("Filed: 1", await FollowAsync(browser, linked));
+        Assert.Contains(Directory.GetFiles(Path.Combine(portal.StubData, "m365", "drives"), "*.json", SearchOption.AllDirectories), f => File.ReadAllText(f).Contains("jaaropgaaf.txt"));
+        var again = await PortalFactory.PostFormAsync(browser, documents, new Dictionary<string, string> { ["keep"] = items["notities.txt"].ToString() }, "Link");
+        Assert.Contains("This intake can't be changed now.", await FollowAsync(browser, again));
     }
 }

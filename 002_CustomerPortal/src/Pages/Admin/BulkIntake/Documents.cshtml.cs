@@ -45,11 +45,9 @@ public class DocumentsModel(AppDbContext db, DocumentRequestService requests, Bu
         // An intake this viewer cannot reach answers the same as one that does not exist.
         if (Intake == null) return NotFound();
 
-        // An intake in another state or another mode belongs to the wizard.
-        if (Intake.Status is not (BulkIntakeStatus.Uploading or BulkIntakeStatus.ReadyForReview))
-            return RedirectToPage("Wizard", new { id = Id });
-        // The mode is checked only after the status, so an intake in any other state goes to the
-        // wizard whatever its mode.
+        // An intake in another mode belongs to the wizard. One that adds documents stays here in
+        // every state (the wizard sends it here): the rows to link when read, the filing counts
+        // after the link.
         if (await BulkIntakeModes.ResolveAsync(db, Intake) != BulkIntakeMode.AddDocuments)
             return RedirectToPage("Wizard", new { id = Id });
 
