@@ -172,7 +172,9 @@ public static partial class KvkExtractParser
             entries.Add(new KvkExtractEntry(heading.Role, lines[i], name, organisation, NullIfEmpty(first), NullIfEmpty(initials),
                 NullIfEmpty(prefix), NullIfEmpty(last), born, NullIfEmpty(place),
                 Value("Datum in functie", i, end) is { } since ? ParseDate(since, out _) : null,
-                Value("Titel", i, end), authority, AuthorityOf(authority), kvk)
+                Value("Titel", i, end), authority, AuthorityOf(authority),
+                // An organisation's own number (as the Dataservice gives it); a person has none.
+                Regex.Match(string.Join("\n", lines.Skip(i).Take(end - i)), @"(?:KvK[- ]?nummer|Dossiernummer)\s*:?\s*(\d{8})", RegexOptions.IgnoreCase).Groups[1].Value)
             {
                 Address = Value("Adres", i, end) is { } home ? ParseAddress(home) : null,
             });
