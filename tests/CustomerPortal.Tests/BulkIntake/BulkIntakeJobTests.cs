@@ -39,14 +39,16 @@ public class BulkIntakeJobTests
 
     private static byte[] Text(string text) => Encoding.UTF8.GetBytes(text);
 
-    /// <summary>A KvK extract as a one-page PDF with its own text, printed the way an Office file is.</summary>
-    private static byte[] Extract(string kvk, string name, string director) => OfficeReading.ToPdf(Zip(("word/document.xml", Text(
+    /// <summary>A KvK extract as a one-page PDF with its own text, printed the way an Office file is; the director is a
+    /// person ("Jansen, Jan") or a company with its number ("Bos Holding B.V.", "55667788"), which is then its sole shareholder too.</summary>
+    private static byte[] Extract(string kvk, string name, string director, string? directorKvk = null) => OfficeReading.ToPdf(Zip(("word/document.xml", Text(
         "<w:document xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:body>" + string.Concat(new[]
         {
             "Uittreksel Handelsregister Kamer van Koophandel", $"KvK-nummer {kvk}", $"Statutaire naam {name}", "Rechtsvorm Besloten Vennootschap",
-            "Bezoekadres Keizersgracht 12 A, 1015 CS Amsterdam", "Bestuurder", $"Naam {director}", "Geboortedatum en -plaats 12-07-1970, Utrecht",
-            "Uittreksel is vervaardigd op 12 maart 2026 om 10.15 uur.",
-        }.Select(l => $"<w:p><w:r><w:t>{l}</w:t></w:r></w:p>")) + "</w:body></w:document>"))), ".docx");
+            "Bezoekadres Keizersgracht 12 A, 1015 CS Amsterdam",
+        }.Concat(directorKvk is null ? ["Bestuurder", $"Naam {director}", "Geboortedatum en -plaats 12-07-1970, Utrecht"]
+            : ["Enig aandeelhouder", $"Naam {director}", $"KvK-nummer {directorKvk}", "Bestuurder", $"Naam {director}", $"KvK-nummer {directorKvk}"])
+        .Append("Uittreksel is vervaardigd op 12 maart 2026 om 10.15 uur.").Select(l => $"<w:p><w:r><w:t>{l}</w:t></w:r></w:p>")) + "</w:body></w:document>"))), ".docx");
 
     /// <summary>Uploads a ZIP of the files in one part and waits until the processor has read it.</summary>
     private static async Task<Guid> ReadIntakeAsync(HttpClient browser, Guid manager, Guid? company, params (string Name, byte[] Content)[] files)
@@ -284,5 +286,25 @@ public class BulkIntakeJobTests
         Assert.Contains(Directory.GetFiles(Path.Combine(portal.StubData, "m365", "drives"), "*.json", SearchOption.AllDirectories), f => File.ReadAllText(f).Contains("jaaropgaaf.txt"));
         var again = await PortalFactory.PostFormAsync(browser, documents, new Dictionary<string, string> { ["keep"] = items["notities.txt"].ToString() }, "Link");
         Assert.Contains("This intake can't be changed now.", await FollowAsync(browser, again));
+    }
+
+    [Fact]
+    public async Task Holdings_of_the_extracts_become_client_companies()
+    {
+        using var portal = new PortalFactory();
+        var browser = await portal.CreateOwnerAsync();
+        var id = await ReadIntakeAsync(browser, await ManagerAsync(portal), null, ("garage.pdf", Extract("22334455", "Garage Bos B.V.", "Bos Holding B.V.", "55667788")),
+            ("holding.pdf", Extract("55667788", "Bos Holding B.V.", "Bos, Karel")));
+        var wizard = $"/Admin/BulkIntake/Wizard/{id}?step=3";
+        async Task<string> DivideAsync() => await FollowAsync(browser, await browser.PostAsync($"/Admin/BulkIntake/Holdings/{id}", new FormUrlEncodedContent(
+            new Dictionary<string, string> { ["client[55667788]"] = "true", ["__RequestVerificationToken"] = await PortalFactory.TokenAsync(browser, wizard) })));
+        Assert.Contains("Choose the company first (step 1).", await DivideAsync());
+
+        var created = await PortalFactory.PostFormAsync(browser, $"/Admin/BulkIntake/Review/{id}?all=true",
+            new Dictionary<string, string> { ["itemId"] = (await ItemsAsync(portal, id))["garage.pdf"].ToString() }, "CreateCompany");
+        Assert.Contains("Created company: Garage Bos B.V.", await FollowAsync(browser, created));
+        Assert.Contains("Bos Holding B.V. → Garage Bos B.V.", WebUtility.HtmlDecode(await browser.GetStringAsync(wizard)));
+        Assert.Contains("1 holding(s) created", await DivideAsync());
+        Assert.Equal(CustomerStatus.Active, await WithDbAsync(portal, db => db.CompanyProfiles.Where(p => p.KvkNumber == "55667788").Select(p => p.Customer!.Status).SingleAsync()));
     }
 }

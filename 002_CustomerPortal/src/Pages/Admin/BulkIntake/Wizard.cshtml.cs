@@ -41,14 +41,15 @@ public class WizardModel : PageModel
     private readonly BulkIntakeQuestions _questions;
     private readonly IStringLocalizer<SharedResource> _localizer;
     private readonly IAddressLookup _addressLookup;
+    private readonly BulkHoldings _holdings;
 
     public WizardModel(AppDbContext db, DocumentRequestService requests,
         BulkIntakeService bulk, BulkIntakeWizard wizard,
         BulkIntakeQuestions questions, IStringLocalizer<SharedResource> L,
-        IAddressLookup addressLookup)
+        IAddressLookup addressLookup, BulkHoldings holdings)
     {
         _db = db; _requests = requests; _bulk = bulk; _wizard = wizard; _questions = questions; _localizer = L;
-        _addressLookup = addressLookup;
+        _addressLookup = addressLookup; _holdings = holdings;
     }
 
     [BindProperty(SupportsGet = true)] public Guid Id { get; set; }
@@ -85,6 +86,8 @@ public class WizardModel : PageModel
     public BulkPeopleFiles PeopleFiles { get; private set; } = null!;
     public BulkQuestions Questions { get; private set; } = BulkQuestions.None;
     public List<BulkOwnerCard> Owners { get; private set; } = new();
+    /// <summary>Step 3: the companies of the batch's extracts that hold or are held by another (the Holdings page divides them).</summary>
+    public List<BulkHolding> Holdings { get; private set; } = new();
     public BulkDocumentsView? Documents { get; private set; }
     public BulkSummary? Summary { get; private set; }
     public List<SelectListItem> Managers { get; private set; } = new();
@@ -479,6 +482,7 @@ public class WizardModel : PageModel
             case OwnersStep:
                 Owners = await _wizard.OwnerCardsAsync(intake);
                 Persons = await _wizard.PersonsAsync(intake);
+                Holdings = await _holdings.ListAsync(viewer, UserId, Id);
                 // Without owners yet, the share questions are loaded here.
                 if (Owners.Count == 0) Questions = await _questions.LoadAsync(intake);
                 break;
