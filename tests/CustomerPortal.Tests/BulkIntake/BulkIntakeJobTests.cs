@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using CustomerPortal.Data;
+using CustomerPortal.Services.BulkIntake;
 using CustomerPortal.Services.Recognition;
 using CustomerPortal.Tests.M365;
 using Microsoft.EntityFrameworkCore;
@@ -150,6 +151,12 @@ public class BulkIntakeJobTests
         Assert.Equal("empty", items.Single(i => i.FileName == "leeg.txt").Reason);
         Assert.Contains("Jansen", Assert.Single(await WithDbAsync(portal, db => db.BulkIntakePersons.Where(p => p.BulkIntakeId == id).ToListAsync())).Name);
         Assert.True(await WithDbAsync(portal, db => db.EmailOutbox.AnyAsync(m => m.To == PortalFactory.OwnerEmail && m.Subject.Contains("archief.zip"))));
+
+        // Left for more than 30 days, it is flagged at the processor's next round.
+        await WithDbAsync(portal, db => db.BulkIntakes.Where(b => b.Id == id).ExecuteUpdateAsync(s => s.SetProperty(b => b.ReadyAt, DateTimeOffset.UtcNow.AddDays(-31))));
+        portal.Services.GetRequiredService<BulkIntakeSignal>().Wake();
+        for (var i = 0; i < 40 && !(await browser.GetStringAsync("/Admin")).Contains("Waiting more than 30 days"); i++) await Task.Delay(250);
+        Assert.Contains("Waiting more than 30 days", await browser.GetStringAsync("/Admin"));
     }
 
     [Fact]
