@@ -173,6 +173,10 @@ public class BulkIntakeJobTests
         Assert.Contains("Created company: Voorbeeld Holding B.V.", await FollowAsync(browser, created));
         var again = await PortalFactory.PostFormAsync(browser, review, new Dictionary<string, string> { ["itemId"] = items["uittreksel.pdf"].ToString() }, "CreateCompany");
         Assert.Contains("This intake can't be changed now.", await FollowAsync(browser, again));
+        Assert.Equal("boodschappen: melk, brood", await browser.GetStringAsync($"/Admin/BulkIntake/Review/{id}?handler=File&itemId={items["notities.txt"]}"));
+        var notNeeded = await browser.GetStringAsync($"/Admin/BulkIntake/Review/{id}?bucket=NotNeeded&all=true");
+        Assert.Contains("notities.txt", notNeeded);
+        Assert.DoesNotContain("jaaropgaaf.txt", notNeeded);
         var company = await WithDbAsync(portal, db => db.CompanyProfiles.SingleAsync(p => p.KvkNumber == "12345678"));
         Assert.Equal(company.CustomerId, await WithDbAsync(portal, db => db.BulkIntakes.Where(b => b.Id == id).Select(b => b.CustomerId).SingleAsync()));
 
