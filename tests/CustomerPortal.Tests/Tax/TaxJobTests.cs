@@ -5,6 +5,7 @@ using CustomerPortal.Services.LawWatch;
 using CustomerPortal.Services.Recognition;
 using CustomerPortal.Services.Tax;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -31,8 +32,8 @@ public class TaxJobTests
             return await work(scope.ServiceProvider.GetRequiredService<AppDbContext>(), scope.ServiceProvider);
         }
 
-        /// <summary>An active client with its advisor and its private person.</summary>
-        public Task<Guid> ClientAsync(string name) => DbAsync(async (db, _) =>
+        /// <summary>An active client with its advisor and (unless a company alone) its private person.</summary>
+        public Task<Guid> ClientAsync(string name, bool person = true) => DbAsync(async (db, _) =>
         {
             var now = DateTimeOffset.UtcNow;
             var manager = new AccountManager { Id = Guid.NewGuid(), DisplayName = "Anna Advisor", Email = "anna@office.test", CreatedAt = now, UpdatedAt = now };
@@ -40,8 +41,8 @@ public class TaxJobTests
                 AccountManagerId = manager.Id, CreatedAt = now, UpdatedAt = now };
             db.AccountManagers.Add(manager);
             db.Customers.Add(customer);
-            db.Persons.Add(new Person { Id = Guid.NewGuid(), FirstName = "Jan", LastName = "de Vries", ClientCustomerId = customer.Id,
-                DateOfBirth = new DateOnly(1980, 5, 1), CreatedAt = now, UpdatedAt = now });
+            if (person) db.Persons.Add(new Person { Id = Guid.NewGuid(), FirstName = "Jan", LastName = "de Vries", DisplayName = "Jan de Vries", ClientCustomerId = customer.Id,
+                DateOfBirth = new DateOnly(1980, 5, 1), Country = "NL", CreatedAt = now, UpdatedAt = now });
             await db.SaveChangesAsync();
             return customer.Id;
         });
@@ -82,6 +83,7 @@ public class TaxJobTests
         // A value that is no number is refused on the page, and nothing is stored.
         var refused = await PostAsync(owner, "/Admin/TaxRules/2024", "Set", new() { ["year"] = "2024", ["key"] = key, ["value"] = "not a number", ["reason"] = "Belastingplan", ["source"] = "" });
         Assert.Equal(HttpStatusCode.OK, refused.StatusCode);
+        Assert.Contains("Line 1 could not be read.", await refused.Content.ReadAsStringAsync());
         Assert.Equal(0, await portal.DbAsync((db, _) => db.TaxRuleValues.CountAsync(v => v.Year == 2024)));
 
         var added = await PostAsync(owner, "/Admin/TaxRules/2026", "AddYear", new() { ["newYear"] = "2027", ["from"] = "2026" });
@@ -114,6 +116,16 @@ public class TaxJobTests
     }
 
     [Fact]
+    public async Task Tax_overview_of_a_company_without_a_private_person_has_no_allowance_check()
+    {
+        using var portal = new TaxPortal();
+        var client = await portal.ClientAsync("Bakkerij BV", person: false);
+        var overview = await portal.DbAsync((_, services) => services.GetRequiredService<TaxOverviewService>().BuildAsync(client, 2024));
+        Assert.Null(overview.Allowances);
+        Assert.NotNull(overview.Estimate);
+    }
+
+    [Fact]
     public async Task Law_watch_list_filters_items_by_topic_and_shows_the_weekly_mail_of_an_advisor()
     {
         using var portal = new TaxPortal();
@@ -134,6 +146,23 @@ public class TaxJobTests
         var advisor = await portal.DbAsync((db, _) => db.AccountManagers.Select(a => a.Id).FirstAsync());
         Assert.Equal(HttpStatusCode.OK, (await owner.GetAsync($"/Admin/LawWatch?Preview={advisor}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await owner.GetAsync($"/Admin/LawWatch?Preview={Guid.NewGuid()}")).StatusCode);
+
+        // The advisor, signed in as a manager, stops the weekly mail.
+        var key = await portal.DbAsync(async (db, services) =>
+        {
+            var users = services.GetRequiredService<UserManager<AppUser>>();
+            var user = new AppUser { UserName = "anna@office.test", Email = "anna@office.test", EmailConfirmed = true, DisplayName = "Anna Advisor", UserType = UserType.Manager };
+            await users.CreateAsync(user, PortalFactory.OwnerPassword);
+            await users.AddToRoleAsync(user, "Manager");
+            await users.ResetAuthenticatorKeyAsync(user);
+            await users.SetTwoFactorEnabledAsync(user, true);
+            (await db.AccountManagers.SingleAsync(a => a.Id == advisor)).UserId = user.Id;
+            await db.SaveChangesAsync();
+            return (await users.GetAuthenticatorKeyAsync(user))!;
+        });
+        var anna = await portal.SignInAsync("anna@office.test", PortalFactory.OwnerPassword, key);
+        Assert.Equal(HttpStatusCode.Redirect, (await PostAsync(anna, "/Admin/LawWatch", "OptOut", new() { ["off"] = "true" })).StatusCode);
+        Assert.True(await portal.DbAsync((_, services) => services.GetRequiredService<LawWatchSettingsStore>().IsOptedOutAsync(advisor, default)));
     }
 
     [Fact]
@@ -155,7 +184,7 @@ public class TaxJobTests
     }
 
     [Fact]
-    public async Task Law_watch_fetch_stores_law_versions_and_feed_items_once_with_their_topics()
+    public async Task Law_watch_schedule_fetches_law_versions_and_feed_items_once_and_queues_the_weekly_mail()
     {
         Directory.CreateDirectory(Path.Combine(StubData, "overheid", "rss"));
         File.WriteAllText(Path.Combine(StubData, "overheid", "bwb.json"), $$"""
@@ -165,27 +194,35 @@ public class TaxJobTests
             [{"title":"Hypotheekrente en eigenwoningforfait 2027","link":"https://example.invalid/a","pubDate":"{{DateTimeOffset.UtcNow:R}}"}]
             """);
         using var portal = new TaxPortal();
-        await portal.DbAsync(async (_, services) =>
+        await portal.ClientAsync("Jan de Vries");
+        await portal.DbAsync(async (db, services) =>
         {
             var store = services.GetRequiredService<LawWatchSettingsStore>();
             var settings = await store.GetAsync(default);
-            settings.Enabled = true;
+            settings.Enabled = settings.DigestEnabled = true;
+            // Both are due now: the fetch from midnight on, the weekly mail today from midnight on.
+            settings.FetchAt = settings.DigestAt = TimeOnly.MinValue;
+            settings.DigestDay = DateTime.Now.DayOfWeek;
             settings.Laws = [new TrackedLaw("BWBR0011353", "Wet inkomstenbelasting 2001")];
             settings.Feeds = [StubHttps + "/rss/news"];
             await store.SaveAsync(settings, null, default);
-            return 0;
+            return await db.SaveChangesAsync();
         });
 
-        for (var run = 0; run < 2; run++)
-            await portal.DbAsync(async (db, services) =>
-            {
-                await services.GetRequiredService<LawWatchTracker>().FetchAsync("test", null, null, default);
-                return await db.SaveChangesAsync();
-            });
+        Assert.Equal((true, 1), await portal.Services.GetRequiredService<LawWatchScheduleService>().RunIfDueAsync(default));
+        // A second fetch stores nothing twice.
+        await portal.DbAsync(async (db, services) =>
+        {
+            await services.GetRequiredService<LawWatchTracker>().FetchAsync("test", null, null, default);
+            return await db.SaveChangesAsync();
+        });
 
         var items = await portal.DbAsync((db, _) => db.LawWatchItems.AsNoTracking().ToListAsync());
         Assert.Equal(2, items.Count);
         Assert.Contains("own-home", items.Single(i => i.Source == LawWatchSource.Belastingdienst).Topics);
         Assert.Contains("box3", items.Single(i => i.Source == LawWatchSource.Wetten).Topics);
+        var mail = await portal.DbAsync((db, _) => db.EmailOutbox.SingleAsync());
+        Assert.Equal("anna@office.test", mail.To);
+        Assert.Contains("Wet inkomstenbelasting 2001", mail.BodyText);
     }
 }
