@@ -315,7 +315,10 @@ public class BulkIntakeJobTests
             new Dictionary<string, string> { ["itemId"] = (await ItemsAsync(portal, id))["garage.pdf"].ToString() }, "CreateCompany");
         Assert.Contains("Created company: Garage Bos B.V.", await FollowAsync(browser, created));
         Assert.Contains("Bos Holding B.V. → Garage Bos B.V.", WebUtility.HtmlDecode(await browser.GetStringAsync(wizard)));
-        Assert.Contains("1 holding(s) created", await DivideAsync());
+        Assert.Contains("1 holding(s) created and 1 share(s) linked", await DivideAsync());
         Assert.Equal(CustomerStatus.Active, await WithDbAsync(portal, db => db.CompanyProfiles.Where(p => p.KvkNumber == "55667788").Select(p => p.Customer!.Status).SingleAsync()));
+        // The holding is the garage's parent company in the structure.
+        Assert.True(await WithDbAsync(portal, db => db.Customers.AnyAsync(c => c.DisplayName == "Garage Bos B.V."
+            && db.Customers.Any(h => h.Id == c.ParentCustomerId && h.DisplayName == "Bos Holding B.V."))));
     }
 }
