@@ -9,7 +9,7 @@ public class Person
     public string? City { get; set; }
     public Customer? ClientCustomer { get; set; }
     public Guid? ClientCustomerId { get; set; }
-    public string? Country { get; set; }
+    public string? Country { get; set; } = "NL"; // required column; PersonService defaults it the same way
     public string? DisplayName { get; set; }
     public string? Email { get; set; }
     public string? FirstName { get; set; }
