@@ -171,8 +171,8 @@ public static class WwftDossierPdf
         layout.Paragraph(amlr
             ? L["Client due diligence under the AMLR, as recorded when the review was completed."]
             : L["Client due diligence under the Wwft, as recorded when the review was completed."],
-            9, italic: true);
-        layout.Paragraph(L["Legal basis: {0}.", L[ComplianceRegimes.LegalBasis(regime)]], 8, italic: true);
+            9, muted: true);
+        layout.Paragraph(L["Legal basis: {0}.", L[ComplianceRegimes.LegalBasis(regime)]], 8, muted: true);
 
         layout.Heading(L["Client details"]);
         var details = new List<(string, string?)>
@@ -376,7 +376,7 @@ public static class WwftDossierPdf
             ? (s.SanctionsLists is { Count: > 0 } screened
                 ? L["Compared with: {0}.", string.Join(", ", screened.Select(c => (string)L[SanctionsLists.Name(c)]))]
                 : L["Compared with the EU consolidated financial sanctions list."])
-            : L["The sanctions list had not been downloaded."], 9, italic: true);
+            : L["The sanctions list had not been downloaded."], 9, muted: true);
         if (s.Sanctions.Count == 0)
         {
             layout.Paragraph(L["No possible matches."], 9.5);
@@ -520,8 +520,8 @@ public static class WwftDossierPdf
         layout.Paragraph(amlr
             ? L["This dossier is printed from the review recorded in the portal ({0}). Keep it five years after the business relationship ends, then delete it (AMLR art. 77).", review.Id]
             : L["This dossier is printed from the review recorded in the portal ({0}). Keep it at least five years after the business relationship ends (Wwft art. 33).", review.Id],
-            7.5, italic: true);
-        layout.Paragraph(L["Made by {0} on {1}.", brand.FirmName, DateTime(printedAt)], 7.5, italic: true);
+            7.5, muted: true);
+        layout.Paragraph(L["Made by {0} on {1}.", brand.FirmName, DateTime(printedAt)], 7.5, muted: true);
 
         // The organogram: the structure as recorded with the review, or else
         // as it stands in the portal now. Only when it has something to draw.

@@ -43,9 +43,9 @@ public static class WwftOrganogramPdf
         {
             Anchor = boxes.Values.FirstOrDefault(b => b.IsThisCompany)?.Key ?? "",
             Nodes = boxes.Values.Select(b => new StructureNode(b.Key, b.IsPerson, false,
-                b.Name ?? "", Parse<LegalForm>(b.LegalForm), Parse<StructureKind>(b.Kind))).ToList(),
+                b.Name ?? "", Parse<LegalForm>(b.LegalForm), Parse<StructureKind>(b.Kind), null)).ToList(),
             Edges = lines.Select(l => new StructureEdge(l.From, l.To,
-                Parse<CompanyRole>(l.Role), l.Percent)).ToList()
+                Parse<CompanyRole>(l.Role), l.Percent, default, Guid.Empty)).ToList()
         }.Rows();
         var order = Order(rows.Select(r => r.Select(n => n.Key).ToList()).ToList(), lines);
         // Several lines between the same two boxes share one connection and one label. Ownership
@@ -337,7 +337,7 @@ public static class WwftOrganogramPdf
         // is shown as is.
         var legalText = legal is null ? null : legal != LegalForms.Name(form) ? legal : L[LegalForms.Name(form)].Value;
         var kind = Parse<StructureKind>(box.Kind);
-        var kindText = kind is StructureKind.Foundation or StructureKind.Trustees or StructureKind.Partnership or StructureKind.PartnershipCounterpart
+        var kindText = CompanyStructure.IsFoundationKind(kind)
             ? L[CompanyStructure.KindName(kind)].Value : null;
         // When there is neither a legal form nor a listed kind, the generic word is used.
         return string.Join(" · ", new[] { legalText, kindText }.Where(t => t is not null)) is { Length: > 0 } text ? text : L["Company"].Value;

@@ -4,7 +4,7 @@ using Microsoft.AspNetCore.Mvc.RazorPages;
 
 namespace CustomerPortal.Pages.Admin.Wwft;
 
-[Authorize(Policy = "AdminOnly")]
+[Authorize(Policy = "Admin")]
 public class AboutModel(ComplianceOptions complianceOptions) : PageModel
 {
     /// <summary>
