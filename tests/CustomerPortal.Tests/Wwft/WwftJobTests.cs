@@ -108,6 +108,9 @@ public class WwftJobTests
         var review = await db.WwftReviews.SingleAsync(r => r.CustomerId == company);
         Assert.Contains("Piet Jansen", review.SnapshotJson);
         Assert.Contains(review.Id.ToString(), await owner.GetStringAsync(page));
+        var dossier = await owner.GetAsync($"{page}?handler=Dossier&reviewId={review.Id}");
+        Assert.Equal("application/pdf", dossier.Content.Headers.ContentType?.MediaType);
+        Assert.Equal("%PDF"u8.ToArray(), (await dossier.Content.ReadAsByteArrayAsync())[..4]);
     }
 
     [Fact]
@@ -212,6 +215,54 @@ public class WwftJobTests
         using var scope = portal.Services.CreateScope();
         var store = scope.ServiceProvider.GetRequiredService<WwftSettingsStore>();
         Assert.Equal("simulated", store.ActiveProvider(await store.GetAsync()));
+    }
+
+    /// <summary>A client login of the company for the person, with an enrolled authenticator, signed in.</summary>
+    static async Task<HttpClient> ClientAsync(PortalFactory portal, Guid company, Guid person)
+    {
+        using var scope = portal.Services.CreateScope();
+        var users = scope.ServiceProvider.GetRequiredService<Microsoft.AspNetCore.Identity.UserManager<AppUser>>();
+        var user = new AppUser { Id = Guid.NewGuid(), UserName = "piet@klant.test", Email = "piet@klant.test", EmailConfirmed = true,
+            DisplayName = "Piet Jansen", UserType = UserType.Customer, CustomerId = company, PersonId = person, CreatedAt = DateTimeOffset.UtcNow };
+        Assert.True((await users.CreateAsync(user, PortalFactory.OwnerPassword)).Succeeded);
+        await users.AddToRoleAsync(user, "Customer");
+        await users.ResetAuthenticatorKeyAsync(user);
+        await users.SetTwoFactorEnabledAsync(user, true);
+        var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+        db.CustomerMemberships.Add(new CustomerMembership { UserId = user.Id, CustomerId = company, CompanyAccess = true, CreatedAt = DateTimeOffset.UtcNow });
+        await db.SaveChangesAsync();
+        return await portal.SignInAsync(user.Email, PortalFactory.OwnerPassword, (await users.GetAuthenticatorKeyAsync(user))!);
+    }
+
+    [Fact]
+    public async Task Client_answers_the_questions_and_checks_identity_with_the_chosen_provider()
+    {
+        using var portal = new PortalFactory();
+        var (company, person) = await SeedAsync(portal, "Bakkerij Jansen BV");
+        var owner = await portal.CreateOwnerAsync();
+        await PortalFactory.PostFormAsync(owner, "/Admin/Idin", new Dictionary<string, string>
+            { ["Input.IdentityProvider"] = "simulated", ["Input.AllowSimulated"] = "true" });
+        await PortalFactory.PostFormAsync(owner, $"/Admin/Wwft/File/{company}", new Dictionary<string, string>(), "Ask");
+        var client = await ClientAsync(portal, company, person);
+        using var scope = portal.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+        var round = await db.WwftQuestionnaires.SingleAsync(q => q.CustomerId == company);
+
+        var answers = new Dictionary<string, string> { ["purpose"] = "", ["ubos"] = "yes", [$"pep[{person}]"] = "no", ["highRiskTies"] = "no" };
+        await PortalFactory.PostFormAsync(client, "/Portal/Wwft", answers);
+        await db.Entry(round).ReloadAsync();
+        Assert.Equal(WwftQuestionnaireStatus.Open, round.Status);
+        answers["purpose"] = "Annual accounts of the bakery.";
+        await PortalFactory.PostFormAsync(client, "/Portal/Wwft", answers);
+        await db.Entry(round).ReloadAsync();
+        Assert.Equal(WwftQuestionnaireStatus.Submitted, round.Status);
+
+        var simulate = PortalFactory.Location(await client.GetAsync("/Portal/Wwft?handler=Verify"));
+        Assert.StartsWith("/Portal/Wwft/Simulate", simulate);
+        var callback = await PortalFactory.PostFormAsync(client, simulate, new Dictionary<string, string> { ["Name"] = "P. Jansen", ["DateOfBirth"] = "1970-03-04" });
+        Assert.Equal("/Portal/Wwft", PortalFactory.Location(await client.GetAsync(PortalFactory.Location(callback))));
+        var check = await db.WwftIdentityVerifications.SingleAsync(v => v.CustomerId == company);
+        Assert.True(check.Simulated && check.NameMatched && check.PersonId == person);
     }
 
     [Fact]

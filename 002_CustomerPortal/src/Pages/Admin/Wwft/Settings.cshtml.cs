@@ -277,12 +277,12 @@ public class SettingsModel(
 
         [Display(Name = "High-risk countries (ISO codes, comma separated)")]
         [StringLength(2000)]
-        public string HighRiskCountries { get; set; }
+        public string? HighRiskCountries { get; set; }
 
         [Display(Name = "Sanctions list address")]
         [StringLength(1000)]
         [RegularExpression("^https://.+", ErrorMessage = "Enter an address that starts with https://.")]
-        public string SanctionsUrl { get; set; }
+        public string? SanctionsUrl { get; set; }
 
         [Display(Name = "Use the national terrorism list")]
         public bool TerrorismListOn { get; set; } = true;
@@ -290,12 +290,12 @@ public class SettingsModel(
         [Display(Name = "National terrorism list address")]
         [StringLength(1000)]
         [RegularExpression("^https://.+", ErrorMessage = "Enter an address that starts with https://.")]
-        public string TerrorismListUrl { get; set; }
+        public string? TerrorismListUrl { get; set; }
 
         [Display(Name = "National terrorism list page")]
         [StringLength(1000)]
         [RegularExpression("^https://.+", ErrorMessage = "Enter an address that starts with https://.")]
-        public string TerrorismPageUrl { get; set; }
+        public string? TerrorismPageUrl { get; set; }
 
         [Display(Name = "Ask the client to check and confirm their details before the review")]
         public bool InviteCustomerWhenDue { get; set; } = true;
