@@ -136,6 +136,30 @@ public class WwftJobTests
     }
 
     [Fact]
+    public async Task Lists_are_downloaded_from_their_addresses_and_screened()
+    {
+        var folder = Path.Combine(Environment.GetEnvironmentVariable("STUB_DATA") ?? throw new InvalidOperationException("Run with tests/run.sh."), "sanctions");
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "eu.csv"), "Entity_LogicalId;NameAlias_WholeName;Entity_SubjectType_ClassificationCode;BirthDate_BirthDate\n"
+            + "13;Piet Jansen;person;1970-03-04\n14;Zwarte Handel Ltd;enterprise;\n");
+        File.WriteAllBytes(Path.Combine(folder, "terrorismelijst.ods"), Ods.Sheet(["Achternaam", "Voornamen", "Geboortedatum"], ["Bakker", "Klaas", "01-01-1960"]));
+        using var portal = new PortalFactory();
+        var (company, _) = await SeedAsync(portal, "Bakkerij Jansen BV");
+        var owner = await portal.CreateOwnerAsync();
+
+        await PortalFactory.PostFormAsync(owner, "/Admin/Wwft/Settings", new Dictionary<string, string>(), "UpdateList");
+        using var scope = portal.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+        Assert.Equal(["Klaas Bakker", "Piet Jansen", "Zwarte Handel Ltd"], (await db.WwftSanctionsEntries.Select(e => e.Name).ToListAsync()).Order());
+        Assert.Equal(WwftHitStatus.Possible, (await db.WwftSanctionsHits.SingleAsync(h => h.CustomerId == company)).Status);
+
+        File.Delete(Path.Combine(folder, "eu.csv"));
+        await PortalFactory.PostFormAsync(owner, "/Admin/Wwft/Settings", new Dictionary<string, string>(), "UpdateList");
+        Assert.Equal(3, await db.WwftSanctionsEntries.CountAsync());
+        Assert.Contains("404 (Not Found)", await owner.GetStringAsync("/Admin/Wwft/Settings"));
+    }
+
+    [Fact]
     public async Task Reviews_register_lists_completed_files_and_starts_a_review()
     {
         using var portal = new PortalFactory();
