@@ -290,6 +290,24 @@ public class WwftJobTests
     }
 
     [Fact]
+    public async Task Client_opens_an_id_request_and_proposes_changes_to_their_details()
+    {
+        using var portal = new PortalFactory();
+        var (company, person) = await SeedAsync(portal, "Bakkerij Jansen BV");
+        var client = await ClientAsync(portal, company, person);
+        Assert.Contains("name=\"kind\"", await client.GetStringAsync("/Portal/MyId"));
+        await PortalFactory.PostFormAsync(client, "/Portal/MyId", new Dictionary<string, string>
+            { ["Values[LastName]"] = "Jansen-de Boer", ["Values[DateOfBirth]"] = "1970-03-04" }, "Propose");
+
+        using var scope = portal.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+        Assert.True(await db.DocumentRequests.AnyAsync(r => r.CustomerId == company && r.PersonId == person && r.ItemKey == "identity.stakeholder"));
+        var proposal = await db.PersonProposals.SingleAsync(p => p.PersonId == person);
+        Assert.Equal(("LastName", "Jansen-de Boer"), (proposal.Field, proposal.NewValue));
+        Assert.Contains("\"code\":\"unavailable\"", await (await PortalFactory.PostFormAsync(client, "/Portal/MyId", new Dictionary<string, string>(), "Photo")).Content.ReadAsStringAsync());
+    }
+
+    [Fact]
     public async Task Daily_work_marks_an_overdue_review_once_a_day()
     {
         using var portal = new PortalFactory();
