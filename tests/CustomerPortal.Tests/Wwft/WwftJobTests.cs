@@ -271,6 +271,7 @@ public class WwftJobTests
         using var scope = portal.Services.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
         var round = await db.WwftQuestionnaires.SingleAsync(q => q.CustomerId == company);
+        Assert.Contains("data-wwft-banner", await client.GetStringAsync("/Portal"));
 
         var answers = new Dictionary<string, string> { ["purpose"] = "", ["ubos"] = "yes", [$"pep[{person}]"] = "no", ["highRiskTies"] = "no" };
         await PortalFactory.PostFormAsync(client, "/Portal/Wwft", answers);
