@@ -309,6 +309,40 @@ public class WwftJobTests
     }
 
     [Fact]
+    public async Task Client_identifies_at_the_bank_through_cm_idin_and_the_id_request_closes()
+    {
+        var folder = Path.Combine(Environment.GetEnvironmentVariable("STUB_DATA") ?? throw new InvalidOperationException("Run with tests/run.sh."), "cmidin");
+        Directory.CreateDirectory(folder);
+        var token = Guid.NewGuid().ToString();
+        File.WriteAllText(Path.Combine(folder, "merchant-token.txt"), token);
+        File.WriteAllText(Path.Combine(folder, "issuers.json"), """[{"country":"Nederland","issuers":[{"issuer_id":"INGBNL2A","issuer_name":"ING"},{"issuer_id":"RABONL2U","issuer_name":"Rabobank"}]}]""");
+        File.WriteAllText(Path.Combine(folder, "identity.json"), """{"name":{"initials":"P","last_name":"Jansen"},"date_of_birth":"1970-03-04","bin":"BIN-1"}""");
+        using var portal = new PortalFactory();
+        var (company, person) = await SeedAsync(portal, "Bakkerij Jansen BV");
+        var owner = await portal.CreateOwnerAsync();
+        await PortalFactory.PostFormAsync(owner, "/Admin/Idin", new Dictionary<string, string>
+            { ["Input.IdentityProvider"] = "cmcom", ["Input.MerchantToken"] = token, ["Input.CmTestMode"] = "true" });
+        await PortalFactory.PostFormAsync(owner, "/Admin/Idin", new Dictionary<string, string>(), "Test");
+        Assert.Contains("2 banks", await owner.GetStringAsync("/Admin/Idin"));
+
+        var client = await ClientAsync(portal, company, person);
+        await client.GetStringAsync("/Portal/MyId");
+        var start = "/Portal/Idin?handler=Start&back=%2FPortal%2FMyId";
+        Assert.Contains("Rabobank", await client.GetStringAsync(start));
+        var toBank = await (await client.PostAsync("/Portal/Idin?handler=Bank", new FormUrlEncodedContent(new Dictionary<string, string>
+            { ["issuer"] = "INGBNL2A", ["back"] = "/Portal/MyId", ["__RequestVerificationToken"] = await PortalFactory.TokenAsync(client, start) }))).Content.ReadAsStringAsync();
+        var bank = System.Text.RegularExpressions.Regex.Match(toBank, "href=\"(https://[^\"]+)\"").Groups[1].Value;
+        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        var back = (await browser.PostAsync(bank, null)).Headers.Location!;
+        Assert.Equal("/Portal/MyId", PortalFactory.Location(await client.GetAsync(back.PathAndQuery)));
+
+        using var scope = portal.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+        Assert.Equal(WwftVerificationMethod.Idin, (await db.WwftPersonChecks.SingleAsync(c => c.CustomerId == company && c.PersonId == person)).IdentityMethod);
+        Assert.False(await db.DocumentRequests.AnyAsync(r => r.PersonId == person && r.Status == DocumentRequestStatus.Open));
+    }
+
+    [Fact]
     public async Task Daily_work_marks_an_overdue_review_once_a_day()
     {
         using var portal = new PortalFactory();
