@@ -136,7 +136,7 @@ public class WwftJobTests
     }
 
     [Fact]
-    public async Task Lists_are_downloaded_from_their_addresses_and_screened()
+    public async Task Lists_are_downloaded_and_screened_and_a_list_out_of_date_for_a_week_mails_the_owner()
     {
         var folder = Path.Combine(Environment.GetEnvironmentVariable("STUB_DATA") ?? throw new InvalidOperationException("Run with tests/run.sh."), "sanctions");
         Directory.CreateDirectory(folder);
@@ -153,10 +153,14 @@ public class WwftJobTests
         Assert.Equal(["Klaas Bakker", "Piet Jansen", "Zwarte Handel Ltd"], (await db.WwftSanctionsEntries.Select(e => e.Name).ToListAsync()).Order());
         Assert.Equal(WwftHitStatus.Possible, (await db.WwftSanctionsHits.SingleAsync(h => h.CustomerId == company)).Status);
 
+        var updated = await db.Settings.SingleAsync(x => x.Key == WwftSettingsStore.SanctionsUpdatedKey);
+        updated.Value = DateTimeOffset.UtcNow.AddDays(-8).UtcTicks.ToString();
+        await db.SaveChangesAsync();
         File.Delete(Path.Combine(folder, "eu.csv"));
         await PortalFactory.PostFormAsync(owner, "/Admin/Wwft/Settings", new Dictionary<string, string>(), "UpdateList");
         Assert.Equal(3, await db.WwftSanctionsEntries.CountAsync());
         Assert.Contains("404 (Not Found)", await owner.GetStringAsync("/Admin/Wwft/Settings"));
+        Assert.Equal(PortalFactory.OwnerEmail, (await db.EmailOutbox.SingleAsync(m => m.Subject.Contains("could not be downloaded"))).To);
     }
 
     [Fact]
