@@ -263,7 +263,7 @@ public class WwftJobTests
     }
 
     [Fact]
-    public async Task Client_answers_the_questions_and_checks_identity_with_the_chosen_provider()
+    public async Task Client_answers_the_questions_staff_take_them_over_and_the_client_checks_identity_with_the_chosen_provider()
     {
         using var portal = new PortalFactory();
         var (company, person) = await SeedAsync(portal, "Bakkerij Jansen BV");
@@ -285,6 +285,9 @@ public class WwftJobTests
         await PortalFactory.PostFormAsync(client, "/Portal/Wwft", answers);
         await db.Entry(round).ReloadAsync();
         Assert.Equal(WwftQuestionnaireStatus.Submitted, round.Status);
+        await PortalFactory.PostFormAsync(owner, $"/Admin/Wwft/File/{company}", new Dictionary<string, string> { ["questionnaireId"] = round.Id.ToString() }, "Accept");
+        await db.Entry(round).ReloadAsync();
+        Assert.Equal(WwftQuestionnaireStatus.Accepted, round.Status);
 
         var simulate = PortalFactory.Location(await client.GetAsync("/Portal/Wwft?handler=Verify"));
         Assert.StartsWith("/Portal/Wwft/Simulate", simulate);
