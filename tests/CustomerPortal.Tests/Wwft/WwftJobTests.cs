@@ -350,7 +350,7 @@ public class WwftJobTests
     }
 
     [Fact]
-    public async Task Daily_work_marks_an_overdue_review_once_a_day()
+    public async Task Daily_work_marks_an_overdue_review_and_asks_the_client_once_a_day()
     {
         using var portal = new PortalFactory();
         var (company, person) = await SeedAsync(portal, "Bakkerij Jansen BV");
@@ -366,5 +366,6 @@ public class WwftJobTests
         Assert.False(await daily.RunIfDueAsync());
         await db.Entry(file).ReloadAsync();
         Assert.NotNull(file.MarkedOverdueAt);
+        Assert.True((await db.WwftQuestionnaires.SingleAsync(q => q.CustomerId == company)).ForReview);
     }
 }
