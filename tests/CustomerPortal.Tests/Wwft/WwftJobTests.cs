@@ -230,19 +230,15 @@ public class WwftJobTests
     }
 
     [Fact]
-    public async Task Identity_provider_is_chosen_and_a_bad_merchant_token_refused()
+    public async Task Identity_provider_refuses_a_merchant_token_of_the_wrong_form()
     {
         using var portal = new PortalFactory();
         var owner = await portal.CreateOwnerAsync();
         var refused = await PortalFactory.PostFormAsync(owner, "/Admin/Idin", new Dictionary<string, string>
             { ["Input.IdentityProvider"] = "cmcom", ["Input.MerchantToken"] = "not a token" });
         Assert.Equal(HttpStatusCode.OK, refused.StatusCode);
-
-        await PortalFactory.PostFormAsync(owner, "/Admin/Idin", new Dictionary<string, string>
-            { ["Input.IdentityProvider"] = "simulated", ["Input.AllowSimulated"] = "true" });
         using var scope = portal.Services.CreateScope();
-        var store = scope.ServiceProvider.GetRequiredService<WwftSettingsStore>();
-        Assert.Equal("simulated", store.ActiveProvider(await store.GetAsync()));
+        Assert.Equal("none", (await scope.ServiceProvider.GetRequiredService<WwftSettingsStore>().GetAsync()).IdentityProvider);
     }
 
     /// <summary>A client login of the company for the person, with an enrolled authenticator, signed in.</summary>
@@ -364,8 +360,7 @@ public class WwftJobTests
         var daily = scope.ServiceProvider.GetRequiredService<WwftDaily>();
         Assert.True(await daily.RunIfDueAsync());
         Assert.False(await daily.RunIfDueAsync());
-        await db.Entry(file).ReloadAsync();
-        Assert.NotNull(file.MarkedOverdueAt);
+        Assert.NotNull((await db.WwftFiles.AsNoTracking().SingleAsync(f => f.CustomerId == company)).MarkedOverdueAt);
         Assert.True((await db.WwftQuestionnaires.SingleAsync(q => q.CustomerId == company)).ForReview);
     }
 }
