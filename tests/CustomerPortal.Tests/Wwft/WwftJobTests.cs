@@ -312,6 +312,26 @@ public class WwftJobTests
     }
 
     [Fact]
+    public async Task Client_sends_a_photo_of_their_id_which_is_stored_with_its_side()
+    {
+        using var portal = new M365.M365Portal();
+        await portal.ConnectAsync();
+        var (company, person) = await SeedAsync(portal, "Bakkerij Jansen BV");
+        var client = await ClientAsync(portal, company, person);
+        var token = await PortalFactory.TokenAsync(client, "/Portal/MyId");
+        var photo = new ByteArrayContent([0xFF, 0xD8, 0xFF, 0xE0, 0, 0x10, (byte)'J', (byte)'F', (byte)'I', (byte)'F', 0, 1, 1, 0, 0, 1, 0, 1, 0, 0]);
+        var answer = await (await client.PostAsync("/Portal/MyId?handler=Photo", new MultipartFormDataContent
+        {
+            { new StringContent(token), "__RequestVerificationToken" }, { photo, "file", "kaart.jpg" },
+            { new StringContent("id-card"), "kind" }, { new StringContent("back"), "side" },
+        })).Content.ReadAsStringAsync();
+        Assert.Contains("\"code\":\"saved\"", answer);
+        using var scope = portal.Services.CreateScope();
+        var upload = await scope.ServiceProvider.GetRequiredService<AppDbContext>().Uploads.SingleAsync(u => u.CustomerId == company);
+        Assert.Equal(("back", "client"), (upload.IdSide, upload.IdSideBy));
+    }
+
+    [Fact]
     public async Task Client_identifies_at_the_bank_through_cm_idin_and_the_id_request_closes()
     {
         var folder = Path.Combine(Environment.GetEnvironmentVariable("STUB_DATA") ?? throw new InvalidOperationException("Run with tests/run.sh."), "cmidin");
