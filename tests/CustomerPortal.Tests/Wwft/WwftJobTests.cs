@@ -57,9 +57,9 @@ public class WwftJobTests
         ["Input.Persons[0].IdentityVerifiedOn"] = "2026-12-01",
     };
 
-    static async Task<HttpClient> CompletedFileAsync(PortalFactory portal, Guid company, Guid person)
+    static async Task<HttpClient> CompletedFileAsync(PortalFactory portal, Guid company, Guid person, HttpClient? signedIn = null)
     {
-        var owner = await portal.CreateOwnerAsync();
+        var owner = signedIn ?? await portal.CreateOwnerAsync();
         await UploadListAsync(owner, ["Bakker", "Klaas", "01-01-1960"]);
         var page = $"/Admin/Wwft/File/{company}";
         await PortalFactory.PostFormAsync(owner, page, FullFile(person), "Save");
@@ -111,6 +111,21 @@ public class WwftJobTests
         var dossier = await owner.GetAsync($"{page}?handler=Dossier&reviewId={review.Id}");
         Assert.Equal("application/pdf", dossier.Content.Headers.ContentType?.MediaType);
         Assert.Equal("%PDF"u8.ToArray(), (await dossier.Content.ReadAsByteArrayAsync())[..4]);
+    }
+
+    [Fact]
+    public async Task Completing_a_review_puts_the_dossier_in_the_clients_sharepoint_folder()
+    {
+        using var portal = new M365.M365Portal();
+        var owner = await portal.ConnectAsync();
+        var (company, person) = await SeedAsync(portal, "Bakkerij Jansen BV");
+        await M365.M365Portal.PostAsync(owner, "/Admin/Microsoft365/Index", "/Admin/Microsoft365/Index?handler=CreateFolders", new());
+        await CompletedFileAsync(portal, company, person, owner);
+        using var scope = portal.Services.CreateScope();
+        var review = await scope.ServiceProvider.GetRequiredService<AppDbContext>().WwftReviews.SingleAsync(r => r.CustomerId == company);
+        var dossier = await scope.ServiceProvider.GetRequiredService<WwftDossiers>().StatusAsync(review.Id);
+        Assert.Equal(WwftDossierState.Uploaded, dossier!.State);
+        Assert.Contains("/Bakkerij%20Jansen%20BV%20", dossier.WebUrl);
     }
 
     [Fact]
