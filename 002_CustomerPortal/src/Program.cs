@@ -328,6 +328,9 @@ builder.Services.AddHostedService<BulkIntakeWorker>();
 
 // ── WWFT (issue 11) ──────────────────────────────────────────────────────────
 builder.Services.AddScoped<WwftService>();
+builder.Services.AddScoped<WwftDossiers>();
+builder.Services.AddScoped<WwftDaily>();
+builder.Services.AddHostedService<WwftDailyService>();
 builder.Services.AddScoped<WwftSettingsStore>();
 builder.Services.AddScoped<ComplianceOptions>();
 builder.Services.AddScoped<WwftQuestionnaires>();

@@ -57,9 +57,9 @@ public class WwftJobTests
         ["Input.Persons[0].IdentityVerifiedOn"] = "2026-12-01",
     };
 
-    static async Task<HttpClient> CompletedFileAsync(PortalFactory portal, Guid company, Guid person)
+    static async Task<HttpClient> CompletedFileAsync(PortalFactory portal, Guid company, Guid person, HttpClient? signedIn = null)
     {
-        var owner = await portal.CreateOwnerAsync();
+        var owner = signedIn ?? await portal.CreateOwnerAsync();
         await UploadListAsync(owner, ["Bakker", "Klaas", "01-01-1960"]);
         var page = $"/Admin/Wwft/File/{company}";
         await PortalFactory.PostFormAsync(owner, page, FullFile(person), "Save");
@@ -108,6 +108,24 @@ public class WwftJobTests
         var review = await db.WwftReviews.SingleAsync(r => r.CustomerId == company);
         Assert.Contains("Piet Jansen", review.SnapshotJson);
         Assert.Contains(review.Id.ToString(), await owner.GetStringAsync(page));
+        var dossier = await owner.GetAsync($"{page}?handler=Dossier&reviewId={review.Id}");
+        Assert.Equal("application/pdf", dossier.Content.Headers.ContentType?.MediaType);
+        Assert.Equal("%PDF"u8.ToArray(), (await dossier.Content.ReadAsByteArrayAsync())[..4]);
+    }
+
+    [Fact]
+    public async Task Completing_a_review_puts_the_dossier_in_the_clients_sharepoint_folder()
+    {
+        using var portal = new M365.M365Portal();
+        var owner = await portal.ConnectAsync();
+        var (company, person) = await SeedAsync(portal, "Bakkerij Jansen BV");
+        await M365.M365Portal.PostAsync(owner, "/Admin/Microsoft365/Index", "/Admin/Microsoft365/Index?handler=CreateFolders", new());
+        await CompletedFileAsync(portal, company, person, owner);
+        using var scope = portal.Services.CreateScope();
+        var review = await scope.ServiceProvider.GetRequiredService<AppDbContext>().WwftReviews.SingleAsync(r => r.CustomerId == company);
+        var dossier = await scope.ServiceProvider.GetRequiredService<WwftDossiers>().StatusAsync(review.Id);
+        Assert.Equal(WwftDossierState.Uploaded, dossier!.State);
+        Assert.Contains("/Bakkerij%20Jansen%20BV%20", dossier.WebUrl);
     }
 
     [Fact]
@@ -130,6 +148,34 @@ public class WwftJobTests
             { ["hitId"] = hit.Id.ToString(), ["status"] = "FalsePositive", ["note"] = "Other date of birth" }, "Hit");
         await db.Entry(hit).ReloadAsync();
         Assert.Equal(WwftHitStatus.FalsePositive, hit.Status);
+    }
+
+    [Fact]
+    public async Task Lists_are_downloaded_and_screened_and_a_list_out_of_date_for_a_week_mails_the_owner()
+    {
+        var folder = Path.Combine(Environment.GetEnvironmentVariable("STUB_DATA") ?? throw new InvalidOperationException("Run with tests/run.sh."), "sanctions");
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "eu.csv"), "Entity_LogicalId;NameAlias_WholeName;Entity_SubjectType_ClassificationCode;BirthDate_BirthDate\n"
+            + "13;Piet Jansen;person;1970-03-04\n14;Zwarte Handel Ltd;enterprise;\n");
+        File.WriteAllBytes(Path.Combine(folder, "terrorismelijst.ods"), Ods.Sheet(["Achternaam", "Voornamen", "Geboortedatum"], ["Bakker", "Klaas", "01-01-1960"]));
+        using var portal = new PortalFactory();
+        var (company, _) = await SeedAsync(portal, "Bakkerij Jansen BV");
+        var owner = await portal.CreateOwnerAsync();
+
+        await PortalFactory.PostFormAsync(owner, "/Admin/Wwft/Settings", new Dictionary<string, string>(), "UpdateList");
+        using var scope = portal.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+        Assert.Equal(["Klaas Bakker", "Piet Jansen", "Zwarte Handel Ltd"], (await db.WwftSanctionsEntries.Select(e => e.Name).ToListAsync()).Order());
+        Assert.Equal(WwftHitStatus.Possible, (await db.WwftSanctionsHits.SingleAsync(h => h.CustomerId == company)).Status);
+
+        var updated = await db.Settings.SingleAsync(x => x.Key == WwftSettingsStore.SanctionsUpdatedKey);
+        updated.Value = DateTimeOffset.UtcNow.AddDays(-8).UtcTicks.ToString();
+        await db.SaveChangesAsync();
+        File.Delete(Path.Combine(folder, "eu.csv"));
+        await PortalFactory.PostFormAsync(owner, "/Admin/Wwft/Settings", new Dictionary<string, string>(), "UpdateList");
+        Assert.Equal(3, await db.WwftSanctionsEntries.CountAsync());
+        Assert.Contains("404 (Not Found)", await owner.GetStringAsync("/Admin/Wwft/Settings"));
+        Assert.Equal(PortalFactory.OwnerEmail, (await db.EmailOutbox.SingleAsync(m => m.Subject.Contains("could not be downloaded"))).To);
     }
 
     [Fact]
@@ -199,23 +245,143 @@ public class WwftJobTests
     }
 
     [Fact]
-    public async Task Identity_provider_is_chosen_and_a_bad_merchant_token_refused()
+    public async Task Identity_provider_refuses_a_merchant_token_of_the_wrong_form()
     {
         using var portal = new PortalFactory();
         var owner = await portal.CreateOwnerAsync();
         var refused = await PortalFactory.PostFormAsync(owner, "/Admin/Idin", new Dictionary<string, string>
             { ["Input.IdentityProvider"] = "cmcom", ["Input.MerchantToken"] = "not a token" });
         Assert.Equal(HttpStatusCode.OK, refused.StatusCode);
-
-        await PortalFactory.PostFormAsync(owner, "/Admin/Idin", new Dictionary<string, string>
-            { ["Input.IdentityProvider"] = "simulated", ["Input.AllowSimulated"] = "true" });
         using var scope = portal.Services.CreateScope();
-        var store = scope.ServiceProvider.GetRequiredService<WwftSettingsStore>();
-        Assert.Equal("simulated", store.ActiveProvider(await store.GetAsync()));
+        Assert.Equal("none", (await scope.ServiceProvider.GetRequiredService<WwftSettingsStore>().GetAsync()).IdentityProvider);
+    }
+
+    /// <summary>A client login of the company for the person, with an enrolled authenticator, signed in.</summary>
+    static async Task<HttpClient> ClientAsync(PortalFactory portal, Guid company, Guid person)
+    {
+        using var scope = portal.Services.CreateScope();
+        var users = scope.ServiceProvider.GetRequiredService<Microsoft.AspNetCore.Identity.UserManager<AppUser>>();
+        var user = new AppUser { Id = Guid.NewGuid(), UserName = "piet@klant.test", Email = "piet@klant.test", EmailConfirmed = true,
+            DisplayName = "Piet Jansen", UserType = UserType.Customer, CustomerId = company, PersonId = person, CreatedAt = DateTimeOffset.UtcNow };
+        Assert.True((await users.CreateAsync(user, PortalFactory.OwnerPassword)).Succeeded);
+        await users.AddToRoleAsync(user, "Customer");
+        await users.ResetAuthenticatorKeyAsync(user);
+        await users.SetTwoFactorEnabledAsync(user, true);
+        var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+        db.CustomerMemberships.Add(new CustomerMembership { UserId = user.Id, CustomerId = company, CompanyAccess = true, CreatedAt = DateTimeOffset.UtcNow });
+        await db.SaveChangesAsync();
+        return await portal.SignInAsync(user.Email, PortalFactory.OwnerPassword, (await users.GetAuthenticatorKeyAsync(user))!);
     }
 
     [Fact]
-    public async Task Daily_work_marks_an_overdue_review_once_a_day()
+    public async Task Client_answers_the_questions_staff_take_them_over_and_the_client_checks_identity_with_the_chosen_provider()
+    {
+        using var portal = new PortalFactory();
+        var (company, person) = await SeedAsync(portal, "Bakkerij Jansen BV");
+        var owner = await portal.CreateOwnerAsync();
+        await PortalFactory.PostFormAsync(owner, "/Admin/Idin", new Dictionary<string, string>
+            { ["Input.IdentityProvider"] = "simulated", ["Input.AllowSimulated"] = "true" });
+        await PortalFactory.PostFormAsync(owner, $"/Admin/Wwft/File/{company}", new Dictionary<string, string>(), "Ask");
+        var client = await ClientAsync(portal, company, person);
+        using var scope = portal.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+        var round = await db.WwftQuestionnaires.SingleAsync(q => q.CustomerId == company);
+        Assert.Contains("data-wwft-banner", await client.GetStringAsync("/Portal"));
+
+        var answers = new Dictionary<string, string> { ["purpose"] = "", ["ubos"] = "yes", [$"pep[{person}]"] = "no", ["highRiskTies"] = "no" };
+        await PortalFactory.PostFormAsync(client, "/Portal/Wwft", answers);
+        await db.Entry(round).ReloadAsync();
+        Assert.Equal(WwftQuestionnaireStatus.Open, round.Status);
+        answers["purpose"] = "Annual accounts of the bakery.";
+        await PortalFactory.PostFormAsync(client, "/Portal/Wwft", answers);
+        await db.Entry(round).ReloadAsync();
+        Assert.Equal(WwftQuestionnaireStatus.Submitted, round.Status);
+        await PortalFactory.PostFormAsync(owner, $"/Admin/Wwft/File/{company}", new Dictionary<string, string> { ["questionnaireId"] = round.Id.ToString() }, "Accept");
+        await db.Entry(round).ReloadAsync();
+        Assert.Equal(WwftQuestionnaireStatus.Accepted, round.Status);
+
+        var simulate = PortalFactory.Location(await client.GetAsync("/Portal/Wwft?handler=Verify"));
+        Assert.StartsWith("/Portal/Wwft/Simulate", simulate);
+        var callback = await PortalFactory.PostFormAsync(client, simulate, new Dictionary<string, string> { ["Name"] = "P. Jansen", ["DateOfBirth"] = "1970-03-04" });
+        Assert.Equal("/Portal/Wwft", PortalFactory.Location(await client.GetAsync(PortalFactory.Location(callback))));
+        var check = await db.WwftIdentityVerifications.SingleAsync(v => v.CustomerId == company);
+        Assert.True(check.Simulated && check.NameMatched && check.PersonId == person);
+    }
+
+    [Fact]
+    public async Task Client_opens_an_id_request_and_proposes_changes_to_their_details()
+    {
+        using var portal = new PortalFactory();
+        var (company, person) = await SeedAsync(portal, "Bakkerij Jansen BV");
+        var client = await ClientAsync(portal, company, person);
+        Assert.Contains("name=\"kind\"", await client.GetStringAsync("/Portal/MyId"));
+        await PortalFactory.PostFormAsync(client, "/Portal/MyId", new Dictionary<string, string>
+            { ["Values[LastName]"] = "Jansen-de Boer", ["Values[DateOfBirth]"] = "1970-03-04" }, "Propose");
+
+        using var scope = portal.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+        Assert.True(await db.DocumentRequests.AnyAsync(r => r.CustomerId == company && r.PersonId == person && r.ItemKey == "identity.stakeholder"));
+        var proposal = await db.PersonProposals.SingleAsync(p => p.PersonId == person);
+        Assert.Equal(("LastName", "Jansen-de Boer"), (proposal.Field, proposal.NewValue));
+        Assert.Contains("\"code\":\"unavailable\"", await (await PortalFactory.PostFormAsync(client, "/Portal/MyId", new Dictionary<string, string>(), "Photo")).Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task Client_sends_a_photo_of_their_id_which_is_stored_with_its_side()
+    {
+        using var portal = new M365.M365Portal();
+        await portal.ConnectAsync();
+        var (company, person) = await SeedAsync(portal, "Bakkerij Jansen BV");
+        var client = await ClientAsync(portal, company, person);
+        var token = await PortalFactory.TokenAsync(client, "/Portal/MyId");
+        var photo = new ByteArrayContent([0xFF, 0xD8, 0xFF, 0xE0, 0, 0x10, (byte)'J', (byte)'F', (byte)'I', (byte)'F', 0, 1, 1, 0, 0, 1, 0, 1, 0, 0]);
+        var answer = await (await client.PostAsync("/Portal/MyId?handler=Photo", new MultipartFormDataContent
+        {
+            { new StringContent(token), "__RequestVerificationToken" }, { photo, "file", "kaart.jpg" },
+            { new StringContent("id-card"), "kind" }, { new StringContent("back"), "side" },
+        })).Content.ReadAsStringAsync();
+        Assert.Contains("\"code\":\"saved\"", answer);
+        using var scope = portal.Services.CreateScope();
+        var upload = await scope.ServiceProvider.GetRequiredService<AppDbContext>().Uploads.SingleAsync(u => u.CustomerId == company);
+        Assert.Equal(("back", "client"), (upload.IdSide, upload.IdSideBy));
+    }
+
+    [Fact]
+    public async Task Client_identifies_at_the_bank_through_cm_idin_and_the_id_request_closes()
+    {
+        var folder = Path.Combine(Environment.GetEnvironmentVariable("STUB_DATA") ?? throw new InvalidOperationException("Run with tests/run.sh."), "cmidin");
+        Directory.CreateDirectory(folder);
+        var token = Guid.NewGuid().ToString();
+        File.WriteAllText(Path.Combine(folder, "merchant-token.txt"), token);
+        File.WriteAllText(Path.Combine(folder, "issuers.json"), """[{"country":"Nederland","issuers":[{"issuer_id":"INGBNL2A","issuer_name":"ING"},{"issuer_id":"RABONL2U","issuer_name":"Rabobank"}]}]""");
+        File.WriteAllText(Path.Combine(folder, "identity.json"), """{"name":{"initials":"P","last_name":"Jansen"},"date_of_birth":"1970-03-04","bin":"BIN-1"}""");
+        using var portal = new PortalFactory();
+        var (company, person) = await SeedAsync(portal, "Bakkerij Jansen BV");
+        var owner = await portal.CreateOwnerAsync();
+        await PortalFactory.PostFormAsync(owner, "/Admin/Idin", new Dictionary<string, string>
+            { ["Input.IdentityProvider"] = "cmcom", ["Input.MerchantToken"] = token, ["Input.CmTestMode"] = "true" });
+        await PortalFactory.PostFormAsync(owner, "/Admin/Idin", new Dictionary<string, string>(), "Test");
+        Assert.Contains("2 banks", await owner.GetStringAsync("/Admin/Idin"));
+
+        var client = await ClientAsync(portal, company, person);
+        await client.GetStringAsync("/Portal/MyId");
+        var start = "/Portal/Idin?handler=Start&back=%2FPortal%2FMyId";
+        Assert.Contains("Rabobank", await client.GetStringAsync(start));
+        var toBank = await (await client.PostAsync("/Portal/Idin?handler=Bank", new FormUrlEncodedContent(new Dictionary<string, string>
+            { ["issuer"] = "INGBNL2A", ["back"] = "/Portal/MyId", ["__RequestVerificationToken"] = await PortalFactory.TokenAsync(client, start) }))).Content.ReadAsStringAsync();
+        var bank = System.Text.RegularExpressions.Regex.Match(toBank, "href=\"(https://[^\"]+)\"").Groups[1].Value;
+        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        var back = (await browser.PostAsync(bank, null)).Headers.Location!;
+        Assert.Equal("/Portal/MyId", PortalFactory.Location(await client.GetAsync(back.PathAndQuery)));
+
+        using var scope = portal.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+        Assert.Equal(WwftVerificationMethod.Idin, (await db.WwftPersonChecks.SingleAsync(c => c.CustomerId == company && c.PersonId == person)).IdentityMethod);
+        Assert.False(await db.DocumentRequests.AnyAsync(r => r.PersonId == person && r.Status == DocumentRequestStatus.Open));
+    }
+
+    [Fact]
+    public async Task Daily_work_marks_an_overdue_review_and_asks_the_client_once_a_day()
     {
         using var portal = new PortalFactory();
         var (company, person) = await SeedAsync(portal, "Bakkerij Jansen BV");
@@ -229,7 +395,7 @@ public class WwftJobTests
         var daily = scope.ServiceProvider.GetRequiredService<WwftDaily>();
         Assert.True(await daily.RunIfDueAsync());
         Assert.False(await daily.RunIfDueAsync());
-        await db.Entry(file).ReloadAsync();
-        Assert.NotNull(file.MarkedOverdueAt);
+        Assert.NotNull((await db.WwftFiles.AsNoTracking().SingleAsync(f => f.CustomerId == company)).MarkedOverdueAt);
+        Assert.True((await db.WwftQuestionnaires.SingleAsync(q => q.CustomerId == company)).ForReview);
     }
 }
