@@ -183,9 +183,9 @@ public class MicrosoftSignIn(
         if (enabled && !status.CanEnable)
             return false;
 
-        var changed = await SetAsync(EnabledKey, enabled ? "true" : "false", userId, ct);
-        changed |= await SetAsync(TrustMfaKey, trustMicrosoftMfa ? "true" : "false", userId, ct);
-        changed |= await SetAsync(AutomaticKey, allowSignInAutomatically ? "true" : "false", userId, ct);
+        var changed = await microsoftSettings.SetAsync(EnabledKey, enabled ? "true" : "false", userId, ct);
+        changed |= await microsoftSettings.SetAsync(TrustMfaKey, trustMicrosoftMfa ? "true" : "false", userId, ct);
+        changed |= await microsoftSettings.SetAsync(AutomaticKey, allowSignInAutomatically ? "true" : "false", userId, ct);
         if (changed)
             audit.Add("signin_settings.changed", null, null, null, new
             {
@@ -223,14 +223,14 @@ public class MicrosoftSignIn(
 
     public async Task RecordTestStartedAsync(Guid userId, string? by, CancellationToken ct = default)
     {
-        await SetAsync(LastAttemptKey, JsonSerializer.Serialize(new Attempt(clock.GetUtcNow(), by)), userId, ct);
+        await microsoftSettings.SetAsync(LastAttemptKey, JsonSerializer.Serialize(new Attempt(clock.GetUtcNow(), by)), userId, ct);
         await db.SaveChangesAsync(ct);
     }
 
     public async Task RecordTestFailedAsync(MicrosoftSignInErrors.Details error, Guid? userId, CancellationToken ct = default)
     {
         var started = Read<Attempt>(await ValueAsync(LastAttemptKey, ct)) ?? new Attempt(clock.GetUtcNow(), null);
-        await SetAsync(LastAttemptKey, JsonSerializer.Serialize(started with
+        await microsoftSettings.SetAsync(LastAttemptKey, JsonSerializer.Serialize(started with
         {
             FinishedAt = clock.GetUtcNow(), Succeeded = false,
             Error = error.Error, Code = error.Code, Description = error.Description,
@@ -254,13 +254,13 @@ public class MicrosoftSignIn(
             : null;
 
         var started = Read<Attempt>(await ValueAsync(LastAttemptKey, ct)) ?? new Attempt(now, by);
-        await SetAsync(LastAttemptKey, JsonSerializer.Serialize(started with
+        await microsoftSettings.SetAsync(LastAttemptKey, JsonSerializer.Serialize(started with
         {
             FinishedAt = now, Succeeded = problem is null, Error = problem is null ? null : "wrong_app",
             Code = null, Description = null,
         }), userId, ct);
         if (problem is null)
-            await SetAsync(LastTestKey, JsonSerializer.Serialize(
+            await microsoftSettings.SetAsync(LastTestKey, JsonSerializer.Serialize(
                 new Test(now, started.By ?? by, settings.TenantId?.Trim(), settings.ClientId?.Trim(), redirectUri ?? RedirectUri())), userId, ct);
         audit.Add(problem is null ? "signin.microsoft_test_worked" : "signin.microsoft_test_failed", null, null, null,
             new { by, tenant, problem });
@@ -334,7 +334,7 @@ public class MicrosoftSignIn(
             user.MicrosoftUserName = name;
         }
         if (purpose != "link")
-            await SetAsync(StaffAccess.MicrosoftSignedInKey(user.Id), clock.GetUtcNow().ToString("O"), user.Id, ct);
+            await microsoftSettings.SetAsync(StaffAccess.MicrosoftSignedInKey(user.Id), clock.GetUtcNow().ToString("O"), user.Id, ct);
         await db.SaveChangesAsync(ct);
 
         var status = await GetStatusAsync(ct);
@@ -377,23 +377,4 @@ public class MicrosoftSignIn(
 
     private async Task<string?> ValueAsync(string key, CancellationToken ct) =>
         await db.Settings.AsNoTracking().Where(s => s.Key == key).Select(s => s.Value).SingleOrDefaultAsync(ct);
-
-    private async Task<bool> SetAsync(string key, string value, Guid? userId, CancellationToken ct)
-    {
-        var row = db.Settings.Local.FirstOrDefault(s => s.Key == key)
-                  ?? await db.Settings.SingleOrDefaultAsync(s => s.Key == key, ct);
-        if (row is null)
-        {
-            row = new Setting { Key = key };
-            db.Settings.Add(row);
-        }
-        else if (row.Value == value)
-        {
-            return false;
-        }
-        row.Value = value;
-        row.UpdatedAt = clock.GetUtcNow();
-        row.UpdatedByUserId = userId;
-        return true;
-    }
 }
