@@ -197,7 +197,7 @@ public class InviteModel(AppDbContext db, NewCompanyWizard wizard, OnboardingSer
 
         await wizard.PrefillWwftAsync(Id, User.Identity?.Name, HttpContext.RequestAborted);
 
-        return RedirectToPage("/Admin/Wwft/File", new { Id });
+        return RedirectToPage("/Admin/Wwft/File", new { customerId = Id });
     }
 
     /// <summary>What this kind of invitation is about, in words.</summary>
