@@ -274,6 +274,19 @@ public class WwftJobTests
     }
 
     [Fact]
+    public async Task Client_page_shows_the_wwft_summary_and_the_new_company_invite_step_its_readiness()
+    {
+        using var portal = new PortalFactory();
+        var (owner, created) = await Kvk.OnboardingJobTests.NewCompanyAsync(portal, "Acme BV", "87654321");
+        var company = PortalFactory.Location(created).Split('/')[^1];
+        Assert.Contains($"data-wwft-summary=\"{company}\"", await owner.GetStringAsync($"/Admin/Customers/Details/{company}"));
+        var invite = $"/Admin/NewCompany/Invite/{company}";
+        Assert.Contains("id=\"wwft-readiness\"", await owner.GetStringAsync(invite));
+        var opened = await PortalFactory.PostFormAsync(owner, invite, new Dictionary<string, string>(), "Wwft");
+        Assert.Equal($"/Admin/Wwft/File/{company}", PortalFactory.Location(opened));
+    }
+
+    [Fact]
     public async Task Client_answers_the_questions_staff_take_them_over_and_the_client_checks_identity_with_the_chosen_provider()
     {
         using var portal = new PortalFactory();
