@@ -1,6 +1,4 @@
-using System.Text.Json;
 using CustomerPortal.Data;
-using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 
 namespace CustomerPortal.Services.Licensing;
@@ -18,13 +16,8 @@ public class PriceFileCheck(
 {
     public const string SettingKey = "Licensing:PriceFile";
 
-    public static async Task<PriceFileState> LoadAsync(AppDbContext db, CancellationToken ct = default)
-    {
-        var json = await db.Settings.AsNoTracking().Where(s => s.Key == SettingKey).Select(s => s.Value).SingleOrDefaultAsync(ct);
-        if (string.IsNullOrEmpty(json)) return PriceFileState.None;
-        try { return JsonSerializer.Deserialize<PriceFileState>(json) ?? PriceFileState.None; }
-        catch (JsonException) { return PriceFileState.None; }
-    }
+    public static Task<PriceFileState> LoadAsync(AppDbContext db, CancellationToken ct = default) =>
+        StatusFileCheck.LoadJsonAsync(db, SettingKey, PriceFileState.None, ct);
 
     public async Task RunIfDueAsync(CancellationToken ct = default)
     {
@@ -51,14 +44,6 @@ public class PriceFileCheck(
             state = state with { LastAttemptUtc = now, LastError = e.Message.Length > 300 ? e.Message[..300] : e.Message };
         }
 
-        var row = await db.Settings.SingleOrDefaultAsync(s => s.Key == SettingKey, ct);
-        if (row is null)
-        {
-            row = new Setting { Key = SettingKey };
-            db.Settings.Add(row);
-        }
-        row.Value = JsonSerializer.Serialize(state);
-        row.UpdatedAt = now;
-        await db.SaveChangesAsync(ct);
+        await StatusFileCheck.SaveJsonAsync(db, SettingKey, state, now, ct);
     }
 }

@@ -26,12 +26,29 @@ public class StatusFileCheck(
     /// <summary>How often the file is read.</summary>
     public static readonly TimeSpan Interval = TimeSpan.FromHours(23);
 
-    public static async Task<StatusFileState> LoadAsync(AppDbContext db, CancellationToken ct = default)
+    public static Task<StatusFileState> LoadAsync(AppDbContext db, CancellationToken ct = default) =>
+        LoadJsonAsync(db, SettingKey, StatusFileState.Empty, ct);
+
+    /// <summary>A state kept as JSON under a settings key (the status file's and the price file's); unreadable is empty.</summary>
+    internal static async Task<T> LoadJsonAsync<T>(AppDbContext db, string key, T empty, CancellationToken ct)
     {
-        var json = await db.Settings.AsNoTracking().Where(s => s.Key == SettingKey).Select(s => s.Value).SingleOrDefaultAsync(ct);
-        if (string.IsNullOrEmpty(json)) return StatusFileState.Empty;
-        try { return JsonSerializer.Deserialize<StatusFileState>(json) ?? StatusFileState.Empty; }
-        catch (JsonException) { return StatusFileState.Empty; }
+        var json = await db.Settings.AsNoTracking().Where(s => s.Key == key).Select(s => s.Value).SingleOrDefaultAsync(ct);
+        if (string.IsNullOrEmpty(json)) return empty;
+        try { return JsonSerializer.Deserialize<T>(json) ?? empty; }
+        catch (JsonException) { return empty; }
+    }
+
+    internal static async Task SaveJsonAsync<T>(AppDbContext db, string key, T state, DateTimeOffset now, CancellationToken ct)
+    {
+        var row = await db.Settings.SingleOrDefaultAsync(s => s.Key == key, ct);
+        if (row is null)
+        {
+            row = new Setting { Key = key };
+            db.Settings.Add(row);
+        }
+        row.Value = JsonSerializer.Serialize(state);
+        row.UpdatedAt = now;
+        await db.SaveChangesAsync(ct);
     }
 
     public async Task RunIfDueAsync(CancellationToken ct = default)
@@ -75,15 +92,7 @@ public class StatusFileCheck(
             };
         }
 
-        var row = await db.Settings.SingleOrDefaultAsync(s => s.Key == SettingKey, ct);
-        if (row is null)
-        {
-            row = new Setting { Key = SettingKey };
-            db.Settings.Add(row);
-        }
-        row.Value = JsonSerializer.Serialize(state);
-        row.UpdatedAt = now;
-        await db.SaveChangesAsync(ct);
+        await SaveJsonAsync(db, SettingKey, state, now, ct);
         return state;
     }
 }
