@@ -167,6 +167,39 @@ public class AccessJobTests
     }
 
     [Fact]
+    public async Task Microsoft_sign_in_is_tested_and_links_and_unlinks_the_owners_account()
+    {
+        using var portal = new M365.M365Portal();
+        await portal.ConnectAsync();
+        // The owner signs in again over https, as the portal is served: the sign-in's correlation cookies are https only.
+        var owner = portal.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri("https://localhost"), AllowAutoRedirect = false });
+        var password = await PortalFactory.PostFormAsync(owner, "/Account/Login", Form(("Input.Email", PortalFactory.OwnerEmail), ("Input.Password", PortalFactory.OwnerPassword)));
+        await PortalFactory.PostFormAsync(owner, PortalFactory.Location(password), Form(("Code", PortalFactory.Totp(portal.OwnerKey!))));
+        Assert.Contains("data-microsoft-test", await owner.GetStringAsync("/Admin/SignIn"));
+        Directory.CreateDirectory(Path.Combine(portal.StubData, "entra"));
+        File.WriteAllText(Path.Combine(portal.StubData, "entra", "signed-in.txt"), "bram@office.test");
+
+        // The Test button: to Microsoft (the stand-in) in a real browser, its answer posted back to the portal.
+        var start = await owner.GetAsync("/Account/MicrosoftSignIn?handler=Link&returnUrl=%2FAdmin%2FSignIn");
+        if (PortalFactory.Location(start).Contains("fresh=1")) start = await owner.GetAsync(PortalFactory.Location(start));
+        Assert.StartsWith(portal.Stub, PortalFactory.Location(start));
+        using var microsoft = new HttpClient();
+        var answer = await microsoft.GetStringAsync(PortalFactory.Location(start));
+        var fields = Regex.Matches(answer, "name=\"([^\"]+)\" value=\"([^\"]*)\"").ToDictionary(m => m.Groups[1].Value, m => WebUtility.HtmlDecode(m.Groups[2].Value));
+        Assert.True(fields.ContainsKey("code"), answer);
+        var callback = await owner.PostAsync(Regex.Match(answer, "action=\"[^\"]*(/signin-microsoft)\"").Groups[1].Value, new FormUrlEncodedContent(fields));
+        var finished = await owner.GetStringAsync(PortalFactory.Location(callback));
+        Assert.Contains("Your account is now linked to the Microsoft account bram@office.test.", finished);
+
+        Assert.Contains("data-microsoft-last-test=\"worked\"", await owner.GetStringAsync("/Admin/SignIn"));
+        await PortalFactory.PostFormAsync(owner, "/Admin/SignIn", Form(("MicrosoftEnabled", "true"), ("TrustMicrosoftMfa", "true")), "Microsoft");
+        Assert.Contains("data-microsoft-state=\"on\"", await owner.GetStringAsync("/Admin/SignIn"));
+        Assert.Contains("bram@office.test", await owner.GetStringAsync("/Account"));
+        await PortalFactory.PostFormAsync(owner, "/Account", Form(), "UnlinkMicrosoft");
+        Assert.Contains("Your account is no longer linked to a Microsoft account.", await owner.GetStringAsync("/Account"));
+    }
+
+    [Fact]
     public async Task The_security_report_accepts_a_point_and_records_a_restore_test()
     {
         using var portal = new PortalFactory();
