@@ -1,5 +1,8 @@
 using System.Net;
 using System.Text.RegularExpressions;
+using CustomerPortal.Services.Recognition;
+using CustomerPortal.Tests.M365;
+using CustomerPortal.Tests.Recognition;
 
 namespace CustomerPortal.Tests.Companies;
 
@@ -18,9 +21,9 @@ public class CompanyJobsTests
             ["Input.DisplayName"] = name, ["Input.AccountManagerId"] = advisor ?? "", ["Input.PreferredLanguage"] = "nl",
         }));
 
-    private static async Task<(HttpClient Owner, string Advisor)> OwnerWithAdvisorAsync(PortalFactory portal)
+    private static async Task<(HttpClient Owner, string Advisor)> OwnerWithAdvisorAsync(PortalFactory portal, HttpClient? signedIn = null)
     {
-        var owner = await portal.CreateOwnerAsync();
+        var owner = signedIn ?? await portal.CreateOwnerAsync();
         await PortalFactory.PostFormAsync(owner, "/Admin/AccountManagers/Edit", new Dictionary<string, string>
             { ["Input.DisplayName"] = "Anna Advisor", ["Input.Email"] = "anna@office.test", ["Input.IsActive"] = "true" });
         var refused = await (await NewClientAsync(owner, "Nobody", null)).Content.ReadAsStringAsync();
@@ -95,6 +98,32 @@ public class CompanyJobsTests
     }
 
     [Fact]
+    public async Task A_share_register_uploaded_by_staff_is_read_and_its_shareholder_taken_into_the_structure()
+    {
+        using var portal = new M365Portal();
+        var (owner, advisor) = await OwnerWithAdvisorAsync(portal, await portal.ConnectAsync());
+        var details = PortalFactory.Location(await NewClientAsync(owner, "Acme BV", advisor));
+        var id = details.Split('/', '?')[4];
+        var register = OfficeReading.ToPdf(RecognitionJobsTests.Docx("Register van aandeelhouders van Acme BV", "Naam: Jan de Vries",
+            "Geboortedatum: 01-02-1970", "Aantal aandelen: 100", "Datum van verkrijging: 01-03-2020"), ".docx");
+        var upload = new MultipartFormDataContent
+        {
+            { new StringContent(await PortalFactory.TokenAsync(owner, details)), "__RequestVerificationToken" },
+            { new ByteArrayContent(register), "files", "aandeelhoudersregister.pdf" },
+        };
+        await owner.PostAsync($"/Admin/Customers/AddDocument/{id}", upload);
+        var review = Regex.Match(await owner.GetStringAsync(details), "href=\"(/Admin/Customers/CompanyDocument/[^\"]+)\"").Groups[1].Value.Replace("&amp;", "&");
+        for (var i = 0; i < 60 && (await owner.GetAsync(review)).StatusCode == HttpStatusCode.NotFound; i++) await Task.Delay(500);
+
+        Assert.Contains("Jan de Vries", await owner.GetStringAsync(review));
+        var taken = await PortalFactory.PostFormAsync(owner, review, new Dictionary<string, string> { ["key"] = "share:0", ["choice"] = "new" }, "Apply");
+        Assert.Equal(HttpStatusCode.Redirect, taken.StatusCode);
+        Assert.Contains("Jan de Vries", await owner.GetStringAsync($"/Admin/Customers/Structure/{id}"));
+        var again = await PortalFactory.PostFormAsync(owner, review, new Dictionary<string, string> { ["key"] = "share:7", ["choice"] = "new" }, "Apply");
+        Assert.Contains("can&#x27;t be taken over", await again.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
     public async Task Import_maps_the_csv_columns_creates_the_valid_rows_and_lists_the_errors()
     {
         using var portal = new PortalFactory();
@@ -125,8 +154,8 @@ public class CompanyJobsTests
         Assert.Equal(HttpStatusCode.OK, (await Upload("clients.xls", "\u00d0\u00cf\u0011\u00e0 old")).StatusCode);
     }
 
-    [Fact]
-    public async Task Woz_key_is_saved_and_a_lookup_reads_the_value_from_woz_api()
+    /// <summary>The WOZ-API stand-in's key and one address with a WOZ value.</summary>
+    private static async Task WozStandInAsync()
     {
         Directory.CreateDirectory(StubData);
         await File.WriteAllTextAsync(Path.Combine(StubData, "woz-keys.json"), "{\"test-woz-key\": 5}");
@@ -135,6 +164,12 @@ public class CompanyJobsTests
               "wozobjectnummer":"020000012345","woz":[{"peildatum":"2024-01-01","waarde":412000}]},
              {"postcode":"7311KZ","huisnummer":3,"straat":"Marktplein","woonplaats":"Apeldoorn"}]
             """);
+    }
+
+    [Fact]
+    public async Task Woz_key_is_saved_and_a_lookup_reads_the_value_from_woz_api()
+    {
+        await WozStandInAsync();
         using var portal = new PortalFactory();
         var owner = await portal.CreateOwnerAsync();
 
@@ -147,6 +182,27 @@ public class CompanyJobsTests
         var missing = await PortalFactory.PostFormAsync(owner, "/Admin/Woz/Lookup",
             new Dictionary<string, string> { ["Postcode"] = "7311 KZ", ["nr"] = "99" });
         Assert.Contains("woz-problem", await missing.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task A_woz_value_found_for_a_client_is_adopted_into_the_tax_overview()
+    {
+        await WozStandInAsync();
+        using var portal = new PortalFactory();
+        var (owner, advisor) = await OwnerWithAdvisorAsync(portal);
+        var id = PortalFactory.Location(await NewClientAsync(owner, "Acme BV", advisor)).Split('/', '?')[4];
+        await PortalFactory.PostFormAsync(owner, "/Admin/Woz", new Dictionary<string, string> { ["Input.ApiKey"] = "test-woz-key" });
+
+        var lookup = $"/Admin/Woz/Lookup?cid={id}";
+        var found = await (await PortalFactory.PostFormAsync(owner, lookup, new Dictionary<string, string> { ["Postcode"] = "7311 KZ", ["nr"] = "1" })).Content.ReadAsStringAsync();
+        Assert.Contains("handler=Adopt", found);
+        var adopted = await PortalFactory.PostFormAsync(owner, lookup, new Dictionary<string, string>
+            { ["year"] = "2025", ["amount"] = "412000", ["valuationDate"] = "2024-01-01", ["objectId"] = "020000012345", ["address"] = "Marktplein 1" }, "Adopt");
+        Assert.Contains("ty=2025#tab-tax", PortalFactory.Location(adopted));
+        Assert.Contains("tax-estimate", await owner.GetStringAsync(PortalFactory.Location(adopted)));
+        Assert.Contains("Marktplein 1", await owner.GetStringAsync(lookup + "&ty=2025"));
+        Assert.Equal(HttpStatusCode.NotFound, (await PortalFactory.PostFormAsync(owner, lookup, new Dictionary<string, string>
+            { ["year"] = "2025", ["amount"] = "0" }, "Adopt")).StatusCode);
     }
 
     [Fact]

@@ -38,7 +38,7 @@ public class RecognitionJobsTests
     });
 
     /// <summary>A Word file with the given paragraphs.</summary>
-    private static byte[] Docx(params string[] lines)
+    internal static byte[] Docx(params string[] lines)
     {
         using var output = new MemoryStream();
         using (var zip = new ZipArchive(output, ZipArchiveMode.Create, true))

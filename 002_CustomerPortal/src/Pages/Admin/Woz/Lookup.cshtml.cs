@@ -153,7 +153,7 @@ public class LookupModel(AppDbContext db, WozClient woz, WozSettingsStore settin
         TempData["Message"] = L["Item added."].Value;
         // Goes back to the customer page, to the year that was just added to, opened at the tax
         // tab.
-        return RedirectToPage("/Admin/Customers/Details", null, new { id = cid, year }, "tab-tax");
+        return RedirectToPage("/Admin/Customers/Details", null, new { id = cid, ty = year }, "tab-tax");
     }
 
     private static string Cut(string v, int max) => v.Length > max ? v[..max] : v;
