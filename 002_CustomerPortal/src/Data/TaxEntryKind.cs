@@ -34,6 +34,7 @@ public enum TaxEntryKind
     /// <summary>Advisor-decided allowance fact (mantelzorg activation), no amount; sticky.</summary>
     AllowanceFact = 7,
 
-    /// <summary>Advisor-entered business result (profit) of a company for the year, with its source as label; sticky.</summary>
-    BusinessResult = 8,
+    /// <summary>Advisor-entered business result (profit) of a company for the year, with its source as label:
+    /// the row the page's result form stores as <see cref="Result"/>.</summary>
+    BusinessResult = Result,
 }

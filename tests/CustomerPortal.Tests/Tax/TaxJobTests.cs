@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using CustomerPortal.Data;
 using CustomerPortal.Services.LawWatch;
 using CustomerPortal.Services.Recognition;
@@ -96,33 +97,49 @@ public class TaxJobTests
     }
 
     [Fact]
-    public async Task Tax_overview_counts_the_wage_of_the_annual_statement_once_and_estimates_the_income_tax()
+    public async Task Tax_tab_counts_the_wage_once_takes_an_item_into_the_estimate_and_refuses_a_wrong_amount()
     {
         using var portal = new TaxPortal();
+        var owner = await portal.CreateOwnerAsync();
         var client = await portal.ClientAsync("Jan de Vries");
         await portal.DocumentAsync(client, "annual-statement", 2024, "a1", ("issuer", "Bakkerij BV"), ("fiscal-wage", "40.000,00"), ("wage-tax", "8.000,00"));
         // The same statement scanned again is a copy, not a second wage.
         await portal.DocumentAsync(client, "annual-statement", 2024, "a1", ("issuer", "Bakkerij BV"), ("fiscal-wage", "40.000,00"), ("wage-tax", "8.000,00"));
         await portal.DocumentAsync(client, "bank-statement", 2024, "b1", ("iban", "NL91ABNA0417164300"), ("balance-jan1", "120.000,00"));
+        var page = $"/Admin/Customers/Details/{client}?ty=2024";
+        string Estimate(string html) => Regex.Match(html, "tax-amount fw-semibold\">([^<]+)<").Groups[1].Value;
 
-        var overview = await portal.DbAsync((_, services) => services.GetRequiredService<TaxOverviewService>().BuildAsync(client, 2024));
+        var before = await owner.GetStringAsync(page);
+        Assert.Single(Regex.Matches(before, "fiscal-wage 40.000,00"));
+        Assert.Contains("jan1 120.000,00", before);
+        Assert.Contains("id=\"tax-add\"", before);
+        Assert.NotEqual("", Estimate(before));
 
-        Assert.Equal(40000m, overview.WorkIncome);
-        Assert.Single(overview.Duplicates);
-        Assert.Equal(120000m, overview.BankParts.Single().Balance);
-        Assert.NotNull(overview.Estimate);
-        Assert.True(overview.Estimate!.IncomeTax > 0);
-        Assert.True(overview.Box3!.Grondslag > 0);
+        var added = await PostAsync(owner, page, "TaxManual", new() { ["year"] = "2024", ["section"] = TaxSections.Work, ["label"] = "Side job", ["amount"] = "10.000,00", ["note"] = "" });
+        Assert.Contains("ty=2024#tab-tax", PortalFactory.Location(added));
+        var after = await owner.GetStringAsync(page);
+        Assert.Contains("Side job", after);
+        Assert.NotEqual(Estimate(before), Estimate(after));
+
+        await PostAsync(owner, page, "TaxManual", new() { ["year"] = "2024", ["section"] = TaxSections.Work, ["label"] = "Tips", ["amount"] = "ten euros", ["note"] = "" });
+        Assert.Contains("Enter a description and an amount such as 1.234,56.", await owner.GetStringAsync(page));
+        Assert.Equal(1, await portal.DbAsync((db, _) => db.TaxOverviewEntries.CountAsync(e => e.CustomerId == client)));
+
+        // A corrected figure of a document counts instead of the one read.
+        var statement = Regex.Match(after, "fiscal-wage 40.000,00.*?name=\"recognitionId\" value=\"([^\"]+)\"", RegexOptions.Singleline).Groups[1].Value;
+        await PostAsync(owner, page, "TaxOverride", new() { ["year"] = "2024", ["recognitionId"] = statement, ["factKey"] = "fiscal-wage", ["amount"] = "50.000,00", ["note"] = "" });
+        Assert.Contains("fiscal-wage 50.000,00", await owner.GetStringAsync(page));
     }
 
     [Fact]
-    public async Task Tax_overview_of_a_company_without_a_private_person_has_no_allowance_check()
+    public async Task Tax_tab_of_a_company_without_a_private_person_has_an_estimate_and_no_allowance_facts()
     {
         using var portal = new TaxPortal();
+        var owner = await portal.CreateOwnerAsync();
         var client = await portal.ClientAsync("Bakkerij BV", person: false);
-        var overview = await portal.DbAsync((_, services) => services.GetRequiredService<TaxOverviewService>().BuildAsync(client, 2024));
-        Assert.Null(overview.Allowances);
-        Assert.NotNull(overview.Estimate);
+        var html = await owner.GetStringAsync($"/Admin/Customers/Details/{client}?ty=2024");
+        Assert.Contains("id=\"tax-estimate\"", html);
+        Assert.DoesNotContain("id=\"tax-facts\"", html);
     }
 
     [Fact]

@@ -29,7 +29,15 @@ public partial class TaxOverviewService
         var copies = DocumentDuplicates.Find(kept.Select(d => new Tax.DuplicateCandidate(d.R.Id, d.R.UploadId, d.R.FileName,
             d.R.FinishedAt ?? d.R.QueuedAt, d.R.ContentSha256 ?? "", d.R.DocumentType!, d.R.DetectedYear, d.R.DetectedPeriod, d.Facts)));
 
-        var rows = kept.Where(d => !copies.ContainsKey(d.R.Id)).SelectMany(d => RowsOf(d, year)).ToList();
+        // A figure the advisor corrected (the latest correction of its document and key) counts instead of the read one.
+        var corrected = yearEntries.Where(e => e.Kind == TaxEntryKind.Override && e.RecognitionId is not null && e.Amount is not null)
+            .GroupBy(e => (e.RecognitionId!.Value, e.FactKey)).ToDictionary(g => g.Key, g => g.Last());
+        TaxFigure Corrected(TaxRow r, TaxFigure f) =>
+            (corrected.GetValueOrDefault((r.Source.RecognitionId, f.Key == "jan1" && r.Account is not null ? "jan1:" + r.Account : f.Key))
+                ?? corrected.GetValueOrDefault((r.Source.RecognitionId, f.Key))) is { } o
+                ? f with { Amount = o.Amount!.Value, EntryId = o.Id, Note = o.Note ?? "" } : f;
+        var rows = kept.Where(d => !copies.ContainsKey(d.R.Id)).SelectMany(d => RowsOf(d, year))
+            .Select(r => r with { Figures = [.. r.Figures.Select(f => Corrected(r, f))] }).ToList();
         rows.AddRange(yearEntries.Where(e => e.Kind is TaxEntryKind.Manual && TaxSections.IsKnown(e.Section) && e.Amount is not null)
             .Select(e => new TaxRow(e.Section, e.Label, null!,
                 [new TaxFigure(e.FactKey ?? DefaultKey(e.Section), e.Amount!.Value, null, e.Id, e.Note ?? "")], e.Id, e.Note)));
@@ -78,7 +86,7 @@ public partial class TaxOverviewService
                 pid, [.. holdings.Keys], year);
 
         var children = WithAccounts(minors, rows, holdings);
-        var split = yearEntries.LastOrDefault(e => e.Section == "box3-split")?.Amount;
+        var split = yearEntries.LastOrDefault(e => e.Kind == TaxEntryKind.Box3Split)?.Amount;
         var model = Compute(year, years, rates, rows, excluded, excludeEntries, partnerName, null,
             docs.Any(d => d.R.DocumentType == "pension-overview" && YearsOf(d).Contains(year)),
             holdings, split, children, partnerIncome);
