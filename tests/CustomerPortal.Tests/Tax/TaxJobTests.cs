@@ -132,6 +132,21 @@ public class TaxJobTests
     }
 
     [Fact]
+    public async Task Tax_tab_allowance_fact_not_insured_makes_the_health_allowance_unlikely()
+    {
+        using var portal = new TaxPortal();
+        var owner = await portal.CreateOwnerAsync();
+        var client = await portal.ClientAsync("Jan de Vries");
+        await portal.DocumentAsync(client, "annual-statement", 2024, "a1", ("issuer", "Bakkerij BV"), ("fiscal-wage", "24.000,00"), ("wage-tax", "2.000,00"));
+        var page = $"/Admin/Customers/Details/{client}?ty=2024";
+        var html = await owner.GetStringAsync(page);
+        Assert.Contains("HealthCare : Likely", html);
+        var person = Regex.Match(html, "<option value=\"household\">[^<]*</option>\\s*<option value=\"([^\"]+)\"").Groups[1].Value;
+        await PostAsync(owner, page, "TaxFact", new() { ["year"] = "2024", ["label"] = person, ["key"] = AllowanceFacts.Insured, ["value"] = "no" });
+        Assert.Contains("HealthCare : Unlikely", await owner.GetStringAsync(page));
+    }
+
+    [Fact]
     public async Task Tax_tab_of_a_company_without_a_private_person_has_an_estimate_and_no_allowance_facts()
     {
         using var portal = new TaxPortal();

@@ -104,13 +104,19 @@ public partial class TaxOverviewService
         {
             var client = ClientIncome(model);
             var partnerIncomeOf = PartnerIncomeOf(model);
+            // The advisor's yes/no facts (the page's TaxFact form): the latest of each person or the household.
+            bool? Fact(string label, string key) => yearEntries.LastOrDefault(e => e.Kind == TaxEntryKind.AllowanceFact
+                && e.Label == label && e.FactKey == key)?.Amount is { } a ? a == 1m : null;
             AllowancePerson Person(Person p, PersonIncome income) =>
                 new(p.Id, NameOf(p), p.DateOfBirth, income.Income, income.Labour?.Total, p.Nationality, p.Country)
-                { MissingResults = income.MissingResults };
+                { MissingResults = income.MissingResults,
+                  Insured = Fact(p.Id.ToString(), AllowanceFacts.Insured), LawfulResidence = Fact(p.Id.ToString(), AllowanceFacts.Residence) };
             model.Allowances = AllowanceRules.Check(new AllowanceInput(year,
                 subject is null ? null : Person(subject, client),
                 partnerPerson is null ? null : Person(partnerPerson, partnerIncomeOf),
-                [.. children.Select(c => new AllowanceChild(c.PersonId, c.Name, c.Born))], model.Box3?.Assets), rates);
+                [.. children.Select(c => new AllowanceChild(c.PersonId, c.Name, c.Born))], model.Box3?.Assets)
+                { ChildBenefit = Fact(AllowanceFacts.Household, AllowanceFacts.ChildBenefit),
+                  ChildrenAtHome = Fact(AllowanceFacts.Household, AllowanceFacts.ChildrenAtHome) }, rates);
         }
         return model;
     }
