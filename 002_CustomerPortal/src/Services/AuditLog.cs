@@ -19,21 +19,14 @@ public class AuditLog
     /// </summary>
     public async Task WriteAsync(string? eventType = null, Guid? customerId = null, string? targetType = null, object? targetId = null,
         object? details = null, Guid? actorUserId = null, string? actorName = null, CancellationToken ct = default,
-        string? action = null, string? entityType = null, string? entity = null, string? TargetKind = null, string? type = null,
-        object? entityId = null, object? entityKey = null, object? TargetId = null, object? key = null, object? target = null,
-        object? detail = null, object? data = null, object? payload = null, object? Payload = null, object? metadata = null,
-        object? meta = null, object? changes = null, object? newValue = null,
-        Guid? actorId = null, Guid? userId = null, Guid? byUserId = null, Guid? subjectCustomerId = null,
-        string? actor = null, string? by = null, string? byName = null, string? userName = null, string? userDisplayName = null,
-        string? actorLabel = null, string? email = null, string? customerEmail = null, string? title = null, string? summary = null,
-        string? source = null, string? actorKind = null, string? actorType = null)
+        object? detail = null, object? metadata = null, object? meta = null, Guid? actorId = null, Guid? userId = null,
+        string? email = null)
     {
         // Only adds to the change tracker; the save on the next line writes this entry and
-        // anything else the caller already had pending on the same context.
-        Add(eventType, customerId, targetType, targetId, details, actorUserId, actorName, action, entityType, entity, TargetKind, type,
-            entityId, entityKey, TargetId, key, target, detail, data, payload, Payload, metadata, meta, changes, newValue,
-            actorId, userId, byUserId, subjectCustomerId, actor, by, byName, userName, userDisplayName, actorLabel, email,
-            customerEmail, title, summary, source, actorKind, actorType);
+        // anything else the caller already had pending on the same context. The other names
+        // after ct are the ones WriteAsync's callers use; Add takes them all.
+        Add(eventType, customerId, targetType, targetId, details, actorUserId, actorName,
+            detail: detail, metadata: metadata, meta: meta, actorId: actorId, userId: userId, email: email);
         await _db.SaveChangesAsync(ct);
     }
 
