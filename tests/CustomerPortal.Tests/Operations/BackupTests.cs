@@ -12,11 +12,11 @@ namespace CustomerPortal.Tests.Operations;
 /// <summary>The Backup page's jobs, as an owner uses them.</summary>
 public class BackupTests
 {
-    internal const string Page = "/Admin/Backup";
-    internal const string Password = "zeppelin marmalade quartz tundra lantern";
+    private const string Page = "/Admin/Backup";
+    private const string Password = "zeppelin marmalade quartz tundra lantern";
 
     /// <summary>The settings form with this server's folder as the destination, and what a test changes.</summary>
-    internal static Dictionary<string, string> Settings(string folder, params (string Key, string Value)[] changes)
+    private static Dictionary<string, string> Settings(string folder, params (string Key, string Value)[] changes)
     {
         var fields = new Dictionary<string, string>
         {
@@ -33,7 +33,7 @@ public class BackupTests
     }
 
     /// <summary>Waits until the background job has finished and returns what it said.</summary>
-    internal static async Task<JsonElement> FinishedAsync(HttpClient owner)
+    private static async Task<JsonElement> FinishedAsync(HttpClient owner)
     {
         for (var i = 0; i < 240; i++)
         {
@@ -44,7 +44,7 @@ public class BackupTests
         throw new TimeoutException("The backup job did not finish.");
     }
 
-    internal static async Task<(PortalFactory Portal, HttpClient Owner, string Folder)> StartAsync()
+    private static async Task<(PortalFactory Portal, HttpClient Owner, string Folder)> StartAsync()
     {
         var portal = new PortalFactory();
         var owner = await portal.CreateOwnerAsync();
@@ -116,10 +116,10 @@ public class BackupTests
     }
 
     [Fact]
-    public async Task Move_package_is_made_offered_and_the_move_cancelled()
+    public async Task Move_package_is_made_offered_and_the_move_cancelled_and_restore_says_why_it_cannot_run_here()
     {
-        var (portal, owner, _) = await StartAsync();
-        using var _portal = portal;
+        var (portal, owner, folder) = await StartAsync();
+        using var _ = portal;
 
         await PortalFactory.PostFormAsync(owner, Page, new Dictionary<string, string>(), "Move");
         var made = await FinishedAsync(owner);
@@ -132,6 +132,13 @@ public class BackupTests
         await PortalFactory.PostFormAsync(owner, Page, new Dictionary<string, string>(), "CancelMove");
         Assert.DoesNotContain("data-moving", await owner.GetStringAsync(Page));
         Assert.False(portal.Services.GetRequiredService<MaintenanceState>().Active);
+
+        await PortalFactory.PostFormAsync(owner, Page, new Dictionary<string, string>(), "Run");
+        await FinishedAsync(owner);
+        var backup = Path.GetFileName(Assert.Single(Directory.GetFiles(folder, "*.cpbak"), f => !f.EndsWith("-move.cpbak")));
+        var restore = await PortalFactory.PostFormAsync(owner, Page, new Dictionary<string, string> { ["point"] = "Local|" + backup }, "Restore");
+        Assert.Equal(HttpStatusCode.Redirect, restore.StatusCode);
+        Assert.Contains("Windows service", WebUtility.HtmlDecode(await owner.GetStringAsync(PortalFactory.Location(restore))));
     }
 
     [Fact]
@@ -173,39 +180,6 @@ public class BackupTests
         await PortalFactory.PostFormAsync(owner, Page, new Dictionary<string, string>(), "Run");
         await FinishedAsync(owner);
         Assert.Contains(await MailsAsync(), subject => subject.Contains("works again"));
-    }
-}
-
-/// <summary>The one-click restore: its helper is this program started again with <c>restore-job</c>, which finds the
-/// data folder as the program does (appsettings.json, the environment), so it runs alone.</summary>
-[CollectionDefinition(nameof(RestoreTests), DisableParallelization = true)]
-[Collection(nameof(RestoreTests))]
-public class RestoreTests
-{
-    [Fact]
-    public async Task One_click_restore_puts_the_chosen_backup_back_and_the_portal_answers_again()
-    {
-        var (portal, owner, folder) = await BackupTests.StartAsync();
-        using var _ = portal;
-        Environment.SetEnvironmentVariable("Portal__DataDirectory", portal.DataDirectory);
-        try
-        {
-            await PortalFactory.PostFormAsync(owner, BackupTests.Page, new Dictionary<string, string>(), "Run");
-            await BackupTests.FinishedAsync(owner);
-            var backup = Path.GetFileName(Assert.Single(Directory.GetFiles(folder, "*.cpbak")));
-            await PortalFactory.PostFormAsync(owner, BackupTests.Page, BackupTests.Settings(folder, ("Input.RunAt", "03:45")));
-
-            var restore = await PortalFactory.PostFormAsync(owner, BackupTests.Page, new Dictionary<string, string> { ["point"] = "Local|" + backup }, "Restore");
-            var status = PortalFactory.Location(restore).Replace("?", "?handler=Status&");
-            Assert.StartsWith("/Admin/Backup/Restoring", status);
-            var phase = "";
-            for (var i = 0; i < 120 && phase is not ("done" or "failed"); i++, await Task.Delay(500))
-                phase = JsonDocument.Parse(await owner.GetStringAsync(status)).RootElement.GetProperty("phase").GetString();
-
-            Assert.Equal("done", phase);
-            Assert.Contains("value=\"02:30\"", await owner.GetStringAsync(BackupTests.Page));
-        }
-        finally { Environment.SetEnvironmentVariable("Portal__DataDirectory", null); }
     }
 }
 

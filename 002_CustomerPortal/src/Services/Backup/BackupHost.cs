@@ -4,11 +4,9 @@ using Microsoft.Extensions.Hosting.WindowsServices;
 namespace CustomerPortal.Services.Backup;
 
 /// <summary>
-/// The machine the portal runs on, for the backup: its fixed drives, and the restore helper. On Windows a
-/// one-click restore stops and starts the portal's Windows service, so there it is only offered where the
-/// portal runs as one (<see cref="RestoreUnavailableReason"/> says why); elsewhere the helper's
-/// <see cref="WindowsRestoreMachine"/> stops and starts nothing and the files are put in place beside the
-/// running portal.
+/// The machine the portal runs on, for the backup: its fixed drives, and the restore helper. A one-click
+/// restore stops and starts the portal's Windows service, so it is only offered where the portal runs as
+/// one; elsewhere <see cref="RestoreUnavailableReason"/> says why.
 /// </summary>
 public sealed class BackupHost : IBackupHost
 {
@@ -29,9 +27,9 @@ public sealed class BackupHost : IBackupHost
     }
 
     public string RestoreUnavailableReason() =>
-        OperatingSystem.IsWindows() && !WindowsServiceHelpers.IsWindowsService()
-            ? "A one-click restore needs the portal to run as the Windows service on this server."
-            : null!;
+        OperatingSystem.IsWindows() && WindowsServiceHelpers.IsWindowsService()
+            ? null!
+            : "A one-click restore needs the portal to run as the Windows service on this server.";
 
     /// <summary>Starts this program again as the restore helper (<see cref="RestoreHelperCommand"/>), which
     /// outlives the service it stops.</summary>
