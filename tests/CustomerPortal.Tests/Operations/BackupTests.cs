@@ -125,11 +125,13 @@ public class BackupTests
         var made = await FinishedAsync(owner);
         Assert.True(made.GetProperty("ok").GetBoolean(), made.GetProperty("message").GetString());
         Assert.Contains("data-moving", await owner.GetStringAsync(Page));
+        Assert.True(portal.Services.GetRequiredService<MaintenanceState>().Active);   // what every background service checks before a round
         var package = await owner.GetAsync(Page + "?handler=MovePackage");
         Assert.Equal(HttpStatusCode.OK, package.StatusCode);
 
         await PortalFactory.PostFormAsync(owner, Page, new Dictionary<string, string>(), "CancelMove");
         Assert.DoesNotContain("data-moving", await owner.GetStringAsync(Page));
+        Assert.False(portal.Services.GetRequiredService<MaintenanceState>().Active);
 
         await PortalFactory.PostFormAsync(owner, Page, new Dictionary<string, string>(), "Run");
         await FinishedAsync(owner);
