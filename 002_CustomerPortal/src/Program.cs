@@ -494,6 +494,7 @@ app.MapRecognitionEndpoints();
 app.MapTrainingUploadEndpoints();
 app.MapBulkIntakeEndpoints();
 app.MapManualEndpoints();
+app.MapGet("/health", () => "ok");   // the health probe: the restore helper and the `status` command expect "ok"
 
 await app.RunAsync();
 return 0;
