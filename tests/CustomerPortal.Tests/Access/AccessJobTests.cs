@@ -12,6 +12,12 @@ using Microsoft.Extensions.DependencyInjection;
 namespace CustomerPortal.Tests.Access;
 
 /// <summary>The jobs of accounts, staff access, security, licence, branding and languages.</summary>
+// Alone: Microsoft sign-in reads its authority from a static (MicrosoftSignIn.LoginBase) that every start
+// of the program sets from its settings, so the linking test must not overlap another start.
+[CollectionDefinition("Alone", DisableParallelization = true)]
+public class AloneCollection;
+
+[Collection("Alone")]
 public class AccessJobTests
 {
     private const string AdminPassword = "Admin-Passphrase-Long-4";
