@@ -103,7 +103,6 @@ builder.Services.AddHostedService<StartupTasks>();
 MicrosoftSignIn.LoginBase = builder.Configuration["Microsoft365:Authority"] ?? MicrosoftSignIn.LoginBase;
 builder.Services.AddAuthentication().AddOpenIdConnect("Microsoft", "Microsoft", _ => { });
 builder.Services.AddSingleton<IConfigureOptions<OpenIdConnectOptions>, MicrosoftSignInOptionsSetup>();
-builder.Services.AddSingleton<IConfigureNamedOptions<OpenIdConnectOptions>, MicrosoftSignInOptionsSetup>();
 builder.Services.AddScoped<MicrosoftSignIn>();
 builder.Services.AddSingleton<StaffAccessCache>();
 builder.Services.AddScoped<StaffAccess>();
@@ -152,33 +151,33 @@ builder.Services.AddSingleton<BrandingCache>();
 builder.Services.AddScoped<BrandingStore>();
 
 // ── Microsoft 365 (issue 4) ──────────────────────────────────────────────────
-builder.Services.Configure<CustomerPortal.Services.M365.Microsoft365Defaults>(
-    builder.Configuration.GetSection(CustomerPortal.Services.M365.Microsoft365Defaults.Section));
+builder.Services.Configure<Microsoft365Defaults>(
+    builder.Configuration.GetSection(Microsoft365Defaults.Section));
 builder.Services.AddHttpClient("graph", (sp, c) => c.BaseAddress = new Uri(sp.GetRequiredService<
-    IOptions<CustomerPortal.Services.M365.Microsoft365Defaults>>().Value.GraphBaseAddress));
+    IOptions<Microsoft365Defaults>>().Value.GraphBaseAddress));
 builder.Services.AddHttpClient("graph-upload");
-builder.Services.AddSingleton<CustomerPortal.Services.M365.IGraphTokenSource, CustomerPortal.Services.M365.GraphTokenSource>();
-builder.Services.AddSingleton<CustomerPortal.Services.M365.M365SetupSessions>();
-builder.Services.AddSingleton<CustomerPortal.Services.M365.IPublicCertificateProbe, CustomerPortal.Services.M365.TlsCertificateProbe>();
-builder.Services.AddScoped<CustomerPortal.Services.M365.MicrosoftSettingsStore>();
-builder.Services.AddScoped<CustomerPortal.Services.M365.GraphCertificateStore>();
-builder.Services.AddScoped<CustomerPortal.Services.M365.GraphConnector>();
-builder.Services.AddScoped<CustomerPortal.Services.M365.SharePointFolders>();
-builder.Services.AddScoped<CustomerPortal.Services.M365.SharePointFiles>();
-builder.Services.AddScoped<CustomerPortal.Services.M365.TenantUsers>();
-builder.Services.AddScoped<CustomerPortal.Services.M365.ProfilePhotos>();
-builder.Services.AddScoped<CustomerPortal.Services.M365.DeviceCodeSignIn>();
-builder.Services.AddScoped<CustomerPortal.Services.M365.ITenantLookup, CustomerPortal.Services.M365.EntraTenantLookup>();
-builder.Services.AddScoped<CustomerPortal.Services.M365.M365AutoSetup>();
-builder.Services.AddScoped<CustomerPortal.Services.M365.MicrosoftConnectionCheck>();
-builder.Services.AddScoped<CustomerPortal.Services.M365.Microsoft365SetupScript>();
-builder.Services.AddScoped<CustomerPortal.Services.M365.IntegrationHealth>();
-builder.Services.AddScoped<CustomerPortal.Services.M365.RecentEmails>();
-builder.Services.AddScoped<CustomerPortal.Services.M365.AdvisorMail>();
-builder.Services.AddScoped<CustomerPortal.Services.M365.EmailSender>();
-builder.Services.AddScoped<CustomerPortal.Services.M365.IncomingMailReader>();
-builder.Services.AddHostedService<CustomerPortal.Services.M365.EmailSenderService>();
-builder.Services.AddHostedService<CustomerPortal.Services.M365.IncomingMailService>();
+builder.Services.AddSingleton<IGraphTokenSource, GraphTokenSource>();
+builder.Services.AddSingleton<M365SetupSessions>();
+builder.Services.AddSingleton<IPublicCertificateProbe, TlsCertificateProbe>();
+builder.Services.AddScoped<MicrosoftSettingsStore>();
+builder.Services.AddScoped<GraphCertificateStore>();
+builder.Services.AddScoped<GraphConnector>();
+builder.Services.AddScoped<SharePointFolders>();
+builder.Services.AddScoped<SharePointFiles>();
+builder.Services.AddScoped<TenantUsers>();
+builder.Services.AddScoped<ProfilePhotos>();
+builder.Services.AddScoped<DeviceCodeSignIn>();
+builder.Services.AddScoped<ITenantLookup, EntraTenantLookup>();
+builder.Services.AddScoped<M365AutoSetup>();
+builder.Services.AddScoped<MicrosoftConnectionCheck>();
+builder.Services.AddScoped<Microsoft365SetupScript>();
+builder.Services.AddScoped<IntegrationHealth>();
+builder.Services.AddScoped<RecentEmails>();
+builder.Services.AddScoped<AdvisorMail>();
+builder.Services.AddScoped<EmailSender>();
+builder.Services.AddScoped<IncomingMailReader>();
+builder.Services.AddHostedService<EmailSenderService>();
+builder.Services.AddHostedService<IncomingMailService>();
 
 // ── companies (issue 5) ──────────────────────────────────────────────────────
 builder.Services.AddScoped<CompanyDataService>();
@@ -241,16 +240,16 @@ if (OperatingSystem.IsWindowsVersionAtLeast(10, 0, 19041))
     builder.Services.AddSingleton<IPhotoCodec, WindowsPhotoCodec>();
 
 // ── documents (issue 8) ──────────────────────────────────────────────────────
-builder.Services.AddSingleton<CustomerPortal.Services.Uploads.UploadLocks>();
-builder.Services.AddSingleton<CustomerPortal.Services.Uploads.DuplicateCleanupSignal>();
+builder.Services.AddSingleton<UploadLocks>();
+builder.Services.AddSingleton<DuplicateCleanupSignal>();
 builder.Services.AddSingleton<CustomerPortal.Services.VirusScan.ScannerStatus>();
 builder.Services.AddSingleton<CustomerPortal.Services.VirusScan.IFileScanner, CustomerPortal.Services.VirusScan.DefenderFileScanner>();
 builder.Services.AddScoped<CustomerPortal.Services.VirusScan.UploadScan>();
-builder.Services.AddScoped<CustomerPortal.Services.Uploads.UploadService>();
-builder.Services.AddScoped<CustomerPortal.Services.Uploads.UploadNotes>();
-builder.Services.AddScoped<CustomerPortal.Services.Uploads.UploadDuplicates>();
-builder.Services.AddScoped<CustomerPortal.Services.Uploads.StaffUploadService>();
-builder.Services.AddScoped<CustomerPortal.Services.Uploads.DuplicateUploadCleanup>();
+builder.Services.AddScoped<UploadService>();
+builder.Services.AddScoped<UploadNotes>();
+builder.Services.AddScoped<UploadDuplicates>();
+builder.Services.AddScoped<StaffUploadService>();
+builder.Services.AddScoped<DuplicateUploadCleanup>();
 builder.Services.AddScoped<CustomerPortal.Services.Documents.CompanyDocuments>();
 builder.Services.AddScoped<CustomerPortal.Services.Documents.DocumentFiling>();
 builder.Services.AddScoped<CustomerPortal.Services.Documents.DocumentDeletion>();
@@ -259,14 +258,14 @@ builder.Services.AddScoped<CustomerPortal.Services.Documents.DocumentProposals>(
 builder.Services.AddSingleton<CustomerPortal.Services.Documents.FileDeletionJobs>();
 builder.Services.AddScoped<CustomerPortal.Services.DocumentRequests.DocumentRequestService>();
 builder.Services.AddScoped<CustomerPortal.Services.DocumentRequests.DocumentRequestRemoval>();
-builder.Services.AddHostedService<CustomerPortal.Services.Uploads.UploadCleanupService>();
+builder.Services.AddHostedService<UploadCleanupService>();
 builder.Services.AddScoped<CustomerPortal.Services.DocumentRequests.DocumentRequestEmails>();
 builder.Services.AddScoped<CustomerPortal.Services.DocumentRequests.DocumentRequestStaffEmails>();
 builder.Services.AddScoped<CustomerPortal.Services.DocumentRequests.RequestCampaigns>();
 builder.Services.AddScoped<CustomerPortal.Services.DocumentRequests.RequestScheduler>();
 builder.Services.AddScoped<CustomerPortal.Services.Expiry.ExpiryWatch>();
 builder.Services.AddHostedService<CustomerPortal.Services.DocumentRequests.RequestSchedulerService>();
-builder.Services.AddHttpClient(CustomerPortal.Services.Uploads.UploadService.UploadHttpClientName);
+builder.Services.AddHttpClient(UploadService.UploadHttpClientName);
 
 // ── recognition (issue 9) ────────────────────────────────────────────────────
 builder.Services.Configure<ReadHelperOptions>(builder.Configuration.GetSection(ReadHelperOptions.Section));
@@ -295,17 +294,17 @@ builder.Services.AddScoped<RecognitionAnalyzer>();
 builder.Services.AddScoped<RecognitionWorker>();
 builder.Services.AddScoped<RecognitionSetupCheck>();
 builder.Services.AddScoped<LearnedLayoutService>();
-builder.Services.AddSingleton<CustomerPortal.Services.Recognition.Training.TrainingSignal>();
-builder.Services.AddSingleton<CustomerPortal.Services.Recognition.Training.TrainingUploadSignal>();
-builder.Services.AddSingleton<CustomerPortal.Services.Recognition.Training.TrainingStorage>();
-builder.Services.AddScoped<CustomerPortal.Services.Recognition.Training.TrainingService>();
-builder.Services.AddScoped<CustomerPortal.Services.Recognition.Training.TrainingUploads>();
+builder.Services.AddSingleton<TrainingSignal>();
+builder.Services.AddSingleton<TrainingUploadSignal>();
+builder.Services.AddSingleton<TrainingStorage>();
+builder.Services.AddScoped<TrainingService>();
+builder.Services.AddScoped<TrainingUploads>();
 builder.Services.AddScoped<DoubtQueueService>();
 builder.Services.AddScoped<CustomerPortal.Services.Recognition.KnowledgePacks.KnowledgePackService>();
 builder.Services.AddSingleton(new CustomerPortal.Services.Recognition.KnowledgePacks.KnowledgePackFolders(
     Path.Combine(builder.Environment.ContentRootPath, "KnowledgePacks"), Path.Combine(dataDirectory, "knowledge")));
-builder.Services.AddHostedService<CustomerPortal.Services.Recognition.Training.TrainingReaderService>();
-builder.Services.AddHostedService<CustomerPortal.Services.Recognition.Training.TrainingUploadJob>();
+builder.Services.AddHostedService<TrainingReaderService>();
+builder.Services.AddHostedService<TrainingUploadJob>();
 builder.Services.AddScoped<LearnedOverviewService>();
 builder.Services.AddScoped<StoredReadings>();
 builder.Services.AddHostedService<RecognitionService>();
