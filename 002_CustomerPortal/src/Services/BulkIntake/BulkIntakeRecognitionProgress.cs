@@ -117,7 +117,7 @@ public class BulkIntakeRecognitionProgress
         {
             var recognition = byUpload.GetValueOrDefault(uploadId);
             // An upload with no recognition row is counted as processed, the same as a finished
-            // one; only a pending or running row counts as still recognising.
+            // one; only a waiting or reading row counts as still recognising.
             if (recognition is not null
                 && recognition.Status is RecognitionStatus.Waiting or RecognitionStatus.Reading)
             {
@@ -132,7 +132,7 @@ public class BulkIntakeRecognitionProgress
             }
         }
 
-        // Queued and Filing both count as still being filed. FileFailed items are counted
+        // Read and Failed both count as still being filed. FileFailed items are counted
         // separately in the last argument.
         var filing = items.Count(i => i.Status is BulkItemStatus.Read or BulkItemStatus.Failed);
         // A filed item without an upload has nothing left to recognise.

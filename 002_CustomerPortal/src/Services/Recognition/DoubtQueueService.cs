@@ -119,9 +119,6 @@ public class DoubtQueueService(
         return words.Count < 2 ? null : ("h:" + string.Join(' ', words.Take(4)), string.Join(' ', words.Take(3)));
     }
 
-    /// The file's text — the original the worker read, or the picture's
-    /// exact bytes — read on demand. Null when the bytes are gone; the
-    /// view falls back to the stored read.
     /// The documents a person should look at, for this viewer: read uploads whose type or key
     /// facts are in doubt, and intake files whose type is. Handled and not-relevant ones are
     /// gone; skipped ones come last. DoneToday counts this person's decisions since midnight.
@@ -181,6 +178,9 @@ public class DoubtQueueService(
         return new DoubtDocument(item, job, row.BulkIntakeId, storage.ItemPath(row.BulkIntakeId, row.Id));
     }
 
+    /// The file's text — the original the worker read, or the picture's
+    /// exact bytes — read on demand. Null when the bytes are gone; the
+    /// view falls back to the stored read.
     public async Task<ExtractedText?> ExtractAsync(DoubtDocument doc, CancellationToken ct = default)
     {
         try

@@ -92,7 +92,7 @@ public partial class LearnedLayoutService
                 && (r.TemplateId == template.Id || r.Text != null))
             .OrderByDescending(r => r.FinishedAt).Take(3000).ToListAsync(ct);
         var same = rows.Where(r => r.TemplateId == template.Id
-            || Best([template], LearnedLayouts.Fingerprint(r.Text!).Ids, LearnedLayouts.Fingerprint(r.Text!).Header, LayoutVariants.Labels(r.Text!)) is not null)
+            || LearnedLayouts.Fingerprint(r.Text!) is var (ids, header) && Best([template], ids, header, LayoutVariants.Labels(r.Text!)) is not null)
             .Take(500).ToList();
         if (same.Count == 0) {
             return;

@@ -125,8 +125,3 @@ public static class OcrLanguageScript
         return bytes;
     }
 }
-
-/// <summary>
-/// A block of a printed Office document.
-/// </summary>
-public abstract partial record OfficeBlock;

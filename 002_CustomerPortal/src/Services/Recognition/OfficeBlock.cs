@@ -5,7 +5,7 @@ namespace CustomerPortal.Services.Recognition;
 /// <summary>
 /// Base type for the document blocks: paragraphs, tables, notes and page breaks.
 /// </summary>
-public abstract partial record OfficeBlock;
+public abstract record OfficeBlock;
 
 /// <summary>A text block.</summary>
 public sealed record OfficeParagraph(string Text, bool Bold, int Level = 0) : OfficeBlock;

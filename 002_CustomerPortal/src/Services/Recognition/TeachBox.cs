@@ -182,9 +182,6 @@ public static partial class TeachBox
     private static partial Regex Spaces();
 }
 
-// The part page links with the browser's own move, not a closure, so this
-// file takes no position from the page it lays out (z).
-
 // What the man did on one field. Page, Words and Label name the line he
 // pointed at, so the rule it keeps is made of the words he chose here.
 // Box and Text keep what a marked box and a typed value were made of.

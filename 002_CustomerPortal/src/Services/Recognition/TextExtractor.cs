@@ -297,7 +297,7 @@ public partial class TextExtractor(IOcrEngine ocr, ReadHelperPool? helpers = nul
                 }
             }
             else
-                pages.Add(new PageText(index + 1, chars, toOcr.Contains(index) ? (unavailable ? "unavailable" : null) : null, 0, garbled.Contains(index)));
+                pages.Add(new PageText(index + 1, chars, toOcr.Contains(index) && unavailable ? "unavailable" : null, 0, garbled.Contains(index)));
         }
         var textPages = texts.Count - ocrTexts.Count;
         var method = ocrTexts.Count == 0 ? "pdf-text" : textPages == 0 ? "ocr" : "pdf-text+ocr";

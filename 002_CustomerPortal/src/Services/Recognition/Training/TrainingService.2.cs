@@ -1905,7 +1905,6 @@ public partial class TrainingService(
         return results;
     }
 
-    /// <summary>What a reading shows against what its example was put away saying.</summary>
     /// <summary>Where reading an example now disagrees with what staff confirmed for it: the
     /// type, the variant (while its layout still exists) and each expected field value.</summary>
     private static IEnumerable<string> Compare(TrainingDocument doc, TrainingRead read, RecognitionAnalysis analysis,
@@ -1921,6 +1920,7 @@ public partial class TrainingService(
         }
     }
 
+    /// <summary>What a reading shows against what its example was put away saying.</summary>
     public static List<EntityDifference> Differences(TrainingRead read, RecognitionAnalysis analysis) =>
         read.ExpectedPersons is not null || read.ExpectedLocations is not null
             ? FoundEntities.Compare(read.ExpectedPersons, read.ExpectedLocations,
