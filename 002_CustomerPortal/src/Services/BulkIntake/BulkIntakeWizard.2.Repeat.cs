@@ -27,9 +27,9 @@ public partial class BulkIntakeWizard
             item.Placement = BulkPlacement.PeopleFiles;
             item.Owners = BulkIntakeItemOwners.Join(owners);
             // A Ready item becomes Approved when it is placed, and the earlier decider is cleared.
-            if (item.Status == BulkItemStatus.Read)
+            if (item.Status == BulkItemStatus.Ready)
             {
-                item.Status = BulkItemStatus.Read;
+                item.Status = BulkItemStatus.Approved;
                 item.DecisionBy = null;
             }
             // Files already skipped as not chosen are placed but not counted as moved.
@@ -109,9 +109,9 @@ public partial class BulkIntakeWizard
         if (file is not null)
         {
             file.Placement = BulkPlacement.BankPile;
-            if (file.Status == BulkItemStatus.Read)
+            if (file.Status == BulkItemStatus.Ready)
             {
-                file.Status = BulkItemStatus.Read;
+                file.Status = BulkItemStatus.Approved;
                 file.DecisionBy = null;
             }
         }
@@ -146,9 +146,9 @@ public partial class BulkIntakeWizard
                     file.Owners = BulkIntakeItemOwners.Join([target.Id, row.Id]);
                     // A Stopped file comes back as Approved once it has a person who can answer
                     // for it.
-                    if (file.Status == BulkItemStatus.Failed)
+                    if (file.Status == BulkItemStatus.Stopped)
                     {
-                        file.Status = BulkItemStatus.Read;
+                        file.Status = BulkItemStatus.Approved;
                         file.DecisionBy = null;
                     }
                 }
