@@ -129,8 +129,8 @@ public partial class DetailsModel : PageModel
     public List<SigningRow> SigningRequests { get; private set; }
     public const int SigningRows = 25;
     /// <summary>
-    /// Counts only drafts and requests whose seal failed, as both still need action from the
-    /// office.
+    /// Counts only open requests (waiting for signatures) and requests whose seal failed, as both
+    /// still need action.
     /// </summary>
     public int SigningOpen => SigningRequests.Count(r => r.Status == SigningRequestStatus.Open || r.Status == SigningRequestStatus.SealFailed);
     public DateTimeOffset Now { get; private set; }
