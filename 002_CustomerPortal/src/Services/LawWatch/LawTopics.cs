@@ -1,6 +1,3 @@
-using System.Globalization;
-using System.Text;
-
 namespace CustomerPortal.Services.LawWatch;
 
 /// <summary>
@@ -40,14 +37,7 @@ public static class LawTopics
         (topics ?? "").Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
 
     /// <summary>Lower case without accents, so "Cliëntenonderzoek" finds "clientenonderzoek".</summary>
-    public static string Normalize(string? text)
-    {
-        var decomposed = (text ?? "").Trim().ToLowerInvariant().Normalize(NormalizationForm.FormD);
-        var sb = new StringBuilder(decomposed.Length);
-        foreach (var c in decomposed)
-            if (CharUnicodeInfo.GetUnicodeCategory(c) != UnicodeCategory.NonSpacingMark) sb.Append(c);
-        return sb.ToString().Normalize(NormalizationForm.FormC);
-    }
+    public static string Normalize(string? text) => Lists.ListSearch.Fold(text?.Trim());
 
     /// <summary>
     /// The "key: a, b, c" lines of a rule text: key and its comma-separated parts. Empty lines and

@@ -181,7 +181,7 @@ public partial class OnboardingService(AppDbContext db, AuditLog audit, Invitati
         var onboarding = await StartForCustomerAsync(customerId, input.Route, byName, ct);
         onboarding.ContactPersonId = personId;
         onboarding.ContactName = contactName;
-        // This can be null on a route other than Invite, and it then replaces any profile e-mail
+        // This can be null on a route other than SelfService, and it then replaces any profile e-mail
         // StartForCustomerAsync found.
         onboarding.ContactEmail = email;
         await db.SaveChangesAsync(ct);

@@ -282,7 +282,7 @@ public class TaxYearReferences
         FetchResult result;
         try
         {
-            // capAt304 is false here so the call returns the response body for PickVersion.
+            // conditional is false here so the call returns the response body for PickVersion.
             result = await _http.GetAsync(VersionsUrl(bwbId, on, filtered, "x-connection"), conditional: false, ct);
         }
         catch (LawWatchFetchException ex) when (BwbSru.IsUnsupportedParameter(ex.Message))

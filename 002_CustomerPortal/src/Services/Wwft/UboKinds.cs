@@ -28,7 +28,5 @@ public enum UboSourceKind
 public static class UboBasisNames
 {
     /// <summary>The ground's display name, as the user sees it (the member name is what gets stored).</summary>
-    public static string Name(this UboBasis basis) =>
-        typeof(UboBasis).GetField(basis.ToString())?.GetCustomAttributes(typeof(System.ComponentModel.DataAnnotations.DisplayAttribute), false)
-            .OfType<System.ComponentModel.DataAnnotations.DisplayAttribute>().FirstOrDefault()?.Name ?? basis.ToString();
+    public static string Name(this UboBasis basis) => CustomerPortal.Services.Persons.EnumNames.Name(basis);
 }
