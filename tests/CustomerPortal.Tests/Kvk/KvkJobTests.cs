@@ -105,4 +105,32 @@ public class KvkJobTests
         Assert.Contains("Acme Holding B.V. is now above Acme BV as shareholder",
             Regex.Match(await owner.GetStringAsync("/Admin/NewCompany"), "<p class=\"(message|error)\">[^<]*").Value);
     }
+
+    [Fact]
+    public async Task Company_details_fetched_from_the_kvk_are_taken_over_when_ticked_and_an_old_answer_is_refused()
+    {
+        Directory.CreateDirectory(Path.Combine(StubData, "kvk"));
+        await File.WriteAllTextAsync(Path.Combine(StubData, "kvk", "apikey.txt"), "kvk-test-key");
+        await File.WriteAllTextAsync(Path.Combine(StubData, "kvk", "register.json"), """
+            [{ "kvkNummer": "87654321", "naam": "Acme Bakkerij", "statutaireNaam": "Acme Bakkerij B.V.",
+               "_embedded": { "eigenaar": { "rechtsvorm": "BeslotenVennootschap" } } }]
+            """);
+        using var portal = new PortalFactory();
+        var (owner, created) = await OnboardingJobTests.NewCompanyAsync(portal, "Acme BV", "87654321");
+        await PortalFactory.PostFormAsync(owner, "/Admin/Kvk", new Dictionary<string, string> { ["Input.Environment"] = "0", ["Input.ApiKey"] = "kvk-test-key" });
+        var page = "/Admin/Customers/Company/" + PortalFactory.Location(created).Split('/')[^1];
+
+        var preview = await (await PortalFactory.PostFormAsync(owner, page, new Dictionary<string, string> { ["number"] = "87654321" }, "FetchKvk")).Content.ReadAsStringAsync();
+        var answer = WebUtility.HtmlDecode(Regex.Match(preview, "name=\"sealedAnswer\" value=\"([^\"]+)\"").Groups[1].Value);
+        var ticked = Regex.Matches(preview, "name=\"selected\" value=\"([^\"]+)\" checked=\"checked\"").Select(m => KeyValuePair.Create("selected", m.Groups[1].Value));
+        Assert.NotEmpty(ticked);
+        var token = await PortalFactory.TokenAsync(owner, page);
+        var taken = await owner.PostAsync(page + "?handler=ApplyKvk", new FormUrlEncodedContent(ticked
+            .Append(KeyValuePair.Create("sealedAnswer", answer)).Append(KeyValuePair.Create("__RequestVerificationToken", token))));
+        Assert.Equal(HttpStatusCode.Redirect, taken.StatusCode);
+        Assert.Contains("Taken over from the KvK", await owner.GetStringAsync(page));
+
+        await PortalFactory.PostFormAsync(owner, page, new Dictionary<string, string> { ["sealedAnswer"] = "old" }, "ApplyKvk");
+        Assert.Contains("The KVK answer has expired", await owner.GetStringAsync(page));
+    }
 }

@@ -508,6 +508,27 @@ public partial class CompanyModel(
         return Page();
     }
 
+    /// <summary>Writes the ticked fields of the fetched KvK answer that the preview carries.</summary>
+    public async Task<IActionResult> OnPostApplyKvkAsync(string? sealedAnswer, List<string> selected)
+    {
+        if (!await LoadAsync())
+        {
+            return NotFound();
+        }
+
+        try
+        {
+            var written = await kvkUpdate.ApplyAsync(Id, sealedAnswer ?? "", selected, await ActorAsync(), HttpContext.RequestAborted);
+            TempData["Message"] = L["Taken over from the KvK: {0}.", string.Join(", ", written.Select(w => L[w].Value))].Value;
+        }
+        catch (KvkProfileUpdateExpired e)
+        {
+            TempData["Error"] = L[e.Message].Value;
+        }
+
+        return RedirectToPage(null, null, new { id = Id }, "kvk");
+    }
+
     /// <summary>KvK name search, for when the number is not known.</summary>
     public async Task<IActionResult> OnPostSearchKvkAsync()
     {
