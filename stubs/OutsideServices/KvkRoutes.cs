@@ -4,7 +4,6 @@
 // _embedded.hoofdvestiging / eigenaar) with an optional "vestigingen" list of vestigingsprofielen (each with
 // vestigingsnummer, eersteHandelsnaam, indHoofdvestiging, indCommercieleVestiging, adressen).
 // Every call needs the "apikey" header to equal <data>/kvk/apikey.txt; otherwise 401, as KVK answers.
-using System.Text.Json;
 using System.Text.Json.Nodes;
 
 public static class KvkRoutes

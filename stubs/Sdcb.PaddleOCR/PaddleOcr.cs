@@ -34,12 +34,9 @@ namespace Sdcb.PaddleOCR.Models.Local
 namespace Sdcb.PaddleOCR
 {
     /// <summary>One printed line: where it stands and what it says.</summary>
-    public readonly record struct PaddleOcrResultRegion(RotatedRect Rect, string Text, float Score);
+    public readonly record struct PaddleOcrResultRegion(RotatedRect Rect, string Text);
 
-    public sealed record PaddleOcrResult(PaddleOcrResultRegion[] Regions)
-    {
-        public string Text => string.Join("\n", Regions.Select(r => r.Text));
-    }
+    public sealed record PaddleOcrResult(PaddleOcrResultRegion[] Regions);
 
     /// <summary>Detection, classification and recognition in one: Run reads a picture.</summary>
     public sealed class PaddleOcrAll(FullOcrModel model, PaddleDevice device) : IDisposable
@@ -74,13 +71,12 @@ namespace Sdcb.PaddleOCR
         {
             var words = tsv.Split('\n').Skip(1).Select(l => l.TrimEnd('\r').Split('\t'))
                 .Where(f => f.Length >= 12 && f[0] == "5" && f[11].Trim().Length > 0)
-                .Select(f => (Key: (f[2], f[3], f[4]), X: I(f[6]), Y: I(f[7]), W: I(f[8]), H: I(f[9]),
-                    Conf: float.Parse(f[10], CultureInfo.InvariantCulture), Text: f[11].Trim()));
+                .Select(f => (Key: (f[2], f[3], f[4]), X: I(f[6]), Y: I(f[7]), W: I(f[8]), H: I(f[9]), Text: f[11].Trim()));
             return words.GroupBy(w => w.Key).Select(g =>
             {
                 int left = g.Min(w => w.X), top = g.Min(w => w.Y), right = g.Max(w => w.X + w.W), bottom = g.Max(w => w.Y + w.H);
                 var rect = new RotatedRect(new Point2f((left + right) / 2f, (top + bottom) / 2f), new Size2f(right - left, bottom - top), 0);
-                return new PaddleOcrResultRegion(rect, string.Join(" ", g.OrderBy(w => w.X).Select(w => w.Text)), g.Average(w => w.Conf) / 100f);
+                return new PaddleOcrResultRegion(rect, string.Join(" ", g.OrderBy(w => w.X).Select(w => w.Text)));
             }).ToArray();
         }
 

@@ -5,9 +5,9 @@ using System.Diagnostics;
 
 namespace Tesseract;
 
-public enum EngineMode { TesseractOnly = 0, LstmOnly = 1, TesseractAndLstm = 2, Default = 3 }
+public enum EngineMode { Default = 3 }
 
-public enum PageSegMode { OsdOnly = 0, AutoOsd = 1, AutoOnly = 2, Auto = 3, SingleColumn = 4, SingleBlockVertText = 5, SingleBlock = 6, SingleLine = 7, SingleWord = 8, CircleWord = 9, SingleChar = 10, SparseText = 11, SparseTextOsd = 12, RawLine = 13 }
+public enum PageSegMode { Auto = 3, SingleBlock = 6 }
 
 /// <summary>A picture to read: its bytes, as loaded.</summary>
 public sealed class Pix : IDisposable
