@@ -257,7 +257,7 @@ public partial class OnboardingModel : PageModel
         if (actor == null) return Forbid();
 
         // Submitting is never blocked by open items (the service records them); what it returns is
-        // the list of the company's addresses, not errors.
+        // the e-mail addresses of the company's people and contact users, not errors.
         await _onboarding.SubmitAsync(Onboarding, Customer, actor, HttpContext.RequestAborted);
 
         TempData["Message"] = _localizer["Thank you! Your advisor checks your details and lets you know when everything is in order."].Value;
