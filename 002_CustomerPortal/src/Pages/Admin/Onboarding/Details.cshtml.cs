@@ -196,7 +196,7 @@ public class DetailsModel(AppDbContext db, OnboardingService onboarding, Documen
         // from the other side parent, partner and other.
         FamilyCount = Contact is null ? 0 : await db.PersonRelations.AsNoTracking().CountAsync(r => !r.Suppressed
             && r.Until == null && (r.PersonId == Contact.Id && (r.Kind == RelationKind.Partner || r.Kind == RelationKind.ParentOf
-                || r.Kind == RelationKind.Other || r.Kind == RelationKind.ParentOf) || r.RelatedPersonId == Contact.Id
+                || r.Kind == RelationKind.Other) || r.RelatedPersonId == Contact.Id
                 && (r.Kind == RelationKind.ParentOf || r.Kind == RelationKind.Partner || r.Kind == RelationKind.Other)));
         if (found.InvitationId is { } iid)
             InvitationAccepted = await db.Invitations.AnyAsync(i => i.Id == iid && i.RedeemedAt != null);
