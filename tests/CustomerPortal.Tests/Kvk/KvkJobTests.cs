@@ -1,3 +1,4 @@
+using Microsoft.Extensions.DependencyInjection;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -132,5 +133,26 @@ public class KvkJobTests
 
         await PortalFactory.PostFormAsync(owner, page, new Dictionary<string, string> { ["sealedAnswer"] = "old" }, "ApplyKvk");
         Assert.Contains("The KVK answer has expired", await owner.GetStringAsync(page));
+    }
+
+    [Fact]
+    public async Task The_new_company_files_step_offers_a_read_share_register_to_check_and_take_over()
+    {
+        using var portal = new PortalFactory();
+        var (owner, created) = await OnboardingJobTests.NewCompanyAsync(portal, "Acme BV", "87654321");
+        var id = Guid.Parse(PortalFactory.Location(created).Split('/')[^1]);
+        var upload = Guid.NewGuid();
+        using (var scope = portal.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<CustomerPortal.Data.AppDbContext>();
+            db.DocumentRecognitions.Add(new CustomerPortal.Data.DocumentRecognition
+            {
+                Id = Guid.NewGuid(), UploadId = upload, CustomerId = id, FileName = "register.pdf", Status = CustomerPortal.Data.RecognitionStatus.Done,
+                DocumentType = "shareholder-register", QueuedAt = DateTimeOffset.UtcNow, NextAttemptAt = DateTimeOffset.UtcNow, FinishedAt = DateTimeOffset.UtcNow,
+            });
+            await db.SaveChangesAsync();
+        }
+        var page = await owner.GetStringAsync($"/Admin/NewCompany/Files/{id}");
+        Assert.Contains($"/Admin/Customers/CompanyDocument/{id}?uploadId={upload}", page);
     }
 }

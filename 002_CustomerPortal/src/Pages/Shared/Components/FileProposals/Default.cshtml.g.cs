@@ -206,7 +206,7 @@ namespace CustomerPortal.Pages.Shared.Components.FileProposals
                     WriteLiteral("                    <li class=\"d-flex flex-wrap align-items-center gap-2 border-bottom py-2 corporate-document\">\n                        <span class=\"flex-grow-1\">");
                     Write(L["{0} {1}: shareholders, UBOs or company details", RecognitionView.TypeName(d.Type, L), d.FileName]);
                     WriteLiteral("</span>\n                        <a class=\"btn btn-sm btn-outline-primary\" href=\"");
-                    Write(Url.Page("/Admin/Customers/CompanyDocument", new { id = Model.CustomerId, fileId = d.UploadId, itemId = d.BulkItemId, back = Model.Back }));
+                    Write(Url.Page("/Admin/Customers/CompanyDocument", new { id = Model.CustomerId, uploadId = d.UploadId, bulkItemId = d.BulkItemId, back = Model.Back }));
                     WriteLiteral("\">");
                     Write(L["Check and take over"]);
                     WriteLiteral("</a>\n                    </li>\n");

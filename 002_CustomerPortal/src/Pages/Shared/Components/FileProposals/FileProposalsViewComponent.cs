@@ -22,7 +22,14 @@ public class FileProposalsViewComponent(AppDbContext db, NewCompanyWizard newCom
             .Select(c => new { c.IsZzp, Form = c.Profile != null ? c.Profile.LegalForm : LegalForm.Unknown })
             .SingleAsync(HttpContext.RequestAborted);
         var proposals = await newCompany.ProposalsAsync(customerId, HttpContext.RequestAborted);
+        // The company's read shareholder registers, UBO extracts and articles, each to be checked and taken over.
+        var documents = await db.DocumentRecognitions.AsNoTracking()
+            .Where(r => r.CustomerId == customerId && r.Status == RecognitionStatus.Done
+                && CorporateDocumentProposals.Types.Contains(r.DocumentType!))
+            .OrderByDescending(r => r.FinishedAt)
+            .Select(r => new CorporateDocumentFile(r.DocumentType!, r.FileName, r.UploadId, null, null))
+            .ToListAsync(HttpContext.RequestAborted);
         return View(new Model(customerId, step, wizard, back, NewCompanyWizard.HasStructure(company.Form, company.IsZzp),
-            company.Form, proposals, []));
+            company.Form, proposals, documents));
     }
 }
