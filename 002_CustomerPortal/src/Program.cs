@@ -53,6 +53,8 @@ if (ManualExport.IsCommand(args))
 }
 
 var builder = WebApplication.CreateBuilder(args);
+// Runs as the Windows service "CustomerPortal" that the restore helper stops and starts; nothing off Windows.
+builder.Services.AddWindowsService();
 
 // ── Options and the data folder ──────────────────────────────────────────────
 builder.Services.Configure<PortalOptions>(builder.Configuration.GetSection(PortalOptions.Section));
@@ -90,6 +92,8 @@ builder.Services.ConfigureApplicationCookie(o =>
     o.LogoutPath = "/Account/Logout";
     o.AccessDeniedPath = "/Account/AccessDenied";
 });
+// A changed security stamp (deactivation, two-factor reset) signs the user out everywhere within a minute.
+builder.Services.Configure<SecurityStampValidatorOptions>(o => o.ValidationInterval = TimeSpan.FromMinutes(1));
 builder.Services.AddAuthorization(Policies.Configure);
 builder.Services.AddSingleton<IAuthorizationMiddlewareResultHandler, MfaEnrollmentResultHandler>();
 builder.Services.AddScoped<UserTokenProtection>();
