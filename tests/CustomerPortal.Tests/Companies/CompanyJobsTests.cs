@@ -167,6 +167,27 @@ public class CompanyJobsTests
     }
 
     [Fact]
+    public async Task The_BAG_key_is_saved_on_its_page_and_the_BAG_answers_an_address()
+    {
+        await WozStandInAsync();
+        await File.WriteAllTextAsync(Path.Combine(StubData, "bag-keys.txt"), "test-bag-key\n");
+        using var portal = new PortalFactory();
+        var owner = await portal.CreateOwnerAsync();
+        async Task<string> SaveAndTestAsync(string field, string value)
+        {
+            Assert.Equal(HttpStatusCode.Redirect, (await PortalFactory.PostFormAsync(owner, "/Admin/Bag", new Dictionary<string, string> { [field] = value })).StatusCode);
+            await PortalFactory.PostFormAsync(owner, "/Admin/Bag", new Dictionary<string, string>(), "Test");
+            return await owner.GetStringAsync("/Admin/Bag");
+        }
+
+        Assert.Contains("The Kadaster did not accept the BAG API key.", await SaveAndTestAsync("Input.ApiKey", "another-key"));
+        Assert.Contains("The Kadaster accepted the BAG API key.", await SaveAndTestAsync("Input.ApiKey", "test-bag-key"));
+        Assert.Contains("\"street\":\"Marktplein\"", await owner.GetStringAsync("/api/bag?postcode=7311KZ&number=1"));
+        Assert.Contains("No BAG API key is saved.", await SaveAndTestAsync("Input.ClearKey", "true"));
+        Assert.Equal(HttpStatusCode.ServiceUnavailable, (await owner.GetAsync("/api/bag?postcode=7311KZ&number=1")).StatusCode);
+    }
+
+    [Fact]
     public async Task Woz_key_is_saved_and_a_lookup_reads_the_value_from_woz_api()
     {
         await WozStandInAsync();
