@@ -4,7 +4,6 @@ using CustomerPortal.Data;
 using CustomerPortal.Services;
 using CustomerPortal.Services.M365;
 using CustomerPortal.Services.Mailings;
-using CustomerPortal.Services.SecureMessages;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
@@ -138,20 +137,20 @@ public class MessagesTests
     }
 
     [Fact]
-    public async Task A_secure_message_to_a_one_off_outsider_is_opened_with_a_code_by_sms_answered_and_withdrawn()
+    public async Task With_CM_com_saved_on_its_page_a_secure_message_to_a_one_off_outsider_is_opened_with_a_code_by_sms_answered_and_withdrawn()
     {
         using var portal = new MessagesPortal();
         var owner = await portal.CreateOwnerAsync();
         var client = await portal.ClientAsync();
         var token = Guid.NewGuid().ToString();
         MessagesPortal.Stub("cmcom/tokens.txt", token + "\n");
-        await portal.DbAsync(async (db, services) =>
-        {
-            var me = await db.Users.SingleAsync();
-            await services.GetRequiredService<CmSettingsStore>().SaveAsync(token, false, "Kantoor", me.Id);
-            return await db.SaveChangesAsync();
-        });
+        var refused = await PortalFactory.PostFormAsync(owner, "/Admin/CmCom", Fields(("Input.ProductToken", "not-a-token"), ("Input.Sender", "Kantoor van Jansen")));
+        Assert.Contains("The product token is a code like", await refused.Content.ReadAsStringAsync());
+        Assert.Contains("The sender is a name of at most 11", await refused.Content.ReadAsStringAsync());
+        await PortalFactory.PostFormAsync(owner, "/Admin/CmCom", Fields(("Input.ProductToken", token), ("Input.Sender", "Kantoor")));
         var mobile = "06 " + Random.Shared.Next(10000000, 99999999);
+        await PortalFactory.PostFormAsync(owner, "/Admin/CmCom", Fields(("mobile", mobile)), "Test");
+        Assert.Contains("CM.com accepted the test message", await owner.GetStringAsync("/Admin/CmCom"));
         var message = Fields(("Input.Audience", "OneOff"), ("Input.Name", "Notaris Pietersen"), ("Input.Email", "notaris@pietersen.test"),
             ("Input.Mobile", mobile), ("Input.Subject", "Uw akte"), ("Input.Body", "<p>Hierbij de gegevens van de akte.</p>"), ("Input.Expires", "0"));
         var noConsent = await PortalFactory.PostFormAsync(owner, $"/Admin/Messages/New/{client}", message);
