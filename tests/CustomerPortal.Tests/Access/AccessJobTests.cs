@@ -276,12 +276,12 @@ public class AccessJobTests
     }
 
     [Fact]
-    public async Task Without_a_licence_three_active_clients_a_pasted_key_is_refused_and_the_licensor_refuses()
+    public async Task Without_a_licence_three_active_clients_and_the_licensor_refuses()
     {
         using var factory = new PortalFactory();
         // The licensor's status file, at its stand-in (which refuses, as does an address nobody answers on).
         using var portal = factory.WithWebHostBuilder(b => b.UseSetting("Licensing:StatusFileUrl", "http://127.0.0.1:5090/licensor/status"));
-        var (atTwo, atThree, saved, state, restricted) = await InScopeAsync(portal, async s =>
+        var (atTwo, atThree, state, restricted) = await InScopeAsync(portal, async s =>
         {
             var db = s.GetRequiredService<AppDbContext>();
             var licences = s.GetRequiredService<LicenseService>();
@@ -294,18 +294,32 @@ public class AccessJobTests
             db.Customers.Add(Client(3));
             await db.SaveChangesAsync();
             var three = await licences.CheckAddCustomerAsync();
-            var key = await licences.SaveAsync("CP1.eyJ2IjoxLCJsaWNlbnNlSWQiOiJ4In0.c2lnbmF0dXJl", Guid.NewGuid());
             var file = await s.GetRequiredService<StatusFileCheck>().RunAsync();
-            return (two, three, key, file, await s.GetRequiredService<RestrictedMode>().IsRestrictedAsync());
+            return (two, three, file, await s.GetRequiredService<RestrictedMode>().IsRestrictedAsync());
         });
 
         Assert.Null(atTwo);
         Assert.NotNull(atThree);
-        Assert.Null(saved);
-        Assert.Equal(LicenseStatus.Unlicensed, (await InScopeAsync(portal, s => s.GetRequiredService<LicenseService>().GetAsync())).Status);
         Assert.True(state.LastFailed);
         Assert.NotNull(state.OfflineClockStartUtc);
         Assert.False(restricted);
+    }
+
+    [Fact]
+    public async Task The_license_page_shows_the_evaluation_limit_and_refuses_a_pasted_key()
+    {
+        using var portal = new PortalFactory();
+        var owner = await portal.CreateOwnerAsync();
+        var page = WebUtility.HtmlDecode(await owner.GetStringAsync("/Admin/License"));
+        Assert.Contains("No license entered: the portal runs as an evaluation.", page);
+        Assert.Contains("Active clients: 0 of 3 allowed.", page);
+
+        var pasted = await PortalFactory.PostFormAsync(owner, "/Admin/License", Form(("Key", "CP1.eyJ2IjoxLCJsaWNlbnNlSWQiOiJ4In0.c2lnbmF0dXJl")));
+        Assert.Contains("This copy of the portal can't check license keys.", WebUtility.HtmlDecode(await pasted.Content.ReadAsStringAsync()));
+        Assert.False(await InScopeAsync(portal, s => s.GetRequiredService<AppDbContext>().Settings.AnyAsync(x => x.Key == LicenseService.SettingKey)));
+        // The integrations overview links to the three settings pages.
+        var overview = await owner.GetStringAsync("/admin/integraties");
+        Assert.All(new[] { "/Admin/License", "/Admin/Bag", "/Admin/CmCom" }, link => Assert.Contains($"href=\"{link}\"", overview));
     }
 
     [Fact]
