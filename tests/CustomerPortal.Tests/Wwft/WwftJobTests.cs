@@ -107,10 +107,13 @@ public class WwftJobTests
         Assert.NotNull(file.NextReviewDate);
         var review = await db.WwftReviews.SingleAsync(r => r.CustomerId == company);
         Assert.Contains("Piet Jansen", review.SnapshotJson);
-        Assert.Contains(review.Id.ToString(), await owner.GetStringAsync(page));
+        var shown = await owner.GetStringAsync(page);
+        Assert.Contains(review.Id.ToString(), shown);
+        Assert.Contains("National terrorism list NL", shown);
         var dossier = await owner.GetAsync($"{page}?handler=Dossier&reviewId={review.Id}");
         Assert.Equal("application/pdf", dossier.Content.Headers.ContentType?.MediaType);
-        Assert.Equal("%PDF"u8.ToArray(), (await dossier.Content.ReadAsByteArrayAsync())[..4]);
+        using var pdf = UglyToad.PdfPig.PdfDocument.Open(await dossier.Content.ReadAsByteArrayAsync());
+        Assert.Contains("Compared with: National terrorism list NL.", string.Join("\n", pdf.GetPages().Select(p => p.Text)));
     }
 
     [Fact]

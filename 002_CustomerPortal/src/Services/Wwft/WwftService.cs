@@ -198,7 +198,7 @@ public class WwftService(AppDbContext db, StaffScopes scopes, WwftSettingsStore 
             Reviews = reviews,
             RiskReasons = reasons,
             HighRiskCountries = highRisk,
-            SanctionsLists = lists.Select(l => l.Name).ToList(),
+            SanctionsLists = lists.Select(l => l.Code).ToList(),
             Checklist = checklist,
             PersonGaps = personGaps,
             EntityGaps = entityGaps,
