@@ -11,7 +11,7 @@ public class Upload
     public string FileName { get; set; } = "";
     public long SizeBytes { get; set; }
     public string SharePointItemId { get; set; } = "";
-    public Guid UploadSessionId { get; set; }
+    public Guid? UploadSessionId { get; set; }
     public DateTimeOffset CompletedAt { get; set; }
 
     public Guid? UploadNoteId { get; set; }

@@ -127,6 +127,10 @@ public class DocumentJobsTests
         file["reason"] = "Dit is de jaarrekening van 2023.";
         await PostAsync(owner, "/Admin/DocumentRequests?handler=RejectFile", file);
         Assert.Equal(DocumentRequestStatus.Open, (await WithDbAsync(portal, db => db.DocumentRequests.SingleAsync())).Status);
+
+        var deleted = await PostAsync(owner, "/Admin/DocumentRequests/Delete", new Dictionary<string, string> { ["ids"] = request.BatchId.ToString(), ["deleteFiles"] = "true" });
+        Assert.Equal(HttpStatusCode.Redirect, deleted.StatusCode);
+        Assert.False(await WithDbAsync(portal, db => db.Uploads.AnyAsync()));
     }
 
     [Fact]

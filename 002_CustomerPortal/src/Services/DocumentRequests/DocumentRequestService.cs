@@ -510,7 +510,7 @@ public class DocumentRequestService(AppDbContext db, AuditLog audit, DocumentReq
             {
                 Id = Guid.NewGuid(),
                 RequestId = target.Id,
-                UploadSessionId = upload.UploadSessionId,
+                UploadSessionId = upload.UploadSessionId ?? Guid.Empty,
                 UploadId = upload.Id,
                 FileName = upload.FileName,
                 CreatedAt = now,
