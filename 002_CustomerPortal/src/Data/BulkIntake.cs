@@ -38,5 +38,4 @@ public class BulkIntake
     public Guid? ApprovedByUserId { get; set; }
     public string? ApprovedByName { get; set; }
     public DateTimeOffset? OverdueSince { get; set; }
-    public DateTimeOffset? BannerDelayEndsAt { get; set; }
 }

@@ -215,6 +215,9 @@ public class BulkIntakeJobTests
         var list = await browser.GetStringAsync("/Admin/BulkIntake");
         Assert.Contains("tweede.zip", list);
         Assert.DoesNotContain("archief.zip", list);
+        var cleared = await PortalFactory.PostFormAsync(browser, "/Admin/BulkIntake", new Dictionary<string, string>(), "Clear");
+        Assert.Contains("1 finished intake(s) removed", await FollowAsync(browser, cleared));
+        Assert.DoesNotContain("tweede.zip", await browser.GetStringAsync("/Admin/BulkIntake"));
     }
 
     /// <summary>Goes through the wizard's six steps for a ZIP with a KvK extract, as staff would, up to the approval.</summary>

@@ -298,8 +298,7 @@ public class BulkIntakeService
         CancellationToken ct = default)
     {
         var intakes = await Visible(viewer, userId).AsNoTracking()
-            .Where(b => Finished.Contains(b.Status)
-                        && (b.FinishedAt < b.UpdatedAt || b.BannerDelayEndsAt < b.UpdatedAt))
+            .Where(b => Finished.Contains(b.Status))
             .ToListAsync(ct);
         if (intakes.Count == 0) return 0;
 
