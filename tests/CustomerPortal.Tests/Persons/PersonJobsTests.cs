@@ -329,7 +329,7 @@ public class PersonJobsTests
     }
 
     [Fact]
-    public async Task External_contacts_are_added_edited_enabled_again_and_deleted()
+    public async Task External_contacts_are_added_edited_turned_off_enabled_again_and_deleted()
     {
         using var portal = new PortalFactory();
         var admin = await portal.CreateOwnerAsync();
@@ -343,7 +343,8 @@ public class PersonJobsTests
             ["contactId"] = id.ToString(), ["Input.Name"] = "Nora de Notaris", ["Input.Organisation"] = "Notariaat", ["Input.Email"] = "nora@notaris.test", ["Input.Mobile"] = "06 12345678",
         }, "Edit");
         Assert.Contains("Nora de Notaris", await admin.GetStringAsync("/Admin/ExternalContacts"));
-        await DbAsync(portal, async db => (await db.ExternalContacts.SingleAsync(c => c.Id == id)).IsActive = false);
+        await PortalFactory.PostFormAsync(admin, "/Admin/ExternalContacts", new Dictionary<string, string> { ["contactId"] = id.ToString() }, "TurnOff");
+        Assert.False(await DbAsync(portal, db => db.ExternalContacts.Where(c => c.Id == id).Select(c => c.IsActive).SingleAsync()));
         await PortalFactory.PostFormAsync(admin, "/Admin/ExternalContacts", new Dictionary<string, string> { ["contactId"] = id.ToString() }, "TurnOn");
         Assert.True(await DbAsync(portal, db => db.ExternalContacts.Where(c => c.Id == id).Select(c => c.IsActive).SingleAsync()));
         await PortalFactory.PostFormAsync(admin, "/Admin/ExternalContacts", new Dictionary<string, string> { ["contactId"] = id.ToString() }, "Delete");

@@ -180,6 +180,23 @@ public class ExternalContacts
         return true;
     }
 
+    /// <summary>
+    /// Switch an external relation off: it is kept, but no new message can be sent to it.
+    /// </summary>
+    public async Task<bool> TurnOffAsync(Guid contactId, CancellationToken ct = default)
+    {
+        var contact = await db.ExternalContacts.SingleOrDefaultAsync(e => e.Id == contactId, ct);
+        if (contact == null || !contact.IsActive) return false;
+
+        contact.IsActive = false;
+        contact.DeactivatedAt = clock.GetUtcNow();
+
+        audit.Add(SecureMessageEvents.ExternalDeactivated, targetType: "ExternalContact", targetId: contact.Id.ToString(),
+            detail: new { contact.Name, contact.Email });
+        await db.SaveChangesAsync(ct);
+        return true;
+    }
+
     public async Task<bool> DeleteAsync(Guid contactId, string byName, CancellationToken ct = default)
     {
         var contact = await db.ExternalContacts.SingleOrDefaultAsync(e => e.Id == contactId, ct);

@@ -83,6 +83,16 @@ public class IndexModel(
         return RedirectToPage();
     }
 
+    public async Task<IActionResult> OnPostTurnOffAsync(Guid contactId, CancellationToken ct)
+    {
+        if (await _externals.TurnOffAsync(contactId, ct))
+        {
+            Message = L["Turned off."].Value;
+        }
+
+        return RedirectToPage();
+    }
+
     public async Task<IActionResult> OnPostTurnOnAsync(Guid contactId, CancellationToken ct)
     {
         // A false result leaves no message; the page just reloads.
