@@ -333,8 +333,7 @@ public class MicrosoftSignIn(
         {
             user.MicrosoftUserName = name;
         }
-        if (purpose != "link")
-            await microsoftSettings.SetAsync(StaffAccess.MicrosoftSignedInKey(user.Id), clock.GetUtcNow().ToString("O"), user.Id, ct);
+        await microsoftSettings.SetAsync(StaffAccess.MicrosoftSignedInKey(user.Id), clock.GetUtcNow().ToString("O"), user.Id, ct);
         await db.SaveChangesAsync(ct);
 
         var status = await GetStatusAsync(ct);
