@@ -107,6 +107,38 @@ public class AccessJobTests
         Assert.True(await InScopeAsync(portal, s => s.GetRequiredService<AppDbContext>().Users.Where(u => u.Id == self.Id).Select(u => u.IsActive).SingleAsync()));
     }
 
+    /// <summary>The portal with Identity's security-stamp check reading a clock that the test can put forward.</summary>
+    private sealed class LaterPortal : PortalFactory
+    {
+        public TimeSpan Ahead { get; set; }
+
+        protected override void ConfigureWebHost(IWebHostBuilder builder)
+        {
+            base.ConfigureWebHost(builder);
+            builder.ConfigureServices(s => s.Configure<SecurityStampValidatorOptions>(o => o.TimeProvider = new Clock(this)));
+        }
+
+        private sealed class Clock(LaterPortal portal) : TimeProvider
+        {
+            public override DateTimeOffset GetUtcNow() => System.GetUtcNow() + portal.Ahead;
+        }
+    }
+
+    [Fact]
+    public async Task A_deactivated_administrators_open_browser_is_turned_away_within_the_minute()
+    {
+        using var portal = new LaterPortal();
+        var owner = await portal.CreateOwnerAsync();
+        var (adam, _) = await RedeemAsync(portal, await InviteAdminAsync(owner, "adam@office.test"));
+        Assert.Equal(HttpStatusCode.OK, (await adam.GetAsync("/Admin")).StatusCode);
+        var id = await InScopeAsync(portal, s => s.GetRequiredService<AppDbContext>().Users.Where(u => u.Email == "adam@office.test").Select(u => u.Id).SingleAsync());
+        await PortalFactory.PostFormAsync(owner, "/Admin/Admins", Form(("userId", id.ToString()), ("active", "false")), "SetActive");
+
+        portal.Ahead = TimeSpan.FromSeconds(66);
+        Assert.Contains("/Account/Login", PortalFactory.Location(await adam.GetAsync("/Admin")));
+        Assert.Equal(HttpStatusCode.OK, (await owner.GetAsync("/Admin")).StatusCode);
+    }
+
     [Fact]
     public async Task Advisors_are_created_see_all_clients_and_are_removed()
     {
@@ -173,7 +205,7 @@ public class AccessJobTests
     }
 
     [Fact]
-    public async Task Microsoft_sign_in_is_tested_and_links_and_unlinks_the_owners_account()
+    public async Task Microsoft_sign_in_is_tested_links_and_unlinks_the_owners_account_and_lets_staff_be_Microsoft_only()
     {
         using var portal = new M365.M365Portal();
         await portal.ConnectAsync();
@@ -203,6 +235,9 @@ public class AccessJobTests
         Assert.Contains("bram@office.test", await owner.GetStringAsync("/Account"));
         await PortalFactory.PostFormAsync(owner, "/Account", Form(), "UnlinkMicrosoft");
         Assert.Contains("Your account is no longer linked to a Microsoft account.", await owner.GetStringAsync("/Account"));
+        var self = await InScopeAsync(portal, s => s.GetRequiredService<AppDbContext>().Users.SingleAsync(u => u.Email == PortalFactory.OwnerEmail));
+        await PortalFactory.PostFormAsync(owner, "/Admin/AdminAccess", Form(("MicrosoftOnly", "true"), ("BreakGlassUserId", self.Id.ToString())), "MicrosoftOnly");
+        Assert.Equal("true", await InScopeAsync(portal, s => s.GetRequiredService<AppDbContext>().Settings.Where(x => x.Key == StaffAccess.MicrosoftOnlyKey).Select(x => x.Value).SingleAsync()));
     }
 
     [Fact]
