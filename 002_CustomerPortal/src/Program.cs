@@ -93,7 +93,16 @@ builder.Services.ConfigureApplicationCookie(o =>
     o.AccessDeniedPath = "/Account/AccessDenied";
 });
 // A changed security stamp (deactivation, two-factor reset) signs the user out everywhere within a minute.
-builder.Services.Configure<SecurityStampValidatorOptions>(o => o.ValidationInterval = TimeSpan.FromMinutes(1));
+builder.Services.Configure<SecurityStampValidatorOptions>(o =>
+{
+    o.ValidationInterval = TimeSpan.FromMinutes(1);
+    // The renewed sign-in keeps how the user signed in (the second factor, Microsoft), as RefreshSignInAsync does.
+    o.OnRefreshingPrincipal = c =>
+    {
+        c.NewPrincipal?.Identities.First().AddClaims(c.CurrentPrincipal!.FindAll(x => x.Type is Policies.AmrClaim or System.Security.Claims.ClaimTypes.AuthenticationMethod));
+        return Task.CompletedTask;
+    };
+});
 builder.Services.AddAuthorization(Policies.Configure);
 builder.Services.AddSingleton<IAuthorizationMiddlewareResultHandler, MfaEnrollmentResultHandler>();
 builder.Services.AddScoped<UserTokenProtection>();
