@@ -64,6 +64,7 @@ public class DocumentJobsTests
         fields["Input.AllowedExtensions"] = ", ,";
         var refused = await PortalFactory.PostFormAsync(owner, "/Admin/UploadRules", fields);
         Assert.Equal(HttpStatusCode.OK, refused.StatusCode);
+        Assert.Contains("List at least one file type", await refused.Content.ReadAsStringAsync());
         Assert.Equal("pdf,jpg", (await WithDbAsync(portal, db => db.UploadPolicies.AsNoTracking().SingleAsync(p => p.CustomerId == null))).AllowedExtensions);
     }
 

@@ -19,8 +19,10 @@ public class KvkJobTests
         using var portal = new PortalFactory();
         var owner = await portal.CreateOwnerAsync();
 
-        Assert.Equal(HttpStatusCode.OK, (await PortalFactory.PostFormAsync(owner, "/Admin/Kvk",
-            new Dictionary<string, string> { ["Input.Environment"] = "0", ["Input.ApiKey"] = "kvk-test key" })).StatusCode);
+        var spaced = await PortalFactory.PostFormAsync(owner, "/Admin/Kvk",
+            new Dictionary<string, string> { ["Input.Environment"] = "0", ["Input.ApiKey"] = "kvk-test key" });
+        Assert.Equal(HttpStatusCode.OK, spaced.StatusCode);
+        Assert.Contains("An API key has no spaces", await spaced.Content.ReadAsStringAsync());
 
         foreach (var (key, expected) in new[] { ("kvk-test-key", "KVK accepted the API key"), ("wrong-key", "alert-danger") })
         {
