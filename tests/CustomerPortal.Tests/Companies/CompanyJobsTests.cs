@@ -76,7 +76,10 @@ public class CompanyJobsTests
         general["Input.KvkNumber"] = "12345678";
         await owner.PostAsync(company + "?section=general", new FormUrlEncodedContent(new Dictionary<string, string>(general)
             { ["__RequestVerificationToken"] = await PortalFactory.TokenAsync(owner, company) }));
-        Assert.Contains("Acme B.V.", await owner.GetStringAsync(company));
+        var shown = await owner.GetStringAsync(company);
+        Assert.Contains("Acme B.V.", shown);
+        Assert.Contains("<dd>Anna Advisor</dd>", shown);
+        Assert.Contains("<dt>Employer</dt><dd>No</dd>", shown);
         async Task<string> SaveLocation(string postcode) => await (await PortalFactory.PostFormAsync(owner, company, new Dictionary<string, string>
             { ["Location.Name"] = "Winkel", ["Location.Street"] = "Damrak", ["Location.HouseNumber"] = "12", ["Location.Postcode"] = postcode,
               ["Location.City"] = "Amsterdam", ["Location.Country"] = "NL" }, "SaveLocation")).Content.ReadAsStringAsync();
@@ -104,7 +107,7 @@ public class CompanyJobsTests
         var (owner, advisor) = await OwnerWithAdvisorAsync(portal, await portal.ConnectAsync());
         var details = PortalFactory.Location(await NewClientAsync(owner, "Acme BV", advisor));
         var id = details.Split('/', '?')[4];
-        var register = OfficeReading.ToPdf(RecognitionJobsTests.Docx("Register van aandeelhouders van Acme BV", "Naam: Jan de Vries",
+        var register = OfficeReading.ToPdf(RecognitionJobsTests.Docx("Register van aandeelhouders van Acme BV", "KvK-nummer: 87654321", "Naam: Jan de Vries",
             "Geboortedatum: 01-02-1970", "Aantal aandelen: 100", "Datum van verkrijging: 01-03-2020"), ".docx");
         var upload = new MultipartFormDataContent
         {
@@ -121,6 +124,9 @@ public class CompanyJobsTests
         Assert.Contains("Jan de Vries", await owner.GetStringAsync($"/Admin/Customers/Structure/{id}"));
         var again = await PortalFactory.PostFormAsync(owner, review, new Dictionary<string, string> { ["key"] = "share:7", ["choice"] = "new" }, "Apply");
         Assert.Contains("can&#x27;t be taken over", await again.Content.ReadAsStringAsync());
+
+        await PortalFactory.PostFormAsync(owner, $"/Admin/Customers/Company/{id}?section=general", new Dictionary<string, string> { ["Input.KvkNumber"] = "12345678" });
+        Assert.Contains("This document is about", await owner.GetStringAsync(review));
     }
 
     [Fact]
@@ -264,9 +270,11 @@ public class CompanyJobsTests
         Directory.CreateDirectory(StubData);
         await File.WriteAllTextAsync(Path.Combine(StubData, "vat-numbers.json"), """[{"countryCode":"NL","vatNumber":"123456782B01","name":"BETA BV"}]""");
         await owner.PostAsync($"/Admin/Customers/Company/{id}?section=general", new FormUrlEncodedContent(new Dictionary<string, string>
-            { ["Input.VatNumber"] = "NL123456782B01", ["__RequestVerificationToken"] = await PortalFactory.TokenAsync(owner, $"/Admin/Customers/Company/{id}") }));
+            { ["Input.VatNumber"] = "NL123456782B01", ["Input.LegalForm"] = "3", ["__RequestVerificationToken"] = await PortalFactory.TokenAsync(owner, $"/Admin/Customers/Company/{id}") }));
         var vat = await PortalFactory.PostFormAsync(client, "/Portal/Company", new Dictionary<string, string>(), "CheckVat");
-        Assert.Contains("EU VAT register", await client.GetStringAsync(PortalFactory.Location(vat)));
+        var checkedPage = await client.GetStringAsync(PortalFactory.Location(vat));
+        Assert.Contains("EU VAT register", checkedPage);
+        Assert.Contains("<dd>Private limited company (BV)</dd>", checkedPage);
 
         var logins = await owner.GetStringAsync($"/Admin/Customers/Details/{id}");
         var user = Regex.Match(logins, "handler=SetActive.*?name=\"userId\" value=\"([^\"]+)\"", RegexOptions.Singleline).Groups[1].Value;
@@ -292,6 +300,7 @@ public class CompanyJobsTests
         for (var i = 0; i < 60 && (await owner.GetStringAsync("/Admin/Subsidies/Settings?handler=Status")).Contains("\"running\":true"); i++) await Task.Delay(500);
         var list = await owner.GetStringAsync("/Admin/Subsidies");
         Assert.Contains("WBSO", list);
+        Assert.Contains("SBI 25 &#x2192; Industrie", list);
         Assert.DoesNotContain("Energie-investeringsaftrek", list);
 
         var match = Regex.Match(list, "name=\"matchId\" value=\"([^\"]+)\"").Groups[1].Value;
