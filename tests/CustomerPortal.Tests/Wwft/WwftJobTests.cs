@@ -193,22 +193,28 @@ public class WwftJobTests
         Assert.Equal($"/Admin/Wwft/File/{company}#review", PortalFactory.Location(started));
     }
 
+    /// <summary>A fully valid passport copy of Piet Jansen, proposed for the person (whose date of birth can be taken away first).</summary>
+    static async Task<Guid> ProposedIdDocumentAsync(PortalFactory portal, Guid company, Guid person, bool noBirthDate = false)
+    {
+        using var scope = portal.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+        if (noBirthDate) (await db.Persons.SingleAsync(p => p.Id == person)).DateOfBirth = null;
+        var id = Guid.NewGuid();
+        db.WwftIdDocuments.Add(new WwftIdDocument { Id = id, CustomerId = company, FileName = "paspoort.jpg", DocumentKind = "passport",
+            Status = WwftIdDocumentStatus.Proposed, ProposedPersonId = person, Surname = "JANSEN", GivenNames = "PIET", MrzValid = true,
+            BirthDate = new DateOnly(1970, 3, 4), ExpiryDate = new DateOnly(2031, 1, 1), IssuingCountry = "NLD", Nationality = "NLD",
+            CreatedAt = DateTimeOffset.UtcNow });
+        await db.SaveChangesAsync();
+        return id;
+    }
+
     [Fact]
     public async Task Id_document_is_confirmed_only_after_it_was_compared()
     {
         using var portal = new PortalFactory();
         var (company, person) = await SeedAsync(portal, "Bakkerij Jansen BV");
         var owner = await portal.CreateOwnerAsync();
-        var id = Guid.NewGuid();
-        using (var scope = portal.Services.CreateScope())
-        {
-            var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
-            db.WwftIdDocuments.Add(new WwftIdDocument { Id = id, CustomerId = company, FileName = "paspoort.jpg", DocumentKind = "passport",
-                Status = WwftIdDocumentStatus.Proposed, ProposedPersonId = person, Surname = "JANSEN", GivenNames = "PIET", MrzValid = true,
-                BirthDate = new DateOnly(1970, 3, 4), ExpiryDate = new DateOnly(2031, 1, 1), IssuingCountry = "NLD", Nationality = "NLD",
-                CreatedAt = DateTimeOffset.UtcNow });
-            await db.SaveChangesAsync();
-        }
+        var id = await ProposedIdDocumentAsync(portal, company, person);
         var page = $"/Admin/Wwft/IdDocument/{id}";
         var fields = new Dictionary<string, string> { ["Input.PersonId"] = person.ToString(), ["Input.DocumentKind"] = "passport",
             ["Input.Surname"] = "JANSEN", ["Input.GivenNames"] = "PIET", ["Input.ExpiryDate"] = "2031-01-01" };
@@ -217,11 +223,29 @@ public class WwftJobTests
         fields["Input.Checked"] = "true";
         var confirmed = await PortalFactory.PostFormAsync(owner, page, fields, "Confirm");
         Assert.Equal($"/Admin/Wwft/File/{company}#wwft-id-documents", PortalFactory.Location(confirmed));
+        Assert.DoesNotContain("handler=TakeOverFromId", await owner.GetStringAsync(page));
 
         using var check = portal.Services.CreateScope();
         var doc = await check.ServiceProvider.GetRequiredService<AppDbContext>().WwftIdDocuments.SingleAsync(d => d.Id == id);
         Assert.Equal(WwftIdDocumentStatus.Confirmed, doc.Status);
         Assert.Equal(person, doc.PersonId);
+    }
+
+    [Fact]
+    public async Task Id_document_of_a_person_without_a_date_of_birth_is_taken_over_in_one_click()
+    {
+        using var portal = new PortalFactory();
+        var (company, person) = await SeedAsync(portal, "Bakkerij Jansen BV");
+        var owner = await portal.CreateOwnerAsync();
+        var id = await ProposedIdDocumentAsync(portal, company, person, noBirthDate: true);
+        var page = $"/Admin/Wwft/IdDocument/{id}";
+        Assert.Contains("handler=TakeOverFromId", await owner.GetStringAsync(page));
+
+        Assert.Equal(HttpStatusCode.Redirect, (await PortalFactory.PostFormAsync(owner, page, new Dictionary<string, string>(), "TakeOverFromId")).StatusCode);
+        using var check = portal.Services.CreateScope();
+        var db = check.ServiceProvider.GetRequiredService<AppDbContext>();
+        Assert.Equal(WwftIdDocumentStatus.Confirmed, (await db.WwftIdDocuments.SingleAsync(d => d.Id == id)).Status);
+        Assert.Equal(new DateOnly(1970, 3, 4), (await db.Persons.SingleAsync(p => p.Id == person)).DateOfBirth);
     }
 
     [Fact]
