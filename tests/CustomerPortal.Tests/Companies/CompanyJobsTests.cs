@@ -74,12 +74,15 @@ public class CompanyJobsTests
         var general = new Dictionary<string, string> { ["Input.KvkNumber"] = "1234", ["Input.LegalName"] = "Acme B.V." };
         Assert.Contains("8 digits", await (await PortalFactory.PostFormAsync(owner, company + "?Edit=general", general)).Content.ReadAsStringAsync());
         general["Input.KvkNumber"] = "12345678";
+        general["Input.LegalForm"] = "3";
         await owner.PostAsync(company + "?section=general", new FormUrlEncodedContent(new Dictionary<string, string>(general)
             { ["__RequestVerificationToken"] = await PortalFactory.TokenAsync(owner, company) }));
         var shown = await owner.GetStringAsync(company);
         Assert.Contains("Acme B.V.", shown);
         Assert.Contains("<dd>Anna Advisor</dd>", shown);
         Assert.Contains("<dt>Employer</dt><dd>No</dd>", shown);
+        Assert.Contains("Legal form: Not set → Private limited company (BV)", shown);
+        Assert.Contains("<option value=\"3\" selected=\"selected\">", await owner.GetStringAsync(company + "?Edit=general"));
         async Task<string> SaveLocation(string postcode) => await (await PortalFactory.PostFormAsync(owner, company, new Dictionary<string, string>
             { ["Location.Name"] = "Winkel", ["Location.Street"] = "Damrak", ["Location.HouseNumber"] = "12", ["Location.Postcode"] = postcode,
               ["Location.City"] = "Amsterdam", ["Location.Country"] = "NL" }, "SaveLocation")).Content.ReadAsStringAsync();
