@@ -24,12 +24,12 @@ public class KvkJobTests
         Assert.Equal(HttpStatusCode.OK, spaced.StatusCode);
         Assert.Contains("An API key has no spaces", await spaced.Content.ReadAsStringAsync());
 
-        foreach (var (key, expected) in new[] { ("kvk-test-key", "KVK accepted the API key"), ("wrong-key", "alert-danger") })
+        foreach (var (key, expected) in new[] { ("kvk-test-key", "KVK accepted the API key"), ("wrong-key", "<p class=\"error\">") })
         {
             Assert.Equal(HttpStatusCode.Redirect, (await PortalFactory.PostFormAsync(owner, "/Admin/Kvk",
                 new Dictionary<string, string> { ["Input.Environment"] = "0", ["Input.ApiKey"] = key })).StatusCode);
             await PortalFactory.PostFormAsync(owner, "/Admin/Kvk", new Dictionary<string, string>(), "Test");
-            Assert.Contains(expected, await owner.GetStringAsync("/Admin/Kvk"));
+            Assert.Single(Regex.Matches(await owner.GetStringAsync("/Admin/Kvk"), expected));
         }
     }
 
