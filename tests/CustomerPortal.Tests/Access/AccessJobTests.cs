@@ -20,7 +20,7 @@ public class AloneCollection;
 [Collection("Alone")]
 public class AccessJobTests
 {
-    private const string AdminPassword = "Admin-Passphrase-Long-4";
+    internal const string AdminPassword = "Admin-Passphrase-Long-4";
 
     private static Dictionary<string, string> Form(params (string Key, string Value)[] fields) =>
         fields.ToDictionary(f => f.Key, f => f.Value);
@@ -34,7 +34,7 @@ public class AccessJobTests
     }
 
     /// <summary>Redeems an invitation in a new browser and enrols the authenticator; returns the browser and its key.</summary>
-    private static async Task<(HttpClient Browser, string Key)> RedeemAsync(PortalFactory portal, string token)
+    internal static async Task<(HttpClient Browser, string Key)> RedeemAsync(PortalFactory portal, string token)
     {
         var browser = portal.Browser();
         var redeemed = await PortalFactory.PostFormAsync(browser, "/Invite/" + token,

@@ -277,12 +277,7 @@ public class CompanyJobsTests
         Assert.Contains("not a valid email address", await Send("geen-adres"));
         var token = Regex.Match(await Send("jan@client.test"), "/Invite/([A-Za-z0-9_-]+)").Groups[1].Value;
 
-        var client = portal.Browser();
-        var redeemed = await PortalFactory.PostFormAsync(client, "/Invite/" + token, new Dictionary<string, string>
-            { ["Input.Password"] = PortalFactory.OwnerPassword, ["Input.ConfirmPassword"] = PortalFactory.OwnerPassword });
-        Assert.Equal("/Account/EnableAuthenticator", PortalFactory.Location(redeemed));
-        var key = Regex.Match(await client.GetStringAsync("/Account/EnableAuthenticator"), "id=\"shared-key\">([^<]+)<").Groups[1].Value.Replace(" ", "").ToUpperInvariant();
-        await PortalFactory.PostFormAsync(client, "/Account/EnableAuthenticator", new Dictionary<string, string> { ["Code"] = PortalFactory.Totp(key) });
+        var (client, key) = await Access.AccessJobTests.RedeemAsync(portal, token);
 
         Assert.Contains("Jan de Vries", await client.GetStringAsync("/Portal/Company"));
         var wrong = await PortalFactory.PostFormAsync(client, "/Portal/Company?section=address", new Dictionary<string, string> { ["Input.Email"] = "geen-adres" });
@@ -303,7 +298,7 @@ public class CompanyJobsTests
         var logins = await owner.GetStringAsync($"/Admin/Customers/Details/{id}");
         var user = Regex.Match(logins, "handler=SetActive.*?name=\"userId\" value=\"([^\"]+)\"", RegexOptions.Singleline).Groups[1].Value;
         await PortalFactory.PostFormAsync(owner, $"/Admin/Customers/Details/{id}", new Dictionary<string, string> { ["userId"] = user, ["active"] = "false" }, "SetActive");
-        await Assert.ThrowsAsync<InvalidOperationException>(() => portal.SignInAsync("jan@client.test", PortalFactory.OwnerPassword, key));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => portal.SignInAsync("jan@client.test", Access.AccessJobTests.AdminPassword, key));
     }
 
     [Fact]

@@ -118,12 +118,7 @@ public class OnboardingJobTests
         await InvitedAsync(portal);
         var token = Regex.Match((await MailsAsync(portal, "jan@acme.test"))[0], "/Invite/([A-Za-z0-9_-]+)").Groups[1].Value;
 
-        var client = portal.Browser();
-        var redeemed = await PortalFactory.PostFormAsync(client, "/Invite/" + token, new Dictionary<string, string>
-            { ["Input.Password"] = PortalFactory.OwnerPassword, ["Input.ConfirmPassword"] = PortalFactory.OwnerPassword });
-        Assert.Equal("/Account/EnableAuthenticator", PortalFactory.Location(redeemed));
-        var key = Regex.Match(await client.GetStringAsync("/Account/EnableAuthenticator"), "id=\"shared-key\">([^<]+)<").Groups[1].Value.Replace(" ", "").ToUpperInvariant();
-        await PortalFactory.PostFormAsync(client, "/Account/EnableAuthenticator", new Dictionary<string, string> { ["Code"] = PortalFactory.Totp(key) });
+        var (client, _) = await Access.AccessJobTests.RedeemAsync(portal, token);
 
         var page = await client.GetStringAsync("/Portal/Onboarding");
         var save = WebUtility.HtmlDecode(Regex.Match(page, "action=\"([^\"]*handler=Save[^\"]*)\"").Groups[1].Value);
