@@ -13,7 +13,7 @@ public partial class StructureEditor
     /// Removes every role the person holds in the company, leaving the person and their other links
     /// in place.
     /// </summary>
-    public async Task<Outcome> UnlinkPersonAsync(Guid personId, Guid companyId, Guid anchorId, CancellationToken ct = default)
+    public async Task<Outcome> UnlinkPersonAsync(Guid anchorId, Guid personId, Guid companyId, CancellationToken ct = default)
     {
         var person = await Db.Persons.AsNoTracking().Where(p => p.Id == personId).Select(p => p.DisplayName)
             .SingleOrDefaultAsync(ct);
