@@ -1,6 +1,7 @@
 using CustomerPortal.Data;
 using CustomerPortal.Services;
 using CustomerPortal.Services.Companies;
+using CustomerPortal.Services.Kvk;
 using CustomerPortal.Services.Onboarding;
 using CustomerPortal.Services.Persons;
 using CustomerPortal.Services.Wwft;
@@ -37,17 +38,18 @@ namespace CustomerPortal.Pages.Admin.Customers
         private readonly CompanyCompleteness completeness;
         private readonly WwftService wwft;
         private readonly NewCompanyWizard wizard;
+        private readonly KvkHoldings holdings;
         private readonly IStringLocalizer<SharedResource> L;
 
         public StructureModel(
             AppDbContext db, StructureEditor editor, StructureBoxes boxes,
             StructureValidation validation, CompanyCompleteness completeness,
-            WwftService wwft, NewCompanyWizard wizard,
+            WwftService wwft, NewCompanyWizard wizard, KvkHoldings holdings,
             IStringLocalizer<SharedResource> L)
         {
             this.db = db; this.editor = editor; this.boxes = boxes;
             this.validation = validation; this.completeness = completeness;
-            this.wwft = wwft; this.wizard = wizard; this.L = L;
+            this.wwft = wwft; this.wizard = wizard; this.holdings = holdings; this.L = L;
         }
 
         /// <summary>Company id.</summary>
@@ -210,6 +212,12 @@ namespace CustomerPortal.Pages.Admin.Customers
         /// </summary>
         public List<StructureIssue> Issues { get; private set; } = new();
 
+        /// <summary>The person suggested for the <c>contact.missing</c> issue, see <see cref="StructureValidation.SuggestContactAsync"/>.</summary>
+        public ContactSuggestion? Contact { get; private set; }
+
+        /// <summary>The holdings card: what the KvK register suggests above the top of the chain.</summary>
+        public HoldingView? HoldingCard { get; private set; }
+
         /// <summary>
         /// The "own new holding above the top box" form. Null if not shown.
         /// </summary>
@@ -358,6 +366,9 @@ namespace CustomerPortal.Pages.Admin.Customers
             Issues = LegalStructureRules.Validate(graph);
             Issues.AddRange((await validation.IssuesAsync(Id, ct: HttpContext.RequestAborted))
                 .Where(i => i.Code == "contact.missing"));
+            if (Issues.Any(i => i.Code == "contact.missing"))
+                Contact = await validation.SuggestContactAsync(Id, HttpContext.RequestAborted);
+            HoldingCard = await holdings.ViewAsync(Id, HttpContext.RequestAborted);
 
             // Only a capital company with no parent line into the top box is offered the "own new
             // holding above the top box" form; once any parent line points at the top box, Holding
