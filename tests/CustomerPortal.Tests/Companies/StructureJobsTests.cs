@@ -80,6 +80,10 @@ public class StructureJobsTests
         Assert.Equal("Role changed.", await PostAsync(owner, page, "Fix", ("edge", director), ("role", "SupervisoryDirector")));
         Assert.Equal("This line no longer exists.", await PostAsync(owner, page, "Fix", ("edge", director), ("role", "Director")));
         Assert.Contains("<option value=\"SupervisoryDirector\" selected", await owner.GetStringAsync(page));
+
+        await PostAsync(owner, page, "Link", ("from", keys["Kees Smit"]), ("to", keys["Acme BV"]), ("role", "Shareholder"), ("percent", ""));
+        var issue = Regex.Match(await owner.GetStringAsync(page), "Acme BV: a percentage is missing on a line.*?</div>", RegexOptions.Singleline).Value;
+        Assert.Matches("<label>Kees Smit <input name=\"percent\"[^>]*/></label><button type=\"submit\">Fill in the percentage</button>", issue);
     }
 
     [Fact]
