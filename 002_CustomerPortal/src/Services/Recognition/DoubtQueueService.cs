@@ -134,10 +134,13 @@ public class DoubtQueueService(
             .OrderByDescending(r => r.FinishedAt).Take(MaxScan)
             .Select(r => new { r.Id, r.FileName, r.CustomerId, r.DocumentType, r.TypeConfidence, r.TemplateId, r.FactsJson, r.ReasonCode, r.Text, r.FinishedAt })
             .ToListAsync(ct);
+        var templateIds = jobs.Where(r => r.TemplateId != null).Select(r => r.TemplateId!.Value).Distinct().ToList();
+        var templates = await db.RecognitionTemplates.AsNoTracking().Where(t => templateIds.Contains(t.Id)).ToDictionaryAsync(t => t.Id, ct);
         foreach (var r in jobs.Where(r => visible.ContainsKey(r.CustomerId) && !NotReadable.Contains(r.ReasonCode)))
         {
             var facts = RecognitionView.ParseList<DocumentFact>(r.FactsJson).Select(f => f.Key);
-            if (Doubt(r.DocumentType, r.TypeConfidence, r.TemplateId != null, facts, []) is not { } doubt) continue;
+            var absent = TeachGuide.AbsentKeys(r.TemplateId is { } t ? templates.GetValueOrDefault(t) : null);
+            if (Doubt(r.DocumentType, r.TypeConfidence, r.TemplateId != null, facts, absent) is not { } doubt) continue;
             var sender = SenderOf(r.Text ?? "");
             items.Add(new DoubtItem("recognition", r.Id, r.FileName, r.CustomerId, visible[r.CustomerId], doubt.Code,
                 r.DocumentType, r.TypeConfidence, doubt.Missing, sender?.Key, sender?.Name, r.FinishedAt ?? DateTimeOffset.MinValue, false));
