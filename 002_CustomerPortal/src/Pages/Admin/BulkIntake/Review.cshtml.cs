@@ -203,7 +203,8 @@ public class ReviewModel : PageModel
             var address = extract.Company.VisitingAddress ?? extract.MainBranch?.VisitingAddress;
             var manager = (viewer.SeesAll ? accountManagerId ?? full.AccountManagerId : viewer.AccountManagerId) ?? Guid.Empty;
             await _wizard.CreateCompanyAsync(viewer, UserId, User.Identity?.Name ?? "", Id, new BulkCompanyInput(name, extract.KvkNumber ?? "",
-                KvkExtractDetails.FormOf(extract) ?? LegalForm.Unknown, address?.Street, address?.HouseNumber, address?.Postcode, address?.City, []),
+                KvkExtractDetails.FormOf(extract) ?? LegalForm.Unknown, address?.Street, address?.HouseNumber, address?.Postcode, address?.City,
+                (await _wizard.ProposalAsync(Id, HttpContext.RequestAborted)).Locations.Skip(1).Select(l => l.Address).ToList()),
                 manager, HttpContext.RequestAborted);
             // Step 1 is pinned after the company is set, so the wizard resumes there for the newly
             // created company.

@@ -14,5 +14,5 @@ public class RulesModel : PageModel
     /// used to start with already applied.
     /// </summary>
     public IActionResult OnGet() => RedirectToPagePermanent("/Admin/Recognition/Learned",
-        new { view = "rules" });
+        new { tab = "rules" });
 }
