@@ -12,14 +12,14 @@ namespace CustomerPortal.Tests.Recognition;
 /// <summary>The recognition part's jobs, through the program as it is joined.</summary>
 public class RecognitionJobsTests
 {
-    private static async Task<T> WithAsync<T>(PortalFactory portal, Func<IServiceProvider, Task<T>> work)
+    internal static async Task<T> WithAsync<T>(PortalFactory portal, Func<IServiceProvider, Task<T>> work)
     {
         using var scope = portal.Services.CreateScope();
         return await work(scope.ServiceProvider);
     }
 
     /// <summary>A finished recognition of a customer's upload, as the queue leaves it.</summary>
-    private static Task<DocumentRecognition> RecognitionAsync(PortalFactory portal, RecognitionStatus status) => WithAsync(portal, async sp =>
+    internal static Task<DocumentRecognition> RecognitionAsync(PortalFactory portal, RecognitionStatus status) => WithAsync(portal, async sp =>
     {
         var db = sp.GetRequiredService<AppDbContext>();
         var now = DateTimeOffset.UtcNow;
@@ -49,7 +49,7 @@ public class RecognitionJobsTests
     }
 
     /// <summary>A one-page PDF with the given lines as its own text, printed the way an Office file is.</summary>
-    private static byte[] Pdf(params string[] lines) => OfficeReading.ToPdf(Docx(lines), ".docx");
+    internal static byte[] Pdf(params string[] lines) => OfficeReading.ToPdf(Docx(lines), ".docx");
 
     private static string Here([System.Runtime.CompilerServices.CallerFilePath] string path = "") => Path.GetDirectoryName(path)!;
 

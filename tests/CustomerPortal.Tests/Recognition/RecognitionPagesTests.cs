@@ -1,0 +1,153 @@
+using System.Net;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using CustomerPortal.Data;
+using CustomerPortal.Services.Recognition;
+using CustomerPortal.Services.Recognition.Training;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using static CustomerPortal.Tests.Recognition.RecognitionJobsTests;
+
+namespace CustomerPortal.Tests.Recognition;
+
+/// <summary>The recognition pages' forms: training from a fresh portal, the doubt queue, the file page and the OCR script.</summary>
+public class RecognitionPagesTests
+{
+    private const string Training = "/Admin/Settings/Recognition/Training";
+
+    /// <summary>A PDF added to the training queue through the page and read.</summary>
+    private static async Task<Guid> TrainingDocumentAsync(PortalFactory portal, HttpClient owner, params string[] lines)
+    {
+        using var upload = new MultipartFormDataContent { { new StringContent(await PortalFactory.TokenAsync(owner, Training)), "__RequestVerificationToken" }, { new ByteArrayContent(Pdf(lines)), "files", "opgaaf.pdf" } };
+        Assert.Equal(HttpStatusCode.Redirect, (await owner.PostAsync(Training + "?handler=Upload", upload)).StatusCode);
+        return await WithAsync(portal, async sp =>
+        {
+            while (await sp.GetRequiredService<TrainingService>().ReadNextAsync(CancellationToken.None)) { }
+            return await sp.GetRequiredService<AppDbContext>().TrainingDocuments.Where(d => d.FileName == "opgaaf.pdf").Select(d => d.Id).SingleAsync();
+        });
+    }
+
+    private static string Field(string html, string name) =>
+        WebUtility.HtmlDecode(Regex.Match(html, $"name=\"{name}\" value=\"([^\"]*)\"").Groups[1].Value);
+
+    [Fact]
+    public async Task Training_creates_the_first_variant_from_the_page_and_confirms_its_guide()
+    {
+        using var portal = new PortalFactory();
+        var owner = await portal.CreateOwnerAsync();
+        var id = await TrainingDocumentAsync(portal, owner, "Jaaropgaaf 2025", "Bakkerij Zonnebloem", "Loonheffingennummer 123456789L01", "Fiscaal loon 41.250");
+        var page = await owner.GetStringAsync($"{Training}?id={id}");
+        Assert.Contains("<option value=\"new\" selected=\"selected\">", page);
+
+        var classified = await PortalFactory.PostFormAsync(owner, $"{Training}?id={id}", new Dictionary<string, string>
+        {
+            ["id"] = id.ToString(), ["kind"] = "annual-statement", ["variant"] = "new", ["newVariant"] = Field(page, "newVariant"),
+        }, "Classify");
+        Assert.Equal(HttpStatusCode.Redirect, classified.StatusCode);
+
+        page = await owner.GetStringAsync($"{Training}?id={id}");
+        var guide = WebUtility.HtmlDecode(Regex.Match(page, "<textarea[^>]*name=\"guide\"[^>]*>([^<]*)</textarea>").Groups[1].Value);
+        Assert.Contains("fiscal-wage|ok", guide);
+        var action = WebUtility.HtmlDecode(Regex.Match(page, "<form method=\"post\" action=\"([^\"]*handler=Guide[^\"]*)\"").Groups[1].Value);
+        var saved = await owner.PostAsync(action, new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["guide"] = guide, ["__RequestVerificationToken"] = await PortalFactory.TokenAsync(owner, $"{Training}?id={id}"),
+        }));
+        Assert.EndsWith("#training-handle", PortalFactory.Location(saved));
+    }
+
+    [Fact]
+    public async Task Training_offers_an_identity_document_for_hand_over()
+    {
+        using var portal = new PortalFactory();
+        var owner = await portal.CreateOwnerAsync();
+        var id = await TrainingDocumentAsync(portal, owner, "Jaaropgaaf 2025", "Fiscaal loon 41.250");
+        var classified = await PortalFactory.PostFormAsync(owner, $"{Training}?id={id}", new Dictionary<string, string>
+        {
+            ["id"] = id.ToString(), ["kind"] = "id-document", ["variant"] = "new", ["newVariant"] = "Paspoort",
+        }, "Classify");
+        Assert.EndsWith("#training-id", PortalFactory.Location(classified));
+        var page = await owner.GetStringAsync(PortalFactory.Location(classified));
+        Assert.Contains("id=\"training-id\"", page);
+        Assert.Contains("handler=HandOver", page);
+    }
+
+    [Fact]
+    public async Task Doubt_queue_leaves_out_documents_whose_missing_figure_was_taught_absent()
+    {
+        using var portal = new PortalFactory();
+        var owner = await portal.CreateOwnerAsync();
+        var taught = await RecognitionAsync(portal, RecognitionStatus.Done);
+        var untaught = await WithAsync(portal, async sp =>
+        {
+            var db = sp.GetRequiredService<AppDbContext>();
+            var job = new DocumentRecognition
+            {
+                Id = Guid.NewGuid(), UploadId = Guid.NewGuid(), CustomerId = taught.CustomerId, FileName = "other.pdf", Status = RecognitionStatus.Done,
+                QueuedAt = taught.QueuedAt, NextAttemptAt = taught.NextAttemptAt, FinishedAt = taught.FinishedAt, Method = "pdf-text",
+            };
+            db.DocumentRecognitions.Add(job);
+            await db.SaveChangesAsync();
+            return job;
+        });
+        await WithAsync(portal, async sp =>
+        {
+            var db = sp.GetRequiredService<AppDbContext>();
+            var template = new RecognitionTemplate
+            {
+                Id = Guid.NewGuid(), Name = "Drukkerij Bos", DocumentType = "invoice", CreatedAt = DateTimeOffset.UtcNow, UpdatedAt = DateTimeOffset.UtcNow,
+                FieldsJson = JsonSerializer.Serialize(new[] { TeachGuide.AbsentRule("total") }),
+            };
+            db.RecognitionTemplates.Add(template);
+            await db.DocumentRecognitions.Where(r => r.Id == taught.Id || r.Id == untaught.Id)
+                .ExecuteUpdateAsync(s => s.SetProperty(r => r.DocumentType, "invoice").SetProperty(r => r.TypeConfidence, 90));
+            await db.DocumentRecognitions.Where(r => r.Id == taught.Id).ExecuteUpdateAsync(s => s.SetProperty(r => r.TemplateId, template.Id));
+            await db.SaveChangesAsync();
+            return 0;
+        });
+        var queue = await owner.GetStringAsync(Training);
+        Assert.Contains($"doubt={untaught.Id}", queue);
+        Assert.DoesNotContain($"doubt={taught.Id}", queue);
+    }
+
+    [Fact]
+    public async Task File_page_confirms_the_suggested_request_and_sends_its_guide_to_Guide()
+    {
+        using var portal = new PortalFactory();
+        var owner = await portal.CreateOwnerAsync();
+        var job = await RecognitionAsync(portal, RecognitionStatus.Done);
+        var requestId = await WithAsync(portal, async sp =>
+        {
+            var db = sp.GetRequiredService<AppDbContext>();
+            var request = new DocumentRequest { Id = Guid.NewGuid(), CustomerId = job.CustomerId, Title = "Jaaropgaaf 2025", BatchId = Guid.NewGuid(), Status = DocumentRequestStatus.Open, CreatedAt = DateTimeOffset.UtcNow };
+            db.DocumentRequests.Add(request);
+            db.Uploads.Add(new Upload { Id = job.UploadId, CustomerId = job.CustomerId, UserId = Guid.NewGuid(), FileName = job.FileName, SizeBytes = 10, SharePointItemId = "item", CompletedAt = DateTimeOffset.UtcNow });
+            await db.DocumentRecognitions.Where(r => r.Id == job.Id).ExecuteUpdateAsync(s => s.SetProperty(r => r.DocumentType, "annual-statement")
+                .SetProperty(r => r.SuggestedRequestId, request.Id).SetProperty(r => r.SuggestedTitle, request.Title).SetProperty(r => r.Confidence, 85));
+            await db.SaveChangesAsync();
+            return request.Id;
+        });
+        var file = $"/Admin/Recognition/File/{job.Id}";
+        var page = WebUtility.HtmlDecode(await owner.GetStringAsync(file));
+        Assert.Contains("Request item: Jaaropgaaf 2025, 85 %", page);
+        Assert.Matches("<form method=\"post\" action=\"[^\"]*handler=Guide", page);
+
+        var posted = await owner.PostAsync(Regex.Match(page, "action=\"([^\"]*handler=ConfirmRecognition)\"").Groups[1].Value, new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["recognitionId"] = Field(page, "recognitionId"), ["requestId"] = Field(page, "requestId"), ["returnUrl"] = Field(page, "returnUrl"),
+            ["__RequestVerificationToken"] = await PortalFactory.TokenAsync(owner, file),
+        }));
+        Assert.Equal(Field(page, "returnUrl"), PortalFactory.Location(posted));
+        Assert.Equal(requestId, await WithAsync(portal, sp => sp.GetRequiredService<AppDbContext>().DocumentRecognitions.Where(r => r.Id == job.Id).Select(r => r.ConfirmedRequestId).SingleAsync()));
+    }
+
+    [Fact]
+    public async Task Engine_page_hands_out_the_ocr_language_script()
+    {
+        using var portal = new PortalFactory();
+        var owner = await portal.CreateOwnerAsync();
+        var script = await owner.GetByteArrayAsync("/Admin/Settings/Recognition/Engine?handler=Script");
+        Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, script[..3]);
+        Assert.Contains("Add-WindowsCapability", System.Text.Encoding.UTF8.GetString(script));
+    }
+}
