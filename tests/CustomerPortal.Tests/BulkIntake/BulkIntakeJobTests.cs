@@ -17,7 +17,7 @@ namespace CustomerPortal.Tests.BulkIntake;
 /// filing, the wizard, undo and the rules address.</summary>
 public class BulkIntakeJobTests
 {
-    private static async Task<Guid> ManagerAsync(PortalFactory portal)
+    internal static async Task<Guid> ManagerAsync(PortalFactory portal)
     {
         using var scope = portal.Services.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
@@ -38,11 +38,11 @@ public class BulkIntakeJobTests
         return buffer.ToArray();
     }
 
-    private static byte[] Text(string text) => Encoding.UTF8.GetBytes(text);
+    internal static byte[] Text(string text) => Encoding.UTF8.GetBytes(text);
 
     /// <summary>A KvK extract as a one-page PDF with its own text, printed the way an Office file is; the director is a
     /// person ("Jansen, Jan") or a company with its number ("Bos Holding B.V.", "55667788"), which is then its sole shareholder too.</summary>
-    private static byte[] Extract(string kvk, string name, string director, string? directorKvk = null) => OfficeReading.ToPdf(Zip(("word/document.xml", Text(
+    internal static byte[] Extract(string kvk, string name, string director, string? directorKvk = null) => OfficeReading.ToPdf(Zip(("word/document.xml", Text(
         "<w:document xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:body>" + string.Concat(new[]
         {
             "Uittreksel Handelsregister Kamer van Koophandel", $"KvK-nummer {kvk}", $"Statutaire naam {name}", "Rechtsvorm Besloten Vennootschap",
@@ -52,7 +52,7 @@ public class BulkIntakeJobTests
         .Append("Uittreksel is vervaardigd op 12 maart 2026 om 10.15 uur.").Select(l => $"<w:p><w:r><w:t>{l}</w:t></w:r></w:p>")) + "</w:body></w:document>"))), ".docx");
 
     /// <summary>Uploads a ZIP of the files in one part and waits until the processor has read it.</summary>
-    private static async Task<Guid> ReadIntakeAsync(HttpClient browser, Guid manager, Guid? company, params (string Name, byte[] Content)[] files)
+    internal static async Task<Guid> ReadIntakeAsync(HttpClient browser, Guid manager, Guid? company, params (string Name, byte[] Content)[] files)
     {
         browser.DefaultRequestHeaders.Remove("RequestVerificationToken");
         browser.DefaultRequestHeaders.Add("RequestVerificationToken", await PortalFactory.TokenAsync(browser, "/Admin/BulkIntake"));
@@ -74,16 +74,16 @@ public class BulkIntakeJobTests
         }
     }
 
-    private static async Task<T> WithDbAsync<T>(PortalFactory portal, Func<AppDbContext, Task<T>> read)
+    internal static async Task<T> WithDbAsync<T>(PortalFactory portal, Func<AppDbContext, Task<T>> read)
     {
         using var scope = portal.Services.CreateScope();
         return await read(scope.ServiceProvider.GetRequiredService<AppDbContext>());
     }
 
-    private static Task<Dictionary<string, Guid>> ItemsAsync(PortalFactory portal, Guid id) => WithDbAsync(portal, db =>
+    internal static Task<Dictionary<string, Guid>> ItemsAsync(PortalFactory portal, Guid id) => WithDbAsync(portal, db =>
         db.BulkIntakeItems.Where(i => i.BulkIntakeId == id).ToDictionaryAsync(i => i.FileName, i => i.Id));
 
-    private static async Task<string> FollowAsync(HttpClient browser, HttpResponseMessage posted) =>
+    internal static async Task<string> FollowAsync(HttpClient browser, HttpResponseMessage posted) =>
         WebUtility.HtmlDecode(await browser.GetStringAsync(PortalFactory.Location(posted)));
 
     private static async Task<JsonElement> JsonAsync(HttpResponseMessage response) =>
@@ -131,7 +131,7 @@ public class BulkIntakeJobTests
         var browser = await portal.CreateOwnerAsync();
         var moved = await browser.GetAsync("/Admin/BulkIntake/Rules");
         Assert.Equal(HttpStatusCode.MovedPermanently, moved.StatusCode);
-        Assert.Equal("/Admin/Settings/Recognition/Learned?view=rules", PortalFactory.Location(moved));
+        Assert.Equal("/Admin/Settings/Recognition/Learned?tab=rules", PortalFactory.Location(moved));
     }
 
     [Fact]

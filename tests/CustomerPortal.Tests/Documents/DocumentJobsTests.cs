@@ -15,14 +15,14 @@ namespace CustomerPortal.Tests.Documents;
 /// <summary>The documents part's jobs: upload rules and uploads, the document dashboard, document requests and numbers.</summary>
 public class DocumentJobsTests
 {
-    private static async Task<T> WithDbAsync<T>(PortalFactory portal, Func<AppDbContext, Task<T>> work)
+    internal static async Task<T> WithDbAsync<T>(PortalFactory portal, Func<AppDbContext, Task<T>> work)
     {
         using var scope = portal.Services.CreateScope();
         return await work(scope.ServiceProvider.GetRequiredService<AppDbContext>());
     }
 
     /// <summary>A customer of a new account manager, as the office keeps it.</summary>
-    private static Task<Customer> CustomerAsync(PortalFactory portal, string name) => WithDbAsync(portal, async db =>
+    internal static Task<Customer> CustomerAsync(PortalFactory portal, string name) => WithDbAsync(portal, async db =>
     {
         var now = DateTimeOffset.UtcNow;
         var manager = new AccountManager { Id = Guid.NewGuid(), DisplayName = "Anna Advisor", Email = $"anna-{Guid.NewGuid():N}@office.test", CreatedAt = now, UpdatedAt = now };
@@ -69,7 +69,7 @@ public class DocumentJobsTests
     }
 
     /// <summary>A contact of the client with a portal login and an enrolled authenticator, signed in.</summary>
-    private static async Task<(HttpClient Browser, Guid UserId)> ClientAsync(PortalFactory portal, Guid company, string email)
+    internal static async Task<(HttpClient Browser, Guid UserId)> ClientAsync(PortalFactory portal, Guid company, string email)
     {
         using var scope = portal.Services.CreateScope();
         var users = scope.ServiceProvider.GetRequiredService<UserManager<AppUser>>();
@@ -273,7 +273,7 @@ public class DocumentJobsTests
         Assert.Equal(0, await WithDbAsync(portal, db => db.DocumentRequests.CountAsync()));
     }
 
-    private static Task<Guid> TemplateAsync(PortalFactory portal, string key)
+    internal static Task<Guid> TemplateAsync(PortalFactory portal, string key)
         => WithDbAsync(portal, db => db.DocumentRequestTemplates.Where(t => t.BuiltInKey == key).Select(t => t.Id).SingleAsync());
 
     [Fact]
