@@ -13,7 +13,7 @@ namespace CustomerPortal.Pages.Admin.License;
 /// pasted key, which is stored only when it is valid for this portal.
 /// </summary>
 [Authorize(Policy = "Owner")]
-public class IndexModel(LicenseService licenses, IStringLocalizer<SharedResource> L) : PageModel
+public class IndexModel(LicenseService licenses, UsageReporting usage, IStringLocalizer<SharedResource> L) : PageModel
 {
     [BindProperty]
     [Display(Name = "License key")]
@@ -21,9 +21,18 @@ public class IndexModel(LicenseService licenses, IStringLocalizer<SharedResource
 
     public LicenseState State { get; private set; } = null!;
 
+    public UsageOverview Usage { get; private set; } = null!;
+
     [TempData] public string? Message { get; set; }
 
-    public async Task OnGetAsync() => State = await licenses.GetAsync(HttpContext.RequestAborted);
+    public async Task OnGetAsync() => await LoadAsync();
+
+    private async Task LoadAsync()
+    {
+        State = await licenses.GetAsync(HttpContext.RequestAborted);
+        // Reports are queued only under a valid license.
+        Usage = await usage.OverviewAsync(State.Status == LicenseStatus.Valid, HttpContext.RequestAborted);
+    }
 
     public async Task<IActionResult> OnPostAsync()
     {
@@ -31,7 +40,7 @@ public class IndexModel(LicenseService licenses, IStringLocalizer<SharedResource
         if (licenses.Check(Key ?? "", out var error) is null)
         {
             ModelState.AddModelError(nameof(Key), error ?? L["The license key that was entered is not valid for this copy of the portal."]);
-            State = await licenses.GetAsync(HttpContext.RequestAborted);
+            await LoadAsync();
             return Page();
         }
         await licenses.SaveAsync(Key!, Guid.Parse(User.FindFirstValue(ClaimTypes.NameIdentifier)!), HttpContext.RequestAborted);
