@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.AspNetCore.Mvc.RazorPages;
+using Microsoft.AspNetCore.Mvc.Rendering;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;
 
@@ -39,6 +40,10 @@ public class EditModel(
     public string? PreviewHtml { get; private set; }
     public MailingRunner.ComposedEmail? PreviewEmail { get; private set; }
     public int? PreviewRecipients { get; private set; }
+    public MailingAddressee? PreviewRecipient { get; private set; }
+    public IReadOnlyList<MailingRunner.MissingValue> PreviewMissing { get; private set; } = [];
+    public List<SelectListItem> Advisors { get; private set; } = [];
+    public List<SelectListItem> Groups { get; private set; } = [];
     private MailingViewer Viewer { get; set; } = null!;
 
     /// <summary>The text as it is stored: cleaned HTML, or cleaned plain text.</summary>
@@ -64,6 +69,9 @@ public class EditModel(
             TimeOfDay = Mailing.TimeOfDay, Weekday = Mailing.Weekday, DayOfMonth = Mailing.DayOfMonth,
             MonthOfYear = Mailing.MonthOfYear, MonthOfPeriod = Mailing.MonthOfPeriod, EndDate = Mailing.EndDate,
             SubjectNl = text.SubjectNl, BodyNl = text.BodyNl, SubjectEn = text.SubjectEn, BodyEn = text.BodyEn,
+            Conditions = MailingConditions.Parse(Mailing.ConditionsJson),
+            Kinds = Mailing.Variants.Where(v => v.Key != MailingKinds.General).ToDictionary(v => v.Key,
+                v => new TextInput { SubjectNl = v.SubjectNl, BodyNl = v.BodyNl, SubjectEn = v.SubjectEn, BodyEn = v.BodyEn }),
             Attachments = await db.MailingFiles.AsNoTracking()
                 .Where(f => f.MailingId == Mailing.Id && f.Kind == MailingFileKind.Attachment && !f.Removed)
                 .Select(f => f.Id).ToListAsync(ct),
@@ -96,14 +104,16 @@ public class EditModel(
     {
         if (await OpenAsync(ct) is { } denied) return denied;
         Apply(Mailing);
-        var text = Transient();
-        if (MailingTexts.HasAnyText(text))
+        var texts = Texts();
+        if (texts.Any(MailingTexts.HasAnyText))
         {
             var found = await audience.FindAsync(Mailing, ct);
             var you = await db.Users.AsNoTracking().Where(u => u.Id == Viewer.UserId).Select(u => u.DisplayName).SingleOrDefaultAsync(ct);
-            var result = await runner.PreviewAsync(Mailing, [text], found, null, you ?? "", links.Build(Request), ct);
+            var result = await runner.PreviewAsync(Mailing, texts, found, Input.PreviewTo, you ?? "", links.Build(Request), ct);
             PreviewEmail = result.Email;
             PreviewRecipients = result.Plan.Audience.Recipients.Count;
+            PreviewRecipient = result.Recipient;
+            PreviewMissing = result.Missing;
             if (result.Email?.Html is { } html)
             {
                 var brand = await branding.GetAsync(ct);
@@ -121,9 +131,9 @@ public class EditModel(
         if (await OpenAsync(ct) is { } denied) return denied;
         Apply(Mailing);
         var me = await db.Users.AsNoTracking().SingleAsync(u => u.Id == Viewer.UserId, ct);
-        var text = Transient();
-        var queued = MailingTexts.HasAnyText(text)
-            ? await runner.SendTestAsync(Mailing, [text], me, links.Build(Request), null, ct, attachmentIds: Input.Attachments)
+        var texts = Texts();
+        var queued = texts.Any(MailingTexts.HasAnyText)
+            ? await runner.SendTestAsync(Mailing, texts, me, links.Build(Request), null, ct, attachmentIds: Input.Attachments)
             : 0;
         TempData["Message"] = queued == 0
             ? L["Nothing to test: the mailing has no text yet."].Value
@@ -224,34 +234,43 @@ public class EditModel(
         mailing.MonthOfYear = Input.Repeat == MailingRepeat.Yearly ? Input.MonthOfYear : null;
         mailing.MonthOfPeriod = Input.Repeat is MailingRepeat.Quarterly or MailingRepeat.HalfYearly ? Input.MonthOfPeriod : null;
         mailing.EndDate = repeating ? Input.EndDate : null;
+        mailing.ConditionsJson = Input.Conditions.ToJson();
     }
 
     /// <summary>The text in the form, only to send: never stored.</summary>
-    private MailingVariant Transient() => new()
+    private MailingVariant Transient() => Transient(MailingKinds.General, Input);
+
+    private static MailingVariant Transient(string key, TextInput text) => new()
     {
-        Id = Guid.NewGuid(), Key = "general", IsHtml = true,
-        SubjectNl = Empty(MailingTemplates.Clean(Input.SubjectNl)), BodyNl = Empty(Body(Input.BodyNl, true)),
-        SubjectEn = Empty(MailingTemplates.Clean(Input.SubjectEn)), BodyEn = Empty(Body(Input.BodyEn, true)),
+        Id = Guid.NewGuid(), Key = key, IsHtml = true,
+        SubjectNl = Empty(MailingTemplates.Clean(text.SubjectNl)), BodyNl = Empty(Body(text.BodyNl, true)),
+        SubjectEn = Empty(MailingTemplates.Clean(text.SubjectEn)), BodyEn = Empty(Body(text.BodyEn, true)),
     };
+
+    /// <summary>The general text and the text of each client kind that has one in the form.</summary>
+    private List<MailingVariant> Texts() =>
+        [Transient(), .. MailingKinds.All.Where(k => Input.Kinds.ContainsKey(k.Key)).Select(k => Transient(k.Key, Input.Kinds[k.Key]))];
 
     private async Task<bool> SaveAsync(bool schedule, CancellationToken ct)
     {
-        var text = Transient();
+        var texts = Texts();
         if (string.IsNullOrWhiteSpace(Input.Name))
             ModelState.AddModelError("Input.Name", L["Give the mailing a name."]);
         if (!Input.ToContacts && !Input.ToCompanyEmail)
             ModelState.AddModelError(string.Empty, L["Choose who receives the mailing."]);
+        foreach (var text in texts)
         foreach (var (language, subject, body) in new[] { ("Nl", text.SubjectNl, text.BodyNl), ("En", text.SubjectEn, text.BodyEn) })
         {
+            var field = text.Key == MailingKinds.General ? "Input." : $"Input.Kinds[{text.Key}].";
             if (subject is not null && body is null)
-                ModelState.AddModelError($"Input.Body{language}", L["Write the text that goes with this subject."]);
+                ModelState.AddModelError($"{field}Body{language}", L["Write the text that goes with this subject."]);
             else if (body is not null && subject is null)
-                ModelState.AddModelError($"Input.Subject{language}", L["Write the subject that goes with this text."]);
+                ModelState.AddModelError($"{field}Subject{language}", L["Write the subject that goes with this text."]);
             var unknown = MailingTemplates.Unknown(subject).Concat(MailingTemplates.Unknown(body)).Distinct().ToList();
             if (unknown.Count > 0)
-                ModelState.AddModelError($"Input.Body{language}", L["Unknown placeholder: {0}. Use the buttons above the text.", string.Join(", ", unknown)]);
+                ModelState.AddModelError($"{field}Body{language}", L["Unknown placeholder: {0}. Use the buttons above the text.", string.Join(", ", unknown)]);
         }
-        var images = MailingHtml.ImageIds(text.BodyNl).Concat(MailingHtml.ImageIds(text.BodyEn)).ToHashSet();
+        var images = texts.SelectMany(t => MailingHtml.ImageIds(t.BodyNl).Concat(MailingHtml.ImageIds(t.BodyEn))).ToHashSet();
         var sizes = await files.SizesAsync(images, Input.Attachments, ct);
         if (sizes.Images > MailingHtmlLimits.MaxImagesBytes)
             ModelState.AddModelError(string.Empty, L["The pictures in a text may be at most {0} MB together. Remove a picture or use a smaller one.", MailingHtmlLimits.MaxImagesBytes / (1024 * 1024)]);
@@ -263,7 +282,7 @@ public class EditModel(
         DateTimeOffset? next = null;
         if (schedule || Mailing.Status == MailingStatus.Scheduled)
         {
-            if (!MailingTexts.HasAnyText(text))
+            if (!texts.Any(MailingTexts.HasAnyText))
                 ModelState.AddModelError(string.Empty, L["Write the subject and text in at least one language."]);
             next = MailingSchedule.FirstRun(Mailing, now, MailingSchedule.Zone);
             if (next is null)
@@ -277,18 +296,22 @@ public class EditModel(
             Mailing.Id = Guid.NewGuid();
             db.Mailings.Add(Mailing);
         }
-        var variant = Mailing.Variants.FirstOrDefault(v => v.Key == "general");
-        if (variant is null)
+        foreach (var text in texts)
         {
-            variant = new MailingVariant { Id = Guid.NewGuid(), MailingId = Mailing.Id, Key = "general" };
-            Mailing.Variants.Add(variant);
-            if (!isNew) db.MailingVariants.Add(variant);
+            var variant = Mailing.Variants.FirstOrDefault(v => v.Key == text.Key);
+            if (variant is null)
+            {
+                if ((text.SubjectNl ?? text.BodyNl ?? text.SubjectEn ?? text.BodyEn) is null) continue;
+                variant = new MailingVariant { Id = Guid.NewGuid(), MailingId = Mailing.Id, Key = text.Key };
+                Mailing.Variants.Add(variant);
+                if (!isNew) db.MailingVariants.Add(variant);
+            }
+            variant.SubjectNl = text.SubjectNl;
+            variant.BodyNl = text.BodyNl;
+            variant.SubjectEn = text.SubjectEn;
+            variant.BodyEn = text.BodyEn;
+            variant.IsHtml = true;
         }
-        variant.SubjectNl = text.SubjectNl;
-        variant.BodyNl = text.BodyNl;
-        variant.SubjectEn = text.SubjectEn;
-        variant.BodyEn = text.BodyEn;
-        variant.IsHtml = true;
         await files.AttachAsync(Mailing, images, Input.Attachments, Viewer.UserId, ct);
 
         Mailing.UpdatedAt = now;
@@ -313,11 +336,23 @@ public class EditModel(
         Attachments = await db.MailingFiles.AsNoTracking()
             .Where(f => ids.Contains(f.Id) && f.Kind == MailingFileKind.Attachment)
             .OrderBy(f => f.CreatedAt).ToListAsync(ct);
+        Advisors = await db.AccountManagers.AsNoTracking().OrderBy(m => m.DisplayName)
+            .Select(m => new SelectListItem(m.DisplayName, m.Id.ToString(), Input.Conditions.AccountManagerIds.Contains(m.Id))).ToListAsync(ct);
+        Groups = await db.Customers.AsNoTracking().Where(c => db.Customers.Any(s => s.ParentCustomerId == c.Id)).OrderBy(c => c.DisplayName)
+            .Select(c => new SelectListItem(c.DisplayName, c.Id.ToString(), c.Id == Input.Conditions.GroupCustomerId)).ToListAsync(ct);
     }
 
     private static string? Empty(string? value) => string.IsNullOrEmpty(value) ? null : value;
 
-    public class InputModel
+    public class TextInput
+    {
+        [StringLength(200)] public string? SubjectNl { get; set; }
+        [StringLength(100_000)] public string? BodyNl { get; set; }
+        [StringLength(200)] public string? SubjectEn { get; set; }
+        [StringLength(100_000)] public string? BodyEn { get; set; }
+    }
+
+    public class InputModel : TextInput
     {
         [StringLength(200)] public string? Name { get; set; }
         public MailingKind Kind { get; set; } = MailingKind.Newsletter;
@@ -332,10 +367,11 @@ public class EditModel(
         public int? MonthOfYear { get; set; }
         public int? MonthOfPeriod { get; set; }
         public DateOnly? EndDate { get; set; }
-        [StringLength(200)] public string? SubjectNl { get; set; }
-        [StringLength(100_000)] public string? BodyNl { get; set; }
-        [StringLength(200)] public string? SubjectEn { get; set; }
-        [StringLength(100_000)] public string? BodyEn { get; set; }
         public List<Guid> Attachments { get; set; } = [];
+        public MailingConditions Conditions { get; set; } = new();
+        /// <summary>The texts for one client kind (MailingKinds), used instead of the general text for its clients.</summary>
+        public Dictionary<string, TextInput> Kinds { get; set; } = [];
+        /// <summary>The recipient the preview is rendered for; empty takes the first.</summary>
+        public string? PreviewTo { get; set; }
     }
 }
