@@ -1,0 +1,52 @@
+using System.Net;
+using CustomerPortal.Data;
+using CustomerPortal.Services.Mailings;
+using Microsoft.EntityFrameworkCore;
+
+namespace CustomerPortal.Tests.Messages;
+
+/// <summary>The mailing editor's conditions, client-kind texts and preview, through its page.</summary>
+public class MailingPagesTests
+{
+    [Fact]
+    public async Task A_mailing_picks_its_clients_by_condition_speaks_to_each_kind_and_previews_what_recipients_lack()
+    {
+        using var portal = new MessagesPortal();
+        var owner = await portal.CreateOwnerAsync();
+        var client = await portal.ClientAsync("Bakkerij Utrecht BV");
+        await portal.DbAsync(async (db, _) =>
+        {
+            var other = new Customer
+            {
+                Id = Guid.NewGuid(), CustomerKey = "K-0002", DisplayName = "Schilder Amsterdam", Status = CustomerStatus.Active,
+                AccountManagerId = (await db.Customers.SingleAsync()).AccountManagerId,
+            };
+            db.AddRange(other, new CompanyProfile { CustomerId = client, City = "Utrecht", LegalForm = LegalForm.PrivateLimitedCompany, Email = "info@bakkerij.test" },
+                new CompanyProfile { CustomerId = other.Id, City = "Amsterdam", LegalForm = LegalForm.SoleProprietorship, Email = "info@schilder.test" });
+            return await db.SaveChangesAsync();
+        });
+        var form = new Dictionary<string, string>
+        {
+            ["Input.Name"] = "Jaarwerk", ["Input.Kind"] = "Service", ["Input.ToCompanyEmail"] = "true", ["Input.Repeat"] = "Now",
+            ["Input.Conditions.City"] = "Utrecht", ["Input.PreviewTo"] = "info@bakkerij.test",
+            ["Input.SubjectNl"] = "Jaarwerk", ["Input.BodyNl"] = "<p>Uw KvK-nummer: {{KvKNummer}}</p>",
+            ["Input.Kinds[capital].SubjectNl"] = "Jaarwerk voor uw BV", ["Input.Kinds[capital].BodyNl"] = "<p>KvK {{KvKNummer}}</p>",
+        };
+
+        var preview = WebUtility.HtmlDecode(await (await PortalFactory.PostFormAsync(owner, "/Admin/Mailings/Edit", form, "Preview")).Content.ReadAsStringAsync());
+        Assert.Contains("1 recipient(s).", preview);
+        Assert.Contains("Jaarwerk voor uw BV", preview);
+        Assert.Contains("data-preview-recipient", preview);
+        Assert.Contains("data-preview-missing", preview);
+
+        var saved = await PortalFactory.PostFormAsync(owner, "/Admin/Mailings/Edit", form, "Save");
+        Assert.Equal(HttpStatusCode.Redirect, saved.StatusCode);
+        var mailing = await portal.DbAsync((db, _) => db.Mailings.Include(m => m.Variants).SingleAsync());
+        Assert.Equal("Utrecht", MailingConditions.Parse(mailing.ConditionsJson).City);
+        Assert.Equal(["capital", "general"], mailing.Variants.Select(v => v.Key).Order());
+        var page = await owner.GetStringAsync(PortalFactory.Location(saved));
+        Assert.Contains("value=\"Utrecht\"", page);
+        Assert.Contains("Jaarwerk voor uw BV", WebUtility.HtmlDecode(page));
+        Assert.Contains("data-insert-en=\"{{KvkNumber}}\"", page);
+    }
+}
