@@ -11,7 +11,7 @@ namespace CustomerPortal.Tests.Wwft;
 /// the identity provider choice and the daily work.</summary>
 public class WwftJobTests
 {
-    static async Task<(Guid Company, Guid Person)> SeedAsync(PortalFactory portal, string name, string person = "Piet Jansen")
+    internal static async Task<(Guid Company, Guid Person)> SeedAsync(PortalFactory portal, string name, string person = "Piet Jansen")
     {
         using var scope = portal.Services.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
@@ -57,7 +57,7 @@ public class WwftJobTests
         ["Input.Persons[0].IdentityVerifiedOn"] = "2026-12-01",
     };
 
-    static async Task<HttpClient> CompletedFileAsync(PortalFactory portal, Guid company, Guid person, HttpClient? signedIn = null)
+    internal static async Task<HttpClient> CompletedFileAsync(PortalFactory portal, Guid company, Guid person, HttpClient? signedIn = null)
     {
         var owner = signedIn ?? await portal.CreateOwnerAsync();
         await UploadListAsync(owner, ["Bakker", "Klaas", "01-01-1960"]);
@@ -197,7 +197,7 @@ public class WwftJobTests
     }
 
     /// <summary>A fully valid passport copy of Piet Jansen, proposed for the person (whose date of birth can be taken away first).</summary>
-    static async Task<Guid> ProposedIdDocumentAsync(PortalFactory portal, Guid company, Guid person, bool noBirthDate = false)
+    internal static async Task<Guid> ProposedIdDocumentAsync(PortalFactory portal, Guid company, Guid person, bool noBirthDate = false)
     {
         using var scope = portal.Services.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
@@ -284,7 +284,7 @@ public class WwftJobTests
     }
 
     /// <summary>A client login of the company for the person, with an enrolled authenticator, signed in.</summary>
-    static async Task<HttpClient> ClientAsync(PortalFactory portal, Guid company, Guid person)
+    internal static async Task<HttpClient> ClientAsync(PortalFactory portal, Guid company, Guid person)
     {
         using var scope = portal.Services.CreateScope();
         var users = scope.ServiceProvider.GetRequiredService<Microsoft.AspNetCore.Identity.UserManager<AppUser>>();

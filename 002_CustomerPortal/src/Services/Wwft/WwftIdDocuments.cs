@@ -414,7 +414,7 @@ public class WwftIdDocuments(AppDbContext db, WwftService wwft, AuditLog audit, 
     /// Must return the same form DocValue produces: "yyyy-MM-dd" for the date, and "prefix|last"
     /// for the name. Otherwise an undo would not recognise its own values.
     /// </summary>
-    private static string? GetField(Person person, string field) => field switch
+    public static string? GetField(Person person, string field) => field switch
     {
         "birth" => Date(person.DateOfBirth),
         "first-name" => NullIfEmpty(person.FirstName),

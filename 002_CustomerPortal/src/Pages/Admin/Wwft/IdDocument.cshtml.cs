@@ -31,6 +31,9 @@ public partial class IdDocumentModel(AppDbContext db, WwftService wwft, WwftIdDo
 
     public Person? DiffPerson { get; private set; }
 
+    /// <summary>The person what was applied automatically went into.</summary>
+    public Person? AutoPerson { get; private set; }
+
     public List<WwftIdDocuments.PersonDiff> Diffs { get; private set; } = [];
 
     /// <summary>What the reading thought at a given field: yes / no / no reading at all.</summary>
@@ -274,6 +277,9 @@ public partial class IdDocumentModel(AppDbContext db, WwftService wwft, WwftIdDo
         Document = doc;
         CustomerName = customerName;
         Today = wwft.Today();
+        AutoPerson = WwftIdDocuments.AutoAppliedOf(doc) is { } auto
+            ? await db.Persons.AsNoTracking().SingleOrDefaultAsync(p => p.Id == auto.PersonId)
+            : null;
         Candidates = await idDocuments.CandidatesAsync(Document.CustomerId, Document);
         // The offer is only the proposed candidate, and only when the service allows it for
         // today's date; with no proposed candidate the service gets null.
