@@ -32,7 +32,7 @@ public class OnboardingJobTests
         "name=\"Input.AccountManagerId\"[^>]*>\\s*<option value=\"\">-</option>\\s*<option value=\"([^\"]+)\"").Groups[1].Value;
 
     /// <summary>A new company whose onboarding invitation went to jan@acme.test; returns the owner and the details page.</summary>
-    private static async Task<(HttpClient Owner, string Details)> InvitedAsync(PortalFactory portal)
+    internal static async Task<(HttpClient Owner, string Details)> InvitedAsync(PortalFactory portal)
     {
         var (owner, _) = await NewCompanyAsync(portal, "Acme BV", "87654321");
         var details = Regex.Match(await owner.GetStringAsync("/Admin/NewCompany"), "href=\"(/Admin/Onboarding/Details/[^\"]+)\"").Groups[1].Value;
@@ -42,14 +42,14 @@ public class OnboardingJobTests
         return (owner, details);
     }
 
-    private static async Task<T> DbAsync<T>(PortalFactory portal, Func<IServiceProvider, AppDbContext, Task<T>> work)
+    internal static async Task<T> DbAsync<T>(PortalFactory portal, Func<IServiceProvider, AppDbContext, Task<T>> work)
     {
         using var scope = portal.Services.CreateScope();
         return await work(scope.ServiceProvider, scope.ServiceProvider.GetRequiredService<AppDbContext>());
     }
 
     /// <summary>The texts of the mails queued for an address, as the mail sender reads them.</summary>
-    private static Task<List<string>> MailsAsync(PortalFactory portal, string to) => DbAsync(portal, async (s, db) =>
+    internal static Task<List<string>> MailsAsync(PortalFactory portal, string to) => DbAsync(portal, async (s, db) =>
     {
         var protector = s.GetRequiredService<IDataProtectionProvider>().CreateProtector(EmailSender.ProtectionPurpose);
         return (await db.EmailOutbox.AsNoTracking().Where(m => m.To == to && m.Status != EmailStatus.Cancelled).ToListAsync())

@@ -18,7 +18,18 @@ public sealed record WwftQuestionsView(
     /// <summary>People recognised as a PEP by name.</summary>
     IReadOnlyDictionary<Guid, KnownPep>? KnownPeps = null,
     /// <summary>The source of funds, worked out from the structures already recorded.</summary>
-    string? SourceOfFundsDefault = null);
+    string? SourceOfFundsDefault = null)
+{
+    /// <summary>The PEP answer to pre-check for a person: what is known by name, else what the file records; null when neither.</summary>
+    public string? PepAnswer(Guid personId) =>
+        (KnownPeps?.GetValueOrDefault(personId)?.Status ?? RecordedPeps?.GetValueOrDefault(personId)) switch
+        {
+            WwftPepStatus.NotPep => "no",
+            WwftPepStatus.Pep => "yes",
+            WwftPepStatus.FamilyOrAssociate => "family",
+            _ => null,
+        };
+}
 
 /// <summary>
 /// Someone recognised as a PEP by name.

@@ -1,0 +1,70 @@
+using System.Net;
+using System.Text.RegularExpressions;
+using CustomerPortal.Tests.Kvk;
+using CustomerPortal.Data;
+using CustomerPortal.Tests.Wwft;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace CustomerPortal.Tests.Portal;
+
+/// <summary>The client's company page: a stakeholder's e-mail, the bookkeeping software in its own section and what waits for the advisor.</summary>
+public class PortalPagesTests
+{
+    [Fact]
+    public async Task A_client_supplies_the_email_of_a_stakeholder_who_has_none()
+    {
+        using var portal = new PortalFactory();
+        var (company, person) = await WwftJobTests.SeedAsync(portal, "Bakkerij Jansen BV");
+        var client = await WwftJobTests.ClientAsync(portal, company, person);
+        Assert.Contains("id=\"stakeholder-ids\"", await client.GetStringAsync("/Portal/Company"));
+
+        var sent = await PortalFactory.PostFormAsync(client, "/Portal/Company", new Dictionary<string, string>
+            { ["personId"] = person.ToString(), ["email"] = "piet@bakkerij.test" }, "StakeholderEmail");
+        Assert.Equal("/Portal/Company#stakeholder-ids", PortalFactory.Location(sent));
+        using var scope = portal.Services.CreateScope();
+        var proposal = await scope.ServiceProvider.GetRequiredService<AppDbContext>().PersonProposals.SingleAsync(p => p.PersonId == person);
+        Assert.Equal(("Email", "piet@bakkerij.test"), (proposal.Field, proposal.NewValue));
+        Assert.Contains("email proposed", await client.GetStringAsync("/Portal/Company"));
+    }
+
+    [Fact]
+    public async Task The_bookkeeping_software_is_proposed_from_its_section_and_shown_as_waiting_for_the_advisor()
+    {
+        using var portal = new PortalFactory();
+        var (company, person) = await WwftJobTests.SeedAsync(portal, "Bakkerij Jansen BV");
+        var client = await WwftJobTests.ClientAsync(portal, company, person);
+        Assert.Contains("name=\"Input.BookkeepingSoftware\"", await client.GetStringAsync("/Portal/Company?Edit=general"));
+
+        var saved = await PortalFactory.PostFormAsync(client, "/Portal/Company?section=general", new Dictionary<string, string> { ["Input.BookkeepingSoftware"] = "Exact Online" });
+        Assert.Equal(HttpStatusCode.Redirect, saved.StatusCode);
+        var shown = await client.GetStringAsync("/Portal/Company");
+        Assert.DoesNotContain("No changes.", shown);
+        Assert.Contains("data-waiting=\"BookkeepingSoftware\"", shown);
+        Assert.Contains("Exact Online", shown);
+    }
+
+    [Fact]
+    public async Task A_client_whose_software_is_known_changes_it_in_the_onboarding()
+    {
+        using var portal = new PortalFactory();
+        await OnboardingJobTests.InvitedAsync(portal);
+        await OnboardingJobTests.DbAsync(portal, async (_, db) =>
+        {
+            (await db.Customers.SingleAsync()).BookkeepingSoftware = "Twinfield";
+            return await db.SaveChangesAsync();
+        });
+        var token = Regex.Match((await OnboardingJobTests.MailsAsync(portal, "jan@acme.test"))[0], "/Invite/([A-Za-z0-9_-]+)").Groups[1].Value;
+        var (client, _) = await Access.AccessJobTests.RedeemAsync(portal, token);
+
+        var confirm = "/Portal/Onboarding?step=10";
+        Assert.Contains("Twinfield", await client.GetStringAsync(confirm));
+        var change = await PortalFactory.PostFormAsync(client, confirm, new Dictionary<string, string>(), "ChangeSoftware");
+        var software = PortalFactory.Location(change);
+        Assert.Equal("/Portal/Onboarding?step=7", software);
+        var saved = await PortalFactory.PostFormAsync(client, software, new Dictionary<string, string>
+            { ["Values[Software]"] = "Other", ["Values[SoftwareOther]"] = "Exact Online", ["Values[SoftwareChange]"] = "true", ["nav"] = "next" }, "Save");
+        Assert.Equal(HttpStatusCode.Redirect, saved.StatusCode);
+        Assert.Contains("name=\"Values[SoftwareChange]\"", await client.GetStringAsync(software));
+    }
+}
