@@ -67,4 +67,19 @@ public class PortalPagesTests
         Assert.Equal(HttpStatusCode.Redirect, saved.StatusCode);
         Assert.Contains("name=\"Values[SoftwareChange]\"", await client.GetStringAsync(software));
     }
+
+    [Fact]
+    public async Task My_id_offers_identification_with_the_bank_when_a_provider_is_active()
+    {
+        using var portal = new PortalFactory();
+        var (company, person) = await WwftJobTests.SeedAsync(portal, "Bakkerij Jansen BV");
+        var owner = await portal.CreateOwnerAsync();
+        await PortalFactory.PostFormAsync(owner, "/Admin/Idin", new Dictionary<string, string>
+            { ["Input.IdentityProvider"] = "simulated", ["Input.AllowSimulated"] = "true" });
+        var client = await WwftJobTests.ClientAsync(portal, company, person);
+
+        var start = WebUtility.HtmlDecode(Regex.Match(await client.GetStringAsync("/Portal/MyId"), "href=\"(/Portal/Idin\\?handler=Start[^\"]+)\"").Groups[1].Value);
+        Assert.Contains($"personId={person}", start);
+        Assert.StartsWith("/Portal/Wwft/Simulate", PortalFactory.Location(await client.GetAsync(start)));
+    }
 }

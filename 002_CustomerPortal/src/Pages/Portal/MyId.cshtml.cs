@@ -45,7 +45,10 @@ public class MyIdModel(StakeholderIds stakeholders, PersonProposals proposals, U
     /// <summary>Welke gegevens nu getoond worden: eerst het nog niet aangebrachte voorstel, anders de huidige waarde.</summary>
     public string Shown(string field) => Pending.TryGetValue(field, out var proposed) ? proposed : PersonProposals.Current(Person, field);
 
-    public async Task<IActionResult> OnGetAsync()
+    /// <summary>Whether iDIN is offered for this person, and the last iDIN check.</summary>
+    public IdinChoiceModel? Idin { get; private set; }
+
+    public async Task<IActionResult> OnGetAsync([FromServices] IdinIdentification idin)
     {
         // Only the GET passes true, so opening the page is what creates a missing request. The
         // POST handlers never create one through LoadAsync.
@@ -59,6 +62,7 @@ public class MyIdModel(StakeholderIds stakeholders, PersonProposals proposals, U
         {
             await stakeholders.NotifyForPersonAsync(own.Person.Id, HttpContext.RequestAborted);
         }
+        Idin = await idin.ChoiceAsync(own.Person.Id, "/Portal/MyId", HttpContext.RequestAborted);
         return Page();
     }
 
