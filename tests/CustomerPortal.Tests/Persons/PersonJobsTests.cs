@@ -9,7 +9,7 @@ namespace CustomerPortal.Tests.Persons;
 /// <summary>The persons part's jobs, through the pages as staff and clients use them.</summary>
 public class PersonJobsTests
 {
-    private static async Task<Guid> AddPersonAsync(HttpClient admin, string first, string last, string? born = null, string? email = null)
+    internal static async Task<Guid> AddPersonAsync(HttpClient admin, string first, string last, string? born = null, string? email = null)
     {
         var fields = new Dictionary<string, string> { ["Input.FirstName"] = first, ["Input.LastName"] = last, ["Input.Country"] = "NL" };
         if (born is not null) fields["Input.DateOfBirth"] = born;
@@ -19,7 +19,7 @@ public class PersonJobsTests
         return Guid.Parse(PortalFactory.Location(created).Split('/').Last());
     }
 
-    private static async Task<T> DbAsync<T>(PortalFactory portal, Func<AppDbContext, Task<T>> work)
+    internal static async Task<T> DbAsync<T>(PortalFactory portal, Func<AppDbContext, Task<T>> work)
     {
         using var scope = portal.Services.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
@@ -31,7 +31,7 @@ public class PersonJobsTests
     private static int advisorCount;
 
     /// <summary>An active BV with its advisor, as the companies part would have made it.</summary>
-    private static Task<Guid> CompanyAsync(PortalFactory portal, string name) => DbAsync(portal, db =>
+    internal static Task<Guid> CompanyAsync(PortalFactory portal, string name) => DbAsync(portal, db =>
     {
         var now = DateTimeOffset.UtcNow;
         var advisor = new AccountManager { Id = Guid.NewGuid(), DisplayName = "Adriaan Adviseur", Email = $"adriaan-{advisorCount++}@office.test", CreatedAt = now };
@@ -115,7 +115,7 @@ public class PersonJobsTests
     }
 
     /// <summary>Posts to a handler-only page with the antiforgery token of the page the form sits on.</summary>
-    private static async Task<HttpResponseMessage> PostAsync(HttpClient client, string formPage, string target, Dictionary<string, string> fields)
+    internal static async Task<HttpResponseMessage> PostAsync(HttpClient client, string formPage, string target, Dictionary<string, string> fields)
     {
         fields["__RequestVerificationToken"] = await PortalFactory.TokenAsync(client, formPage);
         return await client.PostAsync(target, new FormUrlEncodedContent(fields));

@@ -20,6 +20,8 @@ public static class PersonIdDocuments
             .Where(d => ids.Contains(d.CustomerId) && d.Status != WwftIdDocumentStatus.Dismissed
                 && (d.PersonId == personId || (d.Status == WwftIdDocumentStatus.Proposed && d.ProposedPersonId == personId)))
             .OrderByDescending(d => d.CreatedAt).ToListAsync(ct);
+        var pairs = await IdDocumentSides.PairsAsync(db, ids, ct);
+        docs = [.. docs.Where(d => !pairs.Hidden.Contains(d.Id))];
         var uploads = docs.Select(d => d.UploadId).OfType<Guid>().ToList();
         var recognitions = (await db.DocumentRecognitions.AsNoTracking().Where(r => uploads.Contains(r.UploadId))
                 .Select(r => new { r.UploadId, r.Id }).ToListAsync(ct))
@@ -29,6 +31,7 @@ public static class PersonIdDocuments
             d.ExpiryDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
             d.Status, d.Status == WwftIdDocumentStatus.Proposed && d.PersonId != personId,
             d.UploadId is { } upload && recognitions.TryGetValue(upload, out var recognition) ? recognition : null,
-            d.AutoAppliedAt, WwftIdDocuments.AutoAppliedOf(d)))];
+            d.AutoAppliedAt, WwftIdDocuments.AutoAppliedOf(d),
+            OtherSideFile: d.UploadId is { } own ? pairs.PartnerFile.GetValueOrDefault(own) : null))];
     }
 }
