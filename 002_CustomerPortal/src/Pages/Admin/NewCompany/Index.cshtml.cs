@@ -115,6 +115,9 @@ public class IndexModel : PageModel
     /// </summary>
     public int ExtractEntries { get; private set; }
 
+    /// <summary>The extract the new company was filled in from, sealed for it, so that its people and holdings are added next.</summary>
+    public string? NewExtract { get; private set; }
+
     /// <summary>
     /// Companies that were set up before signing and have not been finished or abandoned.
     /// </summary>
@@ -213,7 +216,7 @@ public class IndexModel : PageModel
     /// Dataservice filled it in: its card as a typed edit, its company details, the locations and
     /// activities ticked from the lookup, and the new-company onboarding; then on to step 2.
     /// </summary>
-    public async Task<IActionResult> OnPostAsync()
+    public async Task<IActionResult> OnPostAsync([FromServices] SbiActivities sbi)
     {
         var ct = HttpContext.RequestAborted;
         if (Input.AccountManagerId == null) ModelState.AddModelError("Input.AccountManagerId", L["Choose an advisor."]);
@@ -263,11 +266,27 @@ public class IndexModel : PageModel
         profile.LegalName = Input.LegalName;
         await profiles.SaveAsync(customer.Id, profile, actor, ct);
         // The branches ticked from the KVK lookup become the company's locations.
-        if (Unseal(Input.Answer) is { Locations: { } list } found && Input.Locations.Count > 0)
+        var found = Unseal(Input.Answer);
+        if (found is { Locations: { } list } && Input.Locations.Count > 0)
             await locationImport.ImportAsync(customer.Id, list, found.Environment, Input.Locations, byName, ct);
+        if (Input.TakeSbi && found is { Company.Activities.Count: > 0 })
+            await sbi.ReplaceAsync(customer.Id, found.Company.Activities, "kvk", ct);
+        // The Dataservice fetch the details came from now belongs to the company; its people come from it on the next step.
+        var fetch = Input.DataserviceFetch is { } fetchId && number is not null
+            ? await dataservice.LinkAsync(fetchId, customer.Id, UserId(), number, ct)
+            : null;
+        await db.SaveChangesAsync(ct);
 
         await wizard.EnsureAsync(customer.Id, byName, ct);
         TempData["Message"] = L["Company {0} created.", customer.DisplayName].Value;
+        // A file's extract is sealed again for the company, and its people and holdings are added from it before step 2.
+        if (fetch is null && Input.Extract is { } sealedExtract && extracts.ResealForNew(sealedExtract, customer.Id) is { } payload)
+        {
+            Saved = customer;
+            CustomerId = customer.Id;
+            NewExtract = payload;
+            return Page();
+        }
         return Redirect(WizardLinks.Url(Url, 2, customer.Id));
     }
 
