@@ -44,4 +44,29 @@ public class WwftPagesTests
         Assert.Contains("data-asks-before-review", shown);
         Assert.Contains("id=\"verifications\"", shown);
     }
+
+    [Fact]
+    public async Task The_id_document_is_checked_beside_its_picture()
+    {
+        using var portal = new PortalFactory();
+        var (company, person) = await WwftJobTests.SeedAsync(portal, "Bakkerij Jansen BV");
+        var owner = await portal.CreateOwnerAsync();
+        var id = await WwftJobTests.ProposedIdDocumentAsync(portal, company, person);
+        var recognition = Guid.NewGuid();
+        using (var scope = portal.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+            var now = DateTimeOffset.UtcNow;
+            var session = new UploadSession { Id = Guid.NewGuid(), CustomerId = company, UserId = Guid.NewGuid(), FileName = "paspoort.jpg",
+                DeclaredSize = 1, BytesReceived = 1, Status = UploadStatus.Completed, ExpiresAt = now, CreatedAt = now, LastActivityAt = now };
+            var upload = new Upload { Id = Guid.NewGuid(), CustomerId = company, UserId = session.UserId, FileName = "paspoort.jpg",
+                SizeBytes = 1, SharePointItemId = "item-1", UploadSessionId = session.Id, CompletedAt = now };
+            db.AddRange(session, upload, new DocumentRecognition { Id = recognition, UploadId = upload.Id, CustomerId = company, FileName = upload.FileName,
+                Status = RecognitionStatus.Done, QueuedAt = now, NextAttemptAt = now, FinishedAt = now, Pages = 1 });
+            (await db.WwftIdDocuments.SingleAsync(d => d.Id == id)).UploadId = upload.Id;
+            await db.SaveChangesAsync();
+        }
+
+        Assert.Contains($"src=\"/Admin/Recognition/File/{recognition}?pageNumber=1&amp;turn=0&amp;handler=Picture\"", await owner.GetStringAsync($"/Admin/Wwft/IdDocument/{id}"));
+    }
 }
