@@ -1,5 +1,7 @@
 using System.Net;
 using System.Text.RegularExpressions;
+using CustomerPortal.Data;
+using Microsoft.EntityFrameworkCore;
 
 namespace CustomerPortal.Tests.Kvk;
 
@@ -39,6 +41,32 @@ public class NewCompanyPagesTests
         var preview = await (await owner.PostAsync(WebUtility.HtmlDecode(action), new FormUrlEncodedContent(payload))).Content.ReadAsStringAsync();
         Assert.Contains("Jansen", preview);
         Assert.Contains("name=\"payload\"", preview);
+    }
+
+    [Fact]
+    public async Task A_company_looked_up_at_the_kvk_takes_over_its_activities_when_ticked()
+    {
+        var stub = Path.Combine(Environment.GetEnvironmentVariable("STUB_DATA") ?? "/tmp/stubdata", "kvk");
+        Directory.CreateDirectory(stub);
+        await File.WriteAllTextAsync(Path.Combine(stub, "apikey.txt"), "kvk-test-key");
+        await File.WriteAllTextAsync(Path.Combine(stub, "register.json"), """
+            [{ "kvkNummer": "87654321", "naam": "Acme Bakkerij", "statutaireNaam": "Acme Bakkerij B.V.",
+               "sbiActiviteiten": [{ "sbiCode": "1071", "sbiOmschrijving": "Brood- en banketbakkerijen", "indHoofdactiviteit": "Ja" }],
+               "_embedded": { "eigenaar": { "rechtsvorm": "BeslotenVennootschap" } } }]
+            """);
+        using var portal = new PortalFactory();
+        var (owner, _) = await OnboardingJobTests.NewCompanyAsync(portal, "Eerste BV", "11112222");
+        await PortalFactory.PostFormAsync(owner, "/Admin/Kvk", new Dictionary<string, string> { ["Input.Environment"] = "0", ["Input.ApiKey"] = "kvk-test-key" });
+
+        var found = await (await PortalFactory.PostFormAsync(owner, "/Admin/NewCompany", new Dictionary<string, string> { ["Number"] = "87654321" }, "Lookup")).Content.ReadAsStringAsync();
+        Assert.Contains("1071 Brood- en banketbakkerijen", found);
+        var details = Fields(found, "<form method=\"post\">");
+        details["Input.TakeSbi"] = "true";
+        details["Input.AccountManagerId"] = Regex.Match(found, "name=\"Input.AccountManagerId\"[^>]*>\\s*<option value=\"\">-</option>\\s*<option value=\"([^\"]+)\"").Groups[1].Value;
+        var saved = await owner.PostAsync("/Admin/NewCompany", new FormUrlEncodedContent(details));
+        var id = Guid.Parse(PortalFactory.Location(saved).Split('/')[^1]);
+
+        Assert.Equal("1071", await OnboardingJobTests.DbAsync(portal, (_, db) => db.CompanySbiActivities.Where(a => a.CustomerId == id).Select(a => a.Code).SingleAsync()));
     }
 
     [Fact]
