@@ -70,6 +70,33 @@ public class NewCompanyPagesTests
     }
 
     [Fact]
+    public async Task A_company_fetched_from_the_dataservice_offers_its_people_from_that_fetch_on_the_next_step()
+    {
+        var stub = Path.Combine(Environment.GetEnvironmentVariable("STUB_DATA") ?? "/tmp/stubdata", "kvk-dataservice");
+        await File.WriteAllTextAsync(Path.Combine(stub, "12345678.xml"),
+            "<maatschappelijkeActiviteit><kvkNummer>12345678</kvkNummer><naam>Voorbeeld B.V.</naam></maatschappelijkeActiviteit>");
+        using var portal = new PortalFactory();
+        var (owner, _) = await OnboardingJobTests.NewCompanyAsync(portal, "Eerste BV", "11112222");
+        await KvkDataserviceJobTests.PostFileAsync(owner, "KvkCertificates", "files", "certificates.pem", await File.ReadAllBytesAsync(Path.Combine(stub, "certificates.pem")));
+        using var key = System.Security.Cryptography.RSA.Create(4096);
+        using var certificate = new System.Security.Cryptography.X509Certificates.CertificateRequest("CN=Office test", key,
+            System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
+        await KvkDataserviceJobTests.PostFileAsync(owner, "Upload", "pfx", "office.pfx",
+            certificate.Export(System.Security.Cryptography.X509Certificates.X509ContentType.Pfx, "secret"), new() { ["environment"] = "0", ["password"] = "secret" });
+
+        var fetched = await (await PortalFactory.PostFormAsync(owner, "/Admin/NewCompany", new Dictionary<string, string> { ["Number"] = "12345678" }, "Dataservice")).Content.ReadAsStringAsync();
+        var details = Fields(fetched, "<form method=\"post\">");
+        Assert.NotEqual("", details["Input.DataserviceFetch"]);
+        details["Input.FormChoice"] = "BV";
+        details["Input.AccountManagerId"] = Regex.Match(fetched, "name=\"Input.AccountManagerId\"[^>]*>\\s*<option value=\"\">-</option>\\s*<option value=\"([^\"]+)\"").Groups[1].Value;
+        var people = PortalFactory.Location(await owner.PostAsync("/Admin/NewCompany", new FormUrlEncodedContent(details)));
+        Assert.Contains("/Admin/NewCompany/Persons/", people);
+
+        Assert.Contains($"fetchId={details["Input.DataserviceFetch"]}", await owner.GetStringAsync(people));
+    }
+
+    [Fact]
     public async Task A_company_already_in_the_portal_is_onboarded_instead_of_added_twice()
     {
         using var portal = new PortalFactory();
