@@ -82,4 +82,21 @@ public class PortalPagesTests
         Assert.Contains($"personId={person}", start);
         Assert.StartsWith("/Portal/Wwft/Simulate", PortalFactory.Location(await client.GetAsync(start)));
     }
+
+    [Fact]
+    public async Task After_sending_the_wwft_answers_the_client_sees_what_was_sent_instead_of_a_blank_form()
+    {
+        using var portal = new PortalFactory();
+        var (company, person) = await WwftJobTests.SeedAsync(portal, "Bakkerij Jansen BV");
+        var owner = await portal.CreateOwnerAsync();
+        await PortalFactory.PostFormAsync(owner, $"/Admin/Wwft/File/{company}", new Dictionary<string, string>(), "Ask");
+        var client = await WwftJobTests.ClientAsync(portal, company, person);
+        await PortalFactory.PostFormAsync(client, "/Portal/Wwft", new Dictionary<string, string>
+            { ["purpose"] = "Annual accounts of the bakery.", ["ubos"] = "yes", [$"pep[{person}]"] = "no", ["highRiskTies"] = "no" });
+
+        var shown = await client.GetStringAsync("/Portal/Wwft");
+        Assert.Contains("data-submitted", shown);
+        Assert.Contains("Annual accounts of the bakery.", shown);
+        Assert.DoesNotContain("name=\"purpose\"", shown);
+    }
 }

@@ -7,7 +7,7 @@ namespace CustomerPortal.Services.Persons;
 
 /// <summary>
 /// The identity documents on a person's card: those recorded for the person and those only
-/// proposed for them, at the companies the viewer may see, newest first; dismissed ones left out.
+/// proposed for them, at the companies the viewer may see, newest first; dismissed ones and backs shown with their front left out.
 /// </summary>
 public static class PersonIdDocuments
 {

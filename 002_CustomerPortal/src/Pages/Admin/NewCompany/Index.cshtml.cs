@@ -214,7 +214,8 @@ public class IndexModel : PageModel
     /// <summary>
     /// Creates the prospect from the form — by hand, or as the KVK lookup, the extract or the
     /// Dataservice filled it in: its card as a typed edit, its company details, the locations and
-    /// activities ticked from the lookup, and the new-company onboarding; then on to step 2.
+    /// activities ticked from the lookup, the Dataservice fetch, and the new-company onboarding; then on to step 2, or first to
+    /// the people and holdings of a file's extract.
     /// </summary>
     public async Task<IActionResult> OnPostAsync([FromServices] SbiActivities sbi)
     {
