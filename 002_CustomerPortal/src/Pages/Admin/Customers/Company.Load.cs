@@ -40,6 +40,9 @@ public partial class CompanyModel
             .Select(m => new SelectListItem(m.DisplayName, m.Id.ToString())).ToListAsync(ct);
         LogoVersion = await db.CompanyLogos.AsNoTracking().Where(l => l.CustomerId == Id)
             .Select(l => l.Version).SingleOrDefaultAsync(ct);
+        PendingRequestedBy = Profile.PendingIbanRequestedByUserId is { } askedBy
+            ? await db.Users.AsNoTracking().Where(u => u.Id == askedBy).Select(u => u.DisplayName ?? u.Email).SingleOrDefaultAsync(ct)
+            : null;
         Events = await db.AuditEvents.AsNoTracking().Where(e => e.CustomerId == Id)
             .OrderByDescending(e => e.At).Take(20).ToListAsync(ct);
 

@@ -13,6 +13,28 @@ public partial class DetailsModel : PageModel
 {
     /// <summary>Fills the upload tab: counts, filtered page and uploader names.</summary>
     /// <returns>A task that completes when the upload tab is filled.</returns>
+    /// <summary>The waiting recognition of each file on the "to be confirmed" page, by upload.</summary>
+    public Dictionary<Guid, DocumentRecognition> Confirmations { get; private set; } = [];
+
+    /// <summary>The files staff just uploaded (<see cref="AddDocumentModel.ResultKey"/>) with what recognition made of them.</summary>
+    public List<(Upload Upload, RecognitionInfo? Reading, Guid? IdDocumentId)> StaffUploads { get; private set; } = [];
+
+    /// <summary>Reads the ids the upload left behind, and for each file its reading and a proposed ID document.</summary>
+    private async Task LoadStaffUploadsAsync(string? ids)
+    {
+        List<Guid> uploadIds = (ids ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries)
+            .Select(id => Guid.TryParse(id, out Guid parsed) ? parsed : Guid.Empty).ToList();
+        List<Upload> uploads = await _db.Uploads.AsNoTracking()
+            .Where(upload => upload.CustomerId == this.Id && uploadIds.Contains(upload.Id)).ToListAsync();
+        Dictionary<Guid, RecognitionInfo> readings = await RecognitionView.LoadAsync(_db, uploadIds, HttpContext.RequestAborted);
+        var idDocuments = await _db.WwftIdDocuments.AsNoTracking()
+            .Where(document => document.CustomerId == this.Id && document.UploadId != null && uploadIds.Contains(document.UploadId.Value)
+                && document.Status == WwftIdDocumentStatus.Proposed)
+            .Select(document => new { document.Id, UploadId = document.UploadId!.Value }).ToListAsync();
+        this.StaffUploads = uploads.Select(upload => (upload, readings.GetValueOrDefault(upload.Id),
+            idDocuments.FirstOrDefault(document => document.UploadId == upload.Id)?.Id)).ToList();
+    }
+
     private async Task LoadUploadsAsync()
     {
         IQueryable<Upload> uploads = _db.Uploads
@@ -137,6 +159,14 @@ public partial class DetailsModel : PageModel
             .Skip((this.UploadPage - 1) * UploadPageSize)
             .Take(UploadPageSize)
             .ToListAsync();
+
+        // In the "to be confirmed" view each file carries the recognition that waits, for its Confirm button.
+        List<Guid> shown = this.Uploads.Select(upload => upload.Id).ToList();
+        this.Confirmations = this.ConfirmView
+            ? (await RecognitionToConfirm.Query(_db, this.Id).AsNoTracking()
+                .Where(recognition => shown.Contains(recognition.UploadId)).ToListAsync())
+                .DistinctBy(recognition => recognition.UploadId).ToDictionary(recognition => recognition.UploadId)
+            : [];
 
         // the user ids sit on one page of uploads at a time, so only those get read
         List<Guid> userIds = this.Uploads

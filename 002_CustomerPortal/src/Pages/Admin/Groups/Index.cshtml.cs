@@ -26,7 +26,7 @@ public class IndexModel : PageModel
         {
             // Blank or whitespace-only search becomes null, and RedirectToPage drops null route
             // values, so no empty search parameter is appended.
-            return RedirectToPage("/Admin/Structures/Index", new { search = string.IsNullOrWhiteSpace(search) ? null : search });
+            return RedirectToPage("/Admin/Structures/Index", new { Q = string.IsNullOrWhiteSpace(search) ? null : search });
         }
 
         return RedirectToPage("/Admin/Customers/Structure", new { id = customerId });

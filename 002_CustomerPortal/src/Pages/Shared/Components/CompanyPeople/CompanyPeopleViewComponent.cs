@@ -104,13 +104,37 @@ public class CompanyPeopleViewComponent(
                     person is null ? null : statuses.GetValueOrDefault(person.Id), m.User,
                     invitations.FirstOrDefault(i => i.IsOpen(now) && string.Equals(i.Email, m.User.Email, StringComparison.OrdinalIgnoreCase)));
             })
-            .OrderBy(m => m.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
+            .ToList();
+        // An open invitation for someone without a login here is a member too, with no account.
+        members.AddRange(invitations.Where(i => i.IsOpen(now) && !members.Any(m => m.Invitation?.Id == i.Id))
+            .Select(i =>
+            {
+                var person = persons.FirstOrDefault(p => p.Id == i.PersonId);
+                return new Member(person, i.DisplayName, i.Email,
+                    rows.Where(r => person != null && r.Role.PersonId == person.Id).ToList(),
+                    person is null ? null : statuses.GetValueOrDefault(person.Id), null, i);
+            }));
+        members = members.OrderBy(m => m.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
 
         var form = customer.Profile?.LegalForm ?? LegalForm.Unknown;
-        var model = new ViewModel(customerId, customer.DisplayName, form, rows, [], [],
-            rows.Where(r => r.Current && r.Role.Role == CompanyRole.Shareholder).Sum(r => r.Role.SharePercent ?? 0),
-            customer.ParentCustomer?.DisplayName, customer.ParentSharePercent, null,
-            HttpContext.Request.Path + HttpContext.Request.QueryString, [], null,
+        var current = rows.Where(r => r.Current)
+            .Select(r => new Ownership.RoleRow(r.Role.Role, r.Role.SharePercent, r.Role.IsUbo, r.Role.EndDate)).ToList();
+        var hasParent = customer.ParentCustomerId != null;
+        var personQuery = HttpContext.Request.Query[PersonQueryKey].ToString();
+        PersonPickModel? pick = null;
+        if (!string.IsNullOrWhiteSpace(personQuery))
+        {
+            var (hits, total) = await PersonPick.FindAsync(db, await scopes.ForAsync(HttpContext.User, ct), customerId, personQuery, today, ct);
+            pick = new PersonPickModel(personQuery, hits, total, HttpContext.Request.Path);
+        }
+        var autoDirector = TempData[Pages.Admin.Persons.RolesModel.AutoDirectorKey] is string autoId
+            ? roles.FirstOrDefault(r => r.Id.ToString() == autoId) : null;
+        var model = new ViewModel(customerId, customer.DisplayName, form, rows,
+            await photos.VersionsAsync(persons.Select(p => p.Id), ct),
+            Ownership.Check(form, current, hasParent, customer.ParentSharePercent, customer.ParentIsDirector),
+            Ownership.TotalShare(current, customer.ParentSharePercent),
+            customer.ParentCustomer?.DisplayName, customer.ParentSharePercent, pick,
+            HttpContext.Request.Path + HttpContext.Request.QueryString, [], autoDirector,
             await personAccounts.ProposalsAsync(customerId, ct),
             await personAccounts.MayManageAsync(HttpContext.User, customerId, ct), members,
             invitations.Where(i => !i.IsOpen(now)).ToList(), await remembered.AllowedAsync(ct), now,
