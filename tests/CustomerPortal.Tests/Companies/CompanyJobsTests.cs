@@ -14,14 +14,14 @@ public class CompanyJobsTests
 
     /// <summary>Posts the new-client form; the first refused post shows the advisors to choose from.</summary>
     /// The form's GET goes on to the new-company wizard, so the antiforgery token comes from another staff form.
-    private static async Task<HttpResponseMessage> NewClientAsync(HttpClient owner, string name, string? advisor) =>
+    internal static async Task<HttpResponseMessage> NewClientAsync(HttpClient owner, string name, string? advisor) =>
         await owner.PostAsync("/Admin/Customers/Edit", new FormUrlEncodedContent(new Dictionary<string, string>
         {
             ["__RequestVerificationToken"] = await PortalFactory.TokenAsync(owner, "/Admin/Woz"),
             ["Input.DisplayName"] = name, ["Input.AccountManagerId"] = advisor ?? "", ["Input.PreferredLanguage"] = "nl",
         }));
 
-    private static async Task<(HttpClient Owner, string Advisor)> OwnerWithAdvisorAsync(PortalFactory portal, HttpClient? signedIn = null)
+    internal static async Task<(HttpClient Owner, string Advisor)> OwnerWithAdvisorAsync(PortalFactory portal, HttpClient? signedIn = null)
     {
         var owner = signedIn ?? await portal.CreateOwnerAsync();
         await PortalFactory.PostFormAsync(owner, "/Admin/AccountManagers/Edit", new Dictionary<string, string>

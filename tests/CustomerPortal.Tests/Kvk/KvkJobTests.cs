@@ -34,7 +34,7 @@ public class KvkJobTests
     }
 
     /// <summary>A one-page PDF with a text layer holding the given lines.</summary>
-    private static byte[] Pdf(params string[] lines)
+    internal static byte[] Pdf(params string[] lines)
     {
         var content = "BT /F1 11 Tf 14 TL 50 800 Td " + string.Join(" ", lines.Select(l => $"({l}) '")) + " ET";
         string[] objects =

@@ -127,7 +127,7 @@ public class CompanyPeopleViewComponent(
             var (hits, total) = await PersonPick.FindAsync(db, await scopes.ForAsync(HttpContext.User, ct), customerId, personQuery, today, ct);
             pick = new PersonPickModel(personQuery, hits, total, HttpContext.Request.Path);
         }
-        var autoDirector = TempData[Pages.Admin.Persons.RolesModel.AutoDirectorKey] is string autoId
+        var autoDirector = TempData[Pages.Admin.Persons.RolesModel.AutoDirectorKey]?.ToString() is { } autoId
             ? roles.FirstOrDefault(r => r.Id.ToString() == autoId) : null;
         var model = new ViewModel(customerId, customer.DisplayName, form, rows,
             await photos.VersionsAsync(persons.Select(p => p.Id), ct),

@@ -1,0 +1,111 @@
+using System.Net;
+using System.Text.RegularExpressions;
+
+namespace CustomerPortal.Tests.Companies;
+
+/// <summary>The client dossier, its people list and the company page, through their forms as a signed-in owner.</summary>
+public class ClientPagesTests
+{
+    /// <summary>GETs a page and posts the form whose action holds <paramref name="handler"/> there, to that form's own action.</summary>
+    private static async Task<HttpResponseMessage> SubmitAsync(HttpClient client, string page, string handler, Dictionary<string, string> fields)
+    {
+        var html = await client.GetStringAsync(page);
+        var action = WebUtility.HtmlDecode(Regex.Match(html, "<form[^>]*action=\"([^\"]*handler=" + handler + "\\b[^\"]*)\"").Groups[1].Value);
+        Assert.NotEmpty(action);
+        var token = Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        return await client.PostAsync(action, new FormUrlEncodedContent(new Dictionary<string, string>(fields) { ["__RequestVerificationToken"] = token }));
+    }
+
+    /// <summary>A new BV client of the owner; returns the owner, its dossier and its id.</summary>
+    private static async Task<(HttpClient Owner, string Details, string Id)> ClientAsync(PortalFactory portal)
+    {
+        var (owner, advisor) = await CompanyJobsTests.OwnerWithAdvisorAsync(portal);
+        var details = PortalFactory.Location(await CompanyJobsTests.NewClientAsync(owner, "Acme BV", advisor));
+        var id = details.Split('/', '?')[4];
+        await PortalFactory.PostFormAsync(owner, $"/Admin/Customers/Company/{id}?section=general", new Dictionary<string, string> { ["Input.LegalForm"] = "3" });
+        return (owner, details, id);
+    }
+
+    private static Task<HttpResponseMessage> InviteAsync(HttpClient owner, string details, string email) =>
+        SubmitAsync(owner, details, "Invite", new Dictionary<string, string>
+            { ["Invite.DisplayName"] = "Piet Klant", ["Invite.Email"] = email, ["Invite.Language"] = "nl", ["Invite.SendEmail"] = "false" });
+
+    [Fact]
+    public async Task An_open_invitation_is_listed_with_the_people_and_withdrawn_there()
+    {
+        using var portal = new PortalFactory();
+        var (owner, details, _) = await ClientAsync(portal);
+        await InviteAsync(owner, details, "piet@client.test");
+
+        var page = await owner.GetStringAsync(details);
+        Assert.Contains("No login yet", page);
+        Assert.All(new[] { "id=\"file-proposals\"", "id=\"company-structure\"", "id=\"tab-settings\"" }, anchor => Assert.Contains(anchor, page));
+        var invitation = Regex.Match(page, "handler=Revoke.*?name=\"invitationId\" value=\"([^\"]+)\"", RegexOptions.Singleline).Groups[1].Value;
+        var revoked = await SubmitAsync(owner, details, "Revoke", new Dictionary<string, string> { ["invitationId"] = invitation });
+        var after = await owner.GetStringAsync(PortalFactory.Location(revoked));
+        Assert.Contains("Invitation withdrawn.", after);
+        Assert.DoesNotContain("handler=Revoke", after);
+        Assert.Contains("withdrawn", Regex.Match(after, "Earlier invitations.*?</ul>", RegexOptions.Singleline).Value);
+    }
+
+    /// <summary>A new person, found with the people list's search and added with the role given there; returns the person.</summary>
+    private static async Task<(string Person, string Page)> PersonAddedAsync(HttpClient owner, string details, string id, string role, string share)
+    {
+        await PortalFactory.PostFormAsync(owner, $"/Admin/Customers/Structure/{id}", new Dictionary<string, string> { ["name"] = "Jan de Vries" }, "NewPerson");
+        var search = details + "?personq=Vries";
+        var person = Regex.Match(await owner.GetStringAsync(search), "handler=Add.*?name=\"personId\" value=\"([^\"]+)\"", RegexOptions.Singleline).Groups[1].Value;
+        var added = await SubmitAsync(owner, search, "Add", new Dictionary<string, string>
+            { ["personId"] = person, ["customerId"] = id, ["role"] = role, ["share"] = share, ["returnUrl"] = details });
+        return (person, await owner.GetStringAsync(PortalFactory.Location(added)));
+    }
+
+    [Fact]
+    public async Task A_person_found_in_the_people_list_is_added_as_sole_shareholder_and_made_director_as_well()
+    {
+        using var portal = new PortalFactory();
+        var (owner, details, id) = await ClientAsync(portal);
+        Assert.Contains("A BV or NV has at least one director", await owner.GetStringAsync(details));
+
+        var (_, after) = await PersonAddedAsync(owner, details, id, "Shareholder", "100");
+        Assert.Contains("Jan de Vries was also made director.", after);
+        Assert.DoesNotContain("A BV or NV has at least one director", after);
+        Assert.Contains("Total share: 100 %", after);
+    }
+
+    [Fact]
+    public async Task A_bank_account_asked_for_in_the_portal_shows_on_the_company_page_until_it_is_confirmed()
+    {
+        using var portal = new PortalFactory();
+        var (owner, details, id) = await ClientAsync(portal);
+        var (person, _) = await PersonAddedAsync(owner, details, id, "Director", "");
+        var invited = await (await PortalFactory.PostFormAsync(owner, $"/Admin/Customers/InvitePersons/{id}?personId={person}", new Dictionary<string, string>
+            { ["Email"] = "jan@client.test", ["Language"] = "nl", ["Contact"] = "true", ["SendEmail"] = "false" }, "Send")).Content.ReadAsStringAsync();
+        var (client, _) = await Access.AccessJobTests.RedeemAsync(portal, Regex.Match(invited, "/Invite/([A-Za-z0-9_-]+)").Groups[1].Value);
+        await PortalFactory.PostFormAsync(client, "/Portal/Company?section=bank",
+            new Dictionary<string, string> { ["Input.Iban"] = "NL91ABNA0417164300", ["Input.IbanHolder"] = "Acme BV" });
+
+        var company = $"/Admin/Customers/Company/{id}";
+        var pending = Regex.Match(await owner.GetStringAsync(company), "<div id=\"pending-bank\">.*?</p>", RegexOptions.Singleline).Value;
+        Assert.Contains("(Acme BV), asked by", pending);
+        Assert.DoesNotContain("0417164300", pending);
+        await SubmitAsync(owner, company, "ConfirmBank", []);
+        Assert.DoesNotContain("pending-bank", await owner.GetStringAsync(company));
+    }
+
+    [Fact]
+    public async Task A_saved_location_is_changed_through_its_own_form()
+    {
+        using var portal = new PortalFactory();
+        var (owner, _, id) = await ClientAsync(portal);
+        var company = $"/Admin/Customers/Company/{id}";
+        var fields = new Dictionary<string, string> { ["Location.Name"] = "Winkel", ["Location.Street"] = "Damrak", ["Location.HouseNumber"] = "12",
+            ["Location.Postcode"] = "1011 AB", ["Location.City"] = "Amsterdam", ["Location.Country"] = "NL" };
+        await SubmitAsync(owner, company, "SaveLocation", fields);
+
+        fields["Location.Street"] = "Rokin";
+        await SubmitAsync(owner, company, "SaveLocation", fields); // the saved location's form comes first
+        var page = await owner.GetStringAsync(company);
+        Assert.Contains("Rokin 12, 1011 AB", page);
+        Assert.DoesNotContain("Damrak 12", page);
+    }
+}
