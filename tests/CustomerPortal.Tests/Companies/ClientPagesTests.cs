@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text.RegularExpressions;
+using CustomerPortal.Tests.M365;
 
 namespace CustomerPortal.Tests.Companies;
 
@@ -107,5 +108,25 @@ public class ClientPagesTests
         var page = await owner.GetStringAsync(company);
         Assert.Contains("Rokin 12, 1011 AB", page);
         Assert.DoesNotContain("Damrak 12", page);
+    }
+
+    [Fact]
+    public async Task Files_staff_upload_are_listed_with_their_reading_and_counted_on_the_uploads_tab()
+    {
+        using var portal = new M365Portal();
+        var (owner, advisor) = await CompanyJobsTests.OwnerWithAdvisorAsync(portal, await portal.ConnectAsync());
+        var details = PortalFactory.Location(await CompanyJobsTests.NewClientAsync(owner, "Acme BV", advisor));
+        var upload = new MultipartFormDataContent
+        {
+            { new StringContent(await PortalFactory.TokenAsync(owner, details)), "__RequestVerificationToken" },
+            { new ByteArrayContent("%PDF-1.4\n%%EOF\n"u8.ToArray()), "files", "statuten.pdf" },
+        };
+        var html = await owner.GetStringAsync(details);
+        var action = WebUtility.HtmlDecode(Regex.Match(html, "<form[^>]*action=\"([^\"]*AddDocument[^\"]*)\"").Groups[1].Value);
+        var shown = await owner.GetStringAsync(PortalFactory.Location(await owner.PostAsync(action, upload)));
+
+        Assert.Contains("statuten.pdf:", Regex.Match(shown, "<ul id=\"staff-uploads\">.*?</ul>", RegexOptions.Singleline).Value);
+        Assert.Contains("1 of 1 files", shown);
+        Assert.DoesNotContain("staff-uploads", await owner.GetStringAsync(details));
     }
 }

@@ -149,7 +149,7 @@ public partial class DetailsModel : PageModel
         if (!await LoadAsync()) return NotFound();
         // The language is set after loading because the default comes from the loaded customer.
         Invite.Language = DefaultInvitationLanguage();
-        if (TempData[AddDocumentModel.ResultKey] is string uploaded) await LoadStaffUploadsAsync(uploaded);
+        if (TempData[AddDocumentModel.ResultKey]?.ToString() is { } uploaded) await LoadStaffUploadsAsync(uploaded);
         // The tax tab (the compiled _TaxEstimate view) for the year in ?ty=, for a viewer who may manage the client.
         var services = HttpContext.RequestServices;
         if (await MayUseTaxAsync(services.GetRequiredService<CustomerPortal.Services.DocumentRequests.DocumentRequestService>()))
