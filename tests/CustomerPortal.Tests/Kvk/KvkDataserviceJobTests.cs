@@ -9,7 +9,7 @@ public class KvkDataserviceJobTests
     private static readonly string StubData = Environment.GetEnvironmentVariable("STUB_DATA") ?? "/tmp/stubdata";
     private const string Page = "/Admin/KvkDataservice";
 
-    private static async Task<string> PostFileAsync(HttpClient owner, string handler, string field, string name, byte[] bytes, Dictionary<string, string>? fields = null)
+    internal static async Task<string> PostFileAsync(HttpClient owner, string handler, string field, string name, byte[] bytes, Dictionary<string, string>? fields = null)
     {
         var content = new MultipartFormDataContent { { new StringContent(await PortalFactory.TokenAsync(owner, Page)), "__RequestVerificationToken" } };
         foreach (var (key, value) in fields ?? []) content.Add(new StringContent(value), key);
