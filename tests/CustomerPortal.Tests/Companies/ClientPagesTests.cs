@@ -129,4 +129,14 @@ public class ClientPagesTests
         Assert.Contains("1 of 1 files", shown);
         Assert.DoesNotContain("staff-uploads", await owner.GetStringAsync(details));
     }
+
+    [Fact]
+    public async Task An_old_groups_bookmark_opens_the_structures_list_with_its_search()
+    {
+        using var portal = new PortalFactory();
+        var (owner, _, _) = await ClientAsync(portal);
+        var structures = await owner.GetStringAsync(PortalFactory.Location(await owner.GetAsync("/Admin/Groups?search=acme")));
+        Assert.Contains("name=\"Q\" value=\"acme\"", structures);
+        Assert.Contains("Acme BV", structures);
+    }
 }
