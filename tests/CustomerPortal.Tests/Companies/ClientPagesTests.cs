@@ -139,4 +139,25 @@ public class ClientPagesTests
         Assert.Contains("name=\"Q\" value=\"acme\"", structures);
         Assert.Contains("Acme BV", structures);
     }
+
+    [Fact]
+    public async Task The_tax_tab_shows_a_copy_left_out_its_remarks_and_the_saved_holder_of_a_bank_account()
+    {
+        using var portal = new Tax.TaxJobTests.TaxPortal();
+        var owner = await portal.CreateOwnerAsync();
+        var client = await portal.ClientAsync("Jan de Vries");
+        foreach (var copy in new[] { "a1", "a1" })
+            await portal.DocumentAsync(client, "annual-statement", 2024, copy, ("issuer", "Bakkerij BV"), ("fiscal-wage", "40.000,00"), ("wage-tax", "8.000,00"));
+        await portal.DocumentAsync(client, "bank-statement", 2024, "b1", ("iban", "NL91ABNA0417164300"), ("balance-jan1", "120.000,00"));
+        var page = $"/Admin/Customers/Details/{client}?ty=2024";
+
+        await SubmitAsync(owner, page, "TaxAccountHolder", new Dictionary<string, string>
+            { ["year"] = "2024", ["account"] = "NL91ABNA0417164300", ["holding"] = "JointWithOther", ["coHolder"] = "Piet de Vries", ["share"] = "25" });
+        var html = await owner.GetStringAsync(page);
+        Assert.Contains("repeats annual-statement.pdf", html);
+        Assert.Contains("<ul id=\"tax-signals\">", html);
+        var bank = Regex.Match(html, "<table class=\"table table-sm\" id=\"tax-bank-parts\">.*?</table>", RegexOptions.Singleline).Value;
+        Assert.Contains("JointWithOther Piet de Vries", bank);
+        Assert.Contains("30.000,00", bank);
+    }
 }

@@ -19,7 +19,7 @@ public class TaxJobTests
     private static readonly string StubData = Environment.GetEnvironmentVariable("STUB_DATA") ?? "/tmp/stubdata";
     private const string StubHttps = "https://127.0.0.1:5091";
 
-    private sealed class TaxPortal : PortalFactory
+    internal sealed class TaxPortal : PortalFactory
     {
         protected override void ConfigureWebHost(IWebHostBuilder builder)
         {
