@@ -160,4 +160,19 @@ public class ClientPagesTests
         Assert.Contains("JointWithOther Piet de Vries", bank);
         Assert.Contains("30.000,00", bank);
     }
+
+    [Fact]
+    public async Task The_uploads_pager_opens_the_page_it_names()
+    {
+        using var portal = new Tax.TaxJobTests.TaxPortal();
+        var owner = await portal.CreateOwnerAsync();
+        var client = await portal.ClientAsync("Jan de Vries", person: false);
+        for (var i = 0; i <= 50; i++) await portal.DocumentAsync(client, "invoice", 2024, "s" + i);
+        int Rows(string html) => Regex.Matches(html, "Read into the company data").Count;
+
+        var first = await owner.GetStringAsync($"/Admin/Customers/Details/{client}");
+        Assert.Equal(50, Rows(first));
+        var second = WebUtility.HtmlDecode(Regex.Match(first, "<a href=\"([^\"]+)\">2</a>").Groups[1].Value);
+        Assert.Equal(1, Rows(await owner.GetStringAsync(second)));
+    }
 }
