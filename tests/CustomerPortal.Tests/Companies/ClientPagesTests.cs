@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text.RegularExpressions;
 using CustomerPortal.Tests.M365;
+using Microsoft.EntityFrameworkCore;
 
 namespace CustomerPortal.Tests.Companies;
 
@@ -174,5 +175,30 @@ public class ClientPagesTests
         Assert.Equal(50, Rows(first));
         var second = WebUtility.HtmlDecode(Regex.Match(first, "<a href=\"([^\"]+)\">2</a>").Groups[1].Value);
         Assert.Equal(1, Rows(await owner.GetStringAsync(second)));
+    }
+
+    [Fact]
+    public async Task A_file_waiting_for_its_request_is_confirmed_from_the_to_be_confirmed_list()
+    {
+        using var portal = new Tax.TaxJobTests.TaxPortal();
+        var owner = await portal.CreateOwnerAsync();
+        var client = await portal.ClientAsync("Jan de Vries", person: false);
+        await portal.DocumentAsync(client, "invoice", 2024, "s1");
+        await portal.DbAsync(async (db, _) =>
+        {
+            var request = new CustomerPortal.Data.DocumentRequest { Id = Guid.NewGuid(), CustomerId = client, Title = "Facturen 2024", BatchId = Guid.NewGuid(),
+                Status = CustomerPortal.Data.DocumentRequestStatus.Open, CreatedAt = DateTimeOffset.UtcNow };
+            db.DocumentRequests.Add(request);
+            (await db.DocumentRecognitions.SingleAsync(r => r.CustomerId == client)).SuggestedRequestId = request.Id;
+            return await db.SaveChangesAsync();
+        });
+        var details = $"/Admin/Customers/Details/{client}";
+        var waiting = WebUtility.HtmlDecode(Regex.Match(await owner.GetStringAsync(details), "<a href=\"([^\"]+)\">To be confirmed \\(1\\)</a>").Groups[1].Value);
+
+        var list = await owner.GetStringAsync(waiting);
+        var confirm = Regex.Match(list, "handler=ConfirmRecognition.*?name=\"recognitionId\" value=\"([^\"]+)\".*?name=\"requestId\" value=\"([^\"]+)\"", RegexOptions.Singleline);
+        await SubmitAsync(owner, waiting, "ConfirmRecognition", new Dictionary<string, string>
+            { ["recognitionId"] = confirm.Groups[1].Value, ["requestId"] = confirm.Groups[2].Value, ["returnUrl"] = waiting });
+        Assert.Contains("To be confirmed (0)", await owner.GetStringAsync(details));
     }
 }
