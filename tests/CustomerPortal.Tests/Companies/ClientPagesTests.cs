@@ -201,4 +201,23 @@ public class ClientPagesTests
             { ["recognitionId"] = confirm.Groups[1].Value, ["requestId"] = confirm.Groups[2].Value, ["returnUrl"] = waiting });
         Assert.Contains("To be confirmed (0)", await owner.GetStringAsync(details));
     }
+
+    [Fact]
+    public async Task A_trust_office_on_the_dossier_takes_a_certificate_holder_and_lets_it_go()
+    {
+        using var portal = new PortalFactory();
+        var (owner, advisor) = await CompanyJobsTests.OwnerWithAdvisorAsync(portal);
+        var holder = PortalFactory.Location(await CompanyJobsTests.NewClientAsync(owner, "Beta Holding BV", advisor)).Split('/', '?')[4];
+        var details = PortalFactory.Location(await CompanyJobsTests.NewClientAsync(owner, "Stichting Administratiekantoor Acme", advisor));
+        var id = details.Split('/', '?')[4];
+        await PortalFactory.PostFormAsync(owner, $"/Admin/Customers/Company/{id}?section=general", new Dictionary<string, string> { ["Input.LegalForm"] = "15" });
+
+        Assert.Contains("#company-structure", PortalFactory.Location(await SubmitAsync(owner, details, "Kind", new Dictionary<string, string> { ["companyId"] = id, ["kind"] = "Stak" })));
+        await SubmitAsync(owner, details, "CertificateHolder", new Dictionary<string, string> { ["stakId"] = id, ["holderId"] = holder, ["share"] = "40" });
+        var structure = Regex.Match(await owner.GetStringAsync(details), "<section id=\"company-structure\">.*?</section>", RegexOptions.Singleline).Value;
+        Assert.Contains("Beta Holding BV</a> 40", structure);
+
+        await SubmitAsync(owner, details, "RemoveCertificateHolder", new Dictionary<string, string> { ["stakId"] = id, ["holderId"] = holder });
+        Assert.DoesNotContain("handler=RemoveCertificateHolder", await owner.GetStringAsync(details));
+    }
 }
