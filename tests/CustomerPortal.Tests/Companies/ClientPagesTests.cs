@@ -220,4 +220,18 @@ public class ClientPagesTests
         await SubmitAsync(owner, details, "RemoveCertificateHolder", new Dictionary<string, string> { ["stakId"] = id, ["holderId"] = holder });
         Assert.DoesNotContain("handler=RemoveCertificateHolder", await owner.GetStringAsync(details));
     }
+
+    [Fact]
+    public async Task The_suggested_contact_of_the_structure_issues_is_made_contact_from_the_dossier()
+    {
+        using var portal = new PortalFactory();
+        var (owner, details, id) = await ClientAsync(portal);
+        var (person, page) = await PersonAddedAsync(owner, details, id, "Director", "");
+        Assert.Contains("no contact person with an e-mail address", page);
+
+        await SubmitAsync(owner, details, "MakeContact", new Dictionary<string, string> { ["personId"] = person, ["email"] = "jan@client.test" });
+        var after = await owner.GetStringAsync(details);
+        Assert.DoesNotContain("no contact person with an e-mail address", after);
+        Assert.DoesNotContain("contact-suggestion", after);
+    }
 }
