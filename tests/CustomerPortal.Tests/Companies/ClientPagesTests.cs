@@ -234,4 +234,29 @@ public class ClientPagesTests
         Assert.DoesNotContain("no contact person with an e-mail address", after);
         Assert.DoesNotContain("contact-suggestion", after);
     }
+
+    [Fact]
+    public async Task A_person_an_intake_read_for_the_company_is_confirmed_from_the_file_suggestions()
+    {
+        using var portal = new Tax.TaxJobTests.TaxPortal();
+        var owner = await portal.CreateOwnerAsync();
+        var client = await portal.ClientAsync("Acme BV", person: false);
+        await portal.DbAsync(async (db, _) =>
+        {
+            var intake = new CustomerPortal.Data.BulkIntake { Id = Guid.NewGuid(), CustomerId = client, FileName = "archief.zip", Status = CustomerPortal.Data.BulkIntakeStatus.ReadyForReview,
+                AccountManagerId = (await db.Customers.SingleAsync(c => c.Id == client)).AccountManagerId, CreatedAt = DateTimeOffset.UtcNow, UpdatedAt = DateTimeOffset.UtcNow };
+            db.BulkIntakes.Add(intake);
+            db.BulkIntakePersons.Add(new CustomerPortal.Data.BulkIntakePerson { Id = Guid.NewGuid(), BulkIntakeId = intake.Id, Key = "jansen", Name = "Jan Jansen",
+                FirstName = "Jan", LastName = "Jansen", Role = CustomerPortal.Data.CompanyRole.Director, Decision = CustomerPortal.Data.BulkPersonDecision.Open });
+            return await db.SaveChangesAsync();
+        });
+        var details = $"/Admin/Customers/Details/{client}";
+        var page = await owner.GetStringAsync(details);
+        var row = Regex.Match(page, "handler=ConfirmFile.*?name=\"intakeId\" value=\"([^\"]+)\".*?name=\"rowId\" value=\"([^\"]+)\"", RegexOptions.Singleline);
+
+        var confirmed = await SubmitAsync(owner, details, "ConfirmFile", new Dictionary<string, string>
+            { ["intakeId"] = row.Groups[1].Value, ["rowId"] = row.Groups[2].Value, ["back"] = details });
+        var after = await owner.GetStringAsync(PortalFactory.Location(confirmed));
+        Assert.Contains("Jan Jansen</a>", Regex.Match(after, "<div id=\"company-people\">.*?</table>", RegexOptions.Singleline).Value);
+    }
 }
