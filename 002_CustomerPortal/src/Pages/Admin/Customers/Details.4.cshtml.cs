@@ -11,8 +11,6 @@ namespace CustomerPortal.Pages.Admin.Customers;
 /// </summary>
 public partial class DetailsModel : PageModel
 {
-    /// <summary>Fills the upload tab: counts, filtered page and uploader names.</summary>
-    /// <returns>A task that completes when the upload tab is filled.</returns>
     /// <summary>The waiting recognition of each file on the "to be confirmed" page, by upload.</summary>
     public Dictionary<Guid, DocumentRecognition> Confirmations { get; private set; } = [];
 
@@ -35,6 +33,8 @@ public partial class DetailsModel : PageModel
             idDocuments.FirstOrDefault(document => document.UploadId == upload.Id)?.Id)).ToList();
     }
 
+    /// <summary>Fills the upload tab: counts, filtered page and uploader names.</summary>
+    /// <returns>A task that completes when the upload tab is filled.</returns>
     private async Task LoadUploadsAsync()
     {
         IQueryable<Upload> uploads = _db.Uploads
