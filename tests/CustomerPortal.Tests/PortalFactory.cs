@@ -41,13 +41,34 @@ public class PortalFactory : WebApplicationFactory<Program>
     public static async Task<string> TokenAsync(HttpClient client, string page)
         => Regex.Match(await client.GetStringAsync(page), "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
 
-    /// <summary>GETs a page and posts its form (the first, or the one whose action holds <paramref name="handler"/>) with the given fields.</summary>
+    /// <summary>GETs a page and posts, as a browser does, one of its forms to that form's address: the form that posts to the page
+    /// with <paramref name="handler"/> and has an input (or an address value) for each given field; a page without one fails the test.</summary>
     public static async Task<HttpResponseMessage> PostFormAsync(HttpClient client, string page, IDictionary<string, string> fields, string? handler = null)
     {
-        var token = await TokenAsync(client, page);
+        var html = await client.GetStringAsync(page);
+        var token = Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        var target = FormAction(html, page, handler, fields.Keys)
+            ?? throw new InvalidOperationException($"{page} offers no form for handler '{handler}' with the fields {string.Join(", ", fields.Keys)}");
         var form = new Dictionary<string, string>(fields) { ["__RequestVerificationToken"] = token };
-        var target = handler is null ? page : page + (page.Contains('?') ? "&" : "?") + "handler=" + handler;
         return await client.PostAsync(target, new FormUrlEncodedContent(form));
+    }
+
+    /// <summary>The address of the page's post form for that handler with an input (or an address value) for each field, or null.</summary>
+    private static string? FormAction(string html, string page, string? handler, IEnumerable<string> fields)
+    {
+        static string PathOf(string url) => url.Split('?', '#')[0].TrimEnd('/');
+        foreach (Match form in Regex.Matches(html, "<form\\b([^>]*)>(.*?)</form>", RegexOptions.Singleline | RegexOptions.IgnoreCase))
+        {
+            if (!Regex.IsMatch(form.Groups[1].Value, "method=\"post\"", RegexOptions.IgnoreCase)) continue;
+            var action = WebUtility.HtmlDecode(Regex.Match(form.Groups[1].Value, "action=\"([^\"]*)\"").Groups[1].Value);
+            var target = action.Length == 0 ? page : action;
+            if (!string.Equals(PathOf(target), PathOf(page), StringComparison.OrdinalIgnoreCase)) continue;
+            var formHandler = Regex.Match(target, "[?&]handler=([^&#]*)", RegexOptions.IgnoreCase).Groups[1].Value;
+            if (!string.Equals(formHandler, handler ?? "", StringComparison.OrdinalIgnoreCase)) continue;
+            if (fields.All(f => form.Groups[2].Value.Contains($"name=\"{f}\"", StringComparison.OrdinalIgnoreCase)
+                || Regex.IsMatch(target, $"[?&]{Regex.Escape(f)}=", RegexOptions.IgnoreCase))) return target;
+        }
+        return null;
     }
 
     public static string Location(HttpResponseMessage response) => response.Headers.Location?.OriginalString ?? "";

@@ -24,7 +24,7 @@ public class ClientPagesTests
         var (owner, advisor) = await CompanyJobsTests.OwnerWithAdvisorAsync(portal);
         var details = PortalFactory.Location(await CompanyJobsTests.NewClientAsync(owner, "Acme BV", advisor));
         var id = details.Split('/', '?')[4];
-        await PortalFactory.PostFormAsync(owner, $"/Admin/Customers/Company/{id}?section=general", new Dictionary<string, string> { ["Input.LegalForm"] = "3" });
+        await PortalFactory.PostFormAsync(owner, $"/Admin/Customers/Company/{id}?Edit=general", new Dictionary<string, string> { ["Input.LegalForm"] = "3" });
         return (owner, details, id);
     }
 
@@ -83,7 +83,7 @@ public class ClientPagesTests
         var invited = await (await PortalFactory.PostFormAsync(owner, $"/Admin/Customers/InvitePersons/{id}?personId={person}", new Dictionary<string, string>
             { ["Email"] = "jan@client.test", ["Language"] = "nl", ["Contact"] = "true", ["SendEmail"] = "false" }, "Send")).Content.ReadAsStringAsync();
         var (client, _) = await Access.AccessJobTests.RedeemAsync(portal, Regex.Match(invited, "/Invite/([A-Za-z0-9_-]+)").Groups[1].Value);
-        await PortalFactory.PostFormAsync(client, "/Portal/Company?section=bank",
+        await PortalFactory.PostFormAsync(client, "/Portal/Company?Edit=bank",
             new Dictionary<string, string> { ["Input.Iban"] = "NL91ABNA0417164300", ["Input.IbanHolder"] = "Acme BV" });
 
         var company = $"/Admin/Customers/Company/{id}";
@@ -210,7 +210,7 @@ public class ClientPagesTests
         var holder = PortalFactory.Location(await CompanyJobsTests.NewClientAsync(owner, "Beta Holding BV", advisor)).Split('/', '?')[4];
         var details = PortalFactory.Location(await CompanyJobsTests.NewClientAsync(owner, "Stichting Administratiekantoor Acme", advisor));
         var id = details.Split('/', '?')[4];
-        await PortalFactory.PostFormAsync(owner, $"/Admin/Customers/Company/{id}?section=general", new Dictionary<string, string> { ["Input.LegalForm"] = "15" });
+        await PortalFactory.PostFormAsync(owner, $"/Admin/Customers/Company/{id}?Edit=general", new Dictionary<string, string> { ["Input.LegalForm"] = "15" });
 
         Assert.Contains("#company-structure", PortalFactory.Location(await SubmitAsync(owner, details, "Kind", new Dictionary<string, string> { ["companyId"] = id, ["kind"] = "Stak" })));
         await SubmitAsync(owner, details, "CertificateHolder", new Dictionary<string, string> { ["stakId"] = id, ["holderId"] = holder, ["share"] = "40" });

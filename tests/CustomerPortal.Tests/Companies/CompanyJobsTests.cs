@@ -128,7 +128,7 @@ public class CompanyJobsTests
         var again = await PortalFactory.PostFormAsync(owner, review, new Dictionary<string, string> { ["key"] = "share:7", ["choice"] = "new" }, "Apply");
         Assert.Contains("can&#x27;t be taken over", await again.Content.ReadAsStringAsync());
 
-        await PortalFactory.PostFormAsync(owner, $"/Admin/Customers/Company/{id}?section=general", new Dictionary<string, string> { ["Input.KvkNumber"] = "12345678" });
+        await PortalFactory.PostFormAsync(owner, $"/Admin/Customers/Company/{id}?Edit=general", new Dictionary<string, string> { ["Input.KvkNumber"] = "12345678" });
         Assert.Contains("This document is about", await owner.GetStringAsync(review));
     }
 
@@ -280,9 +280,9 @@ public class CompanyJobsTests
         var (client, key) = await Access.AccessJobTests.RedeemAsync(portal, token);
 
         Assert.Contains("Jan de Vries", await client.GetStringAsync("/Portal/Company"));
-        var wrong = await PortalFactory.PostFormAsync(client, "/Portal/Company?section=address", new Dictionary<string, string> { ["Input.Email"] = "geen-adres" });
+        var wrong = await PortalFactory.PostFormAsync(client, "/Portal/Company?Edit=address", new Dictionary<string, string> { ["Input.Email"] = "geen-adres" });
         Assert.Contains("not a valid e-mail address", await wrong.Content.ReadAsStringAsync());
-        var proposed = await PortalFactory.PostFormAsync(client, "/Portal/Company?section=general", new Dictionary<string, string> { ["Input.LegalName"] = "Beta B.V." });
+        var proposed = await PortalFactory.PostFormAsync(client, "/Portal/Company?Edit=general", new Dictionary<string, string> { ["Input.LegalName"] = "Beta B.V." });
         Assert.Equal(HttpStatusCode.Redirect, proposed.StatusCode);
         Assert.Contains("Beta B.V.", await owner.GetStringAsync($"/Admin/Customers/Company/{id}"));
 

@@ -19,7 +19,7 @@ public class OnboardingJobTests
         await PortalFactory.PostFormAsync(owner, "/Admin/AccountManagers/Edit", new Dictionary<string, string>
             { ["Input.DisplayName"] = "Anna Advisor", ["Input.Email"] = "anna@office.test", ["Input.IsActive"] = "true" });
         var advisor = await AdvisorAsync(owner);
-        var created = await PortalFactory.PostFormAsync(owner, "/Admin/NewCompany", new Dictionary<string, string>
+        var created = await PortalFactory.PostFormAsync(owner, "/Admin/NewCompany?manual=true", new Dictionary<string, string>
         {
             ["Input.DisplayName"] = name, ["Input.KvkNumber"] = kvk, ["Input.FormChoice"] = "BV",
             ["Input.AccountManagerId"] = advisor, ["Input.PreferredLanguage"] = "nl", ["Input.Country"] = "NL",
@@ -63,7 +63,7 @@ public class OnboardingJobTests
         var (owner, refused) = await NewCompanyAsync(portal, "Voorbeeld BV", "1234");
         Assert.Equal(HttpStatusCode.OK, refused.StatusCode);
 
-        var created = await PortalFactory.PostFormAsync(owner, "/Admin/NewCompany", new Dictionary<string, string>
+        var created = await PortalFactory.PostFormAsync(owner, "/Admin/NewCompany?manual=true", new Dictionary<string, string>
         {
             ["Input.DisplayName"] = "Voorbeeld BV", ["Input.KvkNumber"] = "12345678", ["Input.FormChoice"] = "BV",
             ["Input.AccountManagerId"] = await AdvisorAsync(owner),

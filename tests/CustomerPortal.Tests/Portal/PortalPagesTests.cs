@@ -36,7 +36,7 @@ public class PortalPagesTests
         var client = await WwftJobTests.ClientAsync(portal, company, person);
         Assert.Contains("name=\"Input.BookkeepingSoftware\"", await client.GetStringAsync("/Portal/Company?Edit=general"));
 
-        var saved = await PortalFactory.PostFormAsync(client, "/Portal/Company?section=general", new Dictionary<string, string> { ["Input.BookkeepingSoftware"] = "Exact Online" });
+        var saved = await PortalFactory.PostFormAsync(client, "/Portal/Company?Edit=general", new Dictionary<string, string> { ["Input.BookkeepingSoftware"] = "Exact Online" });
         Assert.Equal(HttpStatusCode.Redirect, saved.StatusCode);
         var shown = await client.GetStringAsync("/Portal/Company");
         Assert.DoesNotContain("No changes.", shown);
