@@ -122,11 +122,11 @@ public class CompanyJobsTests
         for (var i = 0; i < 60 && (await owner.GetAsync(review)).StatusCode == HttpStatusCode.NotFound; i++) await Task.Delay(500);
 
         Assert.Contains("Jan de Vries", await owner.GetStringAsync(review));
+        var unknown = await PortalFactory.PostFormAsync(owner, review, new Dictionary<string, string> { ["key"] = "share:7", ["choice"] = "new" }, "Apply");
+        Assert.Contains("can&#x27;t be taken over", await unknown.Content.ReadAsStringAsync());
         var taken = await PortalFactory.PostFormAsync(owner, review, new Dictionary<string, string> { ["key"] = "share:0", ["choice"] = "new" }, "Apply");
         Assert.Equal(HttpStatusCode.Redirect, taken.StatusCode);
         Assert.Contains("Jan de Vries", await owner.GetStringAsync($"/Admin/Customers/Structure/{id}"));
-        var again = await PortalFactory.PostFormAsync(owner, review, new Dictionary<string, string> { ["key"] = "share:7", ["choice"] = "new" }, "Apply");
-        Assert.Contains("can&#x27;t be taken over", await again.Content.ReadAsStringAsync());
 
         await PortalFactory.PostFormAsync(owner, $"/Admin/Customers/Company/{id}?Edit=general", new Dictionary<string, string> { ["Input.KvkNumber"] = "12345678" });
         Assert.Contains("This document is about", await owner.GetStringAsync(review));
@@ -225,14 +225,19 @@ public class CompanyJobsTests
 
         var lookup = $"/Admin/Woz/Lookup?cid={id}";
         var found = await (await PortalFactory.PostFormAsync(owner, lookup, new Dictionary<string, string> { ["Postcode"] = "7311 KZ", ["nr"] = "1" })).Content.ReadAsStringAsync();
-        Assert.Contains("handler=Adopt", found);
-        var adopted = await PortalFactory.PostFormAsync(owner, lookup, new Dictionary<string, string>
-            { ["year"] = "2025", ["amount"] = "412000", ["valuationDate"] = "2024-01-01", ["objectId"] = "020000012345", ["address"] = "Marktplein 1" }, "Adopt");
+        // The search's answer page offers each value's Adopt form: post it as a browser does, with its hidden fields.
+        var adopt = Regex.Match(found, "<form method=\"post\" action=\"([^\"]*handler=Adopt[^\"]*)\">(.*?)</form>", RegexOptions.Singleline);
+        Assert.True(adopt.Success);
+        var action = WebUtility.HtmlDecode(adopt.Groups[1].Value);
+        var fields = Regex.Matches(adopt.Groups[2].Value, "<input type=\"hidden\" name=\"([^\"]+)\" value=\"([^\"]*)\"")
+            .ToDictionary(m => m.Groups[1].Value, m => WebUtility.HtmlDecode(m.Groups[2].Value));
+        fields["__RequestVerificationToken"] = Regex.Match(adopt.Groups[2].Value, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        var adopted = await owner.PostAsync(action, new FormUrlEncodedContent(fields));
         Assert.Contains("ty=2025#tab-tax", PortalFactory.Location(adopted));
         Assert.Contains("tax-estimate", await owner.GetStringAsync(PortalFactory.Location(adopted)));
         Assert.Contains("Marktplein 1", await owner.GetStringAsync(lookup + "&ty=2025"));
-        Assert.Equal(HttpStatusCode.NotFound, (await PortalFactory.PostFormAsync(owner, lookup, new Dictionary<string, string>
-            { ["year"] = "2025", ["amount"] = "0" }, "Adopt")).StatusCode);
+        fields["amount"] = "0";
+        Assert.Equal(HttpStatusCode.NotFound, (await owner.PostAsync(action, new FormUrlEncodedContent(fields))).StatusCode);
     }
 
     [Fact]

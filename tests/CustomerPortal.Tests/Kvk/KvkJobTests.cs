@@ -133,7 +133,9 @@ public class KvkJobTests
         Assert.Equal(HttpStatusCode.Redirect, taken.StatusCode);
         Assert.Contains("Taken over from the KvK", await owner.GetStringAsync(page));
 
-        await PortalFactory.PostFormAsync(owner, page, new Dictionary<string, string> { ["sealedAnswer"] = "old" }, "ApplyKvk");
+        // The preview's form posted again with an answer that no longer unseals.
+        await owner.PostAsync(page + "?handler=ApplyKvk", new FormUrlEncodedContent(new Dictionary<string, string>
+            { ["sealedAnswer"] = "old", ["__RequestVerificationToken"] = await PortalFactory.TokenAsync(owner, page) }));
         Assert.Contains("The KVK answer has expired", await owner.GetStringAsync(page));
     }
 
