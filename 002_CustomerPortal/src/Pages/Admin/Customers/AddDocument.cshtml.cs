@@ -130,7 +130,7 @@ public class AddDocumentModel(AppDbContext db, DocumentRequestService requests,
             type,
             typeLabel = category is not null ? numbers.CategoryLabel(category, L) : null,
             path = upload.SharePointPath,
-            viewUrl = info?.DocumentType == "kvk-extract" && !reading ? Url.Page("/Admin/Customers/KvkExtract", new { customerId = customer!.Id, uploadId = upload.Id }) : null,
+            viewUrl = info?.DocumentType == "kvk-extract" && !reading ? Url.Page("/Admin/Customers/KvkExtract", new { id = customer!.Id, uploadId = upload.Id }) : null,
             idUrl = idDocument is { } did ? $"/Admin/Wwft/IdDocument/{did}" : null
         });
     }
