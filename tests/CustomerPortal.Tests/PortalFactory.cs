@@ -44,8 +44,11 @@ public class PortalFactory : WebApplicationFactory<Program>
     /// <summary>GETs a page and posts, as a browser does, one of its forms to that form's address: the form that posts to the page
     /// with <paramref name="handler"/> and has an input (or an address value) for each given field; a page without one fails the test.</summary>
     public static async Task<HttpResponseMessage> PostFormAsync(HttpClient client, string page, IDictionary<string, string> fields, string? handler = null)
+        => await PostShownFormAsync(client, await client.GetStringAsync(page), page, fields, handler);
+
+    /// <summary>Posts a form of the page as it was shown earlier (<paramref name="html"/>), as a tab still open on it does.</summary>
+    public static async Task<HttpResponseMessage> PostShownFormAsync(HttpClient client, string html, string page, IDictionary<string, string> fields, string? handler = null)
     {
-        var html = await client.GetStringAsync(page);
         var token = Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
         var target = FormAction(html, page, handler, fields.Keys)
             ?? throw new InvalidOperationException($"{page} offers no form for handler '{handler}' with the fields {string.Join(", ", fields.Keys)}");
@@ -61,12 +64,16 @@ public class PortalFactory : WebApplicationFactory<Program>
         {
             if (!Regex.IsMatch(form.Groups[1].Value, "method=\"post\"", RegexOptions.IgnoreCase)) continue;
             var action = WebUtility.HtmlDecode(Regex.Match(form.Groups[1].Value, "action=\"([^\"]*)\"").Groups[1].Value);
-            var target = action.Length == 0 ? page : action;
-            if (!string.Equals(PathOf(target), PathOf(page), StringComparison.OrdinalIgnoreCase)) continue;
-            var formHandler = Regex.Match(target, "[?&]handler=([^&#]*)", RegexOptions.IgnoreCase).Groups[1].Value;
-            if (!string.Equals(formHandler, handler ?? "", StringComparison.OrdinalIgnoreCase)) continue;
-            if (fields.All(f => form.Groups[2].Value.Contains($"name=\"{f}\"", StringComparison.OrdinalIgnoreCase)
-                || Regex.IsMatch(target, $"[?&]{Regex.Escape(f)}=", RegexOptions.IgnoreCase))) return target;
+            // A submit button's formaction is where a browser posts the form when that button is pressed.
+            var buttons = Regex.Matches(form.Groups[2].Value, "formaction=\"([^\"]*)\"").Select(m => WebUtility.HtmlDecode(m.Groups[1].Value));
+            foreach (var target in buttons.Prepend(action.Length == 0 ? page : action))
+            {
+                if (!string.Equals(PathOf(target), PathOf(page), StringComparison.OrdinalIgnoreCase)) continue;
+                var formHandler = Regex.Match(target, "[?&]handler=([^&#]*)", RegexOptions.IgnoreCase).Groups[1].Value;
+                if (!string.Equals(formHandler, handler ?? "", StringComparison.OrdinalIgnoreCase)) continue;
+                if (fields.All(f => form.Groups[2].Value.Contains($"name=\"{f}\"", StringComparison.OrdinalIgnoreCase)
+                    || Regex.IsMatch(target, $"[?&]{Regex.Escape(f)}=", RegexOptions.IgnoreCase))) return target;
+            }
         }
         return null;
     }
