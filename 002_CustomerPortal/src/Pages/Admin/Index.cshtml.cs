@@ -24,7 +24,7 @@ public class IndexModel(AppDbContext db, HomeDashboard dashboard, AdvisorMail ad
     public IntegrationOverviewResult? Integrations { get; private set; }
     public bool IsOwner { get; private set; }
     public DateTimeOffset Now { get; private set; }
-    public (bool CheckMissing, DateTimeOffset? LastCheck)? BackupWarning { get; private set; }
+    public (bool Warn, DateTimeOffset? LastUtc)? BackupWarning { get; private set; }
     public MoveRestored? MoveRestored { get; private set; }
 
     public int PendingEmails { get; private set; }
@@ -73,8 +73,8 @@ public class IndexModel(AppDbContext db, HomeDashboard dashboard, AdvisorMail ad
             IsOwner = User.IsInRole("Owner");
             if (IsOwner)
             {
-                // Null means no warning; otherwise the tuple says whether the check is missing and
-                // when it last ran.
+                // Null means no backup is set up; otherwise the tuple says whether the last success is
+                // too old, and when it was.
                 BackupWarning = await backups.WarningAsync(clock.GetUtcNow(), ct);
                 MoveRestored = await moving.RestoredAsync(ct);
                 // Counts alerts never marked as seen, regardless of age.
