@@ -199,9 +199,6 @@ public class AccessJobTests
         Assert.Contains("Signing in with Microsoft is turned off.", await portal.Browser().GetStringAsync("/Account/MicrosoftSignIn"));
 
         Assert.Contains("Not linked to a Microsoft account.", await owner.GetStringAsync("/Account"));
-        var unlink = await PortalFactory.PostFormAsync(owner, "/Account", Form(), "UnlinkMicrosoft");
-        Assert.Equal(HttpStatusCode.Redirect, unlink.StatusCode);
-        Assert.Contains("Your account was not linked to a Microsoft account.", await owner.GetStringAsync("/Account"));
     }
 
     [Fact]
@@ -232,9 +229,14 @@ public class AccessJobTests
         Assert.Contains("data-microsoft-last-test=\"worked\"", await owner.GetStringAsync("/Admin/SignIn"));
         await PortalFactory.PostFormAsync(owner, "/Admin/SignIn", Form(("MicrosoftEnabled", "true"), ("TrustMicrosoftMfa", "true")), "Microsoft");
         Assert.Contains("data-microsoft-state=\"on\"", await owner.GetStringAsync("/Admin/SignIn"));
-        Assert.Contains("bram@office.test", await owner.GetStringAsync("/Account"));
+        var linked = await owner.GetStringAsync("/Account");
+        Assert.Contains("bram@office.test", linked);
         await PortalFactory.PostFormAsync(owner, "/Account", Form(), "UnlinkMicrosoft");
         Assert.Contains("Your account is no longer linked to a Microsoft account.", await owner.GetStringAsync("/Account"));
+        // Unlink again from a tab still showing the linked account.
+        var unlink = await PortalFactory.PostShownFormAsync(owner, linked, "/Account", Form(), "UnlinkMicrosoft");
+        Assert.Equal(HttpStatusCode.Redirect, unlink.StatusCode);
+        Assert.Contains("Your account was not linked to a Microsoft account.", await owner.GetStringAsync("/Account"));
         var self = await InScopeAsync(portal, s => s.GetRequiredService<AppDbContext>().Users.SingleAsync(u => u.Email == PortalFactory.OwnerEmail));
         await PortalFactory.PostFormAsync(owner, "/Admin/AdminAccess", Form(("MicrosoftOnly", "true"), ("BreakGlassUserId", self.Id.ToString())), "MicrosoftOnly");
         Assert.Equal("true", await InScopeAsync(portal, s => s.GetRequiredService<AppDbContext>().Settings.Where(x => x.Key == StaffAccess.MicrosoftOnlyKey).Select(x => x.Value).SingleAsync()));
@@ -246,13 +248,14 @@ public class AccessJobTests
         using var portal = new PortalFactory();
         var owner = await portal.CreateOwnerAsync();
         Assert.Equal(HttpStatusCode.OK, (await owner.GetAsync("/Admin/Security")).StatusCode);
+        const string checkedNow = "/Admin/Security?now=1";
 
-        var noReason = await PortalFactory.PostFormAsync(owner, "/Admin/Security", Form(("key", "owners"), ("reason", " ")), "Accept");
+        var noReason = await PortalFactory.PostFormAsync(owner, checkedNow, Form(("key", "owners"), ("reason", " ")), "Accept");
         Assert.Equal(HttpStatusCode.Redirect, noReason.StatusCode);
-        await PortalFactory.PostFormAsync(owner, "/Admin/Security", Form(("key", "owners"), ("reason", "One owner is enough here.")), "Accept");
+        await PortalFactory.PostFormAsync(owner, checkedNow, Form(("key", "owners"), ("reason", "One owner is enough here.")), "Accept");
         var future = DateTime.Today.AddDays(2).ToString("yyyy-MM-dd");
-        await PortalFactory.PostFormAsync(owner, "/Admin/Security", Form(("date", future)), "RestoreTest");
-        await PortalFactory.PostFormAsync(owner, "/Admin/Security", Form(("date", DateTime.Today.ToString("yyyy-MM-dd"))), "RestoreTest");
+        await PortalFactory.PostFormAsync(owner, checkedNow, Form(("date", future)), "RestoreTest");
+        await PortalFactory.PostFormAsync(owner, checkedNow, Form(("date", DateTime.Today.ToString("yyyy-MM-dd"))), "RestoreTest");
 
         var keys = await InScopeAsync(portal, s => s.GetRequiredService<AppDbContext>().Settings.Select(x => x.Key).ToListAsync());
         Assert.Contains(keys, k => k.EndsWith("owners"));

@@ -31,8 +31,8 @@ public class MessagesTests
         var cancelled = await PortalFactory.PostFormAsync(owner, "/Admin/Email", Fields(("id", id)), "Cancel");
         Assert.Equal(HttpStatusCode.Redirect, cancelled.StatusCode);
         Assert.Equal(EmailStatus.Cancelled, await portal.DbAsync((db, _) => db.EmailOutbox.Where(m => m.Id == Guid.Parse(id)).Select(m => m.Status).SingleAsync()));
-        // A cancelled mail can't be cancelled again.
-        await PortalFactory.PostFormAsync(owner, "/Admin/Email", Fields(("id", id)), "Cancel");
+        // A cancelled mail can't be cancelled again, from a tab still showing it waiting.
+        await PortalFactory.PostShownFormAsync(owner, outbox, "/Admin/Email", Fields(("id", id)), "Cancel");
         Assert.Contains("already sent or cancelled", await owner.GetStringAsync("/Admin/Email"));
     }
 
