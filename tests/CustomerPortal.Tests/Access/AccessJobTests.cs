@@ -310,7 +310,10 @@ public class AccessJobTests
 
         Assert.Contains("#1a5e3b", await portal.Browser().GetStringAsync("/branding/theme.css"), StringComparison.OrdinalIgnoreCase);
         Assert.Contains("Kantoor Jansen", await portal.Browser().GetStringAsync("/Account/Login"));
-        Assert.Equal(HttpStatusCode.OK, (await owner.GetAsync("/Admin/Branding/Preview?style=Custom&primary=%23aa0000")).StatusCode);
+        // The preview form holds the colours, unsaved, and the preview draws them.
+        var previewForm = Regex.Match(await owner.GetStringAsync("/Admin/Branding"), "<form method=\"get\"[^>]*action=\"/Admin/Branding/Preview\"[^>]*>(.*?)</form>", RegexOptions.Singleline).Groups[1].Value;
+        Assert.All(new[] { "style", "primary", "header", "headerText", "page" }, name => Assert.Contains($"name=\"{name}\"", previewForm));
+        Assert.Contains("background:#aa0000", await owner.GetStringAsync("/Admin/Branding/Preview?style=Custom&primary=%231a5e3b&header=%23aa0000&headerText=%23ffffff&page=%23ffffff"));
     }
 
     [Fact]
@@ -351,6 +354,7 @@ public class AccessJobTests
         var page = WebUtility.HtmlDecode(await owner.GetStringAsync("/Admin/License"));
         Assert.Contains("No license entered: the portal runs as an evaluation.", page);
         Assert.Contains("Active clients: 0 of 3 allowed.", page);
+        Assert.Contains("Reports are sent only under a valid license.", page);
 
         var pasted = await PortalFactory.PostFormAsync(owner, "/Admin/License", Form(("Key", "CP1.eyJ2IjoxLCJsaWNlbnNlSWQiOiJ4In0.c2lnbmF0dXJl")));
         Assert.Contains("This copy of the portal can't check license keys.", WebUtility.HtmlDecode(await pasted.Content.ReadAsStringAsync()));
