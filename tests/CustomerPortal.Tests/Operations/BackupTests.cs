@@ -136,7 +136,7 @@ public class BackupTests
         await PortalFactory.PostFormAsync(owner, Page, new Dictionary<string, string>(), "Run");
         await FinishedAsync(owner);
         var backup = Path.GetFileName(Assert.Single(Directory.GetFiles(folder, "*.cpbak"), f => !f.EndsWith("-move.cpbak")));
-        var restore = await PortalFactory.PostFormAsync(owner, Page, new Dictionary<string, string> { ["point"] = "Local|" + backup }, "Restore");
+        var restore = await PortalFactory.PostFormAsync(owner, Page + "?show=restore", new Dictionary<string, string> { ["point"] = "Local|" + backup }, "Restore");
         Assert.Equal(HttpStatusCode.Redirect, restore.StatusCode);
         Assert.Contains("Windows service", WebUtility.HtmlDecode(await owner.GetStringAsync(PortalFactory.Location(restore))));
     }
