@@ -109,8 +109,7 @@ public class StructureJobsTests
         var plan = WebUtility.HtmlDecode(await owner.GetStringAsync(removeHolding));
         Assert.Contains("These links end:", plan);
         Assert.Contains("Acme Holding B.V. → Acme BV", plan);
-        var token = await PortalFactory.TokenAsync(owner, removeHolding);
-        var removed = await owner.PostAsync(page + "?handler=Remove", new FormUrlEncodedContent(new Dictionary<string, string> { ["box"] = keys["Acme Holding B.V."], ["__RequestVerificationToken"] = token }));
+        var removed = await PortalFactory.PostFormAsync(owner, removeHolding, new Dictionary<string, string> { ["box"] = keys["Acme Holding B.V."] }, "Remove");
         var purge = PortalFactory.Location(removed);
         Assert.EndsWith("#structure-purge", purge);
         var purgeDialog = WebUtility.HtmlDecode(await owner.GetStringAsync(purge));
