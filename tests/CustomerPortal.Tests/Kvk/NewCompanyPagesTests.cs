@@ -106,7 +106,8 @@ public class NewCompanyPagesTests
         var existing = PortalFactory.Location(first).Split('/')[^1];
         Assert.Contains($"form=\"existing-{existing}\"", page);
 
-        var onboarded = await PortalFactory.PostFormAsync(owner, "/Admin/NewCompany", new Dictionary<string, string> { ["customerId"] = existing }, "Existing");
+        var action = WebUtility.HtmlDecode(Regex.Match(page, $"<form[^>]*id=\"existing-{existing}\"[^>]*>").Value.Split("action=\"")[1].Split('"')[0]);
+        var onboarded = await owner.PostAsync(action, new FormUrlEncodedContent(Fields(page, $"id=\"existing-{existing}\"")));
         Assert.StartsWith("/Admin/Onboarding/Details/", PortalFactory.Location(onboarded));
     }
 

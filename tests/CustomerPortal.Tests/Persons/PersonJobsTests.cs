@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text.RegularExpressions;
 using CustomerPortal.Data;
 using CustomerPortal.Services.Persons;
 using Microsoft.EntityFrameworkCore;
@@ -50,7 +51,10 @@ public class PersonJobsTests
         var created = await PortalFactory.PostFormAsync(admin, "/Admin/Families/Edit", new Dictionary<string, string> { ["Input.Name"] = name });
         var page = PortalFactory.Location(created);
         foreach (var member in members)
-            await PortalFactory.PostFormAsync(admin, page, new Dictionary<string, string> { ["personId"] = member.ToString() }, "AddMember");
+        {
+            var shown = Regex.Match(await admin.GetStringAsync($"/Admin/Persons/Details/{member}"), "<h1 class=\"h3 mb-0\">([^<]+)").Groups[1].Value.Trim();
+            await PortalFactory.PostFormAsync(admin, $"{page}?q={Uri.EscapeDataString(shown)}", new Dictionary<string, string> { ["personId"] = member.ToString() }, "AddMember");
+        }
         return Guid.Parse(page.Split('/').Last());
     }
 
@@ -269,14 +273,14 @@ public class PersonJobsTests
 
         var sent = await PortalFactory.PostFormAsync(client, "/Portal/MyDetails", new Dictionary<string, string>
         {
-            ["Values[LastName]"] = "Voorstel-Smit", ["Values[Phone]"] = "0612345678", ["Values[Email]"] = "geen-adres",
-        }, $"Propose&personId={person}");
+            ["personId"] = person.ToString(), ["Values[LastName]"] = "Voorstel-Smit", ["Values[Phone]"] = "0612345678", ["Values[Email]"] = "geen-adres",
+        }, "Propose");
         Assert.Equal(HttpStatusCode.Redirect, sent.StatusCode);
         Assert.False(await DbAsync(portal, db => db.PersonProposals.AnyAsync()));
         await PortalFactory.PostFormAsync(client, "/Portal/MyDetails", new Dictionary<string, string>
         {
-            ["Values[LastName]"] = "Voorstel-Smit", ["Values[Phone]"] = "0612345678",
-        }, $"Propose&personId={person}");
+            ["personId"] = person.ToString(), ["Values[LastName]"] = "Voorstel-Smit", ["Values[Phone]"] = "0612345678",
+        }, "Propose");
         await PortalFactory.PostFormAsync(client, "/Portal/MyDetails", new Dictionary<string, string>
         {
             ["kind"] = nameof(RelationKind.ParentOf), ["Values[FirstName]"] = "Vos", ["Values[LastName]"] = "Voorstel", ["Values[DateOfBirth]"] = "2016-04-04",

@@ -190,9 +190,9 @@ public class WwftJobTests
         var owner = await CompletedFileAsync(portal, company, person);
 
         Assert.Contains("Bakkerij Jansen BV", await owner.GetStringAsync("/Admin/Wwft/Reviews"));
-        var refused = await PortalFactory.PostFormAsync(owner, "/Admin/Wwft/Reviews", new Dictionary<string, string>(), $"Start&customerId={other}");
+        var refused = await PortalFactory.PostFormAsync(owner, "/Admin/Wwft/Reviews", new Dictionary<string, string> { ["customerId"] = other.ToString() }, "Start");
         Assert.Equal("/Admin/Wwft/Reviews", PortalFactory.Location(refused));
-        var started = await PortalFactory.PostFormAsync(owner, "/Admin/Wwft/Reviews", new Dictionary<string, string>(), $"Start&customerId={company}");
+        var started = await PortalFactory.PostFormAsync(owner, "/Admin/Wwft/Reviews", new Dictionary<string, string> { ["customerId"] = company.ToString() }, "Start");
         Assert.Equal($"/Admin/Wwft/File/{company}#review", PortalFactory.Location(started));
     }
 
