@@ -132,7 +132,7 @@ public class OnboardingJobTests
         Assert.Equal(HttpStatusCode.Redirect, (await SaveAsync(new() { ["Values[Kind]"] = "business", ["nav"] = "later" })).StatusCode);
         Assert.Equal(OnboardingStatus.InProgress, await DbAsync(portal, (_, db) => db.Onboardings.Select(o => o.Status).SingleAsync()));
 
-        var submitted = await PortalFactory.PostFormAsync(client, "/Portal/Onboarding", new Dictionary<string, string> { ["Values[Consent]"] = "true" }, "Submit");
+        var submitted = await PortalFactory.PostFormAsync(client, $"/Portal/Onboarding?step={OnboardingRules.ConfirmStep}", new Dictionary<string, string> { ["Values[Consent]"] = "true" }, "Submit");
         Assert.Equal(HttpStatusCode.Redirect, submitted.StatusCode);
         Assert.Equal(OnboardingStatus.Submitted, await DbAsync(portal, (_, db) => db.Onboardings.Select(o => o.Status).SingleAsync()));
         await PortalFactory.PostFormAsync(client, "/Portal/Onboarding", new Dictionary<string, string>(), "Reopen");

@@ -97,7 +97,7 @@ public class PersonJobsTests
 
         // A minor child without an administration of their own may be hidden; an adult may not.
         await PortalFactory.PostFormAsync(admin, $"/Admin/Persons/Details/{child}", new Dictionary<string, string>(), "Hide");
-        await PortalFactory.PostFormAsync(admin, $"/Admin/Persons/Details/{mother}", new Dictionary<string, string>(), "Hide");
+        Assert.DoesNotContain("handler=Hide", await admin.GetStringAsync($"/Admin/Persons/Details/{mother}"));
         var hidden = await DbAsync(portal, db => db.Persons.Where(p => p.HiddenFromLists).Select(p => p.Id).ToListAsync());
         Assert.Equal(new[] { child }, hidden);
 
