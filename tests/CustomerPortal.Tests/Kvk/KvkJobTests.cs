@@ -6,6 +6,7 @@ using System.Text.RegularExpressions;
 namespace CustomerPortal.Tests.Kvk;
 
 /// <summary>The KVK jobs, through the program as a signed-in owner, against the KVK stand-in.</summary>
+[Collection("KVK register stub")]
 public class KvkJobTests
 {
     // The stand-in program for outside services reads its answers from this folder (see README).

@@ -7,6 +7,7 @@ namespace CustomerPortal.Tests.Kvk;
 
 /// <summary>The new-company wizard beyond the hand-filled form: the KvK extract it was filled in from, a company already in the
 /// portal, and the Dataservice settings it rests on.</summary>
+[Collection("KVK register stub")]
 public class NewCompanyPagesTests
 {
     /// <summary>The hidden and filled-in fields of the page's form that opens with the given tag.</summary>
