@@ -7,6 +7,7 @@ namespace CustomerPortal.Tests.Kvk;
 
 /// <summary>The new-company wizard beyond the hand-filled form: the KvK extract it was filled in from, a company already in the
 /// portal, and the Dataservice settings it rests on.</summary>
+[Collection("KVK register stub")]
 public class NewCompanyPagesTests
 {
     /// <summary>The hidden and filled-in fields of the page's form that opens with the given tag.</summary>
@@ -106,7 +107,8 @@ public class NewCompanyPagesTests
         var existing = PortalFactory.Location(first).Split('/')[^1];
         Assert.Contains($"form=\"existing-{existing}\"", page);
 
-        var onboarded = await PortalFactory.PostFormAsync(owner, "/Admin/NewCompany", new Dictionary<string, string> { ["customerId"] = existing }, "Existing");
+        var action = WebUtility.HtmlDecode(Regex.Match(page, $"<form[^>]*id=\"existing-{existing}\"[^>]*>").Value.Split("action=\"")[1].Split('"')[0]);
+        var onboarded = await owner.PostAsync(action, new FormUrlEncodedContent(Fields(page, $"id=\"existing-{existing}\"")));
         Assert.StartsWith("/Admin/Onboarding/Details/", PortalFactory.Location(onboarded));
     }
 

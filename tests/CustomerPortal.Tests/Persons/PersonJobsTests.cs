@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text.RegularExpressions;
 using CustomerPortal.Data;
 using CustomerPortal.Services.Persons;
 using Microsoft.EntityFrameworkCore;
@@ -50,7 +51,10 @@ public class PersonJobsTests
         var created = await PortalFactory.PostFormAsync(admin, "/Admin/Families/Edit", new Dictionary<string, string> { ["Input.Name"] = name });
         var page = PortalFactory.Location(created);
         foreach (var member in members)
-            await PortalFactory.PostFormAsync(admin, page, new Dictionary<string, string> { ["personId"] = member.ToString() }, "AddMember");
+        {
+            var shown = Regex.Match(await admin.GetStringAsync($"/Admin/Persons/Details/{member}"), "<h1 class=\"h3 mb-0\">([^<]+)").Groups[1].Value.Trim();
+            await PortalFactory.PostFormAsync(admin, $"{page}?q={Uri.EscapeDataString(shown)}", new Dictionary<string, string> { ["personId"] = member.ToString() }, "AddMember");
+        }
         return Guid.Parse(page.Split('/').Last());
     }
 
@@ -93,7 +97,7 @@ public class PersonJobsTests
 
         // A minor child without an administration of their own may be hidden; an adult may not.
         await PortalFactory.PostFormAsync(admin, $"/Admin/Persons/Details/{child}", new Dictionary<string, string>(), "Hide");
-        await PortalFactory.PostFormAsync(admin, $"/Admin/Persons/Details/{mother}", new Dictionary<string, string>(), "Hide");
+        Assert.DoesNotContain("handler=Hide", await admin.GetStringAsync($"/Admin/Persons/Details/{mother}"));
         var hidden = await DbAsync(portal, db => db.Persons.Where(p => p.HiddenFromLists).Select(p => p.Id).ToListAsync());
         Assert.Equal(new[] { child }, hidden);
 
@@ -269,14 +273,14 @@ public class PersonJobsTests
 
         var sent = await PortalFactory.PostFormAsync(client, "/Portal/MyDetails", new Dictionary<string, string>
         {
-            ["Values[LastName]"] = "Voorstel-Smit", ["Values[Phone]"] = "0612345678", ["Values[Email]"] = "geen-adres",
-        }, $"Propose&personId={person}");
+            ["personId"] = person.ToString(), ["Values[LastName]"] = "Voorstel-Smit", ["Values[Phone]"] = "0612345678", ["Values[Email]"] = "geen-adres",
+        }, "Propose");
         Assert.Equal(HttpStatusCode.Redirect, sent.StatusCode);
         Assert.False(await DbAsync(portal, db => db.PersonProposals.AnyAsync()));
         await PortalFactory.PostFormAsync(client, "/Portal/MyDetails", new Dictionary<string, string>
         {
-            ["Values[LastName]"] = "Voorstel-Smit", ["Values[Phone]"] = "0612345678",
-        }, $"Propose&personId={person}");
+            ["personId"] = person.ToString(), ["Values[LastName]"] = "Voorstel-Smit", ["Values[Phone]"] = "0612345678",
+        }, "Propose");
         await PortalFactory.PostFormAsync(client, "/Portal/MyDetails", new Dictionary<string, string>
         {
             ["kind"] = nameof(RelationKind.ParentOf), ["Values[FirstName]"] = "Vos", ["Values[LastName]"] = "Voorstel", ["Values[DateOfBirth]"] = "2016-04-04",
