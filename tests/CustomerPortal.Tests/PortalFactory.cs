@@ -64,6 +64,9 @@ public class PortalFactory : WebApplicationFactory<Program>
         {
             if (!Regex.IsMatch(form.Groups[1].Value, "method=\"post\"", RegexOptions.IgnoreCase)) continue;
             var action = WebUtility.HtmlDecode(Regex.Match(form.Groups[1].Value, "action=\"([^\"]*)\"").Groups[1].Value);
+            // Inputs outside the form that name it in their form attribute are posted with it.
+            var id = Regex.Match(form.Groups[1].Value, "\\bid=\"([^\"]+)\"").Groups[1].Value;
+            var inputs = form.Groups[2].Value + (id.Length == 0 ? "" : string.Concat(Regex.Matches(html, $"<(?:input|select|textarea)\\b[^>]*\\bform=\"{Regex.Escape(id)}\"[^>]*>").Select(m => m.Value)));
             // A submit button's formaction is where a browser posts the form when that button is pressed.
             var buttons = Regex.Matches(form.Groups[2].Value, "formaction=\"([^\"]*)\"").Select(m => WebUtility.HtmlDecode(m.Groups[1].Value));
             foreach (var target in buttons.Prepend(action.Length == 0 ? page : action))
@@ -71,7 +74,7 @@ public class PortalFactory : WebApplicationFactory<Program>
                 if (!string.Equals(PathOf(target), PathOf(page), StringComparison.OrdinalIgnoreCase)) continue;
                 var formHandler = Regex.Match(target, "[?&]handler=([^&#]*)", RegexOptions.IgnoreCase).Groups[1].Value;
                 if (!string.Equals(formHandler, handler ?? "", StringComparison.OrdinalIgnoreCase)) continue;
-                if (fields.All(f => form.Groups[2].Value.Contains($"name=\"{f}\"", StringComparison.OrdinalIgnoreCase)
+                if (fields.All(f => inputs.Contains($"name=\"{f}\"", StringComparison.OrdinalIgnoreCase)
                     || Regex.IsMatch(target, $"[?&]{Regex.Escape(f)}=", RegexOptions.IgnoreCase))) return target;
             }
         }
