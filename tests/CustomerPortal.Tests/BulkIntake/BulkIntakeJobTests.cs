@@ -171,8 +171,7 @@ public class BulkIntakeJobTests
 
         var created = await PortalFactory.PostFormAsync(browser, review, new Dictionary<string, string> { ["itemId"] = items["uittreksel.pdf"].ToString() }, "CreateCompany");
         Assert.Contains("Created company: Voorbeeld Holding B.V.", await FollowAsync(browser, created));
-        var again = await PortalFactory.PostFormAsync(browser, review, new Dictionary<string, string> { ["itemId"] = items["uittreksel.pdf"].ToString() }, "CreateCompany");
-        Assert.Contains("This intake can't be changed now.", await FollowAsync(browser, again));
+        Assert.DoesNotContain("handler=CreateCompany", await browser.GetStringAsync(review));
         Assert.Equal("boodschappen: melk, brood", await browser.GetStringAsync($"/Admin/BulkIntake/Review/{id}?handler=File&itemId={items["notities.txt"]}"));
         var notNeeded = await browser.GetStringAsync($"/Admin/BulkIntake/Review/{id}?bucket=NotNeeded&all=true");
         Assert.Contains("notities.txt", notNeeded);
@@ -180,10 +179,10 @@ public class BulkIntakeJobTests
         var company = await WithDbAsync(portal, db => db.CompanyProfiles.SingleAsync(p => p.KvkNumber == "12345678"));
         Assert.Equal(company.CustomerId, await WithDbAsync(portal, db => db.BulkIntakes.Where(b => b.Id == id).Select(b => b.CustomerId).SingleAsync()));
 
-        await PortalFactory.PostFormAsync(browser, review, new Dictionary<string, string> { ["ids[0]"] = items["jaaropgaaf.txt"].ToString(), ["to"] = "Doubt" }, "Move");
+        await PortalFactory.PostFormAsync(browser, review, new Dictionary<string, string> { ["ids"] = items["jaaropgaaf.txt"].ToString(), ["to"] = "Doubt" }, "Move");
         var early = await PortalFactory.PostFormAsync(browser, review, new Dictionary<string, string>(), "Approve");
         Assert.Contains("still in Doubt", await FollowAsync(browser, early));
-        await PortalFactory.PostFormAsync(browser, review, new Dictionary<string, string> { ["ids[0]"] = items["jaaropgaaf.txt"].ToString(), ["to"] = "Important" }, "Move");
+        await PortalFactory.PostFormAsync(browser, review, new Dictionary<string, string> { ["ids"] = items["jaaropgaaf.txt"].ToString(), ["to"] = "Important" }, "Move");
         await PortalFactory.PostFormAsync(browser, review, new Dictionary<string, string>(), "Approve");
         Assert.Equal("Done", (await UntilAsync(browser, id, "Done")).GetProperty("status").GetString());
 
@@ -238,7 +237,7 @@ public class BulkIntakeJobTests
         Assert.Contains("step=2", PortalFactory.Location(await PortalFactory.PostFormAsync(browser, confirm, company, "CreateCompany")));
 
         var person = await WithDbAsync(portal, db => db.BulkIntakePersons.Where(p => p.BulkIntakeId == id).Select(p => p.Id).SingleAsync());
-        await PortalFactory.PostFormAsync(browser, wizard + "?step=2", new Dictionary<string, string> { ["chosen[0]"] = person.ToString() }, "Persons");
+        await PortalFactory.PostFormAsync(browser, wizard + "?step=2", new Dictionary<string, string> { ["chosen"] = person.ToString() }, "Persons");
         var row = Regex.Match(await browser.GetStringAsync(wizard + "?step=3"), "name=\"rowId\"[^>]*value=\"([^\"]+)\"").Groups[1].Value;
         await PortalFactory.PostFormAsync(browser, wizard + "?step=3", new Dictionary<string, string>
         {
@@ -246,8 +245,8 @@ public class BulkIntakeJobTests
         }, "Owner");
         var early = await PortalFactory.PostFormAsync(browser, wizard + "?step=6", new Dictionary<string, string>(), "Approve");
         Assert.Contains("Finish the steps above first.", await FollowAsync(browser, early));
-        var extract = (await ItemsAsync(portal, id))["uittreksel.pdf"].ToString();
-        await PortalFactory.PostFormAsync(browser, wizard + "?step=4", new Dictionary<string, string> { ["itemId"] = extract, ["to"] = "Important", ["owner"] = "" }, "Item");
+        Assert.Contains("To decide (0)", await browser.GetStringAsync(wizard + "?step=4"));
+        await PortalFactory.PostFormAsync(browser, wizard + "?step=4", new Dictionary<string, string> { ["personId"] = "" }, "Group");
         await PortalFactory.PostFormAsync(browser, wizard + "?step=4", new Dictionary<string, string>(), "Rest");
         await PortalFactory.PostFormAsync(browser, wizard + "?step=5", new Dictionary<string, string>(), "SkipAll");
         var approved = await PortalFactory.PostFormAsync(browser, wizard + "?step=6", new Dictionary<string, string>(), "Approve");
@@ -277,7 +276,7 @@ public class BulkIntakeJobTests
         Assert.Contains("Role Director of Anna Tulp at Bakkerij Tulp B.V.", WebUtility.HtmlDecode(await browser.GetStringAsync(undo)));
         Assert.Contains("is undone: 3 thing(s) removed or put back.", await FollowAsync(browser, await PortalFactory.PostFormAsync(browser, undo, new Dictionary<string, string>())));
         Assert.False(await WithDbAsync(portal, db => db.Persons.AnyAsync(p => p.LastName == "Tulp")));
-        Assert.Contains("This intake can't be undone.", await FollowAsync(browser, await PortalFactory.PostFormAsync(browser, undo, new Dictionary<string, string>())));
+        Assert.Contains("Nothing to take back.", await browser.GetStringAsync(undo));
     }
 
     [Fact]
@@ -298,8 +297,7 @@ public class BulkIntakeJobTests
         await UntilAsync(browser, id, "Done");
         Assert.Contains("Filed: 1", await FollowAsync(browser, linked));
         Assert.Contains(Directory.GetFiles(Path.Combine(portal.StubData, "m365", "drives"), "*.json", SearchOption.AllDirectories), f => File.ReadAllText(f).Contains("jaaropgaaf.txt"));
-        var again = await PortalFactory.PostFormAsync(browser, documents, new Dictionary<string, string> { ["keep"] = items["notities.txt"].ToString() }, "Link");
-        Assert.Contains("This intake can't be changed now.", await FollowAsync(browser, again));
+        Assert.DoesNotContain("handler=Link", await browser.GetStringAsync(documents));
     }
 
     [Fact]

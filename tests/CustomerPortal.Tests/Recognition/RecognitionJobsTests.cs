@@ -203,8 +203,12 @@ public class RecognitionJobsTests
         await WithAsync(portal, sp => sp.GetRequiredService<AppDbContext>().RecognitionTemplates.ExecuteDeleteAsync());
         using var upload = new MultipartFormDataContent { { new StringContent(await PortalFactory.TokenAsync(owner, page)), "__RequestVerificationToken" }, { new ByteArrayContent(pack), "file", "pack.zip" } };
         var preview = await (await owner.PostAsync(page + "?handler=Upload", upload)).Content.ReadAsStringAsync();
-        var token = Regex.Match(preview, "name=\"token\" value=\"([^\"]+)\"").Groups[1].Value;
-        await PortalFactory.PostFormAsync(owner, page, new Dictionary<string, string> { ["token"] = token, ["mode"] = "add" }, "Apply");
+        var apply = Regex.Match(preview, "<form method=\"post\" action=\"([^\"]*handler=Apply)\">\\s*<input type=\"hidden\" name=\"token\" value=\"([^\"]+)\"");
+        Assert.Contains("name=\"mode\" value=\"add\"", preview);
+        await owner.PostAsync(WebUtility.HtmlDecode(apply.Groups[1].Value), new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["token"] = apply.Groups[2].Value, ["mode"] = "add", ["__RequestVerificationToken"] = Regex.Match(preview, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value,
+        }));
         Assert.True(await LayoutKeptAsync(portal, "Jaaropgaaf Bakker"));
     }
 
