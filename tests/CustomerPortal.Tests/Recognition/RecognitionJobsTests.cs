@@ -224,7 +224,9 @@ public class RecognitionJobsTests
 
         var id = await WithAsync(portal, async sp =>
         {
-            while (await sp.GetRequiredService<CustomerPortal.Services.Recognition.Training.TrainingService>().ReadNextAsync(CancellationToken.None)) { }
+            // The portal's own worker may be reading the file too: wait until no file is left waiting or being read.
+            while (await sp.GetRequiredService<CustomerPortal.Services.Recognition.Training.TrainingService>().ReadNextAsync(CancellationToken.None)
+                || await sp.GetRequiredService<AppDbContext>().TrainingDocuments.AnyAsync(d => d.Status == TrainingStatus.Reading)) await Task.Delay(50);
             return await sp.GetRequiredService<AppDbContext>().TrainingDocuments.Where(d => d.FileName == "opgaaf.pdf").Select(d => d.Id).SingleAsync();
         });
         await PortalFactory.PostFormAsync(owner, $"{page}?id={id}", new Dictionary<string, string>

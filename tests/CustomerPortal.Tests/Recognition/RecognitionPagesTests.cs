@@ -22,7 +22,9 @@ public class RecognitionPagesTests
         Assert.Equal(HttpStatusCode.Redirect, (await owner.PostAsync(Training + "?handler=Upload", upload)).StatusCode);
         return await WithAsync(portal, async sp =>
         {
-            while (await sp.GetRequiredService<TrainingService>().ReadNextAsync(CancellationToken.None)) { }
+            // The portal's own worker may be reading the file too: wait until no file is left waiting or being read.
+            while (await sp.GetRequiredService<TrainingService>().ReadNextAsync(CancellationToken.None)
+                || await sp.GetRequiredService<AppDbContext>().TrainingDocuments.AnyAsync(d => d.Status == TrainingStatus.Reading)) await Task.Delay(50);
             return await sp.GetRequiredService<AppDbContext>().TrainingDocuments.Where(d => d.FileName == "opgaaf.pdf").Select(d => d.Id).SingleAsync();
         });
     }
