@@ -169,9 +169,12 @@ public class BulkIntakeJobTests
         var review = $"/Admin/BulkIntake/Review/{id}?all=true";
         var items = await ItemsAsync(portal, id);
 
-        var created = await PortalFactory.PostFormAsync(browser, review, new Dictionary<string, string> { ["itemId"] = items["uittreksel.pdf"].ToString() }, "CreateCompany");
+        var shown = await browser.GetStringAsync(review);
+        var created = await PortalFactory.PostShownFormAsync(browser, shown, review, new Dictionary<string, string> { ["itemId"] = items["uittreksel.pdf"].ToString() }, "CreateCompany");
         Assert.Contains("Created company: Voorbeeld Holding B.V.", await FollowAsync(browser, created));
         Assert.DoesNotContain("handler=CreateCompany", await browser.GetStringAsync(review));
+        var again = await PortalFactory.PostShownFormAsync(browser, shown, review, new Dictionary<string, string> { ["itemId"] = items["uittreksel.pdf"].ToString() }, "CreateCompany");
+        Assert.Contains("This intake can't be changed now.", await FollowAsync(browser, again));
         Assert.Equal("boodschappen: melk, brood", await browser.GetStringAsync($"/Admin/BulkIntake/Review/{id}?handler=File&itemId={items["notities.txt"]}"));
         var notNeeded = await browser.GetStringAsync($"/Admin/BulkIntake/Review/{id}?bucket=NotNeeded&all=true");
         Assert.Contains("notities.txt", notNeeded);
@@ -274,9 +277,11 @@ public class BulkIntakeJobTests
         await UntilAsync(browser, id, "Done");
         var undo = $"/Admin/BulkIntake/Undo/{id}";
         Assert.Contains("Role Director of Anna Tulp at Bakkerij Tulp B.V.", WebUtility.HtmlDecode(await browser.GetStringAsync(undo)));
-        Assert.Contains("is undone: 3 thing(s) removed or put back.", await FollowAsync(browser, await PortalFactory.PostFormAsync(browser, undo, new Dictionary<string, string>())));
+        var undoShown = await browser.GetStringAsync(undo);
+        Assert.Contains("is undone: 3 thing(s) removed or put back.", await FollowAsync(browser, await PortalFactory.PostShownFormAsync(browser, undoShown, undo, new Dictionary<string, string>())));
         Assert.False(await WithDbAsync(portal, db => db.Persons.AnyAsync(p => p.LastName == "Tulp")));
         Assert.Contains("Nothing to take back.", await browser.GetStringAsync(undo));
+        Assert.Contains("This intake can't be undone.", await FollowAsync(browser, await PortalFactory.PostShownFormAsync(browser, undoShown, undo, new Dictionary<string, string>())));
     }
 
     [Fact]
@@ -293,11 +298,14 @@ public class BulkIntakeJobTests
         Assert.Contains("Add 1 of 2 documents", await browser.GetStringAsync(documents));
 
         var items = await ItemsAsync(portal, id);
-        var linked = await PortalFactory.PostFormAsync(browser, documents, new Dictionary<string, string> { ["keep"] = items["jaaropgaaf.txt"].ToString() }, "Link");
+        var documentsShown = await browser.GetStringAsync(documents);
+        var linked = await PortalFactory.PostShownFormAsync(browser, documentsShown, documents, new Dictionary<string, string> { ["keep"] = items["jaaropgaaf.txt"].ToString() }, "Link");
         await UntilAsync(browser, id, "Done");
         Assert.Contains("Filed: 1", await FollowAsync(browser, linked));
         Assert.Contains(Directory.GetFiles(Path.Combine(portal.StubData, "m365", "drives"), "*.json", SearchOption.AllDirectories), f => File.ReadAllText(f).Contains("jaaropgaaf.txt"));
         Assert.DoesNotContain("handler=Link", await browser.GetStringAsync(documents));
+        var again = await PortalFactory.PostShownFormAsync(browser, documentsShown, documents, new Dictionary<string, string> { ["keep"] = items["notities.txt"].ToString() }, "Link");
+        Assert.Contains("This intake can't be changed now.", await FollowAsync(browser, again));
     }
 
     [Fact]
