@@ -121,6 +121,16 @@ public class StructureJobsTests
         Assert.DoesNotContain("Acme Holding B.V.", await owner.GetStringAsync(page));
     }
 
+    /// <summary>Sends a KVK extract PDF with these lines through the Extract form of the Structure page's holdings card.</summary>
+    internal static async Task<HttpResponseMessage> ReadHoldingExtractAsync(HttpClient owner, string page, params string[] lines)
+    {
+        var shown = await owner.GetStringAsync(page);
+        var extract = WebUtility.HtmlDecode(Regex.Match(shown, "action=\"([^\"]*KvkHolding[^\"]*handler=Extract[^\"]*)\"").Groups[1].Value);
+        var form = new MultipartFormDataContent { { new StringContent(Regex.Match(shown, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value), "__RequestVerificationToken" } };
+        form.Add(new ByteArrayContent(KvkJobTests.Pdf(lines)), "file", "uittreksel.pdf");
+        return await owner.PostAsync(extract, form);
+    }
+
     [Fact]
     public async Task The_holdings_card_reads_an_extract_and_its_holding_is_declined()
     {
@@ -128,11 +138,8 @@ public class StructureJobsTests
         var (owner, created) = await OnboardingJobTests.NewCompanyAsync(portal, "Acme BV", "87654321");
         var page = "/Admin/Customers/Structure/" + PortalFactory.Location(created).Split('/')[^1];
 
-        var extract = WebUtility.HtmlDecode(Regex.Match(await owner.GetStringAsync(page), "action=\"([^\"]*KvkHolding[^\"]*handler=Extract[^\"]*)\"").Groups[1].Value);
-        var form = new MultipartFormDataContent { { new StringContent(await PortalFactory.TokenAsync(owner, page)), "__RequestVerificationToken" } };
-        form.Add(new ByteArrayContent(KvkJobTests.Pdf("Uittreksel Handelsregister Kamer van Koophandel", "KvK-nummer 87654321", "Statutaire naam Acme B.V.",
-            "Enig aandeelhouder", "Naam Acme Holding B.V.", "KvK-nummer 55667788")), "file", "uittreksel.pdf");
-        var read = await owner.PostAsync(extract, form);
+        var read = await ReadHoldingExtractAsync(owner, page, "Uittreksel Handelsregister Kamer van Koophandel", "KvK-nummer 87654321", "Statutaire naam Acme B.V.",
+            "Enig aandeelhouder", "Naam Acme Holding B.V.", "KvK-nummer 55667788");
         Assert.Contains("it names a company above it", Shown(await owner.GetStringAsync(PortalFactory.Location(read))));
         Assert.Contains("The KvK register suggests Acme Holding B.V. (KvK 55667788) above Acme BV.", WebUtility.HtmlDecode(await owner.GetStringAsync(page)));
 

@@ -2,6 +2,7 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
+using CustomerPortal.Tests.Companies;
 
 namespace CustomerPortal.Tests.Kvk;
 
@@ -16,12 +17,9 @@ public class KvkPagesTests
         using var portal = new PortalFactory();
         var (owner, created) = await OnboardingJobTests.NewCompanyAsync(portal, "Acme BV", "87654321");
         var page = "/Admin/Customers/Structure/" + PortalFactory.Location(created).Split('/')[^1];
-        var extract = WebUtility.HtmlDecode(Regex.Match(await owner.GetStringAsync(page), "action=\"([^\"]*KvkHolding[^\"]*handler=Extract[^\"]*)\"").Groups[1].Value);
-        var form = new MultipartFormDataContent { { new StringContent(await PortalFactory.TokenAsync(owner, page)), "__RequestVerificationToken" } };
-        form.Add(new ByteArrayContent(KvkJobTests.Pdf("Uittreksel Handelsregister Kamer van Koophandel", "KvK-nummer 87654321", "Statutaire naam Acme B.V.",
-            "Bestuurder", "Naam Jansen, Jan", "Geboortedatum en -plaats 12-07-1970, Utrecht",
-            "Enig aandeelhouder", "Naam Acme Holding B.V.", "KvK-nummer 55667788")), "file", "uittreksel.pdf");
-        var read = await (await owner.PostAsync(extract, form)).Content.ReadAsStringAsync();
+        var read = await (await StructureJobsTests.ReadHoldingExtractAsync(owner, page, "Uittreksel Handelsregister Kamer van Koophandel", "KvK-nummer 87654321",
+            "Statutaire naam Acme B.V.", "Bestuurder", "Naam Jansen, Jan", "Geboortedatum en -plaats 12-07-1970, Utrecht",
+            "Enig aandeelhouder", "Naam Acme Holding B.V.", "KvK-nummer 55667788")).Content.ReadAsStringAsync();
 
         var action = WebUtility.HtmlDecode(Regex.Match(read, "<form[^>]*action=\"([^\"]*handler=Payload[^\"]*)\"").Groups[1].Value);
         var preview = await owner.PostAsync(action, new FormUrlEncodedContent(new Dictionary<string, string>
