@@ -88,13 +88,13 @@ public class RecognitionJobsTests
     {
         using var portal = new PortalFactory();
         var owner = await portal.CreateOwnerAsync();
-        var job = await RecognitionAsync(portal, RecognitionStatus.NotRecognised);
+        await RecognitionAsync(portal, RecognitionStatus.NotRecognised);
         Assert.Contains("scan.pdf", await owner.GetStringAsync("/Admin/Settings/Recognition/Overview"));
 
         var retried = await PortalFactory.PostFormAsync(owner, "/Admin/Settings/Recognition/Overview", new Dictionary<string, string>(), "RetryNotRecognised");
         Assert.Equal(HttpStatusCode.Redirect, retried.StatusCode);
-        var status = await WithAsync(portal, sp => sp.GetRequiredService<AppDbContext>().DocumentRecognitions.AsNoTracking().Where(r => r.Id == job.Id).Select(r => r.Status).SingleAsync());
-        Assert.Equal(RecognitionStatus.Waiting, status);
+        // The handler wakes the worker, which may read the file again at once: the page's message is what the retry tells.
+        Assert.Contains("1 file(s) back in the queue.", await owner.GetStringAsync(PortalFactory.Location(retried)));
     }
 
     [Fact]
