@@ -75,7 +75,7 @@ public class RecognitionPagesTests
     }
 
     [Fact]
-    public async Task Doubt_queue_leaves_out_documents_whose_missing_figure_was_taught_absent()
+    public async Task Doubt_queue_leaves_out_documents_whose_missing_figure_was_taught_absent_and_offers_turning_an_upload()
     {
         using var portal = new PortalFactory();
         var owner = await portal.CreateOwnerAsync();
@@ -110,6 +110,8 @@ public class RecognitionPagesTests
         var queue = await owner.GetStringAsync(Training);
         Assert.Contains($"doubt={untaught.Id}", queue);
         Assert.DoesNotContain($"doubt={taught.Id}", queue);
+        var doubt = WebUtility.HtmlDecode(Regex.Match(queue, $"href=\"([^\"]*doubt={untaught.Id}[^\"]*)\"").Groups[1].Value);
+        Assert.Contains("handler=DoubtTurn", await owner.GetStringAsync(doubt));
     }
 
     [Fact]

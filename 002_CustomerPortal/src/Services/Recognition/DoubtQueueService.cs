@@ -142,7 +142,7 @@ public class DoubtQueueService(
             var absent = TeachGuide.AbsentKeys(r.TemplateId is { } t ? templates.GetValueOrDefault(t) : null);
             if (Doubt(r.DocumentType, r.TypeConfidence, r.TemplateId != null, facts, absent) is not { } doubt) continue;
             var sender = SenderOf(r.Text ?? "");
-            items.Add(new DoubtItem("recognition", r.Id, r.FileName, r.CustomerId, visible[r.CustomerId], doubt.Code,
+            items.Add(new DoubtItem("upload", r.Id, r.FileName, r.CustomerId, visible[r.CustomerId], doubt.Code,
                 r.DocumentType, r.TypeConfidence, doubt.Missing, sender?.Key, sender?.Name, r.FinishedAt ?? DateTimeOffset.MinValue, false));
         }
         var intake = await db.BulkIntakeItems.AsNoTracking()
@@ -170,7 +170,7 @@ public class DoubtQueueService(
     {
         var item = (await ListAsync(viewer, null, ct)).Items.FirstOrDefault(i => i.Id == id && (source is null || i.Source == source));
         if (item is null) return null;
-        if (item.Source == "recognition")
+        if (item.Source == "upload")
             return new DoubtDocument(item, await db.DocumentRecognitions.SingleAsync(r => r.Id == id, ct), null, null);
         var row = await db.BulkIntakeItems.AsNoTracking().SingleAsync(i => i.Id == id, ct);
         var job = new DocumentRecognition
