@@ -228,6 +228,7 @@ public class ClientPagesTests
         var (owner, details, id) = await ClientAsync(portal);
         var (person, page) = await PersonAddedAsync(owner, details, id, "Director", "");
         Assert.Contains("no contact person with an e-mail address", page);
+        Assert.Contains("Jan de Vries is director. Make contact person?", page);
 
         await SubmitAsync(owner, details, "MakeContact", new Dictionary<string, string> { ["personId"] = person, ["email"] = "jan@client.test" });
         var after = await owner.GetStringAsync(details);
