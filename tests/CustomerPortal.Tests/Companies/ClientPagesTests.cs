@@ -2,6 +2,7 @@ using System.Net;
 using System.Text.RegularExpressions;
 using CustomerPortal.Tests.M365;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace CustomerPortal.Tests.Companies;
 
@@ -234,6 +235,25 @@ public class ClientPagesTests
         var after = await owner.GetStringAsync(details);
         Assert.DoesNotContain("no contact person with an e-mail address", after);
         Assert.DoesNotContain("contact-suggestion", after);
+    }
+
+    [Fact]
+    public async Task A_kvk_extract_among_the_file_suggestions_opens_the_extract_page_on_its_upload()
+    {
+        using var portal = new PortalFactory();
+        var (owner, details, id) = await ClientAsync(portal);
+        var upload = await Recognition.RecognitionJobsTests.WithAsync(portal, async sp =>
+        {
+            var db = sp.GetRequiredService<CustomerPortal.Data.AppDbContext>();
+            var job = new CustomerPortal.Data.DocumentRecognition { Id = Guid.NewGuid(), UploadId = Guid.NewGuid(), CustomerId = Guid.Parse(id), FileName = "uittreksel.pdf",
+                Status = CustomerPortal.Data.RecognitionStatus.Done, DocumentType = "kvk-extract", QueuedAt = DateTimeOffset.UtcNow, NextAttemptAt = DateTimeOffset.UtcNow };
+            db.DocumentRecognitions.Add(job);
+            await db.SaveChangesAsync();
+            return job.UploadId;
+        });
+        var check = WebUtility.HtmlDecode(Regex.Match(await owner.GetStringAsync(details), "href=\"([^\"]*)\">Check and take over<").Groups[1].Value);
+        Assert.StartsWith($"/Admin/Customers/KvkExtract/{id}?uploadId={upload}&", check);
+        Assert.Contains("This uploaded file was not found among the company", await owner.GetStringAsync(check));
     }
 
     [Fact]

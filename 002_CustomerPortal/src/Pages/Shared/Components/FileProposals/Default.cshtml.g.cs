@@ -305,7 +305,7 @@ namespace CustomerPortal.Pages.Shared.Components.FileProposals
 
         private string ExtractUrl(FileExtract x)
         {
-            return Url.Page("/Admin/Customers/KvkExtract", new { id = Model.CustomerId, fileId = x.UploadId, itemId = x.BulkItemId, back = Model.Back });
+            return Url.Page("/Admin/Customers/KvkExtract", new { id = Model.CustomerId, uploadId = x.UploadId, bulkItemId = x.BulkItemId, back = Model.Back });
         }
 
         [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute]
