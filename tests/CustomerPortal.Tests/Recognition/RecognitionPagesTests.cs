@@ -146,6 +146,23 @@ public class RecognitionPagesTests
     }
 
     [Fact]
+    public async Task File_page_takes_a_read_extract_or_share_register_over_on_its_company()
+    {
+        using var portal = new PortalFactory();
+        var owner = await portal.CreateOwnerAsync();
+        var job = await RecognitionAsync(portal, RecognitionStatus.Done);
+        async Task<string> LinkAsync(string type)
+        {
+            await WithAsync(portal, sp => sp.GetRequiredService<AppDbContext>().DocumentRecognitions.Where(r => r.Id == job.Id).ExecuteUpdateAsync(s => s.SetProperty(r => r.DocumentType, type)));
+            return WebUtility.HtmlDecode(Regex.Match(await owner.GetStringAsync($"/Admin/Recognition/File/{job.Id}"), "-link\" href=\"([^\"]*)\"").Groups[1].Value);
+        }
+        Assert.Equal($"/Admin/Customers/CompanyDocument/{job.CustomerId}?uploadId={job.UploadId}", await LinkAsync("shareholder-register"));
+        var extract = await LinkAsync("kvk-extract");
+        Assert.Equal($"/Admin/Customers/KvkExtract/{job.CustomerId}?uploadId={job.UploadId}", extract);
+        Assert.Contains("This uploaded file was not found among the company", await owner.GetStringAsync(extract));
+    }
+
+    [Fact]
     public async Task Engine_page_hands_out_the_ocr_language_script()
     {
         using var portal = new PortalFactory();

@@ -95,9 +95,9 @@ namespace CustomerPortal.Pages.Shared
                 {
                     WriteLiteral("            <a class=\"btn btn-sm btn-outline-primary mt-1 recognition-kvk-link\"");
                     BeginWriteAttribute("href", " href=\"", 1782, "\"", 1885, 1);
-                    // Both ids go into the query, so the target page knows the customer and the
-                    // exact upload to read.
-                    WriteAttributeValue("", 1789, Url.Page("/Admin/Customers/KvkExtract", new { customerId = info.CustomerId, uploadId = info.UploadId }), 1789, 96, false);
+                    // The company goes in as the route id and the upload into the query, so the target page knows the
+                    // customer and the exact upload to read.
+                    WriteAttributeValue("", 1789, Url.Page("/Admin/Customers/KvkExtract", new { id = info.CustomerId, uploadId = info.UploadId }), 1789, 96, false);
                     EndWriteAttribute();
                     WriteLiteral(">");
                     Write((string)L["Read people and details from this extract"]);
@@ -107,7 +107,7 @@ namespace CustomerPortal.Pages.Shared
                 {
                     WriteLiteral("            <a class=\"btn btn-sm btn-outline-primary mt-1 recognition-corporate-link\"");
                     BeginWriteAttribute("href", " href=\"", 2154, "\"", 2262, 1);
-                    WriteAttributeValue("", 2161, Url.Page("/Admin/Customers/CompanyDocument", new { customerId = info.CustomerId, uploadId = info.UploadId }), 2161, 101, false);
+                    WriteAttributeValue("", 2161, Url.Page("/Admin/Customers/CompanyDocument", new { id = info.CustomerId, uploadId = info.UploadId }), 2161, 101, false);
                     EndWriteAttribute();
                     WriteLiteral(">");
                     Write((string)L["Check and take over what it says"]);
