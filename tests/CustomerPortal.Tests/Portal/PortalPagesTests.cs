@@ -29,6 +29,17 @@ public class PortalPagesTests
     }
 
     [Fact]
+    public async Task The_client_home_page_shows_the_advisor_card()
+    {
+        using var portal = new PortalFactory();
+        var (company, person) = await WwftJobTests.SeedAsync(portal, "Bakkerij Jansen BV");
+        var client = await WwftJobTests.ClientAsync(portal, company, person);
+        var card = Regex.Match(await client.GetStringAsync("/Portal"), "<div class=\"card account-manager-card\">.*?</div></div>", RegexOptions.Singleline).Value;
+        Assert.Contains("Anna Adviseur", card);
+        Assert.Contains("mailto:anna@office.test", card);
+    }
+
+    [Fact]
     public async Task The_bookkeeping_software_is_proposed_from_its_section_and_shown_as_waiting_for_the_advisor()
     {
         using var portal = new PortalFactory();
