@@ -40,6 +40,17 @@ public class PortalPagesTests
     }
 
     [Fact]
+    public async Task The_structure_shows_a_company_once_to_its_director_and_shareholder()
+    {
+        using var portal = new PortalFactory();
+        var (company, person) = await WwftJobTests.SeedAsync(portal, "Bakkerij Jansen BV");
+        var client = await WwftJobTests.ClientAsync(portal, company, person);
+        var tree = Regex.Match(await client.GetStringAsync("/Portal/Company"), "<section id=\"structure\">.*?</section>", RegexOptions.Singleline).Value;
+        Assert.Single(Regex.Matches(tree, "Bakkerij Jansen BV"));
+        Assert.Contains("Piet Jansen", tree);
+    }
+
+    [Fact]
     public async Task The_bookkeeping_software_is_proposed_from_its_section_and_shown_as_waiting_for_the_advisor()
     {
         using var portal = new PortalFactory();

@@ -68,7 +68,7 @@ public class PortalStructure(AppDbContext db, TimeProvider clock)
         var tops = companies.Where(id => names.ContainsKey(id) && links.All(l => l.Owned != id)).ToList();
         var tree = persons.GroupBy(p => p.PersonId)
             .Select(g => new PortalStructureNode(g.Key, g.First().DisplayName, null, false, false,
-                g.Where(r => tops.Contains(r.CustomerId)).Select(r => Company(r.CustomerId, r.SharePercent)).ToList()))
+                g.Where(r => tops.Contains(r.CustomerId)).GroupBy(r => r.CustomerId).Select(c => Company(c.Key, c.Max(r => r.SharePercent))).ToList()))
             .Where(n => n.Below.Count > 0).ToList();
         tree.AddRange(tops.Where(id => !seen.Contains(id)).Select(id => Company(id, null)));
         return tree.OrderBy(n => n.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
