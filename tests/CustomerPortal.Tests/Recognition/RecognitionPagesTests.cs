@@ -75,7 +75,7 @@ public class RecognitionPagesTests
     }
 
     [Fact]
-    public async Task Doubt_queue_leaves_out_documents_whose_missing_figure_was_taught_absent()
+    public async Task Doubt_queue_leaves_out_documents_whose_missing_figure_was_taught_absent_and_offers_turning_an_upload()
     {
         using var portal = new PortalFactory();
         var owner = await portal.CreateOwnerAsync();
@@ -110,6 +110,8 @@ public class RecognitionPagesTests
         var queue = await owner.GetStringAsync(Training);
         Assert.Contains($"doubt={untaught.Id}", queue);
         Assert.DoesNotContain($"doubt={taught.Id}", queue);
+        var doubt = WebUtility.HtmlDecode(Regex.Match(queue, $"href=\"([^\"]*doubt={untaught.Id}[^\"]*)\"").Groups[1].Value);
+        Assert.Contains("handler=DoubtTurn", await owner.GetStringAsync(doubt));
     }
 
     [Fact]
@@ -141,6 +143,23 @@ public class RecognitionPagesTests
         }));
         Assert.Equal(Field(page, "returnUrl"), PortalFactory.Location(posted));
         Assert.Equal(requestId, await WithAsync(portal, sp => sp.GetRequiredService<AppDbContext>().DocumentRecognitions.Where(r => r.Id == job.Id).Select(r => r.ConfirmedRequestId).SingleAsync()));
+    }
+
+    [Fact]
+    public async Task File_page_takes_a_read_extract_or_share_register_over_on_its_company()
+    {
+        using var portal = new PortalFactory();
+        var owner = await portal.CreateOwnerAsync();
+        var job = await RecognitionAsync(portal, RecognitionStatus.Done);
+        async Task<string> LinkAsync(string type)
+        {
+            await WithAsync(portal, sp => sp.GetRequiredService<AppDbContext>().DocumentRecognitions.Where(r => r.Id == job.Id).ExecuteUpdateAsync(s => s.SetProperty(r => r.DocumentType, type)));
+            return WebUtility.HtmlDecode(Regex.Match(await owner.GetStringAsync($"/Admin/Recognition/File/{job.Id}"), "-link\" href=\"([^\"]*)\"").Groups[1].Value);
+        }
+        Assert.Equal($"/Admin/Customers/CompanyDocument/{job.CustomerId}?uploadId={job.UploadId}", await LinkAsync("shareholder-register"));
+        var extract = await LinkAsync("kvk-extract");
+        Assert.Equal($"/Admin/Customers/KvkExtract/{job.CustomerId}?uploadId={job.UploadId}", extract);
+        Assert.Contains("This uploaded file was not found among the company", await owner.GetStringAsync(extract));
     }
 
     [Fact]
