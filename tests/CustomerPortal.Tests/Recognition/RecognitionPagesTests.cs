@@ -75,22 +75,23 @@ public class RecognitionPagesTests
     }
 
     [Fact]
-    public async Task Doubt_queue_leaves_out_documents_whose_missing_figure_was_taught_absent_and_offers_turning_an_upload()
+    public async Task Doubt_queue_leaves_out_documents_whose_missing_figure_was_taught_absent_and_offers_turning_only_an_uploaded_picture()
     {
         using var portal = new PortalFactory();
         var owner = await portal.CreateOwnerAsync();
         var taught = await RecognitionAsync(portal, RecognitionStatus.Done);
-        var untaught = await WithAsync(portal, async sp =>
+        var (untaught, picture) = await WithAsync(portal, async sp =>
         {
             var db = sp.GetRequiredService<AppDbContext>();
-            var job = new DocumentRecognition
+            DocumentRecognition Job(string fileName) => new()
             {
-                Id = Guid.NewGuid(), UploadId = Guid.NewGuid(), CustomerId = taught.CustomerId, FileName = "other.pdf", Status = RecognitionStatus.Done,
+                Id = Guid.NewGuid(), UploadId = Guid.NewGuid(), CustomerId = taught.CustomerId, FileName = fileName, Status = RecognitionStatus.Done,
                 QueuedAt = taught.QueuedAt, NextAttemptAt = taught.NextAttemptAt, FinishedAt = taught.FinishedAt, Method = "pdf-text",
             };
-            db.DocumentRecognitions.Add(job);
+            var (pdf, png) = (Job("other.pdf"), Job("other.png"));
+            db.DocumentRecognitions.AddRange(pdf, png);
             await db.SaveChangesAsync();
-            return job;
+            return (pdf, png);
         });
         await WithAsync(portal, async sp =>
         {
@@ -101,7 +102,7 @@ public class RecognitionPagesTests
                 FieldsJson = JsonSerializer.Serialize(new[] { TeachGuide.AbsentRule("total") }),
             };
             db.RecognitionTemplates.Add(template);
-            await db.DocumentRecognitions.Where(r => r.Id == taught.Id || r.Id == untaught.Id)
+            await db.DocumentRecognitions.Where(r => r.Id == taught.Id || r.Id == untaught.Id || r.Id == picture.Id)
                 .ExecuteUpdateAsync(s => s.SetProperty(r => r.DocumentType, "invoice").SetProperty(r => r.TypeConfidence, 90));
             await db.DocumentRecognitions.Where(r => r.Id == taught.Id).ExecuteUpdateAsync(s => s.SetProperty(r => r.TemplateId, template.Id));
             await db.SaveChangesAsync();
@@ -110,8 +111,11 @@ public class RecognitionPagesTests
         var queue = await owner.GetStringAsync(Training);
         Assert.Contains($"doubt={untaught.Id}", queue);
         Assert.DoesNotContain($"doubt={taught.Id}", queue);
-        var doubt = WebUtility.HtmlDecode(Regex.Match(queue, $"href=\"([^\"]*doubt={untaught.Id}[^\"]*)\"").Groups[1].Value);
-        Assert.Contains("handler=DoubtTurn", await owner.GetStringAsync(doubt));
+        string Doubt(Guid id) => WebUtility.HtmlDecode(Regex.Match(queue, $"href=\"([^\"]*doubt={id}[^\"]*)\"").Groups[1].Value);
+        // The handler turns only a picture: a PDF's doubt block offers no Turn, a picture's Turn posts through the page.
+        Assert.DoesNotContain("handler=DoubtTurn", await owner.GetStringAsync(Doubt(untaught.Id)));
+        var turned = await PortalFactory.PostFormAsync(owner, Doubt(picture.Id), new Dictionary<string, string> { ["by"] = "90" }, "DoubtTurn");
+        Assert.EndsWith("#teach-pages", PortalFactory.Location(turned));
     }
 
     [Fact]
