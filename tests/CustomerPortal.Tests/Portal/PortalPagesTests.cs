@@ -51,6 +51,24 @@ public class PortalPagesTests
     }
 
     [Fact]
+    public async Task The_structure_shows_a_shared_holding_in_full_under_each_of_its_directors()
+    {
+        using var portal = new PortalFactory();
+        var (holding, dirk) = await WwftJobTests.SeedAsync(portal, "Alfa Holding BV", "Dirk Directeur");
+        var (zeta, eva) = await WwftJobTests.SeedAsync(portal, "Zeta Techniek BV", "Eva Tweede");
+        using (var scope = portal.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+            await db.PersonCompanyRoles.Where(r => r.PersonId == eva).ExecuteUpdateAsync(s => s.SetProperty(r => r.CustomerId, holding));
+            await db.Customers.Where(c => c.Id == zeta).ExecuteUpdateAsync(s => s.SetProperty(c => c.ParentCustomerId, holding).SetProperty(c => c.ParentSharePercent, 60m));
+        }
+        var client = await WwftJobTests.ClientAsync(portal, holding, dirk);
+        var tree = Regex.Match(await client.GetStringAsync("/Portal/Company"), "<section id=\"structure\">.*?</section>", RegexOptions.Singleline).Value;
+        // Dirk's branch and Eva's branch each reach Zeta below the holding.
+        Assert.Matches("Dirk Directeur.*Alfa Holding BV.*Zeta Techniek BV.*Eva Tweede.*Alfa Holding BV.*Zeta Techniek BV", Regex.Replace(tree, "\\s+", " "));
+    }
+
+    [Fact]
     public async Task The_bookkeeping_software_is_proposed_from_its_section_and_shown_as_waiting_for_the_advisor()
     {
         using var portal = new PortalFactory();

@@ -55,12 +55,14 @@ public class PortalStructure(AppDbContext db, TimeProvider clock)
             .Where(r => companies.Contains(r.CustomerId) && ViewerRoles.Contains(r.Role) && (r.EndDate == null || r.EndDate >= today))
             .Select(r => new { r.PersonId, r.Person.DisplayName, r.CustomerId, r.SharePercent }).ToListAsync(ct);
 
+        // Every company shown; the guard against an ownership cycle goes along the path from the top.
         var seen = new HashSet<Guid>();
-        PortalStructureNode Company(Guid id, decimal? share)
+        PortalStructureNode Company(Guid id, decimal? share, Guid[] above)
         {
-            var below = seen.Add(id)
+            seen.Add(id);
+            var below = !above.Contains(id)
                 ? links.Where(l => l.Owner == id).DistinctBy(l => l.Owned)
-                    .Select(l => Company(l.Owned, l.Share)).OrderBy(n => n.Name, StringComparer.CurrentCultureIgnoreCase).ToList()
+                    .Select(l => Company(l.Owned, l.Share, [.. above, id])).OrderBy(n => n.Name, StringComparer.CurrentCultureIgnoreCase).ToList()
                 : [];
             return new PortalStructureNode(id, names.GetValueOrDefault(id, ""), share, id == customerId, userCompanies.Contains(id), below);
         }
@@ -68,9 +70,9 @@ public class PortalStructure(AppDbContext db, TimeProvider clock)
         var tops = companies.Where(id => names.ContainsKey(id) && links.All(l => l.Owned != id)).ToList();
         var tree = persons.GroupBy(p => p.PersonId)
             .Select(g => new PortalStructureNode(g.Key, g.First().DisplayName, null, false, false,
-                g.Where(r => tops.Contains(r.CustomerId)).GroupBy(r => r.CustomerId).Select(c => Company(c.Key, c.Max(r => r.SharePercent))).ToList()))
+                g.Where(r => tops.Contains(r.CustomerId)).GroupBy(r => r.CustomerId).Select(c => Company(c.Key, c.Max(r => r.SharePercent), [])).ToList()))
             .Where(n => n.Below.Count > 0).ToList();
-        tree.AddRange(tops.Where(id => !seen.Contains(id)).Select(id => Company(id, null)));
+        tree.AddRange(tops.Where(id => !seen.Contains(id)).Select(id => Company(id, null, [])));
         return tree.OrderBy(n => n.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
     }
 
