@@ -10,7 +10,7 @@ namespace CustomerPortal.Data.Migrations
     /// </summary>
     [Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(AppDbContext))]
     [Migration("20261017175407_FinancialOverview_finyear")]
-    public class FinancialOverview_finyear : Migration
+    public partial class FinancialOverview_finyear : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)
         {
