@@ -148,6 +148,14 @@ WHERE ""SubjectNl"" IS NOT NULL OR ""BodyNl"" IS NOT NULL OR ""SubjectEn"" IS NO
                 maxLength: 200,
                 nullable: true);
 
+            // Restore the legacy per-language columns from each mailing's 'general' variant, or else its first variant.
+            migrationBuilder.Sql(@"UPDATE ""Mailings"" SET
+    ""SubjectNl"" = (SELECT v.""SubjectNl"" FROM ""MailingVariants"" v WHERE v.""MailingId"" = ""Mailings"".""Id"" ORDER BY CASE WHEN v.""Key"" = 'general' THEN 0 ELSE 1 END, v.""Key"" LIMIT 1),
+    ""BodyNl"" = (SELECT v.""BodyNl"" FROM ""MailingVariants"" v WHERE v.""MailingId"" = ""Mailings"".""Id"" ORDER BY CASE WHEN v.""Key"" = 'general' THEN 0 ELSE 1 END, v.""Key"" LIMIT 1),
+    ""SubjectEn"" = (SELECT v.""SubjectEn"" FROM ""MailingVariants"" v WHERE v.""MailingId"" = ""Mailings"".""Id"" ORDER BY CASE WHEN v.""Key"" = 'general' THEN 0 ELSE 1 END, v.""Key"" LIMIT 1),
+    ""BodyEn"" = (SELECT v.""BodyEn"" FROM ""MailingVariants"" v WHERE v.""MailingId"" = ""Mailings"".""Id"" ORDER BY CASE WHEN v.""Key"" = 'general' THEN 0 ELSE 1 END, v.""Key"" LIMIT 1)
+WHERE EXISTS (SELECT 1 FROM ""MailingVariants"" v WHERE v.""MailingId"" = ""Mailings"".""Id"");");
+
             migrationBuilder.DropTable(
                 name: "MailingTextTemplates");
 
