@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace CustomerPortal.Data.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(AppDbContext))]
-    [Migration("20261018082154_OnboardingAdvisorStep_newcompany")]
     public partial class OnboardingAdvisorStep_newcompany : Migration
     {
         /// <inheritdoc />
