@@ -8,8 +8,6 @@ using System.Text.Json;
 
 namespace CustomerPortal.Data.Migrations
 {
-    [DbContext(typeof(AppDbContext))]
-    [Migration("20261015133818_PaddleAutoapplyIdAutoApply")]
     public partial class PaddleAutoapplyIdAutoApply : Migration
     {
         /// <summary>
