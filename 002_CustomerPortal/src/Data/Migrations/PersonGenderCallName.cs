@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace CustomerPortal.Data.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(AppDbContext))]
-    [Migration("20261012100258_PersonGenderCallName")]
     public partial class PersonGenderCallName : Migration
     {
         /// <inheritdoc />
