@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace CustomerPortal.Data.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(AppDbContext))]
-    [Migration("20261023121357_UsageReports_usage")]
     public partial class UsageReports_usage : Migration
     {
         /// <inheritdoc />
