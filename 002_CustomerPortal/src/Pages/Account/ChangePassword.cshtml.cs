@@ -24,11 +24,11 @@ public class ChangePasswordModel(
     public string CurrentPassword { get; set; } = "";
 
     /// <summary>
-    /// Required even when the account has no authenticator, so such a visitor must still send
-    /// something here for the form to pass validation.
+    /// Not required by validation, since an account without an authenticator has no code to send;
+    /// the handler asks for it only when two-factor sign-in is on.
     /// </summary>
-    [BindProperty, Required, StringLength(20), Display(Name = "Code from your authenticator app")]
-    public string Code { get; set; } = "";
+    [BindProperty, StringLength(20), Display(Name = "Code from your authenticator app")]
+    public string? Code { get; set; } = "";
 
     [BindProperty, Required, DataType(DataType.Password), StringLength(200), Display(Name = "New password")]
     public string NewPassword { get; set; } = "";
@@ -82,7 +82,7 @@ public class ChangePasswordModel(
         // without it must not get as far as rewriting the password. Accounts without 2FA changed their
         // password by the one factor they had, so for them nothing changes.
         if (user.TwoFactorEnabled && !await users.VerifyTwoFactorTokenAsync(user,
-                users.Options.Tokens.AuthenticatorTokenProvider, Code.Replace(" ", "").Replace("-", "")))
+                users.Options.Tokens.AuthenticatorTokenProvider, (Code ?? "").Replace(" ", "").Replace("-", "")))
         {
             // Counts against the same lockout as a wrong password, so guessing codes here also
             // ends in a lock.
