@@ -56,6 +56,6 @@ public sealed class LogoutModel(
         await HttpContext.SignOutAsync(CookieAuthenticationDefaults.AuthenticationScheme);
         // With no end-session URL this goes to the account index, or to "/" when no such page
         // resolves.
-        return LocalRedirect(endSessionUrl ?? Url.Page("/Account/Index") ?? "/");
+        return endSessionUrl is not null ? Redirect(endSessionUrl) : LocalRedirect(Url.Page("/Account/Index") ?? "/");
     }
 }
