@@ -39,6 +39,7 @@ public class NewAuthenticatorModel(
         if (User.Identity?.IsAuthenticated ?? false)
         {
             await signIn.SignOutAsync();
+            HttpContext.User = new System.Security.Claims.ClaimsPrincipal(new System.Security.Claims.ClaimsIdentity());
         }
 
         Response.Headers["Referrer-Policy"] = "no-referrer";
