@@ -635,12 +635,25 @@ public class IndexModel(
             TempData["Error"] = ex.Message;
             return RedirectToPage();
         }
+        catch
+        {
+            System.IO.File.Delete(temporary);
+            throw;
+        }
 
         // The download is logged only after the whole file is here, so a broken transfer leaves no
         // audit entry.
         audit.Add("backup.downloaded", entity: "Backup", entityId: name,
             data: new { Destination = target.Key, found.Size });
-        await db.SaveChangesAsync(ct);
+        try
+        {
+            await db.SaveChangesAsync(ct);
+        }
+        catch
+        {
+            System.IO.File.Delete(temporary);
+            throw;
+        }
 
         // FileShare.None with DeleteOnClose means nothing else can open the file while it is sent,
         // and the file goes away when the response stream is disposed, whether the browser read it
