@@ -112,7 +112,13 @@ namespace CustomerPortal.Pages.Admin.BulkIntake
 #line default
 #line hidden
 #nullable disable
-            WriteLiteral("        <form method=\"post\"\r\n              enctype=\"application/x-www-form-urlencoded\"\r\n              id=\"wizardForm\"\r\n              autocomplete=\"off\"\r\n              asp-page-handler=\"Submit\">\r\n            <input type=\"hidden\" name=\"id\"    asp-for=\"Id\">\r\n            <input type=\"hidden\" name=\"state\" value=\"");
+            WriteLiteral("        <form method=\"post\"\r\n              enctype=\"application/x-www-form-urlencoded\"\r\n              id=\"wizardForm\"\r\n              autocomplete=\"off\"\r\n              action=\"");
+            Write(Url.Page(null, "Submit", new { id = Model.Id }));
+            WriteLiteral("\">\r\n            ");
+            Write(Html.AntiForgeryToken());
+            WriteLiteral("\r\n            <input type=\"hidden\" name=\"id\"    value=\"");
+            Write(Model.Id);
+            WriteLiteral("\">\r\n            <input type=\"hidden\" name=\"state\" value=\"");
 #nullable restore
 #line 27 "/Users/pelteto/CustomerPortal/license_portal/Pages/Admin/BulkIntake/Wizard.cshtml"
                                                 // The protected state token goes back with the form
