@@ -207,11 +207,37 @@ public class IndexModel(AppDbContext db, LicenseService licenses, StaffScopes sc
             }
         }
 
+        var attached = new HashSet<Guid>();
+
         foreach (var row in rows)
         {
+            Attach(row);
+        }
+
+        // a company is copied only after everything beneath it is in place, so its copies carry the full structure
+        void Attach(Row row)
+        {
+            if (!attached.Add(row.Id))
+            {
+                return;
+            }
+
+            foreach (var child in row.Children.ToList())
+            {
+                Attach(child);
+            }
+
+            foreach (var (company, holders) in held)
+            {
+                if (holders.Any(h => h.HolderId == row.Id))
+                {
+                    Attach(byId[company]);
+                }
+            }
+
             if (!held.TryGetValue(row.Id, out var others))
             {
-                continue;
+                return;
             }
 
             var reachedAsChild = row.ParentId is { } p && p != row.Id && byId.ContainsKey(p);
