@@ -109,7 +109,7 @@ public class DeleteModel(
         // An id that names a single request stands for its whole batch, so ticking one request
         // deletes the batch it belongs to.
         var fromItems = await requests.Visible(viewer)
-            .Where(r => wanted.Contains(r.BatchId)).Select(r => r.BatchId).Distinct().ToListAsync();
+            .Where(r => wanted.Contains(r.Id)).Select(r => r.BatchId).Distinct().ToListAsync();
 
         // Left as a query, not run here, so the customer check becomes part of the batch query
         // below.
