@@ -111,6 +111,7 @@ public class ScheduleModel(
             return Page();
         }
         var schedule = existing ?? new DocumentRequestSchedule { CustomerId = id, PersonId = user!.PersonId };
+        if (existing is null) Db.DocumentRequestSchedules.Add(schedule);
         schedule.TemplateId = template!.Id;
         schedule.Frequency = Input.Frequency;
         schedule.SendRule = Input.SendRule;
