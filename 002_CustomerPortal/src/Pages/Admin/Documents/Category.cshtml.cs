@@ -82,7 +82,7 @@ public class CategoryModel : PageModel
             {
                 ok = error is null || move.Category == category,
                 message = message ?? error,
-                saved = error is not null,
+                saved = error is null,
                 category = move.Category,
                 kind = label is null ? L["Not sorted yet"].Value : L[label.Label].Value,
                 folder = move.SharePointPath,
