@@ -105,9 +105,12 @@ public class IndexModel(ApplicationDbContext db, IOptions<EmailOptions> options)
         // waived while the date still is.
         var email = db.QueuedEmails.FirstOrDefault(
             m => m.Id == id && m.Status == EmailStatus.Waiting
-                && m.LastError != EmailSender.ErrorDelayed
-                && !(m.LastError != null
-                    && EmailSender.DocumentError(m.LastError) is not null));
+                && m.LastError != EmailSender.ErrorDelayed);
+        if (email?.LastError != null
+            && EmailSender.DocumentError(email.LastError) is not null)
+        {
+            email = null;
+        }
         if (email is not null)
         {
             var now = DateTimeOffset.UtcNow;
