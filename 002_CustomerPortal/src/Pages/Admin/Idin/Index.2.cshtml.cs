@@ -64,6 +64,7 @@ public partial class IndexModel(
         // The live address is read-only: it is the registration of the site and the simulated
         // provider, not a thing to switch on for a moment.
         Input.AppBaseUrl = settings.AppBaseUrl;
+        Input.AllowSimulated = settings.AllowSimulated;
         var apply = Input.IdentityProvider != settings.IdentityProvider;
         if (apply && !await access.CanChangeSiteAsync(User))
         {
