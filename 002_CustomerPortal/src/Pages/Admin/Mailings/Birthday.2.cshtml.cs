@@ -118,13 +118,11 @@ public partial class BirthdayModel(
             return new ForbidResult();
         }
 
-        // Read before the texts are saved, so the on/off state passed on below is the one from
-        // before this save.
+        // Read before the texts are saved, so it holds the state from before this save.
         var existing = await store.GetAsync(cancellationToken);
         await texts.SaveAsync(ToFields(Input), userId.Value, cancellationToken);
-        // A switched-on mail keeps its last checkpoint; a switched-off one starts on its next
-        // approval (v1.7.6).
-        await store.SaveAsync(existing is not null, userId.Value, documents.Zone, cancellationToken);
+        // Changed text switches the mail off; it starts again on its next approval (v1.7.6).
+        await store.SaveAsync(isOn: false, userId.Value, documents.Zone, cancellationToken);
         TempData["Alert"] = L["The text is saved and switched off. Approve it to switch it on."].Value;
         // Redirect after the post, so reloading the page does not send the form again.
         return RedirectToPage();
