@@ -11,7 +11,7 @@ namespace CustomerPortal.Pages.Admin.Mailings;
 /// <summary>
 /// The newsletter opt-outs that may be seen, resubscribing an address.
 /// </summary>
-public class OptOutsModel : PageModel
+public partial class OptOutsModel : PageModel
 {
     private readonly AppDbContext _db;
     private readonly MailingAccess _access;
