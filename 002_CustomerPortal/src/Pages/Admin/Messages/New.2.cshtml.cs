@@ -165,7 +165,7 @@ public class NewModel : PageModel
         if (Input.Audience != SecureAudience.Contacts)
         {
             if (Input.Audience != SecureAudience.External) Input.ExternalId = null;
-            else { Input.Name = null; Input.Organisation = null; Input.Email = null; Input.Mobile = null; }
+            else { Input.Name = null; Input.Organisation = null; }
             if (Input.Audience == SecureAudience.OneOff)
             {
                 if (string.IsNullOrWhiteSpace(Input.Name)) errors.Add(Localizer["Enter the name of the recipient."]);
@@ -176,6 +176,8 @@ public class NewModel : PageModel
                 else if (PhoneNumbers.NormalizeMobile(Input.Mobile) == null) errors.Add(Localizer["\"{0}\" is not a Dutch mobile number.", Input.Mobile]);
             }
         }
+        else if (Input.ContactIds.Length != 1 || !Contacts.Any(c => c.UserId == Input.ContactIds[0]))
+            errors.Add(Localizer["Choose one contact person of this client."]);
         if (string.IsNullOrWhiteSpace(Input.Subject)) errors.Add(Localizer["Enter a subject."]);
         // A conversation link alone is enough content; the subject is still required.
         if (uploaded.Count == 0 && string.IsNullOrWhiteSpace(Input.Body)
