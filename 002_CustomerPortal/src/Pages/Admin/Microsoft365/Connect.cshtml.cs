@@ -202,6 +202,11 @@ public partial class ConnectModel(
         await run.Gate.WaitAsync();
         try
         {
+        // Another apply may have finished this run while this one waited at the gate.
+        if (run.Stage != SetupStage.Plan || run.Plan is null)
+        {
+            return RedirectToPage();
+        }
         // The token is read inside the gate with the current time; an expired token fails the run
         // and asks for a new start.
         var token = run.Token(clock.GetUtcNow());
