@@ -59,7 +59,7 @@ public class IndexModel(ApplicationDbContext db, UserManager<ApplicationUser> us
         // text.
         var needle = string.IsNullOrWhiteSpace(Search) ? null : Search.Trim();
         Photos = photos.Urls(persons.Select(person => person.Id));
-        List<CompanyMembership> memberships = await db.CompanyMembers.AsNoTracking().ToListAsync(cancellationToken);
+        List<CompanyMembership> memberships = await db.CompanyMembers.AsNoTracking().Include(membership => membership.Company).ToListAsync(cancellationToken);
         // An account links to a family the same way it does to a person: through his companies. Most account holders
         // declare through a family, not their own ID, and the list has to show them as clients too.
         Guid? PoaFamily(ApplicationUser user) => user.Persoon?.FamilyId
