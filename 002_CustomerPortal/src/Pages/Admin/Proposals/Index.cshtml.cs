@@ -92,11 +92,10 @@ namespace CustomerPortal.Pages.Admin.Proposals
             }
 
             // Groups sort by customer display name, and rows within a group run oldest proposal
-            // first. Grouping is by the Customer entity, which only works while Include yields one
-            // instance per customer; with AsNoTracking that identity resolution is not guaranteed,
-            // so a customer could split into several groups.
-            Groups = queued.GroupBy(p => p.Customer).OrderBy(g => g.Key.DisplayName)
-                .Select(g => new CustomerGroup(g.Key.Id, g.Key.DisplayName, g.OrderBy(p => p.ProposedAt).Select(Row).ToList()))
+            // first. Grouping is by customer id, so a customer stays one group even when
+            // AsNoTracking gives each proposal its own Customer instance.
+            Groups = queued.GroupBy(p => p.CustomerId).OrderBy(g => g.First().Customer.DisplayName)
+                .Select(g => new CustomerGroup(g.Key, g.First().Customer.DisplayName, g.OrderBy(p => p.ProposedAt).Select(Row).ToList()))
                 .ToList();
             return Page();
         }
