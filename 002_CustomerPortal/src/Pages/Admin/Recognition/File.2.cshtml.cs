@@ -100,6 +100,7 @@ public partial class FileModel : PageModel
         {
             var info = RecognitionInfo.Parse(Doc!.RecognitionJson);
             info.Region = _RegionGuide;
+            Doc.RecognitionJson = info.ToJson();
             await _db.SaveChangesAsync();
             StatusMessage = L["Guide region saved."];
         }
