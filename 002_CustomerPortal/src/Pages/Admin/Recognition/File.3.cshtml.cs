@@ -109,6 +109,11 @@ public class FileModel(
         // and redirect still follow.
         if (!Request.Form["reset"].Contains("true"))
         {
+            if (posted.X is null || posted.Y is null || posted.W is null || posted.H is null)
+            {
+                return BadRequest();
+            }
+
             // Each edge is rounded to two decimals (0.12345 is stored as 0.12), and a missing turn
             // is stored as 0.
             await svc.SetManualEditAsync(id, new ManualCrop(
