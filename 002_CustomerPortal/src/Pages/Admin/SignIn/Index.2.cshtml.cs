@@ -9,7 +9,7 @@ using static CustomerPortal.Services.MicrosoftSignIn;
 
 namespace CustomerPortal.Pages.Admin.SignIn;
 
-[Authorize]
+[Authorize(Policy = "Owner")]
 public class IndexModel(CustomerPortalDbContext db, CustomerPortalSettings settings, ICurrentPerson current,
     MicrosoftConnectionTester microsoftTester, IAuditLog audit, ILogger<IndexModel> log) : PageModel
 {
