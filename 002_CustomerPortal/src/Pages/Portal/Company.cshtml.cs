@@ -162,9 +162,9 @@ public class CompanyModel(
 
         // Direct and Confirm fields are written at once. Proposal fields are re-keyed to their
         // proposal field name for the advisor.
-        var direct = values.Where(kv => CompanyFields.Find(kv.Key).Client is ClientAccess.Direct or ClientAccess.Confirm)
+        var direct = values.Where(kv => (CompanyFields.Find(kv.Key)?.Client ?? ClientAccess.Direct) is ClientAccess.Direct or ClientAccess.Confirm)
                 .ToDictionary(kv => kv.Key, kv => kv.Value);
-        var forAdvisor = values.Where(kv => CompanyFields.Find(kv.Key).Client == ClientAccess.Proposal)
+        var forAdvisor = values.Where(kv => CompanyFields.Find(kv.Key)?.Client == ClientAccess.Proposal)
             .ToDictionary(kv => CompanyFields.Find(kv.Key).ProposalField!, kv => kv.Value);
 
         CompanySaved? saved = null;
