@@ -48,11 +48,10 @@ public class CallbackModel(CurrentCustomer current, IdentityVerificationService 
         {
             var result = await identity.CompleteAsync(HttpContext, customer.Id, person,
                 IdentityVerificationService.ReturnUrl(Request), state, code, error);
-            // When the signer came from the portal page itself, a name mismatch still gets the
-            // thanks message.
+            // A name mismatch gets the mismatch notice, wherever the signer came from.
             Message = result.Simulated
                 ? L["SIMULATED - not valid for WWFT"] + ": " + L["the test check was recorded."]
-                : result.NameMatched || back == "/Portal/Wwft"
+                : result.NameMatched
                     ? L["Thank you, your identity is verified."]
                     : L["Your bank confirmed a name that does not match your details here. " +
                         "Your advisor looks at it; you can also upload your passport or ID card."];
