@@ -92,6 +92,7 @@ public static class BackupPasswords
     /// <summary>The number of different words of three or more letters that are not on the common list ("Tandenborstel deur boot koffie zomer" counts four).</summary>
     private static int Words(string text) =>
         text.Split([' ', '-', '_', '.', ',', '+'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Where(word => !Common.Contains(new string(Normalize(word).Where(char.IsLetter).ToArray())))
             .Select(word => new string(word.Where(char.IsLetter).ToArray()).ToLowerInvariant())
             .Where(word => word.Length >= 3 && !Common.Contains(Normalize(word)))
             .Distinct()
