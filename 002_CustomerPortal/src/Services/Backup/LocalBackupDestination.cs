@@ -55,7 +55,14 @@ public class LocalBackupDestination : IBackupDestination
         // Both sides go through GetFullPath so a relative data folder and a drive root compare on
         // equal terms.
         var data = Path.GetFullPath(dataDirectory);
-        var dataRoot = Path.GetPathRoot(data) ?? "";
+        drives = drives.ToList();
+        // The data's drive is the reported root holding the data folder with the longest path, so
+        // a mounted volume counts rather than the bare '/'.
+        var dataRoot = drives
+            .Select(d => Path.GetFullPath(d.Root))
+            .Where(r => WithSeparator(data).StartsWith(WithSeparator(r), StringComparison.OrdinalIgnoreCase))
+            .OrderByDescending(r => r.Length)
+            .FirstOrDefault() ?? Path.GetPathRoot(data) ?? "";
         // A drive reporting zero total size is skipped as unusable; among the rest the most free
         // space wins.
         var drive = drives
@@ -96,6 +103,9 @@ public class LocalBackupDestination : IBackupDestination
         }
         return null;
     }
+
+    private static string WithSeparator(string path) =>
+        path.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
 
     private static bool IsInside(string folder, string dataDirectory)
     {
