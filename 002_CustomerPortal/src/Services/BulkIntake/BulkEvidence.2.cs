@@ -142,7 +142,7 @@ public static partial class BulkEvidence
     /// because the two patterns expect different separators.
     /// </summary>
     public static BulkAddress? FromParts(string? addressLine, string? postcode, string? city) =>
-        FindAddresses(string.Join(", ", new[] { addressLine, postcode, city }.Where(s => !string.IsNullOrWhiteSpace(s))), 1).FirstOrDefault()
+        FindAddresses($"{string.Join(", ", new[] { addressLine, postcode }.Where(s => !string.IsNullOrWhiteSpace(s)))} {city}", 1).FirstOrDefault()
         ?? FindAddresses($"{addressLine}\n{postcode} {city}", 1).FirstOrDefault();
 
     /// <summary>
