@@ -30,9 +30,8 @@ public partial class BulkIntakeWizard
         var intake = await db.BulkIntakes.FirstOrDefaultAsync(x => x.Id == intakeId, ct) ?? throw new InvalidOperationException();
         var form = intake.Customer?.LegalForm ?? intake.Documents.Select(f => BulkIntakeRules.LegalFormFromName(f.Subject)).LastOrDefault(f => f != LegalForm.Unknown);
         var rows = await db.BulkIntakePeople.Where(r => r.IntakeId == intakeId).ToListAsync(ct);
-        // ElementAtOrDefault(1) takes the second newest shareholding document, so with only one
-        // there are no files and no addresses from them.
-        var shareholdings = intake.Documents.Where(f => f.DocumentType == WizardAnswers.Shareholding).OrderByDescending(f => f.SourceCreatedAt).ElementAtOrDefault(1);
+        // The newest shareholding document supplies the files and the addresses from them.
+        var shareholdings = intake.Documents.Where(f => f.DocumentType == WizardAnswers.Shareholding).OrderByDescending(f => f.SourceCreatedAt).FirstOrDefault();
         var files = shareholdings is null ? [] : (await Extract(shareholdings, ct)).ToList();
         var candidates = await db.Persons.ToListAsync(ct);
         var here = intake.CustomerId is { } cid ? await db.CustomerPersonLinks.Where(l => l.CustomerId == cid).Select(l => l.PersonId).ToListAsync(ct) : [];
