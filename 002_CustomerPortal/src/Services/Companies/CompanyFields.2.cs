@@ -272,7 +272,7 @@ public static class CompanyFields
         // An unknown or null key gives a null kind and falls through to the raw value; a value
         // that fails its kind's parse does the same, so bad stored text is shown as it is instead
         // of throwing.
-        return Find(key)?.Kind switch
+        return (key is null ? null : Find(key))?.Kind switch
         {
             CompanyFieldKind.LegalForm when Enum.TryParse<LegalForm>(value, out var f)
                 => L[LegalForms.Name(f)].Value,
