@@ -64,6 +64,7 @@ public class CompanyLocations
             if (twin is not null) return _localizer["This company already has a location at this address: {0}. Change that location instead.", Describe(twin)];
         }
         string? before = null;
+        string? beforePhone = null, beforeEmail = null;
         CompanyLocation location;
         if (locationId is { } id)
         {
@@ -72,6 +73,7 @@ public class CompanyLocations
             // RemoveAsync, which returns a localized text.
             if (found is null) return null;
             location = found; before = Describe(location);
+            beforePhone = location.Phone; beforeEmail = location.Email;
             // An existing main location stays main on edit: unsetting it here is ignored, so the
             // company always keeps a main address until another location is made main through
             // SetMain.
@@ -110,7 +112,7 @@ public class CompanyLocations
         // Nothing visible changed, so the tracked edits are dropped rather than saved; this also
         // keeps UpdatedAt from moving on a no-op save, and no audit entry or notification is
         // written.
-        if (before == after && changes.Count == 0) { _db.ChangeTracker.Clear(); return ""; }
+        if (before == after && location.Phone == beforePhone && location.Email == beforeEmail && changes.Count == 0) { _db.ChangeTracker.Clear(); return ""; }
         changes.Insert(0, before is null ? "Location added: '" + after + "'" : $"Location: '{before}' -> '{after}'");
         _audit.Add(before is null ? AddedEvent : ChangedEvent, customerId, "CompanyLocation", location.Id.ToString(),
             new { Before = before, After = after, location.IsMain, location.IsActive, Reason = actorName });
