@@ -206,7 +206,8 @@ public static class CompanyStructure
             r => new OtherOwner(r.HolderCustomerId, r.SharePercent));
 
         // The anchor company, taken from the query result above.
-        var me = all.Single(c => c.Id == customerId);
+        var me = all.SingleOrDefault(c => c.Id == customerId);
+        if (me is null) return null;
         var parent = me.ParentCustomerId is { } pk && nodes.TryGetValue(pk, out var p)
             ? new CompanyLink(pk, p.Name, me.ParentSharePercent,
                 me.ParentIsDirector || IsKnownDirector(customerId, pk), Derive(p.SetKind, owning.Contains(pk), nodes[pk].ParentId.HasValue || otherOwners[pk].Any(), p.Name, forms[pk]))
