@@ -36,7 +36,7 @@ public static partial class CorporateDocuments
                 blocks.Add(current = [openingLine.Groups["rest"].Value.Trim().Length > 0
                     ? "Naam: " + openingLine.Groups["rest"].Value.Trim()
                     : ""]);
-            else if (Value(line, "naam(?: aandeelhouder| houder)?|naam en voornamen") is { } party
+            else if (Value(line, "naam en voornamen|naam(?: aandeelhouder| houder)?") is { } party
                 && !IsCompanyLabel(line))
             {
                 // A second name line in a block that already holds a name starts a new holder, so
@@ -698,7 +698,7 @@ public static partial class CorporateDocuments
     [GeneratedRegex(@"(?i)^\s*(?:aandeelhouder|houder van aandelen)(?:\s*(?:nr\.?|nummer)?\s*\d{1,3}\s*[:.]?|\s*:|\s*$)\s*(?<rest>.*)$", RegexOptions.None, 1000)]
     private static partial Regex HolderStartPattern();
 
-    [GeneratedRegex(@"(?i)^\s*(?:uiteindelijk belanghebbende|ubo)\b(?![-\s]*register)\s*(?:nr\.?|nummer)?\s*\d{0,3}\s*(?<rest>.*)$", RegexOptions.None, 1000)]
+    [GeneratedRegex(@"(?i)^\s*(?:uiteindelijk belanghebbende|ubo)\b(?![-\s]*(?:register|sinds\b))\s*(?:nr\.?|nummer)?\s*\d{0,3}\s*(?<rest>.*)$", RegexOptions.None, 1000)]
     private static partial Regex UboStartPattern();
 
     [GeneratedRegex(@"(?i)\b(?:kvk|k\.v\.k\.|kamer van koophandel|handelsregister)(?:[ -]?(?:nummer|nr\.?|no\.?))?\s*[:.]?\s*(?<n>\d{2}[ .]?\d{2}[ .]?\d{2}[ .]?\d{2})(?!\d)", RegexOptions.None, 1000)]
