@@ -142,6 +142,7 @@ public static class DuplicateLocations
                 foreach (var twin in place.Skip(1))
                 {
                     if (!Exact(keep, twin)) continue;
+                    await using var tx = await db.Database.BeginTransactionAsync(ct);
                     // Described before JoinAsync, which fills the kept one's empty fields.
                     var before = CompanyLocations.Describe(keep);
                     var removed = CompanyLocations.Describe(twin);
@@ -151,6 +152,7 @@ public static class DuplicateLocations
                     // Saved after each merge, so each merge and its audit entry are stored
                     // together.
                     await db.SaveChangesAsync(ct);
+                    await tx.CommitAsync(ct);
                     merged++;
                 }
             }
