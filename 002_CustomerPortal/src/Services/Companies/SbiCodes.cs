@@ -86,7 +86,7 @@ public static partial class SbiCodes
                     // A code listed twice keeps its first description; the later duplicate is
                     // dropped silently rather than reported.
                     if (entries.All(e => e.Code != code))
-                        entries.Add(new SbiEntry(code, description.Length == 0 ? null : Truncate(description)));
+                        entries.Add(new SbiEntry(code, description.Length == 0 ? null : Truncate(description), IsMain: false));
                     // A matched code is consumed even when it is a duplicate, so it never reaches
                     // the invalid list.
                     continue;
