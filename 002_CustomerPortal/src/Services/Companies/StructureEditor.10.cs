@@ -39,10 +39,16 @@ public partial class StructureEditor(ApplicationDbContext db, CompanyGroups grou
                         db.CompanyRelations.Remove(relation);
                         await db.SaveChangesAsync(ct);
                         // Runs only after the relation is deleted and saved, so the shareholder
-                        // becomes the parent instead of staying listed as a holder too. The result
-                        // of this second move is not checked, and the message returned is the one
-                        // from the first move.
-                        await groups.MoveAsync(edge.RecordId, relation.HolderCustomerId, relation.SharePercent, ct);
+                        // becomes the parent instead of staying listed as a holder too. If this
+                        // second move fails the relation is put back and its message is returned;
+                        // otherwise the message returned is the one from the first move.
+                        var second = await groups.MoveAsync(edge.RecordId, relation.HolderCustomerId, relation.SharePercent, ct);
+                        if (!second.Ok)
+                        {
+                            db.CompanyRelations.Add(relation);
+                            await db.SaveChangesAsync(CancellationToken.None);
+                            return Outcome.Error(second.Message);
+                        }
                     }
                     return new Outcome(true, move.Message, null);
                 }
