@@ -100,7 +100,7 @@ public partial class StructureEditor(
 
         // The saved ownership of whatever is already showing, so a shareholder the user has no
         // authority to claim still has the companies it owns a share of drawn at their own card.
-        nodes.AddRange(graph.Nodes.Where(n => n.Key != key));
+        nodes.AddRange(graph.Nodes.Where(n => n.Key != key && nodes.All(m => m.Key != n.Key)));
 
         return new StructureGraph { Anchor = key, Nodes = nodes, Edges = edges, Started = true };
     }
