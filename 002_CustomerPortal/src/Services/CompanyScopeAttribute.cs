@@ -74,15 +74,16 @@ public sealed class CompanyScopeAttribute : Attribute, IAsyncPageFilter
         var ids = new List<Guid>();
         foreach (var name in names)
         {
-            // A page property of that name wins over a handler argument of the same name, whatever
-            // the letter case.
+            // Both a page property and a handler argument of that name are read, whatever the
+            // letter case.
             var property = context.HandlerInstance.GetType().GetProperty(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
-            var value = property != null
-                ? property.GetValue(context.HandlerInstance)
-                : context.HandlerArguments.FirstOrDefault(a => string.Equals(a.Key, name, StringComparison.OrdinalIgnoreCase)).Value;
-            if (value is Guid id && id != Guid.Empty)
+            var argument = context.HandlerArguments.FirstOrDefault(a => string.Equals(a.Key, name, StringComparison.OrdinalIgnoreCase)).Value;
+            foreach (var value in new[] { property?.GetValue(context.HandlerInstance), argument })
             {
-                ids.Add(id);
+                if (value is Guid id && id != Guid.Empty)
+                {
+                    ids.Add(id);
+                }
             }
         }
         return ids;
