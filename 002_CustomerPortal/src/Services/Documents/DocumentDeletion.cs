@@ -109,6 +109,8 @@ public class DocumentDeletion
         // since recycling it would remove the kept file. Only its portal trace goes.
         if (!string.IsNullOrEmpty(copy.SharePointItemId) && copy.SharePointItemId != kept.SharePointItemId)
         {
+            if (string.IsNullOrEmpty(kept.SharePointItemId))
+                return DeletionResult.Fail(copy.FileName, "The kept copy is not in SharePoint.");
             var (target, error) = await ConnectAsync(copy.CustomerId, ct);
             if (target is null)
                 return DeletionResult.Fail(copy.FileName, "SharePoint is not available:", error);
