@@ -42,8 +42,15 @@ public class FileDeletionJobs(IServiceScopeFactory scopes, TimeProvider clock, I
         var progress = new FileDeletionProgress { StartedAt = clock.GetUtcNow() };
         // Only a running job blocks a new start. A finished entry is overwritten, so its last
         // progress can be read until the next start.
-        if (_jobs.TryGetValue(customerId, out var existing) && existing.Running) return false;
-        _jobs[customerId] = progress;
+        while (true)
+        {
+            if (_jobs.TryGetValue(customerId, out var existing))
+            {
+                if (existing.Running) return false;
+                if (_jobs.TryUpdate(customerId, progress, existing)) break;
+            }
+            else if (_jobs.TryAdd(customerId, progress)) break;
+        }
 
         // Completion is set after the entry is published, so a poller that reads it very early
         // still sees the completed default task.
