@@ -899,6 +899,9 @@ public partial class CompanyImporter(
                 if (!dryRun)
                 {
                     var now = clock.GetUtcNow();
+                    // A person added by an earlier row of this import is reused by email address.
+                    person ??= contact.Email is null ? null
+                        : db.Persons.Local.FirstOrDefault(p => string.Equals(p.Email, contact.Email, StringComparison.OrdinalIgnoreCase));
                     if (person is null)
                     {
                         person = new Person
