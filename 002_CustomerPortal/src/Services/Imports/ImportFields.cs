@@ -413,7 +413,8 @@ public static class ImportFields
         // Day comes before month in every non-ISO format, so "3-4-yyyy" is the 3rd of April. The
         // "yyyyMMdd" form is tried here, before the serial check, so an eight-digit value that
         // forms a valid date is read as that date.
-        string[] formats = ["yyyy-MM-dd", "d-M-yyyy", "d/M/yyyy", "d.M.yyyy", "dd-MM-yyyy", "yyyy/MM/dd", "d-M-yy", "yyyyMMdd"];
+        // A bare four-digit year is read as the 1st of January of that year, not as a serial.
+        string[] formats = ["yyyy-MM-dd", "d-M-yyyy", "d/M/yyyy", "d.M.yyyy", "dd-MM-yyyy", "yyyy/MM/dd", "d-M-yy", "yyyyMMdd", "yyyy"];
         if (DateOnly.TryParseExact(value, formats, CultureInfo.InvariantCulture, DateTimeStyles.None, out var exact)) return exact;
 
         // Only numbers strictly inside this range are treated as a spreadsheet serial. Smaller
