@@ -189,6 +189,7 @@ public static partial class TabularReader
                 }
                 else field.Append(c);
                 i++;
+                continue;
             }
             else if (c == '"' && field.ToString().Trim().Length == 0)
             {
