@@ -75,7 +75,7 @@ public sealed class KvkCertificateSet(IEnumerable<X509Certificate2> certificates
         // Only single-valued RDNs are matched here, and the first match wins when an attribute
         // appears more than once.
         foreach (var rdn in name.EnumerateRelativeDistinguishedNames())
-            if (rdn.GetSingleElementType().Value == oid)
+            if (!rdn.HasMultipleElements && rdn.GetSingleElementType().Value == oid)
                 return rdn.GetSingleElementValue();
         return null;
     }
