@@ -535,7 +535,7 @@ public partial class KvkHoldings
                 Id = Guid.NewGuid(), CustomerId = companyId, KvkNumber = group.Key, Name = name, LegalForm = KvkExtractImport.FormOfName(name),
                 Source = KvkHoldingSource.Extract, Status = KvkHoldingStatus.Open, CreatedAt = now,
                 SoleShareholder = group.Any(x => x.Entry.Role == ExtractRole.SoleShareholder),
-                AlsoDirector = group.Any(x => x.Entry.Role == ExtractRole.Director),
+                AlsoDirector = extract.Entries.Any(e => e.IsOrganisation && e.Role == ExtractRole.Director && DutchNumbers.NormalizeKvk(e.KvkNumber) == group.Key),
             });
         }
         if (groups.Count > 0)
