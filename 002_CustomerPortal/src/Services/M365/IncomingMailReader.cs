@@ -325,18 +325,21 @@ public class IncomingMailReader(
         // Zero or several clients leave the mail for staff.
         if (customers.Count == 1 && mail.HoldReason == IncomingMailHoldReason.None)
         {
-            mail.Status = IncomingMailStatus.Linked;
-            mail.CustomerId = customers[0];
-            mail.HandledAt = clock.GetUtcNow();
-            mail.HandledByName = "portal";
+            mail.Status = IncomingMailStatus.UnknownSender;
+            mail.CandidateCustomerIds = customers[0].ToString();
             db.IncomingMails.Add(mail);
-            // The mail row is saved before the attachments are fetched, so a failure while
-            // downloading still leaves it stored as Linked. AttachmentResults is filled in and
-            // saved afterwards.
+            // The mail row is saved before the attachments are fetched, held for staff with the
+            // client as candidate, so a failure while downloading leaves it for staff. It becomes
+            // Linked once the attachments are done.
             await db.SaveChangesAsync(ct);
 
             var customer = await db.Customers.SingleAsync(c => c.Id == customers[0], ct);
             await LinkAttachmentsAsync(connection, box, mail, customer, attachments, userId, ct);
+            mail.Status = IncomingMailStatus.Linked;
+            mail.CustomerId = customers[0];
+            mail.CandidateCustomerIds = null;
+            mail.HandledAt = clock.GetUtcNow();
+            mail.HandledByName = "portal";
             audit.Add("incoming_mail.linked", customer.Id, "IncomingMail", mail.Id.ToString(),
                 new { mail.FromAddress, mail.Subject, mail.AttachmentCount, by = "sender address", checkedBy = mail.SenderCheck.ToString() });
             await QueueAdvisorEmailAsync(customer, mail, ct);
@@ -426,8 +429,8 @@ public class IncomingMailReader(
             }
         }
 
-        // The JSON is cut at 8000 characters. A cut result no longer parses when the notification
-        // reads it back.
+        // The JSON is cut at 8000 characters. A cut result no longer parses, so the notification
+        // then leaves the attachment list out.
         mail.AttachmentResults = Cut(JsonSerializer.Serialize(results, Json), 8000);
         await db.SaveChangesAsync(ct);
     }
@@ -648,9 +651,18 @@ public class IncomingMailReader(
         using var _ = CultureScope.Use(language);
 
         string portalName = (await branding.GetAsync(ct)).Settings.PortalName;
-        var results = string.IsNullOrEmpty(mail.AttachmentResults)
-            ? new List<AttachmentOutcome>()
-            : JsonSerializer.Deserialize<List<AttachmentOutcome>>(mail.AttachmentResults, Json) ?? [];
+        List<AttachmentOutcome> results;
+        try
+        {
+            results = string.IsNullOrEmpty(mail.AttachmentResults)
+                ? new List<AttachmentOutcome>()
+                : JsonSerializer.Deserialize<List<AttachmentOutcome>>(mail.AttachmentResults, Json) ?? [];
+        }
+        catch (JsonException)
+        {
+            // A cut value no longer parses; the notice then goes without the attachment list.
+            results = [];
+        }
 
         var lines = new List<string>
         {
