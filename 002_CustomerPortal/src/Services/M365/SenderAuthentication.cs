@@ -50,8 +50,11 @@ public static partial class SenderAuthentication
         // since forwarded mail routinely fails SPF while DKIM still verifies.
         if (Has("dmarc", "fail") || (Has("spf", "fail") && !Has("dkim", "pass")))
             return IncomingMailSenderCheck.Failed;
-        // Any recognised result that is neither a DMARC fail nor an unrescued SPF fail passes,
-        // including outcomes such as 'none', 'neutral' or 'temperror'.
+        // Results with no pass at all, such as only 'none', 'neutral', 'softfail' or 'temperror',
+        // leave the sender unverified and count as not checked.
+        if (!results.Any(r => r.outcome == "pass"))
+            return IncomingMailSenderCheck.NotChecked;
+        // Otherwise a recognised pass that is neither a DMARC fail nor an unrescued SPF fail passes.
         return IncomingMailSenderCheck.Passed;
     }
 
