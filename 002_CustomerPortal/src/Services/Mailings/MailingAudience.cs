@@ -244,7 +244,7 @@ public class MailingAudience(AppDbContext db, LanguageSettings languages, TimePr
 
         // A private person whose partner is the entrepreneur of a mailed company is reached at
         // their own address.
-        var viaPartner = toContacts && conditions.LegalForms.Contains(LegalForm.PrivateIndividual)
+        var viaPartner = toContacts && (conditions.LegalForms.Count == 0 || conditions.LegalForms.Contains(LegalForm.PrivateIndividual))
             ? await ViaPartnerAddresseesAsync(unformed, InCity, utcNow, ct)
             : [];
         foreach (var a in viaPartner)
