@@ -377,11 +377,20 @@ public static partial class MailingHtml
         var output = new System.Text.StringBuilder();
         foreach (var paragraph in paragraphs)
         {
-            // The text is encoded before links are added, so the only markup in the result is the
-            // generated "<a>", "<p>" and "<br>" tags.
-            var body = WebUtility.HtmlEncode(paragraph);
+            // The text and each address are encoded as links are added, so the only markup in the
+            // result is the generated "<a>", "<p>" and "<br>" tags.
+            var encoded = new System.Text.StringBuilder();
+            var last = 0;
             // Only https addresses become links. An http address stays plain text.
-            body = LinkPattern().Replace(body, m => $"<a href=\"{m.Value}\">{m.Value}</a>");
+            foreach (Match m in LinkPattern().Matches(paragraph))
+            {
+                encoded.Append(WebUtility.HtmlEncode(paragraph[last..m.Index]));
+                var url = WebUtility.HtmlEncode(m.Value);
+                encoded.Append($"<a href=\"{url}\">{url}</a>");
+                last = m.Index + m.Length;
+            }
+            encoded.Append(WebUtility.HtmlEncode(paragraph[last..]));
+            var body = encoded.ToString();
             output.Append("<p>").Append(body.Replace("\n", "<br>", StringComparison.Ordinal)).Append("</p>");
         }
         return output.ToString();
@@ -444,6 +453,7 @@ public static partial class MailingHtml
                 // shown text equals the address or the link is mailto:. An empty link text is
                 // replaced by the address itself.
                 case "a" when link != null:
+                    linkStart = Math.Min(linkStart, output.Length);
                     var shown = output.ToString(linkStart, output.Length - linkStart).Trim();
                     if (!string.Equals(shown, link, StringComparison.OrdinalIgnoreCase)
                         && !link.StartsWith("mailto:", StringComparison.OrdinalIgnoreCase))
