@@ -90,7 +90,15 @@ public class MailingRunner
 								 where r.Status == MailingRunStatus.Running
 								 select r.Id).ToListAsync(ct);
 			foreach (var id in running)
-				await QueueAsync(id, ct);
+				try
+				{
+					await QueueAsync(id, ct);
+				}
+				catch (Exception exception) when (exception is not OperationCanceledException)
+				{
+					logger.LogError(exception, "Resuming mailing run {RunId} failed.", id);
+					db.ChangeTracker.Clear();
+				}
 
 			var now = clock.GetUtcNow();
 			var due = from m in db.Mailings.AsNoTracking()
