@@ -20,6 +20,11 @@ public static partial class NumberFormatHelper
         // Em-dash + number (e.g. "Name—1227" → "Name", "Firstname Lastname—49752" → "Firstname Lastname")
         var result = EmployeeNumberRegex().Replace(text, "${prefix}");
 
+        // ID-anchor rule for a dot directly after a letter, applied before the filler pass turns that dot into a space.
+        var anchorSource = result;
+        result = EmployeeNumberAnchorRegex().Replace(anchorSource,
+            m => m.Index > 0 && char.IsLetter(anchorSource[m.Index - 1]) ? "" : m.Value);
+
         // In-flow separators — ·, _, …, multi-dot runs → replaced by a space so
         // the reader isn't distracted by placeholder filler between clue content.
         result = PunctuationFillerRegex().Replace(result, " ");
