@@ -317,10 +317,12 @@ public class NewCompanyWizard
         // role") sounded like a failure and hid that everything was already there.
         foreach (var role in wanted)
         {
-            // This check covers every stored role of the person here, also ended ones, so an ended
-            // role of the same kind is not added again.
+            // This check covers only current roles of the person here, so an ended role of the
+            // same kind gets a new row.
+            var today = DateOnly.FromDateTime(_clock.GetUtcNow().UtcDateTime);
             if (await _db.PersonCompanyRoles.AnyAsync(r => r.PersonId == person.Id
-                    && r.CustomerId == customer.Id && r.Role == role, ct))
+                    && r.CustomerId == customer.Id && r.Role == role
+                    && (r.EndDate == null || r.EndDate >= today), ct))
             {
                 continue;
             }
