@@ -23,7 +23,8 @@ public partial class OnboardingService
             // are not approved yet make it waiting.
             if (!known && !all.Any(p => p.Field == field && p.PersonId is null && p.NewPersonKey is null && p.Status == ProposalStatus.Approved))
             {
-                if (!all.Any(p => p.Field == field && p.PersonId is null && p.NewPersonKey is null))
+                if (!all.Any(p => p.Field == field && p.PersonId is null && p.NewPersonKey is null
+                        && p.Status != ProposalStatus.Rejected))
                     return ChecklistState.Missing;
                 return ChecklistState.Waiting;
             }
