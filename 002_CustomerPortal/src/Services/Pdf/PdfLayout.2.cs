@@ -156,7 +156,7 @@ public sealed class PdfLayout
         // The band holds a 16-point caption row, 20 for item captions, 13 per value line and 12 of
         // padding; two value lines give 74.
         var height = 16 + 20 + lines * 13 + 12;
-        Ensure(height + 10);
+        Begin(height + 10);
         var top = _y;
         Fill(Left, top - height, Width, height, _tint);
         Fill(Left, top - height, 3, height, _primary);
