@@ -56,7 +56,7 @@ public static partial class Entrepreneurs
     /// Business-side statuses. ViaPartner appears here even though StatusOf never produces it.
     /// </summary>
     public static bool IsBusiness(ClientStatus s) =>
-        s is ClientStatus.Business or ClientStatus.ViaPartner;
+        s is ClientStatus.Business or ClientStatus.ViaPartner or ClientStatus.PrivateAndBusiness;
 
     public static bool IsEntrepreneurRole(CompanyRole role) =>
         OwnerRoles.Contains(role);
