@@ -89,7 +89,8 @@ public static class MembershipStore
         // Local roles count without a date check.
         var hasContactRole = existing.Any(r => r.CustomerId == customerId && CompanyAccessRoles.Gives(r.Role)
                                                && (r.EndDate == null || r.EndDate >= today))
-                             || db.PersonCompanyRoles.Local.Any(r => r.PersonId == personId
+                             || db.PersonCompanyRoles.Local.Any(r => db.Entry(r).State == EntityState.Added
+                                 && r.PersonId == personId
                                  && r.CustomerId == customerId && CompanyAccessRoles.Gives(r.Role));
         if (hasContactRole)
         {
