@@ -276,7 +276,7 @@ public static partial class AccountHolders
             {
                 // Initials: up to four letters with dots, or up to three without vowels, before the
                 // last word.
-                if (i < words.Length - 1 && letters.Length > 0 && (w.Contains('.') ? letters.Length <= 4 : letters.Length <= 3 && !letters.Any(c => "AEIOUY".Contains(c))))
+                if (i < words.Length - 1 && letters.Length > 0 && !(w.Length > 1 && ChildNamesPrefixes.Contains(w.ToLowerInvariant())) && (w.Contains('.') ? letters.Length <= 4 : letters.Length <= 3 && !letters.Any(c => "AEIOUY".Contains(c))))
                     words[i] = string.Concat(letters.Select(c => c + "."));
                 else if (i < words.Length - 1 && ChildNamesPrefixes.Contains(w.ToLowerInvariant()))
                     words[i] = w.ToLowerInvariant();   // "van der V." is one name, its first part small
