@@ -357,15 +357,15 @@ public static partial class AmountReader
                 token = token[1..];
             }
 
-            // ",--" and ",==" are removed before ",-" so a double dash is not read as a single
-            // dash plus a trailing minus.
+            // ",--" and ",==" are rewritten as ",00" before ",-" so a double dash is not read as a
+            // single dash plus a trailing minus.
             if (token.EndsWith(",--") || token.EndsWith(",=="))
             {
-                token = token[..^3];
+                token = token[..^3] + ",00";
             }
             else if (token.EndsWith(",-") || token.EndsWith(",="))
             {
-                token = token[..^2];
+                token = token[..^2] + ",00";
             }
             else if (token.Length > 1 && token.EndsWith('-'))
             {
