@@ -194,6 +194,7 @@ public static partial class BankBalances
 
                 if (continuation) held.Set(column.Key, figure.Value);
                 else if (ibans.Count > 0) Get(ibans[0]).Set(column.Key, figure.Value);
+                else if (heldIban is not null) Get(heldIban).Set(column.Key, figure.Value);
                 else pending.Add((column.Key, figure.Value));
             }
         }
