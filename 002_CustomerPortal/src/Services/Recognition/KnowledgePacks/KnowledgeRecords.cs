@@ -212,10 +212,15 @@ public static partial class KnowledgeRecords
             }
             if (t == typeof(bool)) return jv.TryGetValue<bool>(out var b) && ((value = b) is not null || true);
             if (t == typeof(int)) return jv.TryGetValue<int>(out var i) && ((value = i) is not null || true);
-            // NaN and infinities are refused. Long, decimal and float properties fall through and
-            // stay at their default.
+            // NaN and infinities are refused. Long, short and byte read as a JSON long; decimal and
+            // float read as a double; a value outside the declared type is refused.
             if (t == typeof(double)) return jv.TryGetValue<double>(out var d) && double.IsFinite(d)
                 && ((value = d) is not null || true);
+            if (t == typeof(long)) return jv.TryGetValue<long>(out var l) && ((value = l) is not null || true);
+            if (t == typeof(short) || t == typeof(byte)) return jv.TryGetValue<long>(out var n)
+                && ((value = t == typeof(short) ? checked((short)n) : (object)checked((byte)n)) is not null || true);
+            if (t == typeof(float) || t == typeof(decimal)) return jv.TryGetValue<double>(out var f) && double.IsFinite(f)
+                && ((value = t == typeof(float) ? checked((float)f) : (object)(decimal)f) is not null || true);
         }
         catch (Exception e) when (e is FormatException or InvalidOperationException or OverflowException)
         {
