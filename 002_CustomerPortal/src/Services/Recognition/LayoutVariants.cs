@@ -155,7 +155,7 @@ public static partial class LayoutVariants
     [GeneratedRegex(@"(?<!\d)(?:\d{9}|\d{4}[.\s]\d{2}[.\s]\d{3})(?!\d)", RegexOptions.None, 1000)]
     private static partial Regex BsnPattern();
     /// <summary>
-    /// Only BsnSpans uses the 3-3-3 grouping; MayHoldBsn and WithoutBsn use BsnPattern alone.
+    /// Nine digits written in three groups of three; MayHoldBsn, WithoutBsn and BsnSpans use it beside BsnPattern.
     /// </summary>
     [GeneratedRegex(@"(?<!\d)\d{3}[.\s]\d{3}[.\s]\d{3}(?!\d)", RegexOptions.None, 1000)]
     private static partial Regex BsnGroupsOfThree();
@@ -163,12 +163,14 @@ public static partial class LayoutVariants
     private static string Digits(string value) => new(value.Where(char.IsAsciiDigit).ToArray());
 
     /// <summary>Whether the text holds a number that passes the 11-test.</summary>
-    public static bool MayHoldBsn(string? text) => !string.IsNullOrEmpty(text) && BsnPattern().Matches(text).Any(m => ElevenTest(Digits(m.Value)));
+    public static bool MayHoldBsn(string? text) => !string.IsNullOrEmpty(text) && (BsnPattern().Matches(text).Any(m => ElevenTest(Digits(m.Value)))
+        || BsnGroupsOfThree().Matches(text).Any(m => ElevenTest(Digits(m.Value))));
 
     /// <summary>The text with every number that passes the 11-test covered.</summary>
     public static string? WithoutBsn(string? text) => text is null || text.Length == 0
         ? text
-        : BsnPattern().Replace(text, m => ElevenTest(Digits(m.Value)) ? new string('•', m.Value.Length) : m.Value);
+        : BsnGroupsOfThree().Replace(BsnPattern().Replace(text, m => ElevenTest(Digits(m.Value)) ? new string('•', m.Value.Length) : m.Value),
+            m => ElevenTest(Digits(m.Value)) ? new string('•', m.Value.Length) : m.Value);
 
     /// <summary>Where the covered numbers stand, in the order they stand.</summary>
     public static IReadOnlyList<(int Index, int Length)> BsnSpans(string? text) => string.IsNullOrEmpty(text)
