@@ -199,16 +199,20 @@ public static partial class LearnedLayouts
     public static TemplateField Learn(string key, PageBoxes page,
         IReadOnlyList<int> valueWords, IReadOnlyList<int> labelWords)
     {
-        // Indexes outside the page are dropped and duplicates removed. Sorting by line middle,
-        // then X, puts the words in reading order whatever order they were picked in.
+        // Indexes outside the page are dropped and duplicates removed. Sorting by the printed
+        // lines, then X, puts the words in reading order whatever order they were picked in.
+        var order = page.Lines().SelectMany(l => l).Select((i, n) => (i, n))
+            .GroupBy(p => p.i).ToDictionary(g => g.Key, g => g.First().n);
         var value = valueWords.Where(i => i >= 0 && i < page.Words.Count).Distinct()
-            .Select(i => page.Words[i]).OrderBy(w => w.Middle).ThenBy(w => w.X).ToList();
+            .OrderBy(i => order.GetValueOrDefault(i, int.MaxValue)).ThenBy(i => page.Words[i].Middle).ThenBy(i => page.Words[i].X)
+            .Select(i => page.Words[i]).ToList();
         if (value.Count == 0) return null;
         var box = Union(value);
 
         var labels = labelWords.Count > 0
             ? labelWords.Where(i => i >= 0 && i < page.Words.Count).Distinct()
-                .Select(i => page.Words[i]).OrderBy(w => w.Middle).ThenBy(w => w.X).ToList()
+                .OrderBy(i => order.GetValueOrDefault(i, int.MaxValue)).ThenBy(i => page.Words[i].Middle).ThenBy(i => page.Words[i].X)
+                .Select(i => page.Words[i]).ToList()
             : AutoLabel(page, value);
         var text = AnchorText(labels);
 
@@ -359,7 +363,7 @@ public static partial class LearnedLayouts
                 // as dd-MM-yyyy: "3 maart 2024" gives "03-03-2024".
                 var d = Regex.Match(text, @"\b\d{1,2}[-./]\d{1,2}[-./]\d{4}\b|\b\d{1,2} \p{L}{3,10}\.? \d{4}\b", RegexOptions.None, TimeSpan.FromSeconds(1));
                 return d.Success && DateOnly.TryParseExact(d.Value,
-                    ["d-M-yyyy", "d/M/yyyy", "d.M.yyyy", "d MMMM yyyy", "d MMM yyyy", "d MMM. yyyy"],
+                    ["d-M-yyyy", "d'/'M'/'yyyy", "d.M.yyyy", "d MMMM yyyy", "d MMM yyyy", "d MMM. yyyy"],
                     CultureInfo.GetCultureInfo("nl-NL"), DateTimeStyles.None, out var dt)
                     ? dt.ToString("dd-MM-yyyy", CultureInfo.InvariantCulture) : null;
             case "iban":
