@@ -108,7 +108,7 @@ public class LearnedOverviewService
         if (!string.IsNullOrWhiteSpace(name))
             t.Name = name.Trim().Length <= 200 ? name.Trim() : name.Trim()[..200];
         // Keep ID learning layouts out of the document-type flow; only regular layouts move between types.
-        if (!IdLayouts.IsIdLayout(LearnedLayouts.ParseJson<string>(t.IdsJson))) t.DocumentType = documentType!;
+        if (documentType != null && !IdLayouts.IsIdLayout(LearnedLayouts.ParseJson<string>(t.IdsJson))) t.DocumentType = documentType;
         audit.Add("recognition.template_changed", null, "RecognitionTemplate", id.ToString(),
             new { From = new { Name = oldName, DocumentType = oldType }, To = new { t.Name, t.DocumentType } });
         await db.SaveChangesAsync(ct);
