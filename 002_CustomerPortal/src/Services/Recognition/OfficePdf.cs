@@ -205,7 +205,7 @@ internal sealed class OfficePdf(PdfDocument document)
             // Rows taller than a whole page are capped to the lines that fit, so Ensure can always
             // place a row on a fresh page and lines beyond the cap are dropped.
             var visible = (int)Math.Floor((_height - Margin * 2 - Pad * 2) / (CellSize * 1.25));
-            var lines = Math.Clamp(wrapped.Max(w => w.Count), 1, visible);
+            var lines = Math.Clamp(wrapped.Select(w => w.Count).DefaultIfEmpty(0).Max(), 1, visible);
             var height = lines * (CellSize * 1.25) + Pad * 2;
             if (!Ensure(height))
             {
