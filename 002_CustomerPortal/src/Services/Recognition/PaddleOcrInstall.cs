@@ -93,7 +93,7 @@ public sealed class PaddleOcrInstall
         {
             // Checked and set under the lock so two presses at once cannot both start a download.
             if (Installed || running is { IsCompleted: false }) return false;
-            progress = new("downloading", 0, DownloadBytes, null);
+            progress = new("downloading", 0, DownloadBytes, null, Enabled, AllDocuments);
             // Not cancellable: the token is None, so once started the install runs to success or
             // failure.
             running = Task.Run(() => InstallAsync(CancellationToken.None));
@@ -124,7 +124,7 @@ public sealed class PaddleOcrInstall
                     throw new InvalidDataException($"{package.Id} {package.Version} does not match its pinned SHA-256. Not used.");
                 Extract(bytes, partial);
                 done += package.Bytes;
-                lock (gate) progress = new("downloading", done, DownloadBytes, null);
+                lock (gate) progress = new("downloading", done, DownloadBytes, null, Enabled, AllDocuments);
             }
             // Written last inside the partial folder, so the installed marker exists only when
             // every package passed its check.
@@ -149,7 +149,7 @@ public sealed class PaddleOcrInstall
             try { if (Directory.Exists(partial)) Directory.Delete(partial, true); } catch (IOException) { }
             // A failure keeps being reported until a new Start replaces it; Installed stays false,
             // so Start is allowed again.
-            lock (gate) progress = new("failed", 0, DownloadBytes, ex.Message);
+            lock (gate) progress = new("failed", 0, DownloadBytes, ex.Message, Enabled, AllDocuments);
         }
     }
 
