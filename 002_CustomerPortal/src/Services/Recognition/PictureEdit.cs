@@ -71,7 +71,7 @@ public sealed record PictureEdit(int Turn, double X, double Y, double W, double 
     /// was cut before, so reading it as the original would cut the inside of the first cut.</summary>
     public PictureEdit Inner(double x, double y, double w, double h)
     {
-        x = Math.Clamp(x, 0, 1); y = Math.Clamp(y, 0, 1);
+        x = Math.Clamp(x, 0, .999); y = Math.Clamp(y, 0, .999);
         // The new rectangle is scaled into this one: inner (0.5,0,0.5,1) of a cut at X 0.2 W 0.4
         // is X 0.4 W 0.2.
         w = Math.Clamp(w, .001, 1 - x); h = Math.Clamp(h, .001, 1 - y);
