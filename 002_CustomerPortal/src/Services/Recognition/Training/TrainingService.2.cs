@@ -1754,9 +1754,8 @@ public partial class TrainingService(
     {
         DateTimeOffset now = clock.GetUtcNow();
         List<TrainingDocument> old = await db.TrainingDocuments
-            .Where(d => d.Status == TrainingStatus.Failed
-                        || ((d.Status == TrainingStatus.Waiting || d.Status == TrainingStatus.IdDocument)
-                            && (d.IdDeadline != null && now >= d.IdDeadline || d.ExpiresAt != null && now >= d.ExpiresAt)))
+            .Where(d => (d.Status == TrainingStatus.Waiting || d.Status == TrainingStatus.Failed || d.Status == TrainingStatus.IdDocument)
+                        && (d.IdDeadline != null && now >= d.IdDeadline || d.ExpiresAt != null && now >= d.ExpiresAt))
             .ToListAsync(ct);
         if (old.Count == 0)
         {
