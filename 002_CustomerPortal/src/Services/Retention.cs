@@ -131,7 +131,7 @@ public class Retention
 		{
 			var before = now.AddDays(-settings.UploadSessionDays);
 			sessions = await db.UploadSessions.Where(s => s.Status != UploadStatus.Uploading
-				&& s.Status != UploadStatus.Completed && s.LastActivityAt < before).ExecuteDeleteAsync(ct);
+				&& s.LastActivityAt < before).ExecuteDeleteAsync(ct);
 		}
 
 		// Notes get a fixed one-day grace period, whatever the policy says.
