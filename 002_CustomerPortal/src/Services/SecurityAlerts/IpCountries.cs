@@ -121,7 +121,7 @@ public sealed class IpCountries
                     return table;
                 }
             }
-            catch (IOException exception)
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
             {
                 logger.LogWarning("{File} could not be read; the built-in list of Dutch IP addresses is used: {Message}", OverrideFileName, exception.Message);
             }
