@@ -556,7 +556,18 @@ public class SigningCertificateStore
             return null;
         }
 
-        using var certificate = _windows.Open(record.Thumbprint, ParseLocation(record.StoreLocation));
+        SealingCertificate? opened;
+        try
+        {
+            opened = _windows.Open(record.Thumbprint, ParseLocation(record.StoreLocation));
+        }
+        catch (CryptographicException exception)
+        {
+            var failure = TokenErrors.Classify(exception.HResult);
+            return new TokenCheck(record, failure == TokenFailure.Other ? TokenFailure.Other : TokenFailure.Locked, HasTokenPin(record));
+        }
+
+        using var certificate = opened;
         if (certificate == null)
         {
             return new TokenCheck(record, TokenFailure.NotFound, HasTokenPin(record));
