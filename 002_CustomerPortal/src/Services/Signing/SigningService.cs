@@ -281,9 +281,10 @@ public class SigningService
             new { Email = user.Email, Name = signer.TypedName, Document = document, Authentication = "password + authenticator app code", signer.Ip, signer.UserAgent });
         await ycy.SaveChangesAsync(ct);
 
-        // The && short-circuits, so FinishAsync only runs once every signer in the loaded list is
+        // FinishAsync reads the signers again as saved, and only seals once every signer is
         // Signed. The signature above is already saved whether or not finishing succeeds.
-        bool completed = request.Signers.All(s => s.Status == SignerStatus.Signed) && await FinishAsync(request.Id, ct);
+        ycy.ChangeTracker.Clear();
+        bool completed = await FinishAsync(request.Id, ct);
         return new SigningResult(true, null, request.Id, completed);
     }
 
