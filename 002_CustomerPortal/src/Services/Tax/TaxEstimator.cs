@@ -216,9 +216,9 @@ public static class TaxEstimator
             inputs.Add(new("result-company", share.Company, o.Year));
         if (BusinessResults.IsIncomeTax(o.LegalForm) && o.Partners.Count > 1)
             inputs.Add(new("partners-own-overview"));
-        // Assumes the single partner has at least one share; an empty list throws.
+        // A single partner without shares, or whose first share has no person, asks for the entrepreneur.
         if (BusinessResults.IsIncomeTax(o.LegalForm) && o.Partners.Count == 1
-            && !o.Partners[0].Shares[0].PersonId.HasValue)
+            && (o.Partners[0].Shares.Count == 0 || !o.Partners[0].Shares[0].PersonId.HasValue))
             inputs.Add(new("entrepreneur-unknown"));
         if ((o.Entrepreneur is { Hours: null } && (o.Entrepreneur.Profit != 0 || o.Partners.Count > 1))
             || (o.Partners.Count > 1 && o.Result is not null
