@@ -23,10 +23,10 @@ public class TaxRulesService(AppDbContext db, AuditLog audit, TimeProvider clock
         var copy = await db.TaxRuleYears.AsNoTracking().FirstOrDefaultAsync(y => y.Year == year, ct);
         // The year taken over from an earlier one as a copy, or without rules at all.
         TaxYearRates? resolved;
-        // A year with its own compiled-in rates never follows a copy origin. The from != year test
-        // stops a year pointing at itself, but a longer cycle of CopiedFromYear links would
-        // recurse without end.
+        // A year with its own compiled-in rates never follows a copy origin. A copy origin whose
+        // CopiedFromYear links lead back to this year is not followed either.
         if (own is null && copy?.CopiedFromYear is { } from && from != year &&
+            !await LeadsBackAsync(db, from, year, ct) &&
             await ResolveAsync(db, from, ct) is { Rates: { } source })
         {
             resolved = source with { Year = year };
@@ -302,6 +302,20 @@ public class TaxRulesService(AppDbContext db, AuditLog audit, TimeProvider clock
     }
 
     private static string Id(int year) => year.ToString(System.Globalization.CultureInfo.InvariantCulture);
+
+    private static async Task<bool> LeadsBackAsync(AppDbContext db, int from, int year, CancellationToken ct)
+    {
+        var seen = new HashSet<int> { year };
+        var at = from;
+        while (TaxRates.For(at) is null)
+        {
+            if (!seen.Add(at)) return at == year;
+            var link = await db.TaxRuleYears.AsNoTracking().FirstOrDefaultAsync(r => r.Year == at, ct);
+            if (link?.CopiedFromYear is not { } next) return false;
+            at = next;
+        }
+        return false;
+    }
 
     /// <summary>One rule of a <b>.tulos</b> file against what is stored now.</summary>
     public sealed record DiffLine(TaxRule Rule, TaxRuleState? Current, TaxRules.ImportedValue New)
