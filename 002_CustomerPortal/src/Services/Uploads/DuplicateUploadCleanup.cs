@@ -140,7 +140,7 @@ public partial class DuplicateUploadCleanup
         var plainIds = copies.ConvertAll(u => u.Id);
         var requests = await Db.DocumentRequestUploads.AsNoTracking().Where(l => ids.Contains(l.UploadId))
             .Select(l => new { l.UploadId, l.RequestId }).ToListAsync(ct);
-        var requestOf = requests.GroupBy(l => l.UploadId!.Value).ToDictionary(g => g.Key, g => g.First().RequestId);
+        var requestOf = requests.GroupBy(l => l.UploadId!.Value).ToDictionary(g => g.Key, g => g.Select(x => x.RequestId).ToHashSet());
         var wwft = await Db.WwftIdDocuments.AsNoTracking().Where(d => ids.Contains(d.UploadId)).Select(d => d.UploadId!.Value).ToListAsync(ct);
         var wwftLinked = await Db.DocumentPersonLinks.AsNoTracking().Where(l => plainIds.Contains(l.UploadId)).Select(l => l.UploadId).ToListAsync(ct);
         var received = await Db.DocumentRequests.AsNoTracking().Where(r => ids.Contains(r.ReceivedUploadId)).Select(r => r.ReceivedUploadId!.Value).ToListAsync(ct);
@@ -162,7 +162,7 @@ public partial class DuplicateUploadCleanup
         {
             // Different requests is one stakeholder sending the same document for two
             // different requests. Removing one can break the other.
-            if (requestOf.TryGetValue(upload.Id, out var standsFor) && standsFor != keepRequest)
+            if (requestOf.TryGetValue(upload.Id, out var standsFor) && (keepRequest == null || !standsFor.IsSubsetOf(keepRequest)))
             {
                 left++;
                 continue;
