@@ -120,9 +120,10 @@ public class IdHandover(AppDbContext db, IOcrEngine ocr, IdRedaction redaction,
                 DisplayName = r.Person.DisplayName, LastName = r.Person.LastName,
                 DateOfBirth = r.Person.DateOfBirth, Company = r.Customer.DisplayName,
                 r.Customer.AccountManagerId,
-            }).Distinct().Take(200);
+            }).Distinct();
         return (await persons.ToListAsync(ct))
             .Where(r => viewer.MayManage(r.AccountManagerId))
+            .Take(200)
             .GroupBy(r => (r.PersonId, r.CustomerId))
             .Select(g => g.First())
             .Select(r => new IdPersonChoice(r.PersonId, r.CustomerId, r.DisplayName, r.Company,
