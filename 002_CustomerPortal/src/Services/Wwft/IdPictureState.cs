@@ -45,6 +45,6 @@ public static class IdPictureState
     /// <param name="canRedact">Whether the redaction worker is running.</param>
     public static string Of(string? bsnState, DateTimeOffset? checkedAt, bool canRedact)
         => checkedAt is null
-            ? canRedact ? Securing : Shown
+            ? canRedact ? Securing : NotShown
             : bsnState is "redacted" or "before-storing" or "none" ? Shown : NotShown;
 }
