@@ -275,6 +275,11 @@ public partial class IdRedaction(
         // upload still leaves a stored file. The order is kept: with the delete first, a failed
         // upload would leave nothing.
         var original = await DeleteForGoodAsync(connection.Graph, itemPath, ct);
+        // The row points at the copy at once, so a later failure leaves it on a file that exists
+        // and the periodic job checks that copy again.
+        upload.SharePointItemId = saved.Id;
+        upload.BsnState = Redacted;
+        await db.SaveChangesAsync(CancellationToken.None);
         var finalName = saved.Name;
         // SharePoint may store the copy under another name when the folder already holds that
         // name. The original has been deleted by now, so a rename to the intended name can
@@ -324,7 +329,8 @@ public partial class IdRedaction(
         audit.Add("wwft.id_bsn_redacted", upload.CustomerId, "Upload", upload.Id.ToString(),
             new { file = upload.FileName, boxes = result.Boxes, reasons = result.Reasons, original, stored = "stored" },
             actorName: actorName ?? "system");
-        // Nothing is written until here: the new file id, name, path, renamed records, the checked
+        // Apart from the file id and state saved after the delete, nothing is written until here:
+        // the name, path, renamed records, the checked
         // time and the audit entry are saved together. An exception earlier leaves BsnCheckedAt
         // null, so the periodic job picks the upload up again.
         await db.SaveChangesAsync(ct);
