@@ -80,6 +80,8 @@ public static class SanctionsCsv
         string? line;
         while ((line = reader.ReadLine()) != null)
         {
+            // An odd number of quotes means a quoted field runs on, so the next line belongs to this row.
+            while (line.Count(c => c == '"') % 2 == 1 && reader.ReadLine() is { } next) line += "\n" + next;
             var cells = Split(line, separator);
             // A short row reads as empty past its last cell instead of failing on the index.
             string Cell(int i) => i < 0 || i >= cells.Count ? "" : cells[i].Trim();
