@@ -366,7 +366,8 @@ public static class SanctionsMatcher
                     return new("born-swapped", [listed2]);
             }
             else if (listed2[..4] == year && (listed2.Length == 4 || listed2.EndsWith("-00-00", StringComparison.Ordinal) ||
-                                              (listed2.Length == 7 && listed2[5..] == d.Month.ToString("00", CultureInfo.InvariantCulture))))
+                                              ((listed2.Length == 7 || listed2.Length == 10 && listed2.EndsWith("-00", StringComparison.Ordinal)) &&
+                                               listed2[5..7] == d.Month.ToString("00", CultureInfo.InvariantCulture))))
                 // The year, or the year tagged with the month: the same person is
                 // often on one list by birth month ("1962-03") and on the next by
                 // birth year ("1962"). Two different months do not agree.
