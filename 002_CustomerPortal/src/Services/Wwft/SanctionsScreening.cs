@@ -473,6 +473,7 @@ public class SanctionsScreening(
             .ToListAsync(ct);
 
         var ids = customers.Select(c => c.Id).ToList();
+        var checkIds = new List<Guid>(ids);
 
         var people = await WwftPeople.LoadAsync(db, ids, ct);
 
@@ -507,6 +508,7 @@ public class SanctionsScreening(
             var ancestorsAbove = ids.ToDictionary(id => id, walk);
 
             var above = ancestorsAbove.Values.SelectMany(c => c).Distinct().ToList();
+            checkIds.AddRange(above);
             // Ancestor people are loaded in one query for all ancestors of all screened customers,
             // not per customer.
             var parentPeople = above.Count == 0
@@ -536,7 +538,7 @@ public class SanctionsScreening(
 
         // Further nationalities, recorded with the person checks.
         var otherNationalities = (await db.WwftPersonChecks.AsNoTracking()
-                .Where(k => ids.Contains(k.CustomerId) && k.OtherNationalities != null)
+                .Where(k => checkIds.Contains(k.CustomerId) && k.OtherNationalities != null)
                 .Select(k => new { k.PersonId, k.OtherNationalities })
                 .ToListAsync(ct))
             .ToLookup(k => k.PersonId, k => k.OtherNationalities!);
