@@ -986,15 +986,15 @@ public class WwftIdDocuments(AppDbContext db, WwftService wwft, AuditLog audit, 
 
     /// <summary>
     /// With no reading at all, a copy differs only if it had recorded a number. Otherwise the
-    /// number, expiry date, surname and date of birth must all match, compared after the same cuts
-    /// ProposeAsync applies.
+    /// number and expiry date must match, and the surname and date of birth too where the copy
+    /// still holds them, compared after the same cuts ProposeAsync applies.
     /// </summary>
     private static bool Differs(WwftIdDocument d, MrzData? mrz) => mrz is null
         ? d.NumberMasked is not null
         : !(string.Equals(Cut(mrz.MaskedNumber, 20), d.NumberMasked, StringComparison.Ordinal)
             && mrz.ExpiryDate == d.ExpiryDate
-            && string.Equals(Cut(mrz.Surname, 100), d.Surname, StringComparison.OrdinalIgnoreCase)
-            && mrz.BirthDate == d.BirthDate);
+            && (d.Surname is null || string.Equals(Cut(mrz.Surname, 100), d.Surname, StringComparison.OrdinalIgnoreCase))
+            && (d.BirthDate is null || mrz.BirthDate == d.BirthDate));
 
     private static string? Date(DateOnly? d) => d?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
