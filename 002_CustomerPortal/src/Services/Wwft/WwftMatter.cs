@@ -35,6 +35,13 @@ public static class WwftPeople
         CompanyRole.SupervisoryDirector,
         CompanyRole.AuthorisedSignatory,
         CompanyRole.Self,
+        CompanyRole.Member,
+        CompanyRole.CertificateHolder,
+        CompanyRole.Beneficiary,
+        CompanyRole.ActualControl,
+        CompanyRole.VotingRights,
+        CompanyRole.Founder,
+        CompanyRole.Protector,
     ];
 
     /// <summary>
@@ -55,6 +62,7 @@ public static class WwftPeople
         // open-ended. Self links ignore the end date, so they stay in even after it has passed.
         var people = await db.PersonCompanyRoles
             .Where(r => customerIds.Contains(r.CustomerId)
+                        && Relevant.Contains(r.Role)
                         && (r.StartDate == null || r.StartDate <= today)
                         && (r.Role == CompanyRole.Self
                             || (r.EndDate == null || r.EndDate >= today)))
