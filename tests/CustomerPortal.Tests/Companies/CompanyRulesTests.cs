@@ -1,13 +1,14 @@
 using System.IO.Compression;
 using System.Text;
 using CustomerPortal.Data;
+using CustomerPortal.Pages.Admin.Customers;
 using CustomerPortal.Services.Companies;
 using CustomerPortal.Services.Imports;
 using CustomerPortal.Services.Rvo;
 
 namespace CustomerPortal.Tests.Companies;
 
-/// <summary>The rules the locations, import and subsidy jobs rest on.</summary>
+/// <summary>The rules the client list, locations, import and subsidy jobs rest on.</summary>
 public class CompanyRulesTests
 {
     private static byte[] Workbook(params (string Path, string Xml)[] parts)
@@ -67,5 +68,18 @@ public class CompanyRulesTests
         Assert.Equal(2, DuplicateLocations.Possible([head, twin, shop], new HashSet<string>()).Count);
         var pair = Assert.Single(DuplicateLocations.Possible([head, twin, shop], new HashSet<string> { DuplicateLocations.KeptKey(twin.Id, shop.Id) }));
         Assert.Same(head, pair.Keep);
+    }
+
+    [Fact]
+    public void A_company_held_by_a_held_company_stands_under_its_holders_copy_in_the_client_tree()
+    {
+        static IndexModel.Row Row(string name) => new(Guid.NewGuid(), name, name, null, CustomerStatus.Active, null, 0, null, null, LegalForm.Unknown);
+        var (holding, middle, bottom) = (Row("Alpha Holding B.V."), Row("Beta B.V."), Row("Gamma B.V."));
+
+        var roots = IndexModel.Fold([holding, middle, bottom], [new(holding.Id, middle.Id, 100), new(middle.Id, bottom.Id, 100)]);
+
+        var top = Assert.Single(roots);
+        Assert.Equal("Beta B.V.", Assert.Single(top.Children).DisplayName);
+        Assert.Equal("Gamma B.V.", Assert.Single(top.Children[0].Children).DisplayName);
     }
 }
