@@ -287,7 +287,10 @@ public class PersonJobsTests
         }, "AddPerson");
 
         var proposals = await DbAsync(portal, db => db.PersonProposals.AsNoTracking().ToListAsync());
-        Assert.Contains("Voorstel-Smit", await admin.GetStringAsync("/Admin/Proposals"));
+        var queue = await admin.GetStringAsync("/Admin/Proposals");
+        Assert.Contains("Voorstel-Smit", queue);
+        // All of one customer's changes stand in one section.
+        Assert.Single(Regex.Matches(queue, "<section"));
         var name = proposals.Single(p => p.Field == "LastName" && p.PersonId == person);
         var phone = proposals.Single(p => p.Field == "Phone");
         await PortalFactory.PostFormAsync(admin, "/Admin/Proposals", new Dictionary<string, string> { ["only"] = name.Id.ToString() }, "Approve");
