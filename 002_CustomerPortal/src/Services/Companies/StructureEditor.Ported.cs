@@ -138,7 +138,14 @@ public partial class StructureEditor
                 {
                     Db.CompanyRelations.Remove(relation);
                     await Db.SaveChangesAsync(ct);
-                    await Groups.MoveAsync(edge.RecordId, relation.HolderCustomerId, relation.SharePercent, ct);
+                    // If this second move fails the relation is put back and its message is returned.
+                    var second = await Groups.MoveAsync(edge.RecordId, relation.HolderCustomerId, relation.SharePercent, ct);
+                    if (!second.Ok)
+                    {
+                        Db.CompanyRelations.Add(relation);
+                        await Db.SaveChangesAsync(CancellationToken.None);
+                        return Outcome.Error(second.Message);
+                    }
                 }
                 return new Outcome(true, move.Message);
             }
