@@ -187,9 +187,11 @@ public class CompanyLocations
             Reason = "Possible duplicate locations: merged by staff",
             By = actorName,
         });
+        await using var tx = await _db.Database.BeginTransactionAsync(ct);
         string? into = await DuplicateLocations.JoinAsync(_db, keep, twin, _clock.GetUtcNow(), ct);
         await _notifier.QueueAsync(customer, customer.AccountManagerId, "company details changed", new[] { $"Locations merged: '{removed}' into '{into}'" }, ct);
         await _db.SaveChangesAsync(ct);
+        await tx.CommitAsync(ct);
         return null;
     }
     public async System.Threading.Tasks.Task<bool> KeepBothAsync(System.Guid customerId, System.Guid keepId, System.Guid twinId, string actorName, System.Threading.CancellationToken ct = default)
