@@ -83,12 +83,15 @@ public class CompanyJobsTests
         Assert.Contains("<dt>Employer</dt><dd>No</dd>", shown);
         Assert.Contains("Legal form: Not set → Private limited company (BV)", shown);
         Assert.Contains("<option value=\"3\" selected=\"selected\">", await owner.GetStringAsync(company + "?Edit=general"));
-        async Task<string> SaveLocation(string postcode) => await (await PortalFactory.PostFormAsync(owner, company, new Dictionary<string, string>
+        async Task<string> SaveLocation(string postcode, string phone = "") => await (await PortalFactory.PostFormAsync(owner, company, new Dictionary<string, string>
             { ["Location.Name"] = "Winkel", ["Location.Street"] = "Damrak", ["Location.HouseNumber"] = "12", ["Location.Postcode"] = postcode,
-              ["Location.City"] = "Amsterdam", ["Location.Country"] = "NL" }, "SaveLocation")).Content.ReadAsStringAsync();
+              ["Location.City"] = "Amsterdam", ["Location.Country"] = "NL", ["Location.Phone"] = phone }, "SaveLocation")).Content.ReadAsStringAsync();
         Assert.Contains("four digits", await SaveLocation("99"));
         await SaveLocation("1011 AB");
         Assert.Contains("Damrak 12, 1011 AB", await owner.GetStringAsync(company));
+        // The first location form edits the saved location: a new phone number alone is saved too.
+        await SaveLocation("1011 AB", "020 1234567");
+        Assert.Contains("value=\"020 1234567\"", await owner.GetStringAsync(company));
 
         var shield = $"/Admin/Customers/Shield/{id}";
         await PortalFactory.PostFormAsync(owner, shield, new Dictionary<string, string> { ["Shielded"] = "true", ["Advisors"] = advisor });
