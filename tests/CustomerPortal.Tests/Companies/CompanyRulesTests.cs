@@ -82,4 +82,16 @@ public class CompanyRulesTests
         Assert.Equal("Beta B.V.", Assert.Single(top.Children).DisplayName);
         Assert.Equal("Gamma B.V.", Assert.Single(top.Children[0].Children).DisplayName);
     }
+
+    [Fact]
+    public void A_register_reads_the_name_and_given_names_label_and_a_ubo_since_line_stays_with_its_ubo()
+    {
+        var holder = Assert.Single(CorporateDocuments.ReadShareRegister(string.Join('\n', "Register van aandeelhouders van Acme BV",
+            "Naam en voornamen: Jan de Vries", "Aantal aandelen: 100")).Shareholders);
+        Assert.Equal("Jan de Vries", holder.Name);
+
+        var ubo = Assert.Single(CorporateDocuments.ReadUboExtract(string.Join('\n', "Naam vennootschap: Acme BV", "UBO 1",
+            "Naam: Jan de Vries", "UBO sinds: 01-03-2020")).Ubos);
+        Assert.Equal(("Jan de Vries", new DateOnly(2020, 3, 1)), (ubo.Name, ubo.Since));
+    }
 }
