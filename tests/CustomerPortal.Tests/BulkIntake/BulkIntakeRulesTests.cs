@@ -48,4 +48,10 @@ public class BulkIntakeRulesTests
         Assert.Equal(BulkBucket.Doubt, BulkClassifier.PreFilter("archief.pdf", 40L * 1024 * 1024)!.Bucket);
         Assert.Null(BulkClassifier.PreFilter("jaarrekening.pdf", 100_000));
     }
+
+    [Fact]
+    public void An_address_given_in_parts_keeps_its_city()
+    {
+        Assert.Equal(new BulkAddress("1011 AB", "12", "Damrak", "Amsterdam"), BulkEvidence.FromParts("Damrak 12", "1011 AB", "Amsterdam"));
+    }
 }
