@@ -409,7 +409,7 @@ public static partial class AmountReader
                        && Regex.IsMatch(tokens[end + 1].Value, @"^\d{3}(?:,\d{2}|,-|\.\d{2})?$")
                        && Gap(line, tokens[end], tokens[end + 1]) <= 1.2)
                 {
-                    token += tokens[++end].Value.Replace(",-", "");
+                    token += tokens[++end].Value.Replace(",-", ",00");
                 }
             }
 
