@@ -571,7 +571,7 @@ public static partial class BulkClassifier
         var culture = System.Globalization.CultureInfo.GetCultureInfo("nl-NL");
         // Dutch month names are accepted, such as "3 maart 2024" or "3 mrt 2024". US-style
         // month-first dates are not among these formats.
-        string[] formats = ["d-M-yyyy", "dd-MM-yyyy", "d/M/yyyy", "d.M.yyyy", "yyyy-MM-dd", "d MMMM yyyy", "d MMM yyyy"];
+        string[] formats = ["d-M-yyyy", "dd-MM-yyyy", "d'/'M'/'yyyy", "d.M.yyyy", "yyyy-MM-dd", "d MMMM yyyy", "d MMM yyyy"];
         // The whole string must match one format. Text around the date makes it unreadable and
         // gives null.
         return DateOnly.TryParseExact(text.Trim(), formats, culture,
