@@ -1674,7 +1674,7 @@ public static partial class DocumentTypes
     {
         var match = Regex.Match(text, @"\b\d{1,2}[-./]\d{1,2}[-./]\d{4}\b|\b\d{1,2} \p{L}{3,10}\.? \d{4}\b",
             RegexOptions.None, TimeSpan.FromSeconds(1));
-        string[] formats = ["d-M-yyyy", "d/M/yyyy", "d.M.yyyy", "d MMMM yyyy", "d MMM yyyy", "d MMM. yyyy"];
+        string[] formats = ["d-M-yyyy", "d'/'M'/'yyyy", "d.M.yyyy", "d MMMM yyyy", "d MMM yyyy", "d MMM. yyyy"];
         // The first date found is parsed in Dutch, so month names such as "maart" read; a day or
         // month out of range gives null.
         return match.Success && DateOnly.TryParseExact(match.Value, formats, CultureInfo.GetCultureInfo("nl-NL"),
