@@ -75,6 +75,17 @@ public class RecognitionPagesTests
     }
 
     [Fact]
+    public async Task Training_keeps_a_file_that_could_not_be_read_so_it_can_be_marked_an_identity_document()
+    {
+        using var portal = new PortalFactory();
+        var owner = await portal.CreateOwnerAsync();
+        var id = await TrainingDocumentAsync(portal, owner, "");
+        Assert.Equal(TrainingStatus.Failed, await WithAsync(portal, sp => sp.GetRequiredService<AppDbContext>().TrainingDocuments.Where(d => d.Id == id).Select(d => d.Status).SingleAsync()));
+        var classified = await PortalFactory.PostFormAsync(owner, $"{Training}?id={id}", new Dictionary<string, string> { ["id"] = id.ToString(), ["kind"] = "id-document" }, "Classify");
+        Assert.EndsWith("#training-id", PortalFactory.Location(classified));
+    }
+
+    [Fact]
     public async Task Doubt_queue_leaves_out_documents_whose_missing_figure_was_taught_absent_and_offers_turning_only_an_uploaded_picture()
     {
         using var portal = new PortalFactory();
