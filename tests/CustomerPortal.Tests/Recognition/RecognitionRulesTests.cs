@@ -35,6 +35,15 @@ public class RecognitionRulesTests
     }
 
     [Fact]
+    public void Dash_cents_make_a_figure_money_even_where_it_looks_like_a_year()
+    {
+        var read = AmountReader.Read(TextLayout.FromText("Fiscaal loon 2000,-\nBijtelling auto 2 025,-"),
+            new Dictionary<string, string[]> { ["fiscal-wage"] = ["Fiscaal loon"], ["car"] = ["Bijtelling auto"] });
+        Assert.Equal(2000m, read["fiscal-wage"].Value);
+        Assert.Equal(2025m, read["car"].Value);
+    }
+
+    [Fact]
     public void Layout_match_is_the_share_of_anchors_on_the_page_and_labels_count_alike()
     {
         Assert.Equal(50, LearnedLayouts.Match(["bank:ABNA"], ["belastingdienst"], ["bank:ABNA"], ["anders"]));
