@@ -168,9 +168,10 @@ public class PersonService(AppDbContext db, AuditLog audit, Companies.CompanyCre
         if (input.StartDate is { } s && input.EndDate is { } e && e < s)
             return L["The end date is before the start date."];
 
-        // A person holds a role once per company; the rest is the guard's.
+        // A person holds a current role once per company; an ended one may be given again. The rest is the guard's.
+        var today = Today();
         if (await db.PersonCompanyRoles.AnyAsync(r => r.PersonId == input.PersonId
-                && r.CustomerId == input.CustomerId && r.Role == input.Role, ct))
+                && r.CustomerId == input.CustomerId && r.Role == input.Role && (r.EndDate == null || r.EndDate >= today), ct))
             return L["{0} already has this role in {1}.", person.DisplayName, company.DisplayName];
 
         // The ended flag is true when there is no end date or the end date is today or later, so a
