@@ -230,6 +230,23 @@ public class PersonJobsTests
     }
 
     [Fact]
+    public async Task A_former_contact_invited_again_from_the_dossier_is_a_contact_again()
+    {
+        using var portal = new PortalFactory();
+        var admin = await portal.CreateOwnerAsync();
+        var company = await CompanyAsync(portal, "Terug BV");
+        var person = await AddPersonAsync(admin, "Tim", "Terug", "1970-01-01", "tim@client.test");
+        var (_, login) = await ClientAsync(portal, company, person, "tim@client.test");
+        var today = DateOnly.FromDateTime(DateTime.UtcNow);
+        var ended = await RoleAsync(portal, person, company, CompanyRole.Contact);
+        await DbAsync(portal, async db => (await db.PersonCompanyRoles.SingleAsync(r => r.Id == ended)).EndDate = today.AddDays(-1));
+
+        await PortalFactory.PostFormAsync(admin, $"/Admin/Customers/Details/{company}", new Dictionary<string, string>
+            { ["Invite.DisplayName"] = "Tim Terug", ["Invite.Email"] = "tim@client.test", ["Invite.Language"] = "nl", ["Invite.SendEmail"] = "false" }, "Invite");
+        Assert.True(await DbAsync(portal, db => db.ContactMemberships(today).AnyAsync(m => m.UserId == login && m.CustomerId == company)));
+    }
+
+    [Fact]
     public async Task Families_make_spouses_fiscal_partners_and_derive_in_laws_and_the_upgrade_marks_hand_ticked_partners()
     {
         using var portal = new PortalFactory();
