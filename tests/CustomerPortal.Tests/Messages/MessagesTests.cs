@@ -197,6 +197,8 @@ public class MessagesTests
         Assert.Contains("De jaarrekening staat klaar.", await browser.GetStringAsync($"/Portal/Messages/View/{messageId}"));
         await PortalFactory.PostFormAsync(browser, $"/Portal/Messages/View/{messageId}", Fields(("text", "Dank, ik kijk ernaar.")), "Reply");
         Assert.Contains("Dank, ik kijk ernaar.", await owner.GetStringAsync($"/Admin/Messages/Message/{messageId}"));
+        await PortalFactory.PostFormAsync(browser, $"/Portal/Messages/View/{messageId}", Fields(("text", "Zie <https://www.belastingdienst.nl/jaarrekening>.")), "Reply");
+        Assert.Contains("href=\"https://www.belastingdienst.nl/jaarrekening\"", await owner.GetStringAsync($"/Admin/Messages/Message/{messageId}"));
 
         var started = await PortalFactory.PostFormAsync(browser, "/Portal/Messages/New", Fields(("Subject", "Vraag over btw"), ("Text", "Wanneer moet de aangifte binnen zijn?")));
         Assert.StartsWith("/Portal/Messages/View/", PortalFactory.Location(started));
