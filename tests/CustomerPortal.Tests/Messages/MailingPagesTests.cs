@@ -49,4 +49,29 @@ public class MailingPagesTests
         Assert.Contains("Jaarwerk voor uw BV", WebUtility.HtmlDecode(page));
         Assert.Contains("data-insert-en=\"{{KvkNumber}}\"", page);
     }
+
+    [Fact]
+    public async Task A_contact_mailing_without_a_legal_form_filter_also_reaches_the_entrepreneurs_partner_at_home()
+    {
+        using var portal = new MessagesPortal();
+        var owner = await portal.CreateOwnerAsync();
+        var client = await portal.ClientAsync("Bakkerij Utrecht BV");
+        await portal.DbAsync(async (db, _) =>
+        {
+            var baker = new Person { Id = Guid.NewGuid(), FirstName = "Bas", LastName = "Bakker", DisplayName = "Bas Bakker", Country = "NL" };
+            var partner = new Person { Id = Guid.NewGuid(), FirstName = "Els", LastName = "Bakker", DisplayName = "Els Bakker", Country = "NL", Email = "els@thuis.test" };
+            db.AddRange(baker, partner,
+                new PersonCompanyRole { Id = Guid.NewGuid(), PersonId = baker.Id, CustomerId = client, Role = CompanyRole.Director, CreatedAt = DateTimeOffset.UtcNow },
+                new PersonRelation { Id = Guid.NewGuid(), PersonId = baker.Id, RelatedPersonId = partner.Id, Kind = RelationKind.Spouse, CreatedAt = DateTimeOffset.UtcNow });
+            return await db.SaveChangesAsync();
+        });
+        var form = new Dictionary<string, string>
+        {
+            ["Input.Name"] = "Jaarwerk", ["Input.Kind"] = "Service", ["Input.ToContacts"] = "true", ["Input.Repeat"] = "Now",
+            ["Input.SubjectNl"] = "Jaarwerk", ["Input.BodyNl"] = "<p>Beste klant</p>",
+        };
+
+        var preview = WebUtility.HtmlDecode(await (await PortalFactory.PostFormAsync(owner, "/Admin/Mailings/Edit", form, "Preview")).Content.ReadAsStringAsync());
+        Assert.Contains("1 recipient(s).", preview);
+    }
 }
