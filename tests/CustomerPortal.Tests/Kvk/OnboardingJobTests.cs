@@ -79,6 +79,16 @@ public class OnboardingJobTests
         share["percent"] = "100";
         await PortalFactory.PostFormAsync(owner, people, share, "Add");
         Assert.Contains("Klaas Kaas", await owner.GetStringAsync(people));
+        // A person whose roles here have ended is added again with the same role and holds it again.
+        var klaas = await DbAsync(portal, async (_, db) =>
+        {
+            var roles = await db.PersonCompanyRoles.Where(r => r.Person.DisplayName == "Klaas Kaas").ToListAsync();
+            roles.ForEach(r => r.EndDate = DateOnly.FromDateTime(DateTime.UtcNow).AddDays(-1));
+            await db.SaveChangesAsync();
+            return roles[0].PersonId;
+        });
+        await PortalFactory.PostFormAsync(owner, people + "?q=Kaas", new Dictionary<string, string> { ["personId"] = klaas.ToString(), ["roles"] = "Shareholder", ["percent"] = "100" }, "Add");
+        Assert.True(await DbAsync(portal, (_, db) => db.PersonCompanyRoles.AnyAsync(r => r.PersonId == klaas && r.Role == CompanyRole.Shareholder && r.EndDate == null)));
 
         var later = await PortalFactory.PostFormAsync(owner, people.Replace("/Persons/", "/Invite/"), new Dictionary<string, string>(), "Later");
         Assert.Contains("/Admin/Customers/Details/", PortalFactory.Location(later));
