@@ -21,4 +21,15 @@ public class WwftRulesTests
 
         Assert.Empty(TerrorismListOds.Parse(new MemoryStream(Ods.Sheet(["no header here"]))).Names);
     }
+
+    [Fact]
+    public void Eu_list_row_with_a_line_break_in_a_remark_and_an_unknown_birth_day_still_matches()
+    {
+        var list = SanctionsCsv.Parse(new StringReader("Entity_LogicalId;NameAlias_WholeName;Entity_SubjectType_ClassificationCode;BirthDate_BirthDate;Entity_Remark\n"
+            + "13;Piet Jansen;person;1970-03-00;\"Lived in Rotterdam;\nlater in Antwerp; Belgium\"\n14;Zwarte Handel Ltd;enterprise;;\n"));
+
+        Assert.Equal(["Piet Jansen", "Zwarte Handel Ltd"], list.Select(n => n.Name));
+        Assert.NotNull(SanctionsMatcher.CompareBirthDate(new DateOnly(1970, 3, 4), list[0].BirthDates));
+        Assert.Null(SanctionsMatcher.CompareBirthDate(new DateOnly(1970, 4, 4), list[0].BirthDates));
+    }
 }
