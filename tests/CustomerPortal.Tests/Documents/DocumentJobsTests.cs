@@ -406,4 +406,33 @@ public class DocumentJobsTests
         Assert.Equal(UploadStatus.Abandoned,
             (await WithDbAsync(portal, db => db.UploadSessions.AsNoTracking().SingleAsync(s => s.Id == session.Id))).Status);
     }
+
+    [Fact]
+    public async Task Duplicate_clean_up_keeps_a_copy_that_also_answers_another_request()
+    {
+        using var portal = new PortalFactory();
+        var customer = await CustomerAsync(portal, "Garage De Vries");
+        var kept = await UploadAsync(portal, customer, "jaaropgave.pdf");
+        var copy = await UploadAsync(portal, customer, "jaaropgave (1).pdf");
+        var (wage, pension) = await WithDbAsync(portal, async db =>
+        {
+            var now = DateTimeOffset.UtcNow;
+            DocumentRequest Request(string title) => db.DocumentRequests.Add(new DocumentRequest { Id = Guid.NewGuid(), CustomerId = customer.Id,
+                Title = title, BatchId = Guid.NewGuid(), Status = DocumentRequestStatus.Received, CreatedAt = now }).Entity;
+            var (wage, pension) = (Request("Annual wage statement"), Request("Pension statement"));
+            foreach (var (request, upload) in new[] { (wage, kept), (wage, copy), (pension, copy) })
+                db.DocumentRequestUploads.Add(new DocumentRequestUpload { Id = Guid.NewGuid(), RequestId = request.Id,
+                    UploadSessionId = upload.UploadSessionId!.Value, UploadId = upload.Id, FileName = upload.FileName, CreatedAt = now });
+            foreach (var upload in await db.Uploads.ToListAsync())
+                (upload.SharePointItemId, upload.ContentSha256, upload.ContentSha256Verified) = ("", "same-content", true);
+            await db.SaveChangesAsync();
+            return (wage.Id, pension.Id);
+        });
+
+        using (var scope = portal.Services.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<DuplicateUploadCleanup>().RunAsync();
+
+        Assert.True(await WithDbAsync(portal, db => db.DocumentRequestUploads.AnyAsync(l => l.RequestId == pension && l.UploadId == copy.Id)));
+        Assert.True(await WithDbAsync(portal, db => db.DocumentRequestUploads.AnyAsync(l => l.RequestId == wage && l.UploadId == kept.Id)));
+    }
 }
