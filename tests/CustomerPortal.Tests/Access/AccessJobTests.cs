@@ -89,16 +89,24 @@ public class AccessJobTests
         await PortalFactory.PostFormAsync(owner, "/Admin/Admins", Form(("invitationId", openId.ToString())), "Revoke");
         Assert.Contains("data-invite-refused", await portal.Browser().GetStringAsync("/Invite/" + open));
 
-        await RedeemAsync(portal, await InviteAdminAsync(owner, "adam@office.test"));
+        var (adamBrowser, _) = await RedeemAsync(portal, await InviteAdminAsync(owner, "adam@office.test"));
         var adam = await InScopeAsync(portal, s => s.GetRequiredService<AppDbContext>().Users.SingleAsync(u => u.Email == "adam@office.test"));
 
         var reset = await PortalFactory.PostFormAsync(owner, "/Admin/Admins", Form(("userId", adam.Id.ToString())), "ResetTwoFactor");
         Assert.Equal(HttpStatusCode.Redirect, reset.StatusCode);
         var link = Regex.Match(await owner.GetStringAsync("/Admin/Admins"), "value=\"[^\"]*(/Account/NewAuthenticator\\?[^\"]+)\"").Groups[1].Value;
+        // Opened in the browser where Adam is still signed in, the link signs him out and its form posts as a visitor's.
+        var stillIn = await PortalFactory.PostFormAsync(adamBrowser, WebUtility.HtmlDecode(link), Form(("Password", "not the password 1")));
+        Assert.Equal(HttpStatusCode.OK, stillIn.StatusCode);
         var wrong = await PortalFactory.PostFormAsync(portal.Browser(), WebUtility.HtmlDecode(link), Form(("Password", "not the password 1")));
         Assert.Equal(HttpStatusCode.OK, wrong.StatusCode);
-        var fresh = await PortalFactory.PostFormAsync(portal.Browser(), WebUtility.HtmlDecode(link), Form(("Password", AdminPassword)));
+        var newBrowser = portal.Browser();
+        var fresh = await PortalFactory.PostFormAsync(newBrowser, WebUtility.HtmlDecode(link), Form(("Password", AdminPassword)));
         Assert.Equal("/Account/EnableAuthenticator", PortalFactory.Location(fresh));
+        // Without an authenticator yet, the password is changed with the current password alone.
+        var changed = await PortalFactory.PostFormAsync(newBrowser, "/Account/ChangePassword", Form(("CurrentPassword", AdminPassword), ("Code", ""),
+            ("NewPassword", "Admin-Passphrase-Long-5"), ("ConfirmPassword", "Admin-Passphrase-Long-5")));
+        Assert.Equal(HttpStatusCode.Redirect, changed.StatusCode);
 
         await PortalFactory.PostFormAsync(owner, "/Admin/Admins", Form(("userId", adam.Id.ToString()), ("active", "false")), "SetActive");
         Assert.False(await InScopeAsync(portal, s => s.GetRequiredService<AppDbContext>().Users.Where(u => u.Id == adam.Id).Select(u => u.IsActive).SingleAsync()));
