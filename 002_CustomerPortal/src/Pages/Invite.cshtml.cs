@@ -42,7 +42,10 @@ public class InviteModel(
         // Signing out any current user first keeps the new password from being set while someone
         // else is signed in.
         if (User.Identity?.IsAuthenticated == true)
+        {
             await signIn.SignOutAsync();
+            HttpContext.User = new System.Security.Claims.ClaimsPrincipal(new System.Security.Claims.ClaimsIdentity());
+        }
 
         // The link is the only way in, so it must not leave the browser in a referrer
         Response.Headers["Referrer-Policy"] = "no-referrer";
