@@ -77,6 +77,12 @@ public class AccessJobTests
         var again = await portal.Browser().GetStringAsync("/Invite/" + token);
         Assert.Contains("data-invite-refused", again);
         Assert.Contains("data-invite-refused", await portal.Browser().GetStringAsync("/Invite/no-such-token"));
+
+        // Opened in a browser that is still signed in, the link signs it out and its form posts as a visitor's.
+        var second = await InviteAdminAsync(owner, "bea@office.test");
+        var redeemed = await PortalFactory.PostFormAsync(owner, "/Invite/" + second,
+            Form(("Input.Password", AdminPassword), ("Input.ConfirmPassword", AdminPassword)));
+        Assert.Equal("/Account/EnableAuthenticator", PortalFactory.Location(redeemed));
     }
 
     [Fact]
