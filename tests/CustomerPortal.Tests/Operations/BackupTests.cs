@@ -200,3 +200,17 @@ public class BackupScheduleTests
         Assert.Equal(slot, found?.ToString("yyyy-MM-ddTHH:mm"));
     }
 }
+
+/// <summary>The folder on this server that the portal picks itself when none is entered.</summary>
+public class LocalBackupFolderTests
+{
+    [Fact]
+    public void With_the_data_on_a_mounted_disk_the_backups_go_to_another_disk()
+    {
+        LocalDrive[] drives = [new("/", 10L << 30, 100L << 30), new("/srv", 50L << 30, 100L << 30)];
+
+        var folder = LocalBackupDestination.DefaultFolder(drives, "/srv/portal/data");
+
+        Assert.Equal(Path.Combine("/", LocalBackupDestination.FolderName), folder);
+    }
+}
