@@ -39,6 +39,14 @@ public class CompanyRulesTests
     }
 
     [Fact]
+    public void A_csv_file_keeps_quoted_fields_whole_and_a_bare_year_is_that_year()
+    {
+        var sheet = Assert.Single(TabularReader.Read("clients.csv", Encoding.UTF8.GetBytes("Name;City\n\"Acme; BV\";Utrecht\n")).Sheets);
+        Assert.Equal(new[] { "Acme; BV", "Utrecht" }, sheet.Rows[1].Cells);
+        Assert.Equal(new DateOnly(1998, 1, 1), ImportFields.ParseDate("1998"));
+    }
+
+    [Fact]
     public void Rvo_open_data_gives_schemes_with_their_lists_and_dates()
     {
         var items = RvoOpenData.Parse("""
