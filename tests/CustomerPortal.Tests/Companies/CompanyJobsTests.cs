@@ -1,8 +1,11 @@
 using System.Net;
 using System.Text.RegularExpressions;
+using CustomerPortal.Data;
 using CustomerPortal.Services.Recognition;
 using CustomerPortal.Tests.M365;
 using CustomerPortal.Tests.Recognition;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace CustomerPortal.Tests.Companies;
 
@@ -164,6 +167,15 @@ public class CompanyJobsTests
         Assert.DoesNotContain("Acme BV", errors);
 
         Assert.Equal(HttpStatusCode.OK, (await Upload("clients.xls", "\u00d0\u00cf\u0011\u00e0 old")).StatusCode);
+
+        // Two new companies with the same new contact share one person.
+        var contacts = PortalFactory.Location(await Upload("contacts.csv", "Naam;Contact;E-mail\nGamma BV;Jan Jansen;jan@gamma.test\nDelta BV;Jan Jansen;jan@gamma.test\n"));
+        var contactPreview = PortalFactory.Location(await PortalFactory.PostFormAsync(owner, contacts, new Dictionary<string, string>
+            { ["Sheet"] = "0", ["Header"] = "true", ["Columns[name]"] = "0", ["Columns[contactName]"] = "1", ["Columns[contactEmail]"] = "2", ["DefaultAccountManagerId"] = advisor }));
+        await PortalFactory.PostFormAsync(owner, contactPreview, new Dictionary<string, string>());
+        using var scope = portal.Services.CreateScope();
+        var persons = await scope.ServiceProvider.GetRequiredService<AppDbContext>().Persons.Include(p => p.CompanyRoles).Where(p => p.Email == "jan@gamma.test").ToListAsync();
+        Assert.Equal(2, Assert.Single(persons).CompanyRoles.Count);
     }
 
     /// <summary>The WOZ-API stand-in's key and one address with a WOZ value.</summary>
