@@ -146,5 +146,10 @@ public class StructureJobsTests
         Assert.Equal("A KvK number has 8 digits.", await PostAsync(owner, page, "Yes", ("kvk", "123"), ("client", "false")));
         Assert.Equal("Noted: Acme Holding B.V. is not proposed again for Acme BV.", await PostAsync(owner, page, "No", ("kvk", "55667788"), ("name", "Acme Holding B.V.")));
         Assert.DoesNotContain("handler=No", await owner.GetStringAsync(page));
+
+        // An organisation the extract names as shareholder and as director is proposed as director too.
+        await ReadHoldingExtractAsync(owner, page, "Uittreksel Handelsregister Kamer van Koophandel", "KvK-nummer 87654321", "Statutaire naam Acme B.V.",
+            "Aandeelhouder", "Naam Beta Holding B.V.", "KvK-nummer 11223344", "Bestuurder", "Naam Beta Holding B.V.", "KvK-nummer 11223344");
+        Assert.Contains("Also director", await owner.GetStringAsync(page));
     }
 }
