@@ -112,7 +112,7 @@ builder.Services.AddScoped<AuthenticatorEnrolment>();
 builder.Services.AddScoped<HomeDashboard>();
 builder.Services.AddHostedService<StartupTasks>();
 
-// ── access (issue 3) ─────────────────────────────────────────────────────────
+// ── access ───────────────────────────────────────────────────────────────────
 MicrosoftSignIn.LoginBase = builder.Configuration["Microsoft365:Authority"] ?? MicrosoftSignIn.LoginBase;
 builder.Services.AddAuthentication().AddOpenIdConnect("Microsoft", "Microsoft", _ => { });
 builder.Services.AddSingleton<IConfigureOptions<OpenIdConnectOptions>, MicrosoftSignInOptionsSetup>();
@@ -163,7 +163,7 @@ builder.Services.Configure<RequestLocalizationOptions>(o => RequestLanguage.Conf
 builder.Services.AddSingleton<BrandingCache>();
 builder.Services.AddScoped<BrandingStore>();
 
-// ── Microsoft 365 (issue 4) ──────────────────────────────────────────────────
+// ── Microsoft 365 ────────────────────────────────────────────────────────────
 builder.Services.Configure<Microsoft365Defaults>(
     builder.Configuration.GetSection(Microsoft365Defaults.Section));
 builder.Services.AddHttpClient("graph", (sp, c) => c.BaseAddress = new Uri(sp.GetRequiredService<
@@ -192,7 +192,7 @@ builder.Services.AddScoped<IncomingMailReader>();
 builder.Services.AddHostedService<EmailSenderService>();
 builder.Services.AddHostedService<IncomingMailService>();
 
-// ── companies (issue 5) ──────────────────────────────────────────────────────
+// ── companies ────────────────────────────────────────────────────────────────
 builder.Services.AddScoped<CompanyDataService>();
 builder.Services.AddScoped<CompanyCreation>();
 builder.Services.AddScoped<CompanyProfiles>();
@@ -222,7 +222,7 @@ builder.Services.AddHttpClient(PdokAddressLookup.HttpClientName, c => c.BaseAddr
 builder.Services.AddHttpClient(ViesVatRegistry.HttpClientName, c => c.BaseAddress = new Uri(builder.Configuration["Vies:BaseAddress"] ?? ViesVatRegistry.BaseAddress));
 RvoOpenData.BaseAddress = builder.Configuration["Rvo:OpenDataUrl"] ?? RvoOpenData.BaseAddress;
 
-// ── KVK and onboarding (issue 6) ─────────────────────────────────────────────
+// ── KVK and onboarding ───────────────────────────────────────────────────────
 builder.Services.AddKvk();
 builder.Services.AddKvkDataservice();
 KvkApi.ProductionBase = builder.Configuration["Kvk:ProductionBase"] ?? KvkApi.ProductionBase;
@@ -234,7 +234,7 @@ builder.Services.AddScoped<CustomerPortal.Services.Onboarding.KnownAcross>();
 builder.Services.AddScoped<CustomerPortal.Services.Onboarding.NewCompanyWizard>();
 builder.Services.AddHostedService<CustomerPortal.Services.Onboarding.OnboardingReminderService>();
 
-// ── persons (issue 7) ────────────────────────────────────────────────────────
+// ── persons ──────────────────────────────────────────────────────────────────
 builder.Services.AddScoped<PersonService>();
 builder.Services.AddScoped<KvkExtractImport>();
 builder.Services.AddScoped<KvkExtractDetails>();
@@ -252,7 +252,7 @@ builder.Services.AddHostedService<StakeholderReminderService>();
 if (OperatingSystem.IsWindowsVersionAtLeast(10, 0, 19041))
     builder.Services.AddSingleton<IPhotoCodec, WindowsPhotoCodec>();
 
-// ── documents (issue 8) ──────────────────────────────────────────────────────
+// ── documents ────────────────────────────────────────────────────────────────
 builder.Services.AddSingleton<UploadLocks>();
 builder.Services.AddSingleton<DuplicateCleanupSignal>();
 builder.Services.AddSingleton<CustomerPortal.Services.VirusScan.ScannerStatus>();
@@ -280,7 +280,7 @@ builder.Services.AddScoped<CustomerPortal.Services.Expiry.ExpiryWatch>();
 builder.Services.AddHostedService<CustomerPortal.Services.DocumentRequests.RequestSchedulerService>();
 builder.Services.AddHttpClient(UploadService.UploadHttpClientName);
 
-// ── recognition (issue 9) ────────────────────────────────────────────────────
+// ── recognition ──────────────────────────────────────────────────────────────
 builder.Services.Configure<ReadHelperOptions>(builder.Configuration.GetSection(ReadHelperOptions.Section));
 builder.Services.AddSingleton<ReadHelperPool>();
 builder.Services.AddSingleton<RecognitionSignal>();
@@ -322,7 +322,7 @@ builder.Services.AddScoped<LearnedOverviewService>();
 builder.Services.AddScoped<StoredReadings>();
 builder.Services.AddHostedService<RecognitionService>();
 
-// ── bulk intake (issue 10) ───────────────────────────────────────────────────
+// ── bulk intake ──────────────────────────────────────────────────────────────
 builder.Services.AddSingleton<BulkIntakeSignal>();
 builder.Services.AddSingleton<IDiskSpace, DriveDiskSpace>();
 builder.Services.AddScoped<BulkIntakeStorage>();
@@ -338,7 +338,7 @@ builder.Services.AddScoped<BulkIntakeUndo>();
 builder.Services.AddScoped<BulkIntakeRecognitionProgress>();
 builder.Services.AddHostedService<BulkIntakeWorker>();
 
-// ── WWFT (issue 11) ──────────────────────────────────────────────────────────
+// ── WWFT ─────────────────────────────────────────────────────────────────────
 builder.Services.AddScoped<WwftService>();
 builder.Services.AddScoped<WwftDossiers>();
 builder.Services.AddScoped<WwftDaily>();
@@ -373,7 +373,7 @@ builder.Services.AddHttpClient(HttpSanctionsListSource.HttpClientName);
 builder.Services.AddHttpClient(OidcIdentityProvider.HttpClientName);
 builder.Services.AddHostedService<IdRedactionService>();
 
-// ── tax and law watch (issue 12) ─────────────────────────────────────────────
+// ── tax and law watch ────────────────────────────────────────────────────────
 builder.Services.AddLawWatch();
 builder.Services.AddScoped<CustomerPortal.Services.Tax.TaxOverviewService>();
 builder.Services.AddScoped<CustomerPortal.Services.Tax.TaxRulesService>();
@@ -382,7 +382,7 @@ builder.Services.AddScoped<CustomerPortal.Services.Tax.DocumentDuplicates>();
 builder.Services.AddScoped<CustomerPortal.Services.Tax.AllowanceDigestSection>();
 BwbSru.BaseUrl = builder.Configuration["LawWatch:SruBaseUrl"] ?? BwbSru.BaseUrl;
 
-// ── messages (issue 13) ──────────────────────────────────────────────────────
+// ── messages ─────────────────────────────────────────────────────────────────
 builder.Services.AddScoped<Notifier>();
 builder.Services.AddScoped<NotificationSettings>();
 builder.Services.AddScoped<MailingAccess>();
@@ -413,7 +413,7 @@ builder.Services.AddHttpClient(CmSms.HttpClientName, c =>
 builder.Services.AddSingleton<IDnsLookup, PublicDnsLookup>();
 builder.Services.AddScoped<EmailDnsCheck>();
 
-// ── operations (issue 14) ────────────────────────────────────────────────────
+// ── operations ───────────────────────────────────────────────────────────────
 builder.Services.AddSingleton(builder.Configuration.GetSection("Backup").Get<BackupTuning>() ?? new BackupTuning());
 builder.Services.AddSingleton<MaintenanceState>();
 builder.Services.AddSingleton<BackupJobs>();
