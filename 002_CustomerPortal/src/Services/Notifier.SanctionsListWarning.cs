@@ -8,7 +8,7 @@ namespace CustomerPortal.Services;
 /// </summary>
 public partial class Notifier
 {
-#if NOTIFIER_6_SIGNING_REPEAT // a garbled repeat of Notifier.7's QueueSigningCertificateWarningAsync, for warnings (Missing, WrongMaterial) that do not exist; Notifier.7's copy is built
+#if SIGNING_WARNING_REPEAT // a garbled repeat of QueueSigningCertificateWarningAsync in Notifier.SigningCertificateWarning.cs, for warnings (Missing, WrongMaterial) that do not exist; that copy is built
     /// <summary>
     /// daysLeft is used only by the Expiring case and explainerUrl only by the Missing case; the
     /// other cases ignore them.
