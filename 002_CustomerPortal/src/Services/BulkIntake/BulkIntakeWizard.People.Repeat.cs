@@ -4,7 +4,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace CustomerPortal.Services.BulkIntake;
 
-// Moved aside from BulkIntakeWizard.2.cs: placing files into people files and a bank pile, and owner cards that confirm
+// Moved aside from BulkIntakeWizard.People.cs: placing files into people files and a bank pile, and owner cards that confirm
 // bank accounts, written for another design of the intake (placements, owners lists, account holders) that the
 // wizard page and the data model do not have. Left out of the build.
 public partial class BulkIntakeWizard
