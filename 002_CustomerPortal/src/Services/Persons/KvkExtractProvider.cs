@@ -15,8 +15,8 @@ public sealed record KvkExtractEntry(
     bool IsOrganisation,         // rechtspersoon als bestuurder/vertegenwoordiger
     string? FirstName,           // given name van het EERSTE gestructureerde element (Given/Gender/Family v4)
     string? Initials,            // initials*: bij v4 Initials AAN Gender (niet in NaturalPersonal)
-    string? NamePrefix,          // familyNamesPrefix — ALLEEN uit ...:Family (list[1]); [0] is de NaturalPerson zelf (#461/#1362)
-    string? LastName,            // Family list[1]/familyName (Natural Person). Bij v3 + IsOrganisation: de RP-statutaire naam (#1362)
+    string? NamePrefix,          // familyNamesPrefix — ALLEEN uit ...:Family (list[1]); [0] is de NaturalPerson zelf
+    string? LastName,            // Family list[1]/familyName (Natural Person). Bij v3 + IsOrganisation: de RP-statutaire naam
     DateOnly? DateOfBirth,       // date-of-birth
     string? PlaceOfBirth,        // place-of-birth/locality text
     DateOnly? Since,             // ROLES.start "12-7-2014" → DATE

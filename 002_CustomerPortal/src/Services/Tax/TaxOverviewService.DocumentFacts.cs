@@ -6,10 +6,10 @@ using Microsoft.EntityFrameworkCore;
 
 namespace CustomerPortal.Services.Tax;
 
-// #48/#49 — the assessor's overview. Money is plain decimals here.
+// The assessor's overview. Money is plain decimals here.
 public partial class TaxOverviewService
 {
-    // children's balance lives on their own line, pulled off the holder line (#85)
+    // children's balance lives on their own line, pulled off the holder line
     public static List<MinorChildAssets> WithAccounts(
         List<MinorChildAssets> children, IEnumerable<TaxRow> rows, IReadOnlyDictionary<string, TaxHolding> holdings) =>
     [
@@ -23,7 +23,7 @@ public partial class TaxOverviewService
     ];
 
     // The co-holder line names the person the account belongs to. Usually exact, but failing that
-    // it is matched by the same scoring the children came from (#74).
+    // it is matched by the same scoring the children came from.
     public static MinorChildAssets? ChildOf(IReadOnlyList<MinorChildAssets> children, string? coHolder)
     {
         // Blank names match no child rather than the best fuzzy score.
@@ -58,7 +58,7 @@ public partial class TaxOverviewService
             yield return woz;
         else if (d.R.DetectedYear is { } year)
         {
-            // a per-year balance pair names the years it belongs to (#142)
+            // a per-year balance pair names the years it belongs to
             if (IsAccounts(d.R.DocumentType))
             {
                 // Keys that BankBalanceFacts.Parse turns into a (string, int) pair name their own
