@@ -603,8 +603,7 @@ public partial class OnboardingModel : PageModel
 
     private async Task<bool> HasBusinessSignsAsync(Customer customer)
     {
-        var isCompany = customer.IsEmployer || customer.IsZzp || customer.ParentCustomerId != null || !string.IsNullOrWhiteSpace(Profile?.KvkNumber) || await _db.PersonCompanyRoles.AnyAsync(r => r.CustomerId == customer.Id && r.Role != CompanyRole.Self) || await _db.CompanyRelations.AnyAsync(r => r.CustomerId == customer.Id);
-        return isCompany;
+        return customer.IsEmployer || customer.IsZzp || customer.ParentCustomerId != null || !string.IsNullOrWhiteSpace(Profile?.KvkNumber) || await _db.PersonCompanyRoles.AnyAsync(r => r.CustomerId == customer.Id && r.Role != CompanyRole.Self) || await _db.CompanyRelations.AnyAsync(r => r.CustomerId == customer.Id);
     }
 
     /// <summary>Vult wat de pagina voor de huidige stap nodig heeft.</summary>

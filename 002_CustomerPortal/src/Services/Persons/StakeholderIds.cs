@@ -218,13 +218,11 @@ public class StakeholderIds(AppDbContext db, AuditLog audit, PersonAccounts acco
             .Distinct()
             .ToListAsync(ct);
 
-        var companies = await db.Customers.AsNoTracking()
+        return await db.Customers.AsNoTracking()
             .Where(c => companyIds.Contains(c.Id) && c.Status == CustomerStatus.Active)
             .OrderBy(c => c.DisplayName)
             .Select(c => c.DisplayName)
             .ToListAsync(ct);
-
-        return companies;
     }
 
     /// <summary>Nodigt geselecteerde belanghebbenden uit, alleen voor hun identiteitsbewijs. Wie al een portaalaccount

@@ -889,14 +889,13 @@ public static partial class DocumentTypes
         // title yields only to pay words with a period; with neither title, a period with pay
         // words means payslip and a whole year with tax words and no pay words means annual
         // statement. Anything else returns null and leaves the ranking alone.
-        var reading = salaris
+        return salaris
             ? (!jaar || hasPeriod ? (Payslip, PayslipPeriodReason) : (AnnualStatement, AnnualWholeYearReason))
             : jaar
                 ? (salarisWords && hasPeriod) ? (Payslip, PayslipPeriodReason) : (AnnualStatement, AnnualWholeYearReason)
                 : (hasPeriod && salarisWords) ? (Payslip, PayslipPeriodReason)
                 : (wholeYear && taxWords && !salarisWords) ? (AnnualStatement, AnnualWholeYearReason)
                 : ((string, string)?)null;
-        return reading;
     }
 
     /// <summary>

@@ -373,8 +373,7 @@ public static class RvoMatching
         // the "score" reason goes first so ScoreOf can find it, and Reason writes the number with
         // the invariant culture so parsing stays symmetric.
         if (result is not var (score, parts) || score < rules.MinScore) return null;
-        List<string> reasons = [Reason("score", score.ToString(CultureInfo.InvariantCulture)), .. parts];
-        return reasons;
+        return [Reason("score", score.ToString(CultureInfo.InvariantCulture)), .. parts];
     }
 
     /// <summary>The score stored in a hit's reasons, for sorting stored hits; 0 when absent.</summary>

@@ -271,8 +271,7 @@ public class TrainingUploads
         // report on.
         if (claimed == 0 || upload is null)
         {
-            TrainingUploadStatus answer = upload?.Status ?? TrainingUploadStatus.Failed;
-            return answer;
+            return upload?.Status ?? TrainingUploadStatus.Failed;
         }
 
         DateTimeOffset lastSaved = DateTimeOffset.MinValue;
