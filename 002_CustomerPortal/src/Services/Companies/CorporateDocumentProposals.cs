@@ -46,7 +46,7 @@ public class CorporateDocumentProposals
     public async Task<CorporateDocumentSource?> FromBulkItemAsync(DocumentRequestViewer viewer, Guid userId, Guid customerId, Guid itemId, CancellationToken ct = default)
     {
         (BulkIntakeItem Item, byte[] File)? file = await bulk.ReadItemAsync(viewer, userId, itemId, ct);
-        if (file is null || !IsCorporate(file.Value.Item1.DocumentType) || await db.BulkIntakes.AsNoTracking().Where(b => b.Id == file.Value.Item1.BulkIntakeId).Select(b => (Guid?)b.CustomerId).SingleOrDefaultAsync(ct) != customerId) return null;
+        if (file is null || !IsCorporate(file.Value.Item1.DocumentType) || await db.BulkIntakes.AsNoTracking().Where(b => b.Id == file.Value.Item1.BulkIntakeId).Select(b => b.CustomerId).SingleOrDefaultAsync(ct) != customerId) return null;
         ExtractedText extracted = await extractor.ExtractAsync(file.Value.Item1.FileName, file.Value.Item2, ct);
         return new(file.Value.Item1.DocumentType, file.Value.Item1.FileName, extracted.Text);
     }

@@ -131,7 +131,7 @@ public partial class StructureBoxes
                     // clearing the tracker drops pending entities so a later save does not write
                     // them.
                     await transaction.RollbackAsync(ct); // back to the start
-                    ((Microsoft.EntityFrameworkCore.DbContext)db).ChangeTracker.Clear(); // undo the not-saved changes
+                    db.ChangeTracker.Clear(); // undo the not-saved changes
                     return result;
                 }
             }

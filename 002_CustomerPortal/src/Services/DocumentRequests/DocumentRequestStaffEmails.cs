@@ -31,7 +31,7 @@ public class DocumentRequestStaffEmails(AppDbContext db, BrandingCache branding,
     private async Task<bool> IsOnAsync(string key, CancellationToken ct) =>
         await db.Settings.AsNoTracking()
             .Where(s => s.Key == key)
-            .Select(s => (string?)s.Value)
+            .Select(s => s.Value)
             .SingleOrDefaultAsync(ct) != "false";
 
     /// <summary>Queues or extends the summary mail for uploads to a batch of requests of this customer.</summary>

@@ -38,7 +38,7 @@ public partial class CompanyDocuments
                 .FirstOrDefaultAsync(ct) ?? await (from l in _db.DocumentRequestUploads.AsNoTracking()
                     join b in _db.DocumentRequestBatches.AsNoTracking() on l.Request.BatchId equals b.Id
                     where l.UploadId == upload.Id
-                    select (int?)b.Year).FirstOrDefaultAsync(ct);
+                    select b.Year).FirstOrDefaultAsync(ct);
 
             var filed = await _filing.FileAsync(upload, category, year, true, byName, ct);
 

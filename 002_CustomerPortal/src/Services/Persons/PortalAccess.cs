@@ -57,7 +57,7 @@ public class PortalAccess(AppDbContext db, AuditLog audit, PersonAccounts accoun
             .Where(u => u.UserType == UserType.Customer && u.IsActive
                 && ((u.PersonId != null && ids.Contains(u.PersonId.Value))
                     || (u.PersonId == null && u.NormalizedEmail != null && emails.Contains(u.NormalizedEmail))))
-            .Select(u => new { u.Id, PersonId = (Guid?)u.PersonId, u.NormalizedEmail, u.Email,
+            .Select(u => new { u.Id, u.PersonId, u.NormalizedEmail, u.Email,
                 Here = db.CustomerMemberships.Any(m => m.UserId == u.Id && m.CustomerId == customerId) })
             .ToListAsync(ct);
 

@@ -72,7 +72,7 @@ public class RecognitionSetupCheck(
         var last = await db.DocumentRecognitions.AsNoTracking()
             .Where(r => r.ErrorDetail != null && (r.Status == RecognitionStatus.Failed || r.Status == RecognitionStatus.Waiting))
             .OrderByDescending(r => r.FinishedAt ?? r.StartedAt)
-            .Select(r => new { r.FileName, r.ErrorDetail, At = (DateTimeOffset?)(r.FinishedAt ?? r.StartedAt) })
+            .Select(r => new { r.FileName, r.ErrorDetail, At = r.FinishedAt ?? r.StartedAt })
             .FirstOrDefaultAsync(ct);
         // The reader's in-memory error wins over the database even if it is older, and only when
         // both the message and its time are set.
@@ -104,7 +104,7 @@ public class RecognitionSetupCheck(
         var drive = await microsoft.GetValueAsync("Microsoft:DriveId", ct);
         // Projecting to a nullable type makes MaxAsync return null on an empty set instead of
         // throwing.
-        var fetch = await db.DocumentRecognitions.Where(r => r.Method != null && r.FinishedAt != null).MaxAsync(r => (DateTimeOffset?)r.FinishedAt, ct);
+        var fetch = await db.DocumentRecognitions.Where(r => r.Method != null && r.FinishedAt != null).MaxAsync(r => r.FinishedAt, ct);
         // Both the complete settings and a non-empty drive id are required. Either missing marks
         // the section as not set up.
         if (!cfg.IsComplete || string.IsNullOrEmpty(drive))

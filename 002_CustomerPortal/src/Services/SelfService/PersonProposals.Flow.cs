@@ -385,7 +385,7 @@ public partial class PersonProposals
                 errors.Add(_L[nameof(Person.Postcode)] + ": " + _L["Fill in a valid postcode."]);
         }
         var born = values.TryGetValue(nameof(Person.DateOfBirth), out var d) ? DateOnly.ParseExact(d, "yyyy-MM-dd",
-            CultureInfo.InvariantCulture) : (DateOnly?)person?.DateOfBirth;
+            CultureInfo.InvariantCulture) : person?.DateOfBirth;
         if (!values.ContainsKey(nameof(Person.DateOfBirth)) || born == null) { }
         else
         {
