@@ -190,7 +190,7 @@ public partial class OnboardingModel : PageModel
         }
         // Step 11 asks the Wwft questions. These answers go to the questionnaire service first,
         // and the field names are then added so that SaveStepAsync records them as filled in.
-        if (Step == 11)
+        if (Step == OnboardingRules.WwftStep)
         {
             var (persons, highRiskCountries) = await WwftScopeAsync();
             var wwft = WwftClientAnswers.Read(Request.Form, persons, highRiskCountries, _localizer);
@@ -247,7 +247,7 @@ public partial class OnboardingModel : PageModel
 
         // Consent belongs to step 10, so it is stored under that step before submitting. That way
         // consent is kept even when submitting fails on missing steps.
-        Step = 10;
+        Step = OnboardingRules.ConfirmStep;
         Answers.Consent = Values.GetValueOrDefault("Consent") == "true";
         await _onboarding.SaveStepAsync(Onboarding, Step, Answers, User.Identity?.Name, ["Consent"], HttpContext.RequestAborted);
 
@@ -283,8 +283,8 @@ public partial class OnboardingModel : PageModel
         Answers.SoftwareChange = true;
         // Switching software is stored under step 10, not step 7. Step 7 is then shown because
         // SoftwareKnown turns false once SoftwareChange is set.
-        await _onboarding.SaveStepAsync(Onboarding, 10, Answers, User.Identity?.Name, ["SoftwareChange"], HttpContext.RequestAborted);
-        return RedirectToPage(new { step = 7 });
+        await _onboarding.SaveStepAsync(Onboarding, OnboardingRules.ConfirmStep, Answers, User.Identity?.Name, ["SoftwareChange"], HttpContext.RequestAborted);
+        return RedirectToPage(new { step = OnboardingRules.SoftwareStep });
     }
 
     /// <summary>
@@ -312,7 +312,7 @@ public partial class OnboardingModel : PageModel
             TempData["Message"] = _localizer["Thank you, ticked off."].Value;
         }
 
-        return RedirectToPage(new { step = 9 });
+        return RedirectToPage(new { step = OnboardingRules.DocumentsStep });
     }
 
     /// <summary>
@@ -609,7 +609,7 @@ public partial class OnboardingModel : PageModel
     /// <summary>Vult wat de pagina voor de huidige stap nodig heeft.</summary>
     private async Task PrepareAsync()
     {
-        if (Step == 9)
+        if (Step == OnboardingRules.DocumentsStep)
         {
             await _onboarding.EnsureDocumentsAsync(Onboarding, Customer, _links.Build(Request), User.Identity?.Name, HttpContext.RequestAborted);
 
@@ -681,7 +681,7 @@ public partial class OnboardingModel : PageModel
             }
         }
 
-        if (Step == 5)
+        if (Step == OnboardingRules.BoardStep)
         {
             BoardKnown = await _onboarding.BoardKnownAsync(Customer.Id, HttpContext.RequestAborted);
             BoardNeeds = BoardForm == LegalForm.Unknown ? new() : await _onboarding.BoardNeedsAsync(Onboarding, BoardForm, HttpContext.RequestAborted);
@@ -703,14 +703,14 @@ public partial class OnboardingModel : PageModel
                 || BoardNeeds.Any(n => n.State == ChecklistState.Missing);
             // Eenmanszaak zonder gekende eigenaar: de klant is vooraf ingevuld als eigenaar.
             if (BoardForm == LegalForm.SoleProprietorship && Answers.SelfRoles.Count == 0
-                && Onboarding.LastStep < 5
+                && Onboarding.LastStep < OnboardingRules.BoardStep
                 && !BoardKnown.Any(m => m.Role == CompanyRole.Owner))
             {
                 Answers.SelfRoles = new() { "Owner" };
             }
         }
 
-        if (Step == 11)
+        if (Step == OnboardingRules.WwftStep)
         {
             var (persons, highRiskCountries) = await WwftScopeAsync();
             var pending = await _questionnaires.PendingAsync(Customer.Id, HttpContext.RequestAborted);
@@ -723,7 +723,7 @@ public partial class OnboardingModel : PageModel
         }
 
         // These defaults are only proposed before step 6 has been saved for the first time.
-        if (Step == 6 && Onboarding.LastStep < 6)
+        if (Step == OnboardingRules.ServicesStep && Onboarding.LastStep < OnboardingRules.ServicesStep)
         {
             // BTW-nummer bekend, aangifte niet: kwartaal als voorstel.
             if (Answers.VatFiling == null && !string.IsNullOrWhiteSpace(Profile?.VatNumber))
