@@ -1,5 +1,6 @@
 using System.Text.Json;
 using CustomerPortal.Data;
+using CustomerPortal.Services.Onboarding;
 using Microsoft.AspNetCore.Mvc.ViewFeatures;
 using Microsoft.EntityFrameworkCore;
 
@@ -33,7 +34,7 @@ public class AutoInvitations(AppDbContext db, PortalAccess access, InvitationSer
         return active && !await db.Onboardings.AsNoTracking().AnyAsync(o =>
             o.CustomerId == customerId && o.Route == OnboardingRoute.Wizard
             && o.Status != OnboardingStatus.Completed && o.Status != OnboardingStatus.Cancelled
-            && o.AdvisorStep < 5, ct);
+            && o.AdvisorStep < NewCompanyWizard.InviteStep, ct);
     }
 
     /// <summary>Invite one person and return the note - errors included - or

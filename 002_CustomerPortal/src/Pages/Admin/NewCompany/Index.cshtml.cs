@@ -192,7 +192,7 @@ public class IndexModel : PageModel
             if (!await wizard.InProgressAsync(id, HttpContext.RequestAborted))
             {
                 TempData["Message"] = L["This company is already a client: it is managed on its own page, not in New company."].Value;
-                return Redirect(WizardLinks.ExistingCompany(Url, 1, id));
+                return Redirect(WizardLinks.ExistingCompany(Url, NewCompanyWizard.CompanyStep, id));
             }
 
             Saved = customer;
@@ -288,7 +288,7 @@ public class IndexModel : PageModel
             NewExtract = payload;
             return Page();
         }
-        return Redirect(WizardLinks.Url(Url, 2, customer.Id));
+        return Redirect(WizardLinks.Url(Url, NewCompanyWizard.PersonsStep, customer.Id));
     }
 
     /// <summary>Fills the details in from a KvK extract (uittreksel).</summary>

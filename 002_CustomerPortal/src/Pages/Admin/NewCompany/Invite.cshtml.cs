@@ -225,7 +225,7 @@ public class InviteModel(AppDbContext db, NewCompanyWizard wizard, OnboardingSer
         {
             TempData["Message"] = L["This company is already a client: it is managed on its own page, not in New company."].Value;
 
-            return Redirect(WizardLinks.ExistingCompany(Url, 5, Id));
+            return Redirect(WizardLinks.ExistingCompany(Url, NewCompanyWizard.InviteStep, Id));
         }
 
         Customer = customer;

@@ -139,7 +139,7 @@ public class PersonsModel(AppDbContext db, NewCompanyWizard wizard, DocumentRequ
         if (!await wizard.InProgressAsync(customer.Id, HttpContext.RequestAborted))
         {
             TempData["Message"] = L[WizardLinks.ExistingNote].Value;
-            return Redirect(WizardLinks.ExistingCompany(Url, 2, customer.Id));
+            return Redirect(WizardLinks.ExistingCompany(Url, NewCompanyWizard.PersonsStep, customer.Id));
         }
 
         Customer = customer;

@@ -42,7 +42,7 @@ namespace CustomerPortal.Pages.Shared.Components.FileProposals
                 WriteLiteral("            <p class=\"small text-muted mb-0\">");
                 Write(L["No suggestions yet. Add a KvK extract or a ZIP in step 4 (in any order): the portal then suggests people, shares and a holding here."]);
                 WriteLiteral("\n                <a href=\"");
-                Write(WizardLinks.Url(Url, 4, Model.CustomerId));
+                Write(WizardLinks.Url(Url, NewCompanySteps.Documents, Model.CustomerId));
                 WriteLiteral("\">");
                 Write(L["To step 4, files"]);
                 WriteLiteral("</a></p>\n");

@@ -57,10 +57,10 @@ public class WizardStepsViewComponent : ViewComponent
         return View(new Model(customerId, current, reached, hasStructure, heading)
         {
             Previous = customerId is null ? null : PreviousStep(current, hasStructure),
-            NextPost = next && nextForm is null && customerId is not null && current < 5,
+            NextPost = next && nextForm is null && customerId is not null && current < NewCompanyWizard.InviteStep,
             NextForm = next ? nextForm : null,
             SkipUrl = skipUrl,
-            SkipPost = skip && customerId is not null && current < 5,
+            SkipPost = skip && customerId is not null && current < NewCompanyWizard.InviteStep,
         });
     }
 
@@ -70,7 +70,7 @@ public class WizardStepsViewComponent : ViewComponent
         var prev = current - 1;
         // With no structure, going back from step 4 lands on step 2, e.g. current 4 gives 2
         // instead of 3.
-        if (prev == 3 && !hasStructure) prev--;
+        if (prev == NewCompanyWizard.StructureStep && !hasStructure) prev--;
         // Step 1 has no previous step, so current 1 or lower gives null.
         return prev < 1 ? null : prev;
     }
