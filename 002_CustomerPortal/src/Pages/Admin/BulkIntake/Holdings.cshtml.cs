@@ -17,7 +17,7 @@ public class HoldingsModel(BulkHoldings holdings, DocumentRequestService request
     /// <summary>
     /// Any GET goes to step three of the wizard, where this choice is shown.
     /// </summary>
-    public IActionResult OnGet() => RedirectToPage("/Admin/BulkIntake/Wizard", new { id = Id, step = 3 });
+    public IActionResult OnGet() => RedirectToPage("/Admin/BulkIntake/Wizard", new { id = Id, step = WizardModel.OwnersStep });
 
     /// <summary>Divide the holdings: one intake per client.</summary>
     public async Task<IActionResult> OnPostAsync(Dictionary<string, bool>? client)
@@ -32,6 +32,6 @@ public class HoldingsModel(BulkHoldings holdings, DocumentRequestService request
             client ?? new Dictionary<string, bool>(), HttpContext.RequestAborted);
         TempData["Message"] = msg;
         // The bulk-holdings fragment brings the reader back to that part of step three.
-        return Redirect(Url.Page("/Admin/BulkIntake/Wizard", null, new { id = Id, step = 3 }, null, null, "bulk-holdings")!);
+        return Redirect(Url.Page("/Admin/BulkIntake/Wizard", null, new { id = Id, step = WizardModel.OwnersStep }, null, null, "bulk-holdings")!);
     }
 }
