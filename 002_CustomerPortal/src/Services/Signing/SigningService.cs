@@ -7,7 +7,6 @@ using CustomerPortal.Services.Branding;
 using CustomerPortal.Services.Licensing;
 using CustomerPortal.Services.M365;
 using Microsoft.EntityFrameworkCore;
-using DbContext = CustomerPortal.Data.AppDbContext;
 
 namespace CustomerPortal.Services.Signing;
 
@@ -21,16 +20,16 @@ namespace CustomerPortal.Services.Signing;
 /// qualified electronic signature under eIDAS.</summary>
 public class SigningService
 {
-    private readonly DbContext ycy;
-    private readonly AuditLog ycz;
-    private readonly SigningNotifier yda;
-    private readonly IDocumentSealer ydb;
-    private readonly Microsoft.AspNetCore.Identity.UserManager<AppUser> ydc;
-    private readonly GraphConnector ydd;
-    private readonly SharePointFiles yde;
-    private readonly BrandingCache ydf;
-    private readonly TimeProvider ydg;
-    private readonly Microsoft.Extensions.Logging.ILogger<SigningService> ydh;
+    private readonly AppDbContext _db;
+    private readonly AuditLog _audit;
+    private readonly SigningNotifier _notifier;
+    private readonly IDocumentSealer _sealer;
+    private readonly Microsoft.AspNetCore.Identity.UserManager<AppUser> _users;
+    private readonly GraphConnector _connector;
+    private readonly SharePointFiles _files;
+    private readonly BrandingCache _branding;
+    private readonly TimeProvider _clock;
+    private readonly Microsoft.Extensions.Logging.ILogger<SigningService> _logger;
     private readonly RestrictedMode ydi;
 
     /// <summary>The most people that can be asked to sign one file.</summary>
@@ -39,13 +38,13 @@ public class SigningService
     /// <summary>The SharePoint subfolder signed files are saved to.</summary>
     public const string SharePointFolderName = "Ondertekend";
 
-    public SigningService(DbContext db, AuditLog audit, SigningNotifier notifier, IDocumentSealer sealer,
+    public SigningService(AppDbContext db, AuditLog audit, SigningNotifier notifier, IDocumentSealer sealer,
         Microsoft.AspNetCore.Identity.UserManager<AppUser> users, GraphConnector connector, SharePointFiles files,
         BrandingCache branding, TimeProvider clock, Microsoft.Extensions.Logging.ILogger<SigningService> logger,
         RestrictedMode restricted)
     {
-        ycy = db; ycz = audit; yda = notifier; ydb = sealer; ydc = users; ydd = connector; yde = files;
-        ydf = branding; ydg = clock; ydh = logger; ydi = restricted;
+        _db = db; _audit = audit; _notifier = notifier; _sealer = sealer; _users = users; _connector = connector; _files = files;
+        _branding = branding; _clock = clock; _logger = logger; ydi = restricted;
     }
 
     #region Who may see which request
@@ -84,7 +83,7 @@ public class SigningService
 
     public async Task<SigningRequest?> FindAsync(Guid id, SigningViewer viewer, CancellationToken ct = default)
     {
-        SigningRequest? request = await ycy.SigningRequests.AsNoTracking()
+        SigningRequest? request = await _db.SigningRequests.AsNoTracking()
             .Include(r => r.Signers).Include(r => r.Customer).SingleOrDefaultAsync(r => r.Id == id, ct);
         return request is not null && MaySee(request, viewer) ? request : null;
     }
@@ -92,7 +91,7 @@ public class SigningService
     /// <summary>The portal people of the company that can be asked to sign: active, with two-factor
     /// sign-in and an e-mail address.</summary>
     public Task<List<SignerCandidate>> CandidatesAsync(Guid customerId, CancellationToken ct = default) =>
-        ycy.ContactUsers(customerId, DateOnly.FromDateTime(ydg.GetUtcNow().UtcDateTime)).AsNoTracking()
+        _db.ContactUsers(customerId, DateOnly.FromDateTime(_clock.GetUtcNow().UtcDateTime)).AsNoTracking()
             .Where(u => u.IsActive && u.TwoFactorEnabled && u.Email != null)
             .OrderBy(u => u.DisplayName).Select(u => new SignerCandidate(u.Id, u.DisplayName, u.Email!))
             .ToListAsync(ct);
@@ -100,7 +99,7 @@ public class SigningService
     /// <summary>How many requests are still waiting for this person's signature - the Signing item's
     /// number in the menu, shown beside "Signing".</summary>
     public Task<int> OpenCountAsync(SigningViewer viewer, CancellationToken ct = default) =>
-        ycy.SigningSigners.AsNoTracking().CountAsync(s => s.UserId == viewer.UserId && s.Status == SignerStatus.Pending &&
+        _db.SigningSigners.AsNoTracking().CountAsync(s => s.UserId == viewer.UserId && s.Status == SignerStatus.Pending &&
                                                           s.Request.Status == SigningRequestStatus.Open && (viewer.IsStaff ? s.IsStaff : s.Request.CustomerId == viewer.CustomerId), ct);
     #endregion
 
@@ -112,10 +111,10 @@ public class SigningService
         string? restricted = await ydi.CheckAsync(RestrictedAction.NewSigningRound, ct);
         if (restricted is not null) return SigningResult.Fail(restricted);
 
-        Customer? customer = await ycy.Customers.AsNoTracking().SingleOrDefaultAsync(c => c.Id == customerId, ct);
+        Customer? customer = await _db.Customers.AsNoTracking().SingleOrDefaultAsync(c => c.Id == customerId, ct);
         if (customer is null) return SigningResult.Fail("Customer not found.");
         if (customer.Status != CustomerStatus.Active) return SigningResult.Fail("This customer is not active. Reactivate it before sending documents for signing.");
-        AppUser sender = await ycy.Users.AsNoTracking().SingleAsync(u => u.Id == senderId, ct);
+        AppUser sender = await _db.Users.AsNoTracking().SingleAsync(u => u.Id == senderId, ct);
 
         List<SignerCandidate> candidates = await CandidatesAsync(customerId, ct);
         List<Guid> ids = signerIds.Distinct().ToList();
@@ -131,7 +130,7 @@ public class SigningService
         PdfCheck check = PdfInspection.Check(content);
         if (!check.Ok) return SigningResult.Fail(check.Error!);
 
-        DateTimeOffset now = ydg.GetUtcNow();
+        DateTimeOffset now = _clock.GetUtcNow();
         var request = new SigningRequest
         {
             Id = Guid.NewGuid(), CustomerId = customerId,
@@ -146,15 +145,15 @@ public class SigningService
         foreach (SignerCandidate candidate in ids.Select(id => candidates.Single(c => c.UserId == id)))
             request.Signers.Add(NewSigner(request, candidate.UserId, candidate.Name, candidate.Email, false, order++));
         if (senderSigns) request.Signers.Add(NewSigner(request, sender.Id, sender.DisplayName, sender.Email ?? "", true, order));
-        ycy.SigningRequests.Add(request);
-        ycy.SigningDocuments.Add(new SigningDocument { RequestId = request.Id, Original = content });
+        _db.SigningRequests.Add(request);
+        _db.SigningDocuments.Add(new SigningDocument { RequestId = request.Id, Original = content });
 
-        ycz.Add("signing.requested", customerId, nameof(SigningRequest), request.Id.ToString(),
+        _audit.Add("signing.requested", customerId, nameof(SigningRequest), request.Id.ToString(),
             new { request.Title, request.FileName, request.SizeBytes, request.PageCount, request.OriginalSha256, Signers = request.Signers.Select(s => s.Email).ToList() });
-        await yda.QueueRequestAsync(request, customer, ct);
+        await _notifier.QueueRequestAsync(request, customer, ct);
         // Everything above is only added to the context. A failure before this call leaves no
         // request, document or signer rows behind.
-        await ycy.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
         return new SigningResult(true, null, request.Id);
     }
 
@@ -172,30 +171,30 @@ public class SigningService
     public async Task<(SigningRequest Request, byte[] Content)?> OpenOriginalAsync(Guid id, SigningViewer viewer, CancellationToken ct = default)
     {
         // Tracked, unlike the other reads, because FirstViewedAt may be written and saved below.
-        SigningRequest? request = await ycy.SigningRequests.Include(r => r.Signers).SingleOrDefaultAsync(r => r.Id == id, ct);
+        SigningRequest? request = await _db.SigningRequests.Include(r => r.Signers).SingleOrDefaultAsync(r => r.Id == id, ct);
         if (request is null || !MaySee(request, viewer)) return null;
-        byte[] content = await ycy.SigningDocuments.AsNoTracking().Where(d => d.RequestId == id).Select(d => d.Original).SingleAsync(ct);
+        byte[] content = await _db.SigningDocuments.AsNoTracking().Where(d => d.RequestId == id).Select(d => d.Original).SingleAsync(ct);
         SigningSigner? signer = request.Signers.SingleOrDefault(s => s.UserId == viewer.UserId);
         // ??= keeps the first time the signer opened it, so later views do not move it. This is
         // why the request is loaded with tracking here.
-        if (signer is not null) signer.FirstViewedAt ??= ydg.GetUtcNow();
+        if (signer is not null) signer.FirstViewedAt ??= _clock.GetUtcNow();
 
-        ycz.Add("signing.viewed", request.CustomerId, nameof(SigningRequest), request.Id.ToString(),
+        _audit.Add("signing.viewed", request.CustomerId, nameof(SigningRequest), request.Id.ToString(),
             new { Document = "original", Signed = signer is not null, request.OriginalSha256 });
-        await ycy.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
         return (request, content);
     }
 
     /// <summary>The signed PDF with the seal placed on it, for download. Only a completed request has one.</summary>
     public async Task<(SigningRequest Request, byte[] Content)?> DownloadSignedAsync(Guid id, SigningViewer viewer, CancellationToken ct = default)
     {
-        SigningRequest? request = await ycy.SigningRequests.AsNoTracking().Include(r => r.Signers).SingleOrDefaultAsync(r => r.Id == id, ct);
+        SigningRequest? request = await _db.SigningRequests.AsNoTracking().Include(r => r.Signers).SingleOrDefaultAsync(r => r.Id == id, ct);
         if (request is null || request.Status != SigningRequestStatus.Completed || !MaySee(request, viewer)) return null;
-        byte[]? content = await ycy.SigningDocuments.AsNoTracking().Where(d => d.RequestId == id).Select(d => d.Signed).SingleAsync(ct);
+        byte[]? content = await _db.SigningDocuments.AsNoTracking().Where(d => d.RequestId == id).Select(d => d.Signed).SingleAsync(ct);
         // Signed stays null until FinishAsync stores it, so a completed request without a PDF
         // yields nothing.
         if (content is null) return null;
-        await ycz.WriteAsync("signing.downloaded", request.CustomerId, nameof(SigningRequest), request.Id.ToString(),
+        await _audit.WriteAsync("signing.downloaded", request.CustomerId, nameof(SigningRequest), request.Id.ToString(),
             new { Document = "signed", request.SignedSha256 }, ct: ct);
         return (request, content);
     }
@@ -208,7 +207,7 @@ public class SigningService
     public async Task<SigningResult> SignAsync(Guid id, SigningViewer viewer, string? typedName, bool agreed, string? code,
         string shownSha256, string? ip, string? userAgent, CancellationToken ct = default)
     {
-        SigningRequest? request = await ycy.SigningRequests.Include(r => r.Signers).SingleOrDefaultAsync(r => r.Id == id, ct);
+        SigningRequest? request = await _db.SigningRequests.Include(r => r.Signers).SingleOrDefaultAsync(r => r.Id == id, ct);
         SigningSigner? signer = request?.Signers.SingleOrDefault(s => s.UserId == viewer.UserId);
         // A staff signer slot can only be answered while viewing as staff, and a customer slot
         // only as a customer. The same wrong-state answer is used as for a missing request.
@@ -225,26 +224,26 @@ public class SigningService
         string name = Plain(typedName).Trim();
         if (name.Length < 2) return SigningResult.Fail("Type your full name.");
         if (!agreed) return SigningResult.Fail("Tick the box to confirm that you have read the document and sign it.");
-        AppUser? user = await ydc.FindByIdAsync(viewer.UserId.ToString());
+        AppUser? user = await _users.FindByIdAsync(viewer.UserId.ToString());
         if (user is null || !user.IsActive || !user.TwoFactorEnabled) return SigningResult.Fail("Signing request not found.");
-        if (await ydc.IsLockedOutAsync(user)) return SigningResult.Fail("Too many wrong codes. Wait 15 minutes, then try again.");
+        if (await _users.IsLockedOutAsync(user)) return SigningResult.Fail("Too many wrong codes. Wait 15 minutes, then try again.");
 
         // Spaces and dashes are removed so "123 456" or "123-456" is accepted. After that exactly
         // six ASCII digits are required before the authenticator is asked.
         string otp = new string((code ?? "").Where(c => !char.IsWhiteSpace(c) && c != '-').ToArray());
         if (otp.Length != 6 || !otp.All(char.IsAsciiDigit) ||
-            !await ydc.VerifyTwoFactorTokenAsync(user, ydc.Options.Tokens.AuthenticatorTokenProvider, otp))
+            !await _users.VerifyTwoFactorTokenAsync(user, _users.Options.Tokens.AuthenticatorTokenProvider, otp))
         {
             // The failure is counted before the lockout is checked again. This way the message
             // already says so on the attempt that causes the lockout.
-            await ydc.AccessFailedAsync(user);
-            await ycz.WriteAsync("signing.code_failed", request.CustomerId, nameof(SigningRequest), request.Id.ToString(), ct: ct);
-            return SigningResult.Fail(await ydc.IsLockedOutAsync(user)
+            await _users.AccessFailedAsync(user);
+            await _audit.WriteAsync("signing.code_failed", request.CustomerId, nameof(SigningRequest), request.Id.ToString(), ct: ct);
+            return SigningResult.Fail(await _users.IsLockedOutAsync(user)
                 ? "Too many wrong codes. Wait 15 minutes, then try again."
                 : "That code is not valid. Enter the code your authenticator app shows now.");
         }
 
-        DateTimeOffset now = ydg.GetUtcNow();
+        DateTimeOffset now = _clock.GetUtcNow();
         string fingerprint = Fingerprint(user.Id, otp);
         // The window is CodeReuseWindow, five minutes before now.
         DateTimeOffset since = now - CodeReuseWindow;
@@ -252,13 +251,13 @@ public class SigningService
         // for another request. The fingerprint hashes the user id with the code, so the same six
         // digits for another user never match. For example, at 10:07 only signatures after 10:02
         // are checked.
-        if (await ycy.SigningSigners.AnyAsync(s => s.UserId == user.Id && s.CodeFingerprint == fingerprint && s.SignedAt > since, ct))
+        if (await _db.SigningSigners.AnyAsync(s => s.UserId == user.Id && s.CodeFingerprint == fingerprint && s.SignedAt > since, ct))
             return SigningResult.Fail("This code has already been used to sign. Wait for the next code in your authenticator app.");
         // The failed-code counter is cleared only after the code is valid and not reused. A reused
         // code keeps the count it had.
-        await ydc.ResetAccessFailedCountAsync(user);
+        await _users.ResetAccessFailedCountAsync(user);
 
-        byte[] original = await ycy.SigningDocuments.AsNoTracking().Where(d => d.RequestId == id).Select(d => d.Original).SingleAsync(ct);
+        byte[] original = await _db.SigningDocuments.AsNoTracking().Where(d => d.RequestId == id).Select(d => d.Original).SingleAsync(ct);
         string document = PdfInspection.Sha256(original);
         // The stored PDF must still hash to the value recorded at creation, and it must match the
         // hash the page showed the signer (case is ignored). Otherwise nothing is recorded as
@@ -277,13 +276,13 @@ public class SigningService
         signer.DocumentSha256 = document;
         signer.CodeFingerprint = fingerprint;
         request.UpdatedAt = now;
-        ycz.Add("signing.signed", request.CustomerId, nameof(SigningRequest), request.Id.ToString(),
+        _audit.Add("signing.signed", request.CustomerId, nameof(SigningRequest), request.Id.ToString(),
             new { Email = user.Email, Name = signer.TypedName, Document = document, Authentication = "password + authenticator app code", signer.Ip, signer.UserAgent });
-        await ycy.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
 
         // FinishAsync reads the signers again as saved, and only seals once every signer is
         // Signed. The signature above is already saved whether or not finishing succeeds.
-        ycy.ChangeTracker.Clear();
+        _db.ChangeTracker.Clear();
         bool completed = await FinishAsync(request.Id, ct);
         return new SigningResult(true, null, request.Id, completed);
     }
@@ -292,7 +291,7 @@ public class SigningService
     /// passed on to the sender. Only a request that is still waiting for signatures can be declined.</summary>
     public async Task<SigningResult> DeclineAsync(Guid id, SigningViewer viewer, string? reason, CancellationToken ct = default)
     {
-        SigningRequest? request = await ycy.SigningRequests.Include(r => r.Signers).Include(r => r.Customer).SingleOrDefaultAsync(r => r.Id == id, ct);
+        SigningRequest? request = await _db.SigningRequests.Include(r => r.Signers).Include(r => r.Customer).SingleOrDefaultAsync(r => r.Id == id, ct);
         SigningSigner? signer = request?.Signers.SingleOrDefault(s => s.UserId == viewer.UserId);
         if (request is null || signer is null || !MaySee(request, viewer) || signer.IsStaff != viewer.IsStaff)
             return SigningResult.Fail("Signing request not found.");
@@ -303,39 +302,39 @@ public class SigningService
         // to 1000 characters.
         if (explanation.Length == 0) return SigningResult.Fail("Say why you decline, so the sender knows what to change.");
 
-        DateTimeOffset now = ydg.GetUtcNow();
+        DateTimeOffset now = _clock.GetUtcNow();
         signer.Status = SignerStatus.Declined;
         signer.DeclinedAt = now;
         signer.DeclineReason = explanation.Length <= 1000 ? explanation : explanation[..1000];
         // One decline closes the whole request for everyone, including those who already signed.
         request.Status = SigningRequestStatus.Declined;
         request.UpdatedAt = now;
-        ycz.Add("signing.declined", request.CustomerId, nameof(SigningRequest), request.Id.ToString(), new { signer.Email, signer.DeclineReason });
-        await yda.QueueDeclinedAsync(request, request.Customer, signer, ct);
-        await ycy.SaveChangesAsync(ct);
+        _audit.Add("signing.declined", request.CustomerId, nameof(SigningRequest), request.Id.ToString(), new { signer.Email, signer.DeclineReason });
+        await _notifier.QueueDeclinedAsync(request, request.Customer, signer, ct);
+        await _db.SaveChangesAsync(ct);
         return new SigningResult(true, null, request.Id);
     }
 
     /// <summary>Staff withdraw a request that is still open: the people who were asked are told, and can no longer sign.</summary>
     public async Task<SigningResult> WithdrawAsync(Guid id, Guid staffUserId, string? reason, CancellationToken ct = default)
     {
-        SigningRequest? request = await ycy.SigningRequests.Include(r => r.Signers).Include(r => r.Customer).SingleOrDefaultAsync(r => r.Id == id, ct);
+        SigningRequest? request = await _db.SigningRequests.Include(r => r.Signers).Include(r => r.Customer).SingleOrDefaultAsync(r => r.Id == id, ct);
         if (request is null) return SigningResult.Fail("Signing request not found.");
         if (request.Status != SigningRequestStatus.Open) return SigningResult.Fail("Only a request that is still waiting for signatures can be withdrawn.");
-        string staffName = await ycy.Users.AsNoTracking().Where(u => u.Id == staffUserId).Select(u => u.DisplayName).SingleAsync(ct);
+        string staffName = await _db.Users.AsNoTracking().Where(u => u.Id == staffUserId).Select(u => u.DisplayName).SingleAsync(ct);
 
         // A blank reason is stored as null; a longer one is cut to 1000 characters.
         string? explanation = string.IsNullOrWhiteSpace(reason) ? null : reason!.Trim();
-        DateTimeOffset now = ydg.GetUtcNow();
+        DateTimeOffset now = _clock.GetUtcNow();
         request.Status = SigningRequestStatus.Withdrawn;
         request.WithdrawnAt = now;
         request.WithdrawnByName = staffName;
         request.WithdrawReason = explanation is { Length: > 1000 } ? explanation[..1000] : explanation;
         request.UpdatedAt = now;
 
-        ycz.Add("signing.withdrawn", request.CustomerId, nameof(SigningRequest), request.Id.ToString(), new { request.WithdrawReason });
-        await yda.QueueWithdrawnAsync(request, request.Customer, ct);
-        await ycy.SaveChangesAsync(ct);
+        _audit.Add("signing.withdrawn", request.CustomerId, nameof(SigningRequest), request.Id.ToString(), new { request.WithdrawReason });
+        await _notifier.QueueWithdrawnAsync(request, request.Customer, ct);
+        await _db.SaveChangesAsync(ct);
         return new SigningResult(true, null, request.Id);
     }
 
@@ -353,7 +352,7 @@ public class SigningService
         await FinishGate.WaitAsync(ct);
         try
         {
-            SigningRequest? request = await ycy.SigningRequests.Include(r => r.Signers).Include(r => r.Customer)
+            SigningRequest? request = await _db.SigningRequests.Include(r => r.Signers).Include(r => r.Customer)
                 .SingleOrDefaultAsync(r => r.Id == id, ct);
             // Only an open request, or one whose seal failed earlier, with at least one signer who
             // has all signed, goes on to sealing. Anything else returns true only if the request
@@ -361,13 +360,13 @@ public class SigningService
             // and does not seal twice.
             if (request is null || request.Status is not SigningRequestStatus.Open and not SigningRequestStatus.SealFailed || request.Signers.Count == 0 ||
                 request.Signers.Any(s => s.Status != SignerStatus.Signed)) return request?.Status == SigningRequestStatus.Completed;
-            SigningDocument document = await ycy.SigningDocuments.SingleAsync(d => d.RequestId == id, ct);
-            BrandingSettings brand = (await ydf.GetAsync(ct)).Settings;
+            SigningDocument document = await _db.SigningDocuments.SingleAsync(d => d.RequestId == id, ct);
+            BrandingSettings brand = (await _branding.GetAsync(ct)).Settings;
 
             SealResult result;
             try
             {
-                SealerIdentity identity = await ydb.DescribeAsync(ct);
+                SealerIdentity identity = await _sealer.DescribeAsync(ct);
                 var statement = new SigningStatement(request.Id, request.Title, request.FileName, request.PageCount, request.OriginalSha256,
                     request.CreatedByName + " <" + request.CreatedByEmail + ">", request.CreatedAt,
                     brand.CompanyName is not null ? brand.CompanyName + " - " + brand.PortalName : brand.PortalName,
@@ -378,26 +377,26 @@ public class SigningService
 
                 byte[] withStatement = SigningCertificatePage.Append(document.Original, statement);
                 string names = string.Join(", ", request.Signers.OrderBy(s => s.Order).Select(s => s.TypedName ?? s.Name));
-                result = await ydb.SealAsync(withStatement, new SealRequest("Signed by " + names + " in " + brand.PortalName, brand.PortalName), ct);
+                result = await _sealer.SealAsync(withStatement, new SealRequest("Signed by " + names + " in " + brand.PortalName, brand.PortalName), ct);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 // A failed seal marks the request instead of completing it, so it can be finished later.
-                ydh.LogError(ex, "Making the signed PDF of signing request {RequestId} failed.", request.Id);
+                _logger.LogError(ex, "Making the signed PDF of signing request {RequestId} failed.", request.Id);
                 request.Status = SigningRequestStatus.SealFailed;
                 // Only a SealingUnavailableException message is stored for display. Any other
                 // error is shown generically, and the details go to the log.
                 request.SealError = ex is SealingUnavailableException ? ex.Message : "The signed PDF could not be made. The server log has the details.";
-                request.UpdatedAt = ydg.GetUtcNow();
-                ycz.Add("signing.seal_failed", request.CustomerId, nameof(SigningRequest), request.Id.ToString(),
+                request.UpdatedAt = _clock.GetUtcNow();
+                _audit.Add("signing.seal_failed", request.CustomerId, nameof(SigningRequest), request.Id.ToString(),
                     new { Error = ex.GetType().Name });
-                await ycy.SaveChangesAsync(ct);
+                await _db.SaveChangesAsync(ct);
                 // The request is left as SealFailed, which the check above accepts, so FinishAsync
                 // can be called again for it.
                 return false;
             }
 
-            DateTimeOffset now = ydg.GetUtcNow();
+            DateTimeOffset now = _clock.GetUtcNow();
             document.Signed = result.Pdf;
             request.Status = SigningRequestStatus.Completed;
             request.CompletedAt = now;
@@ -411,10 +410,10 @@ public class SigningService
             request.SealNote = result.Note;
             request.SealError = null;
 
-            ycz.Add("signing.completed", request.CustomerId, nameof(SigningRequest), request.Id.ToString(),
+            _audit.Add("signing.completed", request.CustomerId, nameof(SigningRequest), request.Id.ToString(),
                 new { Original = request.OriginalSha256, Signed = request.SignedSha256, Certificate = result.CertificateThumbprint, result.Timestamped, result.Note });
-            await yda.QueueCompletedAsync(request, request.Customer, result.Pdf, ct);
-            await ycy.SaveChangesAsync(ct);
+            await _notifier.QueueCompletedAsync(request, request.Customer, result.Pdf, ct);
+            await _db.SaveChangesAsync(ct);
         }
         finally { FinishGate.Release(); }
 
@@ -438,40 +437,40 @@ public class SigningService
     /// this method can be run again once the folder is reachable.</summary>
     public async Task<bool> SaveToSharePointAsync(Guid id, CancellationToken ct = default)
     {
-        SigningRequest? request = await ycy.SigningRequests.SingleOrDefaultAsync(r => r.Id == id, ct);
+        SigningRequest? request = await _db.SigningRequests.SingleOrDefaultAsync(r => r.Id == id, ct);
         if (request is null || request.Status != SigningRequestStatus.Completed) return false;
         // Already uploaded, so a rerun does not upload a second copy.
         if (request.SharePointItemId is not null) return true;
-        byte[] content = await ycy.SigningDocuments.AsNoTracking().Where(d => d.RequestId == id).Select(d => d.Signed).SingleAsync(ct);
+        byte[] content = await _db.SigningDocuments.AsNoTracking().Where(d => d.RequestId == id).Select(d => d.Signed).SingleAsync(ct);
 
         try
         {
-            GraphConnection connection = await ydd.ConnectAsync(ct, true);
-            (string, string) folder = await yde.SubfolderAsync(connection, request.CustomerId, SharePointFolderName, ct);
-            request.SharePointItemId = (await yde.UploadAsync(connection, folder, request.SignedFileName, content, ct)).Id;
+            GraphConnection connection = await _connector.ConnectAsync(ct, true);
+            (string, string) folder = await _files.SubfolderAsync(connection, request.CustomerId, SharePointFolderName, ct);
+            request.SharePointItemId = (await _files.UploadAsync(connection, folder, request.SignedFileName, content, ct)).Id;
             request.SharePointError = null;
-            ycz.Add("signing.saved_to_sharepoint", request.CustomerId, nameof(SigningRequest), request.Id.ToString(),
+            _audit.Add("signing.saved_to_sharepoint", request.CustomerId, nameof(SigningRequest), request.Id.ToString(),
                 new { Folder = SharePointFolderName, request.SignedFileName });
         }
         catch (GraphNotReadyException ex)
         {
-            ydh.LogWarning("Signed PDF {RequestId} not saved in SharePoint: {Message}", request.Id, ex.Message);
+            _logger.LogWarning("Signed PDF {RequestId} not saved in SharePoint: {Message}", request.Id, ex.Message);
             request.SharePointError = "Microsoft 365 is not set up far enough to save files in SharePoint.";
         }
         catch (GraphException ex)
         {
-            ydh.LogWarning("SharePoint refused signed PDF {RequestId}: {Status} {Code}", request.Id, (int)ex.Status, ex.Code);
+            _logger.LogWarning("SharePoint refused signed PDF {RequestId}: {Status} {Code}", request.Id, (int)ex.Status, ex.Code);
             request.SharePointError = "SharePoint did not accept the signed PDF.";
         }
         catch (Exception ex) when (ex is HttpRequestException or System.Text.Json.JsonException or InvalidOperationException ||
                                    ex is OperationCanceledException && !ct.IsCancellationRequested)
         {
-            ydh.LogWarning("Saving signed PDF {RequestId} in SharePoint failed: {Message}", request.Id, ex.Message);
+            _logger.LogWarning("Saving signed PDF {RequestId} in SharePoint failed: {Message}", request.Id, ex.Message);
             request.SharePointError = "SharePoint could not be reached.";
         }
         // The error text, or its clearing on success, is saved either way. A later run is skipped
         // once SharePointItemId is set.
-        await ycy.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
         return request.SharePointItemId is not null;
     }
     #endregion
