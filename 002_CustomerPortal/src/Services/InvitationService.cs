@@ -14,7 +14,7 @@ using Microsoft.Extensions.Options;
 namespace CustomerPortal.Services;
 
 /// <summary>
-/// Invitation links (#27).
+/// Invitation links.
 ///
 /// The database holds <b>only a hash</b> of the token. The raw token goes into the
 /// email and nowhere else; it is returned by CreateAsync exactly once so the caller
@@ -54,7 +54,7 @@ public class InvitationService(
     public static string HashToken(string token)
         => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(token)));
 
-    /// <param name="accountManagerId">Optional: assign the unit to this advisor from day one (#28).</param>
+    /// <param name="accountManagerId">Optional: assign the unit to this advisor from day one.</param>
     /// <param name="createdBy">The admin or advisor who sent the invitation — for the audit trail.</param>
     public async Task<CreatedInvitation> CreateAsync(
         InvitationKind kind, Guid? customerId, string email, string displayName, Guid createdBy,
@@ -70,7 +70,7 @@ public class InvitationService(
         if (kind == InvitationKind.Manager && accountManagerId is null)
             throw new ArgumentException("A manager invitation needs an advisor.", nameof(accountManagerId));
 
-        // New client access (customer / external) is a *new* customer user (#47): refuse it past the limit.
+        // New client access (customer / external) is a *new* customer user: refuse it past the limit.
         if (kind is InvitationKind.Customer or InvitationKind.External)
             await restricted.EnsureAllowedAsync(RestrictedAction.Invitation, ct);
 
@@ -126,7 +126,7 @@ public class InvitationService(
     {
         // The length cap skips hashing oversized input; NewToken produces 43 characters, so
         // genuine tokens always pass.
-        if (string.IsNullOrWhiteSpace(token) || token.Length > 100) return false;   // #86
+        if (string.IsNullOrWhiteSpace(token) || token.Length > 100) return false;
         var hash = HashToken(token);
         return await db.Invitations.AnyAsync(i => i.TokenHash == hash && i.RedeemedAt != null, ct);
     }
@@ -136,7 +136,7 @@ public class InvitationService(
     {
         // Same bounds as WasUsedAsync; empty, whitespace or overlong tokens never reach the
         // database.
-        if (string.IsNullOrWhiteSpace(token) || token.Length > 100) return null;   // #86
+        if (string.IsNullOrWhiteSpace(token) || token.Length > 100) return null;
 
         var hash = HashToken(token);
         var invitation = await db.Invitations
@@ -156,7 +156,7 @@ public class InvitationService(
             return null;
         // External invitations are never reported open here, so they cannot be accepted through
         // this path.
-        if (invitation.Kind == InvitationKind.External) return null;   // #40: one portal user per relation, no re-link
+        if (invitation.Kind == InvitationKind.External) return null;   // One portal user per relation, no re-link
         return invitation;
     }
 
@@ -272,7 +272,7 @@ public class InvitationService(
         }
 
         // An external partner logs in but sees nothing until each relation points at
-        // the account — the relation is the sharing control (#40).
+        // the account — the relation is the sharing control.
         if (invitation.Kind == InvitationKind.External)
         {
             var linked = await db.ExternalContacts
@@ -288,7 +288,7 @@ public class InvitationService(
             }
 
             // The invitation was addressed to this relation, so its secure messages
-            // are this account's the moment it is linked (#61).
+            // are this account's the moment it is linked.
             await db.SecureMessageRecipients
                 .Where(r => r.ExternalContactId == invitation.ExternalContactId && r.UserId == null)
                 .ExecuteUpdateAsync(s => s.SetProperty(r => r.UserId, user.Id), ct);
@@ -303,7 +303,7 @@ public class InvitationService(
         if (invitation.Kind == InvitationKind.Customer && invitation.CustomerId is { } redeemedFor)
             await MembershipStore.RedeemedAsync(db, audit, invitation, user, now, ct);
 
-        // Record the redemption, and the link to the invited person, on the user's own audit row (#90).
+        // Record the redemption, and the link to the invited person, on the user's own audit row.
         audit.Add("invitation.redeemed", invitation.CustomerId, nameof(Invitation), invitation.Id.ToString(),
             new { invitation.Email }, user.Id, user.Email);
         PersonAccounts.AuditLinkedByInvitation(audit, invitation, user);
@@ -328,7 +328,7 @@ public class InvitationService(
         invitation.RevokedAt = now;
 
         // Don't leave the invitation email queued for send — it would go out after the
-        // withdrawal (#64 H1). The token in it is dead for security already; this keeps
+        // withdrawal. The token in it is dead for security already; this keeps
         // the retry machinery from ever sending a withdrawn email.
         var queued = await db.EmailOutbox
             .Where(m => m.RelatedInvitationId == invitationId && m.Status == EmailStatus.Pending)
