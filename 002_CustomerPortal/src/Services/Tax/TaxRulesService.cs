@@ -177,7 +177,7 @@ public class TaxRulesService(AppDbContext db, AuditLog audit, TimeProvider clock
     public async Task<TaxRuleError?> AddYearAsync(int year, int from, string? actor, CancellationToken ct = default)
     {
         // Range is inclusive: 2000 and 2100 are accepted.
-        if (year is < 2000 or > 2100) return new TaxRuleError("The year must be between {0} and {1}.", 2000, 2100);
+        if (year is < TaxRules.MinYear or > TaxRules.MaxYear) return new TaxRuleError("The year must be between {0} and {1}.", TaxRules.MinYear, TaxRules.MaxYear);
         if ((await YearsAsync(ct)).Contains(year)) return new TaxRuleError("{0} already has rules.", year);
         var state = await ResolveAsync(from, ct);
         if (state.Rates is null) return new TaxRuleError("This year has no rules.");
