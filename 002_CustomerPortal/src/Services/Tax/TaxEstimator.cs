@@ -111,12 +111,12 @@ public static class TaxEstimator
         foreach (var r in o.In("work"))
         {
             // ToDictionary throws when a row holds the same key twice.
-            var cir = r.InfoList.ToDictionary(i => i.Key, i => i.Value);
+            var info = r.InfoList.ToDictionary(i => i.Key, i => i.Value);
             // An own ZVW wage that does not parse as an amount falls through to the next checks.
-            if (cir.TryGetValue("zvw-wage", out var own) &&
+            if (info.TryGetValue("zvw-wage", out var own) &&
                 TaxOverviewService.Amount(own) is decimal component)
                 zvwWithLevy += component; // own ZVW component
-            else if (cir.ContainsKey("zvw-employer") || cir.ContainsKey("zvw-contribution"))
+            else if (info.ContainsKey("zvw-employer") || info.ContainsKey("zvw-contribution"))
                 zvwWithLevy += r.Amount("fiscal-wage"); // the statement's scheme component
             else
             {
@@ -131,7 +131,7 @@ public static class TaxEstimator
         // and a wage of 50000 leave 20000, and a profit of 30000 counts 20000. A loss counts as
         // zero.
         decimal zvwOwn = Math.Min(Math.Max(0m, profitBase), Math.Max(0m, zvwMax - zvwWithLevy));
-        var zvz = new ZvwEstimate(zvwWithLevy, profitBase, zvwOwn, rates.ZvwRateOwn!.Value,
+        var zvwEstimate = new ZvwEstimate(zvwWithLevy, profitBase, zvwOwn, rates.ZvwRateOwn!.Value,
             zvwMax, TaxCalculator.Round(zvwOwn * rates.ZvwRateOwn.Value), notFiled);
 
         var unreliable = new List<string>();
@@ -150,8 +150,8 @@ public static class TaxEstimator
         {
             Client = client,
             Partner = partner,
-            Zvw = zvz,
-            Inputs = Inputs(o, born, hasPerson, estimated is not null, profitBase != 0, zvz),
+            Zvw = zvwEstimate,
+            Inputs = Inputs(o, born, hasPerson, estimated is not null, profitBase != 0, zvwEstimate),
             Unreliable = unreliable,
             UnverifiedRules = unverified,
         };
