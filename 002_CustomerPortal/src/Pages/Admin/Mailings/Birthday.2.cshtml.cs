@@ -118,8 +118,6 @@ public partial class BirthdayModel(
             return new ForbidResult();
         }
 
-        // Read before the texts are saved, so it holds the state from before this save.
-        var existing = await store.GetAsync(cancellationToken);
         await texts.SaveAsync(ToFields(Input), userId.Value, cancellationToken);
         // Changed text switches the mail off; it starts again on its next approval (v1.7.6).
         await store.SaveAsync(isOn: false, userId.Value, documents.Zone, cancellationToken);
