@@ -76,8 +76,10 @@ public partial class IndexModel(BackupService backup, BackupScheduler scheduler,
         // A blank or whitespace-only fingerprint copies nothing and writes no audit entry.
         if (!string.IsNullOrWhiteSpace(fingerprint))
         {
-            // The fingerprint itself is not passed to the copy; it is kept only in the audit entry
-            // below.
+            // The approved fingerprint is saved as the server's trusted one, so the server is held
+            // to what the admin approved and not to whatever key the copied file holds.
+            var settings = await backup.GetSettingsAsync(HttpContext.RequestAborted);
+            await backup.SaveSettingsAsync(settings with { SftpHostKeyFingerprint = fingerprint }, HttpContext.RequestAborted);
             await backup.CopySecretFileAsync(@"logs\backup-hostkeys.conf", @"certificates\backup-hostkeys.conf", HttpContext.RequestAborted);
             await audit.LogAsync("Backup.ChangeSettings", HttpContext.RequestAborted, $"host key sha256:{fingerprint}");
             TempData["Ok"] = L["The backup server is trusted; every backup checks that it has not changed."].Value;
