@@ -30,9 +30,11 @@ public partial class OptOutsModel : PageModel
     public async Task<IActionResult> OnPostResubscribeAsync(int id)
     {
         var opt = await _db.MailingOptOuts.FindAsync(id);
-        // A row that is already removed, for example by a second click, is skipped without a
-        // message.
-        if (opt is not null)
+        var viewer = await _access.ForAsync(User);
+        // A row that is already removed, for example by a second click, or whose address is not
+        // one of the viewer's customers', is skipped without a message.
+        if (opt is not null && (viewer.SeesAll || viewer.AccountManagerId is { } staff
+                && (await _access.AddressesOfAsync(staff)).Contains(opt.Email)))
         {
             _db.MailingOptOuts.Remove(opt);
             await _db.SaveChangesAsync();
