@@ -147,6 +147,29 @@ public class TaxJobTests
     }
 
     [Fact]
+    public async Task Tax_tab_of_a_fiscal_partner_above_the_healthcare_ceiling_starts_the_threshold_at_the_ceiling_percentage()
+    {
+        using var portal = new TaxPortal();
+        var owner = await portal.CreateOwnerAsync();
+        var client = await portal.ClientAsync("Jan de Vries");
+        await portal.DbAsync(async (db, _) =>
+        {
+            var jan = await db.Persons.SingleAsync(p => p.ClientCustomerId == client);
+            var marie = new Person { Id = Guid.NewGuid(), FirstName = "Marie", LastName = "de Vries", DisplayName = "Marie de Vries", Country = "NL",
+                DateOfBirth = new DateOnly(1982, 3, 1), CreatedAt = DateTimeOffset.UtcNow, UpdatedAt = DateTimeOffset.UtcNow };
+            db.Persons.Add(marie);
+            db.PersonRelations.Add(new PersonRelation { Id = Guid.NewGuid(), PersonId = jan.Id, RelatedPersonId = marie.Id, Kind = RelationKind.Spouse,
+                FiscalPartner = true, Since = new DateOnly(2010, 6, 1), CreatedAt = DateTimeOffset.UtcNow });
+            return await db.SaveChangesAsync();
+        });
+        await portal.DocumentAsync(client, "annual-statement", 2023, "a1", ("issuer", "Bakkerij BV"), ("fiscal-wage", "60.000,00"), ("wage-tax", "15.000,00"));
+        await portal.DocumentAsync(client, "healthcare", 2023, "h1", ("not-reimbursed", "1.000,00"));
+        // 1.65% of the 45,695 ceiling is 753, plus 5.75% of the 14,305 above it.
+        var html = await owner.GetStringAsync($"/Admin/Customers/Details/{client}?ty=2023");
+        Assert.Contains("threshold of 1575,54.", html);
+    }
+
+    [Fact]
     public async Task Tax_tab_of_a_company_without_a_private_person_has_an_estimate_and_no_allowance_facts()
     {
         using var portal = new TaxPortal();

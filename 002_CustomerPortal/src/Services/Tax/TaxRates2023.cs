@@ -33,7 +33,7 @@ public static class TaxRates2023
         new(0.0246m, RateCheck.Official, F("belastingberekening")),
         new(new(8603, 149, 45695, 0.0165m, 753, 0.0575m), RateCheck.Official,
             F("aftrek_specifieke_zorgkosten")),
-        new(new(17206, 298, 45695, 0.0165m, 758, 0.0575m), RateCheck.Unverified,
+        new(new(17206, 298, 45695, 0.0165m, 753, 0.0575m), RateCheck.Unverified,
             F("aftrek_specifieke_zorgkosten")),
         new(0.01m, RateCheck.Official, F("aftrek_giften")),                       // Drempel 1%
         new(60, RateCheck.Official, F("aftrek_giften"))                           // Drempel floor 60 EUR
