@@ -142,6 +142,9 @@ public class MessagesTests
         using var portal = new MessagesPortal();
         var owner = await portal.CreateOwnerAsync();
         var client = await portal.ClientAsync();
+        // The start step refuses a one-off message while CM.com can't send its code.
+        var start = $"/Admin/Messages/Start?kind=OneOff&customer={client}&next=true";
+        Assert.Contains("data-msgstart-errors", await owner.GetStringAsync(start));
         var token = Guid.NewGuid().ToString();
         MessagesPortal.Stub("cmcom/tokens.txt", token + "\n");
         var refused = await PortalFactory.PostFormAsync(owner, "/Admin/CmCom", Fields(("Input.ProductToken", "not-a-token"), ("Input.Sender", "Kantoor van Jansen")));
@@ -153,10 +156,11 @@ public class MessagesTests
         Assert.Contains("CM.com accepted the test message", await owner.GetStringAsync("/Admin/CmCom"));
         var message = Fields(("Input.Audience", "OneOff"), ("Input.Name", "Notaris Pietersen"), ("Input.Email", "notaris@pietersen.test"),
             ("Input.Mobile", mobile), ("Input.Subject", "Uw akte"), ("Input.Body", "<p>Hierbij de gegevens van de akte.</p>"), ("Input.Expires", "0"));
-        var noConsent = await PortalFactory.PostFormAsync(owner, $"/Admin/Messages/New/{client}", message);
+        var compose = PortalFactory.Location(await owner.GetAsync(start));
+        var noConsent = await PortalFactory.PostFormAsync(owner, compose, message);
         Assert.Contains("Without it nothing is shared with an outsider", await noConsent.Content.ReadAsStringAsync());
         message["Input.Consent"] = "true";
-        var sent = await PortalFactory.PostFormAsync(owner, $"/Admin/Messages/New/{client}", message);
+        var sent = await PortalFactory.PostFormAsync(owner, compose, message);
         Assert.StartsWith("/Admin/Messages/Message/", PortalFactory.Location(sent));
 
         var link = await portal.DbAsync(async (db, services) =>

@@ -117,7 +117,7 @@ namespace CustomerPortal.Pages.Admin.Messages
             else if (Kind == SecureAudience.External && RelationId is null)
                 Errors.Add(L["Choose the external relation."]);
 
-            // Both external and staff messages require SMS, so either one is refused while SMS is
+            // Both external and one-off messages require SMS, so either one is refused while SMS is
             // unavailable.
             if (Kind is SecureAudience.External or SecureAudience.OneOff && !SmsAvailable)
                 Errors.Add(SecureMessageService.CmMissing(L));
