@@ -240,6 +240,8 @@ public class BulkIntakeJobTests
         Assert.Contains("step=2", PortalFactory.Location(await PortalFactory.PostFormAsync(browser, confirm, company, "CreateCompany")));
 
         var person = await WithDbAsync(portal, db => db.BulkIntakePersons.Where(p => p.BulkIntakeId == id).Select(p => p.Id).SingleAsync());
+        // Unticked, the person leaves the company's list; ticked again, they are back.
+        Assert.Contains("0 person(s) belong to the company.", await FollowAsync(browser, await PortalFactory.PostFormAsync(browser, wizard + "?step=2", new Dictionary<string, string>(), "Persons")));
         await PortalFactory.PostFormAsync(browser, wizard + "?step=2", new Dictionary<string, string> { ["chosen"] = person.ToString() }, "Persons");
         var row = Regex.Match(await browser.GetStringAsync(wizard + "?step=3"), "name=\"rowId\"[^>]*value=\"([^\"]+)\"").Groups[1].Value;
         await PortalFactory.PostFormAsync(browser, wizard + "?step=3", new Dictionary<string, string>
