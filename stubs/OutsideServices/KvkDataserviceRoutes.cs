@@ -5,16 +5,22 @@
 // portal trusts KVK's server. A client certificate is required (any; the portal's own check is the point).
 // The answer is computed from <data>/kvk-dataservice/<kvkNummer>.xml (inschrijving) or
 // <kvkNummer>.ubo.xml (UBO extract): the contents of the "product" element as KVK delivers them
-// (maatschappelijkeActiviteit …). An unknown number gets a notice "fout" IPD0004. Not signed.
+// (maatschappelijkeActiviteit …). An unknown number gets a notice "fout" IPD0004. Each answer is signed
+// as KVK signs its answers: with the server certificate that certificates.pem publishes, in a WS-Security
+// header (the certificate as BinarySecurityToken, an exc-c14n/RSA-SHA256 signature over the Body by its wsu:Id).
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
+using System.Xml;
 using System.Xml.Linq;
 using Microsoft.AspNetCore.Server.Kestrel.Https;
 
 public static class KvkDataserviceRoutes
 {
     private static readonly XNamespace Soap = "http://schemas.xmlsoap.org/soap/envelope/";
+    private static readonly XNamespace Wsse = "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd";
+    private static readonly XNamespace Wsu = "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd";
 
     public static void Map(WebApplication app, string dataDirectory)
     {
@@ -47,10 +53,39 @@ public static class KvkDataserviceRoutes
                        new XElement(ns + "product", XElement.Parse("<product>" + File.ReadAllText(file) + "</product>").Elements())]
                     : [new XElement(ns + "meldingen", new XElement(ns + "fout",
                         new XElement(ns + "code", "IPD0004"), new XElement(ns + "omschrijving", "Het KvK-nummer is niet gevonden.")))]);
-            return Results.Text(new XDocument(new XElement(Soap + "Envelope", new XElement(Soap + "Body", response))).ToString(),
-                "text/xml");
+            return Results.Text(Signed(response, certificate), "text/xml");
         });
         _ = service.StartAsync();
+    }
+
+    /// <summary>The envelope around <paramref name="response"/>, signed with <paramref name="certificate"/>.</summary>
+    private static string Signed(XElement response, X509Certificate2 certificate)
+    {
+        var envelope = new XElement(Soap + "Envelope",
+            new XAttribute(XNamespace.Xmlns + "soap", Soap), new XAttribute(XNamespace.Xmlns + "wsse", Wsse), new XAttribute(XNamespace.Xmlns + "wsu", Wsu),
+            new XElement(Soap + "Header", new XElement(Wsse + "Security",
+                new XElement(Wsse + "BinarySecurityToken", Convert.ToBase64String(certificate.RawData)))),
+            new XElement(Soap + "Body", new XAttribute(Wsu + "Id", "Body"), response));
+        var doc = new XmlDocument { PreserveWhitespace = true };
+        doc.LoadXml(envelope.ToString(SaveOptions.DisableFormatting));
+
+        using var key = certificate.GetRSAPrivateKey();
+        var signed = new WsuIdSignedXml(doc) { SigningKey = key };
+        signed.SignedInfo.CanonicalizationMethod = SignedXml.XmlDsigExcC14NTransformUrl;
+        signed.SignedInfo.SignatureMethod = SignedXml.XmlDsigRSASHA256Url;
+        var reference = new Reference("#Body") { DigestMethod = SignedXml.XmlDsigSHA256Url };
+        reference.AddTransform(new XmlDsigExcC14NTransform());
+        signed.AddReference(reference);
+        signed.ComputeSignature();
+        doc.GetElementsByTagName("Security", Wsse.NamespaceName)[0]!.AppendChild(doc.ImportNode(signed.GetXml(), true));
+        return doc.OuterXml;
+    }
+
+    /// <summary>Finds a referenced element by its wsu:Id, which SignedXml does not know.</summary>
+    private sealed class WsuIdSignedXml(XmlDocument doc) : SignedXml(doc)
+    {
+        public override XmlElement? GetIdElement(XmlDocument? document, string idValue) =>
+            document?.SelectSingleNode($"//*[@*[local-name()='Id' and namespace-uri()='{Wsu.NamespaceName}']='{idValue}']") as XmlElement;
     }
 
     /// <summary>A server certificate for 127.0.0.1 (and localhost), issued by a root made with it; both good for a year.</summary>

@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using CustomerPortal.Services.Kvk.Dataservice;
 
 namespace CustomerPortal.Tests.Kvk;
 
@@ -45,5 +46,14 @@ public class KvkDataserviceJobTests
         var data = "/Admin/Customers/KvkData/" + PortalFactory.Location(created).Split('/')[^1];
         Assert.Contains("/Admin/Customers/KvkExtract/", PortalFactory.Location(await PortalFactory.PostFormAsync(owner, data, new Dictionary<string, string>(), "Fetch")));
         Assert.Contains("Voorbeeld B.V.", await owner.GetStringAsync(data));
+    }
+
+    [Fact]
+    public void A_dataservice_answer_without_a_signature_is_not_used()
+    {
+        const string message = "<ophalenInschrijvingResponse xmlns=\"http://schemas.kvk.nl/schemas/hrip/dataservice/2015/02\"><meldingen/>"
+            + "<product><maatschappelijkeActiviteit><kvkNummer>12345678</kvkNummer></maatschappelijkeActiviteit></product></ophalenInschrijvingResponse>";
+        foreach (var answer in new[] { $"<Envelope xmlns=\"http://schemas.xmlsoap.org/soap/envelope/\"><Body>{message}</Body></Envelope>", message })
+            Assert.Equal(KvkDataserviceProblem.Signature, KvkDataserviceClient.Read(answer, 200, true, "uuid:1", 1).Error?.Problem);
     }
 }

@@ -235,8 +235,8 @@ public class KvkDataserviceClient
         // Before anything else is read from a response that may be shown.
         KvkInschrijvingParser.RemoveBsn(doc);
 
-        // A bare root with no Envelope is read as the message itself, and it is not
-        // signature-checked because the check below needs an Envelope.
+        // A bare root with no Envelope is read as the message itself; it carries no signature to
+        // check, so its data is not used (below).
         var message = doc.Root?.Name.LocalName == "Envelope"
             ? doc.Root.Elements().FirstOrDefault(e => e.Name.LocalName == "Body")
             : doc.Root;
@@ -257,8 +257,8 @@ public class KvkDataserviceClient
 
                 var verified = KvkSoapEnvelope.Verify(preserved);
                 signature = verified.Result;
-                // Any Result other than "wrong-algorithm" or a valid one with a signer is kept in
-                // signature only and does not stop the data from being used.
+                // "wrong-algorithm" and an unknown signer get their own errors here; any other Result
+                // short of "valid" gets the general signature error after this block.
                 if (verified.Result == "wrong-algorithm")
                 {
                     signatureError = new KvkDataserviceError(KvkDataserviceProblem.Signature, "wrong-algorithm",
@@ -287,6 +287,10 @@ public class KvkDataserviceClient
                 signature = "invalid";
             }
         }
+        // Unsigned, invalid or without an envelope: the data is not used either.
+        signatureError ??= signature == KvkSoapEnvelope.Valid ? null
+            : new KvkDataserviceError(KvkDataserviceProblem.Signature, signature ?? KvkSoapEnvelope.Unsigned,
+                KvkDataserviceErrors.SignatureInvalid, null, status);
 
         // Taken after RemoveBsn, so the stored body never contains the BSN.
         var body = message?.ToString(SaveOptions.DisableFormatting);
@@ -315,7 +319,7 @@ public class KvkDataserviceClient
         // a signature that failed these checks.
         if (signatureError is not null)
         {
-            // An unknown signer or the wrong algorithm: the data is not used.
+            // No valid signature by a known signer: the data is not used.
             return new KvkDataserviceResponse(true, body, signatureError, signature, messageId, attempts);
         }
 
@@ -356,8 +360,8 @@ public class KvkDataserviceClient
                         KvkDataserviceErrors.NoProduct, null, status),
                 signature, messageId, attempts);
         }
-        // Success means the error is null; signature is passed on as it is and can be null,
-        // "invalid" or whatever Verify returned.
+        // Success means the error is null, which is only so under a valid signature by a known
+        // signer.
         return new KvkDataserviceResponse(true, body, null, signature, messageId, attempts);
     }
 

@@ -110,6 +110,11 @@ public static partial class KvkDataserviceErrors
         "KVK's answer was signed with another method than KVK uses (exc-c14n with RSA-SHA256), "
         + "so the portal did not use it. Try again later; if it keeps happening, contact KVK with the time of the request.";
 
+    /// <summary>The answer was not signed, or its signature did not hold.</summary>
+    public const string SignatureInvalid =
+        "KVK's answer was not signed, or its signature did not hold, so the portal did not use it. "
+        + "Try again later; if it keeps happening, contact KVK with the time of the request.";
+
     public const string UnknownSigner =
         "KVK's answer was signed by a certificate the portal does not recognise as KVK's, so the portal did not use it. "
         + "Upload KVK's latest certificates (the ZIP files on KVK's page) under Integrations > KVK Dataservice and try again.";
