@@ -92,9 +92,9 @@ public class CustomerRemoval
             .Distinct()
             .ToListAsync(ct);
 
-        // Only messages still queued are cancelled. Their body is cleared so nothing of the
-        // customer is left to send.
-        foreach (var message in await _db.EmailOutbox.Where(m => messagesWithFiles.Contains(m.Id) && m.Status == EmailStatus.Pending).ToListAsync(ct))
+        // Every other message still queued for the customer, with or without files, is cancelled.
+        // Its body is cleared so nothing of the customer is left to send.
+        foreach (var message in await _db.EmailOutbox.Where(m => m.RelatedCustomerId == customerId && m.RelatedInvitationId == null && m.Status == EmailStatus.Pending).ToListAsync(ct))
         {
             message.Status = EmailStatus.Cancelled;
             message.BodyText = "";

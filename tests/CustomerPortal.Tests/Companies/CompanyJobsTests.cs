@@ -46,8 +46,21 @@ public class CompanyJobsTests
 
         var fourth = await NewClientAsync(owner, "Delta BV", advisor);
         Assert.Contains("allows 3 active customers", await fourth.Content.ReadAsStringAsync());
+        // An ordinary mail still queued for the deleted client is cancelled with its body cleared.
+        var queued = new EmailOutboxMessage { Id = Guid.NewGuid(), To = "gamma@example.test", Subject = "Documents", BodyText = "Gamma's figures",
+            RelatedCustomerId = Guid.Parse(ids[2]), Status = EmailStatus.Pending, CreatedAt = DateTimeOffset.UtcNow, NextAttemptAt = DateTimeOffset.UtcNow.AddHours(1) };
+        using (var scope = portal.Services.CreateScope())
+        {
+            scope.ServiceProvider.GetRequiredService<AppDbContext>().EmailOutbox.Add(queued);
+            await scope.ServiceProvider.GetRequiredService<AppDbContext>().SaveChangesAsync();
+        }
         var deleted = await PortalFactory.PostFormAsync(owner, $"/Admin/Customers/Company/{ids[2]}", new Dictionary<string, string>(), "Delete");
         Assert.Equal("/Admin/Customers", PortalFactory.Location(deleted));
+        using (var scope = portal.Services.CreateScope())
+        {
+            var mail = await scope.ServiceProvider.GetRequiredService<AppDbContext>().EmailOutbox.SingleAsync(m => m.Id == queued.Id);
+            Assert.Equal((EmailStatus.Cancelled, ""), (mail.Status, mail.BodyText));
+        }
         Assert.Equal(HttpStatusCode.Redirect, (await NewClientAsync(owner, "Delta BV", advisor)).StatusCode);
 
         var list = await owner.GetStringAsync("/Admin/Customers?Search=acme");
