@@ -18,7 +18,7 @@ namespace CustomerPortal.Data.Migrations
             migrationBuilder.AddColumn<string>(
                 name: "LangCounts",
                 table: "KvkQueryCounts",
-                type: "nvarchar(max)",
+                type: "TEXT",
                 nullable: true);
 
             // The composite key allows only one row per month, API and environment combination.
@@ -27,9 +27,9 @@ namespace CustomerPortal.Data.Migrations
                 name: "KvkQueryCounts2",
                 columns: table => new
                 {
-                    Month = table.Column<int>(type: "int", nullable: false),
-                    Api = table.Column<int>(type: "int", nullable: false),
-                    Environment = table.Column<int>(type: "int", nullable: false)
+                    Month = table.Column<int>(type: "INTEGER", nullable: false),
+                    Api = table.Column<int>(type: "INTEGER", nullable: false),
+                    Environment = table.Column<int>(type: "INTEGER", nullable: false)
                 },
                 constraints: table =>
                 {
@@ -43,13 +43,13 @@ namespace CustomerPortal.Data.Migrations
                 name: "KvkNameCache",
                 columns: table => new
                 {
-                    NormalizedName = table.Column<string>(type: "nvarchar(300)", maxLength: 300, nullable: false),
-                    KvkNummer = table.Column<string>(type: "nvarchar(20)", maxLength: 20, nullable: false),
-                    Handelsnaam = table.Column<string>(type: "nvarchar(300)", maxLength: 300, nullable: false),
-                    IeNummer = table.Column<string>(type: "nvarchar(40)", maxLength: 40, nullable: true),
-                    TimesObserved = table.Column<int>(type: "int", nullable: false, defaultValue: 1),
-                    FirstObservedAtUtc = table.Column<DateTime>(type: "datetime2", nullable: false, defaultValueSql: "SYSUTCDATETIME()"),
-                    LastObservedAtUtc = table.Column<DateTime>(type: "datetime2", nullable: false, defaultValueSql: "SYSUTCDATETIME()")
+                    NormalizedName = table.Column<string>(type: "TEXT", maxLength: 300, nullable: false),
+                    KvkNummer = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
+                    Handelsnaam = table.Column<string>(type: "TEXT", maxLength: 300, nullable: false),
+                    IeNummer = table.Column<string>(type: "TEXT", maxLength: 40, nullable: true),
+                    TimesObserved = table.Column<int>(type: "INTEGER", nullable: false, defaultValue: 1),
+                    FirstObservedAtUtc = table.Column<DateTime>(type: "TEXT", nullable: false, defaultValueSql: "CURRENT_TIMESTAMP"),
+                    LastObservedAtUtc = table.Column<DateTime>(type: "TEXT", nullable: false, defaultValueSql: "CURRENT_TIMESTAMP")
                 },
                 constraints: table =>
                 {
@@ -62,17 +62,17 @@ namespace CustomerPortal.Data.Migrations
                 name: "SbiActivities",
                 columns: table => new
                 {
-                    SbiCode = table.Column<string>(type: "nvarchar(10)", maxLength: 10, nullable: false),
-                    Taal = table.Column<string>(type: "nvarchar(5)", maxLength: 5, nullable: false),
-                    OmschrijvingActiviteit = table.Column<string>(type: "nvarchar(300)", maxLength: 300, nullable: false),
-                    Code = table.Column<string>(type: "nvarchar(50)", maxLength: 50, nullable: true),
-                    PrincipaleActiviteitIndicatie = table.Column<bool>(type: "bit", nullable: true),
-                    Categorie = table.Column<string>(type: "nvarchar(5)", maxLength: 5, nullable: true),
-                    IntroductieDatum = table.Column<DateOnly>(type: "date", nullable: true),
-                    IncludesListJson = table.Column<string>(type: "nvarchar(max)", nullable: true),
-                    ExcludesListJson = table.Column<string>(type: "nvarchar(max)", nullable: true),
-                    FirstObservedAtUtc = table.Column<DateTime>(type: "datetime2", nullable: false, defaultValueSql: "SYSUTCDATETIME()"),
-                    LastObservedAtUtc = table.Column<DateTime>(type: "datetime2", nullable: false, defaultValueSql: "SYSUTCDATETIME()")
+                    SbiCode = table.Column<string>(type: "TEXT", maxLength: 10, nullable: false),
+                    Taal = table.Column<string>(type: "TEXT", maxLength: 5, nullable: false),
+                    OmschrijvingActiviteit = table.Column<string>(type: "TEXT", maxLength: 300, nullable: false),
+                    Code = table.Column<string>(type: "TEXT", maxLength: 50, nullable: true),
+                    PrincipaleActiviteitIndicatie = table.Column<bool>(type: "INTEGER", nullable: true),
+                    Categorie = table.Column<string>(type: "TEXT", maxLength: 5, nullable: true),
+                    IntroductieDatum = table.Column<DateOnly>(type: "TEXT", nullable: true),
+                    IncludesListJson = table.Column<string>(type: "TEXT", nullable: true),
+                    ExcludesListJson = table.Column<string>(type: "TEXT", nullable: true),
+                    FirstObservedAtUtc = table.Column<DateTime>(type: "TEXT", nullable: false, defaultValueSql: "CURRENT_TIMESTAMP"),
+                    LastObservedAtUtc = table.Column<DateTime>(type: "TEXT", nullable: false, defaultValueSql: "CURRENT_TIMESTAMP")
                 },
                 constraints: table =>
                 {
