@@ -271,6 +271,34 @@ public class BulkIntakeJobTests
     }
 
     [Fact]
+    public async Task Wizard_owner_step_links_the_files_named_after_the_person()
+    {
+        using var portal = new PortalFactory();
+        var browser = await portal.CreateOwnerAsync();
+        var manager = await ManagerAsync(portal);
+        var id = await ReadIntakeAsync(browser, manager, null, ("uittreksel.pdf", Extract("87654321", "Bakkerij Tulp B.V.", "Tulp, Anna")),
+            ("aangifte.txt", Text("Aangifte inkomstenbelasting 2024\nBelastingdienst\nBelastingplichtige: Anna Tulp\nVerzamelinkomen 45.000")));
+        var wizard = $"/Admin/BulkIntake/Wizard/{id}";
+        var confirm = PortalFactory.Location(await PortalFactory.PostFormAsync(browser, wizard + "?step=1", new Dictionary<string, string>(), "Accept"));
+        await PortalFactory.PostFormAsync(browser, confirm, new Dictionary<string, string>
+        {
+            ["Name"] = "Bakkerij Tulp B.V.", ["Kvk"] = "87654321", ["Form"] = "PrivateLimitedCompany", ["Street"] = "Keizersgracht", ["Number"] = "12 A",
+            ["Postcode"] = "1015 CS", ["City"] = "Amsterdam", ["accountManagerId"] = manager.ToString(),
+        }, "CreateCompany");
+        var row = await WithDbAsync(portal, db => db.BulkIntakePersons.SingleAsync(p => p.BulkIntakeId == id));
+        await PortalFactory.PostFormAsync(browser, wizard + "?step=2", new Dictionary<string, string> { ["chosen"] = row.Id.ToString() }, "Persons");
+        await PortalFactory.PostFormAsync(browser, wizard + "?step=3", new Dictionary<string, string>
+        {
+            ["rowId"] = row.Id.ToString(), ["personId"] = "", ["role"] = "dga", ["share"] = "100",
+        }, "Owner");
+
+        // The return names "Anna Tulp"; the person's row is keyed "anna tulp".
+        var person = await WithDbAsync(portal, db => db.BulkIntakePersons.Where(p => p.Id == row.Id).Select(p => p.PersonId).SingleAsync());
+        Assert.NotNull(person);
+        Assert.Equal(person, await WithDbAsync(portal, db => db.BulkIntakeItems.Where(i => i.BulkIntakeId == id && i.FileName == "aangifte.txt").Select(i => i.PersonId).SingleAsync()));
+    }
+
+    [Fact]
     public async Task Undo_takes_back_the_people_and_roles_a_finished_intake_added()
     {
         using var portal = new PortalFactory();

@@ -167,7 +167,7 @@ public partial class BulkIntakeWizard
         // excluded.
         var unlinked = await db.BulkIntakeItems.Where(i => i.BulkIntakeId == intakeId && i.Subject != null
             && i.PersonId == null && i.DocumentType != "kvk-extract").ToListAsync(ct);
-        foreach (var l in unlinked.Where(i => i.Subject == tracked2.Key))
+        foreach (var l in unlinked.Where(i => BulkIntakeRules.NameKey(i.Subject) == tracked2.Key))
             l.PersonId = person.Id;
         // Saves the person link on this row and its items before other rows are queried and
         // changed.
