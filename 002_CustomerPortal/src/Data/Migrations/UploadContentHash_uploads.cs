@@ -46,7 +46,8 @@ namespace CustomerPortal.Data.Migrations
                 columns: table => new
                 {
                     RecognitionId = table.Column<Guid>(type: "TEXT", nullable: false),
-                    ReadAt = table.Column<byte[]>(type: "BLOB", nullable: false),
+                    Data = table.Column<byte[]>(type: "BLOB", nullable: false),
+                    ReadAt = table.Column<long>(type: "INTEGER", nullable: false),
                     ReadMs = table.Column<long>(type: "INTEGER", nullable: false)
                 },
                 constraints: table =>
