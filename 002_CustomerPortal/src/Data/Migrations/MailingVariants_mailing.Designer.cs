@@ -48,9 +48,9 @@ namespace CustomerPortal.Data.Migrations
                     BodyEn = table.Column<string>(type: "TEXT", maxLength: 20000, nullable: true),
                     CreatedAt = table.Column<long>(type: "INTEGER", nullable: false),
                     CreatedByUserId = table.Column<Guid>(type: "TEXT", nullable: true),
-                    CreatedByEmail = table.Column<string>(type: "TEXT", maxLength: 320, nullable: true),
-                    ModifiedAt = table.Column<long>(type: "INTEGER", nullable: false),
-                    ModifiedByEmail = table.Column<string>(type: "TEXT", maxLength: 320, nullable: true)
+                    CreatedByName = table.Column<string>(type: "TEXT", maxLength: 320, nullable: true),
+                    UpdatedAt = table.Column<long>(type: "INTEGER", nullable: false),
+                    UpdatedByName = table.Column<string>(type: "TEXT", maxLength: 320, nullable: true)
                 },
                 constraints: table =>
                 {
