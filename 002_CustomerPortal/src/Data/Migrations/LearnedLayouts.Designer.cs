@@ -26,17 +26,18 @@ namespace CustomerPortal.Data.Migrations
                 {
                     Id = table.Column<global::System.Guid>(type: "TEXT", nullable: false),
                     Name = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
-                    ClientHostKeyOrNull = table.Column<string>(type: "TEXT", maxLength: 40, nullable: true),
-                    RotatedOrientationOrNull = table.Column<string>(type: "TEXT", maxLength: 2000, nullable: true),
-                    UpperRegionTitleOrNull = table.Column<string>(type: "TEXT", maxLength: 4000, nullable: true),
-                    LowerRegionLabelsOrNull = table.Column<string>(type: "TEXT", maxLength: 8000, nullable: true),
-                    LowerRegionValuesOrNull = table.Column<string>(type: "TEXT", maxLength: 8000, nullable: true),
-                    SampledMedianDarkOrNull = table.Column<int>(type: "INTEGER", nullable: false),
-                    MinDarkStrengthOrNull = table.Column<int>(type: "INTEGER", nullable: false),
-                    RecognitionWidth = table.Column<long>(type: "INTEGER", nullable: true),
-                    HitCountOrZero = table.Column<long>(type: "INTEGER", nullable: false),
-                    UpdatedAtUtc = table.Column<long>(type: "INTEGER", nullable: false),
-                    ActiveFramePerimeterJson = table.Column<string>(type: "TEXT", maxLength: 320, nullable: true)
+                    DocumentType = table.Column<string>(type: "TEXT", maxLength: 40, nullable: true),
+                    Category = table.Column<string>(type: "TEXT", maxLength: 40, nullable: true),
+                    IdsJson = table.Column<string>(type: "TEXT", maxLength: 2000, nullable: true),
+                    HeaderWordsJson = table.Column<string>(type: "TEXT", maxLength: 4000, nullable: true),
+                    FieldsJson = table.Column<string>(type: "TEXT", maxLength: 8000, nullable: true),
+                    ExamplesJson = table.Column<string>(type: "TEXT", maxLength: 8000, nullable: true),
+                    Examples = table.Column<int>(type: "INTEGER", nullable: false),
+                    TimesUsed = table.Column<int>(type: "INTEGER", nullable: false),
+                    LastUsedAt = table.Column<long>(type: "INTEGER", nullable: true),
+                    CreatedAt = table.Column<long>(type: "INTEGER", nullable: false),
+                    UpdatedAt = table.Column<long>(type: "INTEGER", nullable: false),
+                    UpdatedByName = table.Column<string>(type: "TEXT", maxLength: 320, nullable: true)
                 },
                 constraints: table =>
                 {
