@@ -115,6 +115,12 @@ public class MessagesTests
         Assert.Contains("already unsubscribed", await visitor.GetStringAsync("/Unsubscribe/" + token));
         Assert.Equal(1, await portal.DbAsync((db, _) => db.MailingOptOuts.CountAsync()));
         Assert.Contains("jan@klant.test", await owner.GetStringAsync("/Admin/Mailings/OptOuts"));
+        // Staff lift it when the person asks; an address of no client is logged under no client.
+        var lifted = await PortalFactory.PostFormAsync(owner, "/Admin/Mailings/OptOuts", Fields(), "Resubscribe");
+        Assert.Equal(HttpStatusCode.Redirect, lifted.StatusCode);
+        Assert.Equal(0, await portal.DbAsync((db, _) => db.MailingOptOuts.CountAsync()));
+        Assert.Contains("receives newsletters again", await owner.GetStringAsync("/Admin/Mailings/OptOuts"));
+        Assert.Null(await portal.DbAsync((db, _) => db.AuditEvents.Where(e => e.EventType == "mailing.resubscribed").Select(e => e.CustomerId).SingleAsync()));
     }
 
     [Fact]

@@ -135,7 +135,7 @@ public partial class OptOutsModel : PageModel
         var normalizedEmail = email.ToLowerInvariant();
         return await _db.CompanyProfiles.AsNoTracking()
             .Where(p => p.Email != null && p.Email.ToLower() == normalizedEmail)
-            .Select(p => p.CustomerId)
+            .Select(p => (Guid?)p.CustomerId)
             .FirstOrDefaultAsync(ct);
     }
 }
