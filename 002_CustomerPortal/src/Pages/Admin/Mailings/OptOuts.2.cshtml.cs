@@ -27,7 +27,7 @@ public partial class OptOutsModel : PageModel
     }
 
     /// <summary>“Weer inschrijven” (de persoon heeft er zelf om gevraagd; zo opnieuw meesturen ligt daarna in onze handen).</summary>
-    public async Task<IActionResult> OnPostResubscribeAsync(int id)
+    public async Task<IActionResult> OnPostResubscribeAsync(Guid id)
     {
         var opt = await _db.MailingOptOuts.FindAsync(id);
         var viewer = await _access.ForAsync(User);
